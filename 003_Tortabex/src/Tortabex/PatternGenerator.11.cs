@@ -1,0 +1,6 @@
+namespace Tortabex
+{
+    public partial class PatternGenerator
+    {
+    }
+}

@@ -1,0 +1,19 @@
+using Autodesk.Revit.DB;
+using Shared;
+
+namespace Tortabex
+{
+    /// <summary>
+    /// Colors holds one byte array per colour, in the form FromHex produces.
+    /// </summary>
+    internal sealed record PresentationSettings
+    (
+        string Name,
+        byte[][] Colors,
+        Dictionary<string, List<string>> Assignments,
+        Dictionary<string, PresentationDetail> Details,
+        bool Background,
+        bool ProjectLines,
+        ViewLook? Look = null
+    );
+}

@@ -1,0 +1,29 @@
+namespace PetCompanion.Core.Chat;
+
+// One license with its reported display states, plus whether it is active on this device.
+public sealed record AccountLicenseSummary(
+    LicenseSuite Suite,
+    ReportedLicenseState Status,
+    LicenseTerm Term,
+    DateTimeOffset? ExpiresAt,
+    bool ActiveOnThisDevice,
+    int? DeviceLimit,
+    int? ActiveDevices);
+
+public sealed record AccountContext(
+    AccountLookupState State,
+    DateTimeOffset CheckedAt,
+    IReadOnlyList<AccountLicenseSummary> Licenses,
+    AccountFailure Failure = AccountFailure.None)
+{
+    /// <summary>
+    /// A new instance on every read, stamped with the current time.
+    /// </summary>
+    public static AccountContext Unavailable => Failed(AccountFailure.LookupFailed);
+    public static AccountContext Failed(AccountFailure reason) => new(AccountLookupState.Unavailable, DateTimeOffset.UtcNow, Array.Empty<AccountLicenseSummary>(), reason);
+    /// <summary>
+    /// A timestamp later than now counts as stale, so clock skew cannot keep a result alive;
+    /// anything older than 30 seconds is stale too.
+    /// </summary>
+    public bool IsFresh(DateTimeOffset now) => CheckedAt <= now && now - CheckedAt <= TimeSpan.FromSeconds(30);
+}

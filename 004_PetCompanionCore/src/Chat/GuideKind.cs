@@ -1,0 +1,5 @@
+namespace PetCompanion.Core.Chat
+{
+    /// <summary>The kind of guided walkthrough.</summary>
+    public enum GuideKind { Tutorial, Workflow }
+}

@@ -1,0 +1,17 @@
+using PetCompanion.Core.Catalog;
+using PetCompanion.Core.Navigation;
+
+namespace PetCompanion.Core.Chat
+{
+    /// <summary>Whether a gate let a request through.</summary>
+    public enum AppliedGate { Pending, Allowed, Denied, Unavailable }
+
+    /// <summary>Whether a capability needs explicit approval.</summary>
+    public enum CapabilityApproval { None, Explicit }
+
+    /// <summary>What a capability affects.</summary>
+    public enum CapabilityEffect { Observation, Recommendation, Settings, Navigation, Selection, Model }
+
+    /// <summary>The kind of a capability.</summary>
+    public enum CapabilityKind { Read, Navigation, Selection, ModelOperation, Workflow }
+}

@@ -1,0 +1,26 @@
+using PetCompanion.Core.Catalog;
+
+namespace PetCompanion.Core.Chat
+{
+    public enum CompanionTopic
+    {
+        /// <summary>
+        /// None means the message has no topic.
+        /// </summary>
+        None,
+        Pixels,
+        Subscription,
+        Licensing,
+        Tools,
+        Revit,
+        Support
+    }
+
+    public enum CompanionGoal
+    {
+        Learn,
+        Check,
+        Acquire,
+        Resolve
+    }
+}

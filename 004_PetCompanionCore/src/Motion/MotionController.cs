@@ -1,0 +1,23 @@
+using PetCompanion.Core.Animation;
+using PetCompanion.Core.Config;
+
+namespace PetCompanion.Core.Motion
+{
+    /// <summary>The idle's own fidgets.</summary>
+    public enum IdleImpulse { None, Blink, DoubleBlink, Fidget }
+
+    /// <summary>What the pet is doing while it waits.</summary>
+    public enum ActivityKind
+    {
+        Stand,
+        Sit,
+        Read,
+        /// <summary>
+        /// Search is drawn with the Magnifier prop.
+        /// </summary>
+        Search
+    }
+
+    /// <summary>A hand prop the pet is drawn with.</summary>
+    public enum RigProp { None, Book, Magnifier }
+}
