@@ -1,0 +1,4 @@
+namespace PixyInstaller.Models
+{
+    public enum StepStatus { Pending, Active, Done, Error }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PixyInstaller.Views
+{
+    public partial class WelcomePage : UserControl
+    {
+        public WelcomePage()
+        {
+            InitializeComponent();
+        }
+    }
+}
