@@ -1,0 +1,51 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.DB.Visual;
+
+namespace Autodesk.Revit.ApplicationServices;
+
+/// <summary>The host session: tolerances, version, the events the add-in subscribes to.</summary>
+public class Application
+{
+    private readonly List<Asset> _assets = new List<Asset>();
+    private readonly List<string> _journal = new List<string>();
+
+    public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+    public double ShortCurveTolerance { get; } = 1.0 / 256.0;
+    public double VertexTolerance { get; } = 1.0 / 1024.0;
+    public string VersionNumber { get; set; } = "2025";
+    public string VersionName { get; set; } = "Autodesk Revit 2025";
+    public string Language { get; set; } = "English_USA";
+    public string FamilyTemplatePath { get; set; } = string.Empty;
+    public string Username { get; set; } = Environment.UserName;
+
+    public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+    public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
+    public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
+    public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+    public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
+    public event EventHandler<DocumentSavedAsEventArgs> DocumentSavedAs;
+    public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
+    public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
+
+    /// <summary>Raises <see cref="DocumentChanged"/> for the handlers the add-in registered.</summary>
+    public void OnDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
+    public void OnDocumentClosing(DocumentClosingEventArgs args) => DocumentClosing?.Invoke(this, args);
+    public void OnDocumentCreated(DocumentCreatedEventArgs args) => DocumentCreated?.Invoke(this, args);
+    public void OnDocumentOpened(DocumentOpenedEventArgs args) => DocumentOpened?.Invoke(this, args);
+    public void OnDocumentSaved(DocumentSavedEventArgs args) => DocumentSaved?.Invoke(this, args);
+    public void OnDocumentSavedAs(DocumentSavedAsEventArgs args) => DocumentSavedAs?.Invoke(this, args);
+    public void OnDocumentSynchronizedWithCentral(DocumentSynchronizedWithCentralEventArgs args) => DocumentSynchronizedWithCentral?.Invoke(this, args);
+    public void OnFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
+
+    public void WriteJournalComment(string comment, bool timeStamp) => _journal.Add(comment);
+
+    public IList<Asset> GetAssets(AssetType assetType) => _assets.FindAll(a => a.AssetType == assetType);
+
+    /// <summary>No family template can be read here: there is no Revit to open one.</summary>
+    public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName) =>
+        throw new Autodesk.Revit.Exceptions.InvalidOperationException("No family template can be opened without Revit: " + templateFileName);
+}

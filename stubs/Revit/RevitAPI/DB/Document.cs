@@ -1,0 +1,151 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB.Architecture;
+
+namespace Autodesk.Revit.DB;
+
+/// <summary>
+/// A model held in memory: the elements registered with it, looked up by id or unique id.
+/// There is no Revit here; nothing is read from or written to a file.
+/// </summary>
+public class Document : APIObject
+{
+    private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
+    private long _nextId = 1;
+
+    public Document(Autodesk.Revit.ApplicationServices.Application application = null)
+    {
+        Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
+        Create = new Autodesk.Revit.Creation.Document(this);
+        Settings = new Settings(this);
+    }
+
+    public Autodesk.Revit.ApplicationServices.Application Application { get; }
+    public Autodesk.Revit.Creation.Document Create { get; }
+    public Settings Settings { get; }
+    public string Title { get; set; } = string.Empty;
+    public string PathName { get; set; } = string.Empty;
+    public Guid CreationGUID { get; } = Guid.NewGuid();
+    public bool IsFamilyDocument { get; set; }
+    public bool IsReadOnly { get; set; }
+    public bool IsWorkshared { get; set; }
+    public bool IsValidObject { get; private set; } = true;
+    public bool IsModifiable => OpenTransactions > 0;
+    public View ActiveView { get; set; }
+    public Family OwnerFamily { get; set; }
+    public ProjectInfo ProjectInformation { get; set; }
+    public SiteLocation SiteLocation { get; set; }
+    public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+    public DisplayUnit DisplayUnitSystem { get; set; } = DisplayUnit.IMPERIAL;
+    public BindingMap ParameterBindings { get; } = new BindingMap();
+    public PhaseArray Phases { get; } = new PhaseArray();
+    public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager() : null;
+    private FamilyManager _familyManager;
+    private readonly Units _units = new Units();
+    private readonly Dictionary<(long, Face), ElementId> _paint = new Dictionary<(long, Face), ElementId>();
+
+    internal int OpenTransactions { get; set; }
+
+    /// <summary>The elements held at one moment, put back by a roll-back.</summary>
+    internal sealed class Snapshot
+    {
+        internal Snapshot(Dictionary<long, Element> elements) { Elements = new Dictionary<long, Element>(elements); }
+        internal Dictionary<long, Element> Elements { get; }
+    }
+
+    internal Snapshot TakeSnapshot() => new Snapshot(_elements);
+
+    internal void Restore(Snapshot snapshot)
+    {
+        if (snapshot == null) return;
+        _elements.Clear();
+        foreach (var pair in snapshot.Elements) _elements[pair.Key] = pair.Value;
+    }
+
+    internal void Register(Element element)
+    {
+        element.Document = this;
+        element.Id = new ElementId(_nextId++);
+        _elements[element.Id.Value] = element;
+    }
+
+    internal bool Contains(Element element) => element.Id != null && _elements.TryGetValue(element.Id.Value, out var held) && ReferenceEquals(held, element);
+
+    internal IEnumerable<Element> AllElements() => _elements.Values;
+
+    public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var element) ? element : null;
+
+    public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+    public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+
+    public ICollection<ElementId> Delete(ElementId elementId) => Delete(new[] { elementId });
+
+    public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+    {
+        var deleted = new List<ElementId>();
+        foreach (var id in elementIds ?? Array.Empty<ElementId>())
+        {
+            if (id == null || !_elements.Remove(id.Value)) continue;
+            deleted.Add(id);
+            foreach (var dependent in _elements.Values.Where(e => e.HostId == id).Select(e => e.Id).ToList())
+            {
+                _elements.Remove(dependent.Value);
+                deleted.Add(dependent);
+            }
+        }
+        return deleted;
+    }
+
+    public void Regenerate() { }
+
+    public bool Close(bool saveModified)
+    {
+        IsValidObject = false;
+        return true;
+    }
+
+    public void SaveAs(string filepath) { PathName = filepath; }
+
+    public Units GetUnits() => _units;
+
+    public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
+        _defaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
+
+    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => _defaultTypes[defaultTypeId] = typeId;
+
+    private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
+
+    public bool IsPainted(ElementId elementId, Face face) => elementId != null && _paint.ContainsKey((elementId.Value, face));
+
+    public ElementId GetPaintedMaterial(ElementId elementId, Face face) =>
+        elementId != null && _paint.TryGetValue((elementId.Value, face), out var id) ? id : ElementId.InvalidElementId;
+
+    public void Paint(ElementId elementId, Face face, ElementId materialId) => _paint[(elementId.Value, face)] = materialId;
+
+    public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, face));
+
+    public Room GetRoomAtPoint(XYZ point) =>
+        _elements.Values.OfType<Room>().FirstOrDefault(r => r.get_BoundingBox(null) is { } box
+            && point.X >= box.Min.X && point.X <= box.Max.X && point.Y >= box.Min.Y && point.Y <= box.Max.Y
+            && point.Z >= box.Min.Z && point.Z <= box.Max.Z);
+
+    /// <summary>Families are not read from disk here: no family is loaded.</summary>
+    public bool LoadFamily(string filename, out Family family)
+    {
+        family = null;
+        return false;
+    }
+
+    /// <summary>Nothing is exported here: there is no exporter without Revit.</summary>
+    public bool Export(string folder, string name, IFCExportOptions options) => false;
+
+    /// <summary>No image is rendered here: there is no view renderer without Revit.</summary>
+    public void ExportImage(ImageExportOptions options) { }
+
+    public PlanTopology get_PlanTopology(Level level) => new PlanTopology(this, level, null);
+
+    public PlanTopology get_PlanTopology(Level level, Phase phase) => new PlanTopology(this, level, phase);
+}

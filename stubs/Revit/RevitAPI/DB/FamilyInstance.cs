@@ -1,0 +1,52 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+using Autodesk.Revit.DB.Architecture;
+
+namespace Autodesk.Revit.DB;
+
+/// <summary>A placed instance of a family type: its location, host and facing.</summary>
+public class FamilyInstance : Element
+{
+    internal FamilyInstance(Document document, FamilySymbol symbol, LocationPoint location, ElementId levelId, Element host) : base(document)
+    {
+        if (symbol != null && !symbol.IsActive)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The family type is not active.");
+        Symbol = symbol;
+        Name = symbol?.Name ?? string.Empty;
+        Category = symbol?.Category;
+        Location = location;
+        LevelId = levelId ?? ElementId.InvalidElementId;
+        Host = host;
+        HostId = host?.Id ?? ElementId.InvalidElementId;
+        ChangeTypeId(symbol?.Id ?? ElementId.InvalidElementId);
+    }
+
+    public FamilySymbol Symbol { get; }
+    public Element Host { get; }
+    public XYZ FacingOrientation { get; internal set; } = XYZ.BasisY;
+    public XYZ HandOrientation => FacingOrientation.CrossProduct(XYZ.BasisZ).Negate();
+    public bool FacingFlipped { get; private set; }
+    public bool CanFlipFacing => true;
+
+    public bool flipFacing()
+    {
+        FacingFlipped = !FacingFlipped;
+        FacingOrientation = FacingOrientation.Negate();
+        return true;
+    }
+
+    public Room get_Room(Phase phase) => Room;
+    public Room get_FromRoom(Phase phase) => FromRoom;
+    public Room get_ToRoom(Phase phase) => ToRoom;
+
+    /// <summary>The rooms the host put this instance in (none unless set).</summary>
+    public Room Room { get; set; }
+    public Room FromRoom { get; set; }
+    public Room ToRoom { get; set; }
+
+    public Transform GetTotalTransform()
+    {
+        var t = Transform.CreateRotation(XYZ.BasisZ, Location is LocationPoint p ? p.Rotation : 0);
+        if (Location is LocationPoint point) t.Origin = point.Point;
+        return t;
+    }
+}

@@ -1,0 +1,54 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+using System;
+
+namespace Autodesk.Revit.DB;
+
+/// <summary>A plane: origin, normal and in-plane axes; projections are computed.</summary>
+public class Plane : Surface
+{
+    private Plane(XYZ origin, XYZ xVec, XYZ yVec, XYZ normal)
+    {
+        Origin = origin;
+        XVec = xVec;
+        YVec = yVec;
+        Normal = normal;
+    }
+
+    public XYZ Origin { get; }
+    public XYZ XVec { get; }
+    public XYZ YVec { get; }
+    public XYZ Normal { get; }
+
+    public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
+    {
+        XYZ n = normal.Normalize();
+        XYZ helper = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
+        XYZ x = helper.CrossProduct(n).Normalize();
+        if (Math.Abs(n.Z) >= 0.9) x = n.CrossProduct(XYZ.BasisY).Normalize().Negate();
+        XYZ y = n.CrossProduct(x).Normalize();
+        return new Plane(origin, x, y, n);
+    }
+
+    public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY)
+    {
+        XYZ x = basisX.Normalize();
+        XYZ y = basisY.Normalize();
+        return new Plane(origin, x, y, x.CrossProduct(y).Normalize());
+    }
+
+    public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
+    {
+        XYZ x = (point2 - point1).Normalize();
+        XYZ n = x.CrossProduct(point3 - point1).Normalize();
+        if (n.IsZeroLength()) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
+        return new Plane(point1, x, n.CrossProduct(x), n);
+    }
+
+    /// <summary>The point's plane coordinates and its signed distance from the plane.</summary>
+    public void Project(XYZ point, out UV uv, out double distance)
+    {
+        XYZ d = point - Origin;
+        uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
+        distance = d.DotProduct(Normal);
+    }
+}

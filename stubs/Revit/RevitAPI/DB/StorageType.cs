@@ -1,0 +1,11 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.DB;
+
+public enum StorageType
+{
+    None,
+    Integer,
+    Double,
+    String,
+    ElementId,
+}

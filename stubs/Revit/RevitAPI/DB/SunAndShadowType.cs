@@ -1,0 +1,9 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+using System;
+
+namespace Autodesk.Revit.DB;
+
+public enum SunAndShadowType
+{
+    Lighting,
+}

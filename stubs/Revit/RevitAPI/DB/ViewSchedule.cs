@@ -1,0 +1,7 @@
+// Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.DB;
+
+public class ViewSchedule : View
+{
+    internal ViewSchedule(Document document) : base(document) { }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.UI;
+
+public enum DockPosition
+{
+    Floating,
+    Left,
+    Right,
+    Top,
+    Bottom,
+    Tabbed,
+}

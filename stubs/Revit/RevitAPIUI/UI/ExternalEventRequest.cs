@@ -1,0 +1,10 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.UI;
+
+public enum ExternalEventRequest
+{
+    Accepted,
+    Pending,
+    Denied,
+    TimedOut,
+}

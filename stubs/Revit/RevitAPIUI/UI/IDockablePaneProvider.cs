@@ -1,0 +1,7 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.UI;
+
+public interface IDockablePaneProvider
+{
+    void SetupDockablePane(DockablePaneProviderData data);
+}

@@ -1,0 +1,9 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI;
+
+public interface IExternalCommandAvailability
+{
+    bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+}

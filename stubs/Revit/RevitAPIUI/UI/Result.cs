@@ -1,0 +1,9 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.UI;
+
+public enum Result
+{
+    Failed = -1,
+    Succeeded = 0,
+    Cancelled = 1,
+}

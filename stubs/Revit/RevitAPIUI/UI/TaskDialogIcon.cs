@@ -1,0 +1,11 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+namespace Autodesk.Revit.UI;
+
+public enum TaskDialogIcon
+{
+    TaskDialogIconNone,
+    TaskDialogIconWarning,
+    TaskDialogIconError,
+    TaskDialogIconInformation,
+    TaskDialogIconShield,
+}

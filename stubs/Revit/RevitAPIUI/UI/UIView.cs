@@ -1,0 +1,27 @@
+// Stand-in for the Revit host's UI API (RevitAPIUI.dll): only what the add-in calls, written from its calls.
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI;
+
+/// <summary>An open view window: the view it shows and its zoom corners.</summary>
+public class UIView
+{
+    private XYZ _corner1 = XYZ.Zero, _corner2 = XYZ.Zero;
+
+    public UIView(ElementId viewId) { ViewId = viewId; }
+
+    public ElementId ViewId { get; }
+
+    public IList<XYZ> GetZoomCorners() => new List<XYZ> { _corner1, _corner2 };
+
+    public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2)
+    {
+        _corner1 = viewCorner1;
+        _corner2 = viewCorner2;
+    }
+
+    public void ZoomToFit() { }
+
+    public void Close() { }
+}
