@@ -1,4 +1,4 @@
 namespace PetCompanion.Core.Ai;
 
 /// One downloadable artefact, with its expected SHA-256 hash and size.
-public sealed record AiDownload(string Title, string FileName, string Url, string Sha256, long Bytes, string Licence);
+public sealed record AiDownload(string Title, string FileName, string Uri, string Sha256, long Bytes, string License);

@@ -170,7 +170,7 @@ public sealed class AiStore
         // A partial that is exactly full skips the request and goes straight to hashing.
         if (have < file.Bytes)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, file.Url);
+            using var request = new HttpRequestMessage(HttpMethod.Get, file.Uri);
             if (have > 0)
                 request.Headers.Range = new RangeHeaderValue(have, null);
 

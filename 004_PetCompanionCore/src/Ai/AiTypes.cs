@@ -4,7 +4,7 @@ namespace PetCompanion.Core.Ai;
 
 public sealed record AiMessage(
     string Role,
-    string Content,
+    string Content = null!,
     IReadOnlyList<AiToolCall>? ToolCalls = null,
     string? ToolCallId = null)
 {
@@ -51,4 +51,12 @@ public sealed record AiMessage(
 /// </summary>
 public sealed record AiToolCall(string Id, string Name, string ArgumentsJson);
 
-public sealed record AiTool(string Name, string Description, JsonObject Parameters);
+public sealed record AiTool(string Name, string Description, JsonObject Parameters)
+{
+    /// <summary>Reads the open Revit model itself: its contents, counts, quantities and health.</summary>
+    public bool IsModelQuery => Name is "project_inventory" or "project_query" or "model_health"
+        or "selection_quantities" or "inspect_selection" or "compare_parameter" or "standards_check";
+
+    /// <summary>Reads Pixy's own record of what happened earlier this session.</summary>
+    public bool IsMemoryQuery => Name is "recent_activity";
+}

@@ -22,22 +22,27 @@ namespace PetCompanion.Core.Ai
     }
 
     /// <summary>Why cloud is or is not there.</summary>
-    public enum PetCloudAvailability { Available, SignedOut, Unavailable, Offline }
+    public enum PetCloudAvailability { Available, SignedOut, Unavailable, Offline, NeedsLicense, NotOnPlan, Unreachable }
 
     /// <summary>Where questions go.</summary>
-    public enum PetBrainMode { LocalWithCloudOffer, LocalOnly, Cloud }
+    public enum PetBrainMode { LocalWithCloudOffer, LocalOnly, Cloud, Auto, CloudOnly, Local }
 
     /// <summary>Which local model to use.</summary>
-    public enum SmartModelChoice { Auto, Small, Large, Tiny }
+    public enum SmartModelChoice { Auto, Small, Large, Tiny, Automatic, Balanced, LargeQuality, MediumBalanced, SmallFast, Standard }
 
     /// <summary>Where the local smart mode stands.</summary>
     public enum SmartPetState { Off, NeedsDownload, Downloading, Ready, Running, Unsupported }
 
     /// <summary>How difficult a task looks.</summary>
-    public enum TaskComplexity { Simple, Moderate, Complex }
+    public enum TaskComplexity { Simple, Moderate, Complex, Lightweight, Standard }
 
     /// <summary>Which model route a tool task takes.</summary>
-    public enum ToolAiRoute { None, Local, Cloud }
+    public enum ToolAiRoute { None, Local, Cloud, Remote, ReviewableRenderer }
+
+    /// <summary>A route that answers both the tool-calling chat and the JSON completions.</summary>
+    public interface IPetChatModel : IChatModel, IJsonChatModel
+    {
+    }
 
     /// <summary>One Ai route.</summary>
     public interface IChatModel

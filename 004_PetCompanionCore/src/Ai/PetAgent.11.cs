@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using PetCompanion.Core.Catalog;
 using PetCompanion.Core.Chat;
-using PetCompanion.Core.Chat.ProductKnowledge;
 
 namespace PetCompanion.Core.Ai;
 

@@ -11,7 +11,7 @@ namespace PetCompanion.Core.Ai;
 /// </summary>
 public sealed partial class PetAgent
 {
-    public async Task<ChatReply> AskAsync(string question, CancellationToken cancel, Func<bool> consent, string frame = null)
+    public async Task<ChatReply> AnswerInformationAsync(string question, CancellationToken cancel, Func<bool>? consent = null, string frame = null)
     {
         _memory.LatestRoute = "information";
         // Memory tools are offered only when memory is enabled; for a model question the list is
@@ -150,5 +150,12 @@ public sealed partial class PetAgent
         // Only the question and up to 2600 characters of the answer are remembered.
         _memory.Remember(question, Bounded(text, 2600));
         return new ChatReply { Text = text, Suggestions = await AnswerChipsAsync(question, text, cancel).ConfigureAwait(false) };
+    }
+
+    /// <summary>Adds a lookup the assistant already made, and its result, as observed data.</summary>
+    private static void Evidence(List<AiMessage> messages, string callId, string name, string arguments, string result)
+    {
+        messages.Add(new("assistant", ToolCalls: [new AiToolCall(callId, name, arguments)]));
+        messages.Add(AiMessage.ToolResult(callId, result));
     }
 }

@@ -10,7 +10,7 @@ namespace PetCompanion.Core.Ai;
 public sealed partial class PetAgent
 {
     /// <summary>One user turn with AI-assisted tool help.</summary>
-    public async Task<ChatReply> ChatAsync(TurnContext turnContext, CancellationToken cancel)
+    public async Task<ChatReply> AskAsync(CompanionTurn turnContext, CancellationToken cancel)
     {
         var query = turnContext.Query.Trim();
         // Detect the conversation's language on every incoming turn; a one-word reply keeps the reply language too.

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using PetCompanion.Core.Chat;
-using PetCompanion.Core.Capabilities;
 using PetCompanion.Core.Catalog;
 using PetCompanion.Core.Diagnostics;
 
@@ -33,10 +32,12 @@ public sealed partial class PetAgent
             var outcome = await RunOperationsAsync(pending, cancel).ConfigureAwait(false);
             // The copy lets the translated message, chips and buttons be set without altering the
             // outcome returned by RunOperationsAsync.
-            var translated = outcome with { };
-            translated.Message = await MatchReplyLanguageAsync(pending.Request, outcome.Message, cancel).ConfigureAwait(false);
-            translated.Suggestions = await ChipsInReplyLanguageAsync(pending.Request, outcome.Suggestions, cancel).ConfigureAwait(false);
-            translated.Buttons = await ButtonsInReplyLanguageAsync(outcome.Buttons, cancel).ConfigureAwait(false);
+            var translated = outcome with
+            {
+                Message = await MatchReplyLanguageAsync(pending.Request, outcome.Message, cancel).ConfigureAwait(false),
+                Suggestions = await ChipsInReplyLanguageAsync(pending.Request, outcome.Suggestions, cancel).ConfigureAwait(false),
+                Buttons = await ButtonsInReplyLanguageAsync(outcome.Buttons, cancel).ConfigureAwait(false),
+            };
             return translated;
         }
         return result;

@@ -219,6 +219,28 @@ public sealed partial class PetAgent
         return FrameRoute(frame, question, side, "operations", operations.ToArray());
     }
 
+    /// <summary>Whether an open-window entry is the framed tool's window.</summary>
+    private static bool IsFrameWindow(JsonObject window, string frame) =>
+        string.Equals(window["tool_id"]?.ToString(), frame, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The route a framed message takes: its path, the framed tool and side, and the operations to run in order.</summary>
+    private static JsonObject FrameRoute(string frame, string question, string side, string path,
+        (string Verb, string Domain, string Tool, bool ChooseValue)[] operations) => new()
+    {
+        ["path"] = path,
+        ["tool"] = frame,
+        ["question"] = question,
+        ["side"] = side,
+        ["operations"] = new JsonArray(operations.Select(o => (JsonNode)new JsonObject
+        {
+            ["verb"] = o.Verb, ["domain"] = o.Domain, ["tool"] = o.Tool, ["choose_value"] = o.ChooseValue,
+        }).ToArray()),
+    };
+
+    /// <summary>The translated label at <paramref name="index"/> when it is written in the target language's script; otherwise the label as it was.</summary>
+    private static string TranslatedLabel(JsonArray translated, string target, string label, int index) =>
+        translated[index]?.ToString() is { Length: > 0 } text && PetCompanion.Core.Chat.ConversationRouting.InScriptOf(text, target) ? text : label;
+
     /// <summary>Translates button labels into the reply language; returns them unchanged when that is English or fails.</summary>
     private async Task<string[]> ChipLabelsInReplyLanguageAsync(string[] labels, CancellationToken cancel)
     {

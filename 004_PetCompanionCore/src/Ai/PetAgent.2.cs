@@ -73,7 +73,7 @@ public sealed partial class PetAgent
         // Names are replaced longest first, so a name that contains a shorter one is masked as a
         // whole, and no longer name is left with a shorter name's token inside it.
         for (int i = 0; i < names.Length; i++)
-            masked = masked.Replace(names[i], NameToken(i),
+            masked = masked.Replace(names[i], ModelPlaceholder(i),
                 StringComparison.Ordinal);
         var translatedMask = await MatchReplyLanguageCoreAsync(question, masked, cancel)
             .ConfigureAwait(false);
@@ -81,7 +81,7 @@ public sealed partial class PetAgent
         // Tokens are restored by the same index. A token the model dropped or altered simply
         // leaves that name missing.
         for (int i = 0; i < names.Length; i++)
-            result = result.Replace(NameToken(i), names[i],
+            result = result.Replace(ModelPlaceholder(i), names[i],
                 StringComparison.Ordinal);
         return result;
     }

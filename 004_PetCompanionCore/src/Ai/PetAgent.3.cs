@@ -29,7 +29,7 @@ public sealed partial class PetAgent
             // no facts are produced.
             var settings = (root["evidence"] as JsonObject ?? root)["settings"] as JsonArray;
             if (settings is null) return "";
-            var q = Fold(question);
+            var q = ProductWords(question);
             // Every number in the reply is read with ',' or '.' as the decimal point. For example,
             // "2,5" becomes 2.5. Numbers that fail to parse become NaN and never equal a bound.
             var values = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(Regex.Matches(reply ?? "", @"\d+(?:[.,]\d+)?"),
@@ -42,8 +42,8 @@ public sealed partial class PetAgent
                 // skips the setting.
                 if (setting["min"] is not JsonValue minJson || setting["max"] is not JsonValue maxJson
                     || !minJson.TryGetValue<double>(out var min) || !maxJson.TryGetValue<double>(out var max)) continue;
-                var label = Fold(setting["label"]?.ToString()).Trim();
-                var key = Fold(setting["key"]?.ToString()).Trim();
+                var label = ProductWords(setting["label"]?.ToString()).Trim();
+                var key = ProductWords(setting["key"]?.ToString()).Trim();
                 // Matching needs the folded label or key as a whole space-bounded word in the
                 // question. Names of two characters or fewer are ignored so short keys cannot
                 // match by accident.
@@ -384,4 +384,137 @@ public sealed partial class PetAgent
     public Func<string>? VisionState { get; set; }
 
     public Func<CancellationToken, Task>? RefreshCapabilities { get; init; }
+
+    /// <summary>
+    /// The model's rounds of one turn, at most <see cref="MaxRounds"/>: each round the model either
+    /// answers or asks for registered capabilities; each call is checked by the request policy,
+    /// the host runs it and its result goes back to the model. A call made before with the same
+    /// arguments is answered from <paramref name="completed"/>. When the model stops short of
+    /// what its request needs, the host continues the request itself. Returns the model's final
+    /// text, else the read-only facts, else the operation's own report; null when there is none.
+    /// </summary>
+    private async Task<string?> RunRoundsAsync(List<AiMessage> messages, AiTool[] tools, RunState run,
+        Dictionary<string, string> completed, CancellationToken cancel)
+    {
+        string? answer = null;
+        for (var round = 0; round < MaxRounds && !run.InteractiveHandoff; round++)
+        {
+            cancel.ThrowIfCancellationRequested();
+            Progress?.Invoke(ReplyActivity(run, round));
+            LimitContext(messages, ContextCharacterBudget);
+            var turn = await _model.CompleteAsync(messages, tools, cancel).ConfigureAwait(false);
+            run.Request = NormalizeRequest(run, turn.Request, turn.ToolCalls) ?? run.Request;
+            if (turn.ConversationContext is { Length: > 0 } note) run.ConversationContext = note;
+            if (run.Request is { Kind: not ("answer" or "design_advice" or "unsupported") }) run.EffectRequested = true;
+            if (turn.ToolCalls.Count == 0)
+            {
+                // A reply that claims an action ran is never the answer: only host receipts are.
+                if (!turn.InvalidResponse && !turn.ClaimsExecution) answer = turn.Content;
+                break;
+            }
+            messages.Add(new AiMessage("assistant", turn.Content, turn.ToolCalls));
+            foreach (var call in turn.ToolCalls)
+            {
+                var key = call.Name + ":" + call.ArgumentsJson;
+                if (!completed.TryGetValue(key, out var result))
+                {
+                    JsonObject args;
+                    try { args = JsonNode.Parse(string.IsNullOrWhiteSpace(call.ArgumentsJson) ? "{}" : call.ArgumentsJson) as JsonObject ?? new JsonObject(); }
+                    catch (JsonException) { args = new JsonObject(); }
+                    var receipt = await GuardCapabilityCallAsync(run, call.Name, args, cancel).ConfigureAwait(false)
+                        ?? await DispatchForTurnAsync(run, call.Name, args, cancel).ConfigureAwait(false);
+                    if (receipt.Status == "awaiting_approval")
+                    {
+                        run.ApprovalSummary = receipt.Message;
+                        run.Buttons.Clear();
+                        run.Buttons.AddRange(receipt.Buttons ?? Array.Empty<CompanionAction>());
+                    }
+                    result = AiMessage.Readable(receipt.ToJson());
+                    if (call.Name == "tool_settings") result = CompactSettingsResult(result, 4500);
+                    completed[key] = result;
+                }
+                messages.Add(AiMessage.ToolResult(call.Id, result));
+            }
+            if (run.ApprovalSummary != null) break;
+            // An effect may change what can be called next, so the list is read again.
+            if (run.RefreshNeeded && RefreshCapabilities != null)
+            {
+                await RefreshCapabilities(cancel).ConfigureAwait(false);
+                run.RefreshNeeded = false;
+                tools = Registry.ModelTools();
+            }
+        }
+        if (!run.InteractiveHandoff && run.ApprovalSummary == null && !RequestSatisfied(run))
+        {
+            if (await EnsureRequestedToolOpenAsync(run, messages, cancel).ConfigureAwait(false) is { } opened) return opened.Message;
+            if (await ContinueRequestAsync(run, cancel).ConfigureAwait(false) is { } continued) return continued.Message;
+        }
+        return answer is { Length: > 0 } ? answer : ReadFallback(run) ?? run.OperationResult?.Message;
+    }
+
+    /// <summary>
+    /// Runs one host read on the model's behalf and puts the call and its result in the
+    /// conversation, as if the model had asked for it. The result is the host's own JSON; a read
+    /// already made this turn under <paramref name="attemptKey"/> is not made again. A read-only
+    /// prefetch never runs a capability that has an effect.
+    /// </summary>
+    private async Task<string> RecordAsync(AiTool tool, JsonObject arguments, List<AiMessage> messages,
+        Dictionary<string, string> completed, CancellationToken cancel, string? attemptKey = null,
+        bool readOnly = false, Action<string>? onRaw = null)
+    {
+        var key = (attemptKey ?? tool.Name) + ":" + arguments.ToJsonString();
+        if (completed.TryGetValue(key, out var earlier)) return earlier;
+        var receipt = readOnly && Registry.HasEffect(tool.Name, arguments)
+            ? CapabilityResult.Fail("Only reads are allowed here.")
+            : await Registry.RequestAsync(tool.Name, arguments, cancel).ConfigureAwait(false);
+        var raw = receipt.Evidence?.ToJsonString() ?? receipt.ToJson();
+        onRaw?.Invoke(raw);
+        var call = new AiToolCall("prefetch_" + messages.Count, tool.Name, arguments.ToJsonString());
+        messages.Add(new AiMessage("assistant", null!, new[] { call }));
+        messages.Add(AiMessage.ToolResult(call.Id, tool.Name == "tool_settings" ? CompactSettingsResult(raw, 4500) : raw));
+        completed[key] = raw;
+        return raw;
+    }
+
+    /// <summary>
+    /// Checks the values a settings capability is asked to fill against the tool's live settings:
+    /// every key must be one the tool lists, and a choice must be one of its options. Returns the
+    /// refusal, or null to let the call run (also when the settings cannot be read).
+    /// </summary>
+    private async Task<CapabilityResult?> ValidateRequestedSettingsAsync(RunState run, string id, JsonObject args, CancellationToken cancel)
+    {
+        if (id is not ("settings_apply" or "settings_suggest") || args["values"] is not JsonObject { Count: > 0 } values
+            || !Registry.IsAvailable("tool_settings"))
+            return null;
+        var read = await Registry.RequestAsync("tool_settings", new JsonObject { ["tool_id"] = args["tool_id"]?.ToString() ?? "" }, cancel).ConfigureAwait(false);
+        if (read.Evidence?["settings"] is not JsonArray fields) return null;
+        var byKey = fields.OfType<JsonObject>().Where(f => f["key"] is not null)
+            .GroupBy(f => f["key"]!.ToString(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase);
+        var unknown = values.Select(p => p.Key).Where(k => !byKey.ContainsKey(k)).ToArray();
+        if (unknown.Length > 0)
+            return new CapabilityResult("invalid_arguments", "These settings aren't in the tool: " + string.Join(", ", unknown)
+                + ". Use the keys the tool lists: " + string.Join(", ", byKey.Select(p => p.Key + " (" + p.Value["label"] + ")")) + ".");
+        foreach (var (key, value) in values)
+        {
+            if (byKey[key]["choices"] is JsonArray { Count: > 0 } choices && value is not null
+                && !choices.Any(c => string.Equals(c?.ToString(), value.ToString(), StringComparison.OrdinalIgnoreCase)))
+                return new CapabilityResult("invalid_arguments", $"{byKey[key]["label"] ?? key} can only be one of: "
+                    + string.Join(", ", choices.Select(c => c?.ToString())) + ".");
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Gives the current operation task the first chance at the turn: a resume or approval word
+    /// continues it and a status question reports it. Null leaves the turn to the ordinary answer.
+    /// </summary>
+    private async Task<ChatReply?> TryOperationTaskAsync(string question, string requestRoute, CancellationToken cancel)
+    {
+        if (CurrentOperations is null || requestRoute == "information") return null;
+        if (ConversationRouting.PendingControl(question) is "resume" or "apply")
+            return await ResumeOperationsAsync(question, cancel).ConfigureAwait(false);
+        if (StatusAsk.IsMatch(question ?? ""))
+            return await OperationStatusAsync(question!, cancel).ConfigureAwait(false);
+        return null;
+    }
 }

@@ -176,7 +176,7 @@ public sealed partial class PetAgent
             // With no named tool, up to three search matches are offered, but only those that can
             // launch. If none can, the question falls through to an ordinary answer.
             var matches = Matches(question, 3).Select(m => m.Tool).Where(t => t.CanLaunch).ToList();
-            if (matches.Count == 0) return await AnswerObservedQuestionAsync(question, cancel).ConfigureAwait(false);
+            if (matches.Count == 0) return await AnswerInformationAsync(question, cancel).ConfigureAwait(false);
             // Remembers the question and the offered ids so the user's pick can be matched to this
             // clarification.
             _memory.Clarification = (question, matches.Select(t => t.Id).ToArray(), DateTimeOffset.UtcNow);

@@ -9,10 +9,6 @@ using System.Text.RegularExpressions;
 using PetCompanion.Core.Catalog;
 using PetCompanion.Core.Chat;
 using PetCompanion.Core.Diagnostics;
-using PetCompanion.Core.Memory;
-using PetCompanion.Core.Policy;
-using static PetCompanion.Core.Catalog.Resolution;
-using static PetCompanion.Core.Policy.Policy;
 
 namespace PetCompanion.Core.Ai;
 
@@ -46,7 +42,7 @@ public sealed partial class PetAgent
         string summary = string.Join("\n\n", task.Steps.Select((s, i) =>
             $"**{i + 1}. {OperationLabel(s.Operation)} · {_knowledge.Tools.Find(s.Operation.Tool)?.Name ?? s.Operation.Tool}**\n" +
             $"{(waiting && s.Status == "blocked" ? "Input needed" : StepLabel(s))}\n" +
-            FinalResponse(s) + (s.Receipt?.Message ?? "Waiting for earlier operations.")));
+            PreparationNotes(s) + (s.Receipt?.Message ?? "Waiting for earlier operations.")));
 
         var chips = task.Steps.SelectMany(s => s.Receipt?.Suggestions ?? []).ToList();
         // Follow-up chips are added only when the chain finished with no suggestions of its own
@@ -250,35 +246,14 @@ public sealed partial class PetAgent
         return names.Length == 0 ? "" : $" ({string.Join(", ", names)})";
     }
 
-    private async Task RefreshInteractiveStepsAsync(CancellationToken cancel)
-    {
-        foreach (var s in _task?.Steps ?? [])
-        {
-            // Only interactive add-in steps that carry a non-empty tool name are refreshed. All
-            // other steps keep their recorded state.
-            if (s.Status != "interactive_started" || s.Action.Tool != "invoke_addin_tool"
-                || s.Action.Reading.Request?["arguments"]?["tool_name"]?.ToString() is not { Length: > 0 } toolName) continue;
-            // Old observations are dropped first so the refresh judges the step only on what it
-            // sees now.
-            s.Action.Observations.Clear();
-            await s.Action.RefreshAsync(new AgenticAction.PlanReader(cancel), cancel).ConfigureAwait(false);
-        }
-    }
-
     private async Task<ChatReply> OperationStatusAsync(string question, CancellationToken cancel)
     {
         _memory.LatestRoute = "operations";
-        if (_task is not { Steps.Count: > 0 })
-            return Finish(new ChatReply { Text = "There is no active operation to check." }, question);
-        // Readiness is awaited and interactive steps are refreshed before re-verifying, so the
-        // evidence reflects the current project.
-        await AwaitProjectReadinessAsync(cancel).ConfigureAwait(false);
+        if (CurrentOperations is not { Steps.Count: > 0 } task)
+            return await OperationReplyAsync(question, new CapabilityResult("empty", "There is no active operation to check."), cancel).ConfigureAwait(false);
+        // Interactive steps are refreshed first, so the status reflects what the tool reports now.
         await RefreshInteractiveStepsAsync(cancel).ConfigureAwait(false);
-        var evidence = await _task.ReverifyEvidenceAsync(Inspect, i =>
-            "Operation " + (i + 1) + ": " + OperationLabel(_task.Steps[i].Operation), cancel).ConfigureAwait(false);
-        // Evidence is persisted only when re-verification produced some.
-        if (evidence.Length > 0) _memory.Durable.RecordEvidence(evidence);
-        return Finish(OperationOutcome(_task).ToReply(), question);
+        return await OperationReplyAsync(question, OperationOutcome(task), cancel).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -371,6 +346,8 @@ public sealed partial class PetAgent
     /// where it looked), never a silent fall back to viewport-only; a question with
     /// no picture in it resolves to nothing and the turn stays exactly as it was.
     /// </summary>
+    private static (string? Path, string? Error) ResolvedImage(string path) => (path, null);
+
     internal static (string? Path, string? Error) ReferenceImage(string question)
     {
         var m = ImageName.Match(question ?? "");

@@ -28,7 +28,7 @@ public sealed partial class PetAgent {
         if (!tools.Any(t => t.Name is "revit_navigate" or "revit_edit")) {
             // Without a tool that navigates or edits, an action request can't be
             // done here: answer it as a normal question instead.
-            return await AnswerObservedQuestionAsync(question, cancel).ConfigureAwait(false);
+            return await AnswerInformationAsync(question, cancel).ConfigureAwait(false);
         }
         var messages = new List<AiMessage> {
             AiMessage.System(
@@ -163,7 +163,7 @@ public sealed partial class PetAgent {
     /// available tools and given in the language of the reply.</summary>
     internal async Task<PetCompanion.Core.Chat.ChatSuggestion[]> AnswerChipsAsync(string question, string answer, CancellationToken cancel) {
         System.Collections.Generic.List<ToolEntry> settingsTools = _knowledge.Tools.Tools
-            .Where(t => t.Available && t.Kind is ToolKinds.Readable or ToolKinds.Settings).ToList();
+            .Where(t => t.CanLaunch && t.Windows.Count > 0).ToList();
         // When any tool name contains a space, only such names are kept and every single-word name
         // is dropped. Otherwise all readable and settings tools stay.
         if (settingsTools.Any(t => t.Name.Contains(' '))) {
@@ -187,6 +187,21 @@ public sealed partial class PetAgent {
     }
 
     private ToolTaskState? _toolTask { get { return _memory.ToolTask; } set { _memory.ToolTask = value; } }
+
+    /// <summary>The tool ids the host can fill settings for now, as the settings capability lists them; null when it is not registered.</summary>
+    private JsonArray? SettingsToolArguments() =>
+        Registry.Find("settings_apply")?.InputSchema["properties"]?["tool_id"]?["enum"] as JsonArray;
+
+    /// <summary>Follow-ups for a tool the answer talks about: suggesting its settings when the host can fill them, and opening it.</summary>
+    private ChatSuggestion[] SuggestionsForTool(string toolName, string answer, HashSet<string?>? settingTools)
+    {
+        var tool = _knowledge.Tools.Tools.FirstOrDefault(t => t.Name == toolName);
+        if (tool is null || !answer.Contains(tool.Name, StringComparison.OrdinalIgnoreCase)) return [];
+        var chips = new List<ChatSuggestion>();
+        if (settingTools?.Contains(tool.Id) == true) chips.Add(new("Suggest settings", "suggest settings for " + tool.Name));
+        chips.Add(new("Open " + tool.Name, "open " + tool.Name));
+        return chips.ToArray();
+    }
 
     /// <summary>The tool task in progress, or null once 30 minutes have passed
     /// since it started.</summary>
@@ -379,7 +394,7 @@ public sealed partial class PetAgent {
             AiMessage.User(Bounded(question, 1000)),
         };
         try {
-            var result = await json.CompleteJsonAsync(messages, schema, timeoutSeconds: 90,
+            var result = await json.CompleteJsonAsync(messages, schema, 90,
                 cancel).ConfigureAwait(false);
             // Missing content parses "", which throws JsonException. That lands in the catch below
             // and returns null.

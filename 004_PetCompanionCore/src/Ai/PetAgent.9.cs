@@ -138,12 +138,29 @@ public sealed partial class PetAgent
         return values;
     }
 
+    /// <summary>True when a planned change from <paramref name="current"/> to <paramref name="planned"/>
+    /// goes against the judged direction ("up" or "down"); "not_asked" never does.</summary>
+    private static bool Moves(string direction, double current, double planned) => direction switch
+    {
+        "up" => planned <= current,
+        "down" => planned >= current,
+        _ => false,
+    };
+
+    /// <summary>A planned value that picks a different option of a choice control than the window shows.</summary>
+    private static bool SwitchesChoice(KeyValuePair<string, JsonNode?> pair, JsonArray fields, HashSet<string> choiceKeys) =>
+        choiceKeys.Contains(pair.Key) && !SameAsWindow(fields, pair.Key, pair.Value);
+
+    /// <summary>A planned value the window already holds, so it changes nothing.</summary>
+    private static bool KeepsWindowValue(string key, JsonNode? value, JsonArray fields, HashSet<string> choiceKeys) =>
+        SameAsWindow(fields, key, value);
+
     /// <summary>Drops unrequested changes from a settings plan result.</summary>
     internal static JsonObject RequestedOnly(JsonObject values, JsonArray fields, string question, TurnAct? act = null)
     {
         // Effects come from the turn's plan, or from effect words in the question.
         bool effects = act?.Effects == true || Regex.IsMatch(question, @"\b(random\w*|fade|fading|gradient)\b", RegexOptions.IgnoreCase);
-        var normalizedQuestion = Normalize(question);
+        var normalizedQuestion = ProductWords(question);
         // When the goal is grounded in "apply" and the request is not mostly Arabic, only the
         // controls the request names or assigns are kept.
         bool namedTarget = WordGroundedGoal("apply", question) is not null && ArabicShare(question) < 0.2;
@@ -152,8 +169,8 @@ public sealed partial class PetAgent
         foreach (var field in fields.OfType<JsonObject>())
         {
             var key = field["key"]?.ToString() ?? "";
-            var label = Normalize(field["label"]?.ToString()).Trim();
-            var normalizedKey = Normalize(key).Trim();
+            var label = ProductWords(field["label"]?.ToString()).Trim();
+            var normalizedKey = ProductWords(key).Trim();
             // Labels and keys of two characters or fewer are ignored, and the space padding means
             // only whole-word occurrences count.
             if ((label.Length > 2 && normalizedQuestion.Contains(" " + label + " ")) || (normalizedKey.Length > 2 && normalizedQuestion.Contains(" " + normalizedKey + " ")))
@@ -177,6 +194,68 @@ public sealed partial class PetAgent
             requested[pair.Key] = pair.Value?.DeepClone();
         }
         return requested;
+    }
+
+    /// <summary>How many characters of control listing one planning request may carry.</summary>
+    private const int PlanningBudget = 6000;
+
+    /// <summary>
+    /// One planning request: the model proposes new values for <paramref name="controls"/> (their
+    /// meanings cut to <paramref name="meaningCharacters"/>), constrained to their keys, kinds and
+    /// choices. Not ok when the listing exceeds the planning budget or the reply is unusable.
+    /// </summary>
+    private async Task<(bool Ok, JsonObject? Data)> PlanTaskSettingsAsync(IJsonChatModel json, string question, string goal, string tool,
+        JsonObject[] controls, int meaningCharacters, string selected, string notes, CancellationToken cancel, int total)
+    {
+        var properties = new JsonObject();
+        var listing = new JsonArray();
+        foreach (var control in controls)
+        {
+            var key = control["key"]?.ToString() ?? "";
+            if (key.Length == 0) continue;
+            properties[key] = control["kind"]?.ToString() switch
+            {
+                "number" => new JsonObject { ["type"] = "number" },
+                "integer" => new JsonObject { ["type"] = "integer" },
+                "toggle" => new JsonObject { ["type"] = "boolean" },
+                "choice" when control["choices"] is JsonArray options && options.Count > 0 => new JsonObject { ["type"] = "string", ["enum"] = options.DeepClone() },
+                _ => new JsonObject { ["type"] = "string" },
+            };
+            listing.Add(new JsonObject
+            {
+                ["key"] = key, ["label"] = control["label"]?.DeepClone(), ["kind"] = control["kind"]?.DeepClone(),
+                ["value"] = control["value"]?.DeepClone(), ["unit"] = control["unit"]?.DeepClone(),
+                ["min"] = control["min"]?.DeepClone(), ["max"] = control["max"]?.DeepClone(),
+                ["choices"] = control["choices"]?.DeepClone(),
+                ["meaning"] = meaningCharacters > 0 ? Bounded(control["meaning"]?.ToString(), meaningCharacters) : null,
+            });
+        }
+        var controlsText = AiMessage.Readable(listing.ToJsonString());
+        if (controlsText.Length > PlanningBudget) return (false, null);
+        var schema = new JsonObject { ["type"] = "object", ["additionalProperties"] = false, ["properties"] = properties };
+        var toolName = _knowledge.Tools.Find(tool)?.Name ?? tool;
+        var messages = new[]
+        {
+            AiMessage.System("You choose settings of the Pixy tool " + toolName + " so that it gives what the user asked for ("
+                + (goal == "suggest" ? "values to recommend" : "values to fill in") + "). Change only the controls the request needs, keep numbers within min and max, "
+                + "use only the listed keys and choices, and never add randomness or effects that were not asked for. "
+                + "Output only a JSON object of key: new value; output {} when nothing should change."),
+            AiMessage.User("Request: " + Bounded(question, 600) + (selected.Length > 0 ? "\nSelected in Revit: " + selected : "")
+                + (notes.Length > 0 ? "\nNotes: " + notes : "") + "\nControls (" + controls.Length + " of " + total + "): " + controlsText),
+        };
+        try
+        {
+            var turn = await json.CompleteJsonAsync(messages, schema, 60 + 25 * controls.Length, cancel).ConfigureAwait(false);
+            if (StructuredReply.TryRead(turn, schema, "task_settings", out var data, out var reason)) return (true, data);
+            ChatDiagnostics.Current?.Record("task_settings_unusable", new { tool, reason });
+            return (false, null);
+        }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
+        catch (Exception ex)
+        {
+            ChatDiagnostics.Current?.RecordFailure("task_settings_response", ex);
+            return (false, null);
+        }
     }
 
     // Tries the whole catalogue first, then only the controls that apply now, with ever shorter

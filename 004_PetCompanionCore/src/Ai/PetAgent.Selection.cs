@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using PetCompanion.Core.Chat;
-using PetCompanion.Core.Settings;
 
 namespace PetCompanion.Core.Ai;
 

@@ -769,7 +769,7 @@ namespace PetCompanion.Core.Ai
             {
                 await _gate.WaitAsync(cancel).ConfigureAwait(false);
                 entered = true;
-                return await ExecutionAgent().ContinueOperationsAsync(token, result, cancel).ConfigureAwait(false);
+                return await ExecutionAgent().ContinueAfterApprovalAsync(token, result, cancel).ConfigureAwait(false);
             }
             catch (Exception problem)
             {

@@ -24,6 +24,12 @@ namespace PetCompanion.Core.Animation
         /// <summary>
         /// Hidden is a state like the others, so hiding goes through the same state handling.
         /// </summary>
-        Hidden
+        Hidden,
+        Celebrating,
+        Curious,
+        Happy,
+        Sleeping,
+        Speaking,
+        Talking
     }
 }

@@ -4,7 +4,7 @@ namespace PetCompanion.Core.Animation
     public enum PlaybackMode { Loop, Hold, OneShot }
 
     /// <summary>Who asked for a transition.</summary>
-    public enum RequestSource { User, System }
+    public enum RequestSource { User, System, Life, Playback, UserInteraction }
 
     /// <summary>Why a transition happened.</summary>
     public enum TransitionReason { Requested, Completed, Reset }

@@ -8,7 +8,14 @@ public sealed record AccountLicenseSummary(
     DateTimeOffset? ExpiresAt,
     bool ActiveOnThisDevice,
     int? DeviceLimit,
-    int? ActiveDevices);
+    int? ActiveDevices)
+{
+    /// <summary>A trial no longer active has expired as a trial; any other dated, non-lifetime licence ends on a fixed date.</summary>
+    public LicenseExpiryKind ExpiryKind =>
+        Term == LicenseTerm.Trial && Status != ReportedLicenseState.Active ? LicenseExpiryKind.TrialExpired
+        : ExpiresAt is not null && Term is not (LicenseTerm.Lifetime or LicenseTerm.Perpetual) ? LicenseExpiryKind.FixedEnd
+        : LicenseExpiryKind.None;
+}
 
 public sealed record AccountContext(
     AccountLookupState State,

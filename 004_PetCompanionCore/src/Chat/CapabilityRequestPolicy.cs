@@ -61,7 +61,7 @@ public static class CapabilityRequestPolicy
         if (!registry.IsAvailable(id))
             return new CapabilityResult("unavailable", "I can't use that action in the current session. Check that its tool and required project are open, then try again.");
         // Read-only capabilities pass whatever was asked, because they change nothing.
-        if (definition.Effect == CapabilityEffect.Read)
+        if (definition.Effect == CapabilityEffect.Observation)
             return null;
         // Any effect is refused when there is no request, or when the user only asked for an
         // explanation, advice or something unsupported.
@@ -79,12 +79,12 @@ public static class CapabilityRequestPolicy
                 "I didn't run that step, because it didn't fit what you asked. Tell me again what you'd like, for example the tool and the values.");
         // A settings recommendation must not fill in fields or generate anything; the reply offers
         // a follow-up that applies them.
-        if (request!.Kind == "recommend_settings" && definition.Effect is CapabilityEffect.Settings or CapabilityEffect.Generate or CapabilityEffect.Workflow)
+        if (request!.Kind == "recommend_settings" && definition.Effect is CapabilityEffect.Settings or CapabilityEffect.Model or CapabilityEffect.Workflow)
             return CapabilityResult.Fail("I only suggested values here and didn't fill anything in.") with
             {
                 Suggestions = [new ChatSuggestion("Apply them", "apply them")]
             };
-        if (request.Kind == "apply_recommended" && definition.Effect is CapabilityEffect.Generate or CapabilityEffect.Workflow)
+        if (request.Kind == "apply_recommended" && definition.Effect is CapabilityEffect.Model or CapabilityEffect.Workflow)
             return CapabilityResult.Fail("I only fill in the fields here; nothing is generated until you ask me to run the tool and approve the plan.");
         // When the request names a tool, a step aimed at a different tool is refused; the
         // comparison ignores case and punctuation.

@@ -31,6 +31,8 @@ namespace PetCompanion.Core.Chat
         /// <summary>
         /// NewTopic drops the current thread of conversation.
         /// </summary>
-        NewTopic
+        NewTopic,
+        GuidedSetup,
+        RiskyMacro
     }
 }

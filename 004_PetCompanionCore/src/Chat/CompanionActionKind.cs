@@ -31,11 +31,26 @@ public enum CompanionActionKind
     HoverNarration, // Explain the tool under the mouse, bounded to this drawing
     RunPlan,        // Execute a host-owned, previewed plan
     RevertRun,      // Restore one completed preview run
+    Capability,
     /// <summary>
     /// CloudRetry is shared by three buttons (cloud-retry, cloud-send, local-retry); the action id,
     /// not the kind, tells them apart.
     /// </summary>
     CloudRetry,     // Re-ask ONE question with Cloud AI; the button is consent
     SetScope,       // Selection / active view / named categories — persisted on the device
-    SaveRule        // Propose a new reference-only drawing rule; never commits without Save
+    SaveRule,       // Propose a new reference-only drawing rule; never commits without Save
+    CompleteActionGate,
+    ContactSupport,
+    EnableHoverNarration,
+    OpenAccount,
+    OpenHistory,
+    OpenSettings,
+    OpenToolSettings,
+    OpenUrl,
+    RetryWithCloud,
+    SendSuggestion,
+    ShowRepresentation,
+    ShowTool,
+    TourTool,
+    Undo
 }

@@ -29,7 +29,7 @@ public static class CompanionActions
     /// characters other than tab, newline and carriage return.
     /// </summary>
     public static CompanionAction? Resolve(
-        string id, string target, CompanionReference? reference) => (id, target) switch
+        string id, string target = "", CompanionReference? reference = null) => (id, target) switch
         {
             ("account", "") => new(id, "Open Account", CompanionActionKind.Account),
             ("settings", "") => new(id, "Open Settings", CompanionActionKind.Settings),

@@ -92,8 +92,8 @@ public sealed class CompanionReference
                 sb.AppendLine("• " + feature.Name + ": " + feature.Says);
         }
         // Help pages are grouped by the exact catalogue id.
-        foreach (var article in _knowledge.Product.Articles.Where(a => a.ToolId == id))
-            sb.AppendLine().AppendLine(CustomerReply.Text(article.Text));
+        foreach (var toolArticle in _knowledge.Product.Articles.Where(a => a.ToolId == id))
+            sb.AppendLine().AppendLine(CustomerReply.Text(toolArticle.Text));
         // The combined text is passed through CustomerReply again as a whole, so articles already
         // cleaned here are processed twice.
         var reply = sb.ToString();

@@ -34,5 +34,9 @@ namespace PetCompanion.Core.Chat
         History,
         Selection,
         LicenseHelp,
+        Account,
+        Activation,
+        PixelTopUp,
+        Pixels
     }
 }

@@ -28,6 +28,18 @@ internal static class ConversationRouting
         return match.Success;
     }
 
+    /// <summary>Whether a rollback's qualifier names this tool: its id, or words of its name.</summary>
+    internal static bool Qualifies(string qualifier, Catalog.ToolEntry tool)
+    {
+        var words = Normalize(qualifier);
+        return words.Length > 0 && (string.Equals(words, tool.Id, StringComparison.OrdinalIgnoreCase)
+            || tool.Name.Contains(words, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>An earlier message may be recalled for this turn unless it is this very message.</summary>
+    internal static bool FallbackRetrievableUserMemory(string note, string query) =>
+        !string.Equals(note.Trim(), query.Trim(), StringComparison.Ordinal);
+
     /// <summary>
     /// Only trailing punctuation is removed, so "cancel!" matches "cancel" while "cancel, please"
     /// does not. The curly apostrophe is folded so "don’t run" matches too.

@@ -1,9 +1,6 @@
-using PetCompanion.Core.Activity;
 using PetCompanion.Core.Ai;
 using PetCompanion.Core.Catalog;
-using PetCompanion.Core.Launch;
 using PetCompanion.Core.Navigation;
-using PetCompanion.Core.Verification;
 using System.Net.Http;
 
 namespace PetCompanion.Core.Chat
@@ -15,7 +12,7 @@ namespace PetCompanion.Core.Chat
         /// model-understood intents or direct answers, an undo offer, the local model's own reply,
         /// then a fallback pointing to cloud answering or Settings.
         /// </summary>
-        public async Task<ChatReply> AskAsync(string question, CancellationToken cancel = default, string? requestRoute = null)
+        private async Task<ChatReply?> AnswerTurnAsync(string question, bool chip, CancellationToken cancel, string? requestRoute = null)
         {
             cancel.ThrowIfCancellationRequested();
             _lastQuestion = ConversationState.Normalize(question);
@@ -176,7 +173,7 @@ namespace PetCompanion.Core.Chat
             await Task.WhenAll(accountTask, ribbonTask);
 
             var ribbon = ribbonTask.Result;
-            var observed = ribbon?.Tools.FirstOrDefault(o => o.Id == tool.Id);
+            var observed = ribbon?.Tools.FirstOrDefault(o => o.Tool == tool.Id);
             if (ribbon == null || observed == null) return null;
 
             var unlocked = observed.Enabled && observed.Gate == AppliedGate.Allowed;
@@ -197,7 +194,7 @@ namespace PetCompanion.Core.Chat
                 // A covering licence is looked for only in a verified inventory; signed-out or
                 // unavailable states get their own sentences below.
                 var covering = account != null && account.State == AccountLookupState.VerifiedInventory
-                    ? AccountAnswers.Active(account.Licenses, DateTimeOffset.UtcNow).FirstOrDefault(l => Covers(l, tool))
+                    ? AccountAnswers.Active(account.Licenses, DateTimeOffset.UtcNow).FirstOrDefault(l => Includes(l.Suite, tool) == true)
                     : null;
                 lines.Add(account == null || account.State == AccountLookupState.Unavailable
                     ? "I couldn't read the account just now. User Account shows your licences and whether this computer is activated."
@@ -205,7 +202,7 @@ namespace PetCompanion.Core.Chat
                         ? "You're signed out of your Tortabex account, so your licence can't be confirmed here. Sign in from User Account."
                         : covering != null
                             ? $"Your {SuiteName(covering.Suite)} includes {tool.Name} and is active on your account, but it isn't working on this computer. Open User Account to check this computer's activation."
-                            : AccountAnswers.Active(account.Licenses, DateTimeOffset.UtcNow).All(l => !Covers(l, tool))
+                            : AccountAnswers.Active(account.Licenses, DateTimeOffset.UtcNow).All(l => Includes(l.Suite, tool) != true)
                                 ? $"None of the active licences on your account include {tool.Name}."
                                 : "User Account shows which licence covers it and whether this computer is activated.");
             }

@@ -49,7 +49,7 @@ public sealed partial class ProductBrain : IPetBrain
                         ["scope"] = "Instrumented interactive commands in this session. Completed means the recorded transaction/result was checked, not that the model is unchanged since. No entry is no observation, not proof a ribbon feature is absent."
                     }));
             },
-            Available: () => (HostInspection as ICompanionToolLifecycle) is not null);
+            available: () => (HostInspection as ICompanionToolLifecycle) is not null);
 
         Capabilities.Register(
             new("capability_inventory", "Read chat capabilities", CapabilityKind.Read,
@@ -83,7 +83,7 @@ public sealed partial class ProductBrain : IPetBrain
                 "Read the already-open Schedule Studio. Its rows come from generated BIM output; selecting those elements in Revit is not required.",
                 true),
             (_, ct) => ((ICompanionScheduleStudio)HostInspection!).ReadScheduleStateAsync(ct),
-            Available: () => HostInspection is ICompanionScheduleStudio && !_interactiveBusy);
+            available: () => HostInspection is ICompanionScheduleStudio && !_interactiveBusy);
 
         Capabilities.Register(
             new("schedule_make", "Make Schedule", CapabilityKind.ModelOperation,
@@ -93,8 +93,8 @@ public sealed partial class ProductBrain : IPetBrain
                 true),
             (args, ct) => ((ICompanionScheduleStudio)HostInspection!).MakeScheduleAsync(
                 args["plan"]!.GetValue<string>(), ct),
-            Available: () => HostInspection is ICompanionScheduleStudio && !_interactiveBusy,
-            Prepare: (_, ct) => ((ICompanionScheduleStudio)HostInspection!).PrepareScheduleAsync(ct)!);
+            available: () => HostInspection is ICompanionScheduleStudio && !_interactiveBusy,
+            prepare: (_, ct) => ((ICompanionScheduleStudio)HostInspection!).PrepareScheduleAsync(ct)!);
 
         // Only these named agent tools are exposed as read capabilities; each keeps its own
         // parameters and description.
@@ -119,7 +119,7 @@ public sealed partial class ProductBrain : IPetBrain
                     return new CapabilityResult(status, ObservationText(name, result), status == "observed",
                         result);
                 },
-                Available: () => name switch
+                available: () => name switch
                 {
                     "license_inventory" => AccountSource is not null,
                     "tool_settings" => HostInspection is ICompanionToolSettings && !_interactiveBusy,
@@ -150,7 +150,7 @@ public sealed partial class ProductBrain : IPetBrain
                 true) { ToolArgument = "tool_id", Preparations = new[] { "ui_open_tool" } },
             (args, ct) => ((ICompanionToolFaceInputs)HostInspection!).SelectWallFacesAsync(
                 args["tool_id"]!.GetValue<string>(), args["side"]!.GetValue<string>(), ct),
-            Available: () => HostInspection is ICompanionToolFaceInputs && !_interactiveBusy);
+            available: () => HostInspection is ICompanionToolFaceInputs && !_interactiveBusy);
 
         var animationSchema = CapabilityRegistry.ObjectSchema(("tool_id", "string"));
         // Like the face enum, this list is captured when registering; an empty list results when
@@ -165,7 +165,7 @@ public sealed partial class ProductBrain : IPetBrain
                 true) { ToolArgument = "tool_id", Preparations = new[] { "ui_open_tool" } },
             (args, ct) => ((ICompanionToolAnimation)HostInspection!).AnimateAsync(
                 args["tool_id"]!.GetValue<string>(), ct),
-            Available: () => HostInspection is ICompanionToolAnimation && !_interactiveBusy);
+            available: () => HostInspection is ICompanionToolAnimation && !_interactiveBusy);
 
         Capabilities.Register(
             new("tool_inputs", "Read tool-picked source elements", CapabilityKind.Read,
@@ -176,7 +176,7 @@ public sealed partial class ProductBrain : IPetBrain
                 true),
             (args, ct) => ((ICompanionToolInputs)HostInspection!).ReadToolInputsAsync(
                 args["tool_id"]!.GetValue<string>(), ct),
-            Available: () => HostInspection is ICompanionToolInputs && !_interactiveBusy);
+            available: () => HostInspection is ICompanionToolInputs && !_interactiveBusy);
 
         Capabilities.Register(
             new("open_tool_state", "Read picked inputs and readiness", CapabilityKind.Read,
@@ -185,7 +185,7 @@ public sealed partial class ProductBrain : IPetBrain
                 "Read every open tool's picked faces and readiness, plus remembered recommended values. Whole-element Revit selection is different from tool-picked faces.",
                 true),
             (_, ct) => OpenToolStateAsync(ct),
-            Available: () => HostInspection is ICompanionToolSettings && !_interactiveBusy);
+            available: () => HostInspection is ICompanionToolSettings && !_interactiveBusy);
 
         var settingsSchema = CapabilityRegistry.ObjectSchema(("tool_id", "string"), ("values", "object"));
         Capabilities.Register(
@@ -195,7 +195,7 @@ public sealed partial class ProductBrain : IPetBrain
                 "Before describing recommended settings, validate and remember them here. This changes no fields or model geometry. If the user already asked to apply, use settings_apply directly.",
                 true) { Effect = CapabilityEffect.Recommendation, ToolArgument = "tool_id", Preparations = new[] { "ui_open_tool" } },
             SuggestSettingsAsync,
-            Available: () => HostInspection is ICompanionToolSettings && !_interactiveBusy && SettingsTools().Count > 0);
+            available: () => HostInspection is ICompanionToolSettings && !_interactiveBusy && SettingsTools().Count > 0);
         Capabilities.Register(
             new("settings_apply", "Fill tool settings", CapabilityKind.Navigation, settingsSchema, false,
                 CapabilityApproval.None, true, true,
@@ -298,7 +298,7 @@ public sealed partial class ProductBrain : IPetBrain
                     result.Applied && !result.Deferred && string.IsNullOrEmpty(result.Problem),
                     JsonSerializer.SerializeToNode(result));
             },
-            Available: () => HostInspection is ICompanionToolSettings && !_interactiveBusy && SettingsTools().Count > 0);
+            available: () => HostInspection is ICompanionToolSettings && !_interactiveBusy && SettingsTools().Count > 0);
 
         // model_run_tool adds current_settings to a copy so the settings schemas stay unchanged.
         var execSchema = (JsonObject)settingsSchema.DeepClone();
@@ -351,8 +351,8 @@ public sealed partial class ProductBrain : IPetBrain
                 _lastToolRuns[tool] = result;
                 return result;
             },
-            Available: () => HostInspection is ICompanionExecution && _hasDocument && _openTools.Count > 0,
-            Prepare: async (args, ct) =>
+            available: () => HostInspection is ICompanionExecution && _hasDocument && _openTools.Count > 0,
+            prepare: async (args, ct) =>
             {
                 // Explicit values are validated through settings_suggest first, so a bad key or
                 // value blocks the plan before approval is asked.
@@ -399,6 +399,6 @@ public sealed partial class ProductBrain : IPetBrain
                 return new CapabilityResult(change.Verified ? "completed" : "failed", change.Message, change.Verified,
                     JsonSerializer.SerializeToNode(change));
             },
-            Available: () => HostInspection is ICompanionSelection && _hasDocument && !_interactiveBusy);
+            available: () => HostInspection is ICompanionSelection && _hasDocument && !_interactiveBusy);
     }
 }

@@ -27,8 +27,8 @@ namespace PetCompanion.Core.Chat
                        $"elements from offset {data["page_offset"]}:\n" +
                        string.Join("\n", qRows.Select(e =>
                            $"• {e?["category"]} — {e?["type"]} (ID {e?["id"]}): area " +
-                           $"{U(e?["area_m2"], "m²")}; length {U(e?["length_m"], "m")}; " +
-                           $"volume {U(e?["volume_m3"], "m³")}.")) +
+                           $"{WithUnit(e?["area_m2"], "m²")}; length {WithUnit(e?["length_m"], "m")}; " +
+                           $"volume {WithUnit(e?["volume_m3"], "m³")}.")) +
                        (qRows.Count < (data["selected"]?.GetValue<int>() ?? 0)
                            ? "\nOnly part of the selection is shown." : "");
             if (id == "project_inventory" && data["categories"] is JsonArray inv)
@@ -111,11 +111,10 @@ namespace PetCompanion.Core.Chat
                 bool mutating = id is "run-plan" or "undo-run";
                 bool navigation = id is "account" or "support" or "settings" or "checkout" or "instructions" or "show-ribbon" or "open-tool" or "tour-tool" or "close-tool" or "explain-hover" or "suggest-feature";
                 var schema = CapabilityRegistry.ObjectSchema(("target", "string"));
-                // Tool-targeting actions get an enum of reference tools that have a command not
-                // limited to the keyboard, or at least one path; checkout gets the catalogue
-                // product ids. With no Reference loaded the tool list is null and the next branch
+                // Tool-targeting actions get an enum of reference tools that have a ribbon command
+                // or a ribbon path; checkout gets the catalogue product ids. With no Reference loaded the tool list is null and the next branch
                 // applies.
-                IEnumerable<string> all = id is "instructions" or "documentation" or "show-ribbon" or "open-tool" or "close-tool" or "tour-tool" ? Reference?.Tools.Tools.Where(t => t.HasReference && (t.Command is { Length: > 0 } && !t.KeyboardOnly || t.Paths is { Length: > 0 })).Select(t => t.Id)
+                IEnumerable<string> all = id is "instructions" or "documentation" or "show-ribbon" or "open-tool" or "close-tool" or "tour-tool" ? Reference?.Tools.Tools.Where(t => t.RibbonId.Length > 0 || t.RibbonPath.Length > 0).Select(t => t.Id)
                     : id == "checkout" ? CheckoutCatalog.Options.Select(p => p.Id)
                     : null;
                 // Actions with no target list get an enum holding only the empty string, so the
@@ -129,18 +128,19 @@ namespace PetCompanion.Core.Chat
                 // The id is registered in its "ui_" form with spaces in place of hyphens as the
                 // display name; the handlers read the fields at call time, so rebinding swaps
                 // behaviour without registering again.
-                Capabilities.Register(new(UiId(id), id.Replace('-', ' '),
-                    mutating ? CapabilityKind.Mutation : CapabilityKind.Navigation,
-                    schema, requiresApproval: mutating,
-                    approval: mutating ? CapabilityApproval.Confirmation : CapabilityApproval.None,
-                    clientExecution: !mutating, result: "Host callback reports verified launch, interactive handoff or an unverified request",
-                    semantics: "Use the registered application action. Opening checkout never confirms a purchase. Tool opening posts its licensed command and verifies its window, or a reviewed interactive command reaching its user-owned selection step. An interactive handoff ends automation: the user picks and presses Finish or Esc; no model completion is claimed. Closing applies only to registered windows, using their normal close handler. Never infer completion from prose.",
-                    authorDescribed: navigation,
-                    toolArgument: id is "open-tool" or "close-tool" or "instructions" or "documentation" or "show-ribbon" or "tour-tool" ? "target" : null,
-                    effect: mutating ? CapabilityEffect.CommitsChanges : id == "apply-tool-settings" ? CapabilityEffect.ChangesSelection : CapabilityEffect.ReadsRevit),
-                    (args, ct) => _uiExecutor(CompanionActions.FromPortableData(UiId(id),
-                        id, args["target"]?.ToString(), Reference), ct),
-                    () => _uiAvailable(new CompanionAction(UiId(id), id, "", id)));
+                Capabilities.Register(new CapabilityDefinition(UiId(id), id.Replace('-', ' '),
+                    mutating ? CapabilityKind.ModelOperation : CapabilityKind.Navigation,
+                    schema, mutating, mutating ? CapabilityApproval.Explicit : CapabilityApproval.None, false, !mutating,
+                    "Host callback reports verified launch, interactive handoff or an unverified request",
+                    "Use the registered application action. Opening checkout never confirms a purchase. Tool opening posts its licensed command and verifies its window, or a reviewed interactive command reaching its user-owned selection step. An interactive handoff ends automation: the user picks and presses Finish or Esc; no model completion is claimed. Closing applies only to registered windows, using their normal close handler. Never infer completion from prose.",
+                    navigation)
+                    {
+                        ToolArgument = id is "open-tool" or "close-tool" or "instructions" or "documentation" or "show-ribbon" or "tour-tool" ? "target" : null,
+                    },
+                    async (args, ct) => CompanionActions.Resolve(id, args["target"]?.ToString() ?? "", Reference) is { } action && _uiExecutor is { } run
+                        ? UiResult(await run(action, ct))
+                        : CapabilityResult.Fail("That action isn't available here."),
+                    () => _uiAvailable is { } offer && offer(new CompanionAction(id, id, UiKind(id))));
             }
         }
 
@@ -154,6 +154,32 @@ namespace PetCompanion.Core.Chat
         }
 
         private static string UiId(string id) => "ui_" + id.Replace('-', '_');
+
+        /// <summary>The kind of button each host UI action is.</summary>
+        private static CompanionActionKind UiKind(string id) => id switch
+        {
+            "account" => CompanionActionKind.Account,
+            "settings" => CompanionActionKind.Settings,
+            "support" => CompanionActionKind.Support,
+            "history" => CompanionActionKind.History,
+            "instructions" or "documentation" => CompanionActionKind.Documentation,
+            "show-ribbon" => CompanionActionKind.ShowRibbon,
+            "open-tool" => CompanionActionKind.OpenTool,
+            "close-tool" => CompanionActionKind.CloseTool,
+            "tour-tool" => CompanionActionKind.Tour,
+            "explain-hover" => CompanionActionKind.HoverNarration,
+            "suggest-feature" => CompanionActionKind.FeatureSuggestion,
+            "inspect-access" => CompanionActionKind.InspectAccess,
+            "inspect-selection" or "element-parameters" => CompanionActionKind.InspectSelection,
+            "apply-tool-settings" => CompanionActionKind.ApplyToolSettings,
+            "run-plan" => CompanionActionKind.RunPlan,
+            "undo-run" => CompanionActionKind.RevertRun,
+            _ => CompanionActionKind.PurchasePage,
+        };
+
+        /// <summary>What the host's UI did, as a capability result: a failed reply fails, anything else is unverified.</summary>
+        private static CapabilityResult UiResult(ChatReply reply) =>
+            new(reply.OperationFailed ? "failed" : "unverified", reply.Text, false, null, reply.ActionButtons);
 
         public async Task<ChatReply> ExecuteCapabilityButtonAsync(CompanionAction action, CancellationToken cancel)
         {
@@ -244,7 +270,7 @@ namespace PetCompanion.Core.Chat
 
         // One filter vocabulary for both paths; only the parameter/op/value key names
         // differ from the model's argument style and the host's saved key names.
-        private static JsonObject TargetFields(bool edit)
+        private static JsonObject TargetFields(bool edit = false)
         {
             var p = new JsonObject();
             p["category"] = Field("Revit category of the elements, e.g. Walls, Doors, Rooms, Windows, Floors");

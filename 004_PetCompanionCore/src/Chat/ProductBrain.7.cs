@@ -27,17 +27,16 @@ public sealed partial class ProductBrain : IPetBrain
         Capabilities.Register(new CapabilityDefinition(
             "revit_navigate", "Navigate the model", CapabilityKind.Navigation,
             Lenient(navigateFields, "action"),
-            sensitive: false, approval: CapabilityApproval.None, needsFreshInspection: false, needsUI: true,
+            false, CapabilityApproval.None, false, true,
             "Revit opened the view or selected/isolated/boxed the elements it found",
             "Open views and sheets, or find elements and show, select, isolate or section-box them. " +
             "Changes only what the user sees; needs no approval. Examples: 'open the Level 1 plan' = " +
             "open_view view Level 1; 'show me the largest room' = show category Rooms sort largest " +
             "measure area limit 1; 'isolate all fire-rated doors' = isolate category Doors parameter " +
             "Fire Rating op present; 'show everything again' or 'unisolate' = reset_view (no category); " +
-            "'isolate the curtain walls' = isolate category Walls name_contains curtain.",
-            waitsForModelAccess: true),
+            "'isolate the curtain walls' = isolate category Walls name_contains curtain."),
             (args, ct) => ((ICompanionProjectEdit)HostInspection!).NavigateAsync(args, ct),
-            enabled: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy);
+            available: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy);
 
         // This text is the model-facing description of revit_edit; its examples teach the action
         // and field names, so it should change together with RevitEditActions and the fields
@@ -74,7 +73,7 @@ public sealed partial class ProductBrain : IPetBrain
             "'apply template X to all sections' = apply_template template X view_type section views all; " +
             "'floors in all rooms on level 1' = floors_from_rooms category Rooms level Level 1; " +
             "'place rooms in all enclosed areas on Level 0' = place_rooms level Level 0.";
-        var editFields = TargetFields(revit: true);
+        var editFields = TargetFields(edit: true);
         editFields["action"] = Field("The edit to plan", "string", RevitEditActions);
         editFields["parameter"] = Field("The parameter to write (set_parameter, copy_parameter target, text_case, fill_missing, renumber: Mark or Number) or to colour by (color_by_parameter)");
         editFields["value"] = Field("set_parameter: the value to write, e.g. 60 min, 3 m, Yes", null);
@@ -116,10 +115,10 @@ public sealed partial class ProductBrain : IPetBrain
         Capabilities.Register(new CapabilityDefinition(
             "revit_edit", "Edit the Revit model", CapabilityKind.ModelOperation,
             Lenient(editFields, "action"),
-            sensitive: true, approval: CapabilityApproval.Explicit,
-            needsFreshInspection: false, needsUI: false,
+            true, CapabilityApproval.Explicit,
+            false, false,
             "Revit committed one transaction; the result counts what changed and " +
-            "Undo This Run restores it", writesModel, waitsForModelAccess: true),
+            "Undo This Run restores it", writesModel),
             async (args, ct) =>
             {
                 // Revit planned the edit, the user approved the exact plan, Revit changed it.
@@ -130,24 +129,23 @@ public sealed partial class ProductBrain : IPetBrain
                     _lastToolRuns["Pet edit"] = result;
                 return result;
             },
-            enabled: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy,
+            available: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy,
             prepare: (args, ct) => ((ICompanionProjectEdit)HostInspection!).PrepareEditAsync(args, ct));
 
         // Picture of the active Revit view, so Pixy can see what she is working on; never sent anywhere.
         Capabilities.Register(new CapabilityDefinition(
             "revit_view_image", "Picture of the view", CapabilityKind.Read,
             Lenient(new JsonObject(), Array.Empty<string>()),
-            sensitive: false, approval: CapabilityApproval.None, needsFreshInspection: false, needsUI: true,
+            false, CapabilityApproval.None, false, true,
             "Revit exported the active view as a picture on this computer",
-            "A picture of the active Revit view for Pixy's own vision. Used by the look request; never sent anywhere.",
-            waitsForModelAccess: false),
+            "A picture of the active Revit view for Pixy's own vision. Used by the look request; never sent anywhere."),
             (_, ct) => ((ICompanionViewImage)HostInspection!).CaptureActiveViewAsync(ct),
-            enabled: () => HostInspection is ICompanionViewImage && _hasDocument && !_interactiveBusy);
+            available: () => HostInspection is ICompanionViewImage && _hasDocument && !_interactiveBusy);
 
         Capabilities.Register(new CapabilityDefinition(
             "vision_install", "Install Pixy's vision", CapabilityKind.Navigation,
             Lenient(new JsonObject(), Array.Empty<string>()),
-            sensitive: false, approval: CapabilityApproval.Explicit, needsFreshInspection: false, needsUI: false,
+            false, CapabilityApproval.Explicit, false, false,
             "The image encoder was downloaded and checked against its published checksum",
             "Download the image encoder for Pixy's local brain so it can look at Revit views."),
             async (_, ct) =>
@@ -162,7 +160,7 @@ public sealed partial class ProductBrain : IPetBrain
                 // as the detail.
                 return new CapabilityResult("completed", installed, true, null);
             },
-            enabled: () => _local is SmartPet,
+            available: () => _local is SmartPet,
             prepare: (_, ct) => Task.FromResult(new CapabilityPreparation(new JsonObject(),
                 "**Let Pixy see your Revit views**\n\n" +
                 "Downloads Pixy's vision add-on (about 0.9 GB per brain) from Google's Gemma page on " +
@@ -172,7 +170,7 @@ public sealed partial class ProductBrain : IPetBrain
         Capabilities.Register(new CapabilityDefinition(
             "speech_install", "Install Pixy's hearing", CapabilityKind.Navigation,
             Lenient(new JsonObject(), Array.Empty<string>()),
-            sensitive: false, approval: CapabilityApproval.Explicit, needsFreshInspection: false, needsUI: false,
+            false, CapabilityApproval.Explicit, false, false,
             "The speech engine and model were downloaded and checked against their published checksums",
             "Download the speech engine so the user can talk to Pixy."),
             async (_, ct) =>
@@ -183,7 +181,7 @@ public sealed partial class ProductBrain : IPetBrain
                 await smart.Store.InstallSpeechAsync(progress, ct);
                 return new CapabilityResult("completed", "Hearing installed. Press the microphone, speak, and press it again to send.", true, null);
             },
-            enabled: () => _local is SmartPet,
+            available: () => _local is SmartPet,
             prepare: (_, ct) => Task.FromResult(new CapabilityPreparation(new JsonObject(),
                 "**Let Pixy hear you**\n\n" +
                 "Downloads whisper.cpp (9 MB, from its GitHub release) and its multilingual speech model (60 MB, from " +
@@ -194,12 +192,11 @@ public sealed partial class ProductBrain : IPetBrain
         Capabilities.Register(new CapabilityDefinition(
             "revit_export", "Export schedules", CapabilityKind.Navigation,
             Lenient(new JsonObject { ["schedule"] = Field("Schedule name, or all") }, "schedule"),
-            sensitive: false, approval: CapabilityApproval.None, needsFreshInspection: false, needsUI: true,
+            false, CapabilityApproval.None, false, true,
             "Revit wrote the CSV files and returned their folder",
-            "Export Revit schedules as CSV files that open in Excel, into Documents\\Pixy Exports. Writes files only; the model is not changed.",
-            waitsForModelAccess: true),
+            "Export Revit schedules as CSV files that open in Excel, into Documents\\Pixy Exports. Writes files only; the model is not changed."),
             (args, ct) => ((ICompanionProjectEdit)HostInspection!).ExportAsync(args, ct),
-            enabled: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy);
+            available: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy);
 
         Capabilities.Register(new CapabilityDefinition(
             "standards_check", "Check project standards", CapabilityKind.Read,
@@ -209,12 +206,11 @@ public sealed partial class ProductBrain : IPetBrain
                 ["clash_a"] = Field("Optional: first category for a clash check, e.g. Ducts"),
                 ["clash_b"] = Field("Optional: second category for a clash check, e.g. Structural Framing")
             }, Array.Empty<string>()),
-            sensitive: false, approval: CapabilityApproval.None, needsFreshInspection: false, needsUI: true,
+            false, CapabilityApproval.None, false, true,
             "Revit checked naming, sheets, required values and optional clashes",
             "Check project standards: default or copied view names, unnamed or empty sheets, required " +
             "parameter values (rooms numbered and named, doors and windows marked by default), and optional solid clashes " +
-            "between two categories. Read-only.",
-            waitsForModelAccess: true),
+            "between two categories. Read-only."),
             async (args, ct) =>
             {
                 var result = await ((ICompanionProjectEdit)HostInspection!).CheckStandardsAsync(args, ct);
@@ -231,7 +227,7 @@ public sealed partial class ProductBrain : IPetBrain
                 // "unavailable".
                 return new CapabilityResult(status, detail, status == "observed", result);
             },
-            enabled: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy);
+            available: () => HostInspection is ICompanionProjectEdit && _hasDocument && !_interactiveBusy);
     }
 
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using PetCompanion.Core.Analysis;
 using PetCompanion.Core.Catalog;
 using PetCompanion.Core.Navigation;
 
@@ -106,11 +105,6 @@ public sealed partial class ProductBrain : IPetBrain
         result.Value.Buttons?.Any(b => b.Kind == CompanionActionKind.RevertRun && Offerable(b)) == true;
 
     private CompanionAction ResolveAction(string id) => CompanionActions.Resolve(id, "", Reference);
-
-    /// <summary>
-    /// With no availability callback set, every action counts as unavailable.
-    /// </summary>
-    private bool IsAvailable(CompanionAction action) => ActionAvailable?.Invoke(action) ?? false;
 
     internal static string WithUnit(JsonNode? value, string unit) =>
         value != null ? value.ToString() + " " + unit : "unavailable";

@@ -10,6 +10,8 @@ namespace PetCompanion.Core.Chat;
 
 public sealed partial class ProductBrain : IPetBrain
 {
+    Task<ChatReply> IPetBrain.AskAsync(string question, CancellationToken cancel) => AskAsync(question, cancel);
+
     public async Task<ChatReply> AskAsync(string question, CancellationToken cancel, bool chip = false)
     {
         cancel.ThrowIfCancellationRequested();
@@ -56,16 +58,16 @@ public sealed partial class ProductBrain : IPetBrain
         // A request to restore previous settings is handled before any other route.
         string? restoreAppId = null;
         if (meaning is { Length: > 0 } restoreMeaning
-            && ConversationRouting.PreviousSettingsRestore(restoreMeaning))
+            && ConversationRouting.SettingsRollback(restoreMeaning, out var qualifier))
         {
             ToolSettingsApplyResult restored;
             // Without a qualifier the restore id stays null, leaving the host to pick the tool;
             // with one, zero or several matches ask the user instead of guessing.
-            if (ConversationRouting.QualifiesCurrentOperation(question))
+            if (qualifier is not null)
             {
                 // A qualifier narrows the restore to a single listed tool.
                 var offered = Reference?.Tools.Tools
-                    .Where(tool => ConversationRouting.Qualifies(question, tool)).ToArray();
+                    .Where(tool => ConversationRouting.Qualifies(qualifier, tool)).ToArray();
                 if (offered?.Length != 1)
                     return Localize(Answer("Which open tool's settings should I restore?"));
                 restoreAppId = offered[0].Id;
@@ -86,7 +88,7 @@ public sealed partial class ProductBrain : IPetBrain
             var applied = restored.Applied && !restored.Deferred && restored.Problem is null;
             if (applied)
                 foreach (var stale in _suggestedSettings.Keys.Where(
-                             id => string.Equals(id, restored.ToolId, StringComparison.OrdinalIgnoreCase)).ToArray())
+                             id => string.Equals(Reference?.Tools.Find(id)?.Name, restored.ToolName, StringComparison.OrdinalIgnoreCase)).ToArray())
                     _suggestedSettings.Remove(stale);
             var turn = applied
                 ? $"Restored the previous settings in {restored.ToolName}."
@@ -149,9 +151,9 @@ public sealed partial class ProductBrain : IPetBrain
                 // A direct command is carried out by the local model.
                 if (_index?.DirectCommand(question) is { } command)
                 {
-                    ChatDiagnostics.Current?.Record("early_route", new { route = "direct_command", command.Verb, command.Object });
+                    ChatDiagnostics.Current?.Record("early_route", new { route = "direct_command", command.Action, command.ToolId });
                     direct = await local.DirectOperationAsync(
-                        question, command.Verb, command.Object, cancel);
+                        question, command.Action, command.ToolId, cancel);
                 }
                 // A cancel request stops the pending operations.
                 if (direct is null && meaning is "cancel"

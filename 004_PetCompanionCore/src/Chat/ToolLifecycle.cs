@@ -105,4 +105,8 @@ public sealed record ToolSettingView(
     double? Max,
     IReadOnlyList<string>? Choices,
     string? Meaning,
-    bool Active);
+    bool Active)
+{
+    /// <summary>A value that must never be shown or sent, such as a key.</summary>
+    public bool Secret { get; init; }
+}

@@ -36,6 +36,10 @@ public sealed partial class TroubleshootingTip
     public List<ProblemKind> Problems { get; set; } = new();
     public string Tip { get; set; } = "";
     public string Basis { get; set; } = "";
+
+    /// <summary>How narrowly the tip is scoped: a tool's own tip 2, a fact's tip 1, a general tip 0.</summary>
+    [JsonIgnore]
+    public int Specificity => ToolId is not null ? 2 : Fact is not null ? 1 : 0;
 }
 
 /// <summary>Validated troubleshooting tips. Deliberately separate from the

@@ -1,38 +1,5 @@
 namespace PetCompanion.Core.Chat
 {
-    /// <summary>A named click on a reply's button.</summary>
-    public enum CompanionActionKind
-    {
-        Account,
-        PurchasePage,
-        Support,
-        History,
-        Documentation,
-        InspectAccess,
-        ShowRibbon,
-        InspectSelection,
-        Settings,
-        OpenTool,
-        FeatureSuggestion,
-        Tour,
-        HoverNarration,
-        /// <summary>
-        /// Applies settings as one click, separate from running a plan.
-        /// </summary>
-        ApplyToolSettings,
-        RunPlan,
-        /// <summary>
-        /// Undoes an earlier run.
-        /// </summary>
-        RevertRun,
-        Capability,
-        CloseTool,
-        /// <summary>
-        /// Tries the cloud route again after it failed.
-        /// </summary>
-        CloudRetry
-    }
-
     /// <summary>What the host actually did.</summary>
     public enum CompanionActionOutcome
     {
@@ -41,7 +8,9 @@ namespace PetCompanion.Core.Chat
         /// The host only asked to navigate. The action itself may not be finished yet.
         /// </summary>
         NavigationRequested,
-        Failed
+        Failed,
+        Unconfirmed,
+        Verified
     }
 
     /// <summary>What became of a sent feature request.</summary>
@@ -49,6 +18,7 @@ namespace PetCompanion.Core.Chat
     {
         Sent,
         Rejected,
-        Failed
+        Failed,
+        SignInRequired
     }
 }

@@ -10,7 +10,9 @@ namespace PetCompanion.Core.Chat
         /// <summary>One step of a walkthrough.</summary>
         GuideStep,
         Clarify,
-        Troubleshoot
+        Troubleshoot,
+        GuidedSteps,
+        VisualGuide
     }
 
     /// <summary>A small, allow-listed action the reply carries.</summary>

@@ -13,7 +13,10 @@ namespace PetCompanion.Core.Chat
         Licensing,
         Tools,
         Revit,
-        Support
+        Support,
+        AIFeatures,
+        Plan,
+        Product
     }
 
     public enum CompanionGoal
@@ -21,6 +24,7 @@ namespace PetCompanion.Core.Chat
         Learn,
         Check,
         Acquire,
-        Resolve
+        Resolve,
+        Diagnose
     }
 }

@@ -10,7 +10,8 @@ namespace PetCompanion.Core.Config
         /// <summary>
         /// Picks up where the previous session stopped.
         /// </summary>
-        ContinueWhereLeftOff
+        ContinueWhereLeftOff,
+        ResumeTutorial
     }
 
     /// <summary>How much the pet nudges you.</summary>
@@ -22,13 +23,17 @@ namespace PetCompanion.Core.Config
         /// <summary>
         /// Starts the pet the first time one of the maker's tools is opened.
         /// </summary>
-        OnFirstTortabexTool
+        OnFirstTortabexTool,
+        Manual,
+        WhenRevitOpens
     }
     public enum IdlePlacement
     {
         LastPosition,
         ScreenCorner,
-        ScreenEdge
+        ScreenEdge,
+        BottomRight,
+        NearestEdge
     }
     public enum NavigationMode
     {
@@ -46,7 +51,8 @@ namespace PetCompanion.Core.Config
         /// <summary>
         /// Silent turns captions off entirely.
         /// </summary>
-        Silent
+        Silent,
+        ProcessActivityOnly
     }
     public enum VoiceStyle { PetBabble, WindowsVoice, PetTalk }
 }

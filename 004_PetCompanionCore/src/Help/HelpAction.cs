@@ -11,6 +11,9 @@ namespace PetCompanion.Core.Help
         /// <summary>
         /// The host decides what each action does.
         /// </summary>
-        StartTour
+        StartTour,
+        Chat,
+        CloseHelp,
+        ShowWhere
     }
 }

@@ -14,6 +14,12 @@ namespace PetCompanion.Core.Life
         /// <summary>
         /// Confirms that a save happened, following SaveReminder.
         /// </summary>
-        Saved
+        Saved,
+        BreakOffer,
+        GoodMorning,
+        Lonely,
+        Milestone,
+        NapTime,
+        SaveHigh
     }
 }

@@ -17,10 +17,10 @@ public sealed class TowerFloor
 public enum TowerEvent
 {
     /// <summary>Bounced on an ordinary floor.</summary>
-    Bounce,
+    Landed,
 
     /// <summary>Hit a spring floor (higher, taller jump).</summary>
-    Spring,
+    Boinged,
 
     /// <summary>Reached a new, higher floor.</summary>
     FloorUp,
@@ -169,7 +169,7 @@ public sealed class TowerGame
 
                 Y = f.Y;
                 VelocityY = f.Spring ? SpringSpeed : BounceSpeed;
-                events.Add(f.Spring ? TowerEvent.Spring : TowerEvent.Bounce);
+                events.Add(f.Spring ? TowerEvent.Boinged : TowerEvent.Landed);
 
                 if (f.Number > Floor)
                 {

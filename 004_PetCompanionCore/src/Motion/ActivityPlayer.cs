@@ -26,6 +26,9 @@ public sealed partial class ActivityPlayer
     /// <summary>Null while idle. Set only through <see cref="Start"/>.</summary>
     public ActivityKind? Kind { get; private set; }
 
+    /// <summary>True from <see cref="Start"/> until the settling piece has played out.</summary>
+    public bool IsActive => Kind is not null;
+
     /// <summary>True while the body is sitting down, seated or reading.</summary>
     public bool IsSitting =>
         IsActive && (_pieces[_index].Name == "sit-down" || _pieces[_index].Name == "sit" || _pieces[_index].Name == "read");

@@ -7,7 +7,7 @@ namespace PetCompanion.Core.Motion
     /// What the pet's idleness chooses for itself: an eye blink now, or a fidget
     /// — at most one at a time.
     /// </summary>
-    public enum IdleImpulse { None, Blink, DoubleBlink, Fidget }
+    public enum IdleImpulse { None, Blink, DoubleBlink, Fidget, BlinkTwice = DoubleBlink }
 
     /// <summary>
     /// The pet's own restlessness, kept as pure timing so it is driven and

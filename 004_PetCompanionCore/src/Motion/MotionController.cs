@@ -3,9 +3,6 @@ using PetCompanion.Core.Config;
 
 namespace PetCompanion.Core.Motion
 {
-    /// <summary>The idle's own fidgets.</summary>
-    public enum IdleImpulse { None, Blink, DoubleBlink, Fidget }
-
     /// <summary>What the pet is doing while it waits.</summary>
     public enum ActivityKind
     {
@@ -15,7 +12,11 @@ namespace PetCompanion.Core.Motion
         /// <summary>
         /// Search is drawn with the Magnifier prop.
         /// </summary>
-        Search
+        Search,
+        Coding,
+        Reading,
+        Tower,
+        Walking
     }
 
     /// <summary>A hand prop the pet is drawn with.</summary>

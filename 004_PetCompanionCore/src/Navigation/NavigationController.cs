@@ -4,7 +4,7 @@ using PetCompanion.Core.Placement;
 namespace PetCompanion.Core.Navigation
 {
     /// <summary>How the pet approaches a target.</summary>
-    public enum ApproachStyle { Explain, Glide, Walk }
+    public enum ApproachStyle { Explain, Glide, Walk, Gesture }
 
     /// <summary>The kinds of Revit UI the guide points at besides buttons: the edit-pencil button beside the
     /// Type combo, the Type Properties dialog's own rows and its Apply and OK buttons.</summary>
@@ -18,7 +18,13 @@ namespace PetCompanion.Core.Navigation
         /// <summary>
         /// These controls belong to the Type Properties dialog and exist only while it is open.
         /// </summary>
-        TypeParameter, TypeDuplicate, TypeApply, TypeOk
+        TypeParameter, TypeDuplicate, TypeApply, TypeOk,
+        EditTypeButton,
+        PaletteCollapse,
+        PaletteControl,
+        TypeControl,
+        TypeDelete,
+        TypeRename
     }
 
     /// <summary>What a Revit walkthrough waits for before moving on.</summary>
