@@ -202,3 +202,16 @@ public static class AiModelPolicy
             : $"Heads-up: this looks like a bigger request ({string.Join(", ", task.Signals)}), and {model.Title} may be less accurate on it.";
     }
 }
+
+/// <summary>
+/// What the setup shows about the local model: the model chosen for this PC (by its short
+/// name), the choice recommended, what each choice still has to download ("" when nothing),
+/// and the download the smart pet needs now, if any.
+/// </summary>
+public interface IModelRecommendation
+{
+    (string Name, AiModel Model) Choice { get; }
+    SmartModelChoice? Recommended { get; }
+    Func<SmartModelChoice, string> DownloadFor { get; }
+    string? SmartPetDownload { get; }
+}

@@ -1271,7 +1271,7 @@ namespace PetCompanion.Core.Ai
             catch (Exception problem) { _log.Warn("Smart Pet: status listener failed: " + problem.Message); }
         }
 
-        public bool IsReady => State is SmartPetState.Ready or SmartPetState.Running;
+        public bool AiReady => State is SmartPetState.Ready or SmartPetState.Running;
 
         public int LastToolPixels { get; private set; }
 
@@ -1280,17 +1280,17 @@ namespace PetCompanion.Core.Ai
         /// resting is used. Otherwise cloud is the fallback unless the mode is LocalOnly or cloud
         /// is not allowed.
         /// </summary>
-        public ToolAiRoute ToolRoute(bool projectData)
+        public ToolAiRoute CurrentRoute(bool projectData)
         {
             // Project data may go to the cloud only while the user allows cloud project tools.
             var cloud = _cloud is not null && CloudReady && (!projectData || CloudProjectToolsAllowed);
             if (cloud && BrainMode == PetBrainMode.Cloud) return ToolAiRoute.Cloud;
-            if (IsReady && DateTime.UtcNow >= _localToolRestUntil) return ToolAiRoute.Local;
+            if (AiReady && DateTime.UtcNow >= _localToolRestUntil) return ToolAiRoute.Local;
             if (!cloud || BrainMode == PetBrainMode.LocalOnly) return ToolAiRoute.None;
             return ToolAiRoute.Cloud;
         }
 
-        public void RestLocalForTools(TimeSpan time)
+        public void RestLocalAi(TimeSpan time)
         {
             _localToolRestUntil = DateTime.UtcNow + time;
         }
@@ -1319,11 +1319,11 @@ namespace PetCompanion.Core.Ai
         }
 
         public Task<string> CompleteStructuredAsync(string system, string user, JsonObject schema, int maxTokens, CancellationToken cancel) =>
-            CompleteToolRequestAsync(system, user, schema, maxTokens, true, null, cancel);
+            CompleteToolStructuredAsync(system, user, schema, maxTokens, true, null, cancel);
 
-        public async Task<string> CompleteToolRequestAsync(string system, string user, JsonObject schema, int maxTokens, bool projectData, string requestId, CancellationToken cancel)
+        public async Task<string> CompleteToolStructuredAsync(string system, string user, JsonObject schema, int maxTokens, bool projectData, string requestId, CancellationToken cancel)
         {
-            var route = ToolRoute(projectData);
+            var route = CurrentRoute(projectData);
             if (route == ToolAiRoute.None) return null;
             await _gate.WaitAsync(cancel).ConfigureAwait(false);
             try
@@ -1339,7 +1339,7 @@ namespace PetCompanion.Core.Ai
                     _toolTurnId = _toolTurn.Value.TurnId;
                 }
                 // Pins this call to the chosen route, so EnsureEngineAsync picks the same source
-                // that ToolRoute picked.
+                // that CurrentRoute picked.
                 using (route == ToolAiRoute.Local ? LocalForThisQuestion() : CloudForThisQuestion())
                 {
                     // An empty question with workflow false chooses a simple model and builds no

@@ -118,5 +118,13 @@ public sealed class StateTable
         new StateDefinition { State = PetState.Explaining, PoseKey = "explaining", Mode = PlaybackMode.Hold },
         new StateDefinition { State = PetState.Resting, PoseKey = "idle", Mode = PlaybackMode.Hold },
         new StateDefinition { State = PetState.Hidden, PoseKey = null, Mode = PlaybackMode.Hold },
+        new StateDefinition { State = PetState.Celebrating, PoseKey = "success", Mode = PlaybackMode.OneShot,
+            Duration = TimeSpan.FromMilliseconds(1800), AnimationKey = "success" },
+        new StateDefinition { State = PetState.Curious, PoseKey = "confused", Mode = PlaybackMode.Hold },
+        new StateDefinition { State = PetState.Happy, PoseKey = "success", Mode = PlaybackMode.OneShot,
+            Duration = TimeSpan.FromMilliseconds(1800) },
+        new StateDefinition { State = PetState.Sleeping, PoseKey = "idle", Mode = PlaybackMode.Hold },
+        new StateDefinition { State = PetState.Speaking, PoseKey = "explaining", Mode = PlaybackMode.Hold },
+        new StateDefinition { State = PetState.Talking, PoseKey = "explaining", Mode = PlaybackMode.Hold },
     });
 }

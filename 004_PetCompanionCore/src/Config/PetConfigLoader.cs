@@ -91,7 +91,10 @@ public static class PetConfigLoader
             Branding = doc.Branding ?? new(),
             Companion = doc.Companion ?? new(),
             Messages = doc.Messages ?? new(),
-            Audio = doc.Audio ?? new(),
+            // Effect files are named relative to the config, like every other path in it.
+            Audio = doc.Audio is { } audio
+                ? audio with { Effects = audio.Effects.ToDictionary(e => e.Key, e => Path.Combine(directory, e.Value), StringComparer.OrdinalIgnoreCase) }
+                : new(),
             IdleMotion = doc.IdleMotion ?? new(),
             PoseCrop = doc.PoseCrop,
             FallbackPose = doc.FallbackPose ?? "idle",

@@ -23,6 +23,7 @@ public sealed class PetPreferences
     public IdlePlacement Idle { get; set; } = IdlePlacement.LastPosition;
     public SpeechMode Speech { get; set; } = SpeechMode.ShortMessages;
     public PersonalityLevel Personality { get; set; } = PersonalityLevel.Normal;
+    public GuidanceLevel Guidance { get; set; } = GuidanceLevel.Balanced;
 
     public bool AudioMuted { get; set; }
     public double AudioVolume { get; set; } = 0.6;

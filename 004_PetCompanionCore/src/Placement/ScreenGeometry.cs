@@ -1,7 +1,10 @@
 namespace PetCompanion.Core.Placement;
 
 /// <summary>A point on the desktop, in screen units.</summary>
-public readonly record struct ScreenPoint(double X, double Y);
+public readonly record struct ScreenPoint(double X, double Y)
+{
+    public static ScreenPoint operator +(ScreenPoint a, ScreenPoint b) => new(a.X + b.X, a.Y + b.Y);
+}
 
 /// <summary>A width and height in screen units.</summary>
 public readonly record struct ScreenSize(double Width, double Height);
