@@ -823,32 +823,6 @@ namespace A
             return license != null && license.IsActivated && !IsPurchaseExpired(license);
         }
 
-        private static bool IsLifetimeLicense(ToolLicense? license)
-        {
-            if (license == null || !license.IsActivated)
-            {
-                return false;
-            }
-            if (license.IsLifetime)
-            {
-                return true;
-            }
-            try
-            {
-                // Fallback for licenses without the lifetime flag: an expiry at least 25 years
-                // past the current UTC year counts as lifetime. With the current year at 2030, any
-                // expiry year from 2055 on qualifies.
-                if (license.ExpiryDate.Year >= DateTime.UtcNow.Year + 25)
-                {
-                    return true;
-                }
-            }
-            catch
-            {
-            }
-            return false;
-        }
-
         private static bool HasActiveLifetimeLicense()
         {
             foreach (string toolName in new string[] { bva.epy.nC(), bva.epy.TE(), bva.epy.TW(), bva.epy.tB() })

@@ -157,7 +157,7 @@ namespace A
             }
         }
 
-        public static async Task<bool> IsToolLicensedAsync(string toolName, CancellationToken ct = default(CancellationToken))
+        private static async Task<bool> af(string toolName, CancellationToken ct)
         {
             toolName = global::A.A.o(toolName);
 

@@ -49,7 +49,7 @@ namespace A
         /// Recovers a scan confirmation whose outcome is unknown: asks the server about
         /// the request and returns a reservation still registered under it.
         /// </summary>
-        public static async Task<bool> RecoverScanConfirmAsync(string trialKey, Tortabex.TrialRunJournal.Entry j)
+        internal static async Task<bool> RecoverScanConfirmAsync(string trialKey, Tortabex.TrialRunJournal.Entry j)
         {
             var r = await a(bva.epy.bHG(), trialKey, j.Tool, new Dictionary<string, object> { [bva.epy.beK()] = j.RequestId }).ConfigureAwait(false);
             // A server that cannot answer the lookup leaves nothing to recover, so the entry is

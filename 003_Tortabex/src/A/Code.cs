@@ -477,14 +477,14 @@ namespace A
             Refused,
             Failed
         }
-        private enum cje
+        public enum cje
         {
             Ok,
             Refused,
             Failed,
             Unsupported
         }
-        internal enum cjd { None, Generate, Modify }
+        internal enum ToolFamily { None, Generate, Modify }
         private static class cjh
         {
             public static Action idc;

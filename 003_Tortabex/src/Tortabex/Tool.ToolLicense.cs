@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Winreg = Microsoft.Win32.Registry;
-using static PetCompanion.ConsoleLog;
 
 namespace Tortabex
 {
