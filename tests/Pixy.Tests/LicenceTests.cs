@@ -1,0 +1,26 @@
+using Tortabex;
+using Xunit;
+
+namespace Pixy.Tests;
+
+/// <summary>The licence client's rules that hold without a licence server.</summary>
+public class LicenceTests
+{
+    [Fact]
+    public void CachedLicenceVerdictNeverOutlivesTheLicence()
+    {
+        var now = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        var ttl = TimeSpan.FromHours(6);
+
+        // Two hours left: the cache ends with the licence, not after the six-hour ttl.
+        Assert.Equal(now.AddHours(2), AuthorizationDeadline.CacheEnd(now, ttl, now.AddHours(2)));
+        // Already expired: nothing is cached.
+        Assert.Equal(now, AuthorizationDeadline.CacheEnd(now, ttl, now.AddMinutes(-1)));
+        // A local clock set back a day does not stretch the cache past the trusted clock's expiry.
+        Assert.Equal(now.AddDays(-1), AuthorizationDeadline.CacheEnd(now.AddDays(-1), ttl, now.AddHours(-1), trustedNowUtc: now));
+        // An unset expiry and the boundary instant both count as expired.
+        Assert.True(AuthorizationDeadline.IsExpired(default, now));
+        Assert.True(AuthorizationDeadline.IsExpired(now, now));
+        Assert.False(AuthorizationDeadline.IsExpired(now.AddSeconds(1), now));
+    }
+}
