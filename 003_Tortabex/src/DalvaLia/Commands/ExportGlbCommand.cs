@@ -173,7 +173,7 @@ public sealed class ExportGlbCommand : IExternalCommand
             projectName = "Project";
         }
 
-        string folder = TortabexPaths.ExportsFor(TortabexPaths.FromDocumentPath(doc.PathName, doc.Title));
+        string folder = PixyPaths.ExportsFor(PixyPaths.FromDocumentPath(doc.PathName, doc.Title));
         string candidate = Path.Combine(folder, projectName + extension);
         int index = 1;
         while (File.Exists(candidate))

@@ -46,7 +46,7 @@ public class GenerateCommand : IExternalCommand
             settings = Settings.Load();
             // Set before anything else runs, so paths derived from the active project point at
             // this document.
-            Settings.ActiveProjectName = TortabexPaths.FromDocumentPath(doc.PathName, doc.Title);
+            Settings.ActiveProjectName = PixyPaths.FromDocumentPath(doc.PathName, doc.Title);
 
             // Anything that spends credits or hits the cloud is Tortabex-account only.
             settings = TortabexCloudAuth.EnsureToken(settings, owner);

@@ -147,9 +147,9 @@ public sealed class Settings
     /// <summary>
     /// Process-wide, not serialized. CacheDirectory follows whatever project is set here.
     /// </summary>
-    [JsonIgnore] public static string ActiveProjectName { get; set; } = TortabexPaths.UnsortedProject;
+    [JsonIgnore] public static string ActiveProjectName { get; set; } = PixyPaths.UnsortedProject;
     [JsonIgnore]
-    public static string CacheDirectory => TortabexPaths.ModelsFor(ActiveProjectName);
+    public static string CacheDirectory => PixyPaths.ModelsFor(ActiveProjectName);
 
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
     {

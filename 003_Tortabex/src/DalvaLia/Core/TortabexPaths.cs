@@ -4,7 +4,7 @@ namespace DalvaLia.Core;
 /// Every path property creates its folder on read, so callers get an existing directory without
 /// checking first.
 /// </summary>
-public static class TortabexPaths
+public static class PixyPaths
 {
     public const string UnsortedProject = "Other";
     /// <summary>

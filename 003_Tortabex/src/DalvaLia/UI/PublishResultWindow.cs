@@ -115,7 +115,7 @@ namespace DalvaLia.UI
                 && Directory.Exists(_settings.LastQrFolder))
                 dialog.InitialDirectory = _settings.LastQrFolder;
             else
-                dialog.InitialDirectory = PixyPaths.Home;
+                dialog.InitialDirectory = PixyPaths.Root;
 
             if (dialog.ShowDialog(this) != true) return;
             try
