@@ -232,9 +232,7 @@ public static class PublishService
     private static bool IsImageAsset(string path)
     {
         var extension = Path.GetExtension(path ?? string.Empty);
-        return extension.Equals(".glb", StringComparison.OrdinalIgnoreCase)
-            || extension.Equals(".gltf", StringComparison.OrdinalIgnoreCase)
-            || extension.Equals(".png", StringComparison.OrdinalIgnoreCase)
+        return extension.Equals(".png", StringComparison.OrdinalIgnoreCase)
             || extension.Equals(".jpg", StringComparison.OrdinalIgnoreCase);
     }
 
