@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB;
 
 public enum DistributionOfNormals
 {
+    AtEachPoint,
     OnEachFacet,
     OnePerFace,
 }

@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB;
 
 public enum ViewFamily
 {
+    ThreeDimensional,
     CeilingPlan,
     Elevation,
     FloorPlan,

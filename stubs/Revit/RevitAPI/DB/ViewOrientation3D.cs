@@ -1,8 +1,17 @@
 // Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
-using System;
-
 namespace Autodesk.Revit.DB;
 
-public class ViewOrientation3D
+/// <summary>Where a 3D view's eye is and where it looks.</summary>
+public class ViewOrientation3D : APIObject
 {
+    public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
+    {
+        EyePosition = eyePosition;
+        UpDirection = upDirection;
+        ForwardDirection = forwardDirection;
+    }
+
+    public XYZ EyePosition { get; }
+    public XYZ UpDirection { get; }
+    public XYZ ForwardDirection { get; }
 }
