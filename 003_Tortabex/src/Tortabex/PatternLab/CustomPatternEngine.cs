@@ -211,7 +211,7 @@ public static class CustomPatternEngine
 
         // Authored areas set their own size and position; the style only decides
         // distribution and contain/stretch behavior.
-        if (def.Mode == CustomPatternMode.Area)
+        if (def.Mode == CustomMode.Freeform)
         {
             // Authored area size is floored at 1 so that Contain and Stretch never divide by zero.
             double aw = Math.Max(1, def.AreaWidth), ah = Math.Max(1, def.AreaHeight);

@@ -81,7 +81,7 @@ public static class FastPreview {
                 var b = Geo.Bounds(p);
                 for (int i = 0; i < openings.Count && !overlap; i++) { var ob = openBoxes[i];
                     // Bounding boxes that don't touch skip the exact tests.
-                    if (b.MaxX < ob.MinX || b.MinX > ob.MaxX || b.MaxY < ob.MinY || b.MinY > ob.MaxY) continue;
+                    if (b.maxX < ob.minX || b.minX > ob.maxX || b.maxY < ob.minY || b.minY > ob.maxY) continue;
                     // Vertex containment both ways plus edge crossing covers partial overlap and a
                     // polygon fully containing an opening.
                     overlap = p.Any(v => Geo.PointInPolygon(v, openings[i])) || openings[i].Any(v => Geo.PointInPolygon(v, p)) || Geo.CrossesContour(p, openings[i]);

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
-using static Tortabex.Geo;
+using static Tortabex.PatternLab.Geo;
 
 /// <summary>Builds model-line output regions from a custom pattern.</summary>
 internal static class ModelLineRegions {
@@ -78,8 +78,8 @@ internal static class ModelLineRegions {
                 tile = boundaryGeometry.Bounds;
                 solids = Combine(solids, boundaryGeometry, GeometryCombineMode.Intersect);
                 openings = Combine(openings, boundaryGeometry, GeometryCombineMode.Intersect);
-            } else tile = Rect.Union(solids.Bounds, openings.Bounds);
-            Rect measuredGeometry = Rect.Union(solids.Bounds, openings.Bounds);
+            } else tile = System.Windows.Rect.Union(solids.Bounds, openings.Bounds);
+            Rect measuredGeometry = System.Windows.Rect.Union(solids.Bounds, openings.Bounds);
             if (measuredGeometry.IsEmpty) return r;
             if (tile.IsEmpty) throw new InvalidOperationException("Fixable on-screen error: Pixy could not create a tile from the selected geometry.");
             if (c.Sizing != TileSizing.Manual) {

@@ -300,7 +300,7 @@ namespace Tortabex.PatternLab
             foreach (List<V2> l in loops.Where(l => l != null && l.Count >= 3))
             {
                 var b = Geo.Bounds(l);
-                int j0 = Math.Max(0, (int)Math.Floor(b.ymin / h)), j1 = Math.Min(ny - 1, (int)Math.Ceiling(b.ymax / h));
+                int j0 = Math.Max(0, (int)Math.Floor(b.minY / h)), j1 = Math.Min(ny - 1, (int)Math.Ceiling(b.maxY / h));
                 List<double> xs = new List<double>();
                 for (int j = j0; j <= j1; j++)
                 {
