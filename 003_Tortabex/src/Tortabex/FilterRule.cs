@@ -116,7 +116,7 @@ internal sealed record FilterRule(
             FilterOp.Contains or FilterOp.DoesNotContain or FilterOp.StartsWith or FilterOp.EndsWith =>
                 kind == FilterKind.Text,
             FilterOp.Greater or FilterOp.AtLeast or FilterOp.Less or FilterOp.AtMost or FilterOp.Between =>
-                kind is FilterKind.Numeric or FilterKind.Measured,
+                kind is FilterKind.Integer or FilterKind.Number,
             _ => true,
         };
     }

@@ -195,6 +195,7 @@ internal static class StudioExport
 
     private static void Pdf(string path, string project, IReadOnlyList<StudioOutput> outputs, CancellationToken cancel)
     {
+        StudioFontResolver.Ensure();
         using PdfSharp.Pdf.PdfDocument document = new();
         document.Info.Title = project + " schedules";
         PdfSharp.Drawing.XFont font = new("Segoe UI", 8), bold = new("Segoe UI", 8, PdfSharp.Drawing.XFontStyleEx.Bold);

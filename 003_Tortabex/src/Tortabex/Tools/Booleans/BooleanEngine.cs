@@ -783,7 +783,7 @@ public static class BooleanEngine
         // Worked example: a measured span of 30 gives an overshoot of max(1, 1.5) = 1.5 and a
         // depth of 33. The loop is shifted along its normal so that the extrusion starts 1.5
         // before the nearest point of the targets and ends 1.5 beyond the farthest.
-        if (options.DepthMode == CutDepthMode.True)
+        if (options.DepthMode == CutDepthMode.ToNearestWall)
         {
             double span = MeasureSpanAlong(targetSolids, normal, out double minDistance);
             if (span <= 0)
