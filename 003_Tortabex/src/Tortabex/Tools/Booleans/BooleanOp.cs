@@ -11,13 +11,4 @@ namespace Tortabex.Tools.Booleans
         Split,
         CutByLines
     }
-
-    /// <summary>
-    /// How deep a cut by lines reaches: measured through the picked targets, or the fixed depth.
-    /// </summary>
-    public enum CutDepthMode
-    {
-        ToNearestWall,
-        Fixed
-    }
 }
