@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB;
 
 public enum SunAndShadowType
 {
+    StillImage,
+    SingleDayStudy,
+    MultiDayStudy,
     Lighting,
 }

@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB;
 
 public enum ViewDetailLevel
 {
+    Undefined,
     Coarse,
     Fine,
     Medium,
