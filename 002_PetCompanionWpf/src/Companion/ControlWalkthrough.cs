@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using PetCompanion.Core.Placement;
+using PetCompanion.Wpf.Ui;
 
 namespace PetCompanion.Wpf.Companion;
 

@@ -604,14 +604,14 @@ public sealed class PetCompanionWindow : Window
         var result = _drag.Release(screen);
         // Tilt ends on every release, click or drag alike.
         ViewModel.IsTilting = false;
-        if (result == GestureResult.Clicked)
+        if (result == GestureResult.Click)
         {
             _session.Log.Info("Pet clicked");
             // A subscriber replaces the default click reaction.
             if (CharacterClicked is { } clicked) clicked();
             else ViewModel.ReactToClick();
         }
-        else if (result == GestureResult.DragReleased)
+        else if (result == GestureResult.DragEnded)
         {
             // Commit comes before DragEnded, so subscribers see the final bubble side and
             // committed position.
