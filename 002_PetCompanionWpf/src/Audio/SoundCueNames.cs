@@ -6,7 +6,7 @@ namespace PetCompanion.Wpf.Audio;
 public enum SoundCue
 {
     // Attention and opinion
-    Complete, Happy, Surprised, Dizzy, Land,
+    Complete, Happy, Surprised, Dizzy, Land, Angry, Thinking,
     // Body and small animal
     Sleepy, Wake, Sneeze, Sad, Grumble, Hop, Stretch, Wink, Look,
 }
@@ -24,6 +24,8 @@ internal static class SoundCueNames
         SoundCue.Surprised => "surprised",
         SoundCue.Dizzy => "dizzy",
         SoundCue.Land => "land",
+        SoundCue.Angry => "angry",
+        SoundCue.Thinking => "thinking",
         SoundCue.Sleepy => "sleepy",
         SoundCue.Wake => "wake",
         SoundCue.Sneeze => "sneeze",
