@@ -70,7 +70,7 @@ public sealed class PetSession
         var knowledge = new PetKnowledge(tools, features, guidance, troubleshooting)
         {
             Product = product,
-            Handbook = TortabexHandbook.Load(Path.Combine(assetsDirectory, "tortabex-handbook.md")),
+            Handbook = PixyHandbook.Load(Path.Combine(assetsDirectory, PixyHandbook.FileName)),
             Instructions = PetAssets.Exists(instructions) ? PetAssets.ReadAllText(instructions) : "",
             SourcePaths = new[] { "pet-tools.json", "pet-features.json", "pet-guidance.json", "pet-troubleshooting.json", "tortabex-product-knowledge.json" }
                 .ToDictionary(name => name, name => PetAssets.Describe(Path.Combine(assetsDirectory, name)), StringComparer.Ordinal),
