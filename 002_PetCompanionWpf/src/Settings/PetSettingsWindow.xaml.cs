@@ -54,7 +54,7 @@ namespace PetCompanion.Wpf.Settings
             PetDialogChrome.Decorate(this);
         }
 
-        private readonly AiChoiceCards _cards = new AiChoiceCards(settingsMode: true);
+        private readonly AiChoiceCards _cards = new AiChoiceCards(compact: true);
         private readonly IPixelBalanceSource _pixelSource;
         private PixelBalanceSummary _pixels;
 

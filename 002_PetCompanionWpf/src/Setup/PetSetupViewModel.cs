@@ -193,14 +193,14 @@ public sealed class PetSetupViewModel : INotifyPropertyChanged
     /// on this PC and pixels can answer, else whatever this PC does offline, else cloud alone.
     /// </summary>
     public AiAccountView Account => new(
-        smartPetAvailable: SmartPetAvailable,
-        localDownload: LocalDownload,
-        pcLine: PcLine,
-        cloudAvailable: CloudAvailable,
-        cloudSignedIn: _cloudSignedIn,
-        cloudHasPixels: _cloudHasPixels,
-        pixelBalance: _pixelBalance,
-        pixelCost: SmartPetAvailable ? AutomaticBrain?.Size : null);
+        LocalAvailable: SmartPetAvailable,
+        LocalDownload: LocalDownload,
+        PcLine: PcLine,
+        CloudAvailable: CloudAvailable,
+        SignedIn: _cloudSignedIn,
+        HasPixels: _cloudHasPixels,
+        Balance: _pixelBalance,
+        LocalSize: SmartPetAvailable ? AutomaticBrain?.Size : null);
 
     private AiChoice? _aiMode;
 

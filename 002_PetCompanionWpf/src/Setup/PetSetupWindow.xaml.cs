@@ -28,7 +28,7 @@ namespace PetCompanion.Wpf.Setup
         {
             _log = log ?? NullLog.Instance;
             _pixels = pixels;
-            _cards = new AiChoiceCards(showMemory: false, showRouter: false);
+            _cards = new AiChoiceCards();
 
             // Only a supported device gets a model from the catalog; without one, the download
             // size, model name, installed lookup and selected model all stay null.
