@@ -1053,7 +1053,7 @@ namespace PetCompanion.Wpf.Chat
                 // P0 shows the fraction as a whole percentage, for example 0.42 shows as 42 %.
                 line = $"Tortabex AI is downloading ({progress.Fraction:P0}). Built-in answers until it is ready.";
             }
-            else if (brain is Core.Ai.SmartPet { State: Core.Ai.SmartPetState.NotDownloaded })
+            else if (brain is Core.Ai.SmartPet { State: Core.Ai.SmartPetState.NeedsDownload })
             {
                 line = "Tortabex AI is on but not downloaded yet (Settings › Tortabex AI). Using built-in answers.";
             }

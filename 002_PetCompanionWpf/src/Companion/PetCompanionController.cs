@@ -1194,7 +1194,7 @@ namespace PetCompanion.Wpf.Companion
                 // it was a focus point the pet was still anchored to: the
                 // Fit View overlay, left orbiting in place of the pet while
                 // it walked back and delaying the settle message.
-                var done = _tour.Prompt(ribbonResolved: false);
+                var done = _tour.Prompt(canPoint: false);
                 // _tour is cleared before the final prompt is shown, so narration and choices no
                 // longer see a tour that is running.
                 _tour = null;
@@ -1224,7 +1224,7 @@ namespace PetCompanion.Wpf.Companion
 
             // The ribbon counts as resolved everywhere except in the InTool phase, which is the
             // only phase that looks it up.
-            var prompt = _tour.Prompt(ribbonResolved: ribbon.IsFound || _tour.Phase != TourPhase.InTool);
+            var prompt = _tour.Prompt(canPoint: ribbon.IsFound || _tour.Phase != TourPhase.InTool);
             _window.ViewModel.ShowHelp(prompt);
             Answer(prompt.Text);
             ScheduleTourAdvance();
@@ -1287,7 +1287,7 @@ namespace PetCompanion.Wpf.Companion
             if (_tour is null || _window is null) return;
             // Only the opening and on-tool phases follow window moves; InTool targets are placed
             // by RunTourStep.
-            if (_tour.Phase is not (TourPhase.OpeningTool or TourPhase.OnTortabexTool)) return;
+            if (_tour.Phase is not (TourPhase.AtRibbon or TourPhase.AtClose)) return;
             _window.Dispatcher.BeginInvoke(
                 () => Guard("follow tool window", FollowCurrentTourTarget),
                 DispatcherPriority.Background);
@@ -1678,7 +1678,7 @@ namespace PetCompanion.Wpf.Companion
         private void OnChatAction(Core.Chat.ChatAction action) => Guard("chat action", () =>
         {
             if (_window is null) return;
-            if (action is not null && action.Kind == Core.Chat.ChatActionKind.StartRevitGuide && action.Guide is { } guide)
+            if (action is not null && action.Kind == Core.Chat.ChatActionKind.GuideRevit && action.Guide is { } guide)
             {
                 StartGuide(guide);
                 return;
@@ -1686,8 +1686,8 @@ namespace PetCompanion.Wpf.Companion
             if (action.ToolIds.Count == 0) return;
             switch (action.Kind)
             {
-                case Core.Chat.ChatActionKind.ShowWhere: ShowWhere(action.ToolIds[0]); break;
-                case Core.Chat.ChatActionKind.StartTour: CloseHelp(); StartTour(action.ToolIds, action.Title); break;
+                case Core.Chat.ChatActionKind.ShowTool: ShowWhere(action.ToolIds[0]); break;
+                case Core.Chat.ChatActionKind.TourTools: CloseHelp(); StartTour(action.ToolIds, action.Title); break;
             }
         });
 
@@ -1738,7 +1738,7 @@ namespace PetCompanion.Wpf.Companion
             var choices = new List<HelpChoice>();
             // Next is offered only for steps that do not wait on a dialog. Dialog steps move on by
             // themselves through the lookup.
-            if (step.Wait == Core.Navigation.RevitGuideWait.None) choices.Add(new HelpChoice(GuideNext, last ? "Done" : "Next"));
+            if (step.Wait == Core.Navigation.RevitGuideWait.UserNext) choices.Add(new HelpChoice(GuideNext, last ? "Done" : "Next"));
             choices.Add(new HelpChoice(GuideStop, "Stop"));
             // Clearing the last target makes the first lookup for this step always move the pet.
             _guideTarget = null;
@@ -1787,7 +1787,7 @@ namespace PetCompanion.Wpf.Companion
                 // The walkthrough may have been stopped, or moved on, while the
                 // lookup ran. Either way this answer is about a step nobody is
                 // standing beside any more.
-                if (_guide is not gen || _guideStep != gi || t.Status != TaskStatus.RanToCompletion) return;
+                if (!ReferenceEquals(_guide, gen) || _guideStep != gi || t.Status != TaskStatus.RanToCompletion) return;
                 var (target, dialog) = t.Result;
                 // A dialog opening is not something the user has decided anything
                 // about; it is Revit replying. Only a dialog that was actually up
@@ -1799,13 +1799,13 @@ namespace PetCompanion.Wpf.Companion
                 // A step waiting for a dialog moves on as soon as one is up, and a step waiting
                 // for it to close ends the whole guide. The order matters: both checks run before
                 // the visibility test below, because the control may already be gone by then.
-                if (step.Wait == Core.Navigation.RevitGuideWait.Dialog && dialog) { NextGuideStep(); return; }
-                if (step.Wait == Core.Navigation.RevitGuideWait.DialogClosed && !dialog) { FinishGuide(); return; }
+                if (step.Wait == Core.Navigation.RevitGuideWait.TypePropertiesOpens && dialog) { NextGuideStep(); return; }
+                if (step.Wait == Core.Navigation.RevitGuideWait.TypePropertiesCloses && !dialog) { FinishGuide(); return; }
 
                 // Once a dialog has been seen, its disappearance ends a guide whose step points at
                 // Ok, Cancel or Close. The user has answered it, even if the step itself was not
                 // waiting for a dialog.
-                if (_guideDialogSeen && !dialog && step.Control is Core.Navigation.RevitControl.Ok or Core.Navigation.RevitControl.Cancel or Core.Navigation.RevitControl.Close) { FinishGuide(); return; }
+                if (_guideDialogSeen && !dialog && step.Control is Core.Navigation.RevitControl.TypeOk) { FinishGuide(); return; }
 
                 if (!target.IsFound) return;     // keep the rest of the screen: a missing control is not the screen being gone
                 // A target that has moved less than 6 device pixels on both axes counts as the

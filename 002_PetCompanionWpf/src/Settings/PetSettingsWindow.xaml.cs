@@ -72,9 +72,9 @@ namespace PetCompanion.Wpf.Settings
             // The account card depends on the local checkbox, so both edges redraw it.
             SmartEnabledCheck.Checked += (_, _) => ShowCloudStatus();
             SmartEnabledCheck.Unchecked += (_, _) => ShowCloudStatus();
-            // forceStatus asks for a fresh account status rather than a remembered one, so the
+            // force asks for a fresh account status rather than a remembered one, so the
             // card opened here reflects the account now.
-            _brain.RefreshCloud(forceStatus: true);
+            _brain.RefreshCloud(force: true);
             ShowCloudStatus();
             _brain.Changed += OnCloudChanged;
             // The brain outlives this window, so the handler is removed on close; otherwise the
@@ -179,14 +179,14 @@ namespace PetCompanion.Wpf.Settings
 
             var localSize = deviceReady ? AiCatalog.Size(AiCatalog.ForDevice(brain.Hardware).File.Bytes) : null;
             var account = new AiAccountView(
-                localDeviceReady: deviceReady,
-                localDeviceDetail: localDetail,
-                localDeviceError: null,
-                sysaVikAnswersAvailable: brain?.HasCloud == true,
-                sysaVikSignedIn: !signIn,
-                sysaVikPlanState: signIn ? null : packagedPlan ? true : answersCapable ? false : null,
-                balance: px?.Balance,
-                localSize: localSize);
+                LocalAvailable: deviceReady,
+                LocalDownload: localDetail,
+                PcLine: null,
+                CloudAvailable: brain?.HasCloud == true,
+                SignedIn: !signIn,
+                HasPixels: signIn ? null : packagedPlan ? true : answersCapable ? false : null,
+                Balance: px?.Balance,
+                LocalSize: localSize);
 
             // The current choice is rebuilt from the draft each time, so the cards always match
             // what Save would store.

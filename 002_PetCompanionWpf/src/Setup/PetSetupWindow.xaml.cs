@@ -41,7 +41,7 @@ namespace PetCompanion.Wpf.Setup
             // Anything that is neither Tiny nor Small is treated as Balanced.
             var selectedModel = model is null ? (SmartModelChoice?)null : model == AiCatalog.Tiny ? SmartModelChoice.Tiny
                                : model == AiCatalog.Small ? SmartModelChoice.Small : SmartModelChoice.Balanced;
-            ViewModel = new PetSetupViewModel(current, introTemplate, download, modelName, installed, selectedModel)
+            ViewModel = new PetSetupViewModel(current, new PetSetupRecommendation((modelName!, model!), selectedModel, installed!, download), introTemplate)
             {
                 CloudAvailable = brain?.HasCloud ?? false,
             };
@@ -86,7 +86,7 @@ namespace PetCompanion.Wpf.Setup
             // Start from the sign-in state alone; until the pixel count is read, "you're signed in" must not carry "you've got N left".
             var signedIn = brain?.Cloud?.SignedIn == true;
             // The same call runs again once the balance has been read, with the pixel data added.
-            ViewModel.ApplyCloudAccount(signedIn);
+            ViewModel.ApplyCloudAccount(signedIn, null);
             RefreshCards();
             // The pixel balance is an account READ, not a local one — read it on opening so the account page knows more than
             // "signed in". Async and cancellable; a missing number stays Unknown.
