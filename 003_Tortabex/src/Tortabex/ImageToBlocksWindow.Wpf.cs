@@ -310,7 +310,7 @@ namespace Tortabex
                 GenFaceBasis = _faceUvBasis;
                 GenMappingMode = _radioStretchToFace.IsChecked == true
                     ? ImageToBlocksMappingMode.Stretch
-                    : ImageToBlocksMappingMode.Tile;
+                    : ImageToBlocksMappingMode.ScaleToFit;
             }
         }
 
