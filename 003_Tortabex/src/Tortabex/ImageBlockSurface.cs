@@ -140,7 +140,7 @@ internal sealed class ImageBlockSurface {
             // The bounding box is given in its own transform, so all eight corners are transformed
             // and the world-aligned extent is taken from them.
             var pts = new[] { box.Min.X, box.Max.X }.SelectMany(x => new[] { box.Min.Y, box.Max.Y }, (x,y) => new { x,y }).SelectMany(p => new[] { box.Min.Z, box.Max.Z }, (p,z) => box.Transform.OfPoint(new XYZ(p.x,p.y,z))).ToList();
-            var boxMin = new XYZ(pts.Min(p=>p.X), pts.Min(p=>p.Y), pts.Min(p=>p.Z)), boxMax = new XYZ(pts.Max(p=>p.X), pts.Max(p=>p.Y), pts.Max(p=>p.Z));
+            XYZ boxMin = new XYZ(pts.Min(p=>p.X), pts.Min(p=>p.Y), pts.Min(p=>p.Z)), boxMax = new XYZ(pts.Max(p=>p.X), pts.Max(p=>p.Y), pts.Max(p=>p.Z));
             // Only pairs whose axis-aligned world boxes overlap with positive extent go on to the
             // costly boolean intersection; boxes that merely touch are skipped.
             foreach (var other in placed.Concat(added).Where(o => !(o.Min.X >= boxMax.X || o.Max.X <= boxMin.X || o.Min.Y >= boxMax.Y || o.Max.Y <= boxMin.Y || o.Min.Z >= boxMax.Z || o.Max.Z <= boxMin.Z))) {
