@@ -155,51 +155,5 @@ namespace Tortabex
                 }
             }
         }
-
-        /// <summary>
-        /// Each row step yields an upward and a downward triangle per column. Rows start at -1 and
-        /// run about two past the span, with columns likewise, so edge cells cover the bounds
-        /// before clipping.
-        /// </summary>
-        internal static IEnumerable<PanelCell> BuildGridForType(string pt, double uMin, double uMax, double vMin, double vMax, double sideU, double sideV, KineticGeneratorOptions options)
-        {
-            // Row spacing is the height of an equilateral triangle with side sideV; for side 2
-            // that is about 1.732.
-            double sepV = sideV * Math.Sqrt(3.0) * 0.5;
-            int rows = (int)((vMax - vMin) / sepV) + 3;
-            int nd = (int)((uMax - uMin) / sideU) + 3;
-            for (int row = 0 - 1; row < rows; row++)
-            {
-                double y = vMin + (double)row * sepV;
-                // Odd rows shift by half a side so triangles of neighbouring rows interlock. A
-                // negative row gives a remainder of -1, which is nonzero, so row -1 is shifted
-                // too.
-                double xo = ((row % 2 != 0) ? (sideU * 0.5) : 0.0);
-                int col = 0 - 1;
-                while (col < nd)
-                {
-                    double x = uMin + (double)col * sideU + xo;
-                    Autodesk.Revit.DB.UV uv = new Autodesk.Revit.DB.UV(x, y);
-                    Autodesk.Revit.DB.UV uv2 = new Autodesk.Revit.DB.UV(x + sideU, y);
-                    Autodesk.Revit.DB.UV uv3 = new Autodesk.Revit.DB.UV(x + sideU * 0.5, y + sepV);
-                    yield return new PanelCell
-                    {
-                        Verts = (new Autodesk.Revit.DB.UV[] { uv, uv2, uv3 }),
-                        Center = new Autodesk.Revit.DB.UV((uv.U + uv2.U + uv3.U) / 3.0, (uv.V + uv2.V + uv3.V) / 3.0)
-                    };
-                    // The second triangle shares the first one's apex and right base vertex,
-                    // filling the gap up to the next column.
-                    Autodesk.Revit.DB.UV uv4 = new Autodesk.Revit.DB.UV(x + sideU * 0.5, y + sepV);
-                    Autodesk.Revit.DB.UV uv5 = new Autodesk.Revit.DB.UV(x + sideU, y);
-                    Autodesk.Revit.DB.UV uv6 = new Autodesk.Revit.DB.UV(x + sideU * 1.5, y + sepV);
-                    yield return new PanelCell
-                    {
-                        Verts = (new Autodesk.Revit.DB.UV[] { uv4, uv5, uv6 }),
-                        Center = new Autodesk.Revit.DB.UV((uv4.U + uv5.U + uv6.U) / 3.0, (uv4.V + uv5.V + uv6.V) / 3.0)
-                    };
-                    col++;
-                }
-            }
-        }
     }
 }

@@ -14,12 +14,6 @@ namespace Tortabex
         private const int MaxTrimSubdivision = 6;
         private const double BaseModuleCm      = 90.0;
         private const double BaseOpenFraction = 0.5;
-        private const double PyramidClosedShare = 0.35;
-        private const double PyramidMaxAspect = 1.25;
-        private const double ApertureMaxRatio = 0.62;
-        private const double CrystalRidgeDip = 0.45;
-        private const double CrystalCentreLift = 0.06;
-        private const double CrystalJointInset = 0.988;
         private const int AnimFrameSlot = 0;
         private const int AnimPanelSlot = 1;
         private const int AnimContextSlot = 2;
