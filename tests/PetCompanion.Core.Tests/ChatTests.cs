@@ -1,0 +1,64 @@
+using Xunit;
+using PetCompanion.Core.Chat;
+using PetCompanion.Core.Config;
+using PetCompanion.Core.Help;
+using PetCompanion.Core.Guidance;
+
+namespace PetCompanion.Core.Tests;
+
+public class ChatTests
+{
+    [Fact]
+    public void A_typed_question_is_answered_from_the_loaded_catalogue()
+    {
+        var (tools, features, guidance, troubleshooting) = Shipped.Load();
+        var session = new ChatSession(new ChatEngine(tools, features, guidance, troubleshooting, new PetPreferences()));
+
+        var reply = session.Send("How do I use Pattern Generator?");
+
+        Assert.Equal(ChatIntent.HowTo, reply.Intent);
+        Assert.Equal("Using Pattern Generator", reply.StepsTitle);
+        Assert.Equal("Open it from Pixy › Patterns › Pattern Generator.", reply.Steps[0]);
+        Assert.Contains(reply.Steps, s => s.StartsWith("Base scale — "));
+        Assert.Equal(2, session.Entries.Count);
+    }
+
+    [Fact]
+    public void A_help_session_opens_and_a_chosen_group_starts_its_tour()
+    {
+        var (tools, _, guidance, _) = Shipped.Load();
+        var help = new HelpSession(tools, new PetPreferences(), guidance: guidance);
+
+        Assert.Contains(help.Open().Choices, c => c.Id == "learn");
+        Assert.Contains(help.Choose("learn").Prompt.Choices, c => c.Id == "tourpick");
+        Assert.Contains(help.Choose("tourpick").Prompt.Choices, c => c.Id == "tourcat:Patterns");
+        Assert.Contains(help.Choose("tourcat:Patterns").Prompt.Choices, c => c.Id == "tourgrp:Patterns");
+        var step = help.Choose("tourgrp:Patterns");
+
+        Assert.Equal(HelpAction.StartTour, step.Action);
+        Assert.Equal(tools.InCategory("Patterns").Select(t => t.Id), step.TourTools);
+        Assert.False(help.IsOpen);
+    }
+
+    [Fact]
+    public void A_tutorial_is_started_stepped_and_resumed_where_it_was_left()
+    {
+        var (_, _, guidance, _) = Shipped.Load();
+        var preferences = new PetPreferences();
+        var tutorial = guidance.FindTutorial("first-pattern");
+        var runner = new TutorialRunner(preferences);
+
+        Assert.Equal(tutorial.Steps[0], runner.Start(tutorial));
+        Assert.Equal(tutorial.Steps[1], runner.Next());
+        runner.Pause();
+
+        var later = new TutorialRunner(preferences);
+        Assert.Same(tutorial, later.Resumable(guidance));
+        Assert.Equal(tutorial.Steps[1], later.Start(tutorial));
+        Assert.Equal("Step 2 of 3", later.Position);
+        Assert.Equal(tutorial.Steps[2], later.Next());
+        Assert.Null(later.Next());
+        Assert.True(later.IsCompleted("first-pattern"));
+        Assert.Null(later.Resumable(guidance));
+    }
+}
