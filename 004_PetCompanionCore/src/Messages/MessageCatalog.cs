@@ -149,6 +149,13 @@ public sealed class MessageCatalog
         return CreateDefault();
     }
 
+    /// <summary>Names offered when the user names the pet; any valid one- or two-word name is allowed.</summary>
+    public static IReadOnlyList<string> NameSuggestions { get; } = new[] { "Pixy", "Buddy", "Mochi", "Pip" };
+
+    /// <summary>The introduction template given, or the built-in one when it is blank.</summary>
+    public static string IntroductionOr(string? template) =>
+        string.IsNullOrWhiteSpace(template) ? "Hi! I'm {name}. Let's make your Revit workflow easier!" : template;
+
     /// <summary>The built-in English lines, used when no message file can be loaded.</summary>
     public static MessageCatalog CreateDefault() => new(new Dictionary<string, string>
     {
