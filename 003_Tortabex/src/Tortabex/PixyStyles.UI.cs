@@ -1,3 +1,4 @@
+global using TortabexStyles = Tortabex.PixyStyles;
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -5,7 +5,7 @@ namespace Tortabex
     /// <summary>
     /// Per-user persisted options for the Revit session promo dock.
     /// </summary>
-    internal static class TortabexStartupPromoRegistry
+    internal static class PixyStartupPromoRegistry
     {
         private const string SubKey = "Software\\Tortabex\\RevitAddon\\Startup";
 

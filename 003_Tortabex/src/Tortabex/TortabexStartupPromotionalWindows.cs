@@ -8,7 +8,7 @@ namespace Tortabex
     /// <summary>
     /// Startup offers shown as modal dialogs; each one blocks until the user closes it.
     /// </summary>
-    internal static class TortabexStartupPromotionalWindows
+    internal static class PixyStartupPromotionalWindows
     {
         private const string StoreUrl = "https://store.example";
         private const string TrialTelegramUrl = "https://t.me/example_store_bot?start=trial";
