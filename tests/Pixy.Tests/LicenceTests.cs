@@ -23,4 +23,34 @@ public class LicenceTests
         Assert.True(AuthorizationDeadline.IsExpired(now, now));
         Assert.False(AuthorizationDeadline.IsExpired(now.AddSeconds(1), now));
     }
+
+    [Fact]
+    public void TrialRunsAreCountedDownToAnExhaustedPool()
+    {
+        PixyTrialUiState.SyncFromValidationResult(new LicenseValidationResult
+        {
+            IsValid = true, PlanType = PixyEnv.cOI, RemainingTokens = 2, PremiumTokensTotal = 10
+        }, "trial-key");
+        Assert.True(PixyTrialUiState.IsTrialActive);
+        Assert.Equal(8, PixyTrialUiState.TokensUsed);
+
+        // Each run spends one token locally; the count floors at zero and then reads as exhausted.
+        PixyTrialUiState.DecrementLocallyOptimistic();
+        Assert.False(PixyTrialUiState.IsPremiumTrialTokenPoolExhausted);
+        PixyTrialUiState.DecrementLocallyOptimistic();
+        PixyTrialUiState.DecrementLocallyOptimistic();
+        Assert.Equal(10, PixyTrialUiState.TokensUsed);
+        Assert.True(PixyTrialUiState.IsPremiumTrialTokenPoolExhausted);
+
+        // A server count restores runs; a refused consume marks the pool spent until the next count.
+        PixyTrialUiState.ApplyRemainingTokensAfterConsume(5);
+        Assert.False(PixyTrialUiState.IsPremiumTrialTokenPoolExhausted);
+        PixyTrialUiState.MarkConsumeRefused();
+        Assert.True(PixyTrialUiState.IsPremiumTrialTokenPoolExhausted);
+
+        // A refused or non-trial answer ends the trial state altogether.
+        PixyTrialUiState.SyncFromValidationResult(new LicenseValidationResult { IsValid = false, PlanType = PixyEnv.cOI });
+        Assert.False(PixyTrialUiState.IsTrialActive);
+        Assert.False(PixyTrialUiState.IsPremiumTrialTokenPoolExhausted);
+    }
 }
