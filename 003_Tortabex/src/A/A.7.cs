@@ -228,7 +228,7 @@ namespace A
             return false;
         }
 
-        static async Task<bool> IsToolLicensedAsync(string toolName, CancellationToken ct = default)
+        internal static async Task<bool> IsToolLicensedAsync(string toolName, CancellationToken ct = default)
         {
             toolName = o(toolName);
 
