@@ -129,7 +129,9 @@ public abstract class Face : GeometryObject
     private static List<UV> Bridge(List<UV> outer, List<UV> hole)
     {
         int h = hole.IndexOf(hole.OrderByDescending(p => p.U).First());
-        int o = Enumerable.Range(0, outer.Count).OrderBy(i => outer[i].DistanceTo(hole[h])).First();
+        // The bridge goes to the nearest outer vertex to the right of the hole, so it crosses neither loop.
+        var right = Enumerable.Range(0, outer.Count).Where(i => outer[i].U >= hole[h].U).ToList();
+        int o = (right.Count > 0 ? right : Enumerable.Range(0, outer.Count).ToList()).OrderBy(i => outer[i].DistanceTo(hole[h])).First();
         var result = outer.Take(o + 1).ToList();
         for (int k = 0; k <= hole.Count; k++) result.Add(hole[(h + k) % hole.Count]);
         result.AddRange(outer.Skip(o));
@@ -148,7 +150,9 @@ public abstract class Face : GeometryObject
             {
                 int a = remaining[(i + remaining.Count - 1) % remaining.Count], b = remaining[i], c = remaining[(i + 1) % remaining.Count];
                 if ((ring[b] - ring[a]).CrossProduct(ring[c] - ring[b]) <= 1e-15) continue;
-                bool empty = remaining.All(k => k == a || k == b || k == c || !InTriangle(ring[k], ring[a], ring[b], ring[c]));
+                bool empty = remaining.All(k => k == a || k == b || k == c
+                    || ring[k].IsAlmostEqualTo(ring[a]) || ring[k].IsAlmostEqualTo(ring[b]) || ring[k].IsAlmostEqualTo(ring[c])
+                    || !InTriangle(ring[k], ring[a], ring[b], ring[c]));
                 if (!empty) continue;
                 triangles.AddRange(new[] { a, b, c });
                 remaining.RemoveAt(i);

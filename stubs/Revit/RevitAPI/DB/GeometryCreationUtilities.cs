@@ -51,7 +51,15 @@ public static class GeometryCreationUtilities
             stations.Add(profile.Select(r => r.Select(turn.OfPoint).ToList()).ToList());
         }
         if (full) stations.Add(stations[0]);
-        return SolidBuilder.Loft(stations, !full, Material(solidOptions));
+        // The profile travels along the turn: its rings are oriented about the first step's direction.
+        XYZ travel = SolidBuilder.Centroid(stations[1][0]) - SolidBuilder.Centroid(stations[0][0]);
+        var oriented = stations.Select(st => st.Select((r, k) =>
+        {
+            var copy = new List<XYZ>(r);
+            if ((SolidBuilder.AreaNormal(profile[k]).DotProduct(travel) > 0) != (k == 0)) copy.Reverse();
+            return copy;
+        }).ToList()).ToList();
+        return SolidBuilder.Loft(oriented, !full, Material(solidOptions), null);
     }
 
     public static Solid CreateRevolvedGeometry(Frame coordinateFrame, IList<CurveLoop> profileLoops, double startAngle, double endAngle) =>

@@ -46,8 +46,16 @@ internal static class SolidBuilder
 
     internal static PlanarFace Flat(IList<IList<XYZ>> loops, XYZ outward, ElementId materialId)
     {
-        var outer = loops[0];
         XYZ n = outward.Normalize();
+        // The outer loop turns counterclockwise about the outward normal, holes clockwise, so
+        // neighbouring faces run their shared sides in opposite directions.
+        loops = loops.Select((l, k) =>
+        {
+            var copy = l.ToList();
+            if ((AreaNormal(copy).DotProduct(n) > 0) != (k == 0)) copy.Reverse();
+            return (IList<XYZ>)copy;
+        }).ToList();
+        var outer = loops[0];
         XYZ x = (outer[1] - outer[0]).Normalize();
         x = (x - n * x.DotProduct(n)).Normalize();
         var curveLoops = loops.Select(l => CurveLoop.Create(l.Select((p, i) => (Curve)Line.CreateBound(p, l[(i + 1) % l.Count])).ToList()));
@@ -55,14 +63,19 @@ internal static class SolidBuilder
     }
 
     /// <summary>A solid through the given stations; each station holds the rings of one profile (outer first).</summary>
-    internal static Solid Loft(IList<List<List<XYZ>>> stations, bool capEnds, ElementId materialId)
+    internal static Solid Loft(IList<List<List<XYZ>>> stations, bool capEnds, ElementId materialId) =>
+        Loft(stations, capEnds, materialId, Centroid(stations[stations.Count - 1][0]) - Centroid(stations[0][0]));
+
+    /// <summary>As above, the rings' turn taken about <paramref name="direction"/> (the way the profile travels).</summary>
+    internal static Solid Loft(IList<List<List<XYZ>>> stations, bool capEnds, ElementId materialId, XYZ direction)
     {
         if (stations.Count < 2) throw new Autodesk.Revit.Exceptions.ArgumentException("At least two profiles are needed.");
-        XYZ direction = Centroid(stations[stations.Count - 1][0]) - Centroid(stations[0][0]);
-        if (direction.IsZeroLength()) direction = AreaNormal(stations[0][0]);
-        // Outer rings turn counterclockwise about the loft direction, holes clockwise.
+        if (direction != null && direction.IsZeroLength()) direction = AreaNormal(stations[0][0]);
+        // Outer rings turn counterclockwise about the loft direction, holes clockwise (rings
+        // given without a direction are already so).
         var oriented = stations.Select(rings => rings.Select((r, k) =>
         {
+            if (direction == null) return new List<XYZ>(r);
             bool ccw = AreaNormal(r).DotProduct(direction) > 0;
             bool wantCcw = k == 0;
             var copy = new List<XYZ>(r);
@@ -76,6 +89,7 @@ internal static class SolidBuilder
             foreach (var s in oriented) s[k] = Resample(s[k], count);
         }
         var faces = new List<Face>();
+        direction ??= Centroid(stations[1][0]) - Centroid(stations[0][0]);
         if (capEnds)
         {
             var first = oriented[0].Select(r => (IList<XYZ>)r).ToList();
