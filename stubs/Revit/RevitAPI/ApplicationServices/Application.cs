@@ -13,7 +13,11 @@ public class Application
     private readonly List<Asset> _assets = new List<Asset>();
     private readonly List<string> _journal = new List<string>();
 
+    private readonly Dictionary<string, DefinitionFile> _sharedParameterFiles = new Dictionary<string, DefinitionFile>();
+
     public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+    public DocumentSet Documents { get; } = new DocumentSet();
+    public string SharedParametersFilename { get; set; } = string.Empty;
     public double ShortCurveTolerance { get; } = 1.0 / 256.0;
     public double VertexTolerance { get; } = 1.0 / 1024.0;
     public string VersionNumber { get; set; } = "2025";
@@ -40,6 +44,15 @@ public class Application
     public void OnDocumentSavedAs(DocumentSavedAsEventArgs args) => DocumentSavedAs?.Invoke(this, args);
     public void OnDocumentSynchronizedWithCentral(DocumentSynchronizedWithCentralEventArgs args) => DocumentSynchronizedWithCentral?.Invoke(this, args);
     public void OnFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
+
+    /// <summary>The shared parameter file named by <see cref="SharedParametersFilename"/>, or null when it does not exist.</summary>
+    public DefinitionFile OpenSharedParameterFile()
+    {
+        if (string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename)) return null;
+        if (!_sharedParameterFiles.TryGetValue(SharedParametersFilename, out var file))
+            _sharedParameterFiles[SharedParametersFilename] = file = new DefinitionFile(SharedParametersFilename);
+        return file;
+    }
 
     public void WriteJournalComment(string comment, bool timeStamp) => _journal.Add(comment);
 

@@ -7,7 +7,14 @@ namespace Autodesk.Revit.ApplicationServices;
 /// <summary>The host session as seen at start-up: the document events the add-in subscribes to.</summary>
 public class ControlledApplication
 {
+    public ControlledApplication(Application application = null) { Application = application ?? new Application(); }
+
+    /// <summary>The session; it is the sender of <see cref="DocumentClosed"/>.</summary>
+    private Application Application { get; }
+
     public string VersionNumber { get; set; } = "2025";
+    public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
+    public void OnDocumentClosed(DocumentClosedEventArgs args) => DocumentClosed?.Invoke(Application, args);
 
     public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
     public event EventHandler<DocumentClosingEventArgs> DocumentClosing;

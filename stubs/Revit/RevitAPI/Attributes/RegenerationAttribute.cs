@@ -3,7 +3,11 @@ using System;
 
 namespace Autodesk.Revit.Attributes;
 
+/// <summary>How the host regenerates for a command.</summary>
 [AttributeUsage(AttributeTargets.Class)]
 public class RegenerationAttribute : Attribute
 {
+    public RegenerationAttribute(RegenerationOption option) { Option = option; }
+
+    public RegenerationOption Option { get; }
 }

@@ -3,7 +3,11 @@ using System;
 
 namespace Autodesk.Revit.Attributes;
 
+/// <summary>How the host opens transactions for a command.</summary>
 [AttributeUsage(AttributeTargets.Class)]
 public class TransactionAttribute : Attribute
 {
+    public TransactionAttribute(TransactionMode mode) { Mode = mode; }
+
+    public TransactionMode Mode { get; }
 }

@@ -10,6 +10,9 @@ public class BindingMap : APIObject, IEnumerable
 {
     private readonly List<(Definition Key, Binding Value, ForgeTypeId Group)> _items = new List<(Definition, Binding, ForgeTypeId)>();
 
+    /// <summary>Told of each definition bound, so the document can keep its parameter element.</summary>
+    internal System.Action<Definition> Bound { get; set; }
+
     public int Size => _items.Count;
     public bool IsEmpty => _items.Count == 0;
 
@@ -26,6 +29,7 @@ public class BindingMap : APIObject, IEnumerable
     {
         if (key == null || item == null || Contains(key)) return false;
         _items.Add((key, item, groupTypeId));
+        Bound?.Invoke(key);
         return true;
     }
 
@@ -36,6 +40,7 @@ public class BindingMap : APIObject, IEnumerable
         if (key == null || item == null) return false;
         _items.RemoveAll(i => Same(i.Key, key));
         _items.Add((key, item, groupTypeId));
+        Bound?.Invoke(key);
         return true;
     }
 

@@ -60,4 +60,6 @@ public enum BuiltInCategory
     OST_Walls = -2000052,
     OST_WindowTags = -2000053,
     OST_Windows = -2000054,
+    OST_Grids = -2000055,
+    OST_Levels = -2000056,
 }

@@ -20,6 +20,8 @@ public class Document : APIObject
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
         Settings = new Settings(this);
+        ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
+        Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
@@ -31,6 +33,8 @@ public class Document : APIObject
     public bool IsFamilyDocument { get; set; }
     public bool IsReadOnly { get; set; }
     public bool IsWorkshared { get; set; }
+    public bool IsLinked { get; set; }
+    public bool IsModified { get; set; }
     public bool IsValidObject { get; private set; } = true;
     public bool IsModifiable => OpenTransactions > 0;
     public View ActiveView { get; set; }
@@ -101,9 +105,15 @@ public class Document : APIObject
 
     public void Regenerate() { }
 
+    /// <summary>The warnings the host has on the document (none are raised here unless given).</summary>
+    public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
+
+    public IList<FailureMessage> GetWarnings() => new List<FailureMessage>(Warnings);
+
     public bool Close(bool saveModified)
     {
         IsValidObject = false;
+        Application.Documents.Erase(this);
         return true;
     }
 

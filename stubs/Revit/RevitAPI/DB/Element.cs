@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB;
 /// <summary>An element of a document; holds what it is given.</summary>
 public class Element : APIObject
 {
-    private readonly Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
+    private Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
     private ElementId _typeId = ElementId.InvalidElementId;
 
     protected Element() { }
@@ -38,10 +38,25 @@ public class Element : APIObject
     public bool IsValidObject => Document != null && Document.Contains(this);
 
     /// <summary>The parameters this element holds.</summary>
-    public ParameterSet Parameters { get; } = new ParameterSet();
+    public ParameterSet Parameters { get; private set; } = new ParameterSet();
 
-    /// <summary>The geometry this element holds (set by the creating call).</summary>
-    protected internal GeometryElement Geometry { get; set; }
+    private GeometryElement _geometry;
+
+    /// <summary>The geometry this element holds (set by the creating call); its faces and edges get references to this element.</summary>
+    protected internal GeometryElement Geometry
+    {
+        get => _geometry;
+        set
+        {
+            _geometry = value;
+            if (value == null) return;
+            foreach (var solid in value.OfType<Solid>())
+            {
+                foreach (Face face in solid.Faces) face.Reference = new Reference(Id, face);
+                foreach (Edge edge in solid.Edges) edge.Reference = new Reference(Id, edge);
+            }
+        }
+    }
 
     public Parameter get_Parameter(BuiltInParameter parameterId) =>
         Parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
@@ -101,4 +116,22 @@ public class Element : APIObject
     public bool DeleteEntity(Schema schema) => schema != null && _entities.Remove(schema.GUID);
 
     public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
+
+    /// <summary>A copy of this element registered in <paramref name="document"/>, with its own parameters and entities.</summary>
+    internal Element CopyInto(Document document)
+    {
+        var copy = (Element)MemberwiseClone();
+        copy.UniqueId = Guid.NewGuid().ToString();
+        copy.Parameters = new ParameterSet();
+        foreach (var p in Parameters) p.CopyTo(copy);
+        copy._entities = new Dictionary<Guid, Entity>(_entities);
+        document.Register(copy);
+        return copy;
+    }
+
+    /// <summary>Moves the held geometry by <paramref name="transform"/>.</summary>
+    internal void TransformGeometry(Transform transform)
+    {
+        if (Geometry != null) Geometry = Geometry.GetTransformed(transform);
+    }
 }

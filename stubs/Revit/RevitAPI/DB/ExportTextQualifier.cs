@@ -6,4 +6,6 @@ namespace Autodesk.Revit.DB;
 public enum ExportTextQualifier
 {
     DoubleQuote,
+    None,
+    Quote,
 }

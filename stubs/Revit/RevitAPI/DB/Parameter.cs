@@ -33,6 +33,16 @@ public class Parameter : APIObject
         ? new ElementId(d.BuiltInParameter)
         : Definition is InternalDefinition i ? i.Id : ElementId.InvalidElementId;
 
+    /// <summary>Sets the value the host computes, read-only or not.</summary>
+    internal Parameter Hold(object value)
+    {
+        _value = value;
+        return this;
+    }
+
+    internal Parameter CopyTo(Element element) =>
+        new Parameter(element, Definition, StorageType, IsReadOnly, IsShared ? GUID : (Guid?)null) { _value = _value };
+
     public double AsDouble() => _value is double d ? d : 0.0;
     public int AsInteger() => _value is int i ? i : 0;
     public string AsString() => StorageType == StorageType.String ? _value as string : null;

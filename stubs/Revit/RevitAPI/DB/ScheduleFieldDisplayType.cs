@@ -6,4 +6,6 @@ namespace Autodesk.Revit.DB;
 public enum ScheduleFieldDisplayType
 {
     Totals,
+    Standard,
+    MinMax,
 }

@@ -1,8 +1,11 @@
 // Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
-using System;
-
 namespace Autodesk.Revit.DB;
 
-public class ViewScheduleExportOptions
+/// <summary>How a schedule is written out.</summary>
+public class ViewScheduleExportOptions : APIObject
 {
+    public string FieldDelimiter { get; set; } = "\t";
+    public ExportTextQualifier TextQualifier { get; set; } = ExportTextQualifier.DoubleQuote;
+    public bool Title { get; set; } = true;
+    public bool HeadersFootersBlanks { get; set; } = true;
 }

@@ -48,3 +48,9 @@ public class DocumentSynchronizedWithCentralEventArgs : RevitAPIEventArgs
     public DocumentSynchronizedWithCentralEventArgs(Document document) { Document = document; }
     public Document Document { get; }
 }
+
+public class DocumentClosedEventArgs : RevitAPIEventArgs
+{
+    public DocumentClosedEventArgs(int documentId) { DocumentId = documentId; }
+    public int DocumentId { get; }
+}
