@@ -12,6 +12,9 @@ public class Document
 
     internal Document(Autodesk.Revit.DB.Document document) { _document = document; }
 
+    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
+        new FamilyInstance(_document, symbol, new LocationPoint(location), null, null);
+
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
         new FamilyInstance(_document, symbol, new LocationPoint(location), level?.Id, null);
 

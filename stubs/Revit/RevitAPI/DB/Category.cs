@@ -21,6 +21,9 @@ public class Category : APIObject
     public bool AllowsBoundParameters { get; set; } = true;
     public bool IsCuttable { get; set; } = true;
     public Category Parent { get; set; }
+    public Color LineColor { get; set; } = new Color(0, 0, 0);
+    public Material Material { get; set; }
+    public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
     public static Category GetCategory(Document document, ElementId categoryId) =>
         categoryId == null || categoryId == ElementId.InvalidElementId ? null

@@ -13,6 +13,7 @@ public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     public static ElementId InvalidElementId => new ElementId(-1L);
 
     public long Value { get; }
+    public int IntegerValue => (int)Value;
 
     public bool Equals(ElementId other) => other is not null && other.Value == Value;
     public override bool Equals(object obj) => obj is ElementId other && Equals(other);

@@ -6,4 +6,5 @@ namespace Autodesk.Revit.DB;
 public enum IFCVersion
 {
     IFC4,
+    IFC2x3,
 }

@@ -6,4 +6,5 @@ namespace Autodesk.Revit.DB;
 public enum ImageFileType
 {
     PNG,
+    JPEGLossless,
 }

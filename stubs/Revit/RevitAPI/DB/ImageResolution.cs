@@ -7,4 +7,5 @@ public enum ImageResolution
 {
     DPI_150,
     DPI_72,
+    DPI_300,
 }

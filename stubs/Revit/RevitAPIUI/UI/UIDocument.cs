@@ -42,6 +42,12 @@ public class UIDocument
 
     public void RefreshActiveView() { }
 
+    public void UpdateAllOpenViews() { }
+
+    public ICollection<ElementId> GetSelectionIds() => Selection.GetElementIds();
+
+    public void SetSelectionIds(ICollection<ElementId> elementIds) => Selection.SetElementIds(elementIds);
+
     public void ShowElements(ICollection<ElementId> elementIds) { }
 
     public void ShowElements(ElementId elementId) { }
