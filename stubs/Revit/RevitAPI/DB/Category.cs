@@ -25,6 +25,14 @@ public class Category : APIObject
     public Material Material { get; set; }
     public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
+    private readonly System.Collections.Generic.Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new System.Collections.Generic.Dictionary<GraphicsStyleType, GraphicsStyle>();
+
+    /// <summary>The category's line style of the given kind (held once the host or add-in gives one).</summary>
+    public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) =>
+        _styles.TryGetValue(graphicsStyleType, out var style) ? style : null;
+
+    public void SetGraphicsStyle(GraphicsStyleType graphicsStyleType, GraphicsStyle style) => _styles[graphicsStyleType] = style;
+
     public static Category GetCategory(Document document, ElementId categoryId) =>
         categoryId == null || categoryId == ElementId.InvalidElementId ? null
             : document.Settings.Categories.Get(categoryId.Value, Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value) ? ((BuiltInCategory)(int)categoryId.Value).ToString() : categoryId.ToString());

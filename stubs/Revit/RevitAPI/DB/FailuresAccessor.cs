@@ -8,13 +8,17 @@ public class FailuresAccessor
 {
     private readonly List<FailureMessageAccessor> _messages;
 
-    public FailuresAccessor(Document document, IEnumerable<FailureMessageAccessor> messages)
+    private readonly string _transactionName;
+
+    public FailuresAccessor(Document document, IEnumerable<FailureMessageAccessor> messages, string transactionName = "")
     {
         Document = document;
+        _transactionName = transactionName;
         _messages = new List<FailureMessageAccessor>(messages ?? new FailureMessageAccessor[0]);
     }
 
     public Document GetDocument() => Document;
+    public string GetTransactionName() => _transactionName;
     private Document Document { get; }
 
     public IList<FailureMessageAccessor> GetFailureMessages() => new List<FailureMessageAccessor>(_messages);

@@ -6,4 +6,5 @@ namespace Autodesk.Revit.DB;
 public enum GraphicsStyleType
 {
     Projection,
+    Cut,
 }

@@ -1,4 +1,6 @@
 // Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB;
 
 /// <summary>A tag of an element in a view.</summary>
@@ -15,6 +17,8 @@ public class IndependentTag : Element
     }
 
     public Reference TaggedReference { get; }
+
+    public ICollection<ElementId> GetTaggedLocalElementIds() => new List<ElementId> { TaggedReference.ElementId };
     public bool HasLeader { get; set; }
     public TagMode TagMode { get; }
     public TagOrientation TagOrientation { get; set; }

@@ -33,6 +33,9 @@ public class Reference : APIObject
         _ => ElementReferenceType.REFERENCE_TYPE_NONE,
     };
 
+    /// <summary>This reference, of an element of a linked model, as seen from the host model's link instance.</summary>
+    public Reference CreateReferenceInLink() => new Reference(ElementId, GeometryObject) { GlobalPoint = GlobalPoint, UVPoint = UVPoint };
+
     public string ConvertToStableRepresentation(Document document)
     {
         var element = document.GetElement(ElementId) ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element is not in the document.");

@@ -11,6 +11,9 @@ public class ViewSheet : View
 
     public string SheetNumber { get; set; } = string.Empty;
 
+    /// <summary>The extent of the sheet's title block in sheet coordinates (none until the host lays one out).</summary>
+    public BoundingBoxUV Outline { get; set; }
+
     public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
     {
         if (!document.IsModifiable)
