@@ -59,6 +59,26 @@ public class Document : APIObject
         internal Dictionary<long, Element> Elements { get; }
     }
 
+    /// <summary>Gives the element the shared parameters bound to its category that it does not hold yet.</summary>
+    internal void AddBoundParameters(Element element)
+    {
+        if (element.Category == null) return;
+        var iterator = ParameterBindings.ForwardIterator();
+        while (iterator.MoveNext())
+        {
+            if (!(iterator.Key is ExternalDefinition shared) || !(iterator.Current is ElementBinding binding)) continue;
+            if (!binding.Categories.Contains(element.Category)) continue;
+            if ((binding is TypeBinding) != (element is ElementType)) continue;
+            if (element.OwnParameters.Any(p => p.IsShared && p.GUID == shared.GUID)) continue;
+            var spec = shared.GetDataType();
+            var storage = spec == SpecTypeId.String.Text ? StorageType.String
+                : spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+                : spec == SpecTypeId.Reference.Material ? StorageType.ElementId
+                : StorageType.Double;
+            new Parameter(element, SharedParameterElement.For(this, shared).GetDefinition(), storage, !shared.UserModifiable, shared.GUID);
+        }
+    }
+
     internal Snapshot TakeSnapshot() => new Snapshot(_elements);
 
     internal void Restore(Snapshot snapshot)

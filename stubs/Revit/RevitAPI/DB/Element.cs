@@ -37,8 +37,21 @@ public class Element : APIObject
     public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
     public bool IsValidObject => Document != null && Document.Contains(this);
 
-    /// <summary>The parameters this element holds.</summary>
-    public ParameterSet Parameters { get; private set; } = new ParameterSet();
+    private ParameterSet _parameters = new ParameterSet();
+
+    /// <summary>The parameters this element holds, with the shared ones bound to its category.</summary>
+    public ParameterSet Parameters
+    {
+        get
+        {
+            Document?.AddBoundParameters(this);
+            return _parameters;
+        }
+        private set => _parameters = value;
+    }
+
+    /// <summary>The parameter set without looking at bindings (for the parameters' own registration).</summary>
+    internal ParameterSet OwnParameters => _parameters;
 
     private GeometryElement _geometry;
 

@@ -20,7 +20,7 @@ public class Parameter : APIObject
             IsShared = true;
             GUID = sharedGuid.Value;
         }
-        element?.Parameters.Insert(this);
+        element?.OwnParameters.Insert(this);
     }
 
     public Element Element { get; }
