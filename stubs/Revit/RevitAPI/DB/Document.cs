@@ -20,6 +20,8 @@ public class Document : APIObject
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
         Settings = new Settings(this);
+        ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
+        Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
@@ -31,6 +33,8 @@ public class Document : APIObject
     public bool IsFamilyDocument { get; set; }
     public bool IsReadOnly { get; set; }
     public bool IsWorkshared { get; set; }
+    public bool IsLinked { get; set; }
+    public bool IsModified { get; set; }
     public bool IsValidObject { get; private set; } = true;
     public bool IsModifiable => OpenTransactions > 0;
     public View ActiveView { get; set; }
@@ -53,6 +57,26 @@ public class Document : APIObject
     {
         internal Snapshot(Dictionary<long, Element> elements) { Elements = new Dictionary<long, Element>(elements); }
         internal Dictionary<long, Element> Elements { get; }
+    }
+
+    /// <summary>Gives the element the shared parameters bound to its category that it does not hold yet.</summary>
+    internal void AddBoundParameters(Element element)
+    {
+        if (element.Category == null) return;
+        var iterator = ParameterBindings.ForwardIterator();
+        while (iterator.MoveNext())
+        {
+            if (!(iterator.Key is ExternalDefinition shared) || !(iterator.Current is ElementBinding binding)) continue;
+            if (!binding.Categories.Contains(element.Category)) continue;
+            if ((binding is TypeBinding) != (element is ElementType)) continue;
+            if (element.OwnParameters.Any(p => p.IsShared && p.GUID == shared.GUID)) continue;
+            var spec = shared.GetDataType();
+            var storage = spec == SpecTypeId.String.Text ? StorageType.String
+                : spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+                : spec == SpecTypeId.Reference.Material ? StorageType.ElementId
+                : StorageType.Double;
+            new Parameter(element, SharedParameterElement.For(this, shared).GetDefinition(), storage, !shared.UserModifiable, shared.GUID);
+        }
     }
 
     internal Snapshot TakeSnapshot() => new Snapshot(_elements);
@@ -101,9 +125,15 @@ public class Document : APIObject
 
     public void Regenerate() { }
 
+    /// <summary>The warnings the host has on the document (none are raised here unless given).</summary>
+    public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
+
+    public IList<FailureMessage> GetWarnings() => new List<FailureMessage>(Warnings);
+
     public bool Close(bool saveModified)
     {
         IsValidObject = false;
+        Application.Documents.Erase(this);
         return true;
     }
 
