@@ -19,14 +19,14 @@ public class Document : APIObject
     {
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
-        Settings = new Settings(this);
+        Settings = new DocumentSettings(this);
         ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
         Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
     public Autodesk.Revit.Creation.Document Create { get; }
-    public Settings Settings { get; }
+    public DocumentSettings Settings { get; }
     public string Title { get; set; } = string.Empty;
     public string PathName { get; set; } = string.Empty;
     public Guid CreationGUID { get; } = Guid.NewGuid();

@@ -5,13 +5,4 @@ namespace Autodesk.Revit.DB;
 public class GeometryObject : APIObject
 {
     public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-    public bool IsElementGeometry { get; set; } = true;
-    public Visibility Visibility { get; set; } = Visibility.Visible;
-    public int Id { get; internal set; } = -1;
-}
-
-public enum Visibility
-{
-    Invisible,
-    Visible,
 }

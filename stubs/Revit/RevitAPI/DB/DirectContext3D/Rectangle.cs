@@ -1,5 +1,5 @@
 // Stand-in for the Revit host's API (RevitAPI.dll): only what the add-in calls, written from its calls.
-namespace Autodesk.Revit.DB;
+namespace Autodesk.Revit.DB.DirectContext3D;
 
 /// <summary>A rectangle in pixels.</summary>
 public class Rectangle : APIObject

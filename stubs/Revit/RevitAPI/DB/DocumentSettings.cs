@@ -2,9 +2,9 @@
 namespace Autodesk.Revit.DB;
 
 /// <summary>The document's settings: its categories.</summary>
-public class Settings : APIObject
+public class DocumentSettings : APIObject
 {
-    internal Settings(Document document)
+    internal DocumentSettings(Document document)
     {
         Categories = new Categories(document);
     }
