@@ -99,6 +99,16 @@ public class Document : APIObject
 
     internal IEnumerable<Element> AllElements() => _elements.Values;
 
+    /// <summary>The element types no element of the document is of, of the given categories (all when the set is empty).</summary>
+    public ISet<ElementId> GetUnusedElements(ISet<ElementId> categoriesToInclude)
+    {
+        var used = new HashSet<ElementId>(_elements.Values.Where(e => !(e is ElementType)).Select(e => e.GetTypeId()));
+        return new HashSet<ElementId>(_elements.Values.OfType<ElementType>()
+            .Where(t => !used.Contains(t.Id))
+            .Where(t => categoriesToInclude == null || categoriesToInclude.Count == 0 || (t.Category != null && categoriesToInclude.Contains(t.Category.Id)))
+            .Select(t => t.Id));
+    }
+
     public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var element) ? element : null;
 
     public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);

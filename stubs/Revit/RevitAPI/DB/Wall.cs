@@ -9,7 +9,7 @@ public class Wall : Element
 {
     public Wall(Document document, Curve curve, WallType wallType, ElementId levelId, double height) : base(document)
     {
-        Location = new LocationCurve(curve);
+        Location = new LocationCurve(curve) { Owner = this };
         new Parameter(this, new InternalDefinition("Unconnected Height", SpecTypeId.Length, BuiltInParameter.WALL_USER_HEIGHT_PARAM), StorageType.Double).Hold(height);
         new Parameter(this, new InternalDefinition("Base Offset", SpecTypeId.Length, BuiltInParameter.WALL_BASE_OFFSET), StorageType.Double).Hold(0.0);
         double width = wallType?.Width ?? 0;
@@ -29,6 +29,9 @@ public class Wall : Element
     }
 
     public WallType WallType { get; }
+
+    /// <summary>Per end of the location curve: whether joins there are disallowed.</summary>
+    internal bool[] JoinDisallowed { get; } = new bool[2];
     public double Width => WallType?.Width ?? 0;
     public bool Flipped { get; private set; }
 
