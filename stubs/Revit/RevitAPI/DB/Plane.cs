@@ -22,9 +22,10 @@ public class Plane : Surface
     public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
     {
         XYZ n = normal.Normalize();
-        XYZ helper = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
-        XYZ x = helper.CrossProduct(n).Normalize();
-        if (Math.Abs(n.Z) >= 0.9) x = n.CrossProduct(XYZ.BasisY).Normalize().Negate();
+        // The X axis lies in the plane: horizontal for a tilted plane, along X for a level one.
+        XYZ x = Math.Abs(n.Z) < 0.9
+            ? XYZ.BasisZ.CrossProduct(n).Normalize()
+            : XYZ.BasisY.CrossProduct(n).Normalize();
         XYZ y = n.CrossProduct(x).Normalize();
         return new Plane(origin, x, y, n);
     }
