@@ -203,7 +203,7 @@ internal sealed record FilterRule(
 
         // A range's bounds are split on "<=>" or "<>>", ignoring case; "2 m <=> 5 m" gives "2 m"
         // and "5 m". Any other operator keeps the whole input as a single piece.
-        var pieces = op == FilterOp.Between ? Regex.Split(input.Trim(), "<[=>]>", RegexOptions.IgnoreCase) : [input];
+        var pieces = op == FilterOp.Between ? Regex.Split(input.Trim(), @"\s*<[=>]>\s*", RegexOptions.IgnoreCase) : [input];
         if (op == FilterOp.Between && pieces.Length != 2)
         {
             throw new FormatException("A between comparison takes a lower and an upper bound.");

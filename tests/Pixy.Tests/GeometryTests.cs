@@ -1,0 +1,180 @@
+using Autodesk.Revit.DB;
+using NetTopologySuite.Geometries;
+using Tortabex;
+using Tortabex.Bim;
+using Xunit;
+using Transaction = Autodesk.Revit.DB.Transaction;
+
+namespace Pixy.Tests;
+
+public class GeometryTests
+{
+    private static readonly GeometryFactory Factory = new();
+
+    private static NetTopologySuite.Geometries.Polygon Rectangle(double w, double h) =>
+        Factory.CreatePolygon([new(0, 0), new(w, 0), new(w, h), new(0, h), new(0, 0)]);
+
+    // ---- Floor tile layout ----
+
+    [Fact]
+    public void Tile_layout_fills_a_floor_with_whole_and_clipped_tiles()
+    {
+        var tiles = FloorTileLayout.Compute(Rectangle(10, 5), 3, 2, 0, 0, 0, out int candidates);
+
+        // 4 columns (the last one clipped to 1 wide) by 3 rows (the last one clipped to 1 high).
+        Assert.Equal(12, candidates);
+        Assert.Equal(12, tiles.Count);
+        Assert.Equal(50, tiles.Sum(t => t.Area), 9);
+        Assert.Equal(6, tiles.Count(t => Math.Abs(t.Area - 6) < 1e-9));
+        Assert.All(tiles, t => Assert.True(Rectangle(10, 5).Covers(t)));
+    }
+
+    [Fact]
+    public void Tile_layout_rules_gaps_rotation_and_limits()
+    {
+        // Gaps leave uncovered strips: 2 x 2 tiles with a gap of 1 on a 5 x 5 floor.
+        var gapped = FloorTileLayout.Compute(Rectangle(5, 5), 2, 2, 1, 1, 0, out _);
+        Assert.Equal(4, gapped.Count);
+        Assert.Equal(16, gapped.Sum(t => t.Area), 9);
+
+        // A quarter turn keeps a square floor fully covered.
+        var turned = FloorTileLayout.Compute(Rectangle(4, 4), 1, 2, 0, 0, 450, out _);
+        Assert.Equal(16, turned.Sum(t => t.Area), 9);
+        Assert.All(turned, t => Assert.Equal(1, t.EnvelopeInternal.Height, 9));
+
+        Assert.Throws<ArgumentException>(() => FloorTileLayout.Compute(Rectangle(4, 4), 0, 1, 0, 0, 0, out _));
+        Assert.Throws<ArgumentException>(() => FloorTileLayout.Compute(Rectangle(4, 4), 1, 1, -1, 0, 0, out _));
+        Assert.Throws<ArgumentException>(() => FloorTileLayout.Compute(Rectangle(1000, 1000), 1, 1, 0, 0, 0, out _));
+        Assert.Throws<InvalidOperationException>(() => FloorTileLayout.Compute(Rectangle(100, 100), 1, 1, 0, 0, 0, out _));
+    }
+
+    // ---- Selection filter rules ----
+
+    private static readonly FilterUnit Metre = new("m", 0, 1 / 0.3048, ["m"]);
+    private static readonly FilterUnit Millimetre = new("mm", 0, 1 / 304.8, ["mm"]);
+
+    [Fact]
+    public void Filter_rule_reads_operators_units_and_ranges()
+    {
+        Assert.Equal((FilterOp.AtLeast, "5 m"), FilterRule.SplitExpression(" >= 5 m"));
+        Assert.Equal((FilterOp.EqualsValue, "Wall"), FilterRule.SplitExpression("Wall"));
+
+        var rule = FilterRule.Create(FilterKind.Number, FilterOp.Between, "2 m <=> 500", false, [Metre, Millimetre], Millimetre);
+        // The bare 500 takes the other bound's unit (metres), and the bounds are stored in feet.
+        Assert.True(rule.Matches(FilterKind.Number, FilterValue.Number(3 / 0.3048)));
+        Assert.False(rule.Matches(FilterKind.Number, FilterValue.Number(1 / 0.3048)));
+        Assert.False(rule.Matches(FilterKind.Number, FilterValue.Blank));
+
+        var typed = FilterRule.Create(FilterKind.Number, FilterOp.EqualsValue, "300", false, [Metre, Millimetre], Millimetre);
+        Assert.True(typed.Matches(FilterKind.Number, FilterValue.Number(300 / 304.8)));
+    }
+
+    [Fact]
+    public void Filter_rule_rules_by_kind()
+    {
+        Assert.True(FilterRule.Allows(FilterKind.Integer, FilterOp.Greater));
+        Assert.False(FilterRule.Allows(FilterKind.Text, FilterOp.Greater));
+        Assert.False(FilterRule.Allows(FilterKind.Number, FilterOp.Contains));
+
+        var text = FilterRule.Create(FilterKind.Text, FilterOp.Contains, "all", false, [], null);
+        Assert.True(text.Matches(FilterKind.Text, new FilterValue("WALL")));
+        var sensitive = FilterRule.Create(FilterKind.Text, FilterOp.Contains, "all", true, [], null);
+        Assert.False(sensitive.Matches(FilterKind.Text, new FilterValue("WALL")));
+
+        Assert.True(FilterRule.Create(FilterKind.Reference, FilterOp.Empty, "", false, [], null).Matches(FilterKind.Reference, FilterValue.Blank));
+        Assert.True(FilterRule.Create(FilterKind.Reference, FilterOp.EqualsValue, "42", false, [], null).Matches(FilterKind.Reference, FilterValue.Integer(42)));
+        Assert.Throws<FormatException>(() => FilterRule.Create(FilterKind.Reference, FilterOp.EqualsValue, "x", false, [], null));
+        Assert.Throws<FormatException>(() => FilterRule.Create(FilterKind.Number, FilterOp.Greater, "5 parsecs", false, [Metre], Metre));
+        Assert.Throws<FormatException>(() => FilterRule.Create(FilterKind.Integer, FilterOp.Greater, "", false, [], null));
+    }
+
+    [Fact]
+    public void Selection_write_keeps_partial_results_and_restores_on_refusal()
+    {
+        var selection = new List<int> { 9 };
+        Assert.Equal("2/3 selected (1 cannot be selected: worksets, links, underlays, hosted families, group members). Nothing was selected instead.",
+            SelectionWrite.Apply([1, 2], 3, () => selection, ids => { selection = [.. ids]; }));
+
+        selection = [9];
+        var ex = Assert.Throws<InvalidOperationException>(() =>
+            SelectionWrite.Apply([1, 2], 2, () => selection, ids => { selection = ids.Contains(1) ? [.. ids, 7] : [.. ids]; }));
+        Assert.StartsWith("Selection failed and the previous selection was restored", ex.Message);
+        Assert.Equal([9], selection);
+    }
+
+    // ---- BIM quantities ----
+
+    private static DirectShape Shape(Document doc, params XYZ[][] faces)
+    {
+        using var builder = new TessellatedShapeBuilder { Target = TessellatedShapeBuilderTarget.Mesh, Fallback = TessellatedShapeBuilderFallback.Mesh };
+        builder.OpenConnectedFaceSet(false);
+        foreach (var face in faces) builder.AddFace(new TessellatedFace(face, ElementId.InvalidElementId));
+        builder.CloseConnectedFaceSet();
+        builder.Build();
+        var shape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        shape.SetShape(builder);
+        return shape;
+    }
+
+    private static XYZ[][] Cube(double s)
+    {
+        XYZ P(double x, double y, double z) => new(x * s, y * s, z * s);
+        return
+        [
+            [P(0, 0, 0), P(0, 1, 0), P(1, 1, 0), P(1, 0, 0)],
+            [P(0, 0, 1), P(1, 0, 1), P(1, 1, 1), P(0, 1, 1)],
+            [P(0, 0, 0), P(1, 0, 0), P(1, 0, 1), P(0, 0, 1)],
+            [P(1, 0, 0), P(1, 1, 0), P(1, 1, 1), P(1, 0, 1)],
+            [P(1, 1, 0), P(0, 1, 0), P(0, 1, 1), P(1, 1, 1)],
+            [P(0, 1, 0), P(0, 0, 0), P(0, 0, 1), P(0, 1, 1)],
+        ];
+    }
+
+    [Fact]
+    public void Bim_quantities_measure_area_and_volume_of_a_closed_shape()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var cube = Shape(doc, Cube(2));
+
+        var result = BimQuantities.Compute(cube, BimQuantityMode.DirectShape);
+
+        Assert.Equal(24, result.Area!.Value, 9);
+        Assert.Equal(8, result.Volume!.Value, 9);
+        Assert.Equal(BimFormula.KEY_ST_MATCHES_NATIVE, result.Status);
+        Assert.Equal(BimFormula.KEY_SRC_GEOMETRY_TESSELLATION, result.Source);
+        Assert.StartsWith("24|", result.Fingerprint);
+        Assert.EndsWith("|0,0,0,2,2,2", result.Fingerprint);
+    }
+
+    [Fact]
+    public void Bim_quantities_rules_open_shapes_modes_and_fingerprints()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var open = Shape(doc, Cube(1)[..5]);
+
+        // An open mesh proves its area but never a volume.
+        var area = BimQuantities.Compute(open, BimQuantityMode.DirectShape);
+        Assert.Equal(5, area.Area!.Value, 9);
+        Assert.Null(area.Volume);
+        Assert.Equal(BimFormula.KEY_ST_AREA_ONLY, area.Status);
+
+        var native = BimQuantities.Compute(open, BimQuantityMode.Native);
+        Assert.Null(native.Area);
+        Assert.Equal(BimFormula.KEY_ST_NATIVE, native.Status);
+
+        var none = BimQuantities.Compute(open, BimQuantityMode.None);
+        Assert.Equal("none", none.Status);
+        Assert.Equal(none.Fingerprint, BimQuantities.CurrentFingerprint(open));
+        Assert.NotEqual(none.Fingerprint, BimQuantities.CurrentFingerprint(Shape(doc, Cube(1))));
+
+        // An element with no geometry is incomplete, and its fingerprint marks the missing box.
+        var empty = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        var incomplete = BimQuantities.Compute(empty, BimQuantityMode.DirectShape);
+        Assert.Equal(BimFormula.KEY_ST_INCOMPLETE, incomplete.Status);
+        Assert.EndsWith("|" + QuantityExtractor.IsNA, incomplete.Fingerprint);
+    }
+}
