@@ -41,7 +41,7 @@ internal static class BimRegeneration
         // cannot re-enter.
         if (doc is null || doc.IsReadOnly || doc.IsModifiable || Running.Contains(doc)) { return "Regeneracija nije dostupna u trenutnom kontekstu dokumenta."; }
         if (doc.GetElement(id) is not DirectShape shape || shape.Pinned) { return "Element se ne može bezbedno regenerisati."; }
-        TortabexOwnershipRecord own = ZalnoNiaStorage.ReadOwn(shape);
+        PixyOwnershipRecord own = ZalnoNiaStorage.ReadOwn(shape);
         if (own == null || own.Detached || own.Tool != BimTools.DisplayName(tool)) { return "Element nije čist Tortabex zapis tog alata."; }
         // Do not overwrite manually changed managed geometry.
         if (own.Fingerprint != BimQuantities.CurrentFingerprint(shape)) { return "Element ima ručne izmene pa se automatsko zamenjivanje sigurno otkazuje."; }

@@ -71,7 +71,7 @@ internal static class ZalnoNiaStorage {
     /// entity; the duplicate keeps the source UniqueId, so it must not
     /// be treated as TORTABEX-owned.
     /// </summary>
-    public static TortabexOwnershipRecord ReadOwn(Element e) {
+    public static PixyOwnershipRecord ReadOwn(Element e) {
         var r = Read(e);
         // The comparison is ordinal and exact, so a copied element, which carries the source
         // UniqueId, is rejected.
@@ -82,13 +82,13 @@ internal static class ZalnoNiaStorage {
     /// Returns the record whatever element it names; use ReadOwn when ownership matters. Any
     /// failure reading the entity gives null.
     /// </summary>
-    public static TortabexOwnershipRecord Read(Element e) {
+    public static PixyOwnershipRecord Read(Element e) {
         if (e == null) return null;
         try {
             var s = ElementSchema;
             var ent = e.GetEntity(s);
             if (ent == null || !ent.IsValid()) return null;
-            return new TortabexOwnershipRecord {
+            return new PixyOwnershipRecord {
                 TortabexElementId = ent.Get<string>("TortabexElementId"),
                 LogicalKey = ent.Get<string>("LogicalKey"),
                 ElementUniqueId = ent.Get<string>("ElementUniqueId"),
@@ -111,7 +111,7 @@ internal static class ZalnoNiaStorage {
     /// Replaces any existing entity of this schema on the element; it must run inside an open
     /// transaction.
     /// </summary>
-    public static void Write(Element e, TortabexOwnershipRecord r) {
+    public static void Write(Element e, PixyOwnershipRecord r) {
         var ent = new Entity(ElementSchema);
         // Null strings are stored as empty, so a value read back is never null but may be empty.
         ent.Set<string>("TortabexElementId", r.TortabexElementId ?? string.Empty);

@@ -446,7 +446,7 @@ public static class ScaleEngine
         BimRun? bim,
         ElementId id,
         ScaleOptions options,
-        TortabexOwnershipRecord? sourceRecord,
+        PixyOwnershipRecord? sourceRecord,
         string? sourceUniqueId,
         BimIfcClass? sourceIfc,
         IReadOnlyDictionary<BimParamDef, double>? dimensions,
