@@ -2,6 +2,8 @@ using Autodesk.Revit.DB;
 using NetTopologySuite.Geometries;
 using Tortabex;
 using Tortabex.Bim;
+using Tortabex.Tools.GeometryBender;
+using Vec3 = Tortabex.Animation.Vec3;
 using Xunit;
 using Transaction = Autodesk.Revit.DB.Transaction;
 
@@ -176,5 +178,95 @@ public class GeometryTests
         var incomplete = BimQuantities.Compute(empty, BimQuantityMode.DirectShape);
         Assert.Equal(BimFormula.KEY_ST_INCOMPLETE, incomplete.Status);
         Assert.EndsWith("|" + QuantityExtractor.IsNA, incomplete.Fingerprint);
+    }
+
+    // ---- Geometry Bender ----
+
+    private static void Near(Vec3 expected, Vec3 actual, double tolerance = 1e-9) =>
+        Assert.True((expected - actual).Length < tolerance, $"expected {expected.X},{expected.Y},{expected.Z} got {actual.X},{actual.Y},{actual.Z}");
+
+    private static readonly Vec3[] LPath = [new(0, 0, 0), new(5, 0, 0), new(5, 5, 0)];
+
+    [Fact]
+    public void Bend_path_carries_an_orthonormal_frame_without_twist()
+    {
+        var path = new BendPath(LPath, Vec3.UnitZ);
+
+        Assert.Equal(10, path.Length, 12);
+        Assert.False(path.IsStraight);
+        Near(new Vec3(2.5, 0, 0), path.At(2.5).P);
+        var (p, t, y, z) = path.At(0);
+        Near(new Vec3(0, 0, 0), p);
+        Near(Vec3.UnitX, t);
+        Near(Vec3.UnitY, y);
+        Near(Vec3.UnitZ, z);
+        // At the end the frame has turned with the path about up, and up stays up.
+        (p, t, y, z) = path.At(10);
+        Near(new Vec3(5, 5, 0), p);
+        Near(Vec3.UnitY, t);
+        Near(new Vec3(-1, 0, 0), y);
+        Near(Vec3.UnitZ, z);
+        // Between the ends the tangent turns gradually and the frame stays orthonormal.
+        (_, t, y, z) = path.At(2.5);
+        Assert.True(t.Y > 0 && t.Y < Math.Sqrt(0.5));
+        Assert.Equal(0, t.Dot(y), 12);
+        Assert.Equal(1, y.Length, 12);
+        Near(t.Cross(y), z);
+    }
+
+    [Fact]
+    public void Bend_engine_maps_a_strip_onto_the_path()
+    {
+        var strip = new BendSource { UniqueId = "strip", Name = "strip", Triangles =
+        [
+            new BendTriangle(new Vec3(0, 0, 0), new Vec3(10, 0, 0), new Vec3(10, 0, 1), 0),
+            new BendTriangle(new Vec3(0, 0, 0), new Vec3(10, 0, 1), new Vec3(0, 0, 1), 0),
+        ] };
+        var basis = BendBasis.Automatic(BendEngine.Vertices(strip));
+        Near(new Vec3(0, 0, 0.5), basis.Start);
+        Near(new Vec3(10, 0, 0.5), basis.End);
+
+        var result = BendEngine.Compute([strip], basis, LPath, new BendSettings(), true, CancellationToken.None);
+
+        var vertices = result.Parts.Single().Triangles.SelectMany(t => new[] { t.A, t.B, t.C }).ToList();
+        Assert.True(result.TriangleCount > 2);
+        Assert.Empty(result.NativeTransforms);
+        // The strip's ends land on the path's ends, centred on it across the strip's height.
+        Assert.Contains(vertices, v => (v - new Vec3(0, 0, -0.5)).Length < 1e-9);
+        Assert.Contains(vertices, v => (v - new Vec3(5, 5, 0.5)).Length < 1e-9);
+        Assert.All(vertices, v => Assert.InRange(v.Z, -0.5 - 1e-9, 0.5 + 1e-9));
+
+        // Along a straight path the map is a rigid move that takes the strip's axis onto the path.
+        var straight = BendEngine.Compute([strip], basis, [new(0, 0, 0), new(0, 10, 0)], new BendSettings(), true, CancellationToken.None);
+        var move = straight.NativeTransforms["strip"];
+        Near(new Vec3(0, 0, 0), move.Apply(basis.Start));
+        Near(new Vec3(0, 10, 0), move.Apply(basis.End));
+    }
+
+    [Fact]
+    public void Bend_rules_reject_unusable_paths_and_settings()
+    {
+        Assert.Throws<InvalidOperationException>(() => new BendPath([new(0, 0, 0), new(0, 0, 1e-9)], Vec3.UnitZ));
+        Assert.Throws<InvalidOperationException>(() => new BendPath([new(0, 0, 0), new(5, 0, 0), new(0, 0.1, 0)], Vec3.UnitZ));
+        Assert.Throws<InvalidOperationException>(() => new BendPath([new(0, 0, 0), new(double.NaN, 0, 0)], Vec3.UnitZ));
+        Assert.Throws<InvalidOperationException>(() => new BendPath(LPath, Vec3.UnitZ).At(10.1));
+
+        var crossing = new BendPath([new(0, 0, 0), new(4, 0, 0), new(4, 2, 0), new(2, 2, 0), new(2, -2, 0)], Vec3.UnitZ);
+        Assert.Throws<InvalidOperationException>(() => crossing.CheckCrossings(CancellationToken.None));
+        new BendPath(LPath, Vec3.UnitZ).CheckCrossings(CancellationToken.None);
+
+        // Collinear points drop out with edge joins, and only real turns count as corners.
+        var joined = new BendPath([new(0, 0, 0), new(2, 0, 0), new(5, 0, 0), new(5, 5, 0)], Vec3.UnitZ, edgeJoins: true);
+        Assert.Equal(3, joined.Points.Length);
+        Assert.Equal([5.0], joined.Corners);
+
+        var basis = new BendBasis { Start = new Vec3(0, 0, 0), End = new Vec3(10, 0, 0) };
+        var path = new BendPath(LPath, Vec3.UnitZ);
+        Assert.Throws<InvalidOperationException>(() => new BendMap(basis, path, new BendSettings { Start = 0.6, End = 0.5 }));
+        Assert.Throws<InvalidOperationException>(() => new BendMap(basis, path, new BendSettings { Intensity = double.NaN }));
+        Assert.Throws<InvalidOperationException>(() => BendBasis.Automatic([]));
+        Assert.Throws<InvalidOperationException>(() => BendBasis.Automatic([new Vec3(1, 1, 0), new Vec3(1, 1, 5)], Vec3.UnitX));
+        // Intensity 0 leaves the source where it is.
+        Near(new Vec3(3, 0, 0.2), new BendMap(basis, path, new BendSettings { Intensity = 0 }).Apply(new Vec3(3, 0, 0.2)));
     }
 }
