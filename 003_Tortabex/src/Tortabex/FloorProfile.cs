@@ -257,7 +257,7 @@ internal sealed class FloorProfile
         }
         foreach (Parameter p in source.Parameters)
         {
-            if (p.IsReadOnly || !p.HasValue || Bim.ZalnoNiaParameters.IsTortabexParameter(p))
+            if (p.IsReadOnly || !p.HasValue || Bim.ZalnoNiaParameters.IsPixyParameter(p))
                 continue;
             // Of the built-in parameters only Comments is copied.
             if (p.Id.Value < 0 && p.Id.Value != (long)BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)

@@ -91,8 +91,8 @@ internal static class BimRegeneration
             regenerated.HostUniqueId = own.HostUniqueId;
             regenerated.SourceUniqueIds = own.SourceUniqueIds;
             regenerated.LogicalKey = own.LogicalKey;
-            regenerated.PreserveTortabexElementId = own.TortabexElementId;
-            regenerated.Ifc = TortabexIfc.FromSourceElement(shape);
+            regenerated.PreservePixyElementId = own.PixyElementId;
+            regenerated.Ifc = PixyIfc.FromSourceElement(shape);
             // TryAdd keeps the provider's own Extra values; old ones fill only missing keys, and
             // StoreInputs then overwrites the three generation keys with the new inputs.
             foreach (var item in stored) { regenerated.Extra.TryAdd(item.Key, item.Value); }
@@ -100,7 +100,7 @@ internal static class BimRegeneration
             var run = BimRun.BeginManaged(doc, tool);
             var binding = ZalnoNiaParameters.EnsureBound(doc, new[] { shape.Category.Id });
             var issues = new List<string>(binding.Issues);
-            new BimElementWriter(doc, run, binding).Write(regenerated, own.TortabexElementId, issues);
+            new BimElementWriter(doc, run, binding).Write(regenerated, own.PixyElementId, issues);
             if (issues.Count > 0) { throw new InvalidOperationException(string.Join(" ", issues)); }
             // The writer creates a new ownership record; the original run id is put back so the
             // element stays attributed to the run that created it.

@@ -11,8 +11,8 @@ namespace Tortabex.Bim {
 /// Stable identity helpers. Element.Id changes across sessions and transactions, so every
 /// TORTABEX object is addressed by a string key derived from content plus its Stable UniqueId.
 /// </summary>
-internal static class TortabexIdentity {
-    public static string NewTortabexElementId() => "TORTABEX-" + Guid.NewGuid().ToString("N").ToUpperInvariant();
+internal static class PixyIdentity {
+    public static string NewPixyElementId() => "TORTABEX-" + Guid.NewGuid().ToString("N").ToUpperInvariant();
 
     /// <summary>
     /// Example: "20240101T120000Z-1A2B3C"; the UTC time prefix makes ids sort by start time, and
@@ -20,10 +20,10 @@ internal static class TortabexIdentity {
     /// </summary>
     public static string NewRunId() => DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
 
-    public static string TortabexVersion {
+    public static string PixyVersion {
         get {
             // A three-part version such as "4.1.0"; "4.1" is used when the version cannot be read.
-            try { return typeof(TortabexIdentity).Assembly.GetName().Version?.ToString(3) ?? "4.1"; } catch { return "4.1"; }
+            try { return typeof(PixyIdentity).Assembly.GetName().Version?.ToString(3) ?? "4.1"; } catch { return "4.1"; }
         }
     }
 

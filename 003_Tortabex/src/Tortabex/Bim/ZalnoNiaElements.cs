@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 namespace Tortabex.Bim;
 
 /// <summary>Explicit interpretation for exchange metadata.</summary>
-internal static class TortabexIfc
+internal static class PixyIfc
 {
     public const string StatusPrepared = "Prepared - not verified by export";
     public const string StatusByCategory = "Exporter category mapping - not verified by export";
@@ -128,7 +128,7 @@ internal sealed class BimElementSpec
     public string HostUniqueId { get; set; }
     public string SourceUniqueIds { get; set; }
     public string ReplacedFromUniqueId { get; set; }
-    public string PreserveTortabexElementId { get; set; }
+    public string PreservePixyElementId { get; set; }
     public ElementId MaterialId { get; set; }
     public double? Length { get; set; }
     public double? Width { get; set; }

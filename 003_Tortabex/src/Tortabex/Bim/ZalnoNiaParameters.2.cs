@@ -326,6 +326,13 @@ namespace Tortabex.Bim
 
     internal sealed class PixyOwnershipRecord
     {
+        // Keys of the values kept in Extra.
+        public const string JsonVariant = "Variant";
+        public const string JsonIndex = "Index";
+        public const string JsonReplacedFrom = "ReplacedFrom";
+        public const string JsonIfcStatus = "IfcStatus";
+        public const string JsonQuantitySource = "QuantitySource";
+
         public string PixyElementId { get; set; }
         public string LogicalKey { get; set; }
         public string ElementUniqueId { get; set; }

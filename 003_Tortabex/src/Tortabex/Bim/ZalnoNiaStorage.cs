@@ -8,6 +8,8 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 namespace Tortabex.Bim {
 internal static class ZalnoNiaStorage {
     private const string Vendor = "TORTABEX";
+    /// <summary>Start of the per-document prefix of generated Pixy ids.</summary>
+    internal const string PixyIdPrefix = "PIXY-";
     /// <summary>
     /// The three guids differ only in the last digit; each must stay fixed, or records written
     /// earlier can no longer be found.
@@ -89,7 +91,7 @@ internal static class ZalnoNiaStorage {
             var ent = e.GetEntity(s);
             if (ent == null || !ent.IsValid()) return null;
             return new PixyOwnershipRecord {
-                TortabexElementId = ent.Get<string>("TortabexElementId"),
+                PixyElementId = ent.Get<string>("TortabexElementId"),
                 LogicalKey = ent.Get<string>("LogicalKey"),
                 ElementUniqueId = ent.Get<string>("ElementUniqueId"),
                 Tool = ent.Get<string>("Tool"),
@@ -114,7 +116,7 @@ internal static class ZalnoNiaStorage {
     public static void Write(Element e, PixyOwnershipRecord r) {
         var ent = new Entity(ElementSchema);
         // Null strings are stored as empty, so a value read back is never null but may be empty.
-        ent.Set<string>("TortabexElementId", r.TortabexElementId ?? string.Empty);
+        ent.Set<string>("TortabexElementId", r.PixyElementId ?? string.Empty);
         ent.Set<string>("LogicalKey", r.LogicalKey ?? string.Empty);
         // When the record names no element, the UniqueId of the target element is stored, so
         // ReadOwn accepts it.

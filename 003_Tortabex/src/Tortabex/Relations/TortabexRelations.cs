@@ -160,7 +160,7 @@ namespace Tortabex.Relations
         {
             try
             {
-                var faceKey = Tortabex.Bim.TortabexIdentity.FaceKey(doc, faceRef) ?? Tortabex.Bim.TortabexLang.Empty;
+                var faceKey = Tortabex.Bim.PixyIdentity.FaceKey(doc, faceRef) ?? Tortabex.Bim.TortabexLang.Empty;
                 var existing = All(doc).FirstOrDefault(r =>
                     r.Tool == PatternTool && r.SourceUniqueId == source.UniqueId && r.FaceKey == faceKey);
                 // With create false, this only refreshes an existing link for the same tool,

@@ -375,7 +375,7 @@ public static class ScaleEngine
             // its record, id and IFC class would no longer be readable.
             var sourceRecord = bim is null ? null : ZalnoNiaStorage.ReadOwn(element);
             var sourceUniqueId = bim is null ? null : (string?)element.UniqueId;
-            var sourceIfc = bim is null ? null : TortabexIfc.FromSourceElement(element);
+            var sourceIfc = bim is null ? null : PixyIfc.FromSourceElement(element);
             // Source dimensions are a UNIFORM-scale property — captured BEFORE anything changes.
             var sourceDimensions = bim is not null && options.IsUniform
                 ? BimCopyRegistrar.CaptureDimensions(element, ScaleOptions.Clamp(options.FactorX))
@@ -465,7 +465,7 @@ public static class ScaleEngine
             ? string.Format(CultureInfo.InvariantCulture, "{0:0.###}", absX)
             : string.Format(CultureInfo.InvariantCulture, "{0:0.###}, {1:0.###}, {2:0.###}", absX, absY, absZ);
         // The result keeps the identity of the nearest established ancestor.
-        spec.PreserveTortabexElementId = sourceRecord?.TortabexElementId;
+        spec.PreservePixyElementId = sourceRecord?.PixyElementId;
         if (options.IsUniform) spec.Scale = ScaleOptions.Clamp(options.FactorX);
         // A uniform scale carries the captured source dimensions over; a non-uniform scale has no single size,
         // so it captures and sets nothing.
@@ -577,7 +577,7 @@ public static class ScaleEngine
                 // Only writable, non-Tortabex parameters with a writable counterpart on the target
                 // are copied. Tortabex parameters are set through registration instead.
                 if (p is null || p.IsReadOnly) continue;
-                if (ZalnoNiaParameters.IsTortabexParameter(p)) continue;
+                if (ZalnoNiaParameters.IsPixyParameter(p)) continue;
                 var def = p.Definition;
                 if (def is null) continue;
                 var dst = target.get_Parameter(def);
