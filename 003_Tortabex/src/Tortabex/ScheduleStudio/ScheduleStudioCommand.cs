@@ -2,7 +2,6 @@ using System;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Tortabex.ScheduleStudio.Services;
 
 namespace Tortabex.ScheduleStudio;
 
