@@ -208,7 +208,7 @@ internal sealed class FloorProfile
                         break;
                     }
                 }
-                loop.Append(arc ?? Line.CreateBound(a, b));
+                loop.Append(arc ?? (Curve)Line.CreateBound(a, b));
                 // When an arc was made, next jumps past every vertex the arc consumed. Otherwise
                 // it advances by one.
                 i = next;
