@@ -29,4 +29,32 @@ internal static class Strings
     internal const string BendDegenerate = "Part of the bend folds flat at a sharp path corner.";
     internal const string BendNone = "nothing of the model lies on the path.";
     internal const string BendNote = "Bent by slicing the model along the path.";
+
+    // The run's stored recipe: its schema, its field and the link each output carries.
+    internal const string BGrunStorageId = "0e88bcfd-f021-45b9-af90-d0cb828874e9";
+    internal const string BGrunStorage = "PixyGeometryBenderRun";
+    internal const string BGrecipeField = "Recipe";
+    internal const string BGrunStoragePrefix = "Pixy Geometry Bender run ";
+    internal const string BGrunField = "run";
+    internal const string BGowner = "owner";
+    internal const string BGcarrier = "carrier";
+    internal const string BGrecipeCorrupt = "The stored bend recipe is damaged.";
+    internal const string bgRunSizeLimit = "The stored bend recipe is too large.";
+    internal const string bgRunOutputLimit = "The bend run has too many outputs.";
+    internal const string BGleakedRecipe = "This element carries the bend link of another element (it was copied).";
+    internal const string BGmissingRecipe = "The recipe this bend result links to is missing.";
+    internal const string BGlinkMismatch = "The bend result links to a recipe stored for another run.";
+    internal const string BGrunMismatch = "The bend result and its recipe belong to different runs.";
+    internal const string BGstaleCopy = "This bend result is no longer an output of its run.";
+    internal const string BGrunStorageMismatch = "The recipe storage holds another bend run.";
+}
+
+/// <summary>Notes of the bend geometry capture.</summary>
+internal static class BendI18n
+{
+    internal static string T(string key) => key switch
+    {
+        "note.paintUnknown" => "The paint on some faces could not be read; they keep the element's material.",
+        _ => key
+    };
 }
