@@ -5,8 +5,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
-using Tortabex.ToolWindow;
-using Tortabex.Action;
 
 namespace Tortabex.Tools.GeometryBender;
 
