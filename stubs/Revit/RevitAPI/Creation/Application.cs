@@ -9,6 +9,4 @@ public class Application
     public CategorySet NewCategorySet() => new CategorySet();
 
     public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
-
-    public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
 }

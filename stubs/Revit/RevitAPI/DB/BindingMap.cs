@@ -48,13 +48,6 @@ public class BindingMap : APIObject, IEnumerable
 
     public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_items.Select(i => (i.Key, i.Value)).ToList());
 
-    public DefinitionBindingMapIterator ReverseIterator()
-    {
-        var items = _items.Select(i => (i.Key, i.Value)).ToList();
-        items.Reverse();
-        return new DefinitionBindingMapIterator(items);
-    }
-
     public IEnumerator GetEnumerator() => _items.Select(i => i.Value).GetEnumerator();
 
     private static bool Same(Definition a, Definition b) => ReferenceEquals(a, b) || (a != null && b != null && a.Name == b.Name);

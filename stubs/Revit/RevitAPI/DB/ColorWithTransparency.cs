@@ -20,9 +20,4 @@ public class ColorWithTransparency : APIObject
     public uint GetGreen() => _green;
     public uint GetBlue() => _blue;
     public uint GetTransparency() => _transparency;
-    public void SetRed(uint red) => _red = red;
-    public void SetGreen(uint green) => _green = green;
-    public void SetBlue(uint blue) => _blue = blue;
-    public void SetTransparency(uint transparency) => _transparency = transparency;
-    public Color GetColor() => new Color((byte)_red, (byte)_green, (byte)_blue);
 }

@@ -27,8 +27,6 @@ public abstract class Curve : GeometryObject
 
     public virtual double Length => IsBound ? Integrate(Start, End) : double.PositiveInfinity;
 
-    public double ApproximateLength => Length;
-
     public double GetEndParameter(int index)
     {
         if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
@@ -75,8 +73,6 @@ public abstract class Curve : GeometryObject
         End = endParameter;
         IsBound = true;
     }
-
-    public void MakeUnbound() => IsBound = false;
 
     public Curve Clone() => Copy();
 

@@ -12,12 +12,4 @@ public class CurveElement : Element
 
     public Curve GeometryCurve { get; set; }
     public SketchPlane SketchPlane { get; set; }
-    public CurveElementType CurveElementType => CurveElementType.ModelCurve;
-}
-
-public enum CurveElementType
-{
-    Invalid,
-    ModelCurve,
-    DetailCurve,
 }

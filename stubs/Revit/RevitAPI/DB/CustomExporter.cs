@@ -22,7 +22,6 @@ public class CustomExporter : IDisposable
 
     public bool ShouldStopOnError { get; set; } = true;
     public bool IncludeGeometricObjects { get; set; }
-    public bool Export2DIncludingAnnotationObjects { get; set; }
 
     public void Export(View view)
     {

@@ -15,5 +15,4 @@ public abstract class Definition : APIObject
     public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId(string.Empty);
 
     public ForgeTypeId GetDataType() => DataType;
-    public ForgeTypeId GetGroupTypeId() => GroupTypeId;
 }

@@ -36,8 +36,6 @@ public class DirectShape : Element
 
     public void SetShape(TessellatedShapeBuilder builder) => SetShape(builder.GetBuildResult().GetGeometricalObjects());
 
-    public void AppendShape(IList<GeometryObject> shape) => Geometry = new GeometryElement((Geometry ?? Enumerable.Empty<GeometryObject>()).Concat(shape));
-
     public void SetName(string name) => Name = name;
 
     public void SetTypeId(ElementId typeId) => ChangeTypeId(typeId);

@@ -154,8 +154,6 @@ public class Document : APIObject
     public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
         _defaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
 
-    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => _defaultTypes[defaultTypeId] = typeId;
-
     private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
 
     public bool IsPainted(ElementId elementId, Face face) => elementId != null && _paint.ContainsKey((elementId.Value, face));
@@ -164,8 +162,6 @@ public class Document : APIObject
         elementId != null && _paint.TryGetValue((elementId.Value, face), out var id) ? id : ElementId.InvalidElementId;
 
     public void Paint(ElementId elementId, Face face, ElementId materialId) => _paint[(elementId.Value, face)] = materialId;
-
-    public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, face));
 
     public Room GetRoomAtPoint(XYZ point) =>
         _elements.Values.OfType<Room>().FirstOrDefault(r => r.get_BoundingBox(null) is { } box

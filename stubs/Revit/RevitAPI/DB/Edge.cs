@@ -15,7 +15,6 @@ public class Edge : GeometryObject
     internal void AddFace(Face face, bool flipped) => _faces.Add((face, flipped));
 
     public Reference Reference { get; internal set; }
-    public double ApproximateLength => _curve.Length;
 
     public Curve AsCurve() => _curve.Clone();
 

@@ -81,8 +81,6 @@ public class Element : APIObject
 
     public Parameter LookupParameter(string name) => Parameters.FirstOrDefault(p => p.Definition?.Name == name);
 
-    public IList<Parameter> GetParameters(string name) => Parameters.Where(p => p.Definition?.Name == name).ToList();
-
     public ElementId GetTypeId() => _typeId;
 
     public ElementId ChangeTypeId(ElementId typeId)

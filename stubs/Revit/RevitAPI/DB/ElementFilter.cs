@@ -56,17 +56,6 @@ public class LogicalOrFilter : ElementFilter
     protected override bool Test(Element element) => _filters.Any(f => f.PassesElement(element));
 }
 
-/// <summary>Passes elements that pass all of its filters.</summary>
-public class LogicalAndFilter : ElementFilter
-{
-    private readonly List<ElementFilter> _filters;
-
-    public LogicalAndFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-    public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) { _filters = new List<ElementFilter> { filter1, filter2 }; }
-
-    protected override bool Test(Element element) => _filters.All(f => f.PassesElement(element));
-}
-
 /// <summary>Passes every element but the given ones.</summary>
 public class ExclusionFilter : ElementFilter
 {
@@ -91,20 +80,5 @@ public class ElementIntersectsElementFilter : ElementFilter
         var a = element.get_BoundingBox(null);
         var b = _element.get_BoundingBox(null);
         return a != null && b != null && new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0);
-    }
-}
-
-/// <summary>Passes elements whose bounding box meets an outline.</summary>
-public class BoundingBoxIntersectsFilter : ElementFilter
-{
-    private readonly Outline _outline;
-
-    public BoundingBoxIntersectsFilter(Outline outline) : this(outline, false) { }
-    public BoundingBoxIntersectsFilter(Outline outline, bool inverted) : base(inverted) { _outline = outline; }
-
-    protected override bool Test(Element element)
-    {
-        var box = element?.get_BoundingBox(null);
-        return box != null && new Outline(box.Min, box.Max).Intersects(_outline, 0);
     }
 }

@@ -10,22 +10,12 @@ public static class ElementTransformUtils
     public static void MoveElement(Document document, ElementId elementId, XYZ translation) =>
         Apply(document.GetElement(elementId), Transform.CreateTranslation(translation));
 
-    public static void MoveElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
-    {
-        foreach (var id in elementIds) MoveElement(document, id, translation);
-    }
-
     /// <summary>Turns the element by <paramref name="angle"/> radians about the (unbound) line.</summary>
     public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
     {
         var element = document.GetElement(elementId);
         Apply(element, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
         if (element?.Location is LocationPoint point && axis.Direction.IsAlmostEqualTo(XYZ.BasisZ)) point.Rotation += angle;
-    }
-
-    public static void RotateElements(Document document, ICollection<ElementId> elementIds, Line axis, double angle)
-    {
-        foreach (var id in elementIds) RotateElement(document, id, axis, angle);
     }
 
     public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementsToCopy, XYZ translation) =>

@@ -9,8 +9,6 @@ public class ElementType : Element
     protected ElementType(Document document) : base(document) { }
 
     public virtual string FamilyName { get; set; } = string.Empty;
-    public bool CanBeDeleted => true;
-    public bool CanBeRenamed => true;
 
     public ElementType Duplicate(string name)
     {

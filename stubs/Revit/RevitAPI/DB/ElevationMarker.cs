@@ -19,7 +19,6 @@ public class ElevationMarker : Element
 
     public int Scale { get; }
     public int MaximumViewCount => 4;
-    public int CurrentViewCount => _views.Count;
 
     public static ElevationMarker CreateElevationMarker(Document document, ElementId viewFamilyTypeId, XYZ origin, int initialViewScale)
     {
@@ -29,10 +28,6 @@ public class ElevationMarker : Element
     }
 
     public bool IsAvailableIndex(int index) => index >= 0 && index < MaximumViewCount && !_views.ContainsKey(index);
-
-    public bool HasElevationOn(int index) => _views.ContainsKey(index);
-
-    public ElementId GetViewId(int index) => _views.TryGetValue(index, out var id) ? id : ElementId.InvalidElementId;
 
     /// <summary>An elevation looking at the marker from side <paramref name="index"/> (0 west, 1 north, 2 east, 3 south, turning by quarter turns).</summary>
     public ViewSection CreateElevation(Document document, ElementId viewPlanId, int index)

@@ -7,11 +7,9 @@ public class FailureHandlingOptions
     public IFailuresPreprocessor FailuresPreprocessor { get; private set; }
     public bool ClearAfterRollback { get; private set; }
     public bool ForcedModalHandling { get; private set; } = true;
-    public bool DelayedMiniWarnings { get; private set; }
 
     public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { FailuresPreprocessor = preprocessor; return this; }
     public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
     public FailureHandlingOptions SetForcedModalHandling(bool forced) { ForcedModalHandling = forced; return this; }
-    public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) { DelayedMiniWarnings = delayed; return this; }
     public IFailuresPreprocessor GetFailuresPreprocessor() => FailuresPreprocessor;
 }

@@ -30,10 +30,6 @@ public class FailuresAccessor
         if (failure.GetSeverity() == FailureSeverity.Warning) _messages.Remove(failure);
     }
 
-    public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
-
-    public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
-
     public FailureSeverity GetSeverity()
     {
         var worst = FailureSeverity.None;

@@ -23,7 +23,6 @@ public class FamilyInstance : Element
     public FamilySymbol Symbol { get; }
     public Element Host { get; }
     public XYZ FacingOrientation { get; internal set; } = XYZ.BasisY;
-    public XYZ HandOrientation => FacingOrientation.CrossProduct(XYZ.BasisZ).Negate();
     public bool FacingFlipped { get; private set; }
     public bool CanFlipFacing => true;
 

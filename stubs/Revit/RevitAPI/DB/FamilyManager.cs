@@ -35,11 +35,6 @@ public class FamilyManager : APIObject
         if (familyParameter == null) _associations.Remove(elementParameter);
         else _associations[elementParameter] = familyParameter;
     }
-
-    public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) =>
-        elementParameter != null && _associations.TryGetValue(elementParameter, out var p) ? p : null;
-
-    public IList<FamilyParameter> GetParameters() => new List<FamilyParameter>(_parameters);
 }
 
 /// <summary>A type of a family document.</summary>

@@ -44,7 +44,6 @@ public class FilteredElementCollector : IEnumerable<Element>, IDisposable
     public FilteredElementCollector WhereElementIsNotElementType() => Narrow(e => !(e is ElementType));
     public FilteredElementCollector WhereElementIsViewIndependent() => Narrow(e => !e.ViewSpecific);
     public FilteredElementCollector WherePasses(ElementFilter filter) => Narrow(filter.PassesElement);
-    public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude) => Narrow(e => !idsToExclude.Contains(e.Id));
 
     public FilteredElementCollector UnionWith(FilteredElementCollector other)
     {
@@ -60,8 +59,6 @@ public class FilteredElementCollector : IEnumerable<Element>, IDisposable
 
     public IList<Element> ToElements() => _elements.ToList();
     public ICollection<ElementId> ToElementIds() => _elements.Select(e => e.Id).ToList();
-    public Element FirstElement() => _elements.FirstOrDefault();
-    public ElementId FirstElementId() => _elements.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
     public int GetElementCount() => _elements.Count();
 
     public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();

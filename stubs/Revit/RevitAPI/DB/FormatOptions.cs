@@ -16,9 +16,6 @@ public class FormatOptions : APIObject
     public double Accuracy { get; set; } = 0.01;
 
     public ForgeTypeId GetUnitTypeId() => UnitTypeId;
-    public void SetUnitTypeId(ForgeTypeId unitTypeId) => UnitTypeId = unitTypeId;
-    public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;
-    public void SetSymbolTypeId(ForgeTypeId symbolTypeId) => SymbolTypeId = symbolTypeId;
 
     /// <summary>The symbols a unit can be shown with: its own abbreviation.</summary>
     public static IList<ForgeTypeId> GetValidSymbols(ForgeTypeId unitTypeId) =>

@@ -9,8 +9,6 @@ public static class HostObjectUtils
 {
     public static IList<Reference> GetTopFaces(Element hostObject) => Faces(hostObject, (f, _) => f.FaceNormal.Z > 0.5);
 
-    public static IList<Reference> GetBottomFaces(Element hostObject) => Faces(hostObject, (f, _) => f.FaceNormal.Z < -0.5);
-
     public static IList<Reference> GetSideFaces(Element hostObject, ShellLayerType side)
     {
         XYZ outward = hostObject is Wall wall ? wall.Orientation : XYZ.BasisX;

@@ -11,8 +11,6 @@ public class IFCExportOptions : APIObject
     public IFCVersion FileVersion { get; set; } = IFCVersion.IFC4;
     public ElementId FilterViewId { get; set; } = ElementId.InvalidElementId;
     public bool ExportBaseQuantities { get; set; }
-    public bool WallAndColumnSplitting { get; set; }
-    public int SpaceBoundaryLevel { get; set; }
 
     public void AddOption(string name, string value) => _options[name] = value;
     public IDictionary<string, string> Options => new Dictionary<string, string>(_options);

@@ -22,6 +22,4 @@ public class ImageExportOptions : APIObject
         _views.Clear();
         _views.AddRange(viewsAndSheets);
     }
-
-    public IList<ElementId> GetViewsAndSheets() => new List<ElementId>(_views);
 }

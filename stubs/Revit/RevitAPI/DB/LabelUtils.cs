@@ -8,12 +8,6 @@ public static class LabelUtils
 
     public static string GetLabelForSymbol(ForgeTypeId symbolTypeId) => Tail(symbolTypeId);
 
-    public static string GetLabelForSpec(ForgeTypeId specTypeId) => Tail(specTypeId);
-
-    public static string GetLabelFor(BuiltInParameter parameter) => parameter.ToString();
-
-    public static string GetLabelFor(BuiltInCategory category) => category.ToString();
-
     private static string Tail(ForgeTypeId id)
     {
         string text = id?.TypeId ?? string.Empty;

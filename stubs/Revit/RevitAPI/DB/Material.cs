@@ -19,7 +19,6 @@ public class Material : Element
     public bool UseRenderAppearanceForShading { get; set; }
     public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
     public string MaterialClass { get; set; } = string.Empty;
-    public string MaterialCategory { get; set; } = string.Empty;
 
     /// <summary>Makes a material; the name must be unique among the document's materials.</summary>
     public static ElementId Create(Document document, string name)

@@ -23,9 +23,7 @@ public class NurbSpline : Curve
     }
 
     public int Degree { get; }
-    public IList<XYZ> CtrlPoints => new List<XYZ>(_controlPoints);
     public DoubleArray Knots => new DoubleArray(_knots);
-    public DoubleArray Weights => new DoubleArray(_weights);
 
     public static NurbSpline CreateCurve(int degree, IList<double> knots, IList<XYZ> controlPoints, IList<double> weights) =>
         new NurbSpline(controlPoints, weights, knots, degree);

@@ -16,12 +16,6 @@ public class Outline : APIObject
     public XYZ MaximumPoint { get; set; }
     public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
 
-    public void AddPoint(XYZ point)
-    {
-        MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, point.X), Math.Min(MinimumPoint.Y, point.Y), Math.Min(MinimumPoint.Z, point.Z));
-        MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, point.X), Math.Max(MaximumPoint.Y, point.Y), Math.Max(MaximumPoint.Z, point.Z));
-    }
-
     public bool Contains(XYZ point, double tolerance) =>
         point.X >= MinimumPoint.X - tolerance && point.X <= MaximumPoint.X + tolerance
         && point.Y >= MinimumPoint.Y - tolerance && point.Y <= MaximumPoint.Y + tolerance

@@ -37,14 +37,6 @@ public class Plane : Surface
         return new Plane(origin, x, y, x.CrossProduct(y).Normalize());
     }
 
-    public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-    {
-        XYZ x = (point2 - point1).Normalize();
-        XYZ n = x.CrossProduct(point3 - point1).Normalize();
-        if (n.IsZeroLength()) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
-        return new Plane(point1, x, n.CrossProduct(x), n);
-    }
-
     /// <summary>The point's plane coordinates and its signed distance from the plane.</summary>
     public void Project(XYZ point, out UV uv, out double distance)
     {

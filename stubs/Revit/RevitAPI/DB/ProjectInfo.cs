@@ -9,5 +9,4 @@ public class ProjectInfo : Element
     public string BuildingName { get; set; } = string.Empty;
     public string Address { get; set; } = string.Empty;
     public string Number { get; set; } = string.Empty;
-    public string ClientName { get; set; } = string.Empty;
 }

@@ -7,8 +7,6 @@ public class ProjectLocation : APIObject
     private ProjectPosition _position = new ProjectPosition(0, 0, 0, 0);
 
     public ProjectPosition GetProjectPosition(XYZ point) => _position;
-
-    public void SetProjectPosition(XYZ point, ProjectPosition position) => _position = position;
 }
 
 /// <summary>East/west, north/south, elevation offsets and the angle to true north (radians).</summary>

@@ -20,8 +20,6 @@ public class ScheduleDefinition : APIObject
     public bool ShowGrandTotal { get; set; }
     public bool ShowGrandTotalCount { get; set; }
     public bool ShowGrandTotalTitle { get; set; }
-    public bool ShowHeaders { get; set; } = true;
-    public bool ShowTitle { get; set; } = true;
 
     /// <summary>The parameters of the elements the schedule can list (its category, or all for a multi-category schedule).</summary>
     public IList<SchedulableField> GetSchedulableFields() =>
@@ -59,7 +57,6 @@ public class ScheduleDefinition : APIObject
     }
 
     public int GetFilterCount() => _filters.Count;
-    public ScheduleFilter GetFilter(int index) => _filters[index];
     public void ClearFilters() => _filters.Clear();
 
     public void AddSortGroupField(ScheduleSortGroupField field)
@@ -69,7 +66,6 @@ public class ScheduleDefinition : APIObject
     }
 
     public int GetSortGroupFieldCount() => _sortGroupFields.Count;
-    public ScheduleSortGroupField GetSortGroupField(int index) => _sortGroupFields[index];
     public void ClearSortGroupFields() => _sortGroupFields.Clear();
 }
 
@@ -154,10 +150,6 @@ public class ScheduleFilter : APIObject
     public ScheduleFieldId FieldId { get; }
     public ScheduleFilterType FilterType { get; }
     private object Value { get; }
-    public bool IsStringValue => Value is string;
-    public bool IsDoubleValue => Value is double;
-    public string GetStringValue() => Value as string;
-    public double GetDoubleValue() => Value is double d ? d : 0;
 }
 
 /// <summary>A field a schedule sorts and groups by.</summary>
@@ -177,7 +169,6 @@ public class ScheduleSortGroupField : APIObject
     public bool ShowFooter { get; set; }
     public bool ShowFooterTitle { get; set; }
     public bool ShowFooterCount { get; set; }
-    public bool ShowBlankLine { get; set; }
 }
 
 public enum ScheduleFieldType

@@ -11,5 +11,4 @@ public class SolidCurveIntersection : APIObject
     internal SolidCurveIntersection(List<Curve> segments) { _segments = segments; }
 
     public int SegmentCount => _segments.Count;
-    public Curve GetCurveSegment(int index) => _segments[index];
 }

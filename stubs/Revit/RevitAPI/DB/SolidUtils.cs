@@ -27,6 +27,4 @@ public static class SolidUtils
         return Enumerable.Range(0, faces.Count).GroupBy(Find)
             .Select(g => new Solid(g.Select(i => faces[i].Transformed(Transform.Identity)))).ToList();
     }
-
-    public static bool IsValidForTessellation(Solid solid) => solid.Faces.Size > 0;
 }

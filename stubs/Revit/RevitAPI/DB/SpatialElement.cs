@@ -10,7 +10,6 @@ public class SpatialElement : Element
 
     public string Number { get; set; } = string.Empty;
     public double Area { get; set; }
-    public double Perimeter { get; set; }
 
     /// <summary>The boundary loops the host computed (none unless set).</summary>
     public IList<IList<BoundarySegment>> Boundary { get; set; } = new List<IList<BoundarySegment>>();

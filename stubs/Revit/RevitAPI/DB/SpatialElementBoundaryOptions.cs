@@ -4,5 +4,4 @@ namespace Autodesk.Revit.DB;
 public class SpatialElementBoundaryOptions : APIObject
 {
     public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-    public bool StoreFreeBoundaryFaces { get; set; }
 }

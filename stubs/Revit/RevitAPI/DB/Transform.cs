@@ -36,7 +36,6 @@ public class Transform : APIObject
     public double Scale => Math.Cbrt(Math.Abs(Determinant));
 
     public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-    public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
     public bool IsConformal
     {
@@ -60,8 +59,6 @@ public class Transform : APIObject
 
     public Transform ScaleBasis(double scale) => new Transform(Origin, BasisX * scale, BasisY * scale, BasisZ * scale);
 
-    public Transform ScaleBasisAndOrigin(double scale) => new Transform(Origin * scale, BasisX * scale, BasisY * scale, BasisZ * scale);
-
     public Transform Inverse
     {
         get
@@ -81,9 +78,6 @@ public class Transform : APIObject
         }
     }
 
-    public bool AlmostEqual(Transform other) =>
-        Origin.IsAlmostEqualTo(other.Origin) && BasisX.IsAlmostEqualTo(other.BasisX) && BasisY.IsAlmostEqualTo(other.BasisY) && BasisZ.IsAlmostEqualTo(other.BasisZ);
-
     public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
     /// <summary>Rotation by <paramref name="angle"/> radians about an axis through the origin.</summary>
@@ -96,15 +90,5 @@ public class Transform : APIObject
         var rotation = new Transform(XYZ.Zero, Rotate(XYZ.BasisX), Rotate(XYZ.BasisY), Rotate(XYZ.BasisZ));
         rotation.Origin = origin - rotation.OfVector(origin);
         return rotation;
-    }
-
-    /// <summary>Reflection in a plane.</summary>
-    public static Transform CreateReflection(Plane plane)
-    {
-        XYZ n = plane.Normal.Normalize();
-        XYZ Reflect(XYZ v) => v - n * (2 * n.DotProduct(v));
-        var reflection = new Transform(XYZ.Zero, Reflect(XYZ.BasisX), Reflect(XYZ.BasisY), Reflect(XYZ.BasisZ));
-        reflection.Origin = plane.Origin - reflection.OfVector(plane.Origin);
-        return reflection;
     }
 }

@@ -18,8 +18,6 @@ public class UV
     public double V { get; }
 
     public static UV Zero => new UV(0, 0);
-    public static UV BasisU => new UV(1, 0);
-    public static UV BasisV => new UV(0, 1);
 
     public UV Add(UV source) => new UV(U + source.U, V + source.V);
     public UV Subtract(UV source) => new UV(U - source.U, V - source.V);

@@ -29,7 +29,6 @@ public class View : Element
     public int SunlightIntensity { get; set; } = 80;
     public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
     public bool CropBoxActive { get; set; }
-    public bool CropBoxVisible { get; set; }
     public SketchPlane SketchPlane { get; set; }
     public Level GenLevel { get; internal set; }
     public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ.Negate();
@@ -38,7 +37,6 @@ public class View : Element
     public XYZ Origin { get; internal set; } = XYZ.Zero;
     public SunAndShadowSettings SunAndShadowSettings { get; internal set; }
     public bool CanBePrinted => !IsTemplate;
-    public bool IsTemporaryHideIsolateActive() => _isolated != null;
 
     public bool AreGraphicsOverridesAllowed() => !IsTemplate || ViewType != ViewType.Schedule;
     public bool CanUseDepthCueing() => ViewType == ViewType.Elevation || ViewType == ViewType.Section || ViewType == ViewType.ThreeD;
@@ -60,11 +58,6 @@ public class View : Element
 
     public ICollection<ElementId> GetTemplateParameterIds() => _templateParameterIds.ToList();
     public ICollection<ElementId> GetNonControlledTemplateParameterIds() => _nonControlledTemplateParameterIds.ToList();
-    public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids)
-    {
-        _nonControlledTemplateParameterIds.Clear();
-        _nonControlledTemplateParameterIds.UnionWith(ids);
-    }
 
     public ViewDisplayBackground GetBackground() => _background;
     public void SetBackground(ViewDisplayBackground background) => _background = background;
@@ -76,7 +69,6 @@ public class View : Element
     public void SetDepthCueing(ViewDisplayDepthCueing depthCueing) => _depthCueing = depthCueing.Copy();
 
     public void IsolateElementsTemporary(ICollection<ElementId> elementIds) => _isolated = new HashSet<ElementId>(elementIds);
-    public void HideElementsTemporary(ICollection<ElementId> elementIds) { }
     public void DisableTemporaryViewMode(TemporaryViewMode mode) => _isolated = null;
     public void ConvertTemporaryHideIsolateToPermanent() => _isolated = null;
 

@@ -23,12 +23,6 @@ public class ViewDisplayBackground : APIObject
 
     public static ViewDisplayBackground CreateSkyColors(Color skyColor, Color horizonColor, Color groundColor) =>
         new ViewDisplayBackground(ViewDisplayBackgroundType.Sky) { SkyColor = skyColor, HorizonColor = horizonColor, GroundColor = groundColor };
-
-    public static ViewDisplayBackground CreateColor(Color color) =>
-        new ViewDisplayBackground(ViewDisplayBackgroundType.Color) { BackgroundColor = color, GroundColor = color };
-
-    public static ViewDisplayBackground CreateImage(string path, ViewDisplayBackgroundImageFlags flags) =>
-        new ViewDisplayBackground(ViewDisplayBackgroundType.Image) { ImagePath = path, ImageFlags = flags };
 }
 
 public enum ViewDisplayBackgroundImageFlags

@@ -24,7 +24,4 @@ public class ViewSheet : View
 
     public ISet<ElementId> GetAllPlacedViews() =>
         new HashSet<ElementId>(Document.AllElements().OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
-
-    public ICollection<ElementId> GetAllViewports() =>
-        Document.AllElements().OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
 }

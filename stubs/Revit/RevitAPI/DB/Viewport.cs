@@ -18,9 +18,6 @@ public class Viewport : Element
     public ElementId ViewId { get; }
     public XYZ Center { get; set; }
 
-    public XYZ GetBoxCenter() => Center;
-    public void SetBoxCenter(XYZ point) => Center = point;
-
     /// <summary>A view can go on a sheet once: not a sheet, schedule or template, and not placed already.</summary>
     public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId) =>
         document.GetElement(viewSheetId) is ViewSheet

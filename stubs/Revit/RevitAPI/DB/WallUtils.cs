@@ -5,8 +5,4 @@ namespace Autodesk.Revit.DB;
 public static class WallUtils
 {
     public static bool IsWallJoinAllowedAtEnd(Wall wall, int end) => !wall.JoinDisallowed[end];
-
-    public static void AllowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = false;
-
-    public static void DisallowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = true;
 }

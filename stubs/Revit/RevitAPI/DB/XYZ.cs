@@ -33,11 +33,9 @@ public class XYZ
     public XYZ Negate() => new XYZ(-X, -Y, -Z);
     public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
     public XYZ CrossProduct(XYZ source) => new XYZ(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
-    public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
     public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
     public double DistanceTo(XYZ source) => Subtract(source).GetLength();
     public bool IsZeroLength() => GetLength() < 1e-9;
-    public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
 
     public XYZ Normalize()
     {

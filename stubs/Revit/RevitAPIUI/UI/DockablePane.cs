@@ -17,13 +17,11 @@ public class DockablePane
     }
 
     public DockablePaneId Id { get; }
-    public string GetTitle() => Registered.TryGetValue(Id.Guid, out var entry) ? entry.Title : string.Empty;
     public bool IsShown() => _shown;
     public void Show() => _shown = true;
     public void Hide() => _shown = false;
 
     public static bool PaneIsRegistered(DockablePaneId id) => id != null && Registered.ContainsKey(id.Guid);
-    public static bool PaneExists(DockablePaneId id) => PaneIsRegistered(id);
 
     internal static void Register(DockablePaneId id, string title, DockablePaneProviderData data)
     {

@@ -27,8 +27,4 @@ public class RibbonPanel
         _items.Add(item);
         return item;
     }
-
-    public IList<RibbonItem> GetItems() => new List<RibbonItem>(_items);
-
-    public void AddSeparator() { }
 }

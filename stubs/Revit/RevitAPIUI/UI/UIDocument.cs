@@ -26,8 +26,6 @@ public class UIDocument
         set => RequestViewChange(value);
     }
 
-    public View ActiveGraphicalView => Document.ActiveView;
-
     public IList<UIView> GetOpenUIViews()
     {
         if (Document.ActiveView != null && !_views.Exists(v => v.ViewId == Document.ActiveView.Id))

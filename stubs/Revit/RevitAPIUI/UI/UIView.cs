@@ -13,15 +13,5 @@ public class UIView
 
     public ElementId ViewId { get; }
 
-    public IList<XYZ> GetZoomCorners() => new List<XYZ> { _corner1, _corner2 };
-
-    public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2)
-    {
-        _corner1 = viewCorner1;
-        _corner2 = viewCorner2;
-    }
-
-    public void ZoomToFit() { }
-
     public void Close() { }
 }

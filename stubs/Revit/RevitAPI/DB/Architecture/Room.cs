@@ -10,5 +10,4 @@ public class Room : SpatialElement
     }
 
     public double Volume { get; set; }
-    public double UnboundedHeight { get; set; }
 }

@@ -42,5 +42,4 @@ public class Camera : APIObject
     public double VerticalOffset { get; set; }
     public double TargetDistance { get; set; }
     public double NearDistance { get; set; }
-    public double FarDistance { get; set; }
 }

@@ -35,15 +35,5 @@ public class Schema
         lock (Registered) return Registered.TryGetValue(guid, out var schema) ? schema : null;
     }
 
-    public static IList<Schema> ListSchemas()
-    {
-        lock (Registered) return Registered.Values.ToList();
-    }
-
     public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
-
-    public IList<Field> ListFields() => new List<Field>(_fields);
-
-    public bool ReadAccessGranted() => true;
-    public bool WriteAccessGranted() => true;
 }

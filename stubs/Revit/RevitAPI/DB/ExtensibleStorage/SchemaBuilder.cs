@@ -41,5 +41,4 @@ public class FieldBuilder
     public ForgeTypeId SpecTypeId { get; private set; }
 
     public FieldBuilder SetDocumentation(string documentation) { Documentation = documentation; return this; }
-    public FieldBuilder SetSpec(ForgeTypeId specTypeId) { SpecTypeId = specTypeId; return this; }
 }

@@ -51,13 +51,7 @@ public class ExternalService
         Servers[server.GetServerId()] = server;
     }
 
-    public void RemoveServer(Guid serverId) => Servers.Remove(serverId);
-
     public bool IsRegisteredServerId(Guid serverId) => Servers.ContainsKey(serverId);
-
-    public IList<Guid> GetRegisteredServerIds() => Servers.Keys.ToList();
-
-    public IExternalServer GetServer(Guid serverId) => Servers.TryGetValue(serverId, out var server) ? server : null;
 }
 
 /// <summary>A service that calls every active server.</summary>

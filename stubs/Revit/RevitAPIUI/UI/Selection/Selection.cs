@@ -47,7 +47,6 @@ public class Selection
     public XYZ PickPoint(string statusPrompt) => throw Cancelled();
     public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => throw Cancelled();
 
-    public IList<Element> PickElementsByRectangle(string statusPrompt) => throw Cancelled();
     public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter, string statusPrompt) => throw Cancelled();
 
     private static Autodesk.Revit.Exceptions.OperationCanceledException Cancelled() =>
