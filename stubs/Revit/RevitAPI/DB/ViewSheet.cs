@@ -11,6 +11,9 @@ public class ViewSheet : View
 
     public string SheetNumber { get; set; } = string.Empty;
 
+    /// <summary>The extent of the sheet's title block in sheet coordinates (none until the host lays one out).</summary>
+    public BoundingBoxUV Outline { get; set; }
+
     public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
     {
         if (!document.IsModifiable)
@@ -21,7 +24,4 @@ public class ViewSheet : View
 
     public ISet<ElementId> GetAllPlacedViews() =>
         new HashSet<ElementId>(Document.AllElements().OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
-
-    public ICollection<ElementId> GetAllViewports() =>
-        Document.AllElements().OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
 }
