@@ -19,6 +19,11 @@ public readonly struct Affine3
 
     public static Affine3 Identity => new(1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0);
 
+    /// <summary>True when the transform leaves every point where it is.</summary>
+    public bool IsIdentity =>
+        M00 == 1 && M01 == 0 && M02 == 0 && M10 == 0 && M11 == 1 && M12 == 0
+        && M20 == 0 && M21 == 0 && M22 == 1 && Tx == 0 && Ty == 0 && Tz == 0;
+
     public static Affine3 Translation(Vec3 d) => new(1, 0, 0, 0, 1, 0, 0, 0, 1, d.X, d.Y, d.Z);
 
     /// <summary>Uniform scale that keeps <paramref name="pivot"/> fixed.</summary>

@@ -68,7 +68,7 @@ namespace Tortabex.Animation
     /// <summary>Union of all channel properties.</summary>
     public AnimationProperties AnimatedProperties { get; }
 
-    public AnimationDefinition(PlaybackSettings playback, IEnumerable<AnimationChannel> channels)
+    public AnimationDefinition(PlaybackSettings playback, IEnumerable<AnimationChannel> channels = null)
     {
       Playback = playback ?? new PlaybackSettings();
       // Null channels are dropped here, so later code can read every channel's property without
