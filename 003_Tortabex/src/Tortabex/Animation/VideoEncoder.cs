@@ -10,7 +10,7 @@ namespace Tortabex.Animation
     public sealed class VideoEncodeJob
     {
         public string FramesDirectory { get; set; }
-        public string FramePattern { get; set; } = "pixy_%05d.png";
+        public string FramePattern { get; set; } = "p_%05d.png";
         public int FrameCount { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
