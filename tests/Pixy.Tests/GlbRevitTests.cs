@@ -1,0 +1,101 @@
+using System.Numerics;
+using Autodesk.Revit.DB;
+using DalvaLia.Gltf;
+using DalvaLia.Meshing;
+using DalvaLia.Revit;
+using Xunit;
+
+namespace Pixy.Tests;
+
+/// <summary>GLB in and out of a model on the Revit stand-in: GltfReader + ShapeBuilder, then the GLB export.</summary>
+public class GlbRevitTests
+{
+    private static (Document Doc, ElementId Red) NewDocument()
+    {
+        var doc = new Document { Title = "Test" };
+        using var tx = new Transaction(doc, "setup");
+        tx.Start();
+        var red = Material.Create(doc, "Red");
+        ((Material)doc.GetElement(red)).Color = new Color(255, 0, 0);
+        tx.Commit();
+        return (doc, red);
+    }
+
+    private static DirectShape PlaceGlb(Document doc, string glb, ElementId material, BuildStats stats)
+    {
+        GltfModel model = GltfReader.Load(glb);
+        var groups = model.Primitives
+            .Select(p => new GeometryGroup { MaterialId = material, Positions = p.Positions, Indices = p.Indices })
+            .ToList();
+        var placement = new Placement(model.Min, model.Max, Point3.Zero);
+        using var tx = new Transaction(doc, "place");
+        tx.Start();
+        var shape = ShapeBuilder.CreateDirectShape(doc, ShapeBuilder.Build(groups, placement, false, stats), "OST_GenericModel", "quad");
+        tx.Commit();
+        return shape;
+    }
+
+    [Fact]
+    public void ShapeBuilder_TurnsAGlbIntoAPlacedDirectShape()
+    {
+        var (doc, red) = NewDocument();
+        string glb = GltfReaderTests.WriteQuadGlb(Directory.CreateTempSubdirectory("pixy-shape").FullName, Matrix4x4.Identity, Vector4.One);
+        var stats = new BuildStats();
+
+        DirectShape shape = PlaceGlb(doc, glb, red, stats);
+
+        Assert.Equal(2, stats.Faces);
+        Assert.Equal(1, stats.Batches);
+        Assert.Same(shape, doc.GetElement(shape.Id));
+        Assert.Equal("quad", shape.Name);
+        var mesh = Assert.IsType<Mesh>(Assert.Single(shape.get_Geometry(new Options())));
+        Assert.Equal(2, mesh.NumTriangles);
+        // One glTF metre is 3.28 ft; the quad stands up from the origin (glTF Y is Revit Z).
+        Assert.Equal(Placement.FeetPerMetre, mesh.Vertices.Max(v => v.Z), 6);
+    }
+
+    [Fact]
+    public void ShapeBuilder_SkipsDegenerateTrianglesAndEmptyBatches()
+    {
+        var stats = new BuildStats();
+        var flat = new GeometryGroup { Positions = new double[] { 0, 0, 0, 1, 0, 0, 2, 0, 0 }, Indices = new[] { 0, 1, 2 } };
+        var placement = new Placement(Vector3.Zero, Vector3.One, Point3.Zero);
+
+        var built = ShapeBuilder.Build(new[] { flat }, placement, false, stats);
+
+        Assert.Empty(built);
+        Assert.Equal(1, stats.SkippedDegenerate);
+        Assert.Equal(0, stats.Batches);
+        Assert.Throws<InvalidOperationException>(() => ShapeBuilder.CreateDirectShape(new Document(), built, null, "none"));
+    }
+
+    [Fact]
+    public void Export_WritesTheViewsGeometryAndMaterialsToAGlbGltfReaderReads()
+    {
+        var (doc, red) = NewDocument();
+        string dir = Directory.CreateTempSubdirectory("pixy-export").FullName;
+        PlaceGlb(doc, GltfReaderTests.WriteQuadGlb(dir, Matrix4x4.Identity, Vector4.One), red, new BuildStats());
+        View3D view;
+        using (var tx = new Transaction(doc, "view"))
+        {
+            tx.Start();
+            view = View3D.CreateIsometric(doc, new ViewFamilyType(doc, "3D", ViewFamily.ThreeDimensional).Id);
+            tx.Commit();
+        }
+        string output = Path.Combine(dir, "export.glb");
+        var settings = new GlbExportSettings { RelocateToOrigin = false };
+
+        GlbExportResult result = RevitGlbExporter.Export(doc, new RevitGlbExporter.ExportOptions { View = view, Settings = settings }, output);
+
+        Assert.Equal(2, result.Triangles);
+        Assert.Equal(1, result.Materials);
+        GltfModel back = GltfReader.Load(output);
+        GltfPrimitive quad = Assert.Single(back.Primitives);
+        Assert.Equal(2, quad.TriangleCount);
+        // Pure red in sRGB stays (1, 0, 0) in linear light.
+        Assert.Equal(new Vector4(1, 0, 0, 1), quad.BaseColor);
+        // Revit feet back to glTF metres, Y up: the quad spans 1 m wide and 1 m high again.
+        Assert.Equal(1.0, back.Max.Y - back.Min.Y, 4);
+        Assert.Equal(1.0, back.Max.X - back.Min.X, 4);
+    }
+}
