@@ -79,7 +79,7 @@ namespace DalvaLia.Core
             {
                 var s = Settings.Load();
                 var payload = new { deviceId = SafeDeviceId(), appVersion = SafeAppVersion(), revitVersion = RevitVersion, events = batch };
-                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+                using var http = new HttpClient { BaseAddress = new Uri(s.EffectivePublishEndpoint + "/"), Timeout = TimeSpan.FromSeconds(10) };
                 var token = s?.EffectivePublishToken;
                 if (!string.IsNullOrWhiteSpace(token)) http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
@@ -103,7 +103,7 @@ namespace DalvaLia.Core
                     summary = Trim(summary, 500),
                     log = Trim(log, 200 * 1024)
                 };
-                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+                using var http = new HttpClient { BaseAddress = new Uri(s.EffectivePublishEndpoint + "/"), Timeout = TimeSpan.FromSeconds(30) };
                 var token = s?.EffectivePublishToken;
                 if (!string.IsNullOrWhiteSpace(token)) http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
@@ -115,7 +115,7 @@ namespace DalvaLia.Core
 
         private static string SafeDeviceId()
         {
-            try { return Trim(DalvaLia.UI.BuildInfo.DevTrace.Ticket(), 128); } catch (Exception) { return null; }
+            try { return Trim(Tortabex.PersistentDeviceId.GetOrCreateDeviceId(), 128); } catch (Exception) { return null; }
         }
 
         private static string SafeAppVersion()
