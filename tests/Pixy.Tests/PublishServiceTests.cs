@@ -8,10 +8,11 @@ using Xunit;
 
 namespace Pixy.Tests;
 
+[Collection("Cloud endpoint")]
 public class PublishServiceTests
 {
     /// <summary>Loopback stand-in of the publishing service: keeps uploads, answers links.</summary>
-    private sealed class PublishingStandIn : IDisposable
+    internal sealed class PublishingStandIn : IDisposable
     {
         private readonly HttpListener _listener = new();
         public readonly Dictionary<string, byte[]> Uploads = new();
