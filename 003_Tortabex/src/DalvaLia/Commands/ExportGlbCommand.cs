@@ -124,7 +124,7 @@ public sealed class ExportGlbCommand : IExternalCommand
 
             // The extension follows the chosen format: binary gives .glb, anything else .gltf.
             string destination = NextExportPath(doc,
-                glbSettings.Format == GlbExportFormat.Binary ? ".glb" : ".gltf");
+                glbSettings.Format == GlbFormat.Glb ? ".glb" : ".gltf");
             // A null selection means the whole project; picked ids are passed only when the dialog
             // says to use the selection.
             GlbExportResult? exported = RunExport(doc, exportView,

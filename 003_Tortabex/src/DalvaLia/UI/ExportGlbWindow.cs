@@ -61,7 +61,7 @@ public partial class ExportGlbWindow : Window
         _optionsOnly = optionsOnly;
         if (!optionsOnly)
         {
-            var chip = new Tortabex.PixelBalanceChip();
+            var chip = new PixelBalanceChip();
             PixelChipHost.Visibility = Visibility.Collapsed;
             chip.AttachToTitleBar(this, () => "GLB export");
         }
