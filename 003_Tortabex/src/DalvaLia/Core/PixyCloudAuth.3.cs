@@ -61,7 +61,7 @@ namespace DalvaLia.Core
 
                 // The current machine's device id is sent alongside the target so the server can
                 // move the seat onto this computer.
-                var json = JsonSerializer.Serialize(new { deviceId = deviceId, currentDeviceId = DeviceId.Get() });
+                var json = JsonSerializer.Serialize(new { deviceId = deviceId, currentDeviceId = Tortabex.PersistentDeviceId.GetOrCreateDeviceId() });
                 using var response = await PostJsonAsync(
                     bva.epy.bFl(),
                     json, TimeSpan.FromSeconds(15), token).ConfigureAwait(false);
@@ -135,7 +135,7 @@ namespace DalvaLia.Core
                 var token = settings?.EffectivePublishToken;
                 if (string.IsNullOrWhiteSpace(token)) return (false, bva.epy.beX());
 
-                var json = JsonSerializer.Serialize(new { licenseKey = licenseKey ?? bva.epy.cD(), deviceId = DeviceId.Get() });
+                var json = JsonSerializer.Serialize(new { licenseKey = licenseKey ?? bva.epy.cD(), deviceId = Tortabex.PersistentDeviceId.GetOrCreateDeviceId() });
                 using var response = await PostJsonAsync(
                     bva.epy.bFQ(),
                     json, TimeSpan.FromSeconds(15), token).ConfigureAwait(false);

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace DalvaLia.Core
 {
-    internal sealed class AccountRead
+    public sealed class AccountRead
     {
         private const string Network = "Connection unavailable. Refresh to retry.";
         private const string Service = "Account service unavailable. Refresh to retry.";
