@@ -47,7 +47,7 @@ public sealed class ExportGlbCommand : IExternalCommand
             IntPtr owner = commandData.Application.MainWindowHandle;
             Settings settings = Settings.Load();
             // A null return means the user gave up signing in; nothing is exported then.
-            settings = TortabexCloudAuth.EnsureToken(settings, owner); // must be signed in before this hits the cloud
+            settings = PixyCloudAuth.EnsureToken(settings, owner); // must be signed in before this hits the cloud
             if (settings == null)
             {
                 return Result.Cancelled;

@@ -49,7 +49,7 @@ public class GenerateCommand : IExternalCommand
             Settings.ActiveProjectName = PixyPaths.FromDocumentPath(doc.PathName, doc.Title);
 
             // Anything that spends credits or hits the cloud is Tortabex-account only.
-            settings = TortabexCloudAuth.EnsureToken(settings, owner);
+            settings = PixyCloudAuth.EnsureToken(settings, owner);
             if (settings == null) return Result.Cancelled;
             TortabexActivity.Track("Revit", "Sidebar generation modal opened", null);
 

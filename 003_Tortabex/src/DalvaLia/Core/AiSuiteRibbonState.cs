@@ -112,11 +112,11 @@ namespace DalvaLia.Core
                     return Entitlement.Unlocked;
 
                 var settings = Settings.Load();
-                if (!TortabexCloudAuth.IsSignedIn(settings))
+                if (!PixyCloudAuth.IsSignedIn(settings))
                     return Entitlement.Locked;
 
                 using var cts = new CancellationTokenSource(budget);
-                var balance = await TortabexCloudAuth.GetPixelBalanceAsync(settings, cts.Token).ConfigureAwait(false);
+                var balance = await PixyCloudAuth.GetPixelsAsync(settings, cts.Token).ConfigureAwait(false);
                 // null is the unchecked case; a returned balance is authoritative: an unlapsed
                 // plan or a positive balance unlocks, anything else locks.
                 if (balance is null)

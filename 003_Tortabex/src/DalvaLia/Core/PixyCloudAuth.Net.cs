@@ -65,6 +65,17 @@ public static partial class PixyCloudAuth
 
     public static bool IsSignedIn(Settings settings) => !string.IsNullOrWhiteSpace(settings?.EffectivePublishToken);
 
+    /// <summary>
+    /// The settings when an account is signed in; otherwise the user is told to sign in from the
+    /// Account window and null comes back, so the caller goes no further.
+    /// </summary>
+    public static Settings EnsureToken(Settings settings, IntPtr owner)
+    {
+        if (IsSignedIn(settings)) return settings;
+        DalvaLia.UI.TortabexDialog.Show(DalvaLia.UI.AppT.PanelTitle, "Sign in to your Pixy account first (User Account on the Pixy tab).");
+        return null;
+    }
+
     /// <summary>Drops the session token and saves.</summary>
     public static void SignOut(Settings settings) => ForgetToken(settings);
 

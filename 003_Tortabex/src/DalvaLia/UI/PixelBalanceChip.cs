@@ -279,7 +279,7 @@ public sealed class PixelBalanceChip : UserControl
 
     private async Task ShowBalanceAsync(Settings settings, int generation, CancellationToken cancel)
     {
-        PixyCloudAuth.PixelBalance? balance = await PixyCloudAuth.GetPixelBalanceAsync(settings, cancel);
+        PixyCloudAuth.PixelBalance? balance = await PixyCloudAuth.GetPixelsAsync(settings, cancel);
         // A logout or account switch can start while the old signed-in request is waiting.
         // The request token is the primary guard; the generation is a second guard after the
         // continuation resumes on the Revit UI thread.

@@ -35,7 +35,7 @@ public class ShowPanoWindowCommand : IExternalCommand
 
             // Gate before any of the window's model work: stops here when no valid sign-in
             // token can be obtained.
-            if (DalvaLia.Core.TortabexCloudAuth.EnsureToken(
+            if (DalvaLia.Core.PixyCloudAuth.EnsureToken(
                     DalvaLia.Core.Settings.Load(), commandData.Application.MainWindowHandle) == null)
                 return Result.Cancelled;
 

@@ -100,7 +100,7 @@ public partial class PanoWindow : Window
         var settings = DalvaLia.Core.Settings.Load();
         // A null result means no account is connected. The window handle is passed through so any
         // sign-in prompt has this window as its owner.
-        settings = DalvaLia.Core.TortabexCloudAuth.EnsureToken(settings, new WindowInteropHelper(this).Handle);
+        settings = DalvaLia.Core.PixyCloudAuth.EnsureToken(settings, new WindowInteropHelper(this).Handle);
         if (settings == null)
         {
             SetStatus("Connect your account first to share panoramas.", true);

@@ -30,7 +30,7 @@ namespace RevitPano.UI
                 // The token may be refreshed or obtained interactively against this window's
                 // handle; a null result means no usable sign-in, so the render stops before any
                 // spend is asked for.
-                settings = DalvaLia.Core.TortabexCloudAuth.EnsureToken(settings, new System.Windows.Interop.WindowInteropHelper(this).Handle);
+                settings = DalvaLia.Core.PixyCloudAuth.EnsureToken(settings, new System.Windows.Interop.WindowInteropHelper(this).Handle);
                 if (settings == null)
                 {
                     SetStatus(bva.epy.bCQ(), true);
@@ -40,7 +40,7 @@ namespace RevitPano.UI
                 // that expires during a long render can be renewed mid-run; an empty string is
                 // passed when renewal fails.
                 var tokenProvider = new Func<string>(() =>
-                    DalvaLia.Core.TortabexCloudAuth.EnsureToken(Settings.Load(), new System.Windows.Interop.WindowInteropHelper(this).Handle)?.TortabexCloudToken ?? "");
+                    DalvaLia.Core.PixyCloudAuth.EnsureToken(Settings.Load(), new System.Windows.Interop.WindowInteropHelper(this).Handle)?.TortabexCloudToken ?? "");
 
                 // A different render input may be chosen than the image on screen; the status line
                 // reports the substituted file name.
