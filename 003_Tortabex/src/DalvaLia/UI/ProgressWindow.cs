@@ -27,14 +27,7 @@ namespace DalvaLia.UI
             bool chargesPixels = true)
         {
             InitializeComponent();
-            Tortabex.PixyWindowChrome.Apply(
-                this,
-                Strings.S.ProgressTitle,
-                showBills: false,
-                showSettings: false,
-                showHomeHighlight: false,
-                showHintsToggle: true,
-                showHelp: true);
+            Tortabex.PixyWindowChrome.Apply(this, Strings.S.ProgressTitle, false, false, false, true, true);
             new PixelBalanceChip().AttachToTitleBar(this);
 
             _work = work;

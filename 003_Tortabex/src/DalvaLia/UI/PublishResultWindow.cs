@@ -17,8 +17,7 @@ namespace DalvaLia.UI
         public PublishResultWindow(PublishOutcome outcome, Settings settings)
         {
             InitializeComponent();
-            Tortabex.PixyWindowChrome.Apply(this, Strings.S.ResultTitle, showBills: false,
-                showSettings: false, showHomeHighlight: false, showHintsToggle: true, showHelp: true);
+            Tortabex.PixyWindowChrome.Apply(this, Strings.S.ResultTitle, false, false, false, true, true);
             new PixelBalanceChip().AttachToTitleBar(this);
             _outcome = outcome ?? throw new ArgumentNullException(nameof(outcome));
             // With no settings passed in, they are loaded from storage, so saving the QR folder
