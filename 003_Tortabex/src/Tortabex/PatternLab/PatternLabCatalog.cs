@@ -24,6 +24,32 @@ public static class PatternLabCatalog
         bva.epy.Pd(), bva.epy.Ol()
     };
 
+    // The built-in patterns by name, each one of the Names above (and Custom the last).
+    public static string Odonata => bva.epy.zV();
+    public static string LeafFall => bva.epy.BIN();
+    public static string Braille => bva.epy.PH();
+    public static string Cerulean => bva.epy.BIP();
+    public static string Fibonacci => bva.epy.BIQ();
+    public static string Kawaii => bva.epy.Pf();
+    public static string Jasper => bva.epy.aBa();
+    public static string Mosaic => bva.epy.BIp();
+    public static string Honeycomb => bva.epy.BIq();
+    public static string Firefly => bva.epy.BIn();
+    public static string Luminescence => bva.epy.BIO();
+    public static string Bubbles => bva.epy.PF();
+    public static string Iris => bva.epy.BIr();
+    public static string Lichen => bva.epy.PG();
+    public static string Pixel => bva.epy.BIR();
+    public static string Sakura => bva.epy.BIo();
+    public static string Motif => bva.epy.Pd();
+    public static string Custom => bva.epy.Ol();
+
+    // Motif pattern defaults (as LabSettings starts them) and the Braille text when none is given.
+    public static string MotifGridParam => bva.epy.ok();
+    public static string MotifParam => bva.epy.ol();
+    public static string MotifDriveParam => bva.epy.om();
+    public static string BraillePlaceholder => bva.epy.ow();
+
     /// <summary>
     /// Membership is an exact, case-sensitive match. The null check keeps a null name from being
     /// reported as a catalog entry.

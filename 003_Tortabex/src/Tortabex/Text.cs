@@ -1,0 +1,20 @@
+namespace Tortabex;
+
+/// <summary>The pattern generator's keyed messages (English); an unknown key comes back as itself.</summary>
+internal static class Text
+{
+    private static readonly Dictionary<string, string> Messages = new(StringComparer.Ordinal)
+    {
+        ["PatternReport.Performance"] = "; the surface route was used after the full run failed",
+        ["PatternReport.LowDetail"] = "; generated at low detail",
+        ["PatternReport.FamiliesEmbeddedGeneric"] = "; some pieces could not use their family and were written as generic shapes",
+        ["PatternReport.MaterialsEmpty"] = "; some pieces were written without their material",
+        ["PatternOutput.ChildOpenFailed"] = "A pattern piece could not be written: its sub-transaction did not start.",
+        ["Err.PatternChildWriteCommit"] = "A pattern piece could not be written: its sub-transaction did not commit.",
+        ["PatternOutput.PreviousReferenceDetached"] = "A previous pattern element was changed by hand, so it was kept and detached from the pattern.",
+        ["PatternOutput.PreviousReferenceNotRemoved"] = "The previous pattern output could not be removed without deleting other elements.",
+        ["Err.PatternRefStale"] = "The selected face no longer exists; select the face again.",
+    };
+
+    internal static string Get(string key) => Messages.TryGetValue(key, out var text) ? text : key;
+}
