@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Threading;
 using PetCompanion.Core.Ai;
-using Pixy.Explorer;
 
 namespace Tortabex;
 

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Tortabex.Bim;
-using Tortabex.Families;
 using Tortabex.PatternLab;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;
 using System.Windows.Media;
-using Tortabex.Wpf.Framework;
 
 namespace Tortabex
 {

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PixyFilterPatternDef;
 
 namespace Tortabex
 {

@@ -11,14 +11,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using PetCompanion;
 using PetCompanion.Core.Ai;
-using PetCompanion.Core.CleanBim;
-using PetCompanion.Core.Collect;
-using PetCompanion.Pet;
-using PetCompanion.Pet.Gltf;
-using PetCompanion.Revit;
-using PetCompanion.UI;
 using PetCompanion.Wpf;
-using SoliDoor.Core;
 
 namespace Tortabex {
     public partial class PatternUI : Window {

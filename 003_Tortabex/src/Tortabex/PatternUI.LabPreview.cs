@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using bva = Tortabex.epl;
 using Tortabex.PatternLab;
 
 namespace Tortabex
