@@ -501,7 +501,7 @@ namespace Tortabex
             public PatternLab.LabResult Result;
             public double PanelDepth;
             public double? OpenAreaPercent;
-            public List<(Solid S, double Area)> Pieces = new List<(Solid, double)>();
+            public List<(Solid Solid, double Depth)> Pieces = new List<(Solid, double)>();
         }
         /// <summary>
         /// Buckets polygon centres in a square grid for nearest-centre queries.
@@ -609,7 +609,7 @@ namespace Tortabex
                 // unit vector.
                 return (n != null && n.GetLength() >= 1e-9) ? n.Normalize() : XYZ.BasisZ;
             }
-            public (XYZ pt, XYZ n) Sample(PatternLab.V2 v) {
+            public (XYZ P, XYZ N) Sample(PatternLab.V2 v) {
                 UV uv = ToUV(v);
                 return (Face.Evaluate(uv), Normal(uv));
             }

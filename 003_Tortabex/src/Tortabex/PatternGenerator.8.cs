@@ -19,7 +19,7 @@ namespace Tortabex
             var cage = PatternLab.PatternCage.Active(o.CageData);
             // Freed cage areas are cut out only when the cage frees area and either the style is
             // screened stone or the cage is cut open.
-            bool detach = cage != null && cage.FreesArea && (o.DepthStyle == PatternLab.DepthStyles.ScreenedStone || cage.CutOpen);
+            bool detach = cage != null && cage.FreesArea && (o.DepthStyle == PatternLab.DepthStyles.Screen || cage.CutOpen);
             if (PatternLab.PatternLabCatalog.IsLab(o.PatternType))
             {
                 var s = MakeLabSettings(new LabFrame { W = f.W, H = f.H, Outer = f.Outer, Openings = f.Openings }, o);
@@ -81,7 +81,7 @@ namespace Tortabex
             // Detail is clamped to 0..2 because it indexes the three point budgets below.
             int detail = Math.Max(0, Math.Min(2, o.SoftDetail));
             var r = new ReliefSettings();
-            r.Screen = o.DepthStyle == PatternLab.DepthStyles.ScreenedStone;
+            r.Screen = o.DepthStyle == PatternLab.DepthStyles.Screen;
             // Centimetre inputs are converted to feet (1 cm = 0.0328 ft). Each input has its own
             // lower clamp: depth is at least 0.5 cm, and rounding at least 0.3 cm.
             r.Depth = Math.Max(0.5, o.SoftDepthCm) * 0.032808398950131233;
@@ -352,7 +352,7 @@ namespace Tortabex
                     {
                         bool hasTag = tuple.Tag.Length > 0;
                         var spec = this.Bim.Register(element, o.PatternType, hasTag ? tuple.Tag.Substring(1) : null, o, hasTag);
-                        spec.TypeName = o.DepthStyle == PatternLab.DepthStyles.ScreenedStone ? "Karoug Surface" : FacePatternEngine.SurfacePatternEngine.TypeName;
+                        spec.TypeName = o.DepthStyle == PatternLab.DepthStyles.Screen ? "Karoug Surface" : FacePatternEngine.SurfacePatternEngine.TypeName;
                         spec.Depth = SoftSettings(o, face is PlanarFace).Depth;
                         spec.Details = $"{spec.Details ?? o.PatternType}|{o.DepthStyle}{(hasTag ? "Region " + tuple.Tag.Substring(2).Replace('_', '-') : "")}" + ((o.SoftFlutes <= 0) ? "" : $"|{o.SoftFlutes} terrain folds");
                         spec.With("DepthStyle", o.DepthStyle);

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Tortabex
 {
@@ -36,14 +37,14 @@ namespace Tortabex
             try
             {
                 if (face == null)
-                    throw new InvalidOperationException(Tortabex.LanguageManager.GetString("msg_pattern_error_generation") + ": face is null");
+                    throw new InvalidOperationException(Text.Get("msg_pattern_error_generation") + ": face is null");
 
                 if (string.IsNullOrEmpty(wallId))
                     wallId = options.WallId ?? "Unknown";
 
                 // Validate face before processing
                 if (!ValidateFace(face))
-                    throw new InvalidOperationException(Tortabex.LanguageManager.GetString("msg_pattern_error_face_invalid"));
+                    throw new InvalidOperationException(Text.Get("msg_pattern_error_face_invalid"));
 
                 // Soft depth styles take their own path unless native drawing is requested, and
                 // they skip the lab and polygon pipelines below.
@@ -74,7 +75,7 @@ namespace Tortabex
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(Tortabex.LanguageManager.GetString("msg_pattern_error_generation") + ": " + ex.Message, ex);
+                throw new InvalidOperationException(Text.Get("msg_pattern_error_generation") + ": " + ex.Message, ex);
             }
         }
 
@@ -264,7 +265,7 @@ namespace Tortabex
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(LanguageManager.GetString("msg_pattern_error_holecreate"), ex);
+                throw new InvalidOperationException(Text.Get("msg_pattern_error_holecreate"), ex);
             }
         }
 

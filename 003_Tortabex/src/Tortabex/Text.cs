@@ -14,6 +14,9 @@ internal static class Text
         ["PatternOutput.PreviousReferenceDetached"] = "A previous pattern element was changed by hand, so it was kept and detached from the pattern.",
         ["PatternOutput.PreviousReferenceNotRemoved"] = "The previous pattern output could not be removed without deleting other elements.",
         ["Err.PatternRefStale"] = "The selected face no longer exists; select the face again.",
+        ["msg_pattern_error_generation"] = "The pattern could not be generated",
+        ["msg_pattern_error_face_invalid"] = "The selected face can't carry a pattern.",
+        ["msg_pattern_error_holecreate"] = "The pattern holes could not be cut.",
     };
 
     internal static string Get(string key) => Messages.TryGetValue(key, out var text) ? text : key;
