@@ -332,24 +332,24 @@ namespace Tortabex
                 double spacingU = 0, spacingV = 0;
                 switch (patternType)
                 {
-                    case PatternTypeNames.RECTANGULAR:
-                    case PatternTypeNames.RECTANGULARFILLET:
+                    case var _ when patternType == PatternTypeNames.RECTANGULAR:
+                    case var _ when patternType == PatternTypeNames.RECTANGULARFILLET:
                         // Rectangular spacing never goes below half the scale factor.
                         spacingU = spacingV = Math.Max(scaleFactor * spacing, scaleFactor * 0.5);
                         break;
-                    case PatternTypeNames.HEXAGONAL:
+                    case var _ when patternType == PatternTypeNames.HEXAGONAL:
                         // The factors 0.866 and 0.75 set the column and row pitch for hexagonal
                         // cells.
                         spacingU = scaleFactor * spacing * 0.866;
                         spacingV = scaleFactor * spacing * 0.75;
                         break;
-                    case PatternTypeNames.CIRCULAR:
-                    case PatternTypeNames.PARALLELOGRAM:
-                    case PatternTypeNames.ROUNDEDRHOMBUS:
-                    case PatternTypeNames.STARBURST:
+                    case var _ when patternType == PatternTypeNames.CIRCULAR:
+                    case var _ when patternType == PatternTypeNames.PARALLELOGRAM:
+                    case var _ when patternType == PatternTypeNames.ROUNDEDRHOMBUS:
+                    case var _ when patternType == PatternTypeNames.STARBURST:
                         spacingU = spacingV = scaleFactor * spacing;
                         break;
-                    case PatternTypeNames.TRIANGULARSTRAIGHT:
+                    case var _ when patternType == PatternTypeNames.TRIANGULARSTRAIGHT:
                         {
                             double diam = 0.6 * scaleFactor;
                             double shift = StraightSolidTriangleVerticalAlignShiftFeet * scaleFactor;
@@ -382,31 +382,31 @@ namespace Tortabex
             List<List<UV>> polygons;
             switch (patternType)
             {
-                case PatternTypeNames.HEXAGONAL:
+                case var _ when patternType == PatternTypeNames.HEXAGONAL:
                     polygons = GenerateHexagonalPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.RECTANGULAR:
+                case var _ when patternType == PatternTypeNames.RECTANGULAR:
                     polygons = GenerateRectangularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.CIRCULAR:
+                case var _ when patternType == PatternTypeNames.CIRCULAR:
                     polygons = GenerateCircularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.TRIANGULARSTRAIGHT:
+                case var _ when patternType == PatternTypeNames.TRIANGULARSTRAIGHT:
                     polygons = GenerateTriangularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.VORONOI:
+                case var _ when patternType == PatternTypeNames.VORONOI:
                     polygons = GenerateVoronoiPolygons(genMinU, genMaxU, genMinV, genMaxV, (int)scaleFactor, uvBoundary, (int)spacing, margin, face, false, 0.0);
                     break;
-                case PatternTypeNames.PARALLELOGRAM:
+                case var _ when patternType == PatternTypeNames.PARALLELOGRAM:
                     polygons = GenerateParallelogramPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.ROUNDEDRHOMBUS:
+                case var _ when patternType == PatternTypeNames.ROUNDEDRHOMBUS:
                     polygons = GenerateRoundedRhombusPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.STARBURST:
+                case var _ when patternType == PatternTypeNames.STARBURST:
                     polygons = GenerateStarBurstPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.RECTANGULARFILLET:
+                case var _ when patternType == PatternTypeNames.RECTANGULARFILLET:
                     polygons = GenerateFilletRectangularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
                 default:

@@ -37,7 +37,7 @@ namespace Tortabex
                 rs.MaxPoints = 60000;
                 // A Cover face leaves out the face's own openings but still cuts the soft opening
                 // rings. Rings with fewer than 3 points are dropped.
-                bool openingFace = o.PatternType == AvailablePatternTypes.Cover;
+                bool openingFace = o.PatternType == PatternLabCatalog.Odonata;
                 var openings = new System.Collections.Generic.List<System.Collections.Generic.List<V2>>();
                 if (!openingFace) openings.AddRange(faceOpenings);
                 openings.AddRange(openingRings.Where(v => v.Count >= 3));
@@ -64,9 +64,9 @@ namespace Tortabex
                 // cm gives about 0.164 ft, so the louver depth is about 0.098 and is raised to the
                 // 0.1 floor, and the gap is about 0.082 and is raised to the 0.15 floor.
                 double relief = Math.Max(1.0, o.LabDepthCm) * 0.0328083989501312;
-                bool twoLayer = o.PatternType == AvailablePatternTypes.Embossed;
+                bool twoLayer = o.PatternType == PatternLabCatalog.Kawaii;
                 bool alwaysSolid = PatternLabCatalog.IsAlwaysSolid(o.PatternType);
-                bool covers = o.PatternType == AvailablePatternTypes.Cover;
+                bool covers = o.PatternType == PatternLabCatalog.Odonata;
                 double louverDepth = Math.Max(0.1, relief * 0.6), gap = Math.Max(0.15, relief * 0.5);
                 return () => FastPreview.Labyrinth(map, outer, faceOpenings, pre, s, thick, relief, twoLayer, alwaysSolid, covers, louverDepth, gap);
             }
@@ -100,7 +100,7 @@ namespace Tortabex
                 var (_, cells, openingRings) = SoftCells(face, o);
                 var rs = SoftSettings(o, prebaked);
                 rs.MaxPoints = 60000;
-                bool openingFace = o.PatternType == AvailablePatternTypes.Cover;
+                bool openingFace = o.PatternType == PatternLabCatalog.Odonata;
                 var openings = new System.Collections.Generic.List<System.Collections.Generic.List<V2>>();
                 if (!openingFace) openings.AddRange(faceOpenings);
                 openings.AddRange(openingRings.Where(v => v.Count >= 3));
@@ -127,9 +127,9 @@ namespace Tortabex
                     Relief = relief,
                     LouverDepth = Math.Max(0.1, relief * 0.6),
                     Gap = Math.Max(0.15, relief * 0.5),
-                    TwoLayer = o.PatternType == AvailablePatternTypes.Embossed,
+                    TwoLayer = o.PatternType == PatternLabCatalog.Kawaii,
                     AlwaysSolid = PatternLabCatalog.IsAlwaysSolid(o.PatternType),
-                    Covers = o.PatternType == AvailablePatternTypes.Cover
+                    Covers = o.PatternType == PatternLabCatalog.Odonata
                 };
                 Func<PatternFaceAnimation> build = () => FastPreview.LabyrinthAnimation(map, outer, faceOpenings, BuildLabSources(s), s, depths);
                 // The Shadows driver samples the element when the field is built, so the animation

@@ -240,7 +240,7 @@ namespace Tortabex
                     PatternLabNaming.Designs.HolePattern,
                     null, options.MaterialId,
                     (double?)GetTargetThickness(options.Element, options.WallThickness)), "Tortabex_" + wallId + "_" + GetFaceUniqueId(face),
-                    options.PreferFamily && options.PatternType == PatternTypes.Squares && _lastHoleCount > 1 && !options.RandomizePattern);
+                    options.PreferFamily && options.PatternType == PatternTypeNames.RECTANGULAR && _lastHoleCount > 1 && !options.RandomizePattern);
                 if (owned is DirectShape shape)
                     SetMaterial(shape, options.MaterialId, true);
                 if (Bim != null)
@@ -411,10 +411,10 @@ namespace Tortabex
         {
             var cuttingSolids = BuildFlatPatternExtrusionSolids(face, polygonsUV, options);
             bool preferFamily = options.PreferFamily && !options.RandomizeThickness &&
-                (options.PatternType == PatternTypes.Squares ||
-                 options.PatternType == PatternTypes.StraightSolidTriangles ||
-                 options.PatternType == PatternTypes.RegularPolygons ||
-                 options.PatternType == PatternTypes.Circles);
+                (options.PatternType == PatternTypeNames.RECTANGULAR ||
+                 options.PatternType == PatternTypeNames.TRIANGULARSTRAIGHT ||
+                 options.PatternType == PatternTypeNames.HEXAGONAL ||
+                 options.PatternType == PatternTypeNames.CIRCULAR);
             if (preferFamily)
                 Output.Families.FindRepeated(cuttingSolids);
             int totalCreated = 0;
@@ -461,7 +461,7 @@ namespace Tortabex
 
             double verticalAlignShift = 0.0;
             if (!options.CreateHoles &&
-                string.Equals(options.PatternType, PatternTypes.StraightSolidTriangles, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(options.PatternType, PatternTypeNames.TRIANGULARSTRAIGHT, StringComparison.OrdinalIgnoreCase) &&
                 Math.Abs(StraightSolidTriangleVerticalAlignShiftFeet) > 1e-9)
             {
                 // The shift is set in feet and turned into UV units at the face centre. For

@@ -307,11 +307,11 @@ namespace Tortabex
             double DepthFt(double cm) => System.Math.Max(1.0, cm) / 30.48;
             double sd = System.Math.Max(0.01, o.WallThickness);                 // solid-model depth knob
             double ld = DepthFt(o.LabDepthCm);                                  // lab relief cm -> ft
-            bool shadow = o.PatternType == PatternLibraryType.ShadowLines;
+            bool shadow = o.PatternType == Tortabex.PatternLab.PatternLabCatalog.Jasper;
             double baseLayer = System.Math.Max(0.1, ld * 0.6);
             double tipLayer = System.Math.Max(0.15, ld * 0.5);
             var mat = o.MaterialId ?? ElementId.InvalidElementId;
-            bool creaseLines = o.PatternType == PatternLibraryType.CreaseLines;
+            bool creaseLines = o.PatternType == Tortabex.PatternLab.PatternLabCatalog.Odonata;
 
             var geo = new List<GeometryObject>();
             double? openArea = null;
