@@ -128,13 +128,13 @@ namespace Tortabex
             foreach (var poly in polygons)
             {
                 if (poly == null || poly.Count < 3) { result.Add(poly); continue; }
-                var ring = poly.Select(uv => frame.ToPoint(uv)).ToList();
+                var ring = poly.Select(uv => frame.ToMetric(uv)).ToList();
                 var soft = RoundRingCorners(ring, roundness, minSegFeet);
                 // RoundRingCorners returns the very same list when it changes nothing, so the
                 // reference check tells an untouched polygon from a softened one. That is why the
                 // untouched case keeps the original UV list unconverted.
                 if (ReferenceEquals(soft, ring)) result.Add(poly);
-                else result.Add(soft.Select(xy => new UV(xy.x, xy.y)).ToList());
+                else result.Add(soft.Select(xy => frame.ToUV(xy.x, xy.y)).ToList());
             }
             return result;
         }
@@ -205,6 +205,20 @@ namespace Tortabex
                 return solid != null && solid.Volume > 1e-9 ? solid : null;
             }
             catch { return null; }
+        }
+
+        /// <summary>A closed loop of lines through the points; null when an edge is not longer than minCurveLength.</summary>
+        private static CurveLoop BuildSafeFaceCurveLoop(List<XYZ> points, double minCurveLength)
+        {
+            if (points == null || points.Count < 3) return null;
+            var loop = new CurveLoop();
+            for (int i = 0; i < points.Count; i++)
+            {
+                XYZ a = points[i], b = points[(i + 1) % points.Count];
+                if (a.DistanceTo(b) <= minCurveLength) return null;
+                loop.Append(Line.CreateBound(a, b));
+            }
+            return loop;
         }
 
         private static double EstimateMarginInUV(Face face, BoundingBoxUV bboxUV, double marginFt)
@@ -300,7 +314,7 @@ namespace Tortabex
             }
 
             var frame = BuildLabFrame(plane);
-            return frame.Outer.Select(frame.ToUV).ToList();
+            return frame.Outer.Select(p => plane.Project(frame.To3D(p))?.UVPoint).ToList();
         }
 
         private List<List<UV>> GeneratePatternPolygons(

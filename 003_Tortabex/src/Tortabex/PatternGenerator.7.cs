@@ -241,6 +241,26 @@ namespace Tortabex
             catch { return null; }
         }
 
+        /// <summary>Extrudes regions (outer loop and inner loops each) along N by depth as one solid; null if that fails.</summary>
+        private static Solid ExtrudeLabRegions(LabFrame f, IEnumerable<LabPiece> regions, double depth)
+        {
+            try
+            {
+                var loops = new List<CurveLoop>();
+                foreach (var region in regions)
+                {
+                    if (region?.Pts == null || region.Pts.Count < 3) continue;
+                    loops.Add(OrientedLabLoop(f, region.Pts, 0, true));
+                    foreach (var inner in region.InnerLoops ?? new List<List<V2>>())
+                        if (inner != null && inner.Count >= 3) loops.Add(OrientedLabLoop(f, inner, 0, false));
+                }
+                if (loops.Count == 0) return null;
+                var solid = GeometryCreationUtilities.CreateExtrusionGeometry(loops, f.N, depth);
+                return solid != null && solid.Volume > 1e-9 ? solid : null;
+            }
+            catch { return null; }
+        }
+
         /// <summary>
         /// LAB deliklerinden panel solid'i kurar: dis loop, istege bagli acikliklar ve
         /// delik loop'lari N yonunde extrude edilir. Bozuk loop'lar ikiye bolunerek ayiklanir.

@@ -174,6 +174,10 @@ namespace Tortabex
             return polygons;
         }
 
+        /// <summary>The polygon pushed through the cage warp over the face's uv box.</summary>
+        private static List<UV> CagePolygon(PatternCage cage, List<UV> polygon, double u0, double v0, double u1, double v1)
+            => cage.Warp(polygon.Select(uv => (uv.U, uv.V)).ToList(), u0, v0, u1, v1).Select(q => new UV(q.x, q.y)).ToList();
+
         public List<Solid> ComputePreviewSolids(Face face, PatternOptions options)
         {
             var solids = new List<Solid>();
