@@ -394,20 +394,6 @@ namespace Tortabex {
             } catch { }
         }
 
-        // Depth-first visual-tree walk as a lazy sequence — the consumers only need
-        // to stop early, not enumerate into a list each.
-        private static IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject
-        {
-            // Walks the visual tree, so elements not yet templated or loaded are not found.
-            int n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
-            for (int i = 0; i < n; i++) {
-                var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
-                // Pre-order walk: a node is yielded before its subtree. A match is still descended
-                // into, so nested elements of the same type are yielded as well.
-                if (child is T hit) yield return hit;
-                foreach (var d in Descendants<T>(child)) yield return d;
-            }
-        }
         // ---- pages (pattern database + suggestions) ----------------------------
 
         // Reasserts the user's panel settings after an AI run, unless an AI
