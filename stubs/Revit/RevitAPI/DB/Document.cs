@@ -19,18 +19,22 @@ public class Document : APIObject
     {
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
-        Settings = new Settings(this);
+        Settings = new DocumentSettings(this);
+        ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
+        Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
     public Autodesk.Revit.Creation.Document Create { get; }
-    public Settings Settings { get; }
+    public DocumentSettings Settings { get; }
     public string Title { get; set; } = string.Empty;
     public string PathName { get; set; } = string.Empty;
     public Guid CreationGUID { get; } = Guid.NewGuid();
     public bool IsFamilyDocument { get; set; }
     public bool IsReadOnly { get; set; }
     public bool IsWorkshared { get; set; }
+    public bool IsLinked { get; set; }
+    public bool IsModified { get; set; }
     public bool IsValidObject { get; private set; } = true;
     public bool IsModifiable => OpenTransactions > 0;
     public View ActiveView { get; set; }
@@ -55,6 +59,26 @@ public class Document : APIObject
         internal Dictionary<long, Element> Elements { get; }
     }
 
+    /// <summary>Gives the element the shared parameters bound to its category that it does not hold yet.</summary>
+    internal void AddBoundParameters(Element element)
+    {
+        if (element.Category == null) return;
+        var iterator = ParameterBindings.ForwardIterator();
+        while (iterator.MoveNext())
+        {
+            if (!(iterator.Key is ExternalDefinition shared) || !(iterator.Current is ElementBinding binding)) continue;
+            if (!binding.Categories.Contains(element.Category)) continue;
+            if ((binding is TypeBinding) != (element is ElementType)) continue;
+            if (element.OwnParameters.Any(p => p.IsShared && p.GUID == shared.GUID)) continue;
+            var spec = shared.GetDataType();
+            var storage = spec == SpecTypeId.String.Text ? StorageType.String
+                : spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+                : spec == SpecTypeId.Reference.Material ? StorageType.ElementId
+                : StorageType.Double;
+            new Parameter(element, SharedParameterElement.For(this, shared).GetDefinition(), storage, !shared.UserModifiable, shared.GUID);
+        }
+    }
+
     internal Snapshot TakeSnapshot() => new Snapshot(_elements);
 
     internal void Restore(Snapshot snapshot)
@@ -74,6 +98,16 @@ public class Document : APIObject
     internal bool Contains(Element element) => element.Id != null && _elements.TryGetValue(element.Id.Value, out var held) && ReferenceEquals(held, element);
 
     internal IEnumerable<Element> AllElements() => _elements.Values;
+
+    /// <summary>The element types no element of the document is of, of the given categories (all when the set is empty).</summary>
+    public ISet<ElementId> GetUnusedElements(ISet<ElementId> categoriesToInclude)
+    {
+        var used = new HashSet<ElementId>(_elements.Values.Where(e => !(e is ElementType)).Select(e => e.GetTypeId()));
+        return new HashSet<ElementId>(_elements.Values.OfType<ElementType>()
+            .Where(t => !used.Contains(t.Id))
+            .Where(t => categoriesToInclude == null || categoriesToInclude.Count == 0 || (t.Category != null && categoriesToInclude.Contains(t.Category.Id)))
+            .Select(t => t.Id));
+    }
 
     public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var element) ? element : null;
 
@@ -101,9 +135,15 @@ public class Document : APIObject
 
     public void Regenerate() { }
 
+    /// <summary>The warnings the host has on the document (none are raised here unless given).</summary>
+    public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
+
+    public IList<FailureMessage> GetWarnings() => new List<FailureMessage>(Warnings);
+
     public bool Close(bool saveModified)
     {
         IsValidObject = false;
+        Application.Documents.Erase(this);
         return true;
     }
 
