@@ -189,5 +189,32 @@ namespace Tortabex
 
             return spec;
         }
+
+        /// <summary>The names, keys and summary formats this context writes.</summary>
+        private static class Strings
+        {
+            // PatternOptions properties of other versions, and the wall id, that never change geometry.
+            public const string cBigFaceFadeOverride = "BigFaceFadeOverride";
+            public const string cBimReferenceLevelName = "BimReferenceLevelName";
+            public const string _10 = "LastWallId";
+            public const string _4 = "";
+            public const string _9 = "=";
+            public const string _11 = "Pattern";
+            public const string _12 = "PatternOptions";
+            public static string _13 => PatternTypeNames.VORONOI;
+            public const string _15 = "holes";
+            public const string _16 = "solids";
+            public const string _17 = "{0} {1}, cell {2} cm, rib {3} cm, driver {4}, variation {5}{6}";
+            public const string _18 = ", inverted";
+            public const string _19 = "LabDriver";
+            public const string _20 = "{0} {1}, scale {2}, spacing {3}{4}{5}";
+            public const string _21 = ", rotation {0}°";
+            public const string _22 = ", fade from ";
+            public const string _23 = "Face";
+            public const string _24 = "PatternType";
+            public const string _25 = "Mode";
+            public const string _26 = "Holes";
+            public const string _27 = "Solids";
+        }
     }
 }

@@ -135,7 +135,7 @@ internal sealed class PatternOutput
       // records.
       var verdict = Tortabex.Bim.PixyOwnership.Classify(element, tool, null,
         out var rec);
-      if (verdict == Tortabex.Bim.PixyOwnership.Verdict.Claim)
+      if (verdict == Tortabex.Bim.PixyOwnership.Verdict.Remove)
       {
         removable.Add(id);
         if (rec.LogicalKey != null)
