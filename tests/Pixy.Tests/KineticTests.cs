@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using Tortabex;
 using Xunit;
 
@@ -19,15 +20,36 @@ public class KineticTests
         return pixels;
     }
 
+    // The top face (z = 0.5) of an 8 by 4 ft slab.
+    private static PlanarFace Wall()
+    {
+        XYZ[] c = { new(0, 0, 0), new(8, 0, 0), new(8, 4, 0), new(0, 4, 0) };
+        var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList());
+        Solid slab = GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 0.5);
+        return slab.Faces.Cast<Face>().OfType<PlanarFace>().Single(f => f.FaceNormal.IsAlmostEqualTo(XYZ.BasisZ));
+    }
+
     [Fact]
     public void ImageToBlocks_lays_a_block_on_each_grid_cell_the_image_inks()
     {
-        // 8x4 image, ink in the left half and in the bottom-right pixel block: a 4x2 grid.
+        // 8x4 image, ink in the left half and in the bottom-right pixel block: a 4x2 grid of 2 ft
+        // blocks on an 8 by 4 ft face.
         byte[] pixels = Image(8, 4, (x, y) => x < 4 || (x >= 6 && y >= 2));
 
         var cells = ImageToBlocksPixelAnalyzer.CollectActiveCells(pixels, 8, 4, 32, 4, 2, 128, invert: false, BlockMode.Squares);
+        var basis = FaceUvBasis.FromPlanarFace(Wall());
+        ImageToBlocksUvLayout.ComputeMappedUvRange(basis, 8, 4, ImageToBlocksMappingMode.ScaleToFit,
+            out double u0, out double u1, out double v0, out double v1);
+        var blocks = ImageToBlocksMeshBuilder.BuildMeshChunks(basis, u0, u1, v0, v1, 4, 2, 0.25, cells, ElementId.InvalidElementId)
+            .Cast<Solid>().ToList();
 
         Assert.Equal(new List<(int, int)> { (0, 0), (1, 0), (0, 1), (1, 1), (3, 1) }, cells);
+        Assert.Equal(5, blocks.Count);
+        Assert.All(blocks, b => Assert.Equal(2 * 2 * 0.25, b.Volume, 6));
+        // Each block stands on the face over its own cell: cell (3, 1) covers x 6..8, y 2..4.
+        var last = blocks[4].GetBoundingBox();
+        XYZ min = last.Transform.OfPoint(last.Min), max = last.Transform.OfPoint(last.Max);
+        Assert.True(min.IsAlmostEqualTo(new XYZ(6, 2, 0.5)) && max.IsAlmostEqualTo(new XYZ(8, 4, 0.75)), $"{min} {max}");
     }
 
     [Fact]
