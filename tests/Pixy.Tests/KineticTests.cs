@@ -100,3 +100,33 @@ public class KineticTests
         Assert.Equal(1, ImageToBlocksVision.DepthFor(23, 1, 0.5, randomize: true));
     }
 }
+
+public class FinTests
+{
+    // The front face (y = 0, facing -Y) of a 10 ft long, 4 ft high, 1 ft thick wall.
+    internal static PlanarFace WallFront()
+    {
+        XYZ[] c = { new(0, 0, 0), new(10, 0, 0), new(10, 1, 0), new(0, 1, 0) };
+        var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList());
+        Solid wall = GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 4);
+        return wall.Faces.Cast<Face>().OfType<PlanarFace>().Single(f => f.FaceNormal.IsAlmostEqualTo(-XYZ.BasisY));
+    }
+
+    [Fact]
+    public void Fins_stand_along_the_run_at_their_width_and_spacing()
+    {
+        // 1 ft fins 1 ft apart on a 10 ft run: five fins, the full 4 ft high, 0.1 ft deep.
+        var options = new FinGeneratorOptions { PanelWidthCm = 30.48, PanelSpacingCm = 30.48, PanelDepthCm = 3.048, EdgeMarginCm = 0 };
+        var fins = new List<FinGeneratorEngine.FinPanelInfo>();
+
+        var solids = FinGeneratorEngine.ComputePanelSolidsForFace(WallFront(), options, 0.005, 0.0025,
+            out int dropped, out int failed, out _, fins);
+
+        Assert.Equal((5, 0, 0), (solids.Count, dropped, failed));
+        Assert.Equal(new[] { 0.5, 2.5, 4.5, 6.5, 8.5 }, fins.Select(f => Math.Round(f.EdgeCenter.X, 6)));
+        // Each hangs from the top of the wall, on its face.
+        Assert.All(fins, f => Assert.True(f.EdgeCenter.IsAlmostEqualTo(new XYZ(f.EdgeCenter.X, 0, 4)), f.EdgeCenter.ToString()));
+        Assert.All(fins, f => Assert.Equal(4, f.HeightFt, 6));
+        Assert.All(solids, s => Assert.Equal(1 * 0.1 * 4, s.Volume, 6));
+    }
+}
