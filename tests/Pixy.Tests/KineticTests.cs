@@ -130,3 +130,90 @@ public class FinTests
         Assert.All(solids, s => Assert.Equal(1 * 0.1 * 4, s.Volume, 6));
     }
 }
+
+public class FinRuleTests
+{
+    private static FinGeneratorOptions Foot() =>
+        new() { PanelWidthCm = 30.48, PanelSpacingCm = 30.48, PanelDepthCm = 3.048, EdgeMarginCm = 0 };
+
+    private static List<FinGeneratorEngine.FinPanelInfo> Lay(FinGeneratorOptions options)
+    {
+        var fins = new List<FinGeneratorEngine.FinPanelInfo>();
+        FinGeneratorEngine.ComputePanelSolidsForFace(FinTests.WallFront(), options, 0.005, 0.0025, out _, out _, out _, fins);
+        return fins;
+    }
+
+    [Fact]
+    public void Fin_count_follows_the_run_the_margins_and_the_limit()
+    {
+        Assert.Equal(0, FinGeneratorEngine.CandidateCount(0.5, 1, 2));   // narrower than one fin
+        Assert.Equal(1, FinGeneratorEngine.CandidateCount(1, 1, 2));
+        Assert.Equal(5, FinGeneratorEngine.CandidateCount(10, 1, 2));
+
+        var margins = Foot();
+        margins.EdgeMarginCm = 30.48;                                    // 8 ft of run left
+        Assert.Equal(new[] { 1.5, 3.5, 5.5, 7.5 }, Lay(margins).Select(f => Math.Round(f.EdgeCenter.X, 6)));
+
+        var limited = Foot();
+        limited.Limit = 2;
+        Assert.Equal(2, Lay(limited).Count);
+    }
+
+    [Fact]
+    public void Fin_height_follows_the_generating_area_and_its_side()
+    {
+        var options = Foot();
+        options.EnableHeight = true;
+        options.Handles = new() { new() { Position = 0, Height = 0.25 }, new() { Position = 1, Height = 0.25 } };
+        // The area takes the lower quarter, so fins hang from the top over the other 3 ft.
+        var above = Lay(options);
+        Assert.All(above, f => Assert.Equal(3, f.HeightFt, 6));
+        Assert.All(above, f => Assert.Equal(4, f.EdgeCenter.Z, 6));
+
+        // Below: the area itself is filled, standing up from the bottom.
+        options.GeneratingAreaBelow = true;
+        var below = Lay(options);
+        Assert.All(below, f => Assert.Equal(1, f.HeightFt, 6));
+        Assert.All(below, f => Assert.Equal(0, f.EdgeCenter.Z, 6));
+        Assert.All(below, f => Assert.True(f.HeightAxis.IsAlmostEqualTo(XYZ.BasisZ)));
+    }
+
+    [Fact]
+    public void Fin_rotation_presets_turn_fins_within_the_angle()
+    {
+        Assert.Equal(0, FinGeneratorEngine.CalculatePresetRotationOffset(3, 5, "None", 60, 1));
+        Assert.Equal(new[] { 0.0, 15, 30, 45, 60 }, Enumerable.Range(0, 5).Select(i => FinGeneratorEngine.CalculatePresetRotationOffset(i, 5, "Linear", 60, 1)));
+        Assert.Equal(new[] { 60.0, -60, 60 }, Enumerable.Range(0, 3).Select(i => FinGeneratorEngine.CalculatePresetRotationOffset(i, 3, "Alternating", 60, 1)));
+        double scattered = FinGeneratorEngine.CalculatePresetRotationOffset(2, 5, FinGeneratorEngine.ScatteredRotationPreset, 60, 7);
+        Assert.InRange(scattered, -60, 60);
+        Assert.Equal(scattered, FinGeneratorEngine.CalculatePresetRotationOffset(2, 5, FinGeneratorEngine.ScatteredRotationPreset, 60, 7));
+
+        // A quarter turn stands the last fin edge-on: its 1 ft width now reaches out of the wall.
+        var options = Foot();
+        options.EnableRotation = true;
+        options.RotationPreset = "Linear";
+        options.RotationMaxAngleDeg = 90;
+        var fins = new List<FinGeneratorEngine.FinPanelInfo>();
+        var solids = FinGeneratorEngine.ComputePanelSolidsForFace(FinTests.WallFront(), options, 0.005, 0.0025, out _, out _, out _, fins);
+        Assert.Equal(Math.PI / 2, fins[4].RotationRad, 9);
+        var box = solids[4].GetBoundingBox();
+        double reach = box.Transform.OfPoint(box.Max).Y - box.Transform.OfPoint(box.Min).Y;
+        Assert.Equal(1, reach, 6);
+    }
+
+    [Fact]
+    public void Fin_options_are_refused_without_surfaces_or_with_sizes_out_of_range()
+    {
+        var options = Foot();
+        Assert.False(options.TryValidate(out string message));
+        Assert.Contains("surface", message);
+
+        options.Faces.Add(new FinGeneratorFaceSelection { StableFaceReference = "wall" });
+        Assert.True(options.TryValidate(out _));
+        options.PanelWidthCm = 0.1;
+        Assert.False(options.TryValidate(out _));
+        options.PanelWidthCm = 30;
+        options.PanelSpacingCm = -1;
+        Assert.False(options.TryValidate(out _));
+    }
+}
