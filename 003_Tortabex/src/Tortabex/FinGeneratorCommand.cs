@@ -400,11 +400,11 @@ namespace Tortabex
             status = "No fins were generated.";
             // Refuses when the gate blocks this tool; TryEnter can also refuse. No dialog is shown
             // here, so status keeps its default text.
-            if (ToolGate.IsBlocked("Fin Exchanger"))
+            if (A.A.x("Fin Exchanger"))
                 return false;
-            if (!ToolGate.TryEnter("Fin Exchanger"))
+            if (!A.A.w("Fin Exchanger"))
                 return false;
-            using (IDisposable run = ToolGate.BeginRun("Fin Exchanger"))
+            using (IDisposable run = A.A.aH("Fin Exchanger"))
             {
                 if (options.Faces == null || options.Faces.Count == 0)
                 {
@@ -500,7 +500,7 @@ namespace Tortabex
                     try { new UIDocument(doc).RefreshActiveView(); } catch { }
 
                     // Recorded only after the transaction committed with at least one panel.
-                    ToolGate.RecordSuccess("Fin Exchanger");
+                    A.A.Y("Fin Exchanger");
                     try
                     {
                         doc.Application.WriteJournalComment(

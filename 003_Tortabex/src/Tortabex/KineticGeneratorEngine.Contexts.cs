@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
 namespace Tortabex
@@ -11,6 +12,28 @@ namespace Tortabex
             public ElementId mmid;
             public KineticGeneratorOptions options;
             public KineticGenerationReport res;
+        }
+
+        /// <summary>
+        /// The state a trimmed-triangle pass works in: the face's local frame, the trim mask and
+        /// the tolerance, the triangles kept, the rings in order, and the counts of omitted
+        /// triangles and trim checks.
+        /// </summary>
+        private sealed partial class Generation
+        {
+            internal PlanarBasis basis;
+            internal Solid mask;
+            internal double tolerance;
+            internal int omitted;
+            internal int checks;
+            internal List<List<PatternLab.V2>> triangles = new();
+            internal List<List<PatternLab.V2>> ordered = new();
+
+            internal PatternLab.V2 ToLocal(XYZ p)
+            {
+                XYZ d = p - basis.Origin;
+                return new PatternLab.V2(d.DotProduct(basis.UAxis), d.DotProduct(basis.VAxis));
+            }
         }
 
         /// <summary>A regular UV grid (origin, cell size) and the corner jitter that moves its points.</summary>
