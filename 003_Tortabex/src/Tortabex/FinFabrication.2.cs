@@ -2,6 +2,7 @@ namespace Tortabex;
 
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
