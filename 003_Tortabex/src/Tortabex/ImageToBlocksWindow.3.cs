@@ -257,8 +257,8 @@ public partial class ImageToBlocksWindow : Window
         _colorBody.Children.Add(_colorSaveBtn);
         parent.Children.Add(_colorBody);
 
-        _colorToggle.Checked += (_, __) => ApplyColorToggle();
-        _colorToggle.Unchecked += (_, __) => ApplyColorToggle();
+        _colorToggle.Checked += (_, __) => OnColorToggle();
+        _colorToggle.Unchecked += (_, __) => OnColorToggle();
         _colorSlider.ValueChanged += (_, __) =>
         {
             ShowPalettePreview();

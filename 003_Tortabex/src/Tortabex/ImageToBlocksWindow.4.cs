@@ -143,6 +143,8 @@ namespace Tortabex
             _controlPanel = stackPanel;
         }
 
+        private string kii;
+
         internal string PreviewNotes
         {
             get

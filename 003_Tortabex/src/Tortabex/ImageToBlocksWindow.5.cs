@@ -112,7 +112,7 @@ public partial class ImageToBlocksWindow : System.Windows.Window {
 				var (origin, tangent, normal) = surface.Frame(faces.First(), mapped);
 				List<GeometryObject> parts;
 				if (surface.Curved) {
-					parts = faces.Select<PlanarFace, GeometryObject>(f => CurvedFacePart(f, surface, depth, material))
+					parts = faces.Select<PlanarFace, GeometryObject>(f => surface.Lift(f, depth, material))
 						.ToList();
 				}
 				else {
