@@ -19,14 +19,14 @@ public class Document : APIObject
     {
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
-        Settings = new Settings(this);
+        Settings = new DocumentSettings(this);
         ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
         Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
     public Autodesk.Revit.Creation.Document Create { get; }
-    public Settings Settings { get; }
+    public DocumentSettings Settings { get; }
     public string Title { get; set; } = string.Empty;
     public string PathName { get; set; } = string.Empty;
     public Guid CreationGUID { get; } = Guid.NewGuid();
@@ -59,6 +59,26 @@ public class Document : APIObject
         internal Dictionary<long, Element> Elements { get; }
     }
 
+    /// <summary>Gives the element the shared parameters bound to its category that it does not hold yet.</summary>
+    internal void AddBoundParameters(Element element)
+    {
+        if (element.Category == null) return;
+        var iterator = ParameterBindings.ForwardIterator();
+        while (iterator.MoveNext())
+        {
+            if (!(iterator.Key is ExternalDefinition shared) || !(iterator.Current is ElementBinding binding)) continue;
+            if (!binding.Categories.Contains(element.Category)) continue;
+            if ((binding is TypeBinding) != (element is ElementType)) continue;
+            if (element.OwnParameters.Any(p => p.IsShared && p.GUID == shared.GUID)) continue;
+            var spec = shared.GetDataType();
+            var storage = spec == SpecTypeId.String.Text ? StorageType.String
+                : spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+                : spec == SpecTypeId.Reference.Material ? StorageType.ElementId
+                : StorageType.Double;
+            new Parameter(element, SharedParameterElement.For(this, shared).GetDefinition(), storage, !shared.UserModifiable, shared.GUID);
+        }
+    }
+
     internal Snapshot TakeSnapshot() => new Snapshot(_elements);
 
     internal void Restore(Snapshot snapshot)
@@ -78,6 +98,16 @@ public class Document : APIObject
     internal bool Contains(Element element) => element.Id != null && _elements.TryGetValue(element.Id.Value, out var held) && ReferenceEquals(held, element);
 
     internal IEnumerable<Element> AllElements() => _elements.Values;
+
+    /// <summary>The element types no element of the document is of, of the given categories (all when the set is empty).</summary>
+    public ISet<ElementId> GetUnusedElements(ISet<ElementId> categoriesToInclude)
+    {
+        var used = new HashSet<ElementId>(_elements.Values.Where(e => !(e is ElementType)).Select(e => e.GetTypeId()));
+        return new HashSet<ElementId>(_elements.Values.OfType<ElementType>()
+            .Where(t => !used.Contains(t.Id))
+            .Where(t => categoriesToInclude == null || categoriesToInclude.Count == 0 || (t.Category != null && categoriesToInclude.Contains(t.Category.Id)))
+            .Select(t => t.Id));
+    }
 
     public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var element) ? element : null;
 
@@ -124,8 +154,6 @@ public class Document : APIObject
     public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
         _defaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
 
-    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => _defaultTypes[defaultTypeId] = typeId;
-
     private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
 
     public bool IsPainted(ElementId elementId, Face face) => elementId != null && _paint.ContainsKey((elementId.Value, face));
@@ -134,8 +162,6 @@ public class Document : APIObject
         elementId != null && _paint.TryGetValue((elementId.Value, face), out var id) ? id : ElementId.InvalidElementId;
 
     public void Paint(ElementId elementId, Face face, ElementId materialId) => _paint[(elementId.Value, face)] = materialId;
-
-    public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, face));
 
     public Room GetRoomAtPoint(XYZ point) =>
         _elements.Values.OfType<Room>().FirstOrDefault(r => r.get_BoundingBox(null) is { } box
