@@ -80,17 +80,17 @@ namespace Tortabex
             Cage = cage;
             _drawPattern = drawPattern;
 
-            Title = TortabexLocalizer.T("Cage Editor");
+            Title = PixyLocalizer.T("Cage Editor");
             SizeToContent = SizeToContent.WidthAndHeight;
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;
-            Background = TortabexStyles.BackgroundBrush;
+            Background = PixyStyles.BackgroundBrush;
 
             var stack = new StackPanel { Margin = new Thickness(16) };
 
-            _board.ToolTip = TortabexLocalizer.T("Drag a glowing dot to bend the pattern around the guide. Small yellow dots show the grid.");
-            var card = TortabexStyles.CreateCard(8);
+            _board.ToolTip = PixyLocalizer.T("Drag a glowing dot to bend the pattern around the guide. Small yellow dots show the grid.");
+            var card = PixyStyles.CreateCard(8);
             card.Child = new Border
             {
                 Background = Brushes.White,
@@ -110,22 +110,22 @@ namespace Tortabex
             _grid = new ComboBox();
             for (int n = 2; n <= 7; n++)
                 _grid.Items.Add(new ComboBoxItem { Content = n + "×" + n, Tag = n });
-            TortabexStyles.StyleComboBoxModern(_grid, 28);
+            PixyStyles.StyleComboBoxModern(_grid, 28);
             Grid.SetColumn(_grid, 2); opts.Children.Add(_grid);
 
             var smoothLabel = Label("Smoothing:");
             Grid.SetColumn(smoothLabel, 4); opts.Children.Add(smoothLabel);
-            _smooth = new CheckBox { ToolTip = TortabexLocalizer.T("Rounds both directions of the whole pattern, whatever its lines are.") };
-            TortabexStyles.StyleToggleSwitch(_smooth);
+            _smooth = new CheckBox { ToolTip = PixyLocalizer.T("Rounds both directions of the whole pattern, whatever its lines are.") };
+            PixyStyles.StyleToggleSwitch(_smooth);
             Grid.SetColumn(_smooth, 6); opts.Children.Add(_smooth);
 
             var mirrorLabel = Label("Mirrors:");
             Grid.SetColumn(mirrorLabel, 8); opts.Children.Add(mirrorLabel);
-            _mirror = new CheckBox { ToolTip = TortabexLocalizer.T("Three innermost lines: pure reflection about the map's centre line.") };
-            TortabexStyles.StyleToggleSwitch(_mirror);
+            _mirror = new CheckBox { ToolTip = PixyLocalizer.T("Three innermost lines: pure reflection about the map's centre line.") };
+            PixyStyles.StyleToggleSwitch(_mirror);
             Grid.SetColumn(_mirror, 10); opts.Children.Add(_mirror);
 
-            var reset = TortabexStyles.CreateStyledButton("Reset", false, 28, 12);
+            var reset = PixyStyles.CreateStyledButton("Reset", false, 28, 12);
             reset.Width = 80;
             reset.Click += (_, __) =>
             {
@@ -149,12 +149,12 @@ namespace Tortabex
             freedRow.Children.Add(Label("Pattern corners:"));
             _freed = new ComboBox
             {
-                ToolTip = TortabexLocalizer.T("Clamped: the cage's four edges are fixed (a 4x4 square is then a whole, straight pattern).")
-                    + " " + TortabexLocalizer.T("Free: its four corners are free too (a part of a bigger one).")
+                ToolTip = PixyLocalizer.T("Clamped: the cage's four edges are fixed (a 4x4 square is then a whole, straight pattern).")
+                    + " " + PixyLocalizer.T("Free: its four corners are free too (a part of a bigger one).")
             };
-            _freed.Items.Add(new ComboBoxItem { Content = TortabexLocalizer.T("Clamped") });
-            _freed.Items.Add(new ComboBoxItem { Content = TortabexLocalizer.T("Free") });
-            TortabexStyles.StyleComboBoxModern(_freed, 28);
+            _freed.Items.Add(new ComboBoxItem { Content = PixyLocalizer.T("Clamped") });
+            _freed.Items.Add(new ComboBoxItem { Content = PixyLocalizer.T("Free") });
+            PixyStyles.StyleComboBoxModern(_freed, 28);
             Grid.SetColumn(_freed, 2);
             freedRow.Children.Add(_freed);
             // The corner combo is still built and wired when hidden, so the cage's CutOpen is only
@@ -168,12 +168,12 @@ namespace Tortabex
             buttons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
             buttons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
             buttons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
-            var ok = TortabexStyles.CreateStyledButton("OK", false, 38, 13);
+            var ok = PixyStyles.CreateStyledButton("OK", false, 38, 13);
             ok.Background = new SolidColorBrush(Color.FromRgb(0, 120, 215));
             ok.Foreground = Brushes.White;
             ok.Click += (_, __) => Finish(true);
             Grid.SetColumn(ok, 1); buttons.Children.Add(ok);
-            var cancel = TortabexStyles.CreateStyledButton("Cancel", true, 38, 13);
+            var cancel = PixyStyles.CreateStyledButton("Cancel", true, 38, 13);
             cancel.Background = new SolidColorBrush(Color.FromRgb(215, 60, 60));
             cancel.Foreground = Brushes.White;
             cancel.Click += (_, __) => Finish(false);
@@ -183,10 +183,10 @@ namespace Tortabex
             Content = new Border
             {
                 CornerRadius = new CornerRadius(16),
-                Background = TortabexStyles.BackgroundBrush,
+                Background = PixyStyles.BackgroundBrush,
                 Child = stack
             };
-            TortabexWindowChrome.Apply(this, Title, false, true, false, true, true);
+            PixyWindowChrome.Apply(this, Title, false, true, false, true, true);
 
             // Setting the initial values raises Checked and SelectionChanged, and _suppress keeps
             // those from writing back into the cage or firing Changed. The handlers are attached
@@ -215,7 +215,7 @@ namespace Tortabex
                 // Changing the resolution drops any bend already given, so
                 // confirm before discarding a shaped pattern.
                 if (!Cage.IsIdentity && ModernMessageBox.Show(
-                        TortabexLocalizer.T("Changing the cage resolution collapses the current bend and restarts the pattern. Continue?"),
+                        PixyLocalizer.T("Changing the cage resolution collapses the current bend and restarts the pattern. Continue?"),
                         Title, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 {
                     // Puts the combo back on the old size when the user declines. _suppress stops
@@ -251,7 +251,7 @@ namespace Tortabex
         {
             return new TextBlock
             {
-                Text = TortabexLocalizer.T(t),
+                Text = PixyLocalizer.T(t),
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center

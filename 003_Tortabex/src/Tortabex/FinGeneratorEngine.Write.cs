@@ -18,7 +18,7 @@ internal static partial class FinGeneratorEngine
     {
         var result = new FinGeneratorGenerationResult();
         double tol = doc.Application.ShortCurveTolerance;
-        string settings = TortabexIdentity.SettingsDigest(System.Text.Json.JsonSerializer.Serialize(FinGeneratorSettingsStore.ToDto(options)),
+        string settings = PixyIdentity.SettingsDigest(System.Text.Json.JsonSerializer.Serialize(FinGeneratorSettingsStore.ToDto(options)),
             options.MaterialId?.Value.ToString(CultureInfo.InvariantCulture));
         foreach (FinGeneratorFaceSelection selection in options.Faces)
         {
@@ -62,7 +62,7 @@ internal static partial class FinGeneratorEngine
                     spec.TypeName = "Fin " + (options.Profile ?? "Flat");
                     spec.HostUniqueId = host;
                     spec.MaterialId = options.MaterialId;
-                    spec.LogicalKey = TortabexIdentity.LogicalKey("fin", host, selection.StableFaceReference, FinRole, settings, slot);
+                    spec.LogicalKey = PixyIdentity.LogicalKey("fin", host, selection.StableFaceReference, FinRole, settings, slot);
                     spec.Width = info.WidthFt;
                     spec.Height = info.HeightFt;
                     spec.Rotation = info.RotationRad;

@@ -51,7 +51,7 @@ internal static class ImageToBlocksTipDialog
             // Topmost keeps the tip above the Revit main window, since no Owner is set.
             Topmost = true;
             ResizeMode = ResizeMode.NoResize;
-            Background = TortabexStyles.BackgroundBrush;
+            Background = PixyStyles.BackgroundBrush;
 
             var panel = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
 
@@ -66,7 +66,7 @@ internal static class ImageToBlocksTipDialog
             {
                 Width = 48, Height = 48,
                 CornerRadius = new CornerRadius(24),
-                Background = TortabexStyles.PrimaryBlueBrush,
+                Background = PixyStyles.PrimaryBlueBrush,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Child = new TextBlock
                 {
@@ -82,7 +82,7 @@ internal static class ImageToBlocksTipDialog
             panel.Children.Add(new TextBlock
             {
                 Text = bva.epy.bja(), FontSize = 17, FontWeight = FontWeights.Bold,
-                Foreground = TortabexStyles.TextPrimaryBrush,
+                Foreground = PixyStyles.TextPrimaryBrush,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 10)
             });
@@ -90,7 +90,7 @@ internal static class ImageToBlocksTipDialog
             panel.Children.Add(new TextBlock
             {
                 Text = bva.epy.bjB(),
-                FontSize = 13, Foreground = TortabexStyles.TextSecondaryBrush,
+                FontSize = 13, Foreground = PixyStyles.TextSecondaryBrush,
                 TextWrapping = TextWrapping.Wrap,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 TextAlignment = TextAlignment.Center,
@@ -107,18 +107,18 @@ internal static class ImageToBlocksTipDialog
             // The checkbox is read only when the button is clicked; closing the window any other
             // way never saves suppression.
             _dontShowToggle = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-            TortabexStyles.StyleToggleSwitch(_dontShowToggle);
+            PixyStyles.StyleToggleSwitch(_dontShowToggle);
             showHideRow.Children.Add(_dontShowToggle);
             showHideRow.Children.Add(new TextBlock
             {
                 Text = bva.epy.bjb(),
-                FontSize = 12, Foreground = TortabexStyles.TextSecondaryBrush,
+                FontSize = 12, Foreground = PixyStyles.TextSecondaryBrush,
                 VerticalAlignment = VerticalAlignment.Center
             });
             panel.Children.Add(showHideRow);
 
             // Got it button
-            var gotItBtn = TortabexStyles.CreateStyledButton(bva.epy.Lf(), false, 38, 13);
+            var gotItBtn = PixyStyles.CreateStyledButton(bva.epy.Lf(), false, 38, 13);
             gotItBtn.Width = 140;
             gotItBtn.HorizontalAlignment = HorizontalAlignment.Center;
             // Suppression is written before Close so the choice is kept even if closing raises.

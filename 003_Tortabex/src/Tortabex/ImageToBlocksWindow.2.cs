@@ -25,7 +25,7 @@ namespace Tortabex
             // the model.
             Topmost = true;
             ResizeMode = ResizeMode.NoResize;
-            Background = TortabexStyles.BackgroundBrush;
+            Background = PixyStyles.BackgroundBrush;
 
             var mainGrid = new Grid { Margin = new Thickness(12, 12, 12, 8) };
             mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -40,13 +40,13 @@ namespace Tortabex
                 FontSize = 20,
                 FontWeight = FontWeights.Bold,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                Foreground = TortabexStyles.PrimaryBlueBrush
+                Foreground = PixyStyles.PrimaryBlueBrush
             });
             headerPanel.Children.Add(new TextBlock
             {
                 Text = "Convert and place images as Revit floors. Works with edges.",
                 FontSize = 11,
-                Foreground = TortabexStyles.TextSecondaryBrush,
+                Foreground = PixyStyles.TextSecondaryBrush,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 4, 0, 0),
                 TextWrapping = TextWrapping.Wrap
@@ -55,7 +55,7 @@ namespace Tortabex
             mainGrid.Children.Add(headerPanel);
 
             // === IMAGE + CONTROLS CARD ===
-            var card = TortabexStyles.CreateCard(cornerRadius: 8, padding: new Thickness(12, 12, 12, 6));
+            var card = PixyStyles.CreateCard(cornerRadius: 8, padding: new Thickness(12, 12, 12, 6));
             card.Margin = new Thickness(0);
             var cardContent = new StackPanel();
 
@@ -64,7 +64,7 @@ namespace Tortabex
                 Text = "Source Image",
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = TortabexStyles.TextPrimaryBrush,
+                Foreground = PixyStyles.TextPrimaryBrush,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 4)
             });
@@ -87,7 +87,7 @@ namespace Tortabex
                 Placement = System.Windows.Controls.Primitives.PlacementMode.Mouse,
                 Padding = new Thickness(8),
                 Background = Brushes.White,
-                BorderBrush = TortabexStyles.CardBorderBrush,
+                BorderBrush = PixyStyles.CardBorderBrush,
                 BorderThickness = new Thickness(1)
             };
             // The canvas is added after the image, so it draws on top. It shares the image's
@@ -97,7 +97,7 @@ namespace Tortabex
             imageContainer.Children.Add(_gridOverlay);
             var imageBorder = new Border
             {
-                BorderBrush = TortabexStyles.CardBorderBrush,
+                BorderBrush = PixyStyles.CardBorderBrush,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(4),
                 Background = Brushes.White,
@@ -115,13 +115,13 @@ namespace Tortabex
             imageBorder.ToolTip = imageTooltip;
             cardContent.Children.Add(imageBorder);
             // Registers the thumbnail border together with the overlay redraw callback.
-            TortabexToolExplore.MarkPreview(imageBorder, UpdateGridOverlay);
+            PixyToolExplore.MarkPreview(imageBorder, UpdateGridOverlay);
 
             // Stats
             _statsText = new TextBlock
             {
                 FontSize = 11,
-                Foreground = TortabexStyles.TextSecondaryBrush,
+                Foreground = PixyStyles.TextSecondaryBrush,
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 0, 0, 10)
             };
@@ -133,7 +133,7 @@ namespace Tortabex
             faceButtonsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6) });
             faceButtonsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            _selectFaceButton = TortabexStyles.CreateStyledButton("Select Face", isSecondary: false, height: 32, fontSize: 12);
+            _selectFaceButton = PixyStyles.CreateStyledButton("Select Face", isSecondary: false, height: 32, fontSize: 12);
             _selectFaceButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             _selectFaceButton.ToolTip = "Select the first planar face — the FloorType/profile previews on it, so even on a curved wall the dims below map to the face's high/low ends";
             _selectFaceButton.Click += SelectPlanarFace_Click;
@@ -143,7 +143,7 @@ namespace Tortabex
             Grid.SetColumnSpan(_selectFaceButton, 3);
             faceButtonsGrid.Children.Add(_selectFaceButton);
 
-            _changeFaceButton = TortabexStyles.CreateStyledButton("Change Face", isSecondary: false, height: 32, fontSize: 12);
+            _changeFaceButton = PixyStyles.CreateStyledButton("Change Face", isSecondary: false, height: 32, fontSize: 12);
             _changeFaceButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             // Starts hidden; it only sits in the third column beside Select Face once it is made
             // visible.
@@ -160,8 +160,8 @@ namespace Tortabex
             {
                 Text = "Scale mode only — Select Face for Stretch-to-Face / any placement method"
             };
-            cardContent.Children.Add(TortabexToolHeader.Create(
-                TortabexToolHeader.Pick(faceButtonsGrid, _faceSelectionStatusText),
+            cardContent.Children.Add(PixyToolHeader.Create(
+                PixyToolHeader.Pick(faceButtonsGrid, _faceSelectionStatusText),
                 out var faceHeaderBorder,
                 subtitle: "Edit"));
 
@@ -170,10 +170,10 @@ namespace Tortabex
             {
                 Text = "Placement Mode",
                 FontSize = 12,
-                Foreground = TortabexStyles.TextPrimaryBrush,
+                Foreground = PixyStyles.TextPrimaryBrush,
                 Margin = new Thickness(0, 0, 0, 4)
             });
-            var scaleStretchToggle = TortabexStyles.CreateSegmentedToggle(
+            var scaleStretchToggle = PixyStyles.CreateSegmentedToggle(
                 "Scale to Fit", "Stretch to Face", out _radioScaleToFit, out _radioStretchToFace,
                 "Scale: full image fits within face bounds. Stretch: image conforms exactly to the full face area.");
             scaleStretchToggle.Margin = new Thickness(0, 0, 0, 8);
@@ -185,7 +185,7 @@ namespace Tortabex
             {
                 Text = "Placement Method",
                 FontSize = 12,
-                Foreground = TortabexStyles.TextPrimaryBrush,
+                Foreground = PixyStyles.TextPrimaryBrush,
                 Margin = new Thickness(0, 0, 0, 4)
             });
             _placementMethodCombo = new ComboBox
@@ -193,7 +193,7 @@ namespace Tortabex
                 Margin = new Thickness(0, 0, 0, 8),
                 ToolTip = "User Defined: user-selected profile only. Auto-Selected: analyzes the image and places appropriately."
             };
-            TortabexStyles.StyleComboBoxModern(_placementMethodCombo, height: 26);
+            PixyStyles.StyleComboBoxModern(_placementMethodCombo, height: 26);
             _placementMethodCombo.FontSize = 11;
             cardContent.Children.Add(_placementMethodCombo);
 
@@ -213,7 +213,7 @@ namespace Tortabex
             bottomRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(108) });
             bottomRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             bottomRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(50) });
-            bottomRow.Children.Add(new TextBlock { Text = "Background", FontSize = 12, Foreground = TortabexStyles.TextPrimaryBrush, VerticalAlignment = VerticalAlignment.Center });
+            bottomRow.Children.Add(new TextBlock { Text = "Background", FontSize = 12, Foreground = PixyStyles.TextPrimaryBrush, VerticalAlignment = VerticalAlignment.Center });
 
             var modeInvertPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             modeInvertPanel.VerticalAlignment = VerticalAlignment.Center;
@@ -225,7 +225,7 @@ namespace Tortabex
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 0)
             };
-            TortabexStyles.StyleComboBoxModern(_modeComboBox, height: 26);
+            PixyStyles.StyleComboBoxModern(_modeComboBox, height: 26);
             _modeComboBox.FontSize = 11;
             _modeComboBox.Items.Add("Black (Remove White)");
             _modeComboBox.Items.Add("White (Remove Black)");
@@ -239,13 +239,13 @@ namespace Tortabex
             {
                 Text = "Inverted",
                 FontSize = 12,
-                Foreground = TortabexStyles.TextPrimaryBrush,
+                Foreground = PixyStyles.TextPrimaryBrush,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0)
             });
 
             _invertColorsCheckBox = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
-            TortabexStyles.StyleToggleSwitch(_invertColorsCheckBox);
+            PixyStyles.StyleToggleSwitch(_invertColorsCheckBox);
             modeInvertPanel.Children.Add(_invertColorsCheckBox);
 
             Grid.SetColumn(modeInvertPanel, 1);
@@ -262,7 +262,7 @@ namespace Tortabex
             mainGrid.Children.Add(card);
 
             // === LIVE PREVIEW TOGGLE ===
-            var footerPanel = TortabexStyles.CreateLivePreviewRow(out _livePreviewToggle, out _previewStatusText, "Show the image immediately when the setting changes");
+            var footerPanel = PixyStyles.CreateLivePreviewRow(out _livePreviewToggle, out _previewStatusText, "Show the image immediately when the setting changes");
             // Turning live preview on goes through the refresh path. Turning it off raises
             // RequestPreview directly instead.
             _livePreviewToggle.Checked += (_, __) => RequestPreviewRefresh();
@@ -281,7 +281,7 @@ namespace Tortabex
             _generationStatusText = new TextBlock
             {
                 FontSize = 11,
-                Foreground = TortabexStyles.TextSecondaryBrush,
+                Foreground = PixyStyles.TextSecondaryBrush,
                 Margin = new Thickness(0),
                 Visibility = Visibility.Collapsed
             };
@@ -303,14 +303,14 @@ namespace Tortabex
             buttonGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // 1  Create (flex)
             buttonGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.45, GridUnitType.Star) }); // 2  Close
 
-            _materialButton = TortabexStyles.CreateStyledButton("", isSecondary: false, height: 36, fontSize: 13);
+            _materialButton = PixyStyles.CreateStyledButton("", isSecondary: false, height: 36, fontSize: 13);
             // Width and MinWidth are both pinned to 36 so the icon button stays square, matching
             // the 36 height.
             _materialButton.Width = 36;
             _materialButton.MinWidth = 36;
             _materialButton.Padding = new Thickness(0);
-            _materialButton.Content = TortabexIcons.Icon(TortabexIcons.PaintBrush, Brushes.White, 18);
-            TortabexMotion.ExpandLabel(_materialButton, "Material");
+            _materialButton.Content = PixyIcons.Icon(PixyIcons.PaintBrush, Brushes.White, 18);
+            PixyMotion.ExpandLabel(_materialButton, "Material");
             _materialButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             _materialButton.Margin = new Thickness(0, 0, 6, 0);
             _materialButton.ToolTip = "Choose which Revit material's color the generated blocks should use.";
@@ -326,7 +326,7 @@ namespace Tortabex
                         // Rebinds to the currently active document before picking, so _doc
                         // reflects whatever document is active at click time.
                         Rebind(app.ActiveUIDocument, app.ActiveUIDocument?.Document);
-                        TortabexMaterialLibrary.Pick(this, _doc, _selectedMaterialId, (id, name) =>
+                        PixyMaterialLibrary.Pick(this, _doc, _selectedMaterialId, (id, name) =>
                         {
                             _selectedMaterialId = id;
                             _materialButton.ToolTip = "Material: " + name;
@@ -347,7 +347,7 @@ namespace Tortabex
             Grid.SetColumn(_materialButton, 0);
             buttonGrid.Children.Add(_materialButton);
 
-            _createBlocksButton = TortabexStyles.CreateStyledButton("Create Blocks", isSecondary: false, height: 36, fontSize: 13);
+            _createBlocksButton = PixyStyles.CreateStyledButton("Create Blocks", isSecondary: false, height: 36, fontSize: 13);
             // NaN clears any fixed width from the style helper, so HorizontalAlignment.Stretch can
             // fill the star column.
             _createBlocksButton.Width = double.NaN;
@@ -371,7 +371,7 @@ namespace Tortabex
             Grid.SetColumn(cutDirectlyBlocksGrid, 1);
             buttonGrid.Children.Add(cutDirectlyBlocksGrid);
 
-            var closeButton = TortabexStyles.CreateStyledButton("Close", isSecondary: true, height: 36, fontSize: 13);
+            var closeButton = PixyStyles.CreateStyledButton("Close", isSecondary: true, height: 36, fontSize: 13);
             closeButton.Width = double.NaN;
             closeButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             closeButton.Click += (s, e) => Close();
@@ -380,7 +380,7 @@ namespace Tortabex
             buttonGrid.ColumnDefinitions[2].Width = new GridLength(0);
 
             actionBar.Children.Add(buttonGrid);
-            TortabexTrialBadge.AttachToTitleBar(this, "Image to Block", "Create Blocks");
+            PixyTrialBadge.AttachToTitleBar(this, "Image to Block", "Create Blocks");
             Grid.SetRow(actionBar, 2);
             mainGrid.Children.Add(actionBar);
 
@@ -402,7 +402,7 @@ namespace Tortabex
             // closes, so neither fires against a closed window.
             Closed += (_, __) => { _previewDebounce?.Stop(); _analysisCancellation?.Cancel(); };
             Content = mainGrid;
-            TortabexWindowChrome.Apply(this, "Image to Block", false);
+            PixyWindowChrome.Apply(this, "Image to Block", false);
 
             // Runs after every control exists, because filling the combo raises SelectionChanged,
             // and that handler touches the other controls and the preview.
@@ -431,7 +431,7 @@ namespace Tortabex
             {
                 Text = label,
                 FontSize = 12,
-                Foreground = TortabexStyles.TextPrimaryBrush,
+                Foreground = PixyStyles.TextPrimaryBrush,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 8, 0)
             });
@@ -450,14 +450,14 @@ namespace Tortabex
             // The out parameter is assigned before the handlers below are wired, so callers hold
             // the same slider that raises them.
             slider = valueSlider;
-            TortabexStyles.StyleSlider(valueSlider, false);
+            PixyStyles.StyleSlider(valueSlider, false);
             Grid.SetColumn(valueSlider, 1);
             grid.Children.Add(valueSlider);
 
             var valTb = new TextBlock
             {
                 FontSize = 12,
-                Foreground = TortabexStyles.TextSecondaryBrush,
+                Foreground = PixyStyles.TextSecondaryBrush,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right
             };

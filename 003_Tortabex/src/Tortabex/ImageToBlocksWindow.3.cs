@@ -191,11 +191,11 @@ public partial class ImageToBlocksWindow : Window
         {
             Content = Chrome.BlocksDepthFromImage,
             FontSize = 11,
-            Foreground = TortabexStyles.TextPrimaryBrush,
+            Foreground = PixyStyles.TextPrimaryBrush,
             Margin = new Thickness(108, 0, 0, 6),
             ToolTip = Chrome.BlocksDepthFromImageTooltip,
         };
-        TortabexStyles.StyleToggleSwitch(_depthFromImageToggle);
+        PixyStyles.StyleToggleSwitch(_depthFromImageToggle);
         _depthFromImageToggle.Checked += (_, __) => RequestPreviewRefresh();
         _depthFromImageToggle.Unchecked += (_, __) => RequestPreviewRefresh();
         parent.Children.Add(_depthFromImageToggle);
@@ -228,11 +228,11 @@ public partial class ImageToBlocksWindow : Window
         {
             Content = Chrome.BlocksMaterialsByColor,
             FontSize = 11,
-            Foreground = TortabexStyles.TextPrimaryBrush,
+            Foreground = PixyStyles.TextPrimaryBrush,
             Margin = new Thickness(108, 0, 0, 4),
             ToolTip = Chrome.BlocksMaterialsByColorTooltip,
         };
-        TortabexStyles.StyleToggleSwitch(_colorToggle);
+        PixyStyles.StyleToggleSwitch(_colorToggle);
         parent.Children.Add(_colorToggle);
 
         _colorBody = new StackPanel
@@ -240,15 +240,15 @@ public partial class ImageToBlocksWindow : Window
             Margin = new Thickness(108, 0, 0, 6),
             Visibility = Visibility.Collapsed,
         };
-        _colorBody.Children.Add(TortabexStyles.CreateInlineSlider(Chrome.BlocksColorCount, out _colorSlider, 2, 8, 4, 1, Chrome.CellEmpty, true, 60, false));
+        _colorBody.Children.Add(PixyStyles.CreateInlineSlider(Chrome.BlocksColorCount, out _colorSlider, 2, 8, 4, 1, Chrome.CellEmpty, true, 60, false));
         _colorCountsText = new TextBlock
         {
             FontSize = 11,
-            Foreground = TortabexStyles.TextSecondaryBrush,
+            Foreground = PixyStyles.TextSecondaryBrush,
             TextWrapping = TextWrapping.Wrap,
         };
         _colorBody.Children.Add(_colorCountsText);
-        _colorSaveBtn = TortabexStyles.CreateSecondaryButton(Chrome.BlocksSaveCounts, false);
+        _colorSaveBtn = PixyStyles.CreateSecondaryButton(Chrome.BlocksSaveCounts, false);
         _colorSaveBtn.Height = 26;
         _colorSaveBtn.Margin = new Thickness(0, 4, 0, 0);
         _colorSaveBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -484,7 +484,7 @@ public partial class ImageToBlocksWindow : Window
 
     private static Border CardOf(UIElement child, Thickness? margin = null)
     {
-        var card = TortabexStyles.CreateCard(8, null, null);
+        var card = PixyStyles.CreateCard(8, null, null);
         card.Margin = margin ?? new Thickness(0, 0, 0, 8);
         card.Padding = new Thickness(10);
         card.Child = child;

@@ -81,7 +81,7 @@ public partial class ImageToBlocksWindow : Window
          // A loaded file is identified by its upper-cased path digest; an image with no path falls
          // back to a SHA-256 of its pixels, so free-space output from the same picture maps to the
          // same key.
-         string sourceDigest=string.IsNullOrWhiteSpace(_loadedImagePath)?Convert.ToHexString(SHA256.HashData(ImageToBlocksVision.Pixels(_originalImage))):TortabexIdentity.SettingsDigest(_loadedImagePath.ToUpperInvariant());
+         string sourceDigest=string.IsNullOrWhiteSpace(_loadedImagePath)?Convert.ToHexString(SHA256.HashData(ImageToBlocksVision.Pixels(_originalImage))):PixyIdentity.SettingsDigest(_loadedImagePath.ToUpperInvariant());
          // Free-space runs have no host face, so the key is built from the source digest; an empty
          // key is refused because previous output could not be matched for replacement.
          string faceKey=face==null?Language.Word("Page attr1156")+sourceDigest:BimFaceKey();
@@ -155,7 +155,7 @@ public partial class ImageToBlocksWindow : Window
             {
                var spec=_bim.Add(placed.Id,TortabexPart.ImageToBlocks);
                spec.HostUniqueId=hostUniqueId;
-               spec.LogicalKey=TortabexIdentity.LogicalKey(BimTool.ImageToBlocks.ToString(),hostUniqueId,faceKey,TortabexPart.ImageToBlocks.ToString(),layoutDigest,block.Slot);
+               spec.LogicalKey=PixyIdentity.LogicalKey(BimTool.ImageToBlocks.ToString(),hostUniqueId,faceKey,TortabexPart.ImageToBlocks.ToString(),layoutDigest,block.Slot);
                spec.Variant=type==null?GenMode.ToString():Language.Word("Image attr1570");
                spec.MaterialId=block.Material;
                if(type==null)

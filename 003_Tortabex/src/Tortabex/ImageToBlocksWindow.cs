@@ -14,7 +14,7 @@ using Autodesk.Revit.UI;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using Tortabex.Bim;
-using TortabexIconTabs = Tortabex.Shared.Ui.TortabexIconTabs;
+using TortabexIconTabs = Tortabex.PixyIconTabs;
 
 namespace Tortabex
 {
@@ -146,7 +146,7 @@ namespace Tortabex
             _bim = BimRun.Begin(_doc, BimTool.ImageToBlocks);
 
         private string BimLayoutDigest(int threshold) =>
-            TortabexIdentity.SettingsDigest(new object[]
+            PixyIdentity.SettingsDigest(new object[]
             {
                 _loadedImagePath,
                 GenMode,
@@ -161,7 +161,7 @@ namespace Tortabex
             });
 
         private string BimFaceKey() => GenFaceRef != null
-            ? TortabexIdentity.FaceKey(_doc, GenFaceRef)
+            ? PixyIdentity.FaceKey(_doc, GenFaceRef)
             : null;
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace Tortabex
             // null.
             _loadedImagePath = imageSourcePath ?? string.Empty;
             InitializeWindow();
-            Shared.Ui.TortabexStyles.ApplyTortabexScrollStyle(this);
+            Shared.Ui.PixyStyles.ApplyTortabexScrollStyle(this);
             RefreshMaterialChoices();
             AttachPetSettings();
         }
@@ -339,7 +339,7 @@ namespace Tortabex
             // loaded".
             _loadedImagePath = state?.LastImageSourcePath ?? string.Empty;
             InitializeWindow();
-            Shared.Ui.TortabexStyles.ApplyTortabexScrollStyle(this);
+            Shared.Ui.PixyStyles.ApplyTortabexScrollStyle(this);
             // Remembered state is applied after InitializeWindow, because the controls it sets
             // must exist first, and before AttachPetSettings binds those controls.
             ApplyWindowState(state);
