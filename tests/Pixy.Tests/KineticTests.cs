@@ -217,3 +217,25 @@ public class FinRuleTests
         Assert.False(options.TryValidate(out _));
     }
 }
+
+public class KineticRegionTests
+{
+    private static List<Tortabex.PatternLab.V2> Square(double x0, double y0, double x1, double y1) =>
+        new() { new(x0, y0), new(x1, y0), new(x1, y1), new(x0, y1) };
+
+    [Fact]
+    public void Kinetic_cells_are_kept_whole_inside_the_facade_clipped_at_its_edge_and_dropped_outside()
+    {
+        // A 2 by 2 ft facade as two triangles.
+        var facade = new KineticFacadeRegion(new List<List<Tortabex.PatternLab.V2>>
+        {
+            new() { new(0, 0), new(2, 0), new(2, 2) },
+            new() { new(0, 0), new(2, 2), new(0, 2) },
+        }, 0.001);
+
+        Assert.Null(facade.Intersect(Square(0.5, 0.5, 1.5, 1.5)));
+        var edge = facade.Intersect(Square(1.5, 0, 2.5, 1));
+        Assert.Equal(0.5, edge.Sum(p => Math.Abs(Tortabex.PatternLab.Geo.SignedArea(p))), 9);
+        Assert.Empty(facade.Intersect(Square(3, 3, 4, 4)));
+    }
+}
