@@ -288,10 +288,10 @@ namespace A
             using IDisposable licLog = global::A.a.iqz(bva.epy.bgS());
             toolName = o(toolName);
             // Пытаемся проверить кэш лицензии
-            if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.Expires)
+            if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.expiry)
             {
                 // Действительная запись в кэше — сразу, без сети
-                if (cached.IsValid && (af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName))))
+                if (cached.valid && (af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName))))
                 {
                     return true;
                 }
