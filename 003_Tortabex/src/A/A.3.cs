@@ -341,7 +341,7 @@ namespace A
                 }
 
                 _licensesLoaded = false;
-                LoadLicenses();
+                EnsureLicensesLoaded();
                 bool hasValidLicense = NeedsRevalidation(toolName);
 
                 if (hasValidLicense)
@@ -503,7 +503,7 @@ namespace A
             managerWindow.Show();
         }
 
-        private static void LoadLicenses()
+        private static void EnsureLicensesLoaded()
         {
             if (_licensesLoaded)
             {
