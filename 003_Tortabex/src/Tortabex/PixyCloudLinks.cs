@@ -19,6 +19,7 @@ namespace DalvaLia.Core
             }
         }
 
+        public static string Api => PublishEndpoint + "api/";
         public static string AuthSignInUrl => PublishEndpoint + "api/auth/sign-in";
         public static string AuthRefreshUrl => PublishEndpoint + "api/auth/refresh";
         public static string PixelsUrl => PublishEndpoint + "api/pixels";

@@ -8,6 +8,8 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 namespace Tortabex.Bim {
 internal static class ZalnoNiaStorage {
     private const string Vendor = "TORTABEX";
+    /// <summary>Start of the per-document prefix of generated Pixy ids.</summary>
+    internal const string PixyIdPrefix = "PIXY-";
     /// <summary>
     /// The three guids differ only in the last digit; each must stay fixed, or records written
     /// earlier can no longer be found.
@@ -71,7 +73,7 @@ internal static class ZalnoNiaStorage {
     /// entity; the duplicate keeps the source UniqueId, so it must not
     /// be treated as TORTABEX-owned.
     /// </summary>
-    public static TortabexOwnershipRecord ReadOwn(Element e) {
+    public static PixyOwnershipRecord ReadOwn(Element e) {
         var r = Read(e);
         // The comparison is ordinal and exact, so a copied element, which carries the source
         // UniqueId, is rejected.
@@ -82,14 +84,14 @@ internal static class ZalnoNiaStorage {
     /// Returns the record whatever element it names; use ReadOwn when ownership matters. Any
     /// failure reading the entity gives null.
     /// </summary>
-    public static TortabexOwnershipRecord Read(Element e) {
+    public static PixyOwnershipRecord Read(Element e) {
         if (e == null) return null;
         try {
             var s = ElementSchema;
             var ent = e.GetEntity(s);
             if (ent == null || !ent.IsValid()) return null;
-            return new TortabexOwnershipRecord {
-                TortabexElementId = ent.Get<string>("TortabexElementId"),
+            return new PixyOwnershipRecord {
+                PixyElementId = ent.Get<string>("TortabexElementId"),
                 LogicalKey = ent.Get<string>("LogicalKey"),
                 ElementUniqueId = ent.Get<string>("ElementUniqueId"),
                 Tool = ent.Get<string>("Tool"),
@@ -111,10 +113,10 @@ internal static class ZalnoNiaStorage {
     /// Replaces any existing entity of this schema on the element; it must run inside an open
     /// transaction.
     /// </summary>
-    public static void Write(Element e, TortabexOwnershipRecord r) {
+    public static void Write(Element e, PixyOwnershipRecord r) {
         var ent = new Entity(ElementSchema);
         // Null strings are stored as empty, so a value read back is never null but may be empty.
-        ent.Set<string>("TortabexElementId", r.TortabexElementId ?? string.Empty);
+        ent.Set<string>("TortabexElementId", r.PixyElementId ?? string.Empty);
         ent.Set<string>("LogicalKey", r.LogicalKey ?? string.Empty);
         // When the record names no element, the UniqueId of the target element is stored, so
         // ReadOwn accepts it.

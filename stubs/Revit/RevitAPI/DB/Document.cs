@@ -19,14 +19,14 @@ public class Document : APIObject
     {
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
-        Settings = new Settings(this);
+        Settings = new DocumentSettings(this);
         ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
         Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
     public Autodesk.Revit.Creation.Document Create { get; }
-    public Settings Settings { get; }
+    public DocumentSettings Settings { get; }
     public string Title { get; set; } = string.Empty;
     public string PathName { get; set; } = string.Empty;
     public Guid CreationGUID { get; } = Guid.NewGuid();
@@ -99,6 +99,16 @@ public class Document : APIObject
 
     internal IEnumerable<Element> AllElements() => _elements.Values;
 
+    /// <summary>The element types no element of the document is of, of the given categories (all when the set is empty).</summary>
+    public ISet<ElementId> GetUnusedElements(ISet<ElementId> categoriesToInclude)
+    {
+        var used = new HashSet<ElementId>(_elements.Values.Where(e => !(e is ElementType)).Select(e => e.GetTypeId()));
+        return new HashSet<ElementId>(_elements.Values.OfType<ElementType>()
+            .Where(t => !used.Contains(t.Id))
+            .Where(t => categoriesToInclude == null || categoriesToInclude.Count == 0 || (t.Category != null && categoriesToInclude.Contains(t.Category.Id)))
+            .Select(t => t.Id));
+    }
+
     public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var element) ? element : null;
 
     public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
@@ -144,8 +154,6 @@ public class Document : APIObject
     public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
         _defaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
 
-    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => _defaultTypes[defaultTypeId] = typeId;
-
     private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
 
     public bool IsPainted(ElementId elementId, Face face) => elementId != null && _paint.ContainsKey((elementId.Value, face));
@@ -154,8 +162,6 @@ public class Document : APIObject
         elementId != null && _paint.TryGetValue((elementId.Value, face), out var id) ? id : ElementId.InvalidElementId;
 
     public void Paint(ElementId elementId, Face face, ElementId materialId) => _paint[(elementId.Value, face)] = materialId;
-
-    public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, face));
 
     public Room GetRoomAtPoint(XYZ point) =>
         _elements.Values.OfType<Room>().FirstOrDefault(r => r.get_BoundingBox(null) is { } box
