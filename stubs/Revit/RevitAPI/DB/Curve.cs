@@ -104,17 +104,18 @@ public abstract class Curve : GeometryObject
             double d = PointAt(t).DistanceTo(point);
             if (d < bestDistance) { bestDistance = d; best = t; }
         }
-        double step = (End - Start) / samples;
-        for (int iteration = 0; iteration < 40; iteration++)
+        // Newton steps along the tangent settle the parameter where the offset is perpendicular to the curve.
+        double h = Math.Max(1e-9, Math.Abs(End - Start) * 1e-7);
+        for (int iteration = 0; iteration < 30; iteration++)
         {
-            step /= 2;
-            foreach (double t in new[] { best - step, best + step })
-            {
-                if (t < Start || t > End) continue;
-                double d = PointAt(t).DistanceTo(point);
-                if (d < bestDistance) { bestDistance = d; best = t; }
-            }
+            XYZ tangent = (PointAt(best + h) - PointAt(best - h)) / (2 * h);
+            double length2 = tangent.DotProduct(tangent);
+            if (length2 < 1e-24) break;
+            double next = Math.Clamp(best + (point - PointAt(best)).DotProduct(tangent) / length2, Start, End);
+            if (Math.Abs(next - best) < 1e-15) break;
+            best = next;
         }
+        bestDistance = PointAt(best).DistanceTo(point);
         return new IntersectionResult(PointAt(best), null, best, bestDistance);
     }
 

@@ -25,7 +25,10 @@ public class CurveLoop : IEnumerable<Curve>, IDisposable
     public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform) =>
         Create(loop._curves.Select(c => c.CreateTransformed(transform)).ToList());
 
-    /// <summary>Each straight side moved by <paramref name="offsetDist"/> to the left of its direction about <paramref name="normal"/>, corners re-met.</summary>
+    /// <summary>
+    /// Each straight side moved by <paramref name="offsetDist"/> to the right of its direction
+    /// about <paramref name="normal"/> (outward for a loop turning counterclockwise about it), corners re-met.
+    /// </summary>
     public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal)
     {
         var points = original._curves.Select(c => c.GetEndPoint(0)).ToList();
@@ -37,7 +40,7 @@ public class CurveLoop : IEnumerable<Curve>, IDisposable
         {
             XYZ a = points[i], b = points[(i + 1) % n];
             XYZ d = (b - a).Normalize();
-            moved.Add((a + up.CrossProduct(d) * offsetDist, d));
+            moved.Add((a + d.CrossProduct(up) * offsetDist, d));
         }
         var corners = new List<XYZ>();
         for (int i = 0; i < n; i++)

@@ -26,12 +26,6 @@ public class Reference : APIObject
     public UV UVPoint { get; internal set; }
     internal GeometryObject GeometryObject { get; }
 
-    public ElementReferenceType ElementReferenceType => GeometryObject switch
-    {
-        Face => ElementReferenceType.REFERENCE_TYPE_SURFACE,
-        Edge => ElementReferenceType.REFERENCE_TYPE_LINEAR,
-        _ => ElementReferenceType.REFERENCE_TYPE_NONE,
-    };
 
     /// <summary>This reference, of an element of a linked model, as seen from the host model's link instance.</summary>
     public Reference CreateReferenceInLink() => new Reference(ElementId, GeometryObject) { GlobalPoint = GlobalPoint, UVPoint = UVPoint };
@@ -58,16 +52,4 @@ public class Reference : APIObject
     private static System.Collections.Generic.IEnumerable<GeometryObject> Objects(Element element) =>
         element.get_Geometry(new Options())?.OfType<Solid>().SelectMany(s => s.Faces.Cast<GeometryObject>().Concat(s.Edges.Cast<GeometryObject>()))
         ?? Enumerable.Empty<GeometryObject>();
-}
-
-public enum ElementReferenceType
-{
-    REFERENCE_TYPE_NONE,
-    REFERENCE_TYPE_LINEAR,
-    REFERENCE_TYPE_SURFACE,
-    REFERENCE_TYPE_FOREIGN,
-    REFERENCE_TYPE_INSTANCE,
-    REFERENCE_TYPE_CUT_EDGE,
-    REFERENCE_TYPE_MESH,
-    REFERENCE_TYPE_SUBELEMENT,
 }
