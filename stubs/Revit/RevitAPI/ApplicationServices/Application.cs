@@ -58,7 +58,14 @@ public class Application
 
     public IList<Asset> GetAssets(AssetType assetType) => _assets.FindAll(a => a.AssetType == assetType);
 
-    /// <summary>No family template can be read here: there is no Revit to open one.</summary>
-    public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName) =>
-        throw new Autodesk.Revit.Exceptions.InvalidOperationException("No family template can be opened without Revit: " + templateFileName);
+    /// <summary>Documents saved in this session, by path; loading a family reads it from here.</summary>
+    internal Dictionary<string, Autodesk.Revit.DB.Document> Saved { get; } = new Dictionary<string, Autodesk.Revit.DB.Document>(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>A new, empty family document from an existing template file (the template's content is not read here).</summary>
+    public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName)
+    {
+        if (!System.IO.File.Exists(templateFileName))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The family template does not exist: " + templateFileName);
+        return new Autodesk.Revit.DB.Document(this) { IsFamilyDocument = true, Title = System.IO.Path.GetFileNameWithoutExtension(templateFileName) };
+    }
 }

@@ -147,7 +147,13 @@ public class Document : APIObject
         return true;
     }
 
-    public void SaveAs(string filepath) { PathName = filepath; }
+    /// <summary>Keeps the document under the path for the session (no file format is written here).</summary>
+    public void SaveAs(string filepath)
+    {
+        PathName = filepath;
+        Title = System.IO.Path.GetFileNameWithoutExtension(filepath);
+        Application.Saved[filepath] = this;
+    }
 
     public Units GetUnits() => _units;
 
@@ -168,11 +174,21 @@ public class Document : APIObject
             && point.X >= box.Min.X && point.X <= box.Max.X && point.Y >= box.Min.Y && point.Y <= box.Max.Y
             && point.Z >= box.Min.Z && point.Z <= box.Max.Z);
 
-    /// <summary>Families are not read from disk here: no family is loaded.</summary>
+    /// <summary>
+    /// Loads a family document saved in this session under <paramref name="filename"/>: one type per
+    /// family type, their geometry the family's free-form solids, their instances given its instance parameters.
+    /// </summary>
     public bool LoadFamily(string filename, out Family family)
     {
         family = null;
-        return false;
+        if (!Application.Saved.TryGetValue(filename, out var source) || !source.IsFamilyDocument) return false;
+        family = new Family(this, System.IO.Path.GetFileNameWithoutExtension(filename), FamilyPlacementType.OneLevelBased);
+        var geometry = new GeometryElement(source.AllElements().OfType<FreeFormElement>().SelectMany(e => e.get_Geometry(new Options())).ToList());
+        var types = source.FamilyManager?.Types.Select(t => t.Name).ToList() ?? new List<string>();
+        if (types.Count == 0) types.Add(family.Name);
+        foreach (var name in types)
+            new FamilySymbol(this, family, name) { SymbolGeometry = geometry, InstanceParameters = source.FamilyManager?.GetInstanceParameters() ?? new List<FamilyParameter>() };
+        return true;
     }
 
     /// <summary>Nothing is exported here: there is no exporter without Revit.</summary>

@@ -18,6 +18,17 @@ public class FamilyInstance : Element
         Host = host;
         HostId = host?.Id ?? ElementId.InvalidElementId;
         ChangeTypeId(symbol?.Id ?? ElementId.InvalidElementId);
+        if (symbol?.SymbolGeometry != null)
+            Geometry = new GeometryElement(new GeometryObject[] { new GeometryInstance(symbol.SymbolGeometry, GetTotalTransform()) });
+        foreach (var parameter in symbol?.InstanceParameters ?? new System.Collections.Generic.List<FamilyParameter>())
+        {
+            var spec = parameter.Definition.GetDataType();
+            var storage = spec == SpecTypeId.String.Text ? StorageType.String
+                : spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+                : spec == SpecTypeId.Reference.Material ? StorageType.ElementId
+                : StorageType.Double;
+            new Parameter(this, parameter.Definition, storage);
+        }
     }
 
     public FamilySymbol Symbol { get; }

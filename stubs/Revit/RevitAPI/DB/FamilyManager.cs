@@ -12,6 +12,10 @@ public class FamilyManager : APIObject
 
     public FamilyType CurrentType { get; private set; }
 
+    internal IReadOnlyList<FamilyType> Types => _types;
+
+    internal IList<FamilyParameter> GetInstanceParameters() => _parameters.FindAll(p => p.IsInstance);
+
     public FamilyType NewType(string typeName)
     {
         if (_types.Exists(t => t.Name == typeName))

@@ -12,6 +12,12 @@ public class FamilySymbol : ElementType
     }
 
     public Family Family { get; }
+
+    /// <summary>The type's geometry, in family coordinates.</summary>
+    internal GeometryElement SymbolGeometry { get; set; }
+
+    /// <summary>The family's instance parameters, given to each instance.</summary>
+    internal System.Collections.Generic.IList<FamilyParameter> InstanceParameters { get; set; } = new System.Collections.Generic.List<FamilyParameter>();
     public override string FamilyName { get => Family?.Name ?? string.Empty; set { } }
     public bool IsActive { get; private set; }
 
