@@ -14,7 +14,7 @@ public class Categories : APIObject, IEnumerable
 
     public int Size => _items.Count;
 
-    public Category get_Item(BuiltInCategory category) => Get((long)category, category.ToString());
+    public Category this[BuiltInCategory category] => Get((long)category, category.ToString());
 
     internal Category Get(long id, string name)
     {

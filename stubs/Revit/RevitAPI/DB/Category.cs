@@ -37,5 +37,5 @@ public class Category : APIObject
         categoryId == null || categoryId == ElementId.InvalidElementId ? null
             : document.Settings.Categories.Get(categoryId.Value, Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value) ? ((BuiltInCategory)(int)categoryId.Value).ToString() : categoryId.ToString());
 
-    public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
+    public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories[categoryId];
 }
