@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using PixyMotion = Tortabex.Preview.MotionBoard;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using bva;
+using LangAccess = bva.epy;
 using Tortabex.Pet;
 using Tortabex.Pet.ToolSettings;
 using Tortabex.Tools;
@@ -146,7 +146,7 @@ public partial class PatternUI : Window
             UpdatePatternPreview(item.Content.ToString());
     }
 
-    private void FillOpenAreaOptions(PetCompanion.Core.Settings.PatternOptions options)
+    private void FillOpenAreaOptions(PatternOptions options)
     {
         // A null zoning is how the options carry "open area off". Targets are not touched in that
         // case.
