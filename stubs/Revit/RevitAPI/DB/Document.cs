@@ -19,14 +19,14 @@ public class Document : APIObject
     {
         Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
         Create = new Autodesk.Revit.Creation.Document(this);
-        Settings = new Settings(this);
+        Settings = new DocumentSettings(this);
         ParameterBindings.Bound = d => { if (d is ExternalDefinition shared) SharedParameterElement.For(this, shared); };
         Application.Documents.Insert(this);
     }
 
     public Autodesk.Revit.ApplicationServices.Application Application { get; }
     public Autodesk.Revit.Creation.Document Create { get; }
-    public Settings Settings { get; }
+    public DocumentSettings Settings { get; }
     public string Title { get; set; } = string.Empty;
     public string PathName { get; set; } = string.Empty;
     public Guid CreationGUID { get; } = Guid.NewGuid();
@@ -59,6 +59,26 @@ public class Document : APIObject
         internal Dictionary<long, Element> Elements { get; }
     }
 
+    /// <summary>Gives the element the shared parameters bound to its category that it does not hold yet.</summary>
+    internal void AddBoundParameters(Element element)
+    {
+        if (element.Category == null) return;
+        var iterator = ParameterBindings.ForwardIterator();
+        while (iterator.MoveNext())
+        {
+            if (!(iterator.Key is ExternalDefinition shared) || !(iterator.Current is ElementBinding binding)) continue;
+            if (!binding.Categories.Contains(element.Category)) continue;
+            if ((binding is TypeBinding) != (element is ElementType)) continue;
+            if (element.OwnParameters.Any(p => p.IsShared && p.GUID == shared.GUID)) continue;
+            var spec = shared.GetDataType();
+            var storage = spec == SpecTypeId.String.Text ? StorageType.String
+                : spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+                : spec == SpecTypeId.Reference.Material ? StorageType.ElementId
+                : StorageType.Double;
+            new Parameter(element, SharedParameterElement.For(this, shared).GetDefinition(), storage, !shared.UserModifiable, shared.GUID);
+        }
+    }
+
     internal Snapshot TakeSnapshot() => new Snapshot(_elements);
 
     internal void Restore(Snapshot snapshot)
@@ -78,6 +98,16 @@ public class Document : APIObject
     internal bool Contains(Element element) => element.Id != null && _elements.TryGetValue(element.Id.Value, out var held) && ReferenceEquals(held, element);
 
     internal IEnumerable<Element> AllElements() => _elements.Values;
+
+    /// <summary>The element types no element of the document is of, of the given categories (all when the set is empty).</summary>
+    public ISet<ElementId> GetUnusedElements(ISet<ElementId> categoriesToInclude)
+    {
+        var used = new HashSet<ElementId>(_elements.Values.Where(e => !(e is ElementType)).Select(e => e.GetTypeId()));
+        return new HashSet<ElementId>(_elements.Values.OfType<ElementType>()
+            .Where(t => !used.Contains(t.Id))
+            .Where(t => categoriesToInclude == null || categoriesToInclude.Count == 0 || (t.Category != null && categoriesToInclude.Contains(t.Category.Id)))
+            .Select(t => t.Id));
+    }
 
     public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var element) ? element : null;
 
@@ -117,14 +147,18 @@ public class Document : APIObject
         return true;
     }
 
-    public void SaveAs(string filepath) { PathName = filepath; }
+    /// <summary>Keeps the document under the path for the session (no file format is written here).</summary>
+    public void SaveAs(string filepath)
+    {
+        PathName = filepath;
+        Title = System.IO.Path.GetFileNameWithoutExtension(filepath);
+        Application.Saved[filepath] = this;
+    }
 
     public Units GetUnits() => _units;
 
     public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
         _defaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
-
-    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => _defaultTypes[defaultTypeId] = typeId;
 
     private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
 
@@ -135,18 +169,26 @@ public class Document : APIObject
 
     public void Paint(ElementId elementId, Face face, ElementId materialId) => _paint[(elementId.Value, face)] = materialId;
 
-    public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, face));
-
     public Room GetRoomAtPoint(XYZ point) =>
         _elements.Values.OfType<Room>().FirstOrDefault(r => r.get_BoundingBox(null) is { } box
             && point.X >= box.Min.X && point.X <= box.Max.X && point.Y >= box.Min.Y && point.Y <= box.Max.Y
             && point.Z >= box.Min.Z && point.Z <= box.Max.Z);
 
-    /// <summary>Families are not read from disk here: no family is loaded.</summary>
+    /// <summary>
+    /// Loads a family document saved in this session under <paramref name="filename"/>: one type per
+    /// family type, their geometry the family's free-form solids, their instances given its instance parameters.
+    /// </summary>
     public bool LoadFamily(string filename, out Family family)
     {
         family = null;
-        return false;
+        if (!Application.Saved.TryGetValue(filename, out var source) || !source.IsFamilyDocument) return false;
+        family = new Family(this, System.IO.Path.GetFileNameWithoutExtension(filename), FamilyPlacementType.OneLevelBased);
+        var geometry = new GeometryElement(source.AllElements().OfType<FreeFormElement>().SelectMany(e => e.get_Geometry(new Options())).ToList());
+        var types = source.FamilyManager?.Types.Select(t => t.Name).ToList() ?? new List<string>();
+        if (types.Count == 0) types.Add(family.Name);
+        foreach (var name in types)
+            new FamilySymbol(this, family, name) { SymbolGeometry = geometry, InstanceParameters = source.FamilyManager?.GetInstanceParameters() ?? new List<FamilyParameter>() };
+        return true;
     }
 
     /// <summary>Nothing is exported here: there is no exporter without Revit.</summary>

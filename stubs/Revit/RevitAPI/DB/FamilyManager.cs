@@ -12,6 +12,10 @@ public class FamilyManager : APIObject
 
     public FamilyType CurrentType { get; private set; }
 
+    internal IReadOnlyList<FamilyType> Types => _types;
+
+    internal IList<FamilyParameter> GetInstanceParameters() => _parameters.FindAll(p => p.IsInstance);
+
     public FamilyType NewType(string typeName)
     {
         if (_types.Exists(t => t.Name == typeName))
@@ -35,11 +39,6 @@ public class FamilyManager : APIObject
         if (familyParameter == null) _associations.Remove(elementParameter);
         else _associations[elementParameter] = familyParameter;
     }
-
-    public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) =>
-        elementParameter != null && _associations.TryGetValue(elementParameter, out var p) ? p : null;
-
-    public IList<FamilyParameter> GetParameters() => new List<FamilyParameter>(_parameters);
 }
 
 /// <summary>A type of a family document.</summary>

@@ -22,9 +22,10 @@ public class Plane : Surface
     public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
     {
         XYZ n = normal.Normalize();
-        XYZ helper = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
-        XYZ x = helper.CrossProduct(n).Normalize();
-        if (Math.Abs(n.Z) >= 0.9) x = n.CrossProduct(XYZ.BasisY).Normalize().Negate();
+        // The X axis lies in the plane: horizontal for a tilted plane, along X for a level one.
+        XYZ x = Math.Abs(n.Z) < 0.9
+            ? XYZ.BasisZ.CrossProduct(n).Normalize()
+            : XYZ.BasisY.CrossProduct(n).Normalize();
         XYZ y = n.CrossProduct(x).Normalize();
         return new Plane(origin, x, y, n);
     }
@@ -34,14 +35,6 @@ public class Plane : Surface
         XYZ x = basisX.Normalize();
         XYZ y = basisY.Normalize();
         return new Plane(origin, x, y, x.CrossProduct(y).Normalize());
-    }
-
-    public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-    {
-        XYZ x = (point2 - point1).Normalize();
-        XYZ n = x.CrossProduct(point3 - point1).Normalize();
-        if (n.IsZeroLength()) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
-        return new Plane(point1, x, n.CrossProduct(x), n);
     }
 
     /// <summary>The point's plane coordinates and its signed distance from the plane.</summary>
