@@ -8,6 +8,15 @@ namespace DalvaLia.Core
     /// multiImage=true  → sends the full list of urls under ImageField</summary>
     public sealed class FalModel
     {
+        /// <summary>ApiProvider of the models Tripo serves.</summary>
+        public const string KeyTrippo = "tripo";
+        /// <summary>ApiProvider of the Hunyuan 3D models; their ids read "hi3d:generate-type:face-count".</summary>
+        public const string KeyDanke = "hi3d";
+        /// <summary>Tripo single-image ids are this prefix plus the model version.</summary>
+        public const string UseTripoPrefix = "tripo:";
+        /// <summary>Tripo multiview ids are this prefix plus the model version.</summary>
+        public const string UseMultiviewPrefix = "tripo-multiview:";
+
         public string Name
         {
             get;

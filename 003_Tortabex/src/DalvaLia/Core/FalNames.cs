@@ -73,3 +73,10 @@ public static class FileDescriptor
     public const string Ar = "AR";
     public const string GlbExt = "*.glb";
 }
+
+/// <summary>Values of the Hi3D split settings.</summary>
+public static class Constants
+{
+    /// <summary>Settings.Hi3DSplitType value that splits a character by body part (Hi3DCharacterPart).</summary>
+    public const string SplitCharacterPart = "character";
+}
