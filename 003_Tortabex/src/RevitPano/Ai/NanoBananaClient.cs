@@ -34,7 +34,7 @@ namespace RevitPano.Ai
             _provider = provider;
             // Ten minutes, because image generation at 2K can run far past the 100-second
             // HttpClient default.
-            _http = new HttpClient(new ProxyTunnelHandler(publishTokenProvider, endpoint: "openrouter-chat"))
+            _http = new HttpClient(new ProxyTunnelHandler(publishTokenProvider, "openrouter-chat"))
             { Timeout = TimeSpan.FromMinutes(10) };
         }
 
