@@ -8,18 +8,6 @@ using System.Threading.Tasks;
 
 namespace DalvaLia.Core;
 
-/// <summary>Addresses of the Pixy Cloud account service.</summary>
-public static class PixyCloudLinks
-{
-    public const string PublishEndpoint = "https://center.example/";
-    public const string Api = PublishEndpoint + "api/";
-    public const string AuthSignInUrl = Api + "auth/sign-in";
-    public const string AuthRefreshUrl = Api + "auth/refresh";
-    public const string PixelsUrl = Api + "pixels";
-    public const string SupportThreadUrl = Api + "support/thread";
-    public const string SupportUnreadUrl = Api + "support/unread";
-}
-
 /// <summary>Why an account read failed, as shown by the Account window.</summary>
 public static class AccountIdentity
 {
@@ -42,13 +30,13 @@ public sealed class NeedsCodeSignInException : InvalidOperationException
 /// </summary>
 public static partial class PixyCloudAuth
 {
-    private const string Endpoint = PixyCloudLinks.PublishEndpoint;
-    private const string DevicesUrl = PixyCloudLinks.Api + "devices";
-    private const string LicensesUrl = PixyCloudLinks.Api + "licenses";
-    private const string LicenseDevicesUrl = PixyCloudLinks.Api + "licenses/devices";
-    private const string ProfileUrl = PixyCloudLinks.Api + "auth/profile";
-    private const string EmailFromLicenseUrl = PixyCloudLinks.Api + "licenses/email";
-    private const string AttachmentUrl = PixyCloudLinks.Api + "support/attachment/";
+    private static string Endpoint => PixyCloudLinks.PublishEndpoint;
+    private static string DevicesUrl => PixyCloudLinks.Api + "devices";
+    private static string LicensesUrl => PixyCloudLinks.Api + "licenses";
+    private static string LicenseDevicesUrl => PixyCloudLinks.Api + "licenses/devices";
+    private static string ProfileUrl => PixyCloudLinks.Api + "auth/profile";
+    private static string EmailFromLicenseUrl => PixyCloudLinks.Api + "licenses/email";
+    private static string AttachmentUrl => PixyCloudLinks.Api + "support/attachment/";
     private const string MachineIdHeader = "X-Machine-Id";
 
     private static readonly TimeSpan SupportTimeout = TimeSpan.FromSeconds(20);
