@@ -21,13 +21,13 @@ public class GlbRevitTests
         return (doc, red);
     }
 
-    private static DirectShape PlaceGlb(Document doc, string glb, ElementId material, BuildStats stats)
+    private static DirectShape PlaceGlb(Document doc, string glb, ElementId material, BuildStats stats, Point3 origin = default)
     {
         GltfModel model = GltfReader.Load(glb);
         var groups = model.Primitives
             .Select(p => new GeometryGroup { MaterialId = material, Positions = p.Positions, Indices = p.Indices })
             .ToList();
-        var placement = new Placement(model.Min, model.Max, Point3.Zero);
+        var placement = new Placement(model.Min, model.Max, origin);
         using var tx = new Transaction(doc, "place");
         tx.Start();
         var shape = ShapeBuilder.CreateDirectShape(doc, ShapeBuilder.Build(groups, placement, false, stats), "OST_GenericModel", "quad");
@@ -67,6 +67,32 @@ public class GlbRevitTests
         Assert.Equal(1, stats.SkippedDegenerate);
         Assert.Equal(0, stats.Batches);
         Assert.Throws<InvalidOperationException>(() => ShapeBuilder.CreateDirectShape(new Document(), built, null, "none"));
+    }
+
+    private static (Document Doc, View3D View, string Dir) ModelWithQuadInView()
+    {
+        var (doc, red) = NewDocument();
+        string dir = Directory.CreateTempSubdirectory("pixy-export").FullName;
+        PlaceGlb(doc, GltfReaderTests.WriteQuadGlb(dir, Matrix4x4.Identity, Vector4.One), red, new BuildStats(), new Point3(100, 50, 10));
+        using var tx = new Transaction(doc, "view");
+        tx.Start();
+        var view = View3D.CreateIsometric(doc, new ViewFamilyType(doc, "3D", ViewFamily.ThreeDimensional).Id);
+        tx.Commit();
+        return (doc, view, dir);
+    }
+
+    [Fact]
+    public void Export_RelocatedSitsOnTheOriginCentredOnItsFootprint()
+    {
+        var (doc, view, dir) = ModelWithQuadInView();
+        string output = Path.Combine(dir, "centred.glb");
+
+        RevitGlbExporter.Export(doc, new RevitGlbExporter.ExportOptions { View = view, Settings = new GlbExportSettings() }, output);
+
+        GltfModel back = GltfReader.Load(output);
+        Assert.Equal(0.0, back.Min.Y, 4);
+        Assert.Equal(-0.5, back.Min.X, 4);
+        Assert.Equal(0.5, back.Max.X, 4);
     }
 
     [Fact]
