@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
-using PetCompanion.Core.Speech;
 using Document = Autodesk.Revit.DB.Document;
 
 namespace Tortabex.Pet;

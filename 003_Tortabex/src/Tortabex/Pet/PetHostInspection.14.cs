@@ -1,10 +1,5 @@
 using Autodesk.Revit.DB;
 using PetCompanion.Core.Chat;
-using Tortabex.Core.Reading;
-using Tortabex.Pet.Inspection;
-using Tortabex.Pet.ProjectSearch;
-using Tortabex.Pet.ProjectEdit;
-using Tortabex.Pet.Reading;
 using System.Collections.Concurrent;
 using System.Text.Encodings.Web;
 using System.Text.Json;

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PetCompanion.Core.Chat;
-using PetCompanion.Core.Features.CustomFaces;
 using Tortabex.Pet.ToolSettings;
 
 namespace Tortabex.Pet;

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 using PetCompanion.Core.Chat;
-using PetCompanion.Core.Execution;
 
 using Image = System.Drawing.Image;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using PetCompanion.Core.Chat;
-using PetCompanion.Revit.Chat;
 
 namespace Tortabex.Pet
 {

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using System.Text.Json.Nodes;
-using Pixy.ExtraTools;
 using PetCompanion.Core.Chat;
 
 

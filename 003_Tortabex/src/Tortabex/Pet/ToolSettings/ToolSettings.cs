@@ -16,6 +16,7 @@ using PetCompanion.Core.Chat;
 using TextBox = System.Windows.Controls.TextBox;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using Visibility = System.Windows.Visibility;
+using static Tortabex.Pet.ToolSettings.BvaTokens;
 
 namespace Tortabex.Pet.ToolSettings
 {
@@ -36,6 +37,8 @@ namespace Tortabex.Pet.ToolSettings
     }
 
     // ============================================================ DESCRIPTORS =========
+
+    internal enum SettingKind { Number, Integer, Toggle, Choice, Text }
 
     /// <summary>
     /// One setting's self-description — the SINGLE source for name, kind, valid
@@ -107,12 +110,12 @@ namespace Tortabex.Pet.ToolSettings
         public string Notes { get; }                       // dangers the payload carries
         public IReadOnlyList<SettingDef> Settings { get; }
 
-        public ToolSchema(string toolId, string toolName, string notes,
+        public ToolSchema(string title, string subtitle, string sectionLabel,
             params SettingDef[] settings)
         {
-            ToolId = toolId;
-            ToolName = toolName;
-            Notes = notes ?? Verbatim.TextNeeded;
+            ToolId = title;
+            ToolName = subtitle;
+            Notes = sectionLabel ?? Verbatim.TextNeeded;
             // A null settings array becomes empty, so Find and LabelList always have a list to
             // search.
             Settings = settings ?? Array.Empty<SettingDef>();

@@ -39,7 +39,7 @@ internal static class TortabexToolSettings
         public Dictionary<string, string> Seen;
         public string SeenContext = "";
         public Dictionary<string, string> EditBase;
-        public TortabexActivity.Entry EditEntry;
+        public PixyActivity.Entry EditEntry;
         public DateTime EditAtUtc;
         public DispatcherTimer Watch;
         public readonly List<(string DocumentKey, SettingsCheckpoint Checkpoint)> History = new();
@@ -596,7 +596,7 @@ internal static class TortabexToolSettings
                 }
             // The seen state is reset to the restored values so the watcher does not log the
             // restore again as a user edit.
-            Journal(() => { tool.Seen = Values(schema, tool); tool.SeenContext = ContextOf(tool); tool.EditEntry = null; TortabexActivity.Record("Settings Changed", "Restored the previous settings of " + schema.ToolName); });
+            Journal(() => { tool.Seen = Values(schema, tool); tool.SeenContext = ContextOf(tool); tool.EditEntry = null; PixyActivity.Record("Settings Changed", "Restored the previous settings of " + schema.ToolName); });
             return new ToolSettingsApplyResult(true, false, schema.ToolName,
                 target.Where(p => !string.Equals(live.GetValueOrDefault(p.Key), p.Value, StringComparison.Ordinal))
                     .Select(p => Describe(schema.Find(p.Key), null, p.Value)).ToList(), null);
@@ -665,7 +665,7 @@ internal static class TortabexToolSettings
         }
         Journal(() =>
         {
-            TortabexActivity.Record("Settings Changed", schema.ToolName + ": " + (result.Changes.Count > 0
+            PixyActivity.Record("Settings Changed", schema.ToolName + ": " + (result.Changes.Count > 0
                 ? "set " + string.Join(", ", result.Changes) + "." : "no setting changed") + (result.Problem != null ? " " + result.Problem : ""));
             // Seen is only refreshed once the first snapshot exists; before that NoteChanges does
             // nothing.
@@ -815,7 +815,7 @@ internal static class TortabexToolSettings
         tool.SeenContext = ContextOf(tool);
         tool.EditEntry = null;
         var bits = schema.Settings.Where(d => tool.Seen.ContainsKey(d.Key) && IsActive(tool, d.Key)).Select(d => Describe(d, null, tool.Seen[d.Key]));
-        TortabexActivity.Record("Settings Changed", schema.ToolName + ": " + string.Join(", ", bits) + "." + (tool.SeenContext.Length > 0 ? " " + tool.SeenContext : ""));
+        PixyActivity.Record("Settings Changed", schema.ToolName + ": " + string.Join(", ", bits) + "." + (tool.SeenContext.Length > 0 ? " " + tool.SeenContext : ""));
     }
 
     static void NoteChanges(OpenTool tool)
@@ -824,7 +824,7 @@ internal static class TortabexToolSettings
         var schema = ToolSchemas.All[tool.ToolId];
         var context = ContextOf(tool);
         if (context.Length > 0 && context != tool.SeenContext)
-            TortabexActivity.Record("Tool Context Changed", schema.ToolName + ": " + context);
+            PixyActivity.Record("Tool Context Changed", schema.ToolName + ": " + context);
         tool.SeenContext = context;
         var now = Values(schema, tool);
         // The values match only when both dictionaries have the same keys and ordinal-equal
@@ -838,8 +838,8 @@ internal static class TortabexToolSettings
         // If no value differs from the run's base, the edits undid themselves, and the entry says
         // so.
         string text = changed.Count > 0 ? "Changed " + schema.ToolName + ": " + string.Join(", ", changed) + "." : "Changed " + schema.ToolName + " back to its earlier values.";
-        if (run) TortabexActivity.Update(tool.EditEntry, text);
-        else { tool.EditBase = tool.Seen; tool.EditEntry = TortabexActivity.Record("Settings Changed", text); }
+        if (run) PixyActivity.Update(tool.EditEntry, text);
+        else { tool.EditBase = tool.Seen; tool.EditEntry = PixyActivity.Record("Settings Changed", text); }
         tool.EditAtUtc = DateTime.UtcNow;
         tool.Seen = now;
     }
