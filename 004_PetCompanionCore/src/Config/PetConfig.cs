@@ -25,7 +25,9 @@ namespace PetCompanion.Core.Config
         /// </summary>
         OnFirstTortabexTool,
         Manual,
-        WhenRevitOpens
+        WhenRevitOpens,
+        /// <summary>Shows the pet at the centre of the screen when a tool is picked from Pixy.</summary>
+        ScreenCenter
     }
     public enum IdlePlacement
     {

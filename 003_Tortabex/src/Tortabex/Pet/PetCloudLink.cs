@@ -43,7 +43,7 @@ internal sealed class PetCloudLink : IPetCloudLink
         // A token taken from the environment is refused here even when one is set, so only a token
         // that came through sign-in returns non-null.
         if (settings is null || settings.PublishTokenIsFromEnvironment
-            || !TortabexCloudAuth.IsSignedIn(settings))
+            || !PixyCloudAuth.IsSignedIn(settings))
             return null;
         var token = settings.EffectivePublishToken;
         // An empty or whitespace token is treated the same as no token, which makes the caller
