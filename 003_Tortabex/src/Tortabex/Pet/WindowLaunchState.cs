@@ -36,6 +36,12 @@ internal sealed class WindowLaunchState
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MonitorFromWindow")]
     private static extern nint MonitorFromWindow(nint hwnd, uint flags);
 
+    /// <summary>How a launch ended, when it did not reach its window.</summary>
+    internal static class Outcomes
+    {
+        public const string TaskFailed = "task_failed";
+    }
+
     public readonly string OperationId = Guid.NewGuid().ToString("N");
     private string _state = WindowLaunchStates.Establishing;
     private string _message = Messages.LaunchEstablishing;
