@@ -282,7 +282,7 @@ internal static class StudioHost
             return true;
         try
         {
-            var made = PixyScheduleManager.Make(session.Document, session, session.Schedules);
+            var made = TortabexScheduleManager.Make(session.Document, session, session.Schedules);
             Log("Pixy automatically made schedule(s): " + string.Join(", ", made.Created));
             PixyActivity.Record("Schedule",
                 "Pixy automatically made schedule(s): "

@@ -121,9 +121,9 @@ internal sealed class StudioWindow : Window
         Title = MigratePetCompanion.CompanionText.StudioTitle;
         Width = 1080; Height = 740; MinWidth = 820; MinHeight = 580;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = TortabexStyles.BackgroundBrush;
+        Background = PixyStyles.BackgroundBrush;
         FontFamily = new FontFamily("Segoe UI Variable Text");
-        FontSize = 12; Foreground = TortabexStyles.TextPrimaryBrush;
+        FontSize = 12; Foreground = PixyStyles.TextPrimaryBrush;
         var root = new DockPanel { Margin = new Thickness(16) };
         Content = root;
         var header = new StackPanel();
@@ -134,7 +134,7 @@ internal sealed class StudioWindow : Window
         ConfigureNavigation();
         header.Children.Add(_navigation);
         _batchHint.Text = MigratePetCompanion.CompanionText.StudioBatchApply;
-        _batchHint.Foreground = TortabexStyles.TextSecondaryBrush;
+        _batchHint.Foreground = PixyStyles.TextSecondaryBrush;
         _batchHint.Visibility = Visibility.Collapsed;
         _batchHint.Margin = new Thickness(0, 4, 0, 6);
         header.Children.Add(_batchHint);
@@ -149,11 +149,11 @@ internal sealed class StudioWindow : Window
         contentActions.Children.Add(new TextBlock
         {
             Text = MigratePetCompanion.CompanionText.TortabexRailSearch, VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, 8, 0), Foreground = TortabexStyles.TextSecondaryBrush
+            Margin = new Thickness(0, 0, 8, 0), Foreground = PixyStyles.TextSecondaryBrush
         });
         _search.Width = 230;
         _search.ToolTip = MigratePetCompanion.CompanionText.TortabexRailSearch;
-        TortabexStyles.StyleTextBoxRounded(_search);
+        PixyStyles.StyleTextBoxRounded(_search);
         AutomationProperties.SetName(_search, MigratePetCompanion.CompanionText.TortabexRailSearch);
         _search.TextChanged += (_, _) =>
         {
@@ -171,7 +171,7 @@ internal sealed class StudioWindow : Window
         // Warnings and result are separate sections.
         _validation.TextWrapping = TextWrapping.Wrap;
         _validationPanel.Header = MigratePetCompanion.CompanionText.StudioHealth;
-        TortabexStyles.StyleExpander(_validationPanel);
+        PixyStyles.StyleExpander(_validationPanel);
         _validationPanel.Content = new ScrollViewer
         {
             Content = _validation, MaxHeight = 100,
@@ -179,7 +179,7 @@ internal sealed class StudioWindow : Window
         };
         summaryArea.Children.Add(_validationPanel);
         _status.TextWrapping = TextWrapping.Wrap;
-        _status.Foreground = TortabexStyles.TextSecondaryBrush;
+        _status.Foreground = PixyStyles.TextSecondaryBrush;
         _status.Margin = new Thickness(0, 4, 0, 6);
         summaryArea.Children.Add(_status);
 
@@ -188,7 +188,7 @@ internal sealed class StudioWindow : Window
         outputActions.Children.Add(new TextBlock
         {
             Text = MigratePetCompanion.CompanionText.StudioSelected, VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, 6, 0), Foreground = TortabexStyles.TextSecondaryBrush
+            Margin = new Thickness(0, 0, 6, 0), Foreground = PixyStyles.TextSecondaryBrush
         });
         AddCombo(outputActions, _scope, [MigratePetCompanion.CompanionText.StudioCurrentView, MigratePetCompanion.CompanionText.StudioSelectedOnly, MigratePetCompanion.CompanionText.StudioAllSchedules], 155);
         _scope.SelectionChanged += (_, _) => _batchHint.Visibility = _scope.SelectedIndex == 1
@@ -196,7 +196,7 @@ internal sealed class StudioWindow : Window
         outputActions.Children.Add(new TextBlock
         {
             Text = MigratePetCompanion.CompanionText.StudioFormat, VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(12, 0, 6, 0), Foreground = TortabexStyles.TextSecondaryBrush
+            Margin = new Thickness(12, 0, 6, 0), Foreground = PixyStyles.TextSecondaryBrush
         });
         AddCombo(outputActions, _format, ["CSV", "Markdown", "Parquet", "Txt"], 85);
         _export = Button(outputActions, MigratePetCompanion.CompanionText.IssueExport, Export);
@@ -213,7 +213,7 @@ internal sealed class StudioWindow : Window
         DockPanel.SetDock(gridActions, Dock.Top);
         grid.Children.Add(gridActions);
         _documentButtons.Add(Button(gridActions, MigratePetCompanion.CompanionText.StudioSelectInRevit, () => Select(true)));
-        gridActions.Children.Add(new TextBlock { Text = MigratePetCompanion.CompanionText.StudioDoubleClickCustomize, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0), Foreground = TortabexStyles.TextSecondaryBrush });
+        gridActions.Children.Add(new TextBlock { Text = MigratePetCompanion.CompanionText.StudioDoubleClickCustomize, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0), Foreground = PixyStyles.TextSecondaryBrush });
         var surface = new Grid();
         grid.Children.Add(surface);
         _grid.AutoGenerateColumns = false;
@@ -224,13 +224,13 @@ internal sealed class StudioWindow : Window
         VirtualizingStackPanel.SetVirtualizationMode(_grid, VirtualizationMode.Recycling);
         VirtualizingPanel.SetIsVirtualizingWhenGrouping(_grid, true);
         _grid.SelectionMode = DataGridSelectionMode.Extended; _grid.SelectionUnit = DataGridSelectionUnit.FullRow;
-        TortabexStyles.StyleDataGrid(_grid);
+        PixyStyles.StyleDataGrid(_grid);
         surface.Children.Add(_grid);
         _empty.Text = MigratePetCompanion.CompanionText.StudioEmptySurface;
         _empty.TextWrapping = TextWrapping.Wrap; _empty.TextAlignment = TextAlignment.Center;
         _empty.MaxWidth = 340; _empty.HorizontalAlignment = HorizontalAlignment.Center;
         _empty.VerticalAlignment = VerticalAlignment.Center;
-        _empty.Foreground = TortabexStyles.TextSecondaryBrush;
+        _empty.Foreground = PixyStyles.TextSecondaryBrush;
         _empty.IsHitTestVisible = false;
         surface.Children.Add(_empty);
         _grid.Sorting += (_, e) =>
@@ -264,7 +264,7 @@ internal sealed class StudioWindow : Window
             _selectionTimer.Stop();
             _selectionTimer.Start();
         };
-        var surfaceBorder = TortabexStyles.CreateCard(8, new Thickness(8));
+        var surfaceBorder = PixyStyles.CreateCard(8, new Thickness(8));
         surfaceBorder.Child = grid;
         center.Children.Add(surfaceBorder);
 
@@ -276,7 +276,7 @@ internal sealed class StudioWindow : Window
         _columnPanel.Header = MigratePetCompanion.CompanionText.StudioColumnsFilter; _columnPanel.IsExpanded = true;
         _columns.AutoGenerateColumns = false; _columns.CanUserAddRows = false; _columns.CanUserDeleteRows = false; _columns.Height = 220;
         _columns.HeadersVisibility = DataGridHeadersVisibility.Column;
-        TortabexStyles.StyleDataGrid(_columns);
+        PixyStyles.StyleDataGrid(_columns);
         var visible = new FrameworkElementFactory(typeof(CheckBox)); visible.SetValue(Control.TemplateProperty, ToggleTemplate()); visible.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center); visible.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         visible.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding("Visible") { Mode = System.Windows.Data.BindingMode.TwoWay, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
         _columns.Columns.Add(new DataGridTemplateColumn { Header = MigratePetCompanion.CompanionText.StudioShow, Width = 65, CellTemplate = new System.Windows.DataTemplate { VisualTree = visible } });
@@ -328,7 +328,7 @@ internal sealed class StudioWindow : Window
             _current.Layout.Precision = _precision.SelectedIndex;
             Preview();
         };
-        TortabexStyles.StyleToggleSwitch(_totals);
+        PixyStyles.StyleToggleSwitch(_totals);
         _totals.Margin = new Thickness(0, 8, 0, 8);
         layout.Children.Add(_totals);
         _totals.Checked += (_, _) =>
@@ -343,9 +343,9 @@ internal sealed class StudioWindow : Window
         var filters = new StackPanel();
         var filterPanel = new Expander { Header = MigratePetCompanion.CompanionText.StudioFilters, Content = filters };
         AddSection(_inspector, filterPanel);
-        Label(filters, MigratePetCompanion.CompanionText.StudioColumn); _filterColumn.DisplayMemberPath = "Header"; _filterColumn.Margin = new Thickness(3); TortabexStyles.StyleComboBoxModern(_filterColumn, 32); filters.Children.Add(_filterColumn);
+        Label(filters, MigratePetCompanion.CompanionText.StudioColumn); _filterColumn.DisplayMemberPath = "Header"; _filterColumn.Margin = new Thickness(3); PixyStyles.StyleComboBoxModern(_filterColumn, 32); filters.Children.Add(_filterColumn);
         Label(filters, MigratePetCompanion.CompanionText.StudioRule); AddCombo(filters, _filterOperator, Enum.GetValues<StudioFilterOperator>().Select(FilterLabel).ToArray(), 235);
-        Label(filters, MigratePetCompanion.CompanionText.StudioValue); TortabexStyles.StyleTextBoxRounded(_filterValue); _filterValue.ToolTip = MigratePetCompanion.CompanionText.StudioUseSourceUnits; filters.Children.Add(_filterValue);
+        Label(filters, MigratePetCompanion.CompanionText.StudioValue); PixyStyles.StyleTextBoxRounded(_filterValue); _filterValue.ToolTip = MigratePetCompanion.CompanionText.StudioUseSourceUnits; filters.Children.Add(_filterValue);
         // The value box is enabled only for operators before the sixth one in enum order. The
         // label switch treats Empty and NotEmpty as operators without a value.
         _filterOperator.SelectionChanged += (_, _) => _filterValue.IsEnabled = _filterOperator.SelectedIndex < 5;
@@ -356,13 +356,13 @@ internal sealed class StudioWindow : Window
         _presetPanel.Header = MigratePetCompanion.CompanionText.StudioPresetsHeader;
         _presetPanel.Content = presets;
         AddSection(_inspector, _presetPanel);
-        Label(presets, MigratePetCompanion.CompanionText.StudioPreset); TortabexStyles.StyleComboBoxModern(_preset, 32); presets.Children.Add(_preset);
+        Label(presets, MigratePetCompanion.CompanionText.StudioPreset); PixyStyles.StyleComboBoxModern(_preset, 32); presets.Children.Add(_preset);
         var presetActions = new WrapPanel();
         presets.Children.Add(presetActions);
         Button(presetActions, MigratePetCompanion.CompanionText.StudioLoad, LoadPreset);
         Button(presetActions, MigratePetCompanion.CompanionText.StudioDuplicate, () => SavePreset(true));
-        Label(presets, MigratePetCompanion.CompanionText.StudioName); TortabexStyles.StyleTextBoxRounded(_presetName); presets.Children.Add(_presetName);
-        TortabexStyles.StyleToggleSwitch(_toolPreset);
+        Label(presets, MigratePetCompanion.CompanionText.StudioName); PixyStyles.StyleTextBoxRounded(_presetName); presets.Children.Add(_presetName);
+        PixyStyles.StyleToggleSwitch(_toolPreset);
         _toolPreset.Margin = new Thickness(0, 8, 0, 8);
         presets.Children.Add(_toolPreset);
         var presetFiles = new WrapPanel();
@@ -416,13 +416,13 @@ internal sealed class StudioWindow : Window
             UnhookWidths();
         };
         ReloadPresets();
-        TortabexWindowChrome.Apply(this, Title, true, true, false, true, true);
+        PixyWindowChrome.Apply(this, Title, true, true, false, true, true);
     }
 
     private static ControlTemplate ToggleTemplate()
     {
         var toggle = new CheckBox();
-        TortabexStyles.StyleToggleSwitch(toggle);
+        PixyStyles.StyleToggleSwitch(toggle);
         return toggle.Template;
     }
 
@@ -430,8 +430,8 @@ internal sealed class StudioWindow : Window
     {
         // "Collapsible" must look like a separate surface. Without a card the
         // content, chevron, and rail all resolve to the same pixels in Revit.
-        TortabexStyles.StyleExpander(expander);
-        var border = TortabexStyles.CreateCard(8, new Thickness(3), new Thickness(0, 0, 0, 8));
+        PixyStyles.StyleExpander(expander);
+        var border = PixyStyles.CreateCard(8, new Thickness(3), new Thickness(0, 0, 0, 8));
         border.Child = expander;
         panel.Children.Add(border);
     }
@@ -458,13 +458,13 @@ internal sealed class StudioWindow : Window
     {
         // Card selector: icon, name and count; the checkbox only appears
         // while the selected-schedules scope is active.
-        TortabexStyles.StyleCardSelector(_navigation);
+        PixyStyles.StyleCardSelector(_navigation);
         var glyph = new FrameworkElementFactory(typeof(StackPanel));
         glyph.SetValue(FrameworkElement.WidthProperty, 150d);
         var accent = new FrameworkElementFactory(typeof(TextBlock));
         accent.SetValue(TextBlock.TextProperty, MigratePetCompanion.CompanionText.StudioIconGlyph);
         accent.SetValue(TextBlock.FontSizeProperty, 21d);
-        accent.SetValue(TextBlock.ForegroundProperty, new SolidColorBrush(TortabexStyles.BimAccent));
+        accent.SetValue(TextBlock.ForegroundProperty, new SolidColorBrush(PixyStyles.BimAccent));
         accent.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
         glyph.AppendChild(accent);
         var name = new FrameworkElementFactory(typeof(TextBlock));
@@ -476,7 +476,7 @@ internal sealed class StudioWindow : Window
         var count = new FrameworkElementFactory(typeof(TextBlock));
         count.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("CountLabel"));
         count.SetValue(TextBlock.FontSizeProperty, 11d);
-        count.SetValue(TextBlock.ForegroundProperty, TortabexStyles.TextSecondaryBrush);
+        count.SetValue(TextBlock.ForegroundProperty, PixyStyles.TextSecondaryBrush);
         count.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
         glyph.AppendChild(count);
         var check = new FrameworkElementFactory(typeof(CheckBox), MigratePetCompanion.CompanionText.StudioSelected);
@@ -502,12 +502,12 @@ internal sealed class StudioWindow : Window
     private static void Label(Panel panel, string text) => panel.Children.Add(new TextBlock
     {
         Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4),
-        Foreground = TortabexStyles.TextSecondaryBrush
+        Foreground = PixyStyles.TextSecondaryBrush
     });
 
     private static Button Button(Panel panel, string text, Action action, bool accent = false)
     {
-        var button = accent ? TortabexStyles.CreateStyledButton(text) : TortabexStyles.CreateSecondaryButton(text);
+        var button = accent ? PixyStyles.CreateStyledButton(text) : PixyStyles.CreateSecondaryButton(text);
         button.Padding = new Thickness(10, 0, 10, 0);
         button.Margin = new Thickness(3);
         button.Click += (_, _) =>
@@ -524,7 +524,7 @@ internal sealed class StudioWindow : Window
         // Index 0 is selected right away, so handlers that cast SelectedItem never see null after
         // this setup.
         combo.ItemsSource = values; combo.SelectedIndex = 0; combo.Width = width; combo.Margin = new Thickness(3);
-        TortabexStyles.StyleComboBoxModern(combo, 34);
+        PixyStyles.StyleComboBoxModern(combo, 34);
         panel.Children.Add(combo);
     }
 
@@ -768,17 +768,17 @@ internal sealed class StudioWindow : Window
             var headerText = new FrameworkElementFactory(typeof(TextBlock));
             headerText.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding { Converter = new GroupLabelConverter(output, false) });
             headerText.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
-            headerText.SetValue(TextBlock.ForegroundProperty, new SolidColorBrush(TortabexStyles.BimAccent));
+            headerText.SetValue(TextBlock.ForegroundProperty, new SolidColorBrush(PixyStyles.BimAccent));
             var headerSummary = new FrameworkElementFactory(typeof(TextBlock));
             headerSummary.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding { Converter = new GroupLabelConverter(output, true) });
             headerSummary.SetValue(TextBlock.FontSizeProperty, 11d);
-            headerSummary.SetValue(TextBlock.ForegroundProperty, TortabexStyles.TextSecondaryBrush);
+            headerSummary.SetValue(TextBlock.ForegroundProperty, PixyStyles.TextSecondaryBrush);
             headerSummary.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
             var stack = new FrameworkElementFactory(typeof(StackPanel));
             stack.AppendChild(headerText);
             stack.AppendChild(headerSummary);
             var expander = new Expander();
-            TortabexStyles.StyleExpander(expander);
+            PixyStyles.StyleExpander(expander);
             var factory = new FrameworkElementFactory(typeof(Expander));
             factory.SetValue(Control.TemplateProperty, expander.Template);
             factory.SetValue(Expander.IsExpandedProperty, true);
@@ -786,8 +786,8 @@ internal sealed class StudioWindow : Window
             factory.SetValue(HeaderedContentControl.HeaderTemplateProperty, new DataTemplate { VisualTree = stack });
             factory.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
             var card = new FrameworkElementFactory(typeof(Border));
-            card.SetValue(Border.BackgroundProperty, new SolidColorBrush(TortabexStyles.BimActiveCardBackground));
-            card.SetValue(Border.BorderBrushProperty, TortabexStyles.CardBorderBrush);
+            card.SetValue(Border.BackgroundProperty, new SolidColorBrush(PixyStyles.BimActiveCardBackground));
+            card.SetValue(Border.BorderBrushProperty, PixyStyles.CardBorderBrush);
             card.SetValue(Border.BorderThicknessProperty, new Thickness(0, 0, 0, 1));
             card.AppendChild(factory);
             var style = new Style(typeof(GroupItem));
