@@ -180,6 +180,17 @@ public class GeometryTests
         Assert.EndsWith("|" + QuantityExtractor.IsNA, incomplete.Fingerprint);
     }
 
+    [Fact]
+    public void Bim_parameters_each_get_their_own_stable_guid()
+    {
+        var guids = ZalnoNiaParameters.All.Select(p => p.Guid).ToList();
+        Assert.Equal(guids.Count, guids.Distinct().Count());
+        Assert.DoesNotContain(Guid.Empty, guids);
+        Assert.Equal(new BimParamDef("x", "Pixy_Tool", BimParamKind.Text, "g", "m").Guid, ZalnoNiaParameters.Tool.Guid);
+        Assert.Equal(StorageType.ElementId, ZalnoNiaParameters.Material.Storage);
+        Assert.Equal(StorageType.Double, ZalnoNiaParameters.Area.Storage);
+    }
+
     // ---- Geometry Bender ----
 
     private static void Near(Vec3 expected, Vec3 actual, double tolerance = 1e-9) =>

@@ -14,9 +14,11 @@ namespace Tortabex.Bim
         public BimParamDef(string name, string guid, BimParamKind kind, string group, string meaning)
         {
             Name = name;
-            // Throws FormatException for a string that is not a valid GUID, so a bad definition
-            // fails at construction.
-            Guid = new Guid(guid);
+            // The definitions name their parameter by a stable identifier such as "Pixy_Tool"
+            // rather than a GUID; that identifier's MD5 hash is used as the GUID, so it is the same
+            // in every session and document.
+            Guid = Guid.TryParse(guid, out var parsed) ? parsed
+                : new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(guid)));
             Kind = kind;
             Group = group;
             Meaning = meaning;
