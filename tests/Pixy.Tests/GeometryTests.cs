@@ -1,5 +1,9 @@
 using Autodesk.Revit.DB;
 using NetTopologySuite.Geometries;
+using Floor = Autodesk.Revit.DB.Floor;
+using Level = Autodesk.Revit.DB.Level;
+using Line = Autodesk.Revit.DB.Line;
+using Geometry = NetTopologySuite.Geometries.Geometry;
 using Tortabex;
 using Tortabex.Bim;
 using Tortabex.Tools.GeometryBender;
@@ -48,6 +52,64 @@ public class GeometryTests
         Assert.Throws<ArgumentException>(() => FloorTileLayout.Compute(Rectangle(4, 4), 1, 1, -1, 0, 0, out _));
         Assert.Throws<ArgumentException>(() => FloorTileLayout.Compute(Rectangle(1000, 1000), 1, 1, 0, 0, 0, out _));
         Assert.Throws<InvalidOperationException>(() => FloorTileLayout.Compute(Rectangle(100, 100), 1, 1, 0, 0, 0, out _));
+    }
+
+    // ---- Floor splitting ----
+
+    [Fact]
+    public void Floor_outline_split_by_lines_becomes_floors_of_the_pieces()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var level = Level.Create(doc, 0);
+        var type = new FloorType(doc, "Slab", 1);
+        XYZ P(double x, double y) => new(x, y, 0);
+        var outline = CurveLoop.Create([Line.CreateBound(P(0, 0), P(10, 0)), Line.CreateBound(P(10, 0), P(10, 6)),
+            Line.CreateBound(P(10, 6), P(0, 6)), Line.CreateBound(P(0, 6), P(0, 0))]);
+        var floor = Floor.Create(doc, [outline], type.Id, level.Id);
+
+        var profile = FloorProfile.Read(floor);
+        Assert.Equal(60, profile.Region.Area, 9);
+
+        // Split lines cross the outline, as the Floor Splitter polygonizes them with the floor's boundary.
+        var lines = new Geometry[]
+        {
+            Factory.CreateLineString([new(4, -1), new(4, 7)]),
+            Factory.CreateLineString([new(-1, 3), new(4, 3)]),
+            profile.Region.Boundary,
+        };
+        var polygonizer = new NetTopologySuite.Operation.Polygonize.Polygonizer();
+        polygonizer.Add(NetTopologySuite.Operation.Union.UnaryUnionOp.Union(lines));
+        var pieces = FloorProfile.Buildable(polygonizer.GetPolygons().Cast<NetTopologySuite.Geometries.Polygon>()
+            .Where(piece => profile.Region.Covers(piece.InteriorPoint)), 1e-3);
+
+        Assert.Equal([12, 12, 36], pieces.Select(piece => Math.Round(piece.Area)).Order());
+        FloorProfile.CheckRegion(profile.Region, NetTopologySuite.Operation.Union.UnaryUnionOp.Union(pieces.Cast<Geometry>().ToList()));
+        foreach (var piece in pieces)
+        {
+            var made = FloorProfile.Read(FloorProfile.Create(doc, piece, type.Id, level.Id, 0, false, profile.Native));
+            FloorProfile.CheckRegion(piece, made.Region);
+            Assert.Equal(level.Id, made.Level);
+        }
+    }
+
+    [Fact]
+    public void Floor_profile_rules_drop_slivers_and_refuse_a_missing_footprint()
+    {
+        var sliver = Factory.CreatePolygon([new(0, 0), new(5, 0), new(5, 1e-4), new(0, 1e-4), new(0, 0)]);
+        var holed = Factory.CreatePolygon(Factory.CreateLinearRing([new(0, 0), new(4, 0), new(4, 4), new(0, 4), new(0, 0)]),
+            [Factory.CreateLinearRing([new(1, 1), new(1, 1.0001), new(3, 1.0001), new(3, 1), new(1, 1)])]);
+        var kept = FloorProfile.Buildable([sliver, holed], 1e-3);
+        Assert.Single(kept);
+        Assert.Equal(0, kept[0].NumInteriorRings);
+
+        Assert.Throws<InvalidOperationException>(() => FloorProfile.CheckRegion(Rectangle(4, 4), Rectangle(4, 3.9)));
+        FloorProfile.CheckRegion(Rectangle(4, 4), Rectangle(4, 4 + 1e-6));
+
+        var loops = FloorProfile.Loops(Rectangle(4, 4), 0, 1e-3, []);
+        Assert.Equal(4, loops.Single().Count());
+        Assert.Throws<InvalidOperationException>(() => FloorProfile.Loops(sliver, 0, 1e-3, []));
     }
 
     // ---- Selection filter rules ----
