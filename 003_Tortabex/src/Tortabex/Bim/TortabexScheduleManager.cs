@@ -227,8 +227,8 @@ internal static class TortabexScheduleManager
             StudioFilterOperator.Empty => ScheduleFilterType.HasNoValue,
             _ => ScheduleFilterType.HasValue
         };
-        // The Empty and Value operators take no operand. Every unmapped operator becomes HasValue.
-        if (filter.Operator is StudioFilterOperator.Empty or StudioFilterOperator.Value)
+        // The Empty and NotEmpty operators take no operand. Every unmapped operator becomes HasValue.
+        if (filter.Operator is StudioFilterOperator.Empty or StudioFilterOperator.NotEmpty)
             return new ScheduleFilter(field.FieldId, type);
         if (model.ParameterGuid == ZalnoNiaParameters.Material.Guid)
             throw new InvalidOperationException(bva.epy.BHz());

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 
 namespace Tortabex.Bim
 {
-    internal static class ZalnoNiaParameters
+    internal static partial class ZalnoNiaParameters
     {
         public const int SchemaVersion = 2;
         private const string DefinitionGroupName = "ZalnoNia";

@@ -54,9 +54,9 @@ namespace Tortabex.ScheduleStudio
                     ParameterName = p.Name,
                     ParameterGuid = p.Guid,
                     Dimension = d,
-                    CanTotal = key == ZalnoNiaParameters.Area
-                        || key == ZalnoNiaParameters.Length
-                        || key == ZalnoNiaParameters.Volume
+                    CanTotal = key == Key(ZalnoNiaParameters.Area)
+                        || key == Key(ZalnoNiaParameters.Length)
+                        || key == Key(ZalnoNiaParameters.Volume)
                         || key == ZalnoNiaParameters.Cost
                 });
             }
@@ -106,8 +106,8 @@ namespace Tortabex.ScheduleStudio
                         string dk = Key(pd);
                         // Only the four totalable keys are checked for sign, matching the CanTotal
                         // set in Fields; a negative value is still kept and only warned about.
-                        if ((dk == ZalnoNiaParameters.Area || dk == ZalnoNiaParameters.Length
-                            || dk == ZalnoNiaParameters.Volume || dk == ZalnoNiaParameters.Cost)
+                        if ((dk == Key(ZalnoNiaParameters.Area) || dk == Key(ZalnoNiaParameters.Length)
+                            || dk == Key(ZalnoNiaParameters.Volume) || dk == ZalnoNiaParameters.Cost)
                             && v != null && Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture) < 0)
                             row.Warnings.Add(Key(pd) + PixyStudioStrings.NegativeValue);
                     }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Windows;
 using Autodesk.Revit.DB;
@@ -36,7 +37,7 @@ internal static class StudioHost
         var session = CompanionSession(app);
         if (session is null)
             return CapabilityResult.Fail("The active view is not an open Pixy schedule.");
-        return new CapabilityResult(true, session.Window!.CompanionSummary, true,
+        return new CapabilityResult("observed", session.Window!.CompanionSummary, true,
             new System.Text.Json.Nodes.JsonObject
             {
                 ["kind"] = "schedule-studio",
@@ -77,7 +78,7 @@ internal static class StudioHost
             || DateTime.UtcNow - plan.Created > TimeSpan.FromMinutes(10))
             return Task.FromResult(CapabilityResult.Fail("The Revit document changed before the action could run. Nothing was changed; try the action again."));
         if (cancel.IsCancellationRequested)
-            return Task.FromResult(new CapabilityResult(false, "Cancelled; nothing changed.", false, null, null));
+            return Task.FromResult(new CapabilityResult("cancelled", "Cancelled; nothing changed.", false, null, null));
         // A session replaced, or a window closed and reopened, after preparation fails the
         // reference check and nothing is made.
         if (!ReferenceEquals(CompanionSession(app), plan.Session) || !ReferenceEquals(plan.Session.Window, plan.Window))
