@@ -9,7 +9,6 @@ using Autodesk.Revit.UI.Selection;
 using Tortabex.Animation;
 using Tortabex.Bim;
 using Tortabex.Preview;
-using Tortabex.Ui;
 namespace Tortabex.Tools.FaceExtrude;
 
 /// <summary>

@@ -749,7 +749,7 @@ public static class FaceExtrudeEngine
             // Footprints with holes can only be extruded straight. Blends, lofts and offsets here
             // work on one ring, so any cap other than planar, a chamfer or smoothing gives no
             // solid.
-            if (options.Cap != SegmentCap.Planar || options.ChamferEnabled || options.SmoothRadiusFt > 1e-6)
+            if (options.Cap != SegmentCap.Flat || options.ChamferEnabled || options.SmoothRadiusFt > 1e-6)
                 return null;
 
             try
