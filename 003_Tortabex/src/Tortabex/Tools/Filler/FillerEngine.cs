@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using ArgumentException = System.ArgumentException;
+using InvalidOperationException = System.InvalidOperationException;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.Index.Quadtree;
 using Tortabex.Bim;
