@@ -111,7 +111,7 @@ namespace Tortabex.Tools.PixyArray
             // A path counts as closed when its end point comes back to its start point within 1e-7
             // ft.
             bool closed = origin.DistanceTo(curves[curves.Count - 1].GetEndPoint(1)) < 1e-7;
-            bool byCount = options.PathSpacing == ArraySpacingMode.Count;
+            bool byCount = options.PathSpacing == ArraySpacingMode.CopyCount;
             if (!byCount && (!double.IsFinite(spacing) || spacing <= 0.0))
                 throw new ArgumentException("Path spacing must be finite and greater than zero.");
             // The 1e-10 nudge keeps a length that is an exact multiple of the spacing from losing
