@@ -1,0 +1,60 @@
+namespace Tortabex.Tools.Booleans;
+
+/// <summary>Texts of the Boolean tool's panel.</summary>
+internal static class Labels
+{
+    internal const string PanelTitle = "Boolean";
+    internal const string Operation = "Operation";
+    internal const string OpUnion = "Union";
+    internal const string OpDifference = "Difference";
+    internal const string OpIntersect = "Intersect";
+    internal const string OpSplit = "Split";
+    internal const string OpCutByLines = "Cut by lines";
+    internal const string HintUnion = "Joins the targets into one shape.";
+    internal const string HintDifference = "Cuts the tool elements out of the targets.";
+    internal const string HintIntersect = "Keeps only what the targets and tools share.";
+    internal const string HintSplit = "Splits the targets where the tools cross them.";
+    internal const string HintCut = "Cuts the targets along the picked lines.";
+    internal const string Select = "Select";
+    internal const string PickTargets = "Pick targets";
+    internal const string WithTool = "With tool";
+    internal const string PickTools = "Pick tools";
+    internal const string Swap = "Swap";
+    internal const string Lines = "Lines";
+    internal const string PickLines = "Pick lines";
+    internal const string NoLines = "No lines picked";
+    internal const string UsingLines = "Using the picked lines";
+    internal const string DepthCm = "Depth (cm)";
+    internal const string OffsetCm = "Offset (cm)";
+    internal const string DepthToNearestWall = "Through the targets";
+    internal const string DepthFixed = "Fixed depth";
+    internal const string BothHalves = "Keep both halves";
+    internal const string Result = "Result";
+    internal const string KeepOriginals = "Keep originals";
+    internal const string ExplodeParts = "Separate disjoint parts";
+    internal const string Tolerant = "Tolerant mode";
+    internal const string TolerantTooltip = "Retries a failed operation with a mesh approximation.";
+    internal const string LivePreviewHint = "Preview the result in the 3D view";
+    internal const string Cut = "Apply";
+    internal const string GenerateCut = "Apply";
+    internal const string Working = "Working…";
+    internal const string SelectionNone = "Nothing selected";
+    internal const string ElementsSelected = " element(s) selected, up to ";
+    internal const string PetOperation = "Operation";
+    internal const string PetKeepOriginals = "Keep originals";
+    internal const string PetExplodeParts = "Separate disjoint parts";
+    internal const string PetTolerant = "Tolerant mode";
+    internal const string PetDepth = "Depth";
+    internal const string PetCutDepth = "Cut depth (cm)";
+    internal const string PetOffset = "Offset (cm)";
+    internal const string PetBothHalves = "Keep both halves";
+    internal const string PetLivePreview = "Live preview";
+    internal const string PetContextOperation = "Operation: ";
+    internal const string PetContextTargets = "; targets: ";
+    internal const string PetContextLines = "; lines: ";
+    internal const string PetContextTools = "; tools: ";
+    internal const string PetWarnCutNoTargets = "Pick the targets first.";
+    internal const string PetWarnNoTools = "Pick the tool elements first.";
+    internal const string PetWarnCutNoLines = "Pick the cutting lines first.";
+    internal static string FormatPanelSettingsFoot() => "Lengths in centimetres.";
+}
