@@ -113,7 +113,7 @@ internal static class PatternFaceRun
       if (bim == null)
         output.FinishUnscheduled(previous);
       else
-        bim.ReplacePrevious(previous);
+        bim.ReplacePrevious(previous, null);
     }
     return outcome;
   }

@@ -140,7 +140,7 @@ namespace Tortabex
             var (f, cells, freed) = SoftCells(face, o);
             cellCount = cells.Count;
             bool planar = face is PlanarFace;
-            bool carvedShape = o.PatternType == PatternLab.PatternCatalog.CarvedShape;
+            bool carvedShape = o.PatternType == PatternLab.PatternLabCatalog.Fibonacci;
             var openings = new List<List<PatternLab.V2>>();
             // Pure-carving generators don't pass stone-tile openings.
             if (!carvedShape)

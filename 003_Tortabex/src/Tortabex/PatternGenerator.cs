@@ -83,7 +83,7 @@ namespace Tortabex
         {
             var bounds = face.GetBoundingBox();
             var boundary = GetUVBoundary(face);
-            bool isLines = options.PatternType == PatternTypes.Lines;
+            bool isLines = options.PatternType == PatternTypeNames.VORONOI;
 
             double size;
             if (isLines)
