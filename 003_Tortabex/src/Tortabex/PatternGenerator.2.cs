@@ -128,13 +128,13 @@ namespace Tortabex
             foreach (var poly in polygons)
             {
                 if (poly == null || poly.Count < 3) { result.Add(poly); continue; }
-                var ring = poly.Select(uv => frame.ToPoint(uv)).ToList();
+                var ring = poly.Select(uv => frame.ToMetric(uv)).ToList();
                 var soft = RoundRingCorners(ring, roundness, minSegFeet);
                 // RoundRingCorners returns the very same list when it changes nothing, so the
                 // reference check tells an untouched polygon from a softened one. That is why the
                 // untouched case keeps the original UV list unconverted.
                 if (ReferenceEquals(soft, ring)) result.Add(poly);
-                else result.Add(soft.Select(xy => new UV(xy.x, xy.y)).ToList());
+                else result.Add(soft.Select(xy => frame.ToUV(xy.x, xy.y)).ToList());
             }
             return result;
         }
@@ -205,6 +205,20 @@ namespace Tortabex
                 return solid != null && solid.Volume > 1e-9 ? solid : null;
             }
             catch { return null; }
+        }
+
+        /// <summary>A closed loop of lines through the points; null when an edge is not longer than minCurveLength.</summary>
+        private static CurveLoop BuildSafeFaceCurveLoop(List<XYZ> points, double minCurveLength)
+        {
+            if (points == null || points.Count < 3) return null;
+            var loop = new CurveLoop();
+            for (int i = 0; i < points.Count; i++)
+            {
+                XYZ a = points[i], b = points[(i + 1) % points.Count];
+                if (a.DistanceTo(b) <= minCurveLength) return null;
+                loop.Append(Line.CreateBound(a, b));
+            }
+            return loop;
         }
 
         private static double EstimateMarginInUV(Face face, BoundingBoxUV bboxUV, double marginFt)
@@ -300,7 +314,7 @@ namespace Tortabex
             }
 
             var frame = BuildLabFrame(plane);
-            return frame.Outer.Select(frame.ToUV).ToList();
+            return frame.Outer.Select(p => plane.Project(frame.To3D(p))?.UVPoint).ToList();
         }
 
         private List<List<UV>> GeneratePatternPolygons(
@@ -332,24 +346,24 @@ namespace Tortabex
                 double spacingU = 0, spacingV = 0;
                 switch (patternType)
                 {
-                    case PatternTypeNames.RECTANGULAR:
-                    case PatternTypeNames.RECTANGULARFILLET:
+                    case var _ when patternType == PatternTypeNames.RECTANGULAR:
+                    case var _ when patternType == PatternTypeNames.RECTANGULARFILLET:
                         // Rectangular spacing never goes below half the scale factor.
                         spacingU = spacingV = Math.Max(scaleFactor * spacing, scaleFactor * 0.5);
                         break;
-                    case PatternTypeNames.HEXAGONAL:
+                    case var _ when patternType == PatternTypeNames.HEXAGONAL:
                         // The factors 0.866 and 0.75 set the column and row pitch for hexagonal
                         // cells.
                         spacingU = scaleFactor * spacing * 0.866;
                         spacingV = scaleFactor * spacing * 0.75;
                         break;
-                    case PatternTypeNames.CIRCULAR:
-                    case PatternTypeNames.PARALLELOGRAM:
-                    case PatternTypeNames.ROUNDEDRHOMBUS:
-                    case PatternTypeNames.STARBURST:
+                    case var _ when patternType == PatternTypeNames.CIRCULAR:
+                    case var _ when patternType == PatternTypeNames.PARALLELOGRAM:
+                    case var _ when patternType == PatternTypeNames.ROUNDEDRHOMBUS:
+                    case var _ when patternType == PatternTypeNames.STARBURST:
                         spacingU = spacingV = scaleFactor * spacing;
                         break;
-                    case PatternTypeNames.TRIANGULARSTRAIGHT:
+                    case var _ when patternType == PatternTypeNames.TRIANGULARSTRAIGHT:
                         {
                             double diam = 0.6 * scaleFactor;
                             double shift = StraightSolidTriangleVerticalAlignShiftFeet * scaleFactor;
@@ -382,31 +396,31 @@ namespace Tortabex
             List<List<UV>> polygons;
             switch (patternType)
             {
-                case PatternTypeNames.HEXAGONAL:
+                case var _ when patternType == PatternTypeNames.HEXAGONAL:
                     polygons = GenerateHexagonalPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.RECTANGULAR:
+                case var _ when patternType == PatternTypeNames.RECTANGULAR:
                     polygons = GenerateRectangularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.CIRCULAR:
+                case var _ when patternType == PatternTypeNames.CIRCULAR:
                     polygons = GenerateCircularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.TRIANGULARSTRAIGHT:
+                case var _ when patternType == PatternTypeNames.TRIANGULARSTRAIGHT:
                     polygons = GenerateTriangularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.VORONOI:
+                case var _ when patternType == PatternTypeNames.VORONOI:
                     polygons = GenerateVoronoiPolygons(genMinU, genMaxU, genMinV, genMaxV, (int)scaleFactor, uvBoundary, (int)spacing, margin, face, false, 0.0);
                     break;
-                case PatternTypeNames.PARALLELOGRAM:
+                case var _ when patternType == PatternTypeNames.PARALLELOGRAM:
                     polygons = GenerateParallelogramPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.ROUNDEDRHOMBUS:
+                case var _ when patternType == PatternTypeNames.ROUNDEDRHOMBUS:
                     polygons = GenerateRoundedRhombusPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.STARBURST:
+                case var _ when patternType == PatternTypeNames.STARBURST:
                     polygons = GenerateStarBurstPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
-                case PatternTypeNames.RECTANGULARFILLET:
+                case var _ when patternType == PatternTypeNames.RECTANGULARFILLET:
                     polygons = GenerateFilletRectangularPolygons(startU.Value, genMaxU, startV.Value, genMaxV, scaleFactor, spacing);
                     break;
                 default:

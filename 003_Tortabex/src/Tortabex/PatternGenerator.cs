@@ -2,13 +2,13 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Tortabex.Bim;
-using Tortabex.Families;
 using Tortabex.PatternLab;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Tortabex
 {
@@ -37,14 +37,14 @@ namespace Tortabex
             try
             {
                 if (face == null)
-                    throw new InvalidOperationException(Tortabex.LanguageManager.GetString("msg_pattern_error_generation") + ": face is null");
+                    throw new InvalidOperationException(Text.Get("msg_pattern_error_generation") + ": face is null");
 
                 if (string.IsNullOrEmpty(wallId))
                     wallId = options.WallId ?? "Unknown";
 
                 // Validate face before processing
                 if (!ValidateFace(face))
-                    throw new InvalidOperationException(Tortabex.LanguageManager.GetString("msg_pattern_error_face_invalid"));
+                    throw new InvalidOperationException(Text.Get("msg_pattern_error_face_invalid"));
 
                 // Soft depth styles take their own path unless native drawing is requested, and
                 // they skip the lab and polygon pipelines below.
@@ -75,7 +75,7 @@ namespace Tortabex
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(Tortabex.LanguageManager.GetString("msg_pattern_error_generation") + ": " + ex.Message, ex);
+                throw new InvalidOperationException(Text.Get("msg_pattern_error_generation") + ": " + ex.Message, ex);
             }
         }
 
@@ -174,6 +174,10 @@ namespace Tortabex
             return polygons;
         }
 
+        /// <summary>The polygon pushed through the cage warp over the face's uv box.</summary>
+        private static List<UV> CagePolygon(PatternCage cage, List<UV> polygon, double u0, double v0, double u1, double v1)
+            => cage.Warp(polygon.Select(uv => (uv.U, uv.V)).ToList(), u0, v0, u1, v1).Select(q => new UV(q.x, q.y)).ToList();
+
         public List<Solid> ComputePreviewSolids(Face face, PatternOptions options)
         {
             var solids = new List<Solid>();
@@ -240,7 +244,7 @@ namespace Tortabex
                     PatternLabNaming.Designs.HolePattern,
                     null, options.MaterialId,
                     (double?)GetTargetThickness(options.Element, options.WallThickness)), "Tortabex_" + wallId + "_" + GetFaceUniqueId(face),
-                    options.PreferFamily && options.PatternType == PatternTypes.Squares && _lastHoleCount > 1 && !options.RandomizePattern);
+                    options.PreferFamily && options.PatternType == PatternTypeNames.RECTANGULAR && _lastHoleCount > 1 && !options.RandomizePattern);
                 if (owned is DirectShape shape)
                     SetMaterial(shape, options.MaterialId, true);
                 if (Bim != null)
@@ -265,7 +269,7 @@ namespace Tortabex
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(LanguageManager.GetString("msg_pattern_error_holecreate"), ex);
+                throw new InvalidOperationException(Text.Get("msg_pattern_error_holecreate"), ex);
             }
         }
 
@@ -411,10 +415,10 @@ namespace Tortabex
         {
             var cuttingSolids = BuildFlatPatternExtrusionSolids(face, polygonsUV, options);
             bool preferFamily = options.PreferFamily && !options.RandomizeThickness &&
-                (options.PatternType == PatternTypes.Squares ||
-                 options.PatternType == PatternTypes.StraightSolidTriangles ||
-                 options.PatternType == PatternTypes.RegularPolygons ||
-                 options.PatternType == PatternTypes.Circles);
+                (options.PatternType == PatternTypeNames.RECTANGULAR ||
+                 options.PatternType == PatternTypeNames.TRIANGULARSTRAIGHT ||
+                 options.PatternType == PatternTypeNames.HEXAGONAL ||
+                 options.PatternType == PatternTypeNames.CIRCULAR);
             if (preferFamily)
                 Output.Families.FindRepeated(cuttingSolids);
             int totalCreated = 0;
@@ -461,7 +465,7 @@ namespace Tortabex
 
             double verticalAlignShift = 0.0;
             if (!options.CreateHoles &&
-                string.Equals(options.PatternType, PatternTypes.StraightSolidTriangles, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(options.PatternType, PatternTypeNames.TRIANGULARSTRAIGHT, StringComparison.OrdinalIgnoreCase) &&
                 Math.Abs(StraightSolidTriangleVerticalAlignShiftFeet) > 1e-9)
             {
                 // The shift is set in feet and turned into UV units at the face centre. For

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using bva;
-using Pixy.Controls;
-using Pixy.Icons;
+using LangAccess = bva.epy;
 using Tortabex.Pet;
 using Tortabex.Pet.ToolSettings;
-using Pixy.Services;
 using Tortabex.Tools;
-using PetCompanion.Core.Settings;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -150,7 +146,7 @@ public partial class PatternUI : Window
             UpdatePatternPreview(item.Content.ToString());
     }
 
-    private void FillOpenAreaOptions(PetCompanion.Core.Settings.PatternOptions options)
+    private void FillOpenAreaOptions(PatternOptions options)
     {
         // A null zoning is how the options carry "open area off". Targets are not touched in that
         // case.
