@@ -68,4 +68,48 @@ public class PetHostTests
         Assert.Null(schema.Find(" - "));
         Assert.Equal(SettingKind.Integer, schema.Find("Count-X")!.Kind);
     }
+
+    // A pet launch of a tool window is reserved once while it is being established, claimed once by
+    // the tool's own start, and free again once it has ended.
+    [Fact]
+    public void WindowLaunchState_ReservesAndClaimsALaunchOnce()
+    {
+        var launch = WindowLaunchState.Reserve("pet-test-window", " Pet Test Window ");
+
+        Assert.NotNull(launch);
+        Assert.Null(WindowLaunchState.Reserve("pet-test-window", "Pet Test Window"));
+        Assert.Same(launch, WindowLaunchState.Claim("Pet Test Window"));
+        Assert.Null(WindowLaunchState.Claim("Pet Test Window"));
+
+        launch!.Set(WindowLaunchState.Outcomes.TaskFailed, "stopped");
+        Assert.False(launch.Read().Establishing);
+        Assert.NotNull(WindowLaunchState.Reserve("pet-test-window", "Pet Test Window"));
+    }
+
+    // A native interaction blocks a second launch of its tool while it starts, runs, or waits for
+    // its result dialog to close; an outcome nobody posted does not block; a replaced attempt's
+    // late updates change nothing.
+    [Fact]
+    public void InteractiveToolLifecycle_BlocksALaunchWhileItsOperationIsLive()
+    {
+        const string id = "pet-test-interactive";
+        Assert.True(InteractiveToolLifecycle.TryReserve(id, out var first, out _));
+        Assert.False(InteractiveToolLifecycle.TryReserve(id, out _, out var live));
+        Assert.True(live!.BlocksLaunch);
+
+        first.Running();
+        first.Completed("done");
+        Assert.True(InteractiveToolLifecycle.Read(id)!.BlocksLaunch);
+        first.Dispose();
+        Assert.Equal(InteractiveToolStates.Completed, InteractiveToolLifecycle.Read(id)!.State);
+        Assert.False(InteractiveToolLifecycle.Read(id)!.BlocksLaunch);
+
+        Assert.True(InteractiveToolLifecycle.TryReserve(id, out var second, out _));
+        first.Failed("late");
+        Assert.Equal(InteractiveToolStates.Starting, InteractiveToolLifecycle.Read(id)!.State);
+        second.Uncertain();
+        Assert.False(InteractiveToolLifecycle.Read(id)!.BlocksLaunch);
+        second.Posted();
+        Assert.True(InteractiveToolLifecycle.Read(id)!.BlocksLaunch);
+    }
 }

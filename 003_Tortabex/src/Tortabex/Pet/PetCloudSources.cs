@@ -25,7 +25,7 @@ namespace Tortabex.Pet
                 // user's account.
                 if (cloudSettings.PublishTokenIsFromEnvironment)
                     return AccountContext.Failed(AccountFailure.EnvironmentTokenIgnored);
-                if (!DalvaLia.Core.TortabexCloudAuth.IsSignedIn(cloudSettings))
+                if (!DalvaLia.Core.PixyCloudAuth.IsSignedIn(cloudSettings))
                     return new AccountContext(
                         AccountLookupState.NotConnected,
                         DateTimeOffset.UtcNow,
@@ -36,9 +36,9 @@ namespace Tortabex.Pet
                 // re-checked once it returns.
                 string token = cloudSettings.EffectivePublishToken;
                 string email = cloudSettings.CloudEmail;
-                var licenses = await DalvaLia.Core.TortabexCloudAuth.GetMyLicensesAsync(
+                var licenses = await DalvaLia.Core.PixyCloudAuth.GetMyLicensesAsync(
                     cloudSettings,
-                    DalvaLia.Core.TortabexCloudAuth.DeviceFingerprint())
+                    DalvaLia.Core.PixyCloudAuth.DeviceFingerprint())
                     .WaitAsync(cancel)
                     .ConfigureAwait(false);
 
@@ -47,7 +47,7 @@ namespace Tortabex.Pet
                 DalvaLia.Core.Settings current = DalvaLia.Core.Settings.Load();
                 if (current == null ||
                     current.PublishTokenIsFromEnvironment ||
-                    !DalvaLia.Core.TortabexCloudAuth.IsSignedIn(current) ||
+                    !DalvaLia.Core.PixyCloudAuth.IsSignedIn(current) ||
                     current.EffectivePublishToken != token ||
                     current.CloudEmail != email)
                     return AccountContext.Failed(AccountFailure.AccountChanged);
@@ -136,13 +136,13 @@ namespace Tortabex.Pet
                 DalvaLia.Core.Settings cloudSettings = DalvaLia.Core.Settings.Load();
                 if (cloudSettings == null ||
                     cloudSettings.PublishTokenIsFromEnvironment ||
-                    !DalvaLia.Core.TortabexCloudAuth.IsSignedIn(cloudSettings))
+                    !DalvaLia.Core.PixyCloudAuth.IsSignedIn(cloudSettings))
                     return null;
                 string token = cloudSettings.EffectivePublishToken;
                 string email = cloudSettings.CloudEmail;
 
-                DalvaLia.Core.TortabexCloudAuth.PixelBalance balance =
-                    await DalvaLia.Core.TortabexCloudAuth.GetPixelBalanceAsync(cloudSettings, cancel)
+                DalvaLia.Core.PixyCloudAuth.PixelBalance balance =
+                    await DalvaLia.Core.PixyCloudAuth.GetPixelsAsync(cloudSettings, cancel)
                         .ConfigureAwait(false);
                 // Reloaded after the await so a balance fetched for a previous account is dropped.
                 DalvaLia.Core.Settings current = DalvaLia.Core.Settings.Load();
