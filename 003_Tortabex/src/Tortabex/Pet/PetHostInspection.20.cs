@@ -425,11 +425,11 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
             return CapabilityResult.Fail(bva.epy.azm());
         // The blocker text is read before face picking so it can be placed in front of a picking
         // failure message.
-        string blocker = await TortabexToolSettings.OnOpenTool(toolId, (binder, _) => binder.Runner?.Blocker?.Invoke() ?? bva.epy.cD());
+        string blocker = await PixyToolSettings.OnOpenTool(toolId, (binder, _) => binder.Runner?.Blocker?.Invoke() ?? bva.epy.cD());
         var faceResult = await PickSelectedWallsIfMissingAsync(toolId, cancel);
         if (faceResult is not null && (faceResult.Failed || !faceResult.Verified)) return new CapabilityResult(bva.epy.bsf(), blocker + bva.epy.bsG() + faceResult.Message + bva.epy.GL(), false);
         Task<string>? played = null;
-        string? opened = await TortabexToolSettings.OnOpenTool(toolId, (binder, _) =>
+        string? opened = await PixyToolSettings.OnOpenTool(toolId, (binder, _) =>
         {
             // The task is captured inside the callback; when the tool has no runner it stays null
             // and the callback's reply says so.

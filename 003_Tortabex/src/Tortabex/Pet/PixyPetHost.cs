@@ -119,7 +119,7 @@ internal static class PixyPetHost
             _session.Brain.SavePreferences = _session.SaveSettings;
             // The cloud is refreshed only after Cloud, ClientVersion and SavePreferences are set,
             // since the refresh may use them.
-            _session.Brain.RefreshCloud(announce: false);
+            _session.Brain.RefreshCloud(force: false);
 
             // Account and pixel balance for the chat.
             _session.Assistant.AccountSource = new PetAccountSource();
@@ -142,9 +142,9 @@ internal static class PixyPetHost
             {
                 var settings = DalvaLia.Core.Settings.Load();
                 var (success, error) = await DalvaLia.Core.PixyCloudAuth
-                    .SendSupportMessageAsync(settings, suggestion.Name,
+                    .SubmitSupportMessageAsync(suggestion.Name,
                                              suggestion.Email, suggestion.Message,
-                                             subject: "Pet feature suggestion");
+                                             "Pet feature suggestion", settings);
                 Log.Info(success
                     ? "Delivered a feature suggestion to Pixy."
                     : "Could not deliver a feature suggestion to Pixy.");
@@ -176,7 +176,7 @@ internal static class PixyPetHost
                 // The name slot is always empty; the user fills it in.
                 return (string.Empty, signedIn ? settings.CloudEmail : settings.SupportTicketEmail ?? string.Empty, signedIn);
             };
-            _session.PixyVersion = typeof(PixyPetCommand).Assembly.GetName().Version?.ToString(3);
+            _session.TortabexVersion = typeof(PixyPetCommand).Assembly.GetName().Version?.ToString(3);
 
             _session.RevitUi = new RevitUiLocator(Log);
             PetDialogChrome.Apply = window => PixyWindowChrome.Apply(window, null, false, false, false, true, true);

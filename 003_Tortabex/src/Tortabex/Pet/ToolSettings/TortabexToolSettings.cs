@@ -20,7 +20,7 @@ using Tortabex.PatternLab;
 using Tortabex.Relations;
 namespace Tortabex.Pet.ToolSettings;
 /// <summary>Process-local, explicit roster of interactive tool settings.</summary>
-internal static class TortabexToolSettings
+internal static class PixyToolSettings
 {
     static readonly TimeSpan EditRun = TimeSpan.FromSeconds(20);
     static readonly object Gate = new();
