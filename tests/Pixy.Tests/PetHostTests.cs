@@ -112,4 +112,33 @@ public class PetHostTests
         second.Posted();
         Assert.True(InteractiveToolLifecycle.Read(id)!.BlocksLaunch);
     }
+
 }
+
+// The cloud link adopts only a token that came through sign-in: one from the environment leaves
+// the pet signed out, and a compile is refused before anything is posted.
+[Collection("Cloud endpoint")]
+public class PetCloudLinkTests
+{
+    [Fact]
+    public async Task PetCloudLink_RefusesATokenFromTheEnvironment()
+    {
+        string? before = Environment.GetEnvironmentVariable(DalvaLia.Core.Settings.PublishTokenEnvVar);
+        Environment.SetEnvironmentVariable(DalvaLia.Core.Settings.PublishTokenEnvVar, "token-from-the-environment");
+        try
+        {
+            var link = new PetCloudLink();
+
+            Assert.False(link.SignedIn);
+            Assert.Equal(PetCompanion.Core.Ai.PetCloudAvailability.SignedOut, await link.ProbeAsync(CancellationToken.None));
+            var refused = await Assert.ThrowsAsync<PetCompanion.Core.Ai.PetCloudException>(
+                () => link.SendAsync(new System.Text.Json.Nodes.JsonObject { ["character_id"] = "c1" }, CancellationToken.None));
+            Assert.Equal(401, refused.Status);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(DalvaLia.Core.Settings.PublishTokenEnvVar, before);
+        }
+    }
+}
+
