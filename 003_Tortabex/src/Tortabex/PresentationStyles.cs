@@ -1,4 +1,3 @@
-using Shared;
 using s = bva.epy;
 
 namespace Tortabex
