@@ -1,0 +1,138 @@
+using Tortabex.Animation;
+using Xunit;
+
+namespace Pixy.Tests;
+
+public class AnimationTests
+{
+    // A 2 ft square in the XY plane around the origin, as two triangles.
+    private static AnimationPart Square(double order = 0, int slot = 0) => new(
+        TriangleMesh.FromTriangles(new[]
+        {
+            new[] { new Vec3(-1, -1, 0), new Vec3(1, -1, 0), new Vec3(1, 1, 0) },
+            new[] { new Vec3(-1, -1, 0), new Vec3(1, 1, 0), new Vec3(-1, 1, 0) },
+        }),
+        slot, PartKinematics.None, Vec3.Zero, Vec3.UnitZ, Vec3.UnitX, order, AnimationProperties.All);
+
+    private static AnimationScene Scene(params AnimationPart[] parts) =>
+        new(new AnimationSourceInfo("test", "Test", "run"), parts, new[] { new SceneMaterial("Red", 200, 40, 40) });
+
+    private static CameraSnapshot TopView() => new()
+    {
+        Eye = new Vec3(0, 0, 20), Forward = new Vec3(0, 0, -1), Up = Vec3.UnitY, Perspective = false,
+        HorizontalExtent = 8, VerticalExtent = 6, TargetDistance = 20, NearDistance = 0.1,
+        ViewPixelWidth = 64, ViewPixelHeight = 48,
+    };
+
+    [Fact]
+    public void Frames_SampleTheTracksOverTime_AndTheSoftwareRendererDrawsThem()
+    {
+        var scene = Scene(Square());
+        var playback = new PlaybackSettings { DurationSeconds = 2, FramesPerSecond = 10 };
+        var slide = new AnimationChannel(AnimationProperty.Translation, ScalarTrack.FromTo(0, 2, Easing.Linear));
+        var layout = scene.SetDefinition(new AnimationDefinition(playback, new[] { slide }));
+        var buffer = AnimationScene.CreateFrameBuffer(layout);
+
+        Assert.Equal(20, playback.FrameCount);
+        var minX = new List<double>();
+        for (int i = 0; i < playback.FrameCount; i += 5)
+        {
+            AnimationScene.EvaluateFrame(scene, layout, playback.TimeOfFrame(i), buffer);
+            minX.Add(buffer.MinX);
+        }
+        // Frames 0, 5, 10, 15 are 0, 0.5, 1 and 1.5 s into a 2 s slide of 2 ft.
+        Assert.Equal(new[] { -1.0, -0.5, 0.0, 0.5 }, minX.Select(x => Math.Round(x, 6)));
+
+        using var renderer = new SoftwareFrameRenderer(TopView(), 64, 48, 1, false);
+        renderer.Attach(scene, layout);
+        AnimationScene.EvaluateFrame(scene, layout, 0, buffer);
+        renderer.Present(buffer);
+        byte[] first = (byte[])renderer.Image.Clone();
+        AnimationScene.EvaluateFrame(scene, layout, 1.9, buffer);
+        renderer.Present(buffer);
+
+        Assert.Equal(64 * 48 * 4, first.Length);
+        int centre = (24 * 64 + 32) * 4, corner = 0;
+        Assert.NotEqual(first[corner + 2], first[centre + 2]);          // the square is drawn over the background
+        Assert.True(first[centre + 2] > first[centre]);                   // in its red palette colour
+        Assert.False(first.AsSpan().SequenceEqual(renderer.Image));       // and has moved by the later frame
+    }
+
+    [Fact]
+    public void Tracks_EaseFromStartToEnd_AndThereAndBackReturns()
+    {
+        foreach (var easing in new[] { Easing.Linear, Easing.EaseOut, Easing.EaseInOut })
+        {
+            var track = ScalarTrack.FromTo(10, 20, easing);
+            Assert.Equal(10, track.Evaluate(0), 9);
+            Assert.Equal(20, track.Evaluate(1), 9);
+            Assert.Equal(20, track.Evaluate(7), 9);                      // held at the end past it
+            var back = ScalarTrack.ThereAndBack(10, 20, easing);
+            Assert.Equal(20, back.Evaluate(0.5), 9);
+            Assert.Equal(10, back.Evaluate(1), 9);
+        }
+        Assert.True(ScalarTrack.FromTo(0, 1, Easing.EaseOut).Evaluate(0.25) > 0.25);
+        Assert.True(ScalarTrack.FromTo(0, 1, Easing.EaseInOut).Evaluate(0.25) < 0.25);
+    }
+
+    [Fact]
+    public void Playback_NormalisesTimeAndCountsFrames()
+    {
+        var playback = new PlaybackSettings();
+        Assert.Equal(180, playback.FrameCount);                          // six seconds at 30 fps
+        Assert.Equal(0.5, playback.Normalize(3));
+        Assert.Equal(1, playback.Normalize(60));
+        Assert.Equal(0, playback.Normalize(-1));
+        Assert.Equal(0, new PlaybackSettings { DurationSeconds = 0 }.Normalize(1));
+        Assert.Equal(1, new PlaybackSettings { DurationSeconds = 0.01, FramesPerSecond = 30 }.FrameCount);
+    }
+
+    [Fact]
+    public void Channels_StaggerLaterParts_AndRevealByOrder()
+    {
+        var rise = new AnimationChannel(AnimationProperty.Translation, ScalarTrack.FromTo(0, 1, Easing.Linear), stagger: 0.5);
+        Assert.Equal(0.5, rise.ValueFor(0.25, 0), 9);                    // the first part is under way
+        Assert.Equal(0, rise.ValueFor(0.25, 1), 9);                      // the last still waits
+        Assert.Equal(1, rise.ValueFor(1, 1), 9);                         // and arrives by the end
+
+        var reveal = new AnimationChannel(AnimationProperty.Visibility, ScalarTrack.FromTo(0, 1, Easing.Linear), stagger: 0.5);
+        var definition = new AnimationDefinition(new PlaybackSettings(), new[] { reveal });
+        Assert.True(AnimationScene.EvaluatePose(Square(order: 0.3), definition, 0.4).Moved);
+        Assert.False(AnimationScene.EvaluatePose(Square(order: 0.5), definition, 0.4).Moved);
+        Assert.False(AnimationScene.EvaluatePose(Square(order: 0), definition, 0).Moved);
+    }
+
+    [Fact]
+    public void Layout_BakesUnanimatedPartsOnce_AndAnimatesOnlyThoseWhosePropertyIsDriven()
+    {
+        var fixedPart = new AnimationPart(Square().Rest, 0, PartKinematics.None, Vec3.Zero, Vec3.UnitZ, Vec3.UnitX, 0,
+            AnimationProperties.Visibility);
+        var scene = Scene(Square(), fixedPart);
+        var spin = new AnimationChannel(AnimationProperty.Rotation, ScalarTrack.FromTo(0, 90, Easing.Linear));
+        var layout = scene.SetDefinition(new AnimationDefinition(new PlaybackSettings(), new[] { spin }));
+
+        Assert.Equal(2, layout.DynamicTriangles);
+        Assert.Equal(2, layout.Static.TriangleCount);
+        Assert.Equal(AnimationProperties.Rotation, layout.Definition.AnimatedProperties);
+        Assert.Equal(0, scene.SetDefinition(null).DynamicTriangles);
+        Assert.Throws<ArgumentException>(() => AnimationScene.EvaluateFrame(scene, layout, 0, new FrameBuffer(1)));
+    }
+
+    [Fact]
+    public void Encoders_TheFirstAvailableIsChosen_AndWithNoneEachSaysWhy()
+    {
+        IReadOnlyList<IVideoEncoder> all = VideoEncoderCatalog.All();
+        Assert.IsType<MediaFoundationVideoEncoder>(all[^1]);             // Windows' encoder is the last resort
+
+        var missing = new FfmpegVideoEncoder(Path.Combine(Path.GetTempPath(), "no-such-ffmpeg"), VideoEncoderOrigin.Installed);
+        Assert.False(missing.IsAvailable(out string why));
+        Assert.Contains("no-such-ffmpeg", why);
+
+        IVideoEncoder chosen = VideoEncoderCatalog.FindAvailable(out string whyNot);
+        if (OperatingSystem.IsWindows()) return;
+        // Off Windows, with no FFmpeg found, nothing can encode and every encoder gives its reason.
+        Assert.Null(chosen);
+        Assert.Contains(new MediaFoundationVideoEncoder().Name, whyNot);
+        Assert.Equal(all.Count, whyNot.Split('\n').Length);
+    }
+}
