@@ -37,8 +37,21 @@ public class Element : APIObject
     public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
     public bool IsValidObject => Document != null && Document.Contains(this);
 
-    /// <summary>The parameters this element holds.</summary>
-    public ParameterSet Parameters { get; private set; } = new ParameterSet();
+    private ParameterSet _parameters = new ParameterSet();
+
+    /// <summary>The parameters this element holds, with the shared ones bound to its category.</summary>
+    public ParameterSet Parameters
+    {
+        get
+        {
+            Document?.AddBoundParameters(this);
+            return _parameters;
+        }
+        private set => _parameters = value;
+    }
+
+    /// <summary>The parameter set without looking at bindings (for the parameters' own registration).</summary>
+    internal ParameterSet OwnParameters => _parameters;
 
     private GeometryElement _geometry;
 
@@ -67,8 +80,6 @@ public class Element : APIObject
     public Parameter get_Parameter(Guid guid) => Parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
 
     public Parameter LookupParameter(string name) => Parameters.FirstOrDefault(p => p.Definition?.Name == name);
-
-    public IList<Parameter> GetParameters(string name) => Parameters.Where(p => p.Definition?.Name == name).ToList();
 
     public ElementId GetTypeId() => _typeId;
 
