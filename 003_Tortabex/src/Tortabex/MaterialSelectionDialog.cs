@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
+using Grid = System.Windows.Controls.Grid;
 
 namespace Tortabex
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Grid = System.Windows.Controls.Grid;
 
 namespace Tortabex
 {

@@ -168,4 +168,10 @@ namespace Tortabex.Animation
             }
         }
     }
+
+    /// <summary>The fabrication side of the player: the materials it adds to the player's list.</summary>
+    public static class FabricationAnimator
+    {
+        public const string MaterialGlassFibre = "Glass fibre";
+    }
 }

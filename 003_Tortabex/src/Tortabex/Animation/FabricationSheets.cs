@@ -36,10 +36,10 @@ namespace Tortabex.Animation
 
             // whole extent - global min/max, NOT the first loop's. A piece may be a MULTI-LOOP outline (a
             // loop with holes), so every loop is taken to get the true bounding rectangle the grid is split from.
-            double x0 = outline.Min(l => l.Min(p => p.X));
-            double x1 = outline.Max(l => l.Max(p => p.X));
-            double y0 = outline.Min(l => l.Min(p => p.Y));
-            double y1 = outline.Max(l => l.Max(p => p.Y));
+            double x0 = outline.Min(l => l.Min(p => p.U));
+            double x1 = outline.Max(l => l.Max(p => p.U));
+            double y0 = outline.Min(l => l.Min(p => p.V));
+            double y1 = outline.Max(l => l.Max(p => p.V));
             double w = x1 - x0, h = y1 - y0;
 
             // The panel count for one sheet orientation is columns times rows.

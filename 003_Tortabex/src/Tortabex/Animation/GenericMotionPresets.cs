@@ -111,6 +111,9 @@ public sealed class AnimationToolRegistration
 /// </summary>
 public static class AnimationRegistry
 {
+ /// <summary>Content of the Animate and Fabricate buttons until their icon is set.</summary>
+ public const string AnimateColor = "";
+
  private static readonly object Gate = new();
  private static readonly Dictionary<string, AnimationToolRegistration> Tools =
   new(System.StringComparer.OrdinalIgnoreCase);
