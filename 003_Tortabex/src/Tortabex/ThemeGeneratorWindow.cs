@@ -9,6 +9,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Autodesk.Revit.UI;
+using Tortabex.Pet.Library;
+using Tortabex.Pet.ToolSettings;
 using Tortabex.Relations;
 
 namespace Tortabex;
