@@ -14,7 +14,7 @@ public class ThemeTests
     {
         var doc = new Document { Title = "Theme" };
         View view = View3D.CreateIsometric(doc, new ViewFamilyType(doc, "3D", ViewFamily.ThreeDimensional).Id);
-        return (doc, view, doc.Settings.Categories.get_Item(BuiltInCategory.OST_Walls));
+        return (doc, view, doc.Settings.Categories[BuiltInCategory.OST_Walls]);
     }
 
     // Stages the theme's ink and weight on a category, writes them to the view and records the edit.

@@ -1,5 +1,6 @@
 // Stand-in for the Explore gallery of the page host, which this code base does not hold: no
 // gallery is there to take a renderer, so callers fall back to their own Explore window.
+global using TortabexToolExplore = Tortabex.PixyToolExplore;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -26,11 +27,12 @@ namespace Tortabex
     {
         private static readonly ConditionalWeakTable<FrameworkElement, Action> Previews = new();
 
-        /// <summary>Marks a tool's live preview so the gallery can redraw it.</summary>
-        public static void MarkPreview(FrameworkElement preview, Action redraw)
+        /// <summary>Marks a tool's live preview so the gallery can redraw it (when it draws itself,
+        /// <paramref name="redraw"/> is null).</summary>
+        public static void MarkPreview(FrameworkElement preview, Action redraw = null)
         {
-            if (preview == null || redraw == null) return;
-            Previews.AddOrUpdate(preview, redraw);
+            if (preview == null) return;
+            Previews.AddOrUpdate(preview, redraw ?? (() => preview.InvalidateVisual()));
         }
 
         /// <summary>Opens the Explore gallery with <paramref name="renderer"/>; false when there
