@@ -55,4 +55,10 @@ namespace Tortabex
         public double Height { get; set; }
         public WindowState WindowState { get; set; }
     }
+
+    /// <summary>The Theme Generator's key with the pet and the trial badge (as its pet settings use).</summary>
+    internal static class ToolFileIo
+    {
+        internal const string PetToolKey = "theme-generator";
+    }
 }
