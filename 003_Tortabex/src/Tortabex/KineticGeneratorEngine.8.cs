@@ -88,10 +88,10 @@ namespace Tortabex
                     // face.
                     if (freedAreas.Count > 0)
                     {
-                        UV c = f.ToFace(cell.Center);
+                        PatternLab.V2 c = f.ToFace(cell.Center);
                         if (Enumerable.Any<List<PatternLab.V2>>((IEnumerable<List<PatternLab.V2>>)freedAreas, (Func<List<PatternLab.V2>, bool>)delegate(List<PatternLab.V2> poly)
                         {
-                            bool result = dvb.aZQ.PointInRegion(poly, c);
+                            bool result = PatternLab.Geo.PointInPolygon(c, poly);
                             return result;
                         }))
                         {

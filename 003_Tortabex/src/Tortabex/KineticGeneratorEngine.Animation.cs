@@ -170,7 +170,7 @@ public static partial class KineticGeneratorEngine
             AnimationMaterials(doc, options), panels);
         result.Scene.Sun = new SceneSun
         {
-            Variant = KineticGeneratorEngine.UsualDay,
+            Variant = KineticGeneratorEngine.KineticDay,
             Path = dayDirs,
             Fixed = sunSet.Enabled ? FinSun.Direction(site, doy, sunSet.DesignHour) : (Vec3?)null
         };
@@ -178,7 +178,7 @@ public static partial class KineticGeneratorEngine
         {
             new()
             {
-                Id = KineticGeneratorEngine.UsualDay, Variant = KineticGeneratorEngine.UsualDay, Label = Ops.o(), Property = AnimationProperty.State, Start = 0, End = 1,
+                Id = KineticGeneratorEngine.KineticDay, Variant = KineticGeneratorEngine.KineticDay, Label = Ops.o(), Property = AnimationProperty.State, Start = 0, End = 1,
                 Min = 0, Max = 1, Unit = Ops.p(), DisplayFactor = 100,
                 Easing = Easing.Linear, Stagger = 0,
                 ClockStartHour = day[0], ClockEndHour = day[day.Count - 1],
@@ -289,7 +289,7 @@ public static partial class KineticGeneratorEngine
         }
         // Every moving kind, hinges included, is stored as a morph over the day frames, keyed by
         // the day variant name.
-        return new Dictionary<string, PartKinematics> { [KineticGeneratorEngine.UsualDay] = PartKinematics.Morph(frames) };
+        return new Dictionary<string, PartKinematics> { [KineticGeneratorEngine.KineticDay] = PartKinematics.Morph(frames) };
     }
     internal static double SunOpenness(Vec3? sun, Vec3 outwardNormal, double viewPriority)
     {
