@@ -183,7 +183,7 @@ internal static class FinFabrication
             var f = group.First();
             var t = new FabType
             {
-                Name = bva.epy.aME() + TortabexIdentity.SettingsDigest(new object[] { group.Key }),
+                Name = bva.epy.aME() + PixyIdentity.SettingsDigest(new object[] { group.Key }),
                 Representative = f,
                 Count = group.Count(),
             };

@@ -128,8 +128,8 @@ namespace Tortabex
             return new FaceLayout
             {
                 Angle = angle,
-                FU0 = face.X1, FV0 = face.Y1, FU1 = face.X2, FV1 = face.Y2,
-                U0 = outer.X1, U1 = outer.X2, V0 = outer.Y1, V1 = outer.Y2,
+                FU0 = face.minX, FV0 = face.minY, FU1 = face.maxX, FV1 = face.maxY,
+                U0 = outer.minX, U1 = outer.maxX, V0 = outer.minY, V1 = outer.maxY,
                 Rings = loops.Select(r => r.Select(v => new UV(v.X, v.Y)).ToList()).ToList(),
                 Openings = loops.Where((_, index) => index > 0).ToList(),
                 FloorVs = Math.Abs(angle) < 1e-9 ? source.FloorVs : null,

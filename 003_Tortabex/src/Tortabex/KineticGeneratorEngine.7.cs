@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Tortabex
 {
@@ -330,7 +331,7 @@ namespace Tortabex
 
         private static IEnumerable<PanelCell> RectCells(double uMin, double uMax, double vMin, double vMax, double cw, double ch, bool brick, CornerJitter jitter)
         {
-            var grid = new MeshGridFrame{jitter=jitter, cw=cw, ch=ch, uMin=uMin, vMin=vMin};
+            var grid = new GridContext{jitter=jitter, cw=cw, ch=ch, uMin=uMin, vMin=vMin};
             int rows = (int)((vMax-grid.vMin)/grid.ch)+2;
             int cols = (int)((uMax-grid.uMin)/grid.cw)+2;
             for (int row = -1; row < rows; row++)
@@ -343,7 +344,7 @@ namespace Tortabex
                     // Jitter applies only to the plain grid, because brick rows are shifted and
                     // their corners do not share lattice points.
                     UV[] verts = grid.jitter != null && !brick
-                        ? new[]{ GridCorner(col,row,ref grid), GridCorner(col+1,row,ref grid), GridCorner(col+1,row+1,ref grid), GridCorner(col,row+1,ref grid) }
+                        ? new[]{ GridPoint(col,row,ref grid), GridPoint(col+1,row,ref grid), GridPoint(col+1,row+1,ref grid), GridPoint(col,row+1,ref grid) }
                         : new[]{ new UV(u,v), new UV(u+grid.cw,v), new UV(u+grid.cw,v+grid.ch), new UV(u,v+grid.ch) };
                     // The centre is the unjittered rectangle centre, even when the corners are
                     // jittered.

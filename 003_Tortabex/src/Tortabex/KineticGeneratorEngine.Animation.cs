@@ -16,7 +16,7 @@ public static partial class KineticGeneratorEngine
     {
         // The site is resolved even when the sun is off, because daylight hours and the clock
         // range of the preset need it.
-        FinSunSite site = FinSun.ResolveSite(doc);
+        SunSite site = FinSun.ResolveSite(doc);
         FinSunSettings sunSet = options.Sun ?? new FinSunSettings();
         if (sunSet.Enabled) sunSet.Site = site;
         int doy = FinSun.DayOfYear(sunSet.Month, sunSet.Day);
@@ -152,7 +152,7 @@ public static partial class KineticGeneratorEngine
         // Falls back to the raw panel type when the label index is out of range.
         string type = options.PanelTypeIdx >= 0 && options.PanelTypeIdx < KineticGeneratorUI.PanelLabels.Length
             ? KineticGeneratorUI.PanelLabels[options.PanelTypeIdx] : options.PanelType;
-        string scalar = TortabexIdentity.SettingsDigest(
+        string scalar = PixyIdentity.SettingsDigest(
             options.PanelType, options.Scale, options.FadeEnabled, DriverDigest(options), options.FadeIntensity, options.Alignment, options.GridOrigin,
             options.OffsetX, options.OffsetY, options.GridRotation,
             sunSet.Enabled, sunSet.DesignHour, sunSet.Month, sunSet.Day, sunSet.ViewPriority);
