@@ -9,8 +9,6 @@ using Autodesk.Revit.UI;
 using AdMaterial = Autodesk.Revit.DB.Material;
 using Autodesk.Revit.DB.Structure;
 using Tortabex.Core;
-using Tortabex.Interfaces;
-using Tortabex.Services;
 
 namespace Tortabex;
 
