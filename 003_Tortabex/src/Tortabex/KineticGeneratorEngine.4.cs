@@ -25,7 +25,7 @@ namespace Tortabex
         /// </param>
         internal static FacePreviewBoundary CaptureFacePreviewBoundary(Face face, Document doc, bool captureSun = true)
         {
-            var measured = new FaceTriangleSampler();
+            var measured = new Generation();
             if (!(face is PlanarFace planar))
                 return null;
             measured.basis = GetPlanarBasis(face);
@@ -46,13 +46,13 @@ namespace Tortabex
             // bounding box by any geometric test, so only that case consults
             // the truck mask.
             bool hasCurvedTrim = loops.Any(loop => loop.Any(edge => !(edge is Line)));
-            Solid mask = hasCurvedTrim ? null : GeometryCreationUtilities.CreateExtrusionGeometry(loops, measured.basis.Normal, 1.0);
+            Solid mask = measured.mask = hasCurvedTrim ? null : GeometryCreationUtilities.CreateExtrusionGeometry(loops, measured.basis.Normal, 1.0);
             try
             {
                 for (int t = 0; t < mesh.NumTriangles; t++)
                 {
                     MeshTriangle tri = mesh.get_Triangle(t);
-                    measured.AddWindow(tri.get_Vertex(0), tri.get_Vertex(1), tri.get_Vertex(2), recursionDepth: 0);
+                    measured.AddTriangle(tri.get_Vertex(0), tri.get_Vertex(1), tri.get_Vertex(2), 0);
                 }
                 // A face with no kept triangles has nothing to lay out, so it fails here instead
                 // of producing an empty preview.
@@ -199,7 +199,7 @@ namespace Tortabex
                 var measured = new KineticGeneratorResult();
                 // Cells are materialised once per key, so repeated slider moves that only change
                 // sun or fade reuse the cache and merely reshade.
-                boundary.CachedCells = PlacedCells(layout, options, CmToFt(BaseModuleCm) * options.Scale, measured).ToList();
+                boundary.CachedCells = EnumerateFaceCells(options, layout, CmToFt(BaseModuleCm) * options.Scale, measured).ToList();
                 boundary.CacheKey = layoutKey;
                 boundary.CachedLayout = layout;
                 boundary.CachedCap = measured.PanelsCapped;

@@ -108,7 +108,7 @@ namespace Tortabex
             Face face = host.GetGeometryObjectFromReference(faceSel.FaceReference) as Face;
             if (face == null) { res.FacesWithoutPanels++; return null; }
 
-            KineticFacePreviewData captured = faceSel.PreviewBoundary;
+            FacePreviewBoundary captured = faceSel.PreviewBoundary;
             // The cached boundary is reused only when it was captured from the same host, host
             // version and face; generation always passes refreshBoundary true, the preview passes
             // false.
@@ -135,7 +135,7 @@ namespace Tortabex
             // panel grid.
             PlanarBasis basis = Rotate(GetPlanarBasis(face), layout.Angle);
             namePrefix = PanelNamePrefix(faceSel);
-            IEnumerable<PanelCell> cells = PlacedCells(layout, options, physicalSide, res);
+            IEnumerable<PanelCell> cells = EnumerateFaceCells(options, layout, physicalSide, res);
             // The sun openness is evaluated once per face and shared by every cell on it.
             double? sunOpenness = FaceSunOpenness(options, basis, host);
             foreach (var c in cells)

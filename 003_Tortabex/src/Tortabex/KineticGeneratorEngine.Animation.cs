@@ -84,7 +84,7 @@ public static partial class KineticGeneratorEngine
             }
 
             var capture = new KineticGeneratorResult();
-            IEnumerable<PanelCell> cells = PlacedCells(layout, options, pocketGap, capture);
+            IEnumerable<PanelCell> cells = EnumerateFaceCells(options, layout, pocketGap, capture);
             var sentFaces = new List<XYZ[]>();
             var mechanicalFaces = new List<XYZ[]>();
             foreach (var cell in cells)
