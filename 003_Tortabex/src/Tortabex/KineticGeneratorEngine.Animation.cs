@@ -362,11 +362,11 @@ public static partial class KineticGeneratorEngine
             if (frame == ElementId.InvalidElementId) frame = frameFallback;
             if (panel == ElementId.InvalidElementId) panel = panelFallback;
         }
-        (byte Red, byte Green, byte Blue) panelRgb = MaterialRgb(doc, panel) ?? (190, 158, 104);
-        (byte Red, byte Green, byte Blue) frameRgb = MaterialRgb(doc, frame) ?? (64, 70, 82);
+        (byte Red, byte Green, byte Blue) panelRgb = MaterialColor(panel, doc) ?? (190, 158, 104);
+        (byte Red, byte Green, byte Blue) frameRgb = MaterialColor(frame, doc) ?? (64, 70, 82);
         // When frame and panel share one material that resolves to a colour, the frame is darkened
         // to 55% so the two stay distinct.
-        if (frame == panel && MaterialRgb(doc, panel).HasValue)
+        if (frame == panel && MaterialColor(panel, doc).HasValue)
             frameRgb = ((byte)(panelRgb.Red * 0.55), (byte)(panelRgb.Green * 0.55), (byte)(panelRgb.Blue * 0.55));
         return new List<SceneMaterial>
         {
