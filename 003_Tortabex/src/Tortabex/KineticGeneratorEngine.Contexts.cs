@@ -47,6 +47,11 @@ namespace Tortabex
             }
         }
 
+        /// <summary>Whether two rings overlap: a vertex of one inside the other, or their edges crossing.</summary>
+        private static bool d(List<PatternLab.V2> a, List<PatternLab.V2> b) =>
+            a.Exists(v => PatternLab.Geo.PointInPolygon(v, b)) || b.Exists(v => PatternLab.Geo.PointInPolygon(v, a)) ||
+            PatternLab.Geo.CrossesContour(a, b);
+
         /// <summary>A regular UV grid (origin, cell size) and the corner jitter that moves its points.</summary>
         private struct GridContext
         {
