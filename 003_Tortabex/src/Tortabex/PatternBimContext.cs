@@ -135,7 +135,7 @@ namespace Tortabex
                 // The stored inputs are versioned at 1 and encode the options together with the
                 // area scale, so regeneration can rebuild from the same values.
                 BimRegeneration.StoreInputs(spec, Strings._12, 1,
-                    Relations.PixyRelations.Encode(options, areaScale));
+                    Relations.TortabexRelations.Encode(options, areaScale));
             }
 
             // Scale and rotation are recorded only for standard patterns, not for lab patterns or

@@ -131,7 +131,7 @@ namespace Tortabex
 
         private const double RowCaption = 66;
 
-        private TortabexIconTabs _patternTabs;
+        private PixyIconTabs _patternTabs;
         private int _tabShape;
         private int _tabFade;
         private int _tabDriver;

@@ -20,6 +20,9 @@ internal sealed partial record SelectionField(
     /// </summary>
     internal string Fingerprint => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Key)));
 
+    /// <summary>Stands between a field's label and its fingerprint in <see cref="Option"/>.</summary>
+    internal const string FingerprintSeparator = "\n";
+
     internal string Option { get; set; }
 
     internal string Label { get; set; } = Name;
@@ -38,9 +41,9 @@ internal sealed partial record SelectionField(
         // picking one.
         var field = choices.SingleOrDefault(f => f.Key == value || f.Option == value);
         var hash = value.LastIndexOf(FingerprintSeparator, StringComparison.Ordinal);
-        // 66 characters from the separator on: 64 for the fingerprint, two for the separator. Only
+        // 65 characters from the separator on: 64 for the fingerprint, one for the separator. Only
         // then is the tail treated as a fingerprint.
-        if (hash >= 0 && value.Length - hash == 66)
+        if (hash >= 0 && value.Length - hash == 65)
             return choices.SingleOrDefault(f => f.Option?.EndsWith(value.Substring(hash), StringComparison.Ordinal) ?? false);
         if (field is null)
         {
