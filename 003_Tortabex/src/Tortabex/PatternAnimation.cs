@@ -128,7 +128,7 @@ internal sealed class PatternAnimation : IStagedAnimationSource, IAnimationSourc
             // capture fails instead of producing an empty scene.
             if (allUnits.Count == 0) throw new InvalidOperationException(Tortabex.WpfStrings.AnimationFacesSkipped);
 
-            var parts = AnimationPartFactory.Build(allUnits, limits, r);
+            var parts = AnimationPartFactory.Build(allUnits, limits, r, "pieces");
             var presets = new List<MotionPreset>(patternPresets);
 
             bool lab = PatternLabCatalog.IsLab(snapshotOptions.PatternType);
