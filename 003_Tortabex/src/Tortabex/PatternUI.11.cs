@@ -23,11 +23,11 @@ namespace Tortabex
         {
             var cb = new WpfComboBox
             {
-                ItemsSource = names.Select(n => TortabexLocalizer.T(n)).ToArray(),
+                ItemsSource = names.Select(n => PixyLocalizer.T(n)).ToArray(),
                 SelectedIndex = get()
             };
             ApplyComboBoxStyle(cb);
-            if (tip != null) cb.ToolTip = TortabexLocalizer.T(tip);
+            if (tip != null) cb.ToolTip = PixyLocalizer.T(tip);
             // The refresh sets the index from the getter. The change handler below ignores that
             // event while syncing is active.
             _syncFields.Add(() => cb.SelectedIndex = get());
@@ -158,7 +158,7 @@ namespace Tortabex
         {
             var text = new TextBlock
             {
-                Text = TortabexLocalizer.T("Preview flow"),
+                Text = PixyLocalizer.T("Preview flow"),
                 FontSize = 11,
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -188,7 +188,7 @@ namespace Tortabex
                 Background = TortabexStyles.CardBackgroundBrush,
                 BorderBrush = TortabexStyles.CardBorderBrush,
                 Cursor = WpfCursors.Hand,
-                ToolTip = TortabexLocalizer.T("Interactively refine the finished pattern on the cage. For one face at a time — applies to just that face.")
+                ToolTip = PixyLocalizer.T("Interactively refine the finished pattern on the cage. For one face at a time — applies to just that face.")
             };
             pill.MouseLeftButtonUp += delegate { OpenExplorer(); };
             pill.MouseEnter += delegate
@@ -231,7 +231,7 @@ namespace Tortabex
             // opening.
             if (SelectedFaces.Count == 0)
             {
-                ModernMessageBox.Show(TortabexLocalizer.T("Select at least one pattern guide first, so the explorer knows which surface to preview."),
+                ModernMessageBox.Show(PixyLocalizer.T("Select at least one pattern guide first, so the explorer knows which surface to preview."),
                     "Preview flow", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -239,7 +239,7 @@ namespace Tortabex
             try { ShowExplorePage(null, null); }
             catch (Exception ex)
             {
-                ModernMessageBox.Show(TortabexLocalizer.T("Failed to open the pattern explorer:") + ex.Message,
+                ModernMessageBox.Show(PixyLocalizer.T("Failed to open the pattern explorer:") + ex.Message,
                     "Preview flow", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -410,12 +410,20 @@ namespace Tortabex
         /// <summary>Inline label + narrow cell (number pairs).</summary>
         private FrameworkElement LabFieldNarrow(string label, FrameworkElement control) => LabRow(LabLabel(label), control, double.NaN);
 
+        /// <summary>Gives a combo the shared modern look at the height it was made with.</summary>
+        private static void ApplyComboBoxStyle(ComboBox comboBox)
+            => PixyStyles.StyleComboBoxModern(comboBox, double.IsNaN(comboBox.Height) ? 32 : comboBox.Height);
+
+        /// <summary>Gives a text box the shared rounded look at the height it was made with.</summary>
+        private static void ApplyTextBoxStyle(TextBox textBox)
+            => PixyStyles.StyleTextBoxRounded(textBox, double.IsNaN(textBox.Height) ? 32 : textBox.Height);
+
         /// <summary>
         /// Every Lab field row is the same shape: label column, then the
         /// control. Shared by full-width rows, narrow number pairs, and the
         /// position group.
         /// </summary>
-        private static FrameworkElement LabRow(TextBlock label, FrameworkElement control, double labelWidth)
+        private static FrameworkElement LabRow(TextBlock label, FrameworkElement control, double labelWidth = double.NaN)
         {
             var grid = new Grid { Margin = new Thickness(0, 0, 0, 8) };
             // A NaN width means an auto-sized label column for inline pairs. Any other value fixes
@@ -489,7 +497,7 @@ namespace Tortabex
 
             ComboBox Combo(string[] items, string sel, string tip)
             {
-                var cb = new ComboBox { Height = 26, FontSize = 12, ToolTip = TortabexLocalizer.T(tip) };
+                var cb = new ComboBox { Height = 26, FontSize = 12, ToolTip = PixyLocalizer.T(tip) };
                 foreach (string item in items)
                     cb.Items.Add(new ComboBoxItem { Content = item, Tag = item });
                 ApplyComboBoxStyle(cb);

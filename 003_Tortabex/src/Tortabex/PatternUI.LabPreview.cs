@@ -71,10 +71,10 @@ namespace Tortabex
                     // the drive picker reads the filled shape's meaning
                     string sh = ComboTag(_labMotifCb, bva.epy.ol());
                     _labMotifDriveCb.ToolTip =
-                        TortabexLocalizer.T(bva.epy.oN()) +
+                        PixyLocalizer.T(bva.epy.oN()) +
                         bva.epy.CY() +
-                        TortabexLocalizer.T(bva.epy.PE()) +
-                        bva.epy.Pe() + TortabexLocalizer.T(MotifCatalog.ShapeMeaning(sh)) + bva.epy.aD();
+                        PixyLocalizer.T(bva.epy.PE()) +
+                        bva.epy.Pe() + PixyLocalizer.T(MotifCatalog.ShapeMeaning(sh)) + bva.epy.aD();
                 }
             }
             var d = CurrentLabDriver();
