@@ -54,7 +54,7 @@ internal static class PatternPageUi
     /// </summary>
     internal static FrameworkElement Title(
         string text,
-        string? note,
+        string? note = null,
         string? icon = null)
     {
         DockPanel row = new() { LastChildFill = true, Margin = new Thickness(0, 0, 0, 4) };

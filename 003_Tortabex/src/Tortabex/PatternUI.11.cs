@@ -193,12 +193,12 @@ namespace Tortabex
             pill.MouseLeftButtonUp += delegate { OpenExplorer(); };
             pill.MouseEnter += delegate
             {
-                TortabexMotion.AnimateBrush(pill, Border.BackgroundProperty,
+                PixyMotion.AnimateBrush(pill, Border.BackgroundProperty,
                     TortabexStyles.CardBackgroundBrush, TortabexStyles.CardHoverBackgroundBrush);
-                TortabexMotion.AnimateBrush(pill, Border.BorderBrushProperty,
+                PixyMotion.AnimateBrush(pill, Border.BorderBrushProperty,
                     TortabexStyles.CardBorderBrush, TortabexStyles.ContainerBorderBrush);
             };
-            TortabexMotion.AttachPress(pill, 1.04, 0.96);
+            PixyMotion.AttachPress(pill, 1.04, 0.96);
             var sparkle = _exploreSparkle;
             // In compact title mode only the sparkle icon remains, with its left margin removed.
             TortabexWindowChrome.SetCompactAction(pill, compact =>
@@ -221,7 +221,7 @@ namespace Tortabex
                 var s = _exploreSparkle;
                 // Replays the sparkle on each activation unless ShouldStopSparkle says to stop.
                 if (s != null && !ShouldStopSparkle())
-                    TortabexMotion.Sparkle(s, start: false);
+                    PixyMotion.Sparkle(s, start: false);
             };
         }
 
@@ -251,7 +251,7 @@ namespace Tortabex
         /// </summary>
         internal List<SettingDef> ExplorableSettings()
         {
-            var binder = TortabexToolSettings.BinderOf(this);
+            var binder = PixyToolSettings.BinderOf(this);
             ToolSchema schema;
             if (binder == null || !ToolSchemas.All.TryGetValue("pattern", out schema))
                 return new List<SettingDef>();
@@ -267,7 +267,7 @@ namespace Tortabex
         /// </summary>
         internal string CurrentText(string key)
         {
-            var binder = TortabexToolSettings.BinderOf(this);
+            var binder = PixyToolSettings.BinderOf(this);
             SettingBinding binding;
             if (binder == null || !binder.Map.TryGetValue(key, out binding))
                 return string.Empty;
@@ -275,7 +275,7 @@ namespace Tortabex
             {
                 string text = binding.Get?.Invoke() ?? string.Empty;
                 double number;
-                return TortabexToolSettings.TryNumber(text, out number) ? TortabexToolSettings.Format(number) : text;
+                return PixyToolSettings.TryNumber(text, out number) ? PixyToolSettings.Format(number) : text;
             }
             catch
             {
@@ -290,7 +290,7 @@ namespace Tortabex
         /// </summary>
         internal PatternOptions OptionsWith(IReadOnlyDictionary<string, string> values)
         {
-            var binder = TortabexToolSettings.BinderOf(this);
+            var binder = PixyToolSettings.BinderOf(this);
             if (binder == null) return null;
             var saved = new Dictionary<string, string>();
             try

@@ -13,6 +13,7 @@ using WpfComboBox = System.Windows.Controls.ComboBox;
 using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfSlider = System.Windows.Controls.Slider;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Tortabex;
 
@@ -103,7 +104,7 @@ public partial class PatternUI
                     }
 
                     // Relations: the face this pattern cut, and what it created.
-                    PixyRelations.RecordPattern(
+                    TortabexRelations.RecordPattern(
                         _doc, element, faceReference, faceOptions,
                         proportionalScale, outcome.Created, bim != null);
 
