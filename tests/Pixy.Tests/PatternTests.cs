@@ -101,4 +101,20 @@ public class PatternTests
                     Assert.InRange(f(x, y), 0, 1);
         }
     }
+
+    [Fact]
+    public void SelectionFieldFindsTheFieldWhoseOptionEndsWithTheValuesFingerprint()
+    {
+        // Two fields share name and label, as SelectionFilterData offers them: label, separator,
+        // fingerprint. A value carrying the second one's fingerprint resolves to it alone.
+        var first = new Tortabex.SelectionField("p:1", "Mark", "Walls", false, Tortabex.FilterKind.Text);
+        var second = new Tortabex.SelectionField("p:2", "Mark", "Walls", false, Tortabex.FilterKind.Text);
+        foreach (var f in new[] { first, second })
+            f.Option = f.Label + Tortabex.SelectionField.FingerprintSeparator + f.Fingerprint;
+
+        var value = "Mark (edited)" + Tortabex.SelectionField.FingerprintSeparator + second.Fingerprint;
+
+        Assert.Same(second, Tortabex.SelectionField.Resolve(new[] { first, second }, value));
+        Assert.Null(Tortabex.SelectionField.Resolve(new[] { first, second }, "Mark"));   // the name alone is ambiguous
+    }
 }

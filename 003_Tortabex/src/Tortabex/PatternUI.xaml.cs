@@ -167,6 +167,10 @@ namespace Tortabex
         private TextBlock _exploreSparkle;
         private bool _exploreWasAi;
         private Border _exploreEntryPill;
+        private StackPanel _exploreEntryStack;
+        private Border _exploreEntryBorder;
+        private TextBlock _exploreEntryTitle;
+        private TextBlock _exploreEntryStatus;
         private SmartPet _watchedAi;
         private List<KeyValuePair<string, string>> _beforeAiDirection;
 
