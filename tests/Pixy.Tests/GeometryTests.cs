@@ -112,6 +112,23 @@ public class GeometryTests
         Assert.Throws<InvalidOperationException>(() => FloorProfile.Loops(sliver, 0, 1e-3, []));
     }
 
+    // ---- Scale ----
+
+    [Fact]
+    public void Scale_options_clamp_factors_and_tell_identity_and_uniform()
+    {
+        Assert.Equal(100, Tortabex.Tools.Scale.ScaleOptions.Clamp(250));
+        Assert.Equal(0.01, Tortabex.Tools.Scale.ScaleOptions.Clamp(0));
+        var options = new Tortabex.Tools.Scale.ScaleOptions();
+        Assert.True(options.IsIdentity);
+        Assert.Equal(Tortabex.Tools.Scale.ScaleOrigin.Centre, options.Origin);
+        options.FactorX = options.FactorY = options.FactorZ = 2;
+        Assert.True(options.IsUniform);
+        Assert.False(options.IsIdentity);
+        options.FactorZ = 0.5;
+        Assert.False(options.IsUniform);
+    }
+
     // ---- Selection filter rules ----
 
     private static readonly FilterUnit Metre = new("m", 0, 1 / 0.3048, ["m"]);
