@@ -281,7 +281,7 @@ public class ArrayToolUI : Window
         _modeCard.Margin = new Thickness(0, 0, 0, 8);
 
         // Layout: where the copies land. Animation: how each one turns and grows.
-        _arrayTabs = new Tortabex.Tools.Walls.PixyIconTabs();
+        _arrayTabs = new PixyIconTabs();
         _arrayTabs.Add("\uE739", "Layout",
             CompactLayout.Page(_axisCard, _pathCard),
             tip: "Axes or a path, how many copies and the spacing between them");
@@ -805,7 +805,7 @@ public class ArrayToolUI : Window
         base.OnClosed(e);
     }
 
-    private Tortabex.Tools.Walls.PixyIconTabs _arrayTabs;
+    private PixyIconTabs _arrayTabs;
     private TextBlock _selectionStatus, _pathStatus, _countLabel;
     private Border _modeCard, _axisCard, _pathCard, _rotationCard, _scaleCard;
     private StackPanel _axisBody, _pathBody, _rotationBody, _scaleBody;
