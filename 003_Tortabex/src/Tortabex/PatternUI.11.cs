@@ -23,11 +23,11 @@ namespace Tortabex
         {
             var cb = new WpfComboBox
             {
-                ItemsSource = names.Select(n => TortabexLocalizer.T(n)).ToArray(),
+                ItemsSource = names.Select(n => PixyLocalizer.T(n)).ToArray(),
                 SelectedIndex = get()
             };
             ApplyComboBoxStyle(cb);
-            if (tip != null) cb.ToolTip = TortabexLocalizer.T(tip);
+            if (tip != null) cb.ToolTip = PixyLocalizer.T(tip);
             // The refresh sets the index from the getter. The change handler below ignores that
             // event while syncing is active.
             _syncFields.Add(() => cb.SelectedIndex = get());
@@ -158,7 +158,7 @@ namespace Tortabex
         {
             var text = new TextBlock
             {
-                Text = TortabexLocalizer.T("Preview flow"),
+                Text = PixyLocalizer.T("Preview flow"),
                 FontSize = 11,
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -188,17 +188,17 @@ namespace Tortabex
                 Background = TortabexStyles.CardBackgroundBrush,
                 BorderBrush = TortabexStyles.CardBorderBrush,
                 Cursor = WpfCursors.Hand,
-                ToolTip = TortabexLocalizer.T("Interactively refine the finished pattern on the cage. For one face at a time — applies to just that face.")
+                ToolTip = PixyLocalizer.T("Interactively refine the finished pattern on the cage. For one face at a time — applies to just that face.")
             };
             pill.MouseLeftButtonUp += delegate { OpenExplorer(); };
             pill.MouseEnter += delegate
             {
-                TortabexMotion.AnimateBrush(pill, Border.BackgroundProperty,
+                PixyMotion.AnimateBrush(pill, Border.BackgroundProperty,
                     TortabexStyles.CardBackgroundBrush, TortabexStyles.CardHoverBackgroundBrush);
-                TortabexMotion.AnimateBrush(pill, Border.BorderBrushProperty,
+                PixyMotion.AnimateBrush(pill, Border.BorderBrushProperty,
                     TortabexStyles.CardBorderBrush, TortabexStyles.ContainerBorderBrush);
             };
-            TortabexMotion.AttachPress(pill, 1.04, 0.96);
+            PixyMotion.AttachPress(pill, 1.04, 0.96);
             var sparkle = _exploreSparkle;
             // In compact title mode only the sparkle icon remains, with its left margin removed.
             TortabexWindowChrome.SetCompactAction(pill, compact =>
@@ -221,7 +221,7 @@ namespace Tortabex
                 var s = _exploreSparkle;
                 // Replays the sparkle on each activation unless ShouldStopSparkle says to stop.
                 if (s != null && !ShouldStopSparkle())
-                    TortabexMotion.Sparkle(s, start: false);
+                    PixyMotion.Sparkle(s, start: false);
             };
         }
 
@@ -231,7 +231,7 @@ namespace Tortabex
             // opening.
             if (SelectedFaces.Count == 0)
             {
-                ModernMessageBox.Show(TortabexLocalizer.T("Select at least one pattern guide first, so the explorer knows which surface to preview."),
+                ModernMessageBox.Show(PixyLocalizer.T("Select at least one pattern guide first, so the explorer knows which surface to preview."),
                     "Preview flow", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -239,7 +239,7 @@ namespace Tortabex
             try { ShowExplorePage(null, null); }
             catch (Exception ex)
             {
-                ModernMessageBox.Show(TortabexLocalizer.T("Failed to open the pattern explorer:") + ex.Message,
+                ModernMessageBox.Show(PixyLocalizer.T("Failed to open the pattern explorer:") + ex.Message,
                     "Preview flow", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -251,7 +251,7 @@ namespace Tortabex
         /// </summary>
         internal List<SettingDef> ExplorableSettings()
         {
-            var binder = TortabexToolSettings.BinderOf(this);
+            var binder = PixyToolSettings.BinderOf(this);
             ToolSchema schema;
             if (binder == null || !ToolSchemas.All.TryGetValue("pattern", out schema))
                 return new List<SettingDef>();
@@ -267,7 +267,7 @@ namespace Tortabex
         /// </summary>
         internal string CurrentText(string key)
         {
-            var binder = TortabexToolSettings.BinderOf(this);
+            var binder = PixyToolSettings.BinderOf(this);
             SettingBinding binding;
             if (binder == null || !binder.Map.TryGetValue(key, out binding))
                 return string.Empty;
@@ -275,7 +275,7 @@ namespace Tortabex
             {
                 string text = binding.Get?.Invoke() ?? string.Empty;
                 double number;
-                return TortabexToolSettings.TryNumber(text, out number) ? TortabexToolSettings.Format(number) : text;
+                return PixyToolSettings.TryNumber(text, out number) ? PixyToolSettings.Format(number) : text;
             }
             catch
             {
@@ -290,7 +290,7 @@ namespace Tortabex
         /// </summary>
         internal PatternOptions OptionsWith(IReadOnlyDictionary<string, string> values)
         {
-            var binder = TortabexToolSettings.BinderOf(this);
+            var binder = PixyToolSettings.BinderOf(this);
             if (binder == null) return null;
             var saved = new Dictionary<string, string>();
             try
