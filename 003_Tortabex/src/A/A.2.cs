@@ -275,7 +275,7 @@ namespace A
                 // as active.
                 return true;
             }
-            DateTime utcNow = global::A.E.B();
+            DateTime utcNow = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
             try
             {
                 // If AuthorizationDeadline throws, a plain comparison is used instead; an expiry
@@ -426,7 +426,7 @@ namespace A
             {
                 lastValidation = ToUtcKind(license.PurchaseDate);
             }
-            // The local UTC clock is used here, while the cached-result check below uses E.B().
+            // The local UTC clock is used here, while the cached-result check below uses the trusted clock.
             if (DateTime.UtcNow - lastValidation > MaxOfflineWithoutConnectivity)
             {
                 return true;
@@ -434,7 +434,7 @@ namespace A
             // This is a second trigger for the case where the last local validation looks recent:
             // the gap between now and the server time of a cached fresh result is also compared
             // with the offline limit.
-            return TryGetCachedFreshResultForLicense(license, out var cachedResult) && cachedResult!.ServerTimeUtc != DateTime.MinValue && global::A.E.B() - cachedResult.ServerTimeUtc > MaxOfflineWithoutConnectivity;
+            return TryGetCachedFreshResultForLicense(license, out var cachedResult) && cachedResult!.ServerTimeUtc != DateTime.MinValue && global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow() - cachedResult.ServerTimeUtc > MaxOfflineWithoutConnectivity;
         }
 
         private static bool IsToolExcludedFromBundle(string toolName)
@@ -474,12 +474,12 @@ namespace A
                 LastErrorMessage = bva.epy.Ty();
                 return false;
             }
-            if (!global::A.E.A())
+            if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
             {
                 LastErrorMessage = bva.epy.TZ();
                 return false;
             }
-            if (global::A.E.C())
+            if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
             {
                 LastErrorMessage = bva.epy.Tz();
                 return false;
@@ -494,7 +494,7 @@ namespace A
             {
                 return false;
             }
-            DateTime now = global::A.E.B();
+            DateTime now = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
             // A license past its expiry is not saved, even when it is activated and valid.
             if (license.ExpiryDate < now)
             {

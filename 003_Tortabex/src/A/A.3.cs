@@ -145,13 +145,13 @@ namespace A
                 if (!global::A.d.C())
                     return false;
 
-                if (!global::A.E.A())
+                if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
                 {
                     LastErrorMessage = "Network unavailable and no grace session on this machine. Connect once while signed in.";
                     return false;
                 }
 
-                if (global::A.E.C())
+                if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
                 {
                     return false; 
                 }
@@ -201,13 +201,13 @@ namespace A
                 if (!global::A.d.C())
                     return false;
 
-                if (!global::A.E.A())
+                if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
                 {
                     LastErrorMessage = "Network unavailable and no grace session on this machine. Connect once while signed in.";
                     return false;
                 }
 
-                if (global::A.E.C())
+                if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
                     return false;
 
                 if (!global::A.c.B())
@@ -784,7 +784,7 @@ namespace A
             bool hasLicense = license != null;
             bool isActivatedLicense = license != null && license.IsActivated;
             bool licenseIsActivated = license?.IsActivated ?? false;
-            var utcNow = global::A.E.B();
+            var utcNow = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
             bool expiryValid = license != null && !AuthorizationDeadline.IsExpired(license.ExpiryDate, utcNow);
             bool expiryFutureUtc = license != null &&
                                    license.ExpiryDate.ToUniversalTime() > utcNow.ToUniversalTime();

@@ -407,7 +407,7 @@ namespace A
             {
                 // A server time of 1700000000000 ms becomes 2023-11-14 22:13:20 UTC before being
                 // handed over, so the retry runs against the server's clock.
-                global::A.E.A(DateTimeOffset.FromUnixTimeMilliseconds(serverMilliseconds).UtcDateTime);
+                global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(DateTimeOffset.FromUnixTimeMilliseconds(serverMilliseconds).UtcDateTime);
                 result = await a(path, trialKey, tool, body).ConfigureAwait(false);
             }
             return result;

@@ -218,7 +218,7 @@ namespace A
                 }
                 // A default server timestamp means the server sent none, so it is not passed on.
                 if (result.ServerTimestamp != default(DateTime))
-                    global::A.E.A(result.ServerTimestamp);
+                    global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(result.ServerTimestamp);
                 PixyTrialUiState.SyncFromValidationResult(result, license.LicenseKey);
                 return result;
             }

@@ -329,7 +329,7 @@ namespace A
                 string cacheKey = SecureApiClient.ComputeDigest(license.ReceiptBody + bva.epy.fQ()
                     + license.ReceiptSignature + bva.epy.fQ()
                     + NormalizeLicenseKey(license.LicenseKey) + bva.epy.fQ() + deviceIdHash);
-                DateTime now = TrustedClock.GetUtcNow();
+                DateTime now = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
 
                 // A cache hit skips signature verification. A hit outside its not-before/expiry
                 // window is evicted and refused, and the receipt is not re-verified on the same
@@ -369,13 +369,13 @@ namespace A
                 // Without a trusted clock floor the receipt is refused outright, because a
                 // rolled-back local clock could otherwise bring an expired receipt back inside its
                 // window.
-                if (!TrustedClock.HasTrustedFloor)
+                if (!global::Tortabex.Security.ServerTimeVerifier.HasTrustedFloor)
                     return false;
                 // The receipt's server time is recorded before "now" is read again, so the
                 // freshness checks below use the updated trusted clock rather than the value read
                 // above.
-                TrustedClock.RecordServerTime(serverTimeUtc);
-                now = TrustedClock.GetUtcNow();
+                global::Tortabex.Security.ServerTimeVerifier.RaiseTrustedFloor(serverTimeUtc);
+                now = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
 
                 // The lease token is checked first. Only when it is absent does the other token
                 // property count, and each kind is verified against its own expected token type.
@@ -386,7 +386,7 @@ namespace A
                         || token.ValueKind != System.Text.Json.JsonValueKind.String))
                     return false;
 
-                if (!SecureApiClient.TryVerifyToken(token.GetString(), deviceIdHash, license.LicenseKey,
+                if (!ApiClient.TryVerifyLease(token.GetString(), deviceIdHash, license.LicenseKey,
                         hasLease ? bva.epy.sV() : bva.epy.su(), now, out var claims))
                     return false;
 
@@ -656,7 +656,7 @@ namespace A
                 // unscoped slot is tried before the tool's own scope.
                 if (!string.IsNullOrWhiteSpace(token)
                     && !_rejectedLeaseDigests.ContainsKey(QuickHash(token))
-                    && SecureApiClient.TryVerifyToken(token, deviceIdHash, license.LicenseKey, bva.epy.su(), DateTime.UtcNow, out _))
+                    && ApiClient.TryVerifyLease(token, deviceIdHash, license.LicenseKey, bva.epy.su(), DateTime.UtcNow, out _))
                     return token;
             }
             return null;

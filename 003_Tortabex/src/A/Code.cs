@@ -74,7 +74,7 @@ namespace A
                 // handling.
                 if (response.IsSuccessStatusCode && global::A.a.iqz(response) && icq(responseContent, out DateTime serverTime))
                 {
-                    global::A.E.A(serverTime);
+                    global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverTime);
                     requestData.request_nonce = C();
                     response = await httpClient.A(bva.epy.uS(), requestData, null).ConfigureAwait(false);
                     responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -125,7 +125,7 @@ namespace A
                         // default and is skipped.
                         if (serverResponse.server_timestamp != default(DateTime))
                         {
-                            global::A.E.A(serverResponse.server_timestamp);
+                            global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverResponse.server_timestamp);
                         }
 
                         if (!icq(new ToolLicense

@@ -13,6 +13,8 @@ namespace Tortabex
     internal static class DeviceIdentityKey
     {
         internal const string ProofVersion = "tortabex-device-proof-v1";
+        /// <summary>The tool claim of a detached (device) lease: a hidden value, read as its opaque token (nothing decoded).</summary>
+        internal static string DetachedLeaseTool => bva.epy.sV();
         private const string TpmProviderName = "Microsoft Platform Crypto Provider";
 
         private static readonly object Gate = new object();
@@ -54,7 +56,7 @@ namespace Tortabex
 
                 // The clock value is labelled UTC before conversion, so the milliseconds do not
                 // shift with the local time zone.
-                long timestamp = new DateTimeOffset(DateTime.SpecifyKind(global::A.E.B(), DateTimeKind.Utc)).ToUnixTimeMilliseconds();
+                long timestamp = new DateTimeOffset(DateTime.SpecifyKind(global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow(), DateTimeKind.Utc)).ToUnixTimeMilliseconds();
                 string separator = bva.epy.bA();
                 // The signed bytes are these six fields joined in this order. Any change in order,
                 // separator or formatting changes the signature the verifier must check.
