@@ -344,14 +344,14 @@ namespace A
             // tools, then a lite-plus or lite license where allowed, then the bundle. The first
             // activated one wins.
             toolName = GetCanonicalToolName(toolName);
-            ToolLicense? license = GetLicense(toolName);
+            ToolLicense? license = Z(toolName);
             if (license != null && license.IsActivated)
             {
                 return license;
             }
             if (IsPatternGeneratorTool(toolName))
             {
-                license = GetLicense(bva.epy.TW());
+                license = Z(bva.epy.TW());
                 if (license != null && license.IsActivated)
                 {
                     return license;
@@ -365,14 +365,14 @@ namespace A
                     return license;
                 }
             }
-            license = GetLicense(bva.epy.Te());
+            license = Z(bva.epy.Te());
             if (license != null && license.IsActivated)
             {
                 return license;
             }
             // When nothing is activated, the tool's own license is returned even if it is inactive
             // or null; callers check IsActivated themselves.
-            return GetLicense(toolName);
+            return Z(toolName);
         }
 
         private static DateTime GetLastSuccessfulValidationTimeForLicense(string? licenseKey)
@@ -444,7 +444,7 @@ namespace A
             {
                 return false;
             }
-            ToolLicense? license = GetLicense(toolName);
+            ToolLicense? license = Z(toolName);
             if (license == null || !license.IsActivated || string.IsNullOrEmpty(license.LicenseKey))
             {
                 return false;
@@ -455,7 +455,7 @@ namespace A
             {
                 return true;
             }
-            ToolLicense? bundleLicense = GetLicense(bva.epy.Te());
+            ToolLicense? bundleLicense = Z(bva.epy.Te());
             // The bundle's flag counts only when the bundle holds the same license key as the
             // tool.
             if (bundleLicense != null && string.Equals(bundleLicense.LicenseKey, license.LicenseKey, StringComparison.Ordinal) && bundleLicense.AllBundleIncludesExtendedTools == false)
@@ -802,7 +802,7 @@ namespace A
         {
             EnsureLicensesLoaded();
             toolName = GetCanonicalToolName(toolName);
-            ToolLicense? license = GetLicense(toolName);
+            ToolLicense? license = Z(toolName);
             if (license != null && license.IsActivated)
             {
                 return true;
@@ -819,7 +819,7 @@ namespace A
         private static bool HasActiveNonExpiredLicense(string toolName)
         {
             toolName = GetCanonicalToolName(toolName);
-            ToolLicense? license = GetLicense(toolName);
+            ToolLicense? license = Z(toolName);
             return license != null && license.IsActivated && !IsPurchaseExpired(license);
         }
 
@@ -827,7 +827,7 @@ namespace A
         {
             foreach (string toolName in new string[] { bva.epy.nC(), bva.epy.TE(), bva.epy.TW(), bva.epy.tB() })
             {
-                ToolLicense? license = GetLicense(toolName);
+                ToolLicense? license = Z(toolName);
                 if (license != null && license.IsActivated && !IsPurchaseExpired(license) && IsLifetimeLicense(license))
                 {
                     return true;
@@ -882,7 +882,7 @@ namespace A
             // required, so an inactive stored key can still be returned.
             foreach (string toolName in new string[] { bva.epy.Te(), bva.epy.nC(), bva.epy.TE(), bva.epy.TW(), bva.epy.tB() })
             {
-                ToolLicense? license = GetLicense(toolName);
+                ToolLicense? license = Z(toolName);
                 if (license != null && !string.IsNullOrWhiteSpace(license.LicenseKey))
                 {
                     return license.LicenseKey.Trim();

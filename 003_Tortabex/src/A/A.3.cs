@@ -163,7 +163,7 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = o(licenseKey);
+                var normalizedKey = ApiClient.CanonicalLicenseToken(licenseKey);
 
                 var license = Z(normalizedKey);
                 if (license != null)
@@ -217,7 +217,7 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = o(licenseKey);
+                var normalizedKey = ApiClient.CanonicalLicenseToken(licenseKey);
                 var license = Z(normalizedKey);
                 if (license != null && a(normalizedKey, license))
                     return ValidateAndApplyLicense(normalizedKey, license);
@@ -852,7 +852,7 @@ namespace A
 
         private static bool NeedsRevalidation(string toolName)
         {
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var license = h(toolName);
 
             if (license == null || !license.IsActivated)
@@ -888,7 +888,7 @@ namespace A
 
         private static bool IsWithinGracePeriod(string toolName, TimeSpan gracePeriod)
         {
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var license = h(toolName);
             if (license == null || !license.IsActivated)
                 return false;

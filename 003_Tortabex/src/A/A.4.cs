@@ -74,7 +74,7 @@ namespace A
             try
             {
                 EnsureLicensesLoaded();
-                var license = FindCachedLicense(ResolveCanonicalToolName(toolName ?? string.Empty));
+                var license = Z(GetCanonicalToolName(toolName ?? string.Empty));
                 if (license == null || !license.IsActivated)
                     return null;
 
@@ -164,7 +164,7 @@ namespace A
         {
             // Resolve the requested tool exactly once; the trial check and the
             // dispatch below must use the same canonical name.
-            var canonical = ResolveCanonicalToolName(toolName);
+            var canonical = GetCanonicalToolName(toolName);
             // Passing the canonical name keeps the trial check and the later debt claim and run
             // admission on one tool identity even when a legacy alias was clicked.
             if (!V(canonical))
@@ -315,7 +315,7 @@ namespace A
         /// </summary>
         public static bool x(string toolName)
         {
-            if (!X(ResolveCanonicalToolName(toolName ?? string.Empty)))
+            if (!X(GetCanonicalToolName(toolName ?? string.Empty)))
                 return false;
 
             ShowServerUnavailableMessage();
@@ -337,7 +337,7 @@ namespace A
             if (string.IsNullOrWhiteSpace(key))
                 return;
 
-            var canonical = ResolveCanonicalToolName(toolName);
+            var canonical = GetCanonicalToolName(toolName);
             if (HasPendingTrialRun(key, canonical))
                 return;
 
@@ -444,7 +444,7 @@ namespace A
         /// </summary>
         public static ToolLicense Z(string toolName)
         {
-            string canonicalToolName = ResolveCanonicalToolName(toolName);
+            string canonicalToolName = GetCanonicalToolName(toolName);
 
             // Pattern Generator goes through its own lookup instead of the shared cache.
             if (string.Equals(canonicalToolName, PixyToolNames.PatternGenerator, StringComparison.OrdinalIgnoreCase))
@@ -631,7 +631,7 @@ namespace A
         private static bool IsSuiteExtraModifyTool(string toolName)
         {
             // The name is made canonical first and then matched without case.
-            return SuiteExtraModifyTools.Contains(ResolveCanonicalToolName(toolName), StringComparer.OrdinalIgnoreCase);
+            return SuiteExtraModifyTools.Contains(GetCanonicalToolName(toolName), StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -639,7 +639,7 @@ namespace A
         /// </summary>
         private static bool IsModifyPanelTool(string toolName)
         {
-            toolName = ResolveCanonicalToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
             if (string.IsNullOrEmpty(toolName))
                 return false;
             foreach (var name in ModifyPanelToolNames)
@@ -659,7 +659,7 @@ namespace A
         {
             // Order of precedence: the tool's own activated license, then the all-tools bundle
             // unless it explicitly excludes extended tools, then the Modify bundle.
-            toolName = ResolveCanonicalToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var individual = Z(toolName);
             if (individual != null && individual.IsActivated)
                 return individual;
@@ -685,7 +685,7 @@ namespace A
         /// </summary>
         internal static ToolFamily GetToolFamily(string toolName)
         {
-            toolName = ResolveCanonicalToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
             if (IsGeneratePanelTool(toolName))
                 return ToolFamily.Generate;
             if (IsModifyPanelTool(toolName))
@@ -734,7 +734,7 @@ namespace A
 
         private static bool IsGeneratePanelTool(string toolName)
         {
-            toolName = ResolveCanonicalToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
             return string.Equals(toolName, PixyToolNames.PatternGenerator, StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(toolName, PixyToolNames.PanelRebar, StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(toolName, PixyToolNames.RebarTagText, StringComparison.OrdinalIgnoreCase) ||
@@ -862,7 +862,7 @@ namespace A
         /// </summary>
         private static ToolLicense GetSuiteExtraLicense(string toolName)
         {
-            toolName = ResolveCanonicalToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var individual = Z(toolName);
             if (individual != null && individual.IsActivated)
                 return individual;
@@ -900,7 +900,7 @@ namespace A
         /// </summary>
         private static ToolLicense GetModifyPanelLicense(string toolName)
         {
-            toolName = ResolveCanonicalToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var individual = Z(toolName);
             if (individual != null && individual.IsActivated)
                 return individual;
@@ -1004,7 +1004,7 @@ namespace A
 
         private static string GetDeviceId()
         {
-            return DeviceIdentity.GetDeviceId();
+            return PersistentDeviceId.GetOrCreateDeviceId();
         }
 
         /// <summary>
@@ -1023,14 +1023,14 @@ namespace A
 
             try
             {
-                _cachedDeviceFingerprint = DeviceIdentity.GetHardwareFingerprint();
+                _cachedDeviceFingerprint = DeviceFingerprintHelper.GenerateEnhancedFingerprint();
                 return _cachedDeviceFingerprint;
             }
             catch
             {
                 // Fallback when the hardware fingerprint throws: SHA-256 of the salt followed by
                 // the device id, Base64-encoded, which gives 44 characters for 32 bytes.
-                var deviceId = DeviceIdentity.GetDeviceId();
+                var deviceId = PersistentDeviceId.GetOrCreateDeviceId();
                 using (var sha256 = SHA256.Create())
                 {
                     var input = LicenseConstants.FingerprintSalt + deviceId;

@@ -286,7 +286,7 @@ namespace A
         private static async Task<bool> EnsureToolLicenseAsync(string toolName)
         {
             using IDisposable licLog = global::A.a.iqz(bva.epy.bgS());
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
             // Пытаемся проверить кэш лицензии
             if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.expiry)
             {

@@ -230,7 +230,7 @@ namespace A
 
         internal static async Task<bool> IsToolLicensedAsync(string toolName, CancellationToken ct = default)
         {
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
 
             // Entries are used only before their expiry; an expired entry is ignored and a fresh
             // check follows.

@@ -159,7 +159,7 @@ namespace A
 
         private static async Task<bool> af(string toolName, CancellationToken ct)
         {
-            toolName = global::A.A.o(toolName);
+            toolName = GetCanonicalToolName(toolName);
 
             try
             {

@@ -169,7 +169,7 @@ namespace A
         /// <summary>Validates a tool's stored license again and refreshes the cached licenses.</summary>
         public static async Task<LicenseValidationResult> RevalidateToolLicenseAsync(string canonicalToolName)
         {
-            string tool = o(canonicalToolName);
+            string tool = GetCanonicalToolName(canonicalToolName);
             if (af(tool)) return null;
             s();
             ToolLicense license = h(tool);

@@ -146,13 +146,13 @@ namespace A
         private static bool HasActivatedPaidLicense(string licenseKey)
         {
             if (string.IsNullOrWhiteSpace(licenseKey)) return false;
-            string key = NormalizeLicenseKey(licenseKey);
+            string key = ApiClient.CanonicalLicenseToken(licenseKey);
             lock (_cacheLock)
             {
                 foreach (Tortabex.ToolLicense license in _cachedLicenses.Values)
                 {
                     if (license != null && license.IsActivated
-                        && string.Equals(NormalizeLicenseKey(license.LicenseKey), key, StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(ApiClient.CanonicalLicenseToken(license.LicenseKey), key, StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(license.PlanType?.Trim(), bva.epy.sD(), StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
@@ -170,7 +170,7 @@ namespace A
             // recorded. Anything else returns false, and the refusal stays as it is.
             if (result == null || !IsAppUpdateRequiredReason(result.Reason) || !HasActivatedPaidLicense(licenseKey))
                 return false;
-            _paidUpdateKeys[NormalizeLicenseKey(licenseKey)] = 1;
+            _paidUpdateKeys[ApiClient.CanonicalLicenseToken(licenseKey)] = 1;
             // LatestVersion is preferred over MinVersion. When both are blank, the previously
             // recorded version is kept.
             if (!string.IsNullOrWhiteSpace(result.LatestVersion))
@@ -273,7 +273,7 @@ namespace A
         public static bool NeedsInternetConfirmation(string toolName)
         {
             // A null name is treated as empty before normalisation.
-            return _needsInternetConfirmation.ContainsKey(NormalizeToolName(toolName ?? string.Empty));
+            return _needsInternetConfirmation.ContainsKey(GetCanonicalToolName(toolName ?? string.Empty));
         }
 
         private static bool ApplyConfirmedReceipt(string licenseKey, Tortabex.LicenseValidationResult result)
@@ -284,11 +284,11 @@ namespace A
                 || string.IsNullOrEmpty(result.ReceiptSignature) || string.IsNullOrWhiteSpace(licenseKey))
                 return false;
 
-            string key = NormalizeLicenseKey(licenseKey);
+            string key = ApiClient.CanonicalLicenseToken(licenseKey);
             bool changed = false;
             foreach (Tortabex.ToolLicense license in _cachedLicenses.Values)
             {
-                if (license == null || NormalizeLicenseKey(license.LicenseKey) != key) continue;
+                if (license == null || ApiClient.CanonicalLicenseToken(license.LicenseKey) != key) continue;
                 // An identical receipt is skipped, so "changed" reports only real updates. Callers
                 // can use it to decide whether to save.
                 if (string.Equals(license.ReceiptBody, result.ReceiptBody, StringComparison.Ordinal)
@@ -328,7 +328,7 @@ namespace A
                 // key, therefore never hits a cache entry verified elsewhere.
                 string cacheKey = SecureApiClient.ComputeDigest(license.ReceiptBody + bva.epy.fQ()
                     + license.ReceiptSignature + bva.epy.fQ()
-                    + NormalizeLicenseKey(license.LicenseKey) + bva.epy.fQ() + deviceIdHash);
+                    + ApiClient.CanonicalLicenseToken(license.LicenseKey) + bva.epy.fQ() + deviceIdHash);
                 DateTime now = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
 
                 // A cache hit skips signature verification. A hit outside its not-before/expiry
@@ -498,7 +498,7 @@ namespace A
 
         private static string MapToolForReceipt(string toolName)
         {
-            toolName = NormalizeToolName(toolName ?? string.Empty);
+            toolName = GetCanonicalToolName(toolName ?? string.Empty);
             if (IsLeaseScopedTool(toolName))
                 return GetLeaseScope(toolName);
             if (IsGeneratorTool(toolName))
@@ -566,7 +566,7 @@ namespace A
                 foreach (Tortabex.ToolLicense license in _cachedLicenses.Values)
                 {
                     if (license == null || !license.IsActivated
-                        || !string.Equals(NormalizeLicenseKey(license.LicenseKey), NormalizeLicenseKey(licenseKey), StringComparison.OrdinalIgnoreCase))
+                        || !string.Equals(ApiClient.CanonicalLicenseToken(license.LicenseKey), ApiClient.CanonicalLicenseToken(licenseKey), StringComparison.OrdinalIgnoreCase))
                         continue;
                     license.IsActivated = false;
                     license.ReceiptBody = null;
@@ -612,7 +612,7 @@ namespace A
                     // Only currently deactivated licences are restored. Unlike revocation, the
                     // generation counter is not bumped.
                     if (license == null || license.IsActivated
-                        || !string.Equals(NormalizeLicenseKey(license.LicenseKey), NormalizeLicenseKey(licenseKey), StringComparison.OrdinalIgnoreCase))
+                        || !string.Equals(ApiClient.CanonicalLicenseToken(license.LicenseKey), ApiClient.CanonicalLicenseToken(licenseKey), StringComparison.OrdinalIgnoreCase))
                         continue;
                     license.IsActivated = true;
                     if (result.ExpirationDate != default(DateTime))
@@ -722,7 +722,7 @@ namespace A
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining | System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public static bool CheckLicense(string toolName)
         {
-            toolName = NormalizeToolName(toolName);
+            toolName = GetCanonicalToolName(toolName);
 
             // Fresh cache hit => return without any network IO.
             if (_licenseStatusCache.TryGetValue(toolName, out var cachedEntry)
@@ -734,8 +734,8 @@ namespace A
                 // through and is checked again.
                 if (!cachedEntry.Item1
                     || IsSuspendedLicenseMachineMismatch(toolName)
-                    || (!HasLiveSignedGrant(FindCachedLicense(toolName))
-                        && ToolInReceipt(FindCachedLicense(toolName), toolName)))
+                    || (!HasLiveSignedGrant(Z(toolName))
+                        && ToolInReceipt(Z(toolName), toolName)))
                 {
                     return cachedEntry.Item1;
                 }
