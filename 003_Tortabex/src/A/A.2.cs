@@ -1063,7 +1063,7 @@ namespace A
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static Task<bool> CheckLicenseAsync(string toolName)
         {
-            return ValidateLicenseAsync(toolName, default(CancellationToken));
+            return af(toolName, default(CancellationToken));
         }
 
         /// <summary>
