@@ -1147,29 +1147,29 @@ namespace A
                 _legacyTrialRuns.Remove(canonicalTool);
             }
 
-            TrialRunResult admission;
+            cjf admission;
             try
             {
                 admission = Task.Run(() => UseTrialRunAsync(trialKey, canonicalTool)).GetAwaiter().GetResult();
             }
             catch
             {
-                admission = TrialRunResult.Failed();
+                admission = cjf.A();
             }
 
             switch (admission.Kind)
             {
-                case TrialRunResultKind.Ok:
+                case cje.Ok:
                     return true;
                 // Unsupported still lets the run go ahead and records the tool as a legacy trial
                 // run instead of blocking it.
-                case TrialRunResultKind.Unsupported:
+                case cje.Unsupported:
                     lock (_trialRunLock)
                     {
                         _legacyTrialRuns.Add(canonicalTool);
                     }
                     return true;
-                case TrialRunResultKind.Refused:
+                case cje.Refused:
                     // The server received and rejected the counter update.
                     ShowTrialRunRefusal(admission);
                     return false;

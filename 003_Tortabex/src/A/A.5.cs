@@ -297,7 +297,7 @@ namespace A
             cjf result = await PostTrialAsync(path, trialKey, canonicalTool, extra).ConfigureAwait(false);
             // Every trial attempt is logged with its path, tool, outcome kind, and any reason and
             // note.
-            ai($"{path}{bva.epy.CY()}{canonicalTool}{bva.epy.di()}{result.Kind}{(result.Reason != null ? bva.epy.CY() + result.Reason : bva.epy.cD())}{(result.Note != null ? bva.epy.hS() + result.Note + bva.epy.GL() : bva.epy.cD())}");
+            PixyLicenseDiagnosticsLog.TryAppend($"{path}{bva.epy.CY()}{canonicalTool}{bva.epy.di()}{result.Kind}{(result.Reason != null ? bva.epy.CY() + result.Reason : bva.epy.cD())}{(result.Note != null ? bva.epy.hS() + result.Note + bva.epy.GL() : bva.epy.cD())}");
             return result;
         }
 
@@ -394,7 +394,7 @@ namespace A
 
         public static async Task<cjf> SendChecked(string path, string trialKey, string tool, Dictionary<string, object> body)
         {
-            cjf result = await a(path, trialKey, tool, body).ConfigureAwait(false);
+            cjf result = await StartTrialAsync(path, trialKey, tool, body).ConfigureAwait(false);
             // Only a refusal whose reason matches the time-mismatch code and whose body carries a
             // numeric server time in Unix milliseconds is retried. The server time is adopted
             // first, and the request is sent exactly once more; a second refusal is returned as
@@ -408,7 +408,7 @@ namespace A
                 // A server time of 1700000000000 ms becomes 2023-11-14 22:13:20 UTC before being
                 // handed over, so the retry runs against the server's clock.
                 global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(DateTimeOffset.FromUnixTimeMilliseconds(serverMilliseconds).UtcDateTime);
-                result = await a(path, trialKey, tool, body).ConfigureAwait(false);
+                result = await StartTrialAsync(path, trialKey, tool, body).ConfigureAwait(false);
             }
             return result;
         }

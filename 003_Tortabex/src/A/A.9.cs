@@ -29,7 +29,7 @@ namespace A
             var body = new Dictionary<string, object> { [bva.epy.bHb()] = j.ReservationId };
             // Only a release carries the extra field; a commit sends the reservation id alone.
             if (!commit) body[bva.epy.sX()] = bva.epy.bHe();
-            var r = await icq(commit ? bva.epy.bHf() : bva.epy.bHF(),
+            var r = await SendChecked(commit ? bva.epy.bHf() : bva.epy.bHF(),
                 trialKey, j.Tool, body).ConfigureAwait(false);
             if (r.Kind == cje.Ok)
             {
@@ -51,7 +51,7 @@ namespace A
         /// </summary>
         internal static async Task<bool> RecoverScanConfirmAsync(string trialKey, Tortabex.TrialRunJournal.Entry j)
         {
-            var r = await a(bva.epy.bHG(), trialKey, j.Tool, new Dictionary<string, object> { [bva.epy.beK()] = j.RequestId }).ConfigureAwait(false);
+            var r = await SendChecked(bva.epy.bHG(), trialKey, j.Tool, new Dictionary<string, object> { [bva.epy.beK()] = j.RequestId }).ConfigureAwait(false);
             // A server that cannot answer the lookup leaves nothing to recover, so the entry is
             // dropped.
             if (r.Kind == cje.Unsupported)
@@ -75,7 +75,7 @@ namespace A
                         && reqEl.ValueKind == JsonValueKind.String
                         && string.Equals(reqEl.GetString(), j.RequestId, StringComparison.OrdinalIgnoreCase))
                     {
-                        var rel = await icq(bva.epy.bHF(), trialKey,
+                        var rel = await SendChecked(bva.epy.bHF(), trialKey,
                             toolEl.GetString(), new Dictionary<string, object> { [bva.epy.bHb()] = resId.GetString(), [bva.epy.sX()] = bva.epy.bHe() }).ConfigureAwait(false);
                         // A failed release keeps the entry for retry. Other outcomes fall through
                         // and remove it.
@@ -130,7 +130,7 @@ namespace A
                 {
                     // The request id is cut to its first eight characters, so an id shorter than
                     // eight throws here.
-                    ai($"recover: abandoning stale scan-confirm {j.RequestId[..8]} ({j.Tool}, "
+                    PixyLicenseDiagnosticsLog.TryAppend($"recover: abandoning stale scan-confirm {j.RequestId[..8]} ({j.Tool}, "
                        + $"{(DateTime.UtcNow - j.CreatedUtc).TotalMinutes:0}m old)");
                     Tortabex.TrialRunJournal.Remove(j.RequestId);
                     settled = true;
@@ -156,7 +156,7 @@ namespace A
             }
             // Without a reservation id there is nothing to commit, so false is returned.
             if (string.IsNullOrEmpty(reservationId)) return false;
-            var r = await a(bva.epy.bHf(), trialKey, tool,
+            var r = await SendChecked(bva.epy.bHf(), trialKey, tool,
                 new Dictionary<string, object> { [bva.epy.bHb()] = reservationId }).ConfigureAwait(false);
             if (r.Kind == cje.Ok)
             {
