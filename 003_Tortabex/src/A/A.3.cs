@@ -145,13 +145,13 @@ namespace A
                 if (!global::A.d.C())
                     return false;
 
-                if (!global::A.E.A())
+                if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
                 {
                     LastErrorMessage = "Network unavailable and no grace session on this machine. Connect once while signed in.";
                     return false;
                 }
 
-                if (global::A.E.C())
+                if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
                 {
                     return false; 
                 }
@@ -163,7 +163,7 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = o(licenseKey);
+                var normalizedKey = ApiClient.CanonicalLicenseToken(licenseKey);
 
                 var license = Z(normalizedKey);
                 if (license != null)
@@ -201,13 +201,13 @@ namespace A
                 if (!global::A.d.C())
                     return false;
 
-                if (!global::A.E.A())
+                if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
                 {
                     LastErrorMessage = "Network unavailable and no grace session on this machine. Connect once while signed in.";
                     return false;
                 }
 
-                if (global::A.E.C())
+                if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
                     return false;
 
                 if (!global::A.c.B())
@@ -217,7 +217,7 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = o(licenseKey);
+                var normalizedKey = ApiClient.CanonicalLicenseToken(licenseKey);
                 var license = Z(normalizedKey);
                 if (license != null && a(normalizedKey, license))
                     return ValidateAndApplyLicense(normalizedKey, license);
@@ -784,7 +784,7 @@ namespace A
             bool hasLicense = license != null;
             bool isActivatedLicense = license != null && license.IsActivated;
             bool licenseIsActivated = license?.IsActivated ?? false;
-            var utcNow = global::A.E.B();
+            var utcNow = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
             bool expiryValid = license != null && !AuthorizationDeadline.IsExpired(license.ExpiryDate, utcNow);
             bool expiryFutureUtc = license != null &&
                                    license.ExpiryDate.ToUniversalTime() > utcNow.ToUniversalTime();
@@ -852,7 +852,7 @@ namespace A
 
         private static bool NeedsRevalidation(string toolName)
         {
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var license = h(toolName);
 
             if (license == null || !license.IsActivated)
@@ -888,7 +888,7 @@ namespace A
 
         private static bool IsWithinGracePeriod(string toolName, TimeSpan gracePeriod)
         {
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
             var license = h(toolName);
             if (license == null || !license.IsActivated)
                 return false;
