@@ -59,7 +59,7 @@ namespace Tortabex
 
         private static readonly string SettingFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            PetCore.PetCompanyBrand, "motion.off");
+            "PetCompanion", "motion.off");
 
         private static bool? s_userReduced;
 

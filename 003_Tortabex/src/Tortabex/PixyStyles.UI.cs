@@ -106,6 +106,7 @@ namespace Tortabex
         public static SolidColorBrush TextPrimaryBrush => Frozen(new SolidColorBrush(TextPrimary));
         public static SolidColorBrush TextSecondaryBrush => Frozen(new SolidColorBrush(TextSecondary));
         public static SolidColorBrush TextMutedBrush => Frozen(new SolidColorBrush(TextMuted));
+        public static SolidColorBrush SoftBrush => Frozen(new SolidColorBrush(CardBorder));
 
         /// <summary>
         /// A new effect is created on every read, so each element gets its own instance.

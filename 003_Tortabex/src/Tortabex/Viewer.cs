@@ -162,7 +162,7 @@ namespace Tortabex
                 // Listed prefixes map to fixed busy texts. Any other label drops its trailing dots
                 // or ellipsis and gets a localized ellipsis, so "Export..." becomes "Export" plus
                 // "…".
-                string busyText = txt.StartsWith("OK", System.StringComparison.OrdinalIgnoreCase) ? T._("Saved…") : txt.StartsWith("Ok", System.StringComparison.OrdinalIgnoreCase) ? T._("Saved…") : txt.StartsWith("Jammed", System.StringComparison.OrdinalIgnoreCase) ? T._("Clearing…") : txt.StartsWith("Debug", System.StringComparison.OrdinalIgnoreCase) ? T._("Debugging…") : (txt.TrimEnd('.', '…') + T._("…"));
+                string busyText = txt.StartsWith("OK", System.StringComparison.OrdinalIgnoreCase) ? PixyLocalizer.T("Saved…") : txt.StartsWith("Ok", System.StringComparison.OrdinalIgnoreCase) ? PixyLocalizer.T("Saved…") : txt.StartsWith("Jammed", System.StringComparison.OrdinalIgnoreCase) ? PixyLocalizer.T("Clearing…") : txt.StartsWith("Debug", System.StringComparison.OrdinalIgnoreCase) ? PixyLocalizer.T("Debugging…") : (txt.TrimEnd('.', '…') + PixyLocalizer.T("…"));
                 object idle = b.Content;
                 var busy = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
                 busy.Children.Add(PixyMotion.CreateSpinner(15, b.Foreground ?? System.Windows.Media.Brushes.White));
