@@ -24,8 +24,8 @@ namespace Tortabex
             RibbonPanel panel = application.CreateRibbonPanel(Pet.Tab.Name, Pet.Tab.Name);
             // One PushButtonData per command class, with its availability class, goes here as
             // each command compiles; PixyPetHost.Register(panel) and WatchRevit(application),
-            // StudioHost.Install(application) and ModelessToolHost.CloseWithProjects(application)
-            // likewise.
+            // StudioHost.Install(application) likewise.
+            ModelessToolHost.CloseWithProjects(application);
 
             // The continuation after the icons (RibbonLicenseManagerIcon.Attach /
             // ScheduleStartupUpdateCheck / StartSupportUnreadPolling, then the licence client's

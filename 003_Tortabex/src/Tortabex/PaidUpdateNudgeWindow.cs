@@ -76,7 +76,10 @@ internal static class PaidUpdateNudgeWindow
         proceedBtn.Margin = new Thickness(0, 0, 8, 0);
         proceedBtn.Click += (_, __) => { proceed = true; window.Close(); };
 
-        var update = PixyStyles.CreateStyledButton(PixyLocalizer.T("Update"), isPrimary: true, padX: 34, padY: 13);
+        var update = PixyStyles.CreateStyledButton(PixyLocalizer.T("Update"), isAccent: true);
+        // Padded rather than fixed-height: the padding sets the button's size.
+        update.Height = double.NaN;
+        update.Padding = new Thickness(34, 13, 34, 13);
         update.MinWidth = 140;
         update.Click += (_, __) =>
         {

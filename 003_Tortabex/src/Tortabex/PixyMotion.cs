@@ -1,3 +1,4 @@
+global using TortabexMotion = Tortabex.PixyMotion;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -585,6 +586,10 @@ namespace Tortabex
             try { Timeline.SetDesiredFrameRate(t, fps); }
             catch { }
         }
+
+        /// <summary>A four-point sparkle glyph; the caller sets its Foreground and places it, and Twinkle animates it.</summary>
+        public static TextBlock CreateSparkle(double fontSize) =>
+            new TextBlock { Text = "\u2726", FontSize = fontSize };
 
         public static FrameworkElement CreateSpinner(double size, Brush brush)
         {

@@ -1,3 +1,4 @@
+global using TortabexWindowChrome = Tortabex.PixyWindowChrome;
 using System;
 using System.Collections.Generic;
 using System.Linq;

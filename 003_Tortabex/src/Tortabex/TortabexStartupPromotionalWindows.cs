@@ -40,23 +40,23 @@ namespace Tortabex
             panel.Children.Add(chk);
 
             var buttonsPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var yesBtn = TortabexStyles.CreateStyledButton("Да", isPrimary: false, height: 36, fontSize: 13);
+            var yesBtn = TortabexStyles.CreateStyledButton("Да", isAccent: false, height: 36, fontSize: 13);
             yesBtn.Margin = new Thickness(0, 0, 8, 0);
             yesBtn.Click += (s, ev) =>
             {
                 // Suppression is saved only when the box is ticked, before the link opens, so a
                 // failed launch still keeps the choice.
-                if (chk.IsChecked == true) TortabexStartupPromoRegistry.SetSuppressTrialOffer(true);
+                if (chk.IsChecked == true) PixyStartupPromoRegistry.SetSuppressTrialOffer(true);
                 // Any failure to open the link is ignored so the dialog still closes.
                 try { Process.Start(new ProcessStartInfo(TrialTelegramUrl) { UseShellExecute = true }); } catch { }
                 win.Close();
             };
-            var noBtn = TortabexStyles.CreateStyledButton("Нет", isPrimary: true, height: 36, fontSize: 13);
+            var noBtn = TortabexStyles.CreateStyledButton("Нет", isAccent: true, height: 36, fontSize: 13);
             noBtn.Click += (s, ev) =>
             {
                 // Both buttons honour the checkbox, so the offer can be hidden whichever answer is
                 // given.
-                if (chk.IsChecked == true) TortabexStartupPromoRegistry.SetSuppressTrialOffer(true);
+                if (chk.IsChecked == true) PixyStartupPromoRegistry.SetSuppressTrialOffer(true);
                 win.Close();
             };
 
@@ -72,7 +72,7 @@ namespace Tortabex
         public static bool ShowNewToolsUpgradeFlow(string licenseKey)
         {
             // When suppressed, no window is shown and the caller gets false.
-            if (TortabexStartupPromoRegistry.IsNewToolsOfferSuppressed()) return false;
+            if (PixyStartupPromoRegistry.IsNewToolsOfferSuppressed()) return false;
 
             var promoWindow = new NewToolsPromoWindow();
             promoWindow.ShowDialog();
