@@ -1,3 +1,4 @@
+global using TortabexTheme = Tortabex.PixyTheme;
 using System;
 using System.Collections.Generic;
 using System.Windows;
