@@ -313,10 +313,10 @@ namespace A
             var payload = new Dictionary<string, object>
             {
                 [bva.epy.bgI()] = trialKey,
-                [bva.epy.bgi()] = Y(),
+                [bva.epy.bgi()] = ActivationFingerprint(),
                 [bva.epy.bgJ()] = global::A.C.A(),
                 [bva.epy.sY()] = canonicalTool,
-                [bva.epy.bgj()] = P()
+                [bva.epy.bgj()] = GetDisplayVersion()
             };
             // Caller-supplied entries are copied after the standard fields, so an extra key with
             // the same name replaces the standard value.
@@ -328,7 +328,7 @@ namespace A
             HttpResponseMessage response;
             try
             {
-                response = await D().A(path, payload, token).ConfigureAwait(false);
+                response = await D().PostAsync(path, payload, token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -70,8 +70,8 @@ namespace A
             if (!UpdateChecksEnabled) return;
             try
             {
-                string encodedValue = Uri.EscapeDataString(P());
-                HttpResponseMessage response = await D().A(bva.epy.bgp() + encodedValue).ConfigureAwait(false);
+                string encodedValue = Uri.EscapeDataString(GetDisplayVersion());
+                HttpResponseMessage response = await D().GetAsync(bva.epy.bgp() + encodedValue).ConfigureAwait(false);
                 string responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 
                 if (response.IsSuccessStatusCode)
@@ -185,7 +185,7 @@ namespace A
             // The effective key comes from the cached entry plus this device's fingerprint. When
             // it cannot be derived, one remote validation is tried and the derivation repeated;
             // any failure or exception along the way gives Failed.
-            string? effectiveKey = a(cached, Y());
+            string? effectiveKey = a(cached, ActivationFingerprint());
             if (effectiveKey == null)
             {
                 try
@@ -194,7 +194,7 @@ namespace A
                     if (remote == null || !remote.IsValid)
                         return cjc.Failed;
 
-                    effectiveKey = a(cached, Y());
+                    effectiveKey = a(cached, ActivationFingerprint());
                     if (effectiveKey == null)
                         return cjc.Failed;
                 }
@@ -208,7 +208,7 @@ namespace A
             var body = new Tortabex.TrialConsumeTokenRequest
             {
                 license_key = key,
-                device_fingerprint = Y(),
+                device_fingerprint = ActivationFingerprint(),
                 persistent_device_id = global::A.C.A()
             };
 

@@ -20,9 +20,9 @@ namespace A
                 {
                     name = (name ?? string.Empty).Trim(),
                     email = (email ?? string.Empty).Trim(),
-                    machineId = Y(),
+                    machineId = ActivationFingerprint(),
                     productCode = global::A.C.A(),
-                    clientVersion = P(),
+                    clientVersion = GetDisplayVersion(),
                     acceptNewsletter = global::A.B.b()
                 };
                 var json = JsonSerializer.Serialize(payload);
@@ -75,7 +75,7 @@ namespace A
             {
                 // The key is read for this machine's id; null means none is available yet, which
                 // triggers one revalidation.
-                var cachedKey = a(ownedLicense, Y());
+                var cachedKey = a(ownedLicense, ActivationFingerprint());
                 if (cachedKey != null) return cachedKey;
 
                 try
@@ -85,7 +85,7 @@ namespace A
                     var refreshedValidation = await icq(ownedLicense).ConfigureAwait(false);
                     if (refreshedValidation.IsValid)
                     {
-                        var refreshedKey = a(ownedLicense, Y());
+                        var refreshedKey = a(ownedLicense, ActivationFingerprint());
                         if (refreshedKey != null) return refreshedKey;
                     }
                 }
@@ -118,7 +118,7 @@ namespace A
                 }
 
                 using var preview = global::A.a.iqz("check-upgrade preview");
-                var response = await D().A("api/keys/check-upgrade", new { trialKey = tool.LicenseKey, machineId = Y() }, null).ConfigureAwait(false);
+                var response = await D().PostAsync("api/keys/check-upgrade", new { trialKey = tool.LicenseKey, machineId = ActivationFingerprint() }, null).ConfigureAwait(false);
                 if (response == null || !response.IsSuccessStatusCode) return null;
 
                 var responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -165,7 +165,7 @@ namespace A
             try
             {
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-                var json = JsonSerializer.Serialize(new { machineId = Y() });
+                var json = JsonSerializer.Serialize(new { machineId = ActivationFingerprint() });
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(c() + bva.epy.bgy(), content).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
@@ -195,8 +195,8 @@ namespace A
                 }
 
                 var client = D();
-                var nonce = C();
-                using var response = await client.A("health?nonce=" + nonce).ConfigureAwait(false);
+                var nonce = GenerateProofNonce();
+                using var response = await client.GetAsync("health?nonce=" + nonce).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                     return false;
                 if (!global::A.a.iqz(response))

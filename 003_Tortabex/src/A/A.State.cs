@@ -53,5 +53,16 @@ namespace A
         /// <summary>Backing fields of LastErrorMessage and LastActivationSuccessMessage.</summary>
         private static string icm;
         private static string icp;
+
+        private static ApiClient _apiClient;
+
+        /// <summary>The licence server's API client, made once on the server address (hidden: empty here, so every call fails).</summary>
+        private static ApiClient D()
+        {
+            lock (_apiClientLock)
+            {
+                return _apiClient ??= new ApiClient(BuildServerUrl());
+            }
+        }
     }
 }

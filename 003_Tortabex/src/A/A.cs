@@ -322,11 +322,11 @@ namespace A
                     || string.IsNullOrEmpty(license.ReceiptBody) || string.IsNullOrEmpty(license.ReceiptSignature))
                     return false;
 
-                string deviceIdHash = GetDeviceFingerprint();
+                string deviceIdHash = ActivationFingerprint();
                 // The cache key covers the body, the signature, the normalised key and this
                 // device's fingerprint. A receipt copied to another device, or paired with another
                 // key, therefore never hits a cache entry verified elsewhere.
-                string cacheKey = SecureApiClient.ComputeDigest(license.ReceiptBody + bva.epy.fQ()
+                string cacheKey = ApiClient.Sha256Hex(license.ReceiptBody + bva.epy.fQ()
                     + license.ReceiptSignature + bva.epy.fQ()
                     + ApiClient.CanonicalLicenseToken(license.LicenseKey) + bva.epy.fQ() + deviceIdHash);
                 DateTime now = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
@@ -345,7 +345,7 @@ namespace A
                     return false;
                 }
 
-                if (!SecureApiClient.VerifyReceiptSignature(license.ReceiptBody, license.ReceiptSignature))
+                if (!SecureApiClient.VerifyServerSignature(license.ReceiptBody, license.ReceiptSignature))
                     return false;
 
                 using var document = System.Text.Json.JsonDocument.Parse(license.ReceiptBody);

@@ -24,7 +24,7 @@ namespace A
         {
             try
             {
-                global::A.a httpClient = D();
+                ApiClient httpClient = D();
                 DeviceInfo deviceInfo = new DeviceInfo
                 {
                     machine_name = Environment.MachineName,
@@ -53,18 +53,18 @@ namespace A
                 var requestData = new LicenseValidationRequest
                 {
                     license_key = license.LicenseKey,
-                    device_fingerprint = Y(),
+                    device_fingerprint = ActivationFingerprint(),
                     persistent_device_id = global::A.C.A(),
                     device_info = deviceInfo,
                     tool = normalizedTool,
                     account_email = email ?? string.Empty,
-                    app_version = P(),
-                    build_hash = p(),
-                    request_nonce = C(),
+                    app_version = GetDisplayVersion(),
+                    build_hash = GetBuildHash(),
+                    request_nonce = GenerateProofNonce(),
                     capabilities = new[] { bva.epy.bHi() }
                 };
 
-                HttpResponseMessage response = await httpClient.A(bva.epy.uS(), requestData, null).ConfigureAwait(false);
+                HttpResponseMessage response = await httpClient.PostAsync(bva.epy.uS(), requestData, null).ConfigureAwait(false);
                 string responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 // A success that is signed and whose body parses as a clock-skew answer moves the
@@ -75,8 +75,8 @@ namespace A
                 if (response.IsSuccessStatusCode && global::A.a.iqz(response) && icq(responseContent, out DateTime serverTime))
                 {
                     global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverTime);
-                    requestData.request_nonce = C();
-                    response = await httpClient.A(bva.epy.uS(), requestData, null).ConfigureAwait(false);
+                    requestData.request_nonce = GenerateProofNonce();
+                    response = await httpClient.PostAsync(bva.epy.uS(), requestData, null).ConfigureAwait(false);
                     responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
 
