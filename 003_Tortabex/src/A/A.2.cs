@@ -469,7 +469,7 @@ namespace A
         {
             // Each failed environment check records its own message; the license-file check also
             // blocks later saves for the process.
-            if (!global::A.d.C())
+            if (!global::Tortabex.Security.IntegrityGuard.IsTrusted())
             {
                 LastErrorMessage = bva.epy.Ty();
                 return false;

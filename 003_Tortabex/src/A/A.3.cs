@@ -142,7 +142,7 @@ namespace A
         {
             try
             {
-                if (!global::A.d.C())
+                if (!global::Tortabex.Security.IntegrityGuard.IsTrusted())
                     return false;
 
                 if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
@@ -198,7 +198,7 @@ namespace A
         {
             try
             {
-                if (!global::A.d.C())
+                if (!global::Tortabex.Security.IntegrityGuard.IsTrusted())
                     return false;
 
                 if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
@@ -779,7 +779,7 @@ namespace A
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static bool IsLicenseLocallyValid(ToolLicense license)
         {
-            if (!global::A.d.C()) return false;
+            if (!global::Tortabex.Security.IntegrityGuard.IsTrusted()) return false;
 
             bool hasLicense = license != null;
             bool isActivatedLicense = license != null && license.IsActivated;
@@ -853,13 +853,13 @@ namespace A
         private static bool NeedsRevalidation(string toolName)
         {
             toolName = GetCanonicalToolName(toolName);
-            var license = h(toolName);
+            var license = ResolveValidationLicense(toolName);
 
             if (license == null || !license.IsActivated)
                 return true;
 
-            var gracePeriod = c(license);
-            var lastValidation = I(license.LicenseKey);
+            var gracePeriod = GetRevalidationIntervalForLicense(license);
+            var lastValidation = GetLastSuccessfulValidationTimeForLicense(license.LicenseKey);
 
             if (lastValidation == DateTime.MinValue)
             {
@@ -870,7 +870,7 @@ namespace A
                     {
                         var seed = license.PurchaseDate < DateTime.UtcNow.Subtract(gracePeriod)
                             ? DateTime.UtcNow.Subtract(gracePeriod).AddHours(1)
-                            : icq(license.PurchaseDate);
+                            : ToUtcKind(license.PurchaseDate);
                         _lastValidationTime.AddOrUpdate(license.ToolName, seed, (key, current) => seed);
                         SaveLicenses();
                     }
@@ -889,11 +889,11 @@ namespace A
         private static bool IsWithinGracePeriod(string toolName, TimeSpan gracePeriod)
         {
             toolName = GetCanonicalToolName(toolName);
-            var license = h(toolName);
+            var license = ResolveValidationLicense(toolName);
             if (license == null || !license.IsActivated)
                 return false;
 
-            var lastValidation = I(license.LicenseKey);
+            var lastValidation = GetLastSuccessfulValidationTimeForLicense(license.LicenseKey);
             if (lastValidation == DateTime.MinValue)
                 lastValidation = icq(license.PurchaseDate);
 

@@ -291,7 +291,7 @@ namespace A
             if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.expiry)
             {
                 // Действительная запись в кэше — сразу, без сети
-                if (cached.valid && (af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName))))
+                if (cached.valid && (af(toolName) || (!C(ResolveValidationLicense(toolName)) && icq(ResolveValidationLicense(toolName), toolName))))
                 {
                     return true;
                 }

@@ -240,7 +240,7 @@ namespace A
                 // A cached invalid result is returned as is; a cached valid result is returned
                 // only when one of the further checks passes, otherwise the tool falls through to
                 // a fresh shared check.
-                if (!cached.valid || af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName)))
+                if (!cached.valid || af(toolName) || (!C(ResolveValidationLicense(toolName)) && icq(ResolveValidationLicense(toolName), toolName)))
                     return cached.valid;
             }
 

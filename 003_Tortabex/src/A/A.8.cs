@@ -180,7 +180,7 @@ namespace A
 
                     if (licensed && !global::A.A.af(toolName))
                     {
-                        ToolLicense license = global::A.A.h(toolName);
+                        ToolLicense license = ResolveValidationLicense(toolName);
                         // A positive verdict is cached no longer than the lease allows. With no
                         // licence found, or no lease, the entry expires immediately.
                         cacheUntil = license == null ? DateTime.UtcNow : AuthorizationDeadline.CacheEnd(DateTime.UtcNow, global::A.A.CacheTtl, global::A.A.icq(license, out cja lease) ? lease.ExpiryUtc : DateTime.UtcNow, global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow());

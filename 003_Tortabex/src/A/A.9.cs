@@ -172,7 +172,7 @@ namespace A
             string tool = GetCanonicalToolName(canonicalToolName);
             if (af(tool)) return null;
             s();
-            ToolLicense license = h(tool);
+            ToolLicense license = ResolveValidationLicense(tool);
             // A tool with no stored license or a blank key has nothing to revalidate, so null is
             // returned.
             if (license == null || string.IsNullOrWhiteSpace(license.LicenseKey)) return null;
