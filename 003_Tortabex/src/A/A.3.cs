@@ -895,7 +895,7 @@ namespace A
 
             var lastValidation = GetLastSuccessfulValidationTimeForLicense(license.LicenseKey);
             if (lastValidation == DateTime.MinValue)
-                lastValidation = icq(license.PurchaseDate);
+                lastValidation = ToUtcKind(license.PurchaseDate);
 
             return (DateTime.UtcNow - lastValidation) < gracePeriod;
         }

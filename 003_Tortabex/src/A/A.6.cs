@@ -190,7 +190,7 @@ namespace A
             {
                 try
                 {
-                    Tortabex.LicenseValidationResult? remote = await icq(cached).ConfigureAwait(false);
+                    Tortabex.LicenseValidationResult? remote = await al(cached).ConfigureAwait(false);
                     if (remote == null || !remote.IsValid)
                         return cjc.Failed;
 

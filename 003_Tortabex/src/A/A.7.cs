@@ -82,7 +82,7 @@ namespace A
                 {
                     // Revalidation failures are swallowed, so a throwing check yields null like an
                     // invalid one.
-                    var refreshedValidation = await icq(ownedLicense).ConfigureAwait(false);
+                    var refreshedValidation = await al(ownedLicense).ConfigureAwait(false);
                     if (refreshedValidation.IsValid)
                     {
                         var refreshedKey = a(ownedLicense, ActivationFingerprint());
@@ -113,7 +113,7 @@ namespace A
                 // requested.
                 if (!u())
                 {
-                    await B(tool, null).ConfigureAwait(false);
+                    await ValidateLicenseOnlineAsync(tool, null).ConfigureAwait(false);
                     if (!u()) return null;
                 }
 

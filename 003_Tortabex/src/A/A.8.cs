@@ -99,7 +99,7 @@ namespace A
                             // When the lease is valid only the lease is refreshed; otherwise a
                             // full validation runs. Either way the wait is capped at five seconds
                             // or caller cancellation.
-                            result = await (needsLeaseRefresh ? global::A.A.icq(state.localLicense) : global::A.A.B(state.localLicense, (string)null)).WaitAsync(linked.Token).ConfigureAwait(false);
+                            result = await (needsLeaseRefresh ? al(state.localLicense) : ValidateLicenseOnlineAsync(state.localLicense, (string)null)).WaitAsync(linked.Token).ConfigureAwait(false);
                         }
                         catch (OperationCanceledException)
                         {
@@ -236,7 +236,7 @@ namespace A
 
             Tortabex.TrialRunJournal.SetState(entry.RequestId, bva.epy.Uo());
             global::A.A.z();
-            await global::A.A.icq(key, entry.RequestId, true).ConfigureAwait(false);
+            await global::A.A.SettleReservationAsync(key, entry.RequestId, true).ConfigureAwait(false);
             return global::A.A.cjc.Paid;
         }
 
@@ -269,7 +269,7 @@ namespace A
 
                 using (global::A.a.iqz(bva.epy.bHC()))
                 {
-                    result = await global::A.A.B(license, (string)null).ConfigureAwait(false);
+                    result = await ValidateLicenseOnlineAsync(license, (string)null).ConfigureAwait(false);
                 }
 
                 if (result.IsValid && !string.IsNullOrWhiteSpace(result.LeaseToken))
@@ -428,7 +428,7 @@ namespace A
                     return response;
                 }
 
-                if (!await global::A.A.icq(trialKey, canonicalTool, response).ConfigureAwait(false))
+                if (!await global::A.A.CommitHeldReservationAsync(trialKey, canonicalTool, response).ConfigureAwait(false))
                 {
                     return global::A.A.cjf.A();
                 }

@@ -178,7 +178,7 @@ namespace A
             if (license == null || string.IsNullOrWhiteSpace(license.LicenseKey)) return null;
             try
             {
-                LicenseValidationResult result = await B(license, accountEmailOverride: null).ConfigureAwait(false);
+                LicenseValidationResult result = await ValidateLicenseOnlineAsync(license, accountEmailOverride: null).ConfigureAwait(false);
                 if (!result.IsValid)
                 {
                     if (icq(result))
