@@ -163,7 +163,7 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = ApiClient.CanonicalLicenseToken(licenseKey);
+                var normalizedKey = GetCanonicalToolName(licenseKey);
 
                 var license = Z(normalizedKey);
                 if (license != null)
@@ -174,7 +174,7 @@ namespace A
                     }
                 }
 
-                if (aB(normalizedKey))
+                if (IsPatternGeneratorTool(normalizedKey))
                 {
                     var sharedLicense = Z(bva.epy.TW());
                     if (sharedLicense != null)
@@ -217,12 +217,12 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = ApiClient.CanonicalLicenseToken(licenseKey);
+                var normalizedKey = GetCanonicalToolName(licenseKey);
                 var license = Z(normalizedKey);
                 if (license != null && a(normalizedKey, license))
                     return ValidateAndApplyLicense(normalizedKey, license);
 
-                if (aB(normalizedKey))
+                if (IsPatternGeneratorTool(normalizedKey))
                 {
                     var sharedLicense = Z(bva.epy.TW());
                     if (sharedLicense != null && a(bva.epy.TW(), sharedLicense))
@@ -383,7 +383,7 @@ namespace A
                 };
                 _cachedLicenses.AddOrUpdate(toolName, license, (key, existing) => license);
 
-                if (aB(toolName))
+                if (IsPatternGeneratorTool(toolName))
                 {
                     var sharedToolNames = new[]
                     {

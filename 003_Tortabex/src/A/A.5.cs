@@ -239,7 +239,7 @@ namespace A
                         _lastValidationTime.AddOrUpdate(bundleTool, DateTime.Now, (_, _) => DateTime.Now);
                     }
                 }
-                else if (aB(toolName))
+                else if (IsPatternGeneratorTool(toolName))
                 {
                     // For a tool in the shared group, the same licence is copied to the other
                     // members of the group; the tool itself keeps the entry cached above.

@@ -291,14 +291,14 @@ namespace A
             if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.expiry)
             {
                 // Действительная запись в кэше — сразу, без сети
-                if (cached.valid && (af(toolName) || (!C(ResolveValidationLicense(toolName)) && icq(ResolveValidationLicense(toolName), toolName))))
+                if (cached.valid && (IsToolCheckBypassed(toolName) || (!IsPurchaseExpired(ResolveValidationLicense(toolName)) && ToolInReceipt(ResolveValidationLicense(toolName), toolName))))
                 {
                     return true;
                 }
             }
 
             // Кэша нет — запускаем проверку
-            var checkTask = icq(toolName, default(CancellationToken));
+            var checkTask = af(toolName, default(CancellationToken));
             // A check that completed synchronously returns its result directly, and no window is
             // shown.
             if (!checkTask.IsCompleted)

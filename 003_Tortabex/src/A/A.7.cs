@@ -214,7 +214,7 @@ namespace A
                     || !string.Equals(echoedNonce.GetString(), nonce, StringComparison.Ordinal))
                     return false;
                 if (!root.TryGetProperty("unixTime", out var signedTime)
-                    || !icq(signedTime, out var serverTime))
+                    || !TryParseVerifiedReceipt(signedTime, out var serverTime))
                     return false;
 
                 // Server time must lie within HealthTimestampTolerance of local UTC in either
@@ -240,7 +240,7 @@ namespace A
                 // A cached invalid result is returned as is; a cached valid result is returned
                 // only when one of the further checks passes, otherwise the tool falls through to
                 // a fresh shared check.
-                if (!cached.valid || af(toolName) || (!C(ResolveValidationLicense(toolName)) && icq(ResolveValidationLicense(toolName), toolName)))
+                if (!cached.valid || IsToolCheckBypassed(toolName) || (!IsPurchaseExpired(ResolveValidationLicense(toolName)) && ToolInReceipt(ResolveValidationLicense(toolName), toolName)))
                     return cached.valid;
             }
 

@@ -19,7 +19,7 @@ namespace A
                 global::A.A.s();
                 global::A.A.w();
 
-                if (global::A.A.af(state.toolName))
+                if (global::A.A.IsToolCheckBypassed(state.toolName))
                 {
                     return true;
                 }
@@ -30,13 +30,13 @@ namespace A
                 {
                     // When there is no licence under the tool's own name, fallback sources are
                     // tried in turn. The last two run only while nothing has been found.
-                    if (global::A.A.aB(state.toolName))
+                    if (global::A.A.IsPatternGeneratorTool(state.toolName))
                     {
                         state.localLicense = global::A.A.Z(bva.epy.TW());
                     }
-                    else if (global::A.A.aG(state.toolName))
+                    else if (global::A.A.CanUseLitePlusOrLiteLicense(state.toolName))
                     {
-                        state.localLicense = global::A.A.E();
+                        state.localLicense = global::A.A.GetActiveLitePlusOrLiteLicense();
                     }
                     else if (global::A.A.aE(state.toolName))
                     {
@@ -59,9 +59,9 @@ namespace A
                 }
 
                 global::A.A._needsInternetConfirmation.TryRemove(state.toolName, out _);
-                bool leaseValid = state.localLicense != null && state.localLicense.IsActivated && global::A.A.icq(state.localLicense, state.toolName);
+                bool leaseValid = state.localLicense != null && state.localLicense.IsActivated && ToolInReceipt(state.localLicense, state.toolName);
 
-                if (state.localLicense != null && state.localLicense.IsActivated && !global::A.A.C(state.localLicense) && leaseValid && !global::A.A.j(state.toolName))
+                if (state.localLicense != null && state.localLicense.IsActivated && !global::A.A.IsPurchaseExpired(state.localLicense) && leaseValid && !global::A.A.j(state.toolName))
                 {
                     if (!global::A.A.r(state.localLicense.LicenseKey))
                     {
@@ -77,7 +77,7 @@ namespace A
 
                 // A block recorded against the key wins over any online check. Its message is
                 // surfaced and no network call is made.
-                if (state.localLicense != null && global::A.A.icq(state.localLicense.LicenseKey, out string _, out string blockMessage))
+                if (state.localLicense != null && global::A.A.TryGetDefinitiveRefusal(state.localLicense.LicenseKey, out string _, out string blockMessage))
                 {
                     global::A.A.LastErrorMessage = blockMessage;
                     return false;
@@ -85,7 +85,7 @@ namespace A
 
                 // A lease refresh is needed only for an activated licence that passes the check
                 // above but whose lease no longer covers the tool.
-                bool needsLeaseRefresh = state.localLicense != null && state.localLicense.IsActivated && !global::A.A.C(state.localLicense) && !leaseValid;
+                bool needsLeaseRefresh = state.localLicense != null && state.localLicense.IsActivated && !global::A.A.IsPurchaseExpired(state.localLicense) && !leaseValid;
 
                 using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
                 using (var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token))
@@ -114,15 +114,15 @@ namespace A
                             global::A.A.b(state.localLicense.LicenseKey, result);
                             // Even after a valid result, the answer is whether the lease now
                             // covers this tool, not just whether the key validated.
-                            return global::A.A.icq(state.localLicense, state.toolName);
+                            return ToolInReceipt(state.localLicense, state.toolName);
                         }
 
                         // Grace is considered only when the first check on the result holds. When
                         // it holds but grace is refused, the result is recorded against the key
                         // before returning false.
-                        bool graceApplies = global::A.A.icq(result) && global::A.A.icq(state.localLicense.LicenseKey, result);
+                        bool graceApplies = IsDefinitiveFailure(result) && global::A.A.icq(state.localLicense.LicenseKey, result);
 
-                        if (global::A.A.icq(result) && !graceApplies)
+                        if (IsDefinitiveFailure(result) && !graceApplies)
                         {
                             global::A.A.B(state.localLicense.LicenseKey, result);
                         }
@@ -178,7 +178,7 @@ namespace A
                 {
                     DateTime cacheUntil = DateTime.UtcNow.Add(global::A.A.CacheTtl);
 
-                    if (licensed && !global::A.A.af(toolName))
+                    if (licensed && !IsToolCheckBypassed(toolName))
                     {
                         ToolLicense license = ResolveValidationLicense(toolName);
                         // A positive verdict is cached no longer than the lease allows. With no
@@ -329,7 +329,7 @@ namespace A
                     // and the family's base tool is always included.
                     foreach (string cachedTool in global::A.A._cachedLicenses.Keys.ToList())
                     {
-                        if (global::A.A.aB(cachedTool))
+                        if (global::A.A.IsPatternGeneratorTool(cachedTool))
                         {
                             toolsToClear.Add(cachedTool);
                         }

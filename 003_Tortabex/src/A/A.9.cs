@@ -170,7 +170,7 @@ namespace A
         public static async Task<LicenseValidationResult> RevalidateToolLicenseAsync(string canonicalToolName)
         {
             string tool = GetCanonicalToolName(canonicalToolName);
-            if (af(tool)) return null;
+            if (IsToolCheckBypassed(tool)) return null;
             s();
             ToolLicense license = ResolveValidationLicense(tool);
             // A tool with no stored license or a blank key has nothing to revalidate, so null is
@@ -181,7 +181,7 @@ namespace A
                 LicenseValidationResult result = await ValidateLicenseOnlineAsync(license, accountEmailOverride: null).ConfigureAwait(false);
                 if (!result.IsValid)
                 {
-                    if (icq(result))
+                    if (IsDefinitiveFailure(result))
                         B(license.LicenseKey, result);
                     if (a(result))
                     {

@@ -72,7 +72,7 @@ namespace A
                 // first nonce was already consumed and reusing it would be rejected as a replay.
                 // Only one retry is made, so a second skew answer falls through to normal
                 // handling.
-                if (response.IsSuccessStatusCode && global::A.a.iqz(response) && icq(responseContent, out DateTime serverTime))
+                if (response.IsSuccessStatusCode && global::A.a.iqz(response) && TryParseVerifiedReceipt(responseContent, out DateTime serverTime))
                 {
                     global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverTime);
                     requestData.request_nonce = GenerateProofNonce();
@@ -321,9 +321,9 @@ namespace A
                     string reasonMessageForFailure = a(reasonForFailure, serverResponse?.message, null);
                     // Only reasons the classifier accepts are recorded against the key and shown
                     // as the last error.
-                    if (icq(reasonForFailure))
+                    if (IsDefinitiveRefusalReason(reasonForFailure))
                     {
-                        icq(license.LicenseKey, reasonForFailure, reasonMessageForFailure);
+                        CacheDefinitiveRefusal(license.LicenseKey, reasonForFailure, reasonMessageForFailure);
                         LastErrorMessage = reasonMessageForFailure;
                     }
 
@@ -381,9 +381,9 @@ namespace A
                     // If the update prompt for this key was already handled, the error is not
                     // recorded again, though the pending update details are still refreshed.
                     bool updateAlreadyHandled = updateRequired && b(license.LicenseKey);
-                    if (icq(errorReason) && !updateAlreadyHandled)
+                    if (IsDefinitiveRefusalReason(errorReason) && !updateAlreadyHandled)
                     {
-                        icq(license.LicenseKey, errorReason, userMessage);
+                        CacheDefinitiveRefusal(license.LicenseKey, errorReason, userMessage);
                         LastErrorMessage = userMessage;
                     }
 
