@@ -43,7 +43,7 @@ namespace A
                 request.ExpiryDate = DateTime.Now.AddYears(1);
                 request.IsActivated = false;
 
-                LicenseValidationResult result = await B(request, accountEmailOverride).ConfigureAwait(false);
+                LicenseValidationResult result = await ValidateLicenseOnlineAsync(request, accountEmailOverride).ConfigureAwait(false);
                 if (!result.IsValid)
                 {
                     LastErrorMessage = result.Message ?? bva.epy.bgG();
@@ -166,7 +166,7 @@ namespace A
                 LicenseValidationResult result;
                 try
                 {
-                    result = await B(request, null).ConfigureAwait(false);
+                    result = await ValidateLicenseOnlineAsync(request, null).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -239,7 +239,7 @@ namespace A
                         _lastValidationTime.AddOrUpdate(bundleTool, DateTime.Now, (_, _) => DateTime.Now);
                     }
                 }
-                else if (aB(toolName))
+                else if (IsPatternGeneratorTool(toolName))
                 {
                     // For a tool in the shared group, the same licence is copied to the other
                     // members of the group; the tool itself keeps the entry cached above.
@@ -313,10 +313,10 @@ namespace A
             var payload = new Dictionary<string, object>
             {
                 [bva.epy.bgI()] = trialKey,
-                [bva.epy.bgi()] = Y(),
+                [bva.epy.bgi()] = ActivationFingerprint(),
                 [bva.epy.bgJ()] = global::A.C.A(),
                 [bva.epy.sY()] = canonicalTool,
-                [bva.epy.bgj()] = P()
+                [bva.epy.bgj()] = GetDisplayVersion()
             };
             // Caller-supplied entries are copied after the standard fields, so an extra key with
             // the same name replaces the standard value.
@@ -328,7 +328,7 @@ namespace A
             HttpResponseMessage response;
             try
             {
-                response = await D().A(path, payload, token).ConfigureAwait(false);
+                response = await D().PostAsync(path, payload, token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
