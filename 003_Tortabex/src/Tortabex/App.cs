@@ -45,6 +45,18 @@ namespace Tortabex
     }
 }
 
+namespace Tortabex
+{
+    /// <summary>Fixed texts of the support center window.</summary>
+    internal static class Constants
+    {
+        internal const string SUPPORT_CENTER_WINDOW_TITLE = "Pixy Support";
+        internal const string SUPPORT_CENTER_WINDOW_HEADER = "How can we help?";
+        internal const string SUPPORT_CENTER_WINDOW_SUBTITLE = "Answers to the questions we get asked most.";
+        internal const string SUPPORT_CENTER_CHAT_BUTTON = "Start a conversation";
+    }
+}
+
 namespace Tortabex.Pet
 {
     /// <summary>The add-in's ribbon tab; its name also labels the pet's button.</summary>

@@ -180,9 +180,7 @@ namespace Tortabex
 
             // Custom chrome is applied after Content is set, since it wraps whatever content the
             // window already holds.
-            PixyWindowChrome.Apply(this, Constants.SUPPORT_CENTER_WINDOW_TITLE,
-                resizable: false, showMinimize: true, showMaximize: false,
-                popup: true, setOwner: true);
+            PixyWindowChrome.Apply(this, Constants.SUPPORT_CENTER_WINDOW_TITLE, false, true, false, true, true);
 
             Closed += (_, __) =>
             {
