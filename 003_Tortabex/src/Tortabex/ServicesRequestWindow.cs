@@ -462,7 +462,7 @@ namespace Tortabex
                     // Settings are reloaded at send time rather than reusing the copy read when
                     // the dialog opened.
                     var sendSettings = Settings.Load();
-                    var result = await PixyCloudAuth.SendSupportMessageAsync(sendSettings, userName, userEmail, message, subject);
+                    (bool ok, string? message) result = await PixyCloudAuth.SubmitSupportMessageAsync(userName, userEmail, message, subject, sendSettings);
                     // A failed result shows the server's message when present, otherwise a generic
                     // retry message. The return still runs the finally block below.
                     if (!result.ok)
@@ -480,7 +480,7 @@ namespace Tortabex
                     {
                         try
                         {
-                            var up = await PixyCloudAuth.SendSupportImageAsync(sendSettings, userName, userEmail, att.Name, att.Bytes, att.Mime);
+                            (bool ok, string? error) up = await PixyCloudAuth.SubmitSupportTicketAsync(att.Bytes, userName, userEmail, att.Name, att.Mime, sendSettings);
                             if (!up.ok) failedUploads.Add(att.Name);
                         }
                         catch { failedUploads.Add(att.Name); }

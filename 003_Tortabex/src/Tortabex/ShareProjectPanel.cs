@@ -318,8 +318,8 @@ internal sealed class ShareProjectPanel : StackPanel
         {
             _status.Foreground = PixyStyles.TextSecondaryBrush;
             _status.Text = _images.Count <= 1 ? "Sending your project…" : $"Sending image {i + 1} of {_images.Count}…";
-            var (ok, msg) = await PixyCloudAuth.SubmitGalleryImageAsync(settings, name, email, country,
-                about, _groupId, i + 1, _images.Count, _images[i].Bytes);
+            var (ok, msg) = await PixyCloudAuth.SubmitSupportPurchaseAsync(_images[i].Bytes, name, email, country,
+                about, _groupId, i + 1, _images.Count, settings);
             if (!ok) { failure = msg; break; }
             // Advance the resume point only after an accepted upload; a failed image stays at
             // index _sent and is sent again on the next click.
