@@ -209,10 +209,10 @@ internal sealed class PresetsWindow : Window
             // Numeric ranges show "..." for an open side. Min 0, no Max and unit "mm" gives "0 -
             // ... mm". Choices list at most six, then "...". Other kinds show nothing.
             var range = d == null ? "" :
-                d.Kind is SettingKind.Integer or SettingKind.Decimal ? (d.Min == null && d.Max == null ? "" : (d.Min == null ? "..." : PixyToolSettings.Format(d.Min.Value)) + " - " + (d.Max == null ? "..." : PixyToolSettings.Format(d.Max.Value)) + unit) :
+                d.Kind is SettingKind.Integer or SettingKind.Number ? (d.Min == null && d.Max == null ? "" : (d.Min == null ? "..." : PixyToolSettings.Format(d.Min.Value)) + " - " + (d.Max == null ? "..." : PixyToolSettings.Format(d.Max.Value)) + unit) :
                 d.Kind == SettingKind.Toggle ? "true/false" : d.Choices?.Count > 0 ? string.Join(", ", d.Choices.Take(6)) + (d.Choices.Count > 6 ? "..." : "") : "";
             // The unit is appended to the value only for numeric kinds.
-            return new Row { Setting = d?.Label ?? v.Key, Value = v.Value + (d?.Kind is SettingKind.Integer or SettingKind.Decimal ? unit : ""), Range = range, Meaning = d?.Meaning };
+            return new Row { Setting = d?.Label ?? v.Key, Value = v.Value + (d?.Kind is SettingKind.Integer or SettingKind.Number ? unit : ""), Range = range, Meaning = d?.Meaning };
         }).ToList();
     }
 
