@@ -312,7 +312,7 @@ namespace Tortabex.Relations
         {
             // Start is a one-time subscription. Repeated calls do not add more handlers.
             if (_started) return; _started = true;
-            TortabexActivity.ModelChanged += OnModelChanged;
+            PixyActivity.ModelChanged += OnModelChanged;
         }
 
         private static readonly Dictionary<string, string> Stale = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -419,7 +419,7 @@ namespace Tortabex.Relations
                     // outdated. A relation that was already outdated, or is still current, is
                     // skipped so repeated edits do not log or rebuild again.
                     if (reason == null || already) continue;
-                    TortabexActivity.Record(TortabexActivity.RelationTouched, $"{r.Tool}: '{Describe(doc, r)}' — {reason}");
+                    PixyActivity.Record(PixyActivity.RelationTouched, $"{r.Tool}: '{Describe(doc, r)}' — {reason}");
                     // Only a changed fingerprint starts an automatic rebuild. A missing source or
                     // face cannot be rebuilt.
                     if (r.Rule == TortabexLang.RelationRuleAlwaysAuto && reason == TortabexLang.RelationSourceChanged)
@@ -537,7 +537,7 @@ namespace Tortabex.Relations
                 if (!quiet) run?.NotifyIfNeeded();
                 License.LicenseService.Mark(PatternTool);
                 lock (Stale) Stale.Remove(Key(doc, r));
-                TortabexActivity.Record(TortabexActivity.RelationTouched, $"{TortabexActivity.RelationRegen}: {r.Tool} '{Describe(doc, r)}' — {r.Generated.Count} eleman");
+                PixyActivity.Record(PixyActivity.RelationTouched, $"{PixyActivity.RelationRegen}: {r.Tool} '{Describe(doc, r)}' — {r.Generated.Count} eleman");
                 // TrimEnd removes the trailing suffix spacing when the note is empty.
                 return $"{TortabexLang.RelationRegeneratedPrefix}{r.Generated.Count}{TortabexLang.RelationNoteSuffix}{r.Note}".TrimEnd();
             }
