@@ -80,7 +80,7 @@ namespace A
 
                 // The plan type is taken from the license receipt, not from the cached license's
                 // own PlanType field.
-                if (!TryReadLicenseReceipt(license, out LicenseReceipt receipt))
+                if (!TryAcceptOfflineReceipt(license, out VerifiedReceipt receipt))
                     return null;
 
                 return string.Equals(receipt.PlanType, PixyToolNames.TrialPlanType, StringComparison.OrdinalIgnoreCase)
@@ -431,7 +431,7 @@ namespace A
                 var leaseToken = LeaseStorage.LoadLeaseToken();
                 if (string.IsNullOrWhiteSpace(leaseToken))
                     return false;
-                return LeaseVerifier.Verify(leaseToken, ActivationFingerprint());
+                return ApiClient.IsLeaseValid(leaseToken, ActivationFingerprint());
             }
             catch
             {
@@ -448,7 +448,7 @@ namespace A
 
             // Pattern Generator goes through its own lookup instead of the shared cache.
             if (string.Equals(canonicalToolName, PixyToolNames.PatternGenerator, StringComparison.OrdinalIgnoreCase))
-                return GetPatternGeneratorLicense();
+                return GetActiveLitePlusOrLiteLicense();
 
             if (_cachedLicenses.TryGetValue(canonicalToolName, out var tool))
                 return tool;
@@ -993,7 +993,7 @@ namespace A
                             _cachedLicenses.TryRemove(key, out _);
                         }
 
-                        SaveLicenseCache();
+                        SaveLicenses();
                     }
                 }
             }
@@ -1088,7 +1088,7 @@ namespace A
 
         private static string GetPatternGeneratorLicenseKey()
         {
-            var trialLicense = GetPatternGeneratorLicense();
+            var trialLicense = GetActiveLitePlusOrLiteLicense();
             return trialLicense?.LicenseKey;
         }
 

@@ -589,7 +589,7 @@ namespace A
                     Interlocked.Increment(ref _licenseGeneration);
                     // A failed save leaves the in-memory revocation in force. It simply does not
                     // persist.
-                    try { SaveCachedLicenses(); }
+                    try { SaveLicenses(); }
                     catch { }
                 }
             }
@@ -622,7 +622,7 @@ namespace A
                 if (changed)
                 {
                     _licenseStatusCache.Clear();
-                    try { SaveCachedLicenses(); }
+                    try { SaveLicenses(); }
                     catch { }
                 }
             }
