@@ -190,7 +190,7 @@ namespace A
             {
                 try
                 {
-                    Tortabex.LicenseValidationResult? remote = await icq(cached).ConfigureAwait(false);
+                    Tortabex.LicenseValidationResult? remote = await al(cached).ConfigureAwait(false);
                     if (remote == null || !remote.IsValid)
                         return cjc.Failed;
 
@@ -291,14 +291,14 @@ namespace A
             if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.expiry)
             {
                 // Действительная запись в кэше — сразу, без сети
-                if (cached.valid && (af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName))))
+                if (cached.valid && (IsToolCheckBypassed(toolName) || (!IsPurchaseExpired(ResolveValidationLicense(toolName)) && ToolInReceipt(ResolveValidationLicense(toolName), toolName))))
                 {
                     return true;
                 }
             }
 
             // Кэша нет — запускаем проверку
-            var checkTask = icq(toolName, default(CancellationToken));
+            var checkTask = af(toolName, default(CancellationToken));
             // A check that completed synchronously returns its result directly, and no window is
             // shown.
             if (!checkTask.IsCompleted)

@@ -82,7 +82,7 @@ namespace A
                 {
                     // Revalidation failures are swallowed, so a throwing check yields null like an
                     // invalid one.
-                    var refreshedValidation = await icq(ownedLicense).ConfigureAwait(false);
+                    var refreshedValidation = await al(ownedLicense).ConfigureAwait(false);
                     if (refreshedValidation.IsValid)
                     {
                         var refreshedKey = a(ownedLicense, ActivationFingerprint());
@@ -113,7 +113,7 @@ namespace A
                 // requested.
                 if (!u())
                 {
-                    await B(tool, null).ConfigureAwait(false);
+                    await ValidateLicenseOnlineAsync(tool, null).ConfigureAwait(false);
                     if (!u()) return null;
                 }
 
@@ -214,7 +214,7 @@ namespace A
                     || !string.Equals(echoedNonce.GetString(), nonce, StringComparison.Ordinal))
                     return false;
                 if (!root.TryGetProperty("unixTime", out var signedTime)
-                    || !icq(signedTime, out var serverTime))
+                    || !TryParseVerifiedReceipt(signedTime, out var serverTime))
                     return false;
 
                 // Server time must lie within HealthTimestampTolerance of local UTC in either
@@ -240,7 +240,7 @@ namespace A
                 // A cached invalid result is returned as is; a cached valid result is returned
                 // only when one of the further checks passes, otherwise the tool falls through to
                 // a fresh shared check.
-                if (!cached.valid || af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName)))
+                if (!cached.valid || IsToolCheckBypassed(toolName) || (!IsPurchaseExpired(ResolveValidationLicense(toolName)) && ToolInReceipt(ResolveValidationLicense(toolName), toolName)))
                     return cached.valid;
             }
 

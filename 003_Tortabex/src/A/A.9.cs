@@ -170,18 +170,18 @@ namespace A
         public static async Task<LicenseValidationResult> RevalidateToolLicenseAsync(string canonicalToolName)
         {
             string tool = GetCanonicalToolName(canonicalToolName);
-            if (af(tool)) return null;
+            if (IsToolCheckBypassed(tool)) return null;
             s();
-            ToolLicense license = h(tool);
+            ToolLicense license = ResolveValidationLicense(tool);
             // A tool with no stored license or a blank key has nothing to revalidate, so null is
             // returned.
             if (license == null || string.IsNullOrWhiteSpace(license.LicenseKey)) return null;
             try
             {
-                LicenseValidationResult result = await B(license, accountEmailOverride: null).ConfigureAwait(false);
+                LicenseValidationResult result = await ValidateLicenseOnlineAsync(license, accountEmailOverride: null).ConfigureAwait(false);
                 if (!result.IsValid)
                 {
-                    if (icq(result))
+                    if (IsDefinitiveFailure(result))
                         B(license.LicenseKey, result);
                     if (a(result))
                     {
