@@ -108,6 +108,10 @@ namespace Tortabex
         public static SolidColorBrush TextMutedBrush => Frozen(new SolidColorBrush(TextMuted));
         public static SolidColorBrush SoftBrush => Frozen(new SolidColorBrush(CardBorder));
 
+        /// <summary>The name the AI command bar shows for the AI it talks to, and its hint while no AI is set up.</summary>
+        public const string AiEndpointName = "Pixy AI";
+        public const string AiEndpointSetupHint = "Set up an AI connection to use this";
+
         /// <summary>
         /// A new effect is created on every read, so each element gets its own instance.
         /// </summary>
