@@ -142,16 +142,16 @@ namespace A
         {
             try
             {
-                if (!global::A.d.C())
+                if (!global::Tortabex.Security.IntegrityGuard.IsTrusted())
                     return false;
 
-                if (!global::A.E.A())
+                if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
                 {
                     LastErrorMessage = "Network unavailable and no grace session on this machine. Connect once while signed in.";
                     return false;
                 }
 
-                if (global::A.E.C())
+                if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
                 {
                     return false; 
                 }
@@ -163,7 +163,7 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = o(licenseKey);
+                var normalizedKey = GetCanonicalToolName(licenseKey);
 
                 var license = Z(normalizedKey);
                 if (license != null)
@@ -174,7 +174,7 @@ namespace A
                     }
                 }
 
-                if (aB(normalizedKey))
+                if (IsPatternGeneratorTool(normalizedKey))
                 {
                     var sharedLicense = Z(bva.epy.TW());
                     if (sharedLicense != null)
@@ -198,16 +198,16 @@ namespace A
         {
             try
             {
-                if (!global::A.d.C())
+                if (!global::Tortabex.Security.IntegrityGuard.IsTrusted())
                     return false;
 
-                if (!global::A.E.A())
+                if (!global::Tortabex.Security.ServerTimeVerifier.ValidateSystemTime())
                 {
                     LastErrorMessage = "Network unavailable and no grace session on this machine. Connect once while signed in.";
                     return false;
                 }
 
-                if (global::A.E.C())
+                if (global::Tortabex.Security.ServerTimeVerifier.IsRapidValidationDetected())
                     return false;
 
                 if (!global::A.c.B())
@@ -217,12 +217,12 @@ namespace A
                     return false;
                 }
 
-                var normalizedKey = o(licenseKey);
+                var normalizedKey = GetCanonicalToolName(licenseKey);
                 var license = Z(normalizedKey);
                 if (license != null && a(normalizedKey, license))
                     return ValidateAndApplyLicense(normalizedKey, license);
 
-                if (aB(normalizedKey))
+                if (IsPatternGeneratorTool(normalizedKey))
                 {
                     var sharedLicense = Z(bva.epy.TW());
                     if (sharedLicense != null && a(bva.epy.TW(), sharedLicense))
@@ -383,7 +383,7 @@ namespace A
                 };
                 _cachedLicenses.AddOrUpdate(toolName, license, (key, existing) => license);
 
-                if (aB(toolName))
+                if (IsPatternGeneratorTool(toolName))
                 {
                     var sharedToolNames = new[]
                     {
@@ -779,12 +779,12 @@ namespace A
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static bool IsLicenseLocallyValid(ToolLicense license)
         {
-            if (!global::A.d.C()) return false;
+            if (!global::Tortabex.Security.IntegrityGuard.IsTrusted()) return false;
 
             bool hasLicense = license != null;
             bool isActivatedLicense = license != null && license.IsActivated;
             bool licenseIsActivated = license?.IsActivated ?? false;
-            var utcNow = global::A.E.B();
+            var utcNow = global::Tortabex.Security.ServerTimeVerifier.GetTrustedUtcNow();
             bool expiryValid = license != null && !AuthorizationDeadline.IsExpired(license.ExpiryDate, utcNow);
             bool expiryFutureUtc = license != null &&
                                    license.ExpiryDate.ToUniversalTime() > utcNow.ToUniversalTime();
@@ -852,14 +852,14 @@ namespace A
 
         private static bool NeedsRevalidation(string toolName)
         {
-            toolName = o(toolName);
-            var license = h(toolName);
+            toolName = GetCanonicalToolName(toolName);
+            var license = ResolveValidationLicense(toolName);
 
             if (license == null || !license.IsActivated)
                 return true;
 
-            var gracePeriod = c(license);
-            var lastValidation = I(license.LicenseKey);
+            var gracePeriod = GetRevalidationIntervalForLicense(license);
+            var lastValidation = GetLastSuccessfulValidationTimeForLicense(license.LicenseKey);
 
             if (lastValidation == DateTime.MinValue)
             {
@@ -870,7 +870,7 @@ namespace A
                     {
                         var seed = license.PurchaseDate < DateTime.UtcNow.Subtract(gracePeriod)
                             ? DateTime.UtcNow.Subtract(gracePeriod).AddHours(1)
-                            : icq(license.PurchaseDate);
+                            : ToUtcKind(license.PurchaseDate);
                         _lastValidationTime.AddOrUpdate(license.ToolName, seed, (key, current) => seed);
                         SaveLicenses();
                     }
@@ -888,14 +888,14 @@ namespace A
 
         private static bool IsWithinGracePeriod(string toolName, TimeSpan gracePeriod)
         {
-            toolName = o(toolName);
-            var license = h(toolName);
+            toolName = GetCanonicalToolName(toolName);
+            var license = ResolveValidationLicense(toolName);
             if (license == null || !license.IsActivated)
                 return false;
 
-            var lastValidation = I(license.LicenseKey);
+            var lastValidation = GetLastSuccessfulValidationTimeForLicense(license.LicenseKey);
             if (lastValidation == DateTime.MinValue)
-                lastValidation = icq(license.PurchaseDate);
+                lastValidation = ToUtcKind(license.PurchaseDate);
 
             return (DateTime.UtcNow - lastValidation) < gracePeriod;
         }

@@ -43,7 +43,7 @@ namespace A
                 request.ExpiryDate = DateTime.Now.AddYears(1);
                 request.IsActivated = false;
 
-                LicenseValidationResult result = await B(request, accountEmailOverride).ConfigureAwait(false);
+                LicenseValidationResult result = await ValidateLicenseOnlineAsync(request, accountEmailOverride).ConfigureAwait(false);
                 if (!result.IsValid)
                 {
                     LastErrorMessage = result.Message ?? bva.epy.bgG();
@@ -166,7 +166,7 @@ namespace A
                 LicenseValidationResult result;
                 try
                 {
-                    result = await B(request, null).ConfigureAwait(false);
+                    result = await ValidateLicenseOnlineAsync(request, null).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -239,7 +239,7 @@ namespace A
                         _lastValidationTime.AddOrUpdate(bundleTool, DateTime.Now, (_, _) => DateTime.Now);
                     }
                 }
-                else if (aB(toolName))
+                else if (IsPatternGeneratorTool(toolName))
                 {
                     // For a tool in the shared group, the same licence is copied to the other
                     // members of the group; the tool itself keeps the entry cached above.
@@ -297,7 +297,7 @@ namespace A
             cjf result = await PostTrialAsync(path, trialKey, canonicalTool, extra).ConfigureAwait(false);
             // Every trial attempt is logged with its path, tool, outcome kind, and any reason and
             // note.
-            ai($"{path}{bva.epy.CY()}{canonicalTool}{bva.epy.di()}{result.Kind}{(result.Reason != null ? bva.epy.CY() + result.Reason : bva.epy.cD())}{(result.Note != null ? bva.epy.hS() + result.Note + bva.epy.GL() : bva.epy.cD())}");
+            PixyLicenseDiagnosticsLog.TryAppend($"{path}{bva.epy.CY()}{canonicalTool}{bva.epy.di()}{result.Kind}{(result.Reason != null ? bva.epy.CY() + result.Reason : bva.epy.cD())}{(result.Note != null ? bva.epy.hS() + result.Note + bva.epy.GL() : bva.epy.cD())}");
             return result;
         }
 
@@ -313,10 +313,10 @@ namespace A
             var payload = new Dictionary<string, object>
             {
                 [bva.epy.bgI()] = trialKey,
-                [bva.epy.bgi()] = Y(),
+                [bva.epy.bgi()] = ActivationFingerprint(),
                 [bva.epy.bgJ()] = global::A.C.A(),
                 [bva.epy.sY()] = canonicalTool,
-                [bva.epy.bgj()] = P()
+                [bva.epy.bgj()] = GetDisplayVersion()
             };
             // Caller-supplied entries are copied after the standard fields, so an extra key with
             // the same name replaces the standard value.
@@ -328,7 +328,7 @@ namespace A
             HttpResponseMessage response;
             try
             {
-                response = await D().A(path, payload, token).ConfigureAwait(false);
+                response = await D().PostAsync(path, payload, token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -394,7 +394,7 @@ namespace A
 
         public static async Task<cjf> SendChecked(string path, string trialKey, string tool, Dictionary<string, object> body)
         {
-            cjf result = await a(path, trialKey, tool, body).ConfigureAwait(false);
+            cjf result = await StartTrialAsync(path, trialKey, tool, body).ConfigureAwait(false);
             // Only a refusal whose reason matches the time-mismatch code and whose body carries a
             // numeric server time in Unix milliseconds is retried. The server time is adopted
             // first, and the request is sent exactly once more; a second refusal is returned as
@@ -407,8 +407,8 @@ namespace A
             {
                 // A server time of 1700000000000 ms becomes 2023-11-14 22:13:20 UTC before being
                 // handed over, so the retry runs against the server's clock.
-                global::A.E.A(DateTimeOffset.FromUnixTimeMilliseconds(serverMilliseconds).UtcDateTime);
-                result = await a(path, trialKey, tool, body).ConfigureAwait(false);
+                global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(DateTimeOffset.FromUnixTimeMilliseconds(serverMilliseconds).UtcDateTime);
+                result = await StartTrialAsync(path, trialKey, tool, body).ConfigureAwait(false);
             }
             return result;
         }

@@ -70,8 +70,8 @@ namespace A
             if (!UpdateChecksEnabled) return;
             try
             {
-                string encodedValue = Uri.EscapeDataString(P());
-                HttpResponseMessage response = await D().A(bva.epy.bgp() + encodedValue).ConfigureAwait(false);
+                string encodedValue = Uri.EscapeDataString(GetDisplayVersion());
+                HttpResponseMessage response = await D().GetAsync(bva.epy.bgp() + encodedValue).ConfigureAwait(false);
                 string responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 
                 if (response.IsSuccessStatusCode)
@@ -185,16 +185,16 @@ namespace A
             // The effective key comes from the cached entry plus this device's fingerprint. When
             // it cannot be derived, one remote validation is tried and the derivation repeated;
             // any failure or exception along the way gives Failed.
-            string? effectiveKey = a(cached, Y());
+            string? effectiveKey = a(cached, ActivationFingerprint());
             if (effectiveKey == null)
             {
                 try
                 {
-                    Tortabex.LicenseValidationResult? remote = await icq(cached).ConfigureAwait(false);
+                    Tortabex.LicenseValidationResult? remote = await al(cached).ConfigureAwait(false);
                     if (remote == null || !remote.IsValid)
                         return cjc.Failed;
 
-                    effectiveKey = a(cached, Y());
+                    effectiveKey = a(cached, ActivationFingerprint());
                     if (effectiveKey == null)
                         return cjc.Failed;
                 }
@@ -208,7 +208,7 @@ namespace A
             var body = new Tortabex.TrialConsumeTokenRequest
             {
                 license_key = key,
-                device_fingerprint = Y(),
+                device_fingerprint = ActivationFingerprint(),
                 persistent_device_id = global::A.C.A()
             };
 
@@ -286,19 +286,19 @@ namespace A
         private static async Task<bool> EnsureToolLicenseAsync(string toolName)
         {
             using IDisposable licLog = global::A.a.iqz(bva.epy.bgS());
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
             // Пытаемся проверить кэш лицензии
             if (_licenseStatusCache.TryGetValue(toolName, out var cached) && DateTime.UtcNow < cached.expiry)
             {
                 // Действительная запись в кэше — сразу, без сети
-                if (cached.valid && (af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName))))
+                if (cached.valid && (IsToolCheckBypassed(toolName) || (!IsPurchaseExpired(ResolveValidationLicense(toolName)) && ToolInReceipt(ResolveValidationLicense(toolName), toolName))))
                 {
                     return true;
                 }
             }
 
             // Кэша нет — запускаем проверку
-            var checkTask = icq(toolName, default(CancellationToken));
+            var checkTask = af(toolName, default(CancellationToken));
             // A check that completed synchronously returns its result directly, and no window is
             // shown.
             if (!checkTask.IsCompleted)

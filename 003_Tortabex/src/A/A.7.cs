@@ -20,9 +20,9 @@ namespace A
                 {
                     name = (name ?? string.Empty).Trim(),
                     email = (email ?? string.Empty).Trim(),
-                    machineId = Y(),
+                    machineId = ActivationFingerprint(),
                     productCode = global::A.C.A(),
-                    clientVersion = P(),
+                    clientVersion = GetDisplayVersion(),
                     acceptNewsletter = global::A.B.b()
                 };
                 var json = JsonSerializer.Serialize(payload);
@@ -75,17 +75,17 @@ namespace A
             {
                 // The key is read for this machine's id; null means none is available yet, which
                 // triggers one revalidation.
-                var cachedKey = a(ownedLicense, Y());
+                var cachedKey = a(ownedLicense, ActivationFingerprint());
                 if (cachedKey != null) return cachedKey;
 
                 try
                 {
                     // Revalidation failures are swallowed, so a throwing check yields null like an
                     // invalid one.
-                    var refreshedValidation = await icq(ownedLicense).ConfigureAwait(false);
+                    var refreshedValidation = await al(ownedLicense).ConfigureAwait(false);
                     if (refreshedValidation.IsValid)
                     {
-                        var refreshedKey = a(ownedLicense, Y());
+                        var refreshedKey = a(ownedLicense, ActivationFingerprint());
                         if (refreshedKey != null) return refreshedKey;
                     }
                 }
@@ -113,12 +113,12 @@ namespace A
                 // requested.
                 if (!u())
                 {
-                    await B(tool, null).ConfigureAwait(false);
+                    await ValidateLicenseOnlineAsync(tool, null).ConfigureAwait(false);
                     if (!u()) return null;
                 }
 
                 using var preview = global::A.a.iqz("check-upgrade preview");
-                var response = await D().A("api/keys/check-upgrade", new { trialKey = tool.LicenseKey, machineId = Y() }, null).ConfigureAwait(false);
+                var response = await D().PostAsync("api/keys/check-upgrade", new { trialKey = tool.LicenseKey, machineId = ActivationFingerprint() }, null).ConfigureAwait(false);
                 if (response == null || !response.IsSuccessStatusCode) return null;
 
                 var responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -165,7 +165,7 @@ namespace A
             try
             {
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-                var json = JsonSerializer.Serialize(new { machineId = Y() });
+                var json = JsonSerializer.Serialize(new { machineId = ActivationFingerprint() });
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(c() + bva.epy.bgy(), content).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
@@ -195,8 +195,8 @@ namespace A
                 }
 
                 var client = D();
-                var nonce = C();
-                using var response = await client.A("health?nonce=" + nonce).ConfigureAwait(false);
+                var nonce = GenerateProofNonce();
+                using var response = await client.GetAsync("health?nonce=" + nonce).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                     return false;
                 if (!global::A.a.iqz(response))
@@ -214,7 +214,7 @@ namespace A
                     || !string.Equals(echoedNonce.GetString(), nonce, StringComparison.Ordinal))
                     return false;
                 if (!root.TryGetProperty("unixTime", out var signedTime)
-                    || !icq(signedTime, out var serverTime))
+                    || !TryParseVerifiedReceipt(signedTime, out var serverTime))
                     return false;
 
                 // Server time must lie within HealthTimestampTolerance of local UTC in either
@@ -230,7 +230,7 @@ namespace A
 
         internal static async Task<bool> IsToolLicensedAsync(string toolName, CancellationToken ct = default)
         {
-            toolName = o(toolName);
+            toolName = GetCanonicalToolName(toolName);
 
             // Entries are used only before their expiry; an expired entry is ignored and a fresh
             // check follows.
@@ -240,7 +240,7 @@ namespace A
                 // A cached invalid result is returned as is; a cached valid result is returned
                 // only when one of the further checks passes, otherwise the tool falls through to
                 // a fresh shared check.
-                if (!cached.valid || af(toolName) || (!C(h(toolName)) && icq(h(toolName), toolName)))
+                if (!cached.valid || IsToolCheckBypassed(toolName) || (!IsPurchaseExpired(ResolveValidationLicense(toolName)) && ToolInReceipt(ResolveValidationLicense(toolName), toolName)))
                     return cached.valid;
             }
 

@@ -24,7 +24,7 @@ namespace A
         {
             try
             {
-                global::A.a httpClient = D();
+                ApiClient httpClient = D();
                 DeviceInfo deviceInfo = new DeviceInfo
                 {
                     machine_name = Environment.MachineName,
@@ -53,18 +53,18 @@ namespace A
                 var requestData = new LicenseValidationRequest
                 {
                     license_key = license.LicenseKey,
-                    device_fingerprint = Y(),
+                    device_fingerprint = ActivationFingerprint(),
                     persistent_device_id = global::A.C.A(),
                     device_info = deviceInfo,
                     tool = normalizedTool,
                     account_email = email ?? string.Empty,
-                    app_version = P(),
-                    build_hash = p(),
-                    request_nonce = C(),
+                    app_version = GetDisplayVersion(),
+                    build_hash = GetBuildHash(),
+                    request_nonce = GenerateProofNonce(),
                     capabilities = new[] { bva.epy.bHi() }
                 };
 
-                HttpResponseMessage response = await httpClient.A(bva.epy.uS(), requestData, null).ConfigureAwait(false);
+                HttpResponseMessage response = await httpClient.PostAsync(bva.epy.uS(), requestData, null).ConfigureAwait(false);
                 string responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 // A success that is signed and whose body parses as a clock-skew answer moves the
@@ -72,11 +72,11 @@ namespace A
                 // first nonce was already consumed and reusing it would be rejected as a replay.
                 // Only one retry is made, so a second skew answer falls through to normal
                 // handling.
-                if (response.IsSuccessStatusCode && global::A.a.iqz(response) && icq(responseContent, out DateTime serverTime))
+                if (response.IsSuccessStatusCode && global::A.a.iqz(response) && TryParseVerifiedReceipt(responseContent, out DateTime serverTime))
                 {
-                    global::A.E.A(serverTime);
-                    requestData.request_nonce = C();
-                    response = await httpClient.A(bva.epy.uS(), requestData, null).ConfigureAwait(false);
+                    global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverTime);
+                    requestData.request_nonce = GenerateProofNonce();
+                    response = await httpClient.PostAsync(bva.epy.uS(), requestData, null).ConfigureAwait(false);
                     responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
 
@@ -125,7 +125,7 @@ namespace A
                         // default and is skipped.
                         if (serverResponse.server_timestamp != default(DateTime))
                         {
-                            global::A.E.A(serverResponse.server_timestamp);
+                            global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverResponse.server_timestamp);
                         }
 
                         if (!icq(new ToolLicense
@@ -321,9 +321,9 @@ namespace A
                     string reasonMessageForFailure = a(reasonForFailure, serverResponse?.message, null);
                     // Only reasons the classifier accepts are recorded against the key and shown
                     // as the last error.
-                    if (icq(reasonForFailure))
+                    if (IsDefinitiveRefusalReason(reasonForFailure))
                     {
-                        icq(license.LicenseKey, reasonForFailure, reasonMessageForFailure);
+                        CacheDefinitiveRefusal(license.LicenseKey, reasonForFailure, reasonMessageForFailure);
                         LastErrorMessage = reasonMessageForFailure;
                     }
 
@@ -381,9 +381,9 @@ namespace A
                     // If the update prompt for this key was already handled, the error is not
                     // recorded again, though the pending update details are still refreshed.
                     bool updateAlreadyHandled = updateRequired && b(license.LicenseKey);
-                    if (icq(errorReason) && !updateAlreadyHandled)
+                    if (IsDefinitiveRefusalReason(errorReason) && !updateAlreadyHandled)
                     {
-                        icq(license.LicenseKey, errorReason, userMessage);
+                        CacheDefinitiveRefusal(license.LicenseKey, errorReason, userMessage);
                         LastErrorMessage = userMessage;
                     }
 

@@ -16,7 +16,7 @@ public static partial class KineticGeneratorEngine
     {
         // The site is resolved even when the sun is off, because daylight hours and the clock
         // range of the preset need it.
-        FinSunSite site = FinSun.ResolveSite(doc);
+        SunSite site = FinSun.ResolveSite(doc);
         FinSunSettings sunSet = options.Sun ?? new FinSunSettings();
         if (sunSet.Enabled) sunSet.Site = site;
         int doy = FinSun.DayOfYear(sunSet.Month, sunSet.Day);
@@ -84,7 +84,7 @@ public static partial class KineticGeneratorEngine
             }
 
             var capture = new KineticGeneratorResult();
-            IEnumerable<PanelCell> cells = PlacedCells(layout, options, pocketGap, capture);
+            IEnumerable<PanelCell> cells = EnumerateFaceCells(options, layout, pocketGap, capture);
             var sentFaces = new List<XYZ[]>();
             var mechanicalFaces = new List<XYZ[]>();
             foreach (var cell in cells)
@@ -152,7 +152,7 @@ public static partial class KineticGeneratorEngine
         // Falls back to the raw panel type when the label index is out of range.
         string type = options.PanelTypeIdx >= 0 && options.PanelTypeIdx < KineticGeneratorUI.PanelLabels.Length
             ? KineticGeneratorUI.PanelLabels[options.PanelTypeIdx] : options.PanelType;
-        string scalar = TortabexIdentity.SettingsDigest(
+        string scalar = PixyIdentity.SettingsDigest(
             options.PanelType, options.Scale, options.FadeEnabled, DriverDigest(options), options.FadeIntensity, options.Alignment, options.GridOrigin,
             options.OffsetX, options.OffsetY, options.GridRotation,
             sunSet.Enabled, sunSet.DesignHour, sunSet.Month, sunSet.Day, sunSet.ViewPriority);
@@ -170,7 +170,7 @@ public static partial class KineticGeneratorEngine
             AnimationMaterials(doc, options), panels);
         result.Scene.Sun = new SceneSun
         {
-            Variant = KineticGeneratorEngine.UsualDay,
+            Variant = KineticGeneratorEngine.KineticDay,
             Path = dayDirs,
             Fixed = sunSet.Enabled ? FinSun.Direction(site, doy, sunSet.DesignHour) : (Vec3?)null
         };
@@ -178,7 +178,7 @@ public static partial class KineticGeneratorEngine
         {
             new()
             {
-                Id = KineticGeneratorEngine.UsualDay, Variant = KineticGeneratorEngine.UsualDay, Label = Ops.o(), Property = AnimationProperty.State, Start = 0, End = 1,
+                Id = KineticGeneratorEngine.KineticDay, Variant = KineticGeneratorEngine.KineticDay, Label = Ops.o(), Property = AnimationProperty.State, Start = 0, End = 1,
                 Min = 0, Max = 1, Unit = Ops.p(), DisplayFactor = 100,
                 Easing = Easing.Linear, Stagger = 0,
                 ClockStartHour = day[0], ClockEndHour = day[day.Count - 1],
@@ -289,7 +289,7 @@ public static partial class KineticGeneratorEngine
         }
         // Every moving kind, hinges included, is stored as a morph over the day frames, keyed by
         // the day variant name.
-        return new Dictionary<string, PartKinematics> { [KineticGeneratorEngine.UsualDay] = PartKinematics.Morph(frames) };
+        return new Dictionary<string, PartKinematics> { [KineticGeneratorEngine.KineticDay] = PartKinematics.Morph(frames) };
     }
     internal static double SunOpenness(Vec3? sun, Vec3 outwardNormal, double viewPriority)
     {
@@ -362,11 +362,11 @@ public static partial class KineticGeneratorEngine
             if (frame == ElementId.InvalidElementId) frame = frameFallback;
             if (panel == ElementId.InvalidElementId) panel = panelFallback;
         }
-        (byte Red, byte Green, byte Blue) panelRgb = MaterialRgb(doc, panel) ?? (190, 158, 104);
-        (byte Red, byte Green, byte Blue) frameRgb = MaterialRgb(doc, frame) ?? (64, 70, 82);
+        (byte Red, byte Green, byte Blue) panelRgb = MaterialColor(panel, doc) ?? (190, 158, 104);
+        (byte Red, byte Green, byte Blue) frameRgb = MaterialColor(frame, doc) ?? (64, 70, 82);
         // When frame and panel share one material that resolves to a colour, the frame is darkened
         // to 55% so the two stay distinct.
-        if (frame == panel && MaterialRgb(doc, panel).HasValue)
+        if (frame == panel && MaterialColor(panel, doc).HasValue)
             frameRgb = ((byte)(panelRgb.Red * 0.55), (byte)(panelRgb.Green * 0.55), (byte)(panelRgb.Blue * 0.55));
         return new List<SceneMaterial>
         {

@@ -5,6 +5,17 @@ namespace Tortabex
 {
     public static partial class KineticGeneratorEngine
     {
+        // The fade drivers, in the order of KineticToolSettings' driver choice; their names are that
+        // schema's hidden tokens (bva.epy), so the companion's choice finds its driver.
+        internal static readonly string UsualSun = bva.epy.Rf();
+        internal static readonly string UsualWind = bva.epy.nx();
+        internal static readonly string UsualRain = bva.epy.aBB();
+        internal static readonly string UsualTemp = bva.epy.aII();
+        internal static readonly string UsualNoise = bva.epy.aBb();
+        internal static readonly string UsualOccupancy = bva.epy.oZ();
+        internal static readonly string UsualUser = bva.epy.ox();
+        internal static readonly string UsualParameter = bva.epy.aBC();
+
         /// <summary>What a mesh batch needs to build its panels: the two materials, the options and the report it counts into.</summary>
         private struct MeshBuildState
         {
@@ -35,6 +46,11 @@ namespace Tortabex
                 return new PatternLab.V2(d.DotProduct(basis.UAxis), d.DotProduct(basis.VAxis));
             }
         }
+
+        /// <summary>Whether two rings overlap: a vertex of one inside the other, or their edges crossing.</summary>
+        private static bool d(List<PatternLab.V2> a, List<PatternLab.V2> b) =>
+            a.Exists(v => PatternLab.Geo.PointInPolygon(v, b)) || b.Exists(v => PatternLab.Geo.PointInPolygon(v, a)) ||
+            PatternLab.Geo.CrossesContour(a, b);
 
         /// <summary>A regular UV grid (origin, cell size) and the corner jitter that moves its points.</summary>
         private struct GridContext
