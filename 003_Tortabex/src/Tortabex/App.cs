@@ -37,9 +37,9 @@ namespace Tortabex
 
         public Result OnShutdown(UIControlledApplication application)
         {
-            // StudioHost.Shutdown(application), Pet.PixyPetHost.Shutdown(),
-            // ToolManager.Dispose() and DalvaLia.Core.PixyActivity.Flush() go here once their
-            // areas compile.
+            // StudioHost.Shutdown(application), Pet.PixyPetHost.Shutdown() and
+            // ToolManager.Dispose() go here, before the flush, once their areas compile.
+            DalvaLia.Core.PixyActivity.Flush();
             return Result.Succeeded;
         }
     }
