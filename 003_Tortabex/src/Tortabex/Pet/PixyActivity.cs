@@ -1,3 +1,4 @@
+global using TortabexActivity = Tortabex.Pet.PixyActivity;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Windows;
@@ -12,6 +13,9 @@ internal static class PixyActivity
 {
     private const int Capacity = 250;
     private const int MaxText = 420;
+    /// <summary>Kinds of record the relation bridges write: a relation touched by a change, and its regeneration.</summary>
+    internal const string RelationTouched = "Relation";
+    internal const string RelationRegen = "Regenerated";
     private static readonly object Gate = new();
     private static readonly LinkedList<Entry> Entries = new();
     private static bool _started;
