@@ -519,7 +519,7 @@ namespace A
 
                 try
                 {
-                    string storePath = X();
+                    string storePath = global::A.c.EncryptedLicenseFilePath;
                     LicenseStorageData storageData;
                     bool loadedFromFallback = false;
                     try
@@ -530,7 +530,7 @@ namespace A
                     {
                         try
                         {
-                            storageData = global::A.c.A<LicenseStorageData>(Y());
+                            storageData = global::A.c.A<LicenseStorageData>(global::A.c.LegacyRoamingLicensePath);
                             loadedFromFallback = true;
                         }
                         catch (CryptographicException)
@@ -614,7 +614,7 @@ namespace A
         {
             try
             {
-                string storePath = X();
+                string storePath = global::A.c.EncryptedLicenseFilePath;
                 var storageData = new LicenseStorageData
                 {
                     Licenses = _cachedLicenses,

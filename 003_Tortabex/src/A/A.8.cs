@@ -16,7 +16,7 @@ namespace A
 
             try
             {
-                global::A.A.s();
+                global::A.A.EnsureLicensesLoaded();
                 global::A.A.w();
 
                 if (global::A.A.IsToolCheckBypassed(state.toolName))

@@ -171,7 +171,7 @@ namespace A
         {
             string tool = GetCanonicalToolName(canonicalToolName);
             if (IsToolCheckBypassed(tool)) return null;
-            s();
+            EnsureLicensesLoaded();
             ToolLicense license = ResolveValidationLicense(tool);
             // A tool with no stored license or a blank key has nothing to revalidate, so null is
             // returned.

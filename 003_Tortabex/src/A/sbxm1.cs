@@ -16,11 +16,11 @@ namespace A
         /// <summary>
         /// The current license file sits under local, not roaming, application data.
         /// </summary>
-        private static readonly string EncryptedLicenseFilePath = System.IO.Path.Combine(
+        internal static readonly string EncryptedLicenseFilePath = System.IO.Path.Combine(
             Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
             bva.epy.vb(), bva.epy.vC());
 
-        private static readonly string LegacyRoamingLicensePath = System.IO.Path.Combine(
+        internal static readonly string LegacyRoamingLicensePath = System.IO.Path.Combine(
             Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
             bva.epy.vb(), bva.epy.vC());
 
