@@ -157,7 +157,7 @@ namespace A
                         token = token,
                         stage = stage
                     }), Encoding.UTF8, bva.epy.nn());
-                    await http.PostAsync(GetBaseUrl() + bva.epy.TF(), content);
+                    await http.PostAsync(BuildServerUrl() + bva.epy.TF(), content);
                 }
                 catch
                 {
@@ -225,7 +225,7 @@ namespace A
                 // unchecked token text never reaches the script.
                 if (uninstallToken != null)
                 {
-                    string uninstallUrl = GetBaseUrl() + bva.epy.Tn();
+                    string uninstallUrl = BuildServerUrl() + bva.epy.Tn();
                     string ph = bva.epy.TO() + uninstallToken + bva.epy.To() + GetInstalledVersionForTelemetry();
                     script.AppendLine(bva.epy.TP() + normalized + bva.epy.Tp());
                     script.AppendLine(bva.epy.TQ());

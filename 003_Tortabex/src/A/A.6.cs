@@ -26,12 +26,12 @@ namespace A
                 await F();
 
                 // Проверяем, есть ли обновление
-                bool hasUpdate = n();
+                bool hasUpdate = HasPendingUpdate();
                 
                 if (hasUpdate)
                 {
                     // Есть обновление — показываем диалог
-                    if (!icq(uidoc))
+                    if (!ShowPendingUpdateNotification(uidoc))
                     {
                         N();
                     }
@@ -116,8 +116,8 @@ namespace A
                         }
                         
                         // Нормализуем формат версий
-                        currentVersion = n(currentVersion);
-                        serverVersion = n(serverVersion);
+                        currentVersion = NormalizeVersionString(currentVersion);
+                        serverVersion = NormalizeVersionString(serverVersion);
                         
                         _currentVersion = currentVersion;
                         
@@ -163,7 +163,7 @@ namespace A
                 _currentVersion = null;
 
                 await F();
-                return n();
+                return HasPendingUpdate();
             }
             catch (Exception)
             {
