@@ -53,4 +53,18 @@ public class LicenceTests
         Assert.False(PixyTrialUiState.IsTrialActive);
         Assert.False(PixyTrialUiState.IsPremiumTrialTokenPoolExhausted);
     }
+
+    [Fact]
+    public void ALeaseNotSignedByTheLicenceServerIsRefused()
+    {
+        static string Segment(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        string deviceId = "device-1";
+        long exp = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
+        // Every claim matches this device and is in date; only the signature is not the server's.
+        string payload = Segment("{\"v\":\"attested-lease-v1\",\"dev\":\"KEY-1\",\"lh\":\"" + ApiClient.Sha256Hex(deviceId) + "\",\"exp\":" + exp + "}");
+        string forged = Segment("{\"alg\":\"RS256\"}") + "." + payload + "." + Segment(new string('x', 256));
+
+        Assert.False(ApiClient.IsLeaseValid(forged, deviceId));
+        Assert.False(ApiClient.IsLeaseValid(Segment("{\"alg\":\"none\"}") + "." + payload + ".", deviceId));
+    }
 }
