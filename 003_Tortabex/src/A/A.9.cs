@@ -183,7 +183,7 @@ namespace A
                 {
                     if (IsDefinitiveFailure(result))
                         B(license.LicenseKey, result);
-                    if (a(result))
+                    if (IsLicenseEndingResult(result))
                     {
                         _licenseStatusCache.Clear();
                         if (!string.IsNullOrWhiteSpace(result.Message))
