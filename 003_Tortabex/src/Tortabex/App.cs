@@ -24,8 +24,8 @@ namespace Tortabex
             RibbonPanel panel = application.CreateRibbonPanel(Pet.Tab.Name, Pet.Tab.Name);
             // One PushButtonData per command class, with its availability class, goes here as
             // each command compiles; PixyPetHost.Register(panel) and WatchRevit(application),
-            // StudioHost.Install(application) and ModelessToolHost.CloseWithProjects(application)
-            // likewise.
+            // StudioHost.Install(application) likewise.
+            ModelessToolHost.CloseWithProjects(application);
 
             // The continuation after the icons (RibbonLicenseManagerIcon.Attach /
             // ScheduleStartupUpdateCheck / StartSupportUnreadPolling, then the licence client's
@@ -42,6 +42,18 @@ namespace Tortabex
             // areas compile.
             return Result.Succeeded;
         }
+    }
+}
+
+namespace Tortabex
+{
+    /// <summary>Fixed texts of the support center window.</summary>
+    internal static class Constants
+    {
+        internal const string SUPPORT_CENTER_WINDOW_TITLE = "Pixy Support";
+        internal const string SUPPORT_CENTER_WINDOW_HEADER = "How can we help?";
+        internal const string SUPPORT_CENTER_WINDOW_SUBTITLE = "Answers to the questions we get asked most.";
+        internal const string SUPPORT_CENTER_CHAT_BUTTON = "Start a conversation";
     }
 }
 

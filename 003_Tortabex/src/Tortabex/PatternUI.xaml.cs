@@ -131,7 +131,7 @@ namespace Tortabex
 
         private const double RowCaption = 66;
 
-        private TortabexIconTabs _patternTabs;
+        private PixyIconTabs _patternTabs;
         private int _tabShape;
         private int _tabFade;
         private int _tabDriver;
@@ -167,6 +167,10 @@ namespace Tortabex
         private TextBlock _exploreSparkle;
         private bool _exploreWasAi;
         private Border _exploreEntryPill;
+        private StackPanel _exploreEntryStack;
+        private Border _exploreEntryBorder;
+        private TextBlock _exploreEntryTitle;
+        private TextBlock _exploreEntryStatus;
         private SmartPet _watchedAi;
         private List<KeyValuePair<string, string>> _beforeAiDirection;
 
