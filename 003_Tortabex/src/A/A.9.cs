@@ -171,7 +171,7 @@ namespace A
         {
             string tool = GetCanonicalToolName(canonicalToolName);
             if (IsToolCheckBypassed(tool)) return null;
-            s();
+            EnsureLicensesLoaded();
             ToolLicense license = ResolveValidationLicense(tool);
             // A tool with no stored license or a blank key has nothing to revalidate, so null is
             // returned.
@@ -183,7 +183,7 @@ namespace A
                 {
                     if (IsDefinitiveFailure(result))
                         B(license.LicenseKey, result);
-                    if (a(result))
+                    if (IsLicenseEndingResult(result))
                     {
                         _licenseStatusCache.Clear();
                         if (!string.IsNullOrWhiteSpace(result.Message))
