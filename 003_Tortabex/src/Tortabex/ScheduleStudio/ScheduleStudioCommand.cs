@@ -50,7 +50,7 @@ public sealed class StudioAvailability : IExternalCommandAvailability
     {
         // Returns true when write access is active, letting the command proceed. Otherwise it
         // shows the notice and returns false.
-        if (Tortabex.PixyTrialGate.HasActiveAccess(writing: true)) return true;
+        if (Tortabex.PixyTrialGate.HasActiveAccess(true)) return true;
         ModernMessageBox.Show("试用期已结束。请续费后继续修改表格。", "允许: 暂时不可编辑",
             System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         return false;
