@@ -39,8 +39,8 @@ public sealed class StudioAvailability : IExternalCommandAvailability
     public bool IsCommandAvailable(UIApplication app, CategorySet selectedCategories)
     {
         var doc = app.ActiveUIDocument?.Document;
-        // Availability checks access with writing false, while Execute requires write access. The
-        // command can therefore be enabled yet still refuse when run.
+        // Availability reads the ribbon's answer only (lookUp false), while Execute also looks up the
+        // per-tool grants. The command can therefore be enabled yet still refuse when run.
         if (doc is null || doc.IsFamilyDocument || !PixyTrialGate.HasActiveAccess(false)) return false;
         return true;
     }
@@ -48,7 +48,7 @@ public sealed class StudioAvailability : IExternalCommandAvailability
     /// <summary>命令入口的访问检查，无写入权限时提示并拒绝。</summary>
     internal static bool RefuseWithoutAccess()
     {
-        // Returns true when write access is active, letting the command proceed. Otherwise it
+        // Returns true when access is active after the full look-up, letting the command proceed. Otherwise it
         // shows the notice and returns false.
         if (Tortabex.PixyTrialGate.HasActiveAccess(true)) return true;
         ModernMessageBox.Show("试用期已结束。请续费后继续修改表格。", "允许: 暂时不可编辑",
