@@ -427,7 +427,7 @@ internal sealed partial class PetHostInspection :
         }
     }
 
-    private sealed class Ranking {
+    private sealed class RankingRows {
         public string measure;
 
         public Targets t;

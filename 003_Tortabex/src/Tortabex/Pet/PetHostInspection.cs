@@ -107,60 +107,6 @@ internal sealed partial class PetHostInspection
         return Tortabex.Pet.Execution.PixyExecution.BeginAdjustment(toolId, values);
     }
 
-    /// <summary>
-    /// Uses Revit's existing selection and pick flow to select a wall.
-    /// </summary>
-    private async Task<CapabilityResult?> PickSelectedWallsIfMissingAsync(string toolId, CancellationToken cancel)
-    {
-        // If the user invokes Pet without the wall in the selection, let Revit do the picking.
-        if (await ReadAsync(app =>
-        {
-            var ui = app.ActiveUIDocument;
-            var state = PetCompanion.Core.EasyTools.EasyToolContracts.Find(toolId);
-            // No active document or no known tool leaves everything as it is and returns a null
-            // outcome.
-            if (ui == null || state == null)
-                return new { Changed = false, Outcome = default(CapabilityResult) };
-            // The gate check runs before picking, so a tool the selection gate rejects stops here
-            // with its exception.
-            SelectedElementGate.Assert(ui, state.Tool);
-            var selected = ui.GetSelectionIds().Select(id => ui.Document.GetElement(id)).OfType<Wall>().ToArray();
-            // An existing wall in the selection means no pick is needed and the plan continues.
-            if (selected.Length > 0)
-                return new { Changed = false, Outcome = (CapabilityResult?)null };
-            try
-            {
-                var picked = ui.Selection.PickObjects(
-                    ObjectType.Element,
-                    new WallPickFilter(ui.Document),
-                    $"Select walls for {state.Title}. Press Escape to cancel.");
-                // Revit can return an empty pick list; that is reported as a failure so the plan
-                // stops.
-                if (picked is not { Count: > 0 })
-                    return new { Changed = false, Outcome = OutcomeFactory.FailOutcome("The wall selection was empty.", "wall_selection_empty") };
-                // The picked walls become the selection so the tool that runs next sees them.
-                ui.SetSelectionIds(picked.Select(reference => reference.ElementId).ToArray());
-                return new
-                {
-                    Changed = true,
-                    Outcome = OutcomeFactory.DoneOutcome($"{picked.Count} wall(s) selected. Continuing with {state.Title}.", "wall_selection_continued")
-                };
-            }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException ex)
-            {
-                return new { Changed = false, Outcome = OutcomeFactory.FailOutcome("The wall selection was cancelled.", "wall_selection_cancelled", ex) };
-            }
-            catch (Autodesk.Revit.Exceptions.ArgumentNullException ex)
-            {
-                // The null-argument case is reported as the walls having gone, asking the user to
-                // reselect.
-                return new { Changed = false, Outcome = OutcomeFactory.FailOutcome("Reselect the selectable walls and run the tool again.", "wall_selection_gone", ex) };
-            }
-        }, cancel).ConfigureAwait(false) is { Outcome: var outcome } picked)
-            return picked.Outcome;
-        return null;
-    }
-
     public Task<PetCompanion.Core.Chat.ExecutionReport> RunAsync(string planId, CancellationToken cancel)
         => Tortabex.Pet.Execution.PixyExecution.RunAsync(planId, cancel, null);
     public Task<PetCompanion.Core.Chat.ExecutionReport> RunWithProgressAsync(string planId, IProgress<string> progress, CancellationToken cancel)
@@ -183,31 +129,6 @@ internal sealed partial class PetHostInspection
         => ToolSettings.PixyToolSettings.ProposeAsync(toolId, values, cancel);
     public Task<ToolSettingsApplyResult> ApplyAsync(string proposalId, CancellationToken cancel)
         => ToolSettings.PixyToolSettings.ApplyAsync(proposalId, cancel);
-
-    // Reads Revit hosting state on its UI thread. An exception is carried back to the caller.
-    private static async Task<T> ReadAsync<T>(Func<UIApplication, T> read, CancellationToken cancel, bool preserveErrors = false)
-    {
-        // Continuations run asynchronously so that awaiting code resumes off Revit's UI thread,
-        // not inside the queued callback that completes the task.
-        var task = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // A token already cancelled never reaches the bridge, so no Revit work is queued for it.
-        if (cancel.IsCancellationRequested) { task.TrySetCanceled(cancel); return await task.Task.ConfigureAwait(false); }
-        // Queue returning false means the bridge refused the work, so the task is faulted here;
-        // otherwise the awaiter below would never complete.
-        if (!ModelTaskBridge.Queue(() =>
-        {
-            try
-            {
-                // Cancellation is checked again on the UI thread because the request may have
-                // waited in the queue after the caller gave up.
-                if (cancel.IsCancellationRequested) task.TrySetCanceled(cancel);
-                else task.TrySetResult(read(PetCompanion.Wpf.PetSession.RevitApp!));
-            }
-            catch (OperationCanceledException) when (cancel.IsCancellationRequested) { task.TrySetCanceled(cancel); }
-            catch (Exception ex) { task.TrySetException(preserveErrors ? ex : new RevitReadException()); }
-        })) task.TrySetException(new RevitReadException());
-        return await task.Task.ConfigureAwait(false);
-    }
 
     public Task<SelectionChange> SetSelectionAsync(string documentId, IReadOnlyList<string> elementIds, CancellationToken cancel)
         => ReadAsync(app =>
