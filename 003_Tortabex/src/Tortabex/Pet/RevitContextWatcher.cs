@@ -51,7 +51,7 @@ namespace Tortabex.Pet {
             // and the event handlers above stay attached.
             try { PixyActivity.Start(application); }
             catch (Exception ex) { PixyPetHost.Log.Warn("Activity capture failed to start: " + ex.Message); }
-            try { Relations.PixyRelations.Start(); }
+            try { Relations.TortabexRelations.Start(); }
             catch (Exception ex) { PixyPetHost.Log.Warn("Relation bridges failed to start: " + ex.Message); }
         }
 
