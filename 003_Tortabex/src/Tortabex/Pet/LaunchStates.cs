@@ -10,6 +10,8 @@ internal static class InteractiveToolStates
     public const string Cancelled = "cancelled";
     public const string Failed = "failed";
     public const string Uncertain = "uncertain";
+    public const string Timeout = "timeout";
+    public const string WaitCancellation = "wait_cancellation";
 }
 
 /// <summary>The states of a tool window the pet is opening.</summary>

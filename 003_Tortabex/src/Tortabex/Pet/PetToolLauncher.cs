@@ -20,13 +20,13 @@ internal static class PetToolLauncher
     {
         Text = message,
         OperationFailed = true,
-        ActionStatus = LifecycleState.Failure
+        ActionStatus = InteractiveToolStates.Failed
     };
     private static ChatReply Opened(ToolEntry tool) => new()
     {
         Text = tool.Name + PetStrings.ToolOpened,
         ActionVerified = true,
-        ActionStatus = LifecycleState.Success
+        ActionStatus = InteractiveToolStates.Completed
     };
     /// <summary>
     /// Maps a lifecycle snapshot to a reply: Running and WaitCancellation count as started and
@@ -36,13 +36,13 @@ internal static class PetToolLauncher
     {
         if (state == null) return Failed(PetStrings.ToolStateUnavailable);
         if (!state.CurrentDocument) return Failed(PetStrings.ToolStateOtherDocument);
-        bool started = state.State is LifecycleState.Running or LifecycleState.WaitCancellation;
+        bool started = state.State is InteractiveToolStates.Running or InteractiveToolStates.WaitCancellation;
         return new ChatReply
         {
             Text = state.Message,
-            ActionStatus = started ? LifecycleState.Running : state.State == LifecycleState.Success ? LifecycleState.Success : state.State == LifecycleState.Cancelled ? LifecycleState.Cancelled : LifecycleState.Failure,
-            ActionVerified = started || (state.State == LifecycleState.Success && state.ResultVerified),
-            OperationFailed = state.State is LifecycleState.Failure or LifecycleState.Uncertain or LifecycleState.Timeout
+            ActionStatus = started ? InteractiveToolStates.Running : state.State == InteractiveToolStates.Completed ? InteractiveToolStates.Completed : state.State == InteractiveToolStates.Cancelled ? InteractiveToolStates.Cancelled : InteractiveToolStates.Failed,
+            ActionVerified = started || (state.State == InteractiveToolStates.Completed && state.ResultVerified),
+            OperationFailed = state.State is InteractiveToolStates.Failed or InteractiveToolStates.Uncertain or InteractiveToolStates.Timeout
         };
     }
 
@@ -104,7 +104,7 @@ internal static class PetToolLauncher
                 if (WindowLaunchState.Presented(existingWindow))
                 {
                     WindowLaunchState.Find(tool.Id)?.Set(
-                        LifecycleState.Success, PetStrings.ToolOpenVerified);
+                        InteractiveToolStates.Completed, PetStrings.ToolOpenVerified);
                     return Opened(tool);
                 }
                 return Failed(PetStrings.ToolOpenNotPresentedWarning);
@@ -119,7 +119,7 @@ internal static class PetToolLauncher
         RibbonItem? item = null;
         try
         {
-            item = RibbonTargetLocator.FindCommandItem(ThisAssembly.RevitVersion,
+            item = RibbonTargetLocator.FindCommandItem(Tab.Name,
                                                        tool.RibbonId);
         }
         catch (Exception ex)
@@ -159,12 +159,12 @@ internal static class PetToolLauncher
         ChatReply FailLaunch(string message)
         {
             attempt?.Failed(message);
-            windowAttempt?.Set(LifecycleState.Failure, message);
+            windowAttempt?.Set(InteractiveToolStates.Failed, message);
             return new ChatReply
             {
                 Text = message,
                 OperationFailed = true,
-                ActionStatus = LifecycleState.Failure
+                ActionStatus = InteractiveToolStates.Failed
             };
         }
 
@@ -215,7 +215,7 @@ internal static class PetToolLauncher
                     // cancellation.
                     posted = true;
                     attempt?.Posted();
-                    windowAttempt?.Set(LifecycleState.Running, PetStrings.ToolOpenDispatched);
+                    windowAttempt?.Set(InteractiveToolStates.Running, PetStrings.ToolOpenDispatched);
                     started.TrySetResult(null);
                 }
             }
@@ -241,7 +241,7 @@ internal static class PetToolLauncher
                 for (;;)
                 {
                     var observed = attempt.Read();
-                    if (observed == null || observed.State != LifecycleState.Starting)
+                    if (observed == null || observed.State != InteractiveToolStates.Starting)
                         return StateReply(observed);
                     await Task.Delay(100, token).ConfigureAwait(true);
                 }
@@ -253,17 +253,17 @@ internal static class PetToolLauncher
                 token.ThrowIfCancellationRequested();
                 if (MatchingWindows(tool).Any(WindowLaunchState.Presented))
                 {
-                    windowAttempt?.Set(LifecycleState.Success, PetStrings.ToolOpenVerified);
+                    windowAttempt?.Set(InteractiveToolStates.Completed, PetStrings.ToolOpenVerified);
                     return Opened(tool);
                 }
                 var reservation = windowAttempt?.Read();
                 // A failure recorded on the reservation by another path ends the wait early with
                 // its reason.
-                if (reservation is (LifecycleState.Failure, var reason, _))
+                if (reservation is (InteractiveToolStates.Failed, var reason, _))
                     return FailLaunch(reason);
                 await Task.Delay(150, token).ConfigureAwait(true);
             }
-            windowAttempt?.Set(LifecycleState.Timeout, PetStrings.ToolWindowVerificationTimeout);
+            windowAttempt?.Set(InteractiveToolStates.Timeout, PetStrings.ToolWindowVerificationTimeout);
             // After the timeout, an open native dialog is the likeliest reason no window appeared,
             // so it is named; an empty title gets the generic wording.
             string? modalTitle = WindowLaunchState.OpenDialogTitle();
@@ -281,7 +281,7 @@ internal static class PetToolLauncher
         {
             // Whether the command was posted decides the outcome: posted means it may still open
             // later, so Timeout and Uncertain; not posted is a clean Failure and Cancelled.
-            windowAttempt?.Set(posted ? LifecycleState.Timeout : LifecycleState.Failure,
+            windowAttempt?.Set(posted ? InteractiveToolStates.Timeout : InteractiveToolStates.Failed,
                                posted ? PetStrings.ToolOpenGaveUp : PetStrings.ToolOpenCancelled);
             if (posted) attempt?.Uncertain();
             else attempt?.Cancelled(PetStrings.ToolNotDispatched);
