@@ -36,9 +36,9 @@ namespace Tortabex.Pet
                 // re-checked once it returns.
                 string token = cloudSettings.EffectivePublishToken;
                 string email = cloudSettings.CloudEmail;
-                var licenses = await DalvaLia.Core.PixyCloudAuth.GetMyLicensesAsync(
+                var licenses = await DalvaLia.Core.PixyCloudAuth.ListAccountLicensesAsync(
                     cloudSettings,
-                    DalvaLia.Core.PixyCloudAuth.DeviceFingerprint())
+                    deviceFingerprint: DalvaLia.Core.PixyCloudAuth.DeviceFingerprint())
                     .WaitAsync(cancel)
                     .ConfigureAwait(false);
 
