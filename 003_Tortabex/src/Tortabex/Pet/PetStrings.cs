@@ -2,7 +2,7 @@ namespace Tortabex.Pet;
 
 /// <summary>The messages the pet gives while it opens and closes tools (PetToolLauncher).
 /// A name ending in Prefix/Suffix, or one joined to a tool name, is a part of a sentence.</summary>
-internal static class PetStrings
+internal static partial class PetStrings
 {
     public const string ToolOpened = " is open.";
     public const string ToolStateUnavailable = "The tool's state could not be read.";
