@@ -415,7 +415,7 @@ namespace A
                 _lastValidationTime.AddOrUpdate(toolName, DateTime.Now, (key, existing) => DateTime.Now);
                 lock (_cacheLock)
                 {
-                    a(licenseKey, validationResult);
+                    ApplyConfirmedReceipt(licenseKey, validationResult);
                 }
                 SaveLicenses();
                 return true;

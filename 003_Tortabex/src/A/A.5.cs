@@ -274,7 +274,7 @@ namespace A
                 // interleave with other readers and writers of that state.
                 lock (_cacheLock)
                 {
-                    a(licenseKey, result);
+                    ApplyConfirmedReceipt(licenseKey, result);
                 }
                 T();
                 if (result.IsNewDevice)

@@ -125,7 +125,7 @@ namespace A
                         // untouched, so they keep whatever the caller reset them to.
                         if (!string.IsNullOrEmpty(serverVersion) && !string.IsNullOrEmpty(currentVersion))
                         {
-                            int cmp = b(serverVersion, currentVersion);
+                            int cmp = CompareVersions(serverVersion, currentVersion);
                             
                             // Only a strictly newer server version records an update; an equal or
                             // older one clears the pending fields.
@@ -185,7 +185,7 @@ namespace A
             // The effective key comes from the cached entry plus this device's fingerprint. When
             // it cannot be derived, one remote validation is tried and the derivation repeated;
             // any failure or exception along the way gives Failed.
-            string? effectiveKey = a(cached, ActivationFingerprint());
+            string? effectiveKey = LoadStoredLease(cached, ActivationFingerprint());
             if (effectiveKey == null)
             {
                 try
@@ -194,7 +194,7 @@ namespace A
                     if (remote == null || !remote.IsValid)
                         return cjc.Failed;
 
-                    effectiveKey = a(cached, ActivationFingerprint());
+                    effectiveKey = LoadStoredLease(cached, ActivationFingerprint());
                     if (effectiveKey == null)
                         return cjc.Failed;
                 }

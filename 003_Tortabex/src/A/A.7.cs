@@ -75,7 +75,7 @@ namespace A
             {
                 // The key is read for this machine's id; null means none is available yet, which
                 // triggers one revalidation.
-                var cachedKey = a(ownedLicense, ActivationFingerprint());
+                var cachedKey = LoadStoredLease(ownedLicense, ActivationFingerprint());
                 if (cachedKey != null) return cachedKey;
 
                 try
@@ -85,7 +85,7 @@ namespace A
                     var refreshedValidation = await al(ownedLicense).ConfigureAwait(false);
                     if (refreshedValidation.IsValid)
                     {
-                        var refreshedKey = a(ownedLicense, ActivationFingerprint());
+                        var refreshedKey = LoadStoredLease(ownedLicense, ActivationFingerprint());
                         if (refreshedKey != null) return refreshedKey;
                     }
                 }

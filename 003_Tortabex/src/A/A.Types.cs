@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace A
 {
@@ -66,5 +67,21 @@ namespace A
 
         /// <summary>Outcome of spending a trial click.</summary>
         private enum TrialClickResult { Ok, Refused, Failed }
+
+        /// <summary>Error body of a refused licence call: the server's reason code and message.</summary>
+        public sealed class LicenseErrorResponse
+        {
+            [JsonPropertyName("reason")]
+            public string Reason { get; set; }
+            [JsonPropertyName("message")]
+            public string Message { get; set; }
+        }
+
+        /// <summary>Body of a tool-use (balance debit) call: the tool tag that is charged.</summary>
+        public sealed class ToolUseRequestBody
+        {
+            [JsonPropertyName("tool")]
+            public string Tool { get; set; }
+        }
     }
 }

@@ -163,7 +163,7 @@ namespace A
                             B(license.ToolName, wasGenuineInvalidation);
                             if (f(failureReasonToClear) || D(failureReasonToClear))
                             {
-                                a(license.LicenseKey, wasGenuineInvalidation);
+                                RemoveLicensesByKey(license.LicenseKey, wasGenuineInvalidation);
                             }
                         }
                         PixyTrialUiState.Clear();
@@ -186,7 +186,7 @@ namespace A
                     // above.
                     if (serverResponse?.success == true && serverResponse.is_valid)
                     {
-                        a(license.LicenseKey);
+                        ClearDefinitiveRefusal(license.LicenseKey);
                         // A confirmed valid answer ends any pending lease recovery for this key
                         // and forgets all rejected lease digests, not only this key's.
                         _leaseRecoverySchedule.TryRemove(license.LicenseKey ?? string.Empty, out _);
@@ -290,7 +290,7 @@ namespace A
                                     {
                                         // The cache is written out only when the stored receipt
                                         // actually changed.
-                                        if (a(license.LicenseKey, result))
+                                        if (ApplyConfirmedReceipt(license.LicenseKey, result))
                                         {
                                             T();
                                         }
@@ -318,7 +318,7 @@ namespace A
                     // clears the trial UI state.
                     PixyTrialUiState.Clear();
                     string reasonForFailure = serverResponse?.reason ?? string.Empty;
-                    string reasonMessageForFailure = a(reasonForFailure, serverResponse?.message, null);
+                    string reasonMessageForFailure = GetValidationReasonMessage(reasonForFailure, serverResponse?.message, null);
                     // Only reasons the classifier accepts are recorded against the key and shown
                     // as the last error.
                     if (IsDefinitiveRefusalReason(reasonForFailure))
@@ -377,7 +377,7 @@ namespace A
                 {
                     string errorReason = errorResp.reason.ToUpperInvariant();
                     bool updateRequired = errorResp.update_required == true || errorReason == bva.epy.sF();
-                    string userMessage = a(errorReason, errorResp.message, errorResp.min_version);
+                    string userMessage = GetValidationReasonMessage(errorReason, errorResp.message, errorResp.min_version);
                     // If the update prompt for this key was already handled, the error is not
                     // recorded again, though the pending update details are still refreshed.
                     bool updateAlreadyHandled = updateRequired && b(license.LicenseKey);
