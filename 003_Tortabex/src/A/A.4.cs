@@ -702,7 +702,7 @@ namespace A
                 return null;
 
             var allTools = Z(PixyToolNames.AllToolsBundleType);
-            if (IsUsableLicense(allTools) && allTools.AllBundleIncludesExtendedTools != false)
+            if (IsLicenseLocallyValid(allTools) && allTools.AllBundleIncludesExtendedTools != false)
             {
                 return ProjectLicense(allTools, toolName);
             }
@@ -710,7 +710,7 @@ namespace A
             var panel = Z(family == ToolFamily.Generate
                 ? PixyToolNames.GenerateBundleType
                 : PixyToolNames.ModifyBundleType);
-            return IsUsableLicense(panel) ? ProjectLicense(panel, toolName) : null;
+            return IsLicenseLocallyValid(panel) ? ProjectLicense(panel, toolName) : null;
         }
 
         /// <summary>Enablement-side family check — no project mapping needed.</summary>
@@ -719,9 +719,9 @@ namespace A
             if (type == ToolFamily.None)
                 return false;
             var allTools = Z(PixyToolNames.AllToolsBundleType);
-            if (IsActiveLicense(allTools) && allTools.AllBundleIncludesExtendedTools != false)
+            if (IsLicenseLocallyValid(allTools) && allTools.AllBundleIncludesExtendedTools != false)
                 return true;
-            return IsActiveLicense(Z(type == ToolFamily.Generate
+            return IsLicenseLocallyValid(Z(type == ToolFamily.Generate
                 ? PixyToolNames.GenerateBundleType
                 : PixyToolNames.ModifyBundleType));
         }

@@ -26,7 +26,7 @@ namespace A
             {
                 LastErrorMessage = string.Empty;
                 LastActivationSuccessMessage = string.Empty;
-                if (!s(licenseKey))
+                if (!IsValidLicenseKeyFormat(licenseKey))
                 {
                     LastErrorMessage = bva.epy.bgd();
                     return false;
@@ -78,7 +78,7 @@ namespace A
                     // The include-extended flag only governs the one bundle name compared here;
                     // every other name is always expanded.
                     bool expand = string.Equals(name, bva.epy.sy(), StringComparison.OrdinalIgnoreCase) ? includeExtended : true;
-                    List<string> targets = icq(name, expand);
+                    List<string> targets = GetBundleToolNames(name, expand);
                     // Only the first target of each granted name goes through the awaited
                     // activation path; the rest are activated from the result already in hand,
                     // with no second request.
@@ -93,7 +93,7 @@ namespace A
                         }
                         else
                         {
-                            ok = icq(target, licenseKey, result);
+                            ok = StoreValidatedLicense(target, licenseKey, result);
                         }
 
                         if (ok)
@@ -147,7 +147,7 @@ namespace A
             try
             {
                 LastErrorMessage = string.Empty;
-                if (!s(licenseKey))
+                if (!IsValidLicenseKeyFormat(licenseKey))
                 {
                     LastErrorMessage = bva.epy.bgd();
                     return false;
@@ -160,7 +160,7 @@ namespace A
                     PurchaseDate = DateTime.Now,
                     ExpiryDate = DateTime.Now.AddYears(1),
                     IsActivated = false,
-                    CustomerId = T(licenseKey)
+                    CustomerId = ExtractCustomerId(licenseKey)
                 };
 
                 LicenseValidationResult result;
@@ -189,7 +189,7 @@ namespace A
                     PurchaseDate = DateTime.Now,
                     ExpiryDate = result.ExpirationDate,
                     IsActivated = true,
-                    CustomerId = T(licenseKey),
+                    CustomerId = ExtractCustomerId(licenseKey),
                     LicenseType = result.LicenseType ?? bva.epy.tv(),
                     max_devices = result.max_devices,
                     IsLifetime = result.IsLifetime,
@@ -276,7 +276,7 @@ namespace A
                 {
                     ApplyConfirmedReceipt(licenseKey, result);
                 }
-                T();
+                SaveLicenses();
                 if (result.IsNewDevice)
                 {
                     // The new-device notice is started without being awaited, so a slow or failing

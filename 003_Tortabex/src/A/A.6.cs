@@ -23,7 +23,7 @@ namespace A
                 _pendingUpdateMessage = null;
                 _currentVersion = null;
 
-                await F();
+                await FetchUpdateInfoAsync();
 
                 // Проверяем, есть ли обновление
                 bool hasUpdate = HasPendingUpdate();
@@ -162,7 +162,7 @@ namespace A
                 _pendingUpdateMessage = null;
                 _currentVersion = null;
 
-                await F();
+                await FetchUpdateInfoAsync();
                 return HasPendingUpdate();
             }
             catch (Exception)

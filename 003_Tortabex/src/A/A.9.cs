@@ -210,7 +210,7 @@ namespace A
                     // and the result is returned.
                     try
                     {
-                        T();
+                        SaveLicenses();
                     }
                     catch
                     {

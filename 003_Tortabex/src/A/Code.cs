@@ -128,7 +128,7 @@ namespace A
                             global::Tortabex.Security.ServerTimeVerifier.UpdateServerTime(serverResponse.server_timestamp);
                         }
 
-                        if (!icq(new ToolLicense
+                        if (!TryAcceptOfflineReceipt(new ToolLicense
                         {
                             LicenseKey = license.LicenseKey,
                             ToolName = license.ToolName,
@@ -242,7 +242,7 @@ namespace A
                                 {
                                     bundle.AllBundleIncludesExtendedTools = false;
                                 }
-                                T();
+                                SaveLicenses();
                             }
                         }
 
@@ -292,7 +292,7 @@ namespace A
                                         // actually changed.
                                         if (ApplyConfirmedReceipt(license.LicenseKey, result))
                                         {
-                                            T();
+                                            SaveLicenses();
                                         }
                                     }
                                 }
