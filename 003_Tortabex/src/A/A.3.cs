@@ -462,7 +462,7 @@ namespace A
         {
             try
             {
-                return Task.Run(() => q(toolName)).GetAwaiter().GetResult();
+                return Task.Run(() => ClearCachedLicenseAsync(toolName)).GetAwaiter().GetResult();
             }
             catch (System.Exception)
             {

@@ -55,7 +55,7 @@ namespace A
                 // also gives nothing, activation fails.
                 if (string.IsNullOrEmpty(tools))
                 {
-                    tools = aa(licenseKey);
+                    tools = ConvertLicenseKeyToToolCode(licenseKey);
                     if (string.IsNullOrEmpty(tools))
                     {
                         LastErrorMessage = bva.epy.bgE();
@@ -303,7 +303,7 @@ namespace A
 
         private static async Task<cjf> PostTrialAsync(string path, string trialKey, string canonicalTool, Dictionary<string, object> extra)
         {
-            string token = await aJ(trialKey).ConfigureAwait(false);
+            string token = await GetOwnedTrialKeyAsync(trialKey).ConfigureAwait(false);
             // Without a token, nothing is sent and the result is Failed.
             if (token == null)
             {

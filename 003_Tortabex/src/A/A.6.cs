@@ -33,7 +33,7 @@ namespace A
                     // Есть обновление — показываем диалог
                     if (!ShowPendingUpdateNotification(uidoc))
                     {
-                        N();
+                        ShowPendingUpdateTaskDialog();
                     }
                 }
                 else if (uidoc != null)

@@ -182,7 +182,7 @@ namespace A
                 if (!result.IsValid)
                 {
                     if (IsDefinitiveFailure(result))
-                        B(license.LicenseKey, result);
+                        RevokeCachedLicense(license.LicenseKey, result);
                     if (IsLicenseEndingResult(result))
                     {
                         _licenseStatusCache.Clear();

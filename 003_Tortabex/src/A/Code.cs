@@ -403,7 +403,7 @@ namespace A
                         {
                             try
                             {
-                                N();
+                                ShowPendingUpdateTaskDialog();
                             }
                             catch
                             {
