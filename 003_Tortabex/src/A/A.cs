@@ -501,11 +501,11 @@ namespace A
             toolName = GetCanonicalToolName(toolName ?? string.Empty);
             if (IsLeaseScopedTool(toolName))
                 return GetLeaseScope(toolName);
-            if (IsGeneratorTool(toolName))
+            if (IsPatternGeneratorTool(toolName))
                 return bva.epy.TA();
             if (toolName == bva.epy.TE())
                 return bva.epy.Ta();
-            if (GetToolBundle(toolName) == ToolBundle.Modify)
+            if (GetToolFamily(toolName) == ToolFamily.Modify)
                 return bva.epy.Tb();
             if (toolName == bva.epy.Te())
                 return bva.epy.sy();
