@@ -363,7 +363,7 @@ namespace A
                     return false;
                 }
 
-                global::A.A.T();
+                global::A.A.SaveLicenses();
                 return true;
             }
             catch (Exception)
