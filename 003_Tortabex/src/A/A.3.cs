@@ -415,7 +415,7 @@ namespace A
                 _lastValidationTime.AddOrUpdate(toolName, DateTime.Now, (key, existing) => DateTime.Now);
                 lock (_cacheLock)
                 {
-                    a(licenseKey, validationResult);
+                    ApplyConfirmedReceipt(licenseKey, validationResult);
                 }
                 SaveLicenses();
                 return true;
@@ -462,7 +462,7 @@ namespace A
         {
             try
             {
-                return Task.Run(() => q(toolName)).GetAwaiter().GetResult();
+                return Task.Run(() => ClearCachedLicenseAsync(toolName)).GetAwaiter().GetResult();
             }
             catch (System.Exception)
             {

@@ -26,7 +26,7 @@ namespace A
             {
                 LastErrorMessage = string.Empty;
                 LastActivationSuccessMessage = string.Empty;
-                if (!s(licenseKey))
+                if (!IsValidLicenseKeyFormat(licenseKey))
                 {
                     LastErrorMessage = bva.epy.bgd();
                     return false;
@@ -55,7 +55,7 @@ namespace A
                 // also gives nothing, activation fails.
                 if (string.IsNullOrEmpty(tools))
                 {
-                    tools = aa(licenseKey);
+                    tools = ConvertLicenseKeyToToolCode(licenseKey);
                     if (string.IsNullOrEmpty(tools))
                     {
                         LastErrorMessage = bva.epy.bgE();
@@ -78,7 +78,7 @@ namespace A
                     // The include-extended flag only governs the one bundle name compared here;
                     // every other name is always expanded.
                     bool expand = string.Equals(name, bva.epy.sy(), StringComparison.OrdinalIgnoreCase) ? includeExtended : true;
-                    List<string> targets = icq(name, expand);
+                    List<string> targets = GetBundleToolNames(name, expand);
                     // Only the first target of each granted name goes through the awaited
                     // activation path; the rest are activated from the result already in hand,
                     // with no second request.
@@ -93,7 +93,7 @@ namespace A
                         }
                         else
                         {
-                            ok = icq(target, licenseKey, result);
+                            ok = StoreValidatedLicense(target, licenseKey, result);
                         }
 
                         if (ok)
@@ -147,7 +147,7 @@ namespace A
             try
             {
                 LastErrorMessage = string.Empty;
-                if (!s(licenseKey))
+                if (!IsValidLicenseKeyFormat(licenseKey))
                 {
                     LastErrorMessage = bva.epy.bgd();
                     return false;
@@ -160,7 +160,7 @@ namespace A
                     PurchaseDate = DateTime.Now,
                     ExpiryDate = DateTime.Now.AddYears(1),
                     IsActivated = false,
-                    CustomerId = T(licenseKey)
+                    CustomerId = ExtractCustomerId(licenseKey)
                 };
 
                 LicenseValidationResult result;
@@ -189,7 +189,7 @@ namespace A
                     PurchaseDate = DateTime.Now,
                     ExpiryDate = result.ExpirationDate,
                     IsActivated = true,
-                    CustomerId = T(licenseKey),
+                    CustomerId = ExtractCustomerId(licenseKey),
                     LicenseType = result.LicenseType ?? bva.epy.tv(),
                     max_devices = result.max_devices,
                     IsLifetime = result.IsLifetime,
@@ -274,9 +274,9 @@ namespace A
                 // interleave with other readers and writers of that state.
                 lock (_cacheLock)
                 {
-                    a(licenseKey, result);
+                    ApplyConfirmedReceipt(licenseKey, result);
                 }
-                T();
+                SaveLicenses();
                 if (result.IsNewDevice)
                 {
                     // The new-device notice is started without being awaited, so a slow or failing
@@ -303,7 +303,7 @@ namespace A
 
         private static async Task<cjf> PostTrialAsync(string path, string trialKey, string canonicalTool, Dictionary<string, object> extra)
         {
-            string token = await aJ(trialKey).ConfigureAwait(false);
+            string token = await GetOwnedTrialKeyAsync(trialKey).ConfigureAwait(false);
             // Without a token, nothing is sent and the result is Failed.
             if (token == null)
             {
