@@ -1,3 +1,4 @@
+global using LicenseService = A.A;
 // Types of the licence client (class A) that its own files use but do not hold, written from
 // their callers. They carry values only: no hidden string is decoded or replaced here.
 using System;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DalvaLia.Core;
-using Tortabex.Licensing;
 using Tortabex.Localization;
 
 namespace Tortabex

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using DalvaLia.Core;
 using static DalvaLia.Core.PixyCloudAuth;
-using Pixy.Core;
-using U = UI.UiKit;
 
 namespace Tortabex
 {

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Autodesk.Revit.UI;
-using Tortabex.Pet.Library;
 using Tortabex.Pet.ToolSettings;
 using Tortabex.Relations;
 

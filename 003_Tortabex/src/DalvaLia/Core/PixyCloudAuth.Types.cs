@@ -1,3 +1,4 @@
+global using TortabexCloudAuth = DalvaLia.Core.PixyCloudAuth;
 using System;
 using System.Collections.Generic;
 
@@ -80,6 +81,22 @@ public static partial class PixyCloudAuth
         public bool Lapsed { get; set; }
         public DateTime? DataDeleteAt { get; set; }
         public bool ConfirmedNoPlan { get; set; }
+    }
+
+    /// <summary>A subscription plan the plan cards offer: its checkout price and slugs, the pixels
+    /// it gives and the tool seats it includes or adds.</summary>
+    public sealed class PlanInfo
+    {
+        public string Slug { get; set; }
+        public string ToolkitSlug { get; set; }
+        public string Name { get; set; }
+        public string PriceId { get; set; }
+        public decimal MonthlyPriceUsd { get; set; }
+        public decimal ToolkitAddUsd { get; set; }
+        public int Pixels { get; set; }
+        public int ToolSeats { get; set; }
+        public bool ToolsIncluded { get; set; }
+        public bool HasToolkitOption { get; set; }
     }
 
     public sealed class SupportMessage

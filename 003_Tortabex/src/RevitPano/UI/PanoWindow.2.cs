@@ -11,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Revit.UI;
-using Pixy.Properties;
 
 namespace RevitPano.UI;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitPano.Ai;
-using RevitPano.Cloud;
 using RevitPano.Imaging;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Pixy.Localization;
 using ElementId = Autodesk.Revit.DB.ElementId;
 
 namespace Tortabex.Tools.FaceExtrude

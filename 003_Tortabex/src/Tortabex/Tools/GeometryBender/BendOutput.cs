@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using Autodesk.Revit.DB;
 using Tortabex.Animation;
 using Tortabex.Bim;
-using PluginGen;
 
 namespace Tortabex.Tools.GeometryBender;
 

@@ -7,7 +7,7 @@ using NetTopologySuite.Geometries;
 using NetTopologySuite.Index.Strtree;
 using Tortabex.Animation;
 using Tortabex.PatternLab;
-using static PatternGenerator;
+using static Tortabex.PatternGenerator;
 
 namespace Tortabex.Tools.GeometryBender;
 

@@ -4,9 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Tortabex.Animation;
-using Pixy.Core;
 using Tortabex.Pet.ToolSettings;
-using CompactLayout = Pixy.UI.Wpf.PixyCompactLayout;
 
 namespace Tortabex.Tools.PixyArray;
 
