@@ -130,7 +130,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
     /// <summary>A runner's card editor seeds the action widgets from the
     /// selection (Control panel "Pre-population"). Opening the settings runs on
     /// the Revit API thread and is bounded at two minutes.</summary>
-    async Task<CapabilityResult> ICompanionToolSettings.OpenToolSettingsAsync(string plan, CancellationToken cancel)
+    private async Task<CapabilityResult> OpenToolSettingsAsync(string plan, CancellationToken cancel)
     {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         deadline.CancelAfter(TimeSpan.FromMinutes(2));
@@ -179,7 +179,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
     /// named no element (Standard rule 1): the faces are picked first when the
     /// runner still lacks them, then the plan is built from the given values.
     /// </summary>
-    async Task<ExecutionPlan> ICompanionToolFaceInputs.ApplyOpenToolValuesAsync(string toolId, IReadOnlyDictionary<string, string> values, CancellationToken cancel)
+    private async Task<ExecutionPlan> ApplyOpenToolValuesAsync(string toolId, IReadOnlyDictionary<string, string> values, CancellationToken cancel)
     {
         // The pick result is ignored; planning proceeds whether faces were chosen, declined or
         // failed.
@@ -187,7 +187,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
         return await PixyExecution.PlanAsync(toolId, values, cancel);
     }
 
-    async Task<CapabilityResult> ICompanionToolAnimation.AnimateCurrentOpenToolRunAsync(string toolId, CancellationToken cancel)
+    private async Task<CapabilityResult> AnimateCurrentOpenToolRunAsync(string toolId, CancellationToken cancel)
     {
         // At most 100 picked elements are passed to the animation.
         Element[] picked = await PixyToolSettings.OnOpenTool<Element[]>(toolId, (binder, window) => binder.InputElements?.Invoke()?.Take(100).ToArray());
@@ -223,7 +223,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
 
     /// <summary>The open tools whose form is settled, in the order the open
     /// tools are listed.</summary>
-    async Task<IReadOnlyList<string>> ICompanionToolSettings.SettledFormToolsAsync(CancellationToken cancel)
+    private async Task<IReadOnlyList<string>> SettledFormToolsAsync(CancellationToken cancel)
     {
         var settled = new List<string>();
         foreach (var id in PixyToolSettings.OpenToolIds())
