@@ -136,6 +136,9 @@ namespace Tortabex
             return customMsgBox.Result;
         }
 
+        public static MessageBoxResult ShowError(string message, string title = "Pixy") =>
+            Show(message, title, MessageBoxButton.OK, MessageBoxImage.Error);
+
         /// <summary>
         /// The title-bar close counts as Cancel even when no Cancel button is shown.
         /// </summary>

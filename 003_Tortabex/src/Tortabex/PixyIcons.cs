@@ -67,6 +67,56 @@ internal static class PixyIcons
     public const string Brush =
         "M 14,3.5 L 20.5,10 L 12.5,18 L 6,11.5 Z M 9.2,14.8 C 6,14 3.5,16 3.5,20.5 C 7.5,20.5 10,18.5 9.2,14.8 Z M 16.5,6.5 L 18,5";
 
+    /// <summary>A circular arrow — refresh, ask again.</summary>
+    public const string Refresh =
+        "M 19,12 A 7,7 0 1 1 16.9,7 M 17.5,2.5 L 17,7 L 12.5,6.5";
+
+    /// <summary>Nine squares — all options.</summary>
+    public const string Grid =
+        "M 4,4 H 9 V 9 H 4 Z M 15,4 H 20 V 9 H 15 Z M 4,15 H 9 V 20 H 4 Z M 15,15 H 20 V 20 H 15 Z";
+
+    /// <summary>A hooked arrow turning back — undo, restore.</summary>
+    public const string Undo =
+        "M 9,5 L 4,10 L 9,15 M 4,10 H 14 A 6,6 0 0 1 14,22 H 10";
+
+    /// <summary>A ringed i — information.</summary>
+    public const string Info =
+        "M 12,3 A 9,9 0 1 1 11.99,3 Z M 12,11 V 17 M 12,7.5 V 8";
+
+    /// <summary>A brush with its paint — painting a material.</summary>
+    public const string PaintBrush = Brush;
+
+    /// <summary>An eye — preview.</summary>
+    public const string Preview =
+        "M 2,12 C 5,6 19,6 22,12 C 19,18 5,18 2,12 Z M 12,9.5 A 2.5,2.5 0 1 1 11.99,9.5 Z";
+
+    /// <summary>A dashed square — the face outline.</summary>
+    public const string Outline =
+        "M 4,4 H 8 M 11,4 H 13 M 16,4 H 20 V 8 M 20,11 V 13 M 20,16 V 20 H 16 M 13,20 H 11 M 8,20 H 4 V 16 M 4,13 V 11 M 4,8 V 4";
+
+    /// <summary>A square pushed out into a box — extrude.</summary>
+    public const string Extrude =
+        "M 4,10 H 14 V 20 H 4 Z M 4,10 L 10,4 H 20 V 14 L 14,20 M 14,10 L 20,4";
+
+    /// <summary>A magnifier over lines — detail.</summary>
+    public const string Detail =
+        "M 10,4 A 6,6 0 1 1 9.99,4 Z M 14.5,14.5 L 21,21 M 7,10 H 13";
+
+    /// <summary>Three bars of differing height — variation.</summary>
+    public const string Variation =
+        "M 5,20 V 12 M 12,20 V 5 M 19,20 V 9";
+
+    /// <summary>A play triangle in a frame — animation.</summary>
+    public const string Animation =
+        "M 3,5 H 21 V 19 H 3 Z M 10,9 L 15,12 L 10,15 Z";
+
+    /// <summary>Glyphs named by the kind of action they stand for.</summary>
+    public static class Kinds
+    {
+        /// <summary>A cross — close.</summary>
+        public const string Close = "M 6,6 L 18,18 M 18,6 L 6,18";
+    }
+
     /// <summary>
     /// Paths are drawn in a fixed 24x24 box and the Viewbox scales them to size, keeping the stroke
     /// weight proportional.

@@ -186,6 +186,12 @@ public static class PixyLocalizer
 
     public static void SetLanguage(string code) => _ = ChangeLanguageAsync(code, true);
 
+    public static void SetRequestedLanguage(string? code) => SetLanguage(code ?? "en");
+
+    /// <summary>A keyed text with its values: the key's text joined with the values.</summary>
+    public static string Fmt(string key, params object?[] args) =>
+        string.Join(" ", new[] { T(key) }.Concat(args.Select(a => Convert.ToString(a, System.Globalization.CultureInfo.CurrentCulture))));
+
     private static async Task ChangeLanguageAsync(string code, bool persist)
     {
         var request = Interlocked.Increment(ref _request);

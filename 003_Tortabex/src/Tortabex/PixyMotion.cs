@@ -358,6 +358,19 @@ namespace Tortabex
             }, delegate { b.BorderBrush = new SolidColorBrush(to); });
         }
 
+        /// <summary>Animates a brush property of the target from one colour to another; a non-solid brush snaps to `to`.</summary>
+        public static void AnimateBrush(DependencyObject target, DependencyProperty property, Brush from, Brush to)
+        {
+            if (target == null) return;
+            if (!(from is SolidColorBrush f) || !(to is SolidColorBrush t)) { target.SetValue(property, to); return; }
+            var brush = new SolidColorBrush(f.Color);
+            target.SetValue(property, brush);
+            Run(delegate
+            {
+                brush.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation(f.Color, t.Color, Base) { EasingFunction = Ease });
+            }, delegate { target.SetValue(property, new SolidColorBrush(t.Color)); });
+        }
+
         /// <summary>A 100%->45% opacity pulse, for a button whose tool is waiting
         /// on a long task. Stops on its own when the element unloads.</summary>
         public static void Pulse(UIElement e, bool on)
@@ -443,6 +456,14 @@ namespace Tortabex
                 t.BeginAnimation(TranslateTransform.XProperty, shake);
             }
             catch { }
+        }
+
+        /// <summary>Plays the sparkle glyph's twinkle; the first showing (start) fades it in first.</summary>
+        public static void Sparkle(UIElement e, bool start = true)
+        {
+            if (e == null) return;
+            if (start) FadeIn(e);
+            Twinkle(e);
         }
 
         public static void Twinkle(UIElement e, int times = 1)

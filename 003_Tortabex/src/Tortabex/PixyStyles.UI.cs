@@ -107,6 +107,8 @@ namespace Tortabex
         public static SolidColorBrush TextSecondaryBrush => Frozen(new SolidColorBrush(TextSecondary));
         public static SolidColorBrush TextMutedBrush => Frozen(new SolidColorBrush(TextMuted));
         public static SolidColorBrush SoftBrush => Frozen(new SolidColorBrush(CardBorder));
+        public static SolidColorBrush CardHoverBackgroundBrush => Frozen(new SolidColorBrush(Color.FromRgb(243, 244, 246)));
+        public static SolidColorBrush ContainerBorderBrush => Frozen(new SolidColorBrush(TextMuted));
 
         /// <summary>The name the AI command bar shows for the AI it talks to, and its hint while no AI is set up.</summary>
         public const string AiEndpointName = "Pixy AI";
@@ -1559,6 +1561,15 @@ namespace Tortabex
         /// ScrollBar under the element. Elements that are not a Window or a Control are left
         /// unchanged.
         /// </summary>
+        public static void ApplyTortabexScrollStyle(FrameworkElement element) => ApplyPixyScrollStyle(element);
+
+        /// <summary>Sets the Pixy text face on the element; its children inherit it.</summary>
+        public static void ApplyFonts(FrameworkElement element)
+        {
+            if (element == null) return;
+            System.Windows.Documents.TextElement.SetFontFamily(element, new FontFamily("Segoe UI"));
+        }
+
         public static void ApplyPixyScrollStyle(FrameworkElement element)
         {
             var scrollBarStyle = GetPixyScrollBarStyle();

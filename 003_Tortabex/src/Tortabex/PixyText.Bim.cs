@@ -51,6 +51,12 @@ internal static partial class PixyText
         _ => key.ToString(),
     };
 
+    /// <summary>A keyed UI text: the caller's English, through the current language pack.</summary>
+    public static string Text(string key, string english) => PixyLocalizer.T(english);
+
+    /// <summary>A keyed hint line: the caller's English, through the current language pack.</summary>
+    public static string Notice(string key, string english) => PixyLocalizer.T(english);
+
     public static string Format(PixyTextKey key, params object[] args) =>
         string.Format(CultureInfo.CurrentCulture, Get(key), args);
 }
