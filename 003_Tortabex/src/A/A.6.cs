@@ -204,7 +204,7 @@ namespace A
                 }
             }
 
-            global::A.a client = D();
+            Tortabex.ApiClient client = D();
             var body = new Tortabex.TrialConsumeTokenRequest
             {
                 license_key = key,
@@ -215,7 +215,7 @@ namespace A
             HttpResponseMessage response;
             try
             {
-                response = await client.A(bva.epy.bgs(), body, effectiveKey).ConfigureAwait(false);
+                response = await client.PostAsync(bva.epy.bgs(), body, effectiveKey).ConfigureAwait(false);
             }
             catch (Exception)
             {

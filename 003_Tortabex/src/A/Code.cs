@@ -398,7 +398,7 @@ namespace A
                         // only for one check kind. Errors from showing it are ignored so
                         // validation still returns a result.
                         if (!updateAlreadyHandled &&
-                            string.Equals(global::A.a.CheckKind.Value, bva.epy.bgS(), StringComparison.Ordinal) &&
+                            string.Equals(Tortabex.ApiClient.CheckKind.Value, bva.epy.bgS(), StringComparison.Ordinal) &&
                             Interlocked.Exchange(ref _updateRequiredDialogShown, 1) == 0)
                         {
                             try

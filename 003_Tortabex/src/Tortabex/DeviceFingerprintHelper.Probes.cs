@@ -9,15 +9,15 @@ namespace Tortabex
     /// </summary>
     public static partial class DeviceFingerprintHelper
     {
-        private static string GetCpuId() => ReadWmi("Win32_Processor", "ProcessorId");
+        internal static string GetCpuId() => ReadWmi("Win32_Processor", "ProcessorId");
 
-        private static string GetMotherboardSerial() => ReadWmi("Win32_BaseBoard", "SerialNumber");
+        internal static string GetMotherboardSerial() => ReadWmi("Win32_BaseBoard", "SerialNumber");
 
-        private static string GetBiosSerialNumber() => ReadWmi("Win32_BIOS", "SerialNumber");
+        internal static string GetBiosSerialNumber() => ReadWmi("Win32_BIOS", "SerialNumber");
 
         private static string GetHardDriveSerialNumber() => ReadWmi("Win32_DiskDrive", "SerialNumber");
 
-        private static string GetSystemUuid() => ReadWmi("Win32_ComputerSystemProduct", "UUID");
+        internal static string GetSystemUuid() => ReadWmi("Win32_ComputerSystemProduct", "UUID");
 
         private static bool IsRunningInVirtualMachine()
         {
@@ -26,7 +26,7 @@ namespace Tortabex
         }
 
         /// <summary>The first non-blank value of that property, trimmed; null when WMI can't answer.</summary>
-        private static string ReadWmi(string wmiClass, string property)
+        internal static string ReadWmi(string wmiClass, string property)
         {
             try
             {

@@ -34,6 +34,9 @@ internal static class PixyTrialGate
         [Tortabex.ToolNames.AiElevation] = "'AI Explorer'",
     };
 
+    /// <summary>True once the trial's run pool is spent: no premium tool runs on the trial.</summary>
+    internal static bool IsOver(string? toolId) => PixyTrialUiState.IsPremiumTrialTokenPoolExhausted;
+
     // ---- when the trial runs dry, premium windows close ---------------------
     //
     // Once the trial run pool is exhausted, a guarded two-second sweep closes

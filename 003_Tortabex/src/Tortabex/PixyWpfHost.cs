@@ -29,6 +29,17 @@ namespace Tortabex
             _initialized = true;
         }
 
+        /// <summary>Runs the work on the WPF application's (STA) UI thread and returns its result.</summary>
+        public static System.Threading.Tasks.Task<T> RunOnStaTaskAsync<T>(System.Func<T> work)
+        {
+            Ensure();
+            var dispatcher = Application.Current?.Dispatcher;
+            // Without a dispatcher the work runs inline on the calling thread.
+            if (dispatcher == null || dispatcher.CheckAccess())
+                return System.Threading.Tasks.Task.FromResult(work());
+            return dispatcher.InvokeAsync(work).Task;
+        }
+
         /// <summary>Ensures WPF is available and parents the window to Revit.</summary>
         public static void PrepareModalWindow(Window window, UIApplication uiApp)
         {

@@ -265,6 +265,10 @@ namespace Tortabex
             if (wasActive)
                 TrialTokensChanged?.Invoke();
         }
+        /// <summary>True when a run of the tool is charged to the trial's premium pool: a trial is active and the tool is in a trial-counted family.</summary>
+        public static bool UsesPremiumTrialTokens(string canonicalTool)
+            => IsTrialActive && PixyTrialState.KindFor(canonicalTool) != PixyTrialState.ToolKind.Unknown;
+
         public static void Clear()
         {
             lock (_stateLock)
