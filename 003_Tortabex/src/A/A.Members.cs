@@ -116,7 +116,7 @@ namespace A
         private static bool IsLicenseValid(ToolLicense license, string toolName)
             => IsLicenseLocallyValid(license) && ToolInReceipt(license, toolName);
 
-        private static Task<UpgradeOffer> GetDetailedUpgradePathForUiAsync(ISet<string> ownedKeys) => CheckUpgradeOfferAsync(ownedKeys);
+        internal static Task<UpgradeOffer> GetDetailedUpgradePathForUiAsync(ISet<string> ownedKeys) => CheckUpgradeOfferAsync(ownedKeys);
 
         private static bool IsBundleCoveredTool(string toolName)
             => GetToolFamily(toolName) != ToolFamily.None && !IsToolExcludedFromBundle(toolName);
@@ -235,6 +235,21 @@ namespace A
 
         private static string c() => BuildServerUrl();
 
+        /// <summary>Writes shared grants into the cache, saving them when any changed.</summary>
+        private static void w()
+        {
+            if (ApplySharedLicenseGrants()) SaveLicenses();
+        }
+
+        /// <summary>After a trial run starts, the ribbon re-reads its verdicts.</summary>
+        private static void Z() => RibbonLicenseState.RequestRefresh();
+
+        /// <summary>A definitive refusal of an activated paid licence that only asks for an app update keeps the tool in grace.</summary>
+        private static bool icq(string licenseKey, LicenseValidationResult result) => RecordPaidUpdateMiss(licenseKey, result);
+
+        /// <summary>Trial registration (name and e-mail) with the licence server.</summary>
+        public static Task<cjb> B(string name, string email) => RegisterTrialAsync(name, email);
+
         private static bool TryParseVerifiedReceipt(JsonElement value, out DateTime serverTimeUtc) => TryReadJsonDateTime(value, out serverTimeUtc);
 
         /// <summary>The licence the upgrade quote is asked for: the first activated licence in date.</summary>
@@ -301,7 +316,7 @@ namespace A
         internal static Task<cjf> G(string trialKey, string canonicalTool) => Task.FromResult(cjf.A());
 
         /// <summary>Where the reservation charge is unsupported, one trial token is consumed instead.</summary>
-        internal static Task<cjc> y(string trialKey) => TryConsumeTrialTokenAsync(trialKey);
+        private static Task<cjc> y(string trialKey) => TryConsumeTrialTokenAsync(trialKey);
 
         /// <summary>A refused settle drops the journal entry, so it can admit no run again.</summary>
         private static bool H(string requestId, string reason)

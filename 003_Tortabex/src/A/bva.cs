@@ -8,6 +8,23 @@ namespace bva
     internal static class epy
     {
         internal static string @do() => nameof(@do);
+        internal static string PI() => nameof(PI);
+        internal static string Pi() => nameof(Pi);
+        internal static string Pl() => nameof(Pl);
+        internal static string PM() => nameof(PM);
+        internal static string PN() => nameof(PN);
+        internal static string Pm() => nameof(Pm);
+        internal static string Po() => nameof(Po);
+        internal static string Pn() => nameof(Pn);
+        internal static string PO() => nameof(PO);
+        internal static string PP() => nameof(PP);
+        internal static string Pp() => nameof(Pp);
+        internal static string PR() => nameof(PR);
+        internal static string PQ() => nameof(PQ);
+        internal static string Pq() => nameof(Pq);
+        internal static string PS() => nameof(PS);
+        internal static string Pt() => nameof(Pt);
+        internal static string PT() => nameof(PT);
         internal static string AF() => nameof(AF);
         internal static string BAD() => nameof(BAD);
         internal static string BAE() => nameof(BAE);

@@ -163,6 +163,20 @@ namespace Tortabex
             if (!openable) ShowBanner(PixyLocalizer.T("Offline and no local model — this page can't run right now."));
         }
 
+        // The directions on screen, kept so a theme change can draw their cards again.
+        private (List<PatternAiDirection> Directions, PatternSurfaceBrief Brief)? _shown;
+
+        /// <summary>Draws the shown cards again (after a theme change), without a new request.</summary>
+        internal void Invalidate()
+        {
+            if (_gone) return;
+            Refresh();
+            if (_shown is { } shown) Render(shown.Directions, shown.Brief, fresh: false);
+        }
+
+        /// <summary>The page host's leave action: the page is gone.</summary>
+        internal void BackToHome() => Gone();
+
         internal void Gone()
         {
             _gone = true;
@@ -360,6 +374,7 @@ namespace Tortabex
 
         private void Render(List<PatternAiDirection> directions, PatternSurfaceBrief brief, bool fresh)
         {
+            _shown = (directions, brief);
             _cards.Children.Clear();
             var i = 0;
             foreach (var d in directions)
@@ -436,8 +451,8 @@ namespace Tortabex
                 kv.Key == "Pattern" ? kv.Value : PatternAiPlanner.Label(kv.Key) + " " + kv.Value + Suffix(kv.Key)));
             var axesLine = PixyLocalizer.T("Twists the other way too: ");
             var axes = string.Join(", ", d.Axes.Select(a =>
-                PatternAiPlanner.Label(a.Axis) + " " + Tortabex.Pet.ToolSettings.PixyToolSettings.Format(a.From) +
-                "° at the centre → " + Tortabex.Pet.ToolSettings.PixyToolSettings.Format(a.To) + Suffix(a.Axis)));
+                PatternAiPlanner.Label(a.Axis) + " " + Tortabex.Pet.ToolSettings.PixyToolSettings.Format(a.Min) +
+                "° at the centre → " + Tortabex.Pet.ToolSettings.PixyToolSettings.Format(a.Max) + Suffix(a.Axis)));
             var tuning = "Pixy aims for " + d.TargetPercent.ToString("0", inv) +
                          "% of the element, with pieces at least " + d.MinPieceCm.ToString("0.#", inv) + " cm" +
                          (d.PreferEven ? ", keeping the pieces even" : ", tucking what won't fit in a corner");

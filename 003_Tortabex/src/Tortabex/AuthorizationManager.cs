@@ -73,6 +73,9 @@ namespace Tortabex
     {
         /// <summary>True only when A.A holds the feature's tool as licensed.</summary>
         public static bool HasFeatureAccess(this string feature) => A.A.CheckLicense(feature);
+
+        /// <summary>No developer-debug mode exists in this build: false, so the licence check that follows always runs.</summary>
+        public static bool IsDevDebug(this string feature) => false;
     }
 }
 

@@ -136,6 +136,14 @@ namespace Tortabex
             return customMsgBox.Result;
         }
 
+        /// <summary>Asks for confirmation (OK / Cancel); true when OK was chosen.</summary>
+        public static bool Confirm(string message, string title = "Pixy") =>
+            Show(message, title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
+
+        /// <summary>Asks a question (Yes / No); true when Yes was chosen.</summary>
+        public static bool Ask(string message, string title = "Pixy") =>
+            Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+
         public static MessageBoxResult ShowError(string message, string title = "Pixy") =>
             Show(message, title, MessageBoxButton.OK, MessageBoxImage.Error);
 

@@ -1,3 +1,4 @@
+global using TortabexLocalizer = Tortabex.PixyLocalizer;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -185,6 +186,9 @@ public static class PixyLocalizer
     }
 
     public static void SetLanguage(string code) => _ = ChangeLanguageAsync(code, true);
+
+    /// <summary>A keyed text with values (hidden table): the key's text joined with the values.</summary>
+    public static string T(string key, params object?[] args) => Fmt(key, args);
 
     public static void SetRequestedLanguage(string? code) => SetLanguage(code ?? "en");
 

@@ -322,7 +322,7 @@ namespace Tortabex
     internal static class PixyToolHeader
     {
         public static Grid Create(FrameworkElement left, out Border slot,
-            Thickness? margin = null, string aiToolId = null)
+            Thickness? margin = null, string aiToolId = null, string subtitle = null)
         {
             var grid = new Grid { Margin = margin ?? new Thickness(0, 0, 0, 8) };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -356,6 +356,9 @@ namespace Tortabex
             Grid.SetRow(below, 1);
             Grid.SetColumnSpan(below, 3);
             if (status != null) below.Children.Add(status);
+            // A subtitle is a muted caption under the row, above the status line.
+            if (!string.IsNullOrEmpty(subtitle))
+                below.Children.Insert(0, new TextBlock { Text = PixyLocalizer.T(subtitle), FontSize = 11, Foreground = PixyStyles.TextMutedBrush, Margin = new Thickness(0, 4, 0, 0) });
             grid.Children.Add(below);
 
             slot = new Border { Tag = "pixy-header-extra", VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Right };

@@ -51,6 +51,9 @@ internal static partial class PixyText
         _ => key.ToString(),
     };
 
+    /// <summary>A keyed text: the caller's English, through the current language pack.</summary>
+    public static string Get(string key, string english) => PixyLocalizer.T(english);
+
     /// <summary>A keyed UI text: the caller's English, through the current language pack.</summary>
     public static string Text(string key, string english) => PixyLocalizer.T(english);
 

@@ -193,7 +193,7 @@ namespace Tortabex
         /// <summary>
         /// Paint a small red dot with a white outline in the top-right corner of the icon.
         /// </summary>
-        private static BitmapSource ComposeWithUpdateBadge(BitmapSource baseImage)
+        internal static BitmapSource ComposeWithUpdateBadge(BitmapSource baseImage)
         {
             // Fixed 32x32 target at 96 DPI; the base image is scaled into that square regardless
             // of its own size.
