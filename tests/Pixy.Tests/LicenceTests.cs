@@ -67,4 +67,46 @@ public class LicenceTests
         Assert.False(ApiClient.IsLeaseValid(forged, deviceId));
         Assert.False(ApiClient.IsLeaseValid(Segment("{\"alg\":\"none\"}") + "." + payload + ".", deviceId));
     }
+
+    [Fact]
+    public async Task ALaunchWithoutALicenceIsRefusedByTheGatesToolManagerRuns()
+    {
+        // ToolManager.ExecuteToolAsync holds WPF types, which don't load here, so its gates are
+        // run in its order: the access check stops the launch before the tool is queued, offline
+        // grace does not let it through, and the later subscription and plan gates refuse too.
+        string canonical = AuthorizationManager.NormalizeToolName(global::A.A.KineticGeneratorToolName);
+
+        Assert.False(await AuthorizationManager.CheckAccessAsync(canonical));
+        Assert.False(AuthorizationManager.AllowLastOfflineUse(canonical));
+        Assert.False(PremiumHardGate.IsInGraceForLicensedFeature(canonical));
+        Assert.False(await AuthorizationManager.HasCurrentPixyProSubscriptionAsync(CancellationToken.None));
+        Assert.True(PremiumHardGate.IsTestingUnlockEnabled());
+        Assert.False(PremiumPlanManager.RequireActivePlan());
+
+        // A tool's own gate (the relation and theme tools) refuses the run as well.
+        Assert.False(FeatureGate.IsEnabled(canonical));
+    }
+
+    [Fact]
+    public void AHardBlockedInstallRunsNoTool()
+    {
+        // The licence client sets the hard block from a server refusal; the rule tested is what
+        // the block does once set.
+        var hardBlocked = typeof(global::A.A).GetProperty(nameof(global::A.A.IsHardBlocked))!;
+        hardBlocked.SetValue(null, true);
+        try
+        {
+            string tool = global::A.A.FinGeneratorToolName;
+            Assert.True(AuthorizationManager.IsToolBlockedForUser(tool));
+            Assert.False(new HardBlockAvailability().IsCommandAvailable(null!, null!));
+            Assert.True(Tortabex.Account.AccountCommand.IsBlocked);
+            Assert.True(FeatureGate.IsBlocked(tool));
+            Assert.False(PixyEntitlement.HasGrant(tool));
+        }
+        finally
+        {
+            hardBlocked.SetValue(null, false);
+        }
+        Assert.True(new HardBlockAvailability().IsCommandAvailable(null!, null!));
+    }
 }
