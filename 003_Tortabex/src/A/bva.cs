@@ -9,6 +9,7 @@ namespace bva
     {
         internal static string @do() => nameof(@do);
         internal static string PI() => nameof(PI);
+        internal static string PL() => nameof(PL);
         internal static string Pi() => nameof(Pi);
         internal static string Pl() => nameof(Pl);
         internal static string PM() => nameof(PM);
