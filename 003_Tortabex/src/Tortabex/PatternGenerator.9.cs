@@ -26,6 +26,7 @@ namespace Tortabex
                 return () => NativeFastPreview.Build(prepared, projection, depth);
             }
             var f = FastPreviewFrame(face, out var map, out bool prebaked, out double facet);
+            (XYZ pos, XYZ outward) Geo(V2 p) => f.Sample(p);
             var outer = f.Outer;
             var faceOpenings = f.Openings;
 
@@ -90,6 +91,7 @@ namespace Tortabex
         internal Func<PatternFaceAnimation> SnapshotAnimation(Face face, PatternOptions o)
         {
             var f = FastPreviewFrame(face, out var map, out bool prebaked, out double facet);
+            (XYZ pos, XYZ outward) Geo(V2 p) => f.Sample(p);
             var outer = f.Outer;
             var faceOpenings = f.Openings;
             // The origin is in face-frame units; the default is the centre, so a 10 by 4 frame
@@ -440,12 +442,26 @@ namespace Tortabex
         {
             switch (o.FadeOrigin)
             {
-                case AvailablePatternFades.CenterLeft: return (0, h);
-                case AvailablePatternFades.CenterRight: return (w, h);
-                case AvailablePatternFades.BottomLeft: return (0, 0);
-                case AvailablePatternFades.BottomRight: return (w, 0);
+                case var _ when o.FadeOrigin == AvailablePatternFades.CenterLeft: return (0, h);
+                case var _ when o.FadeOrigin == AvailablePatternFades.CenterRight: return (w, h);
+                case var _ when o.FadeOrigin == AvailablePatternFades.BottomLeft: return (0, 0);
+                case var _ when o.FadeOrigin == AvailablePatternFades.BottomRight: return (w, 0);
                 default: return (w / 2, h / 2);
             }
+        }
+
+        /// <summary>The generator's UV polygons as face-frame rings, dropping rings under three points.</summary>
+        static List<List<V2>> Finish(List<List<UV>> polygons) =>
+            polygons.Select(r => r.Select(v => new V2(v.U, v.V)).ToList()).Where(p => p.Count >= 3).ToList();
+
+        static LabResult BuildLabSources(LabSettings s) => PatternLabEngine.Generate(s);
+
+        /// <summary>One fade piece shrunk toward its centre by blend, standing depth high.</summary>
+        static List<float> FadePiece(PatternLab.FaceMap map, List<V2> piece, V2 c, double depth, double blend)
+        {
+            var t = new List<float>();
+            PatternLab.PatternGeneratorRings.Prism(t, map, piece, c, blend, LabSurfaceMicroOffset, LabSurfaceMicroOffset + depth);
+            return t;
         }
     }
 }

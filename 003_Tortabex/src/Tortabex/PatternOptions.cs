@@ -443,6 +443,33 @@ namespace Tortabex
             set { EnableFading = value; }
         }
 
+        /// <summary>A copy for one face: CloneForFace under the name the live preview calls.</summary>
+        public PatternOptions Clone() => CloneForFace();
+
+        /// <summary>The pattern's name as the explorer reads it: PatternType under another name.</summary>
+        public string Pattern => PatternType;
+
+        /// <summary>The hole size of an explorer layout: the scale under another name.</summary>
+        public double HoleSize => Scale;
+
+        // Circle layout inputs of the explorer; zero leaves each at the layout's own default.
+        public double HoleBias { get; set; }
+        public double DistanceBetweenCircles { get; set; }
+        public double StarburstCenterLift { get; set; }
+
+        // Fade animation inputs. A zero thickness keeps the pattern's own thickness; a centre
+        // power of 1 orders pieces by plain distance from the origin.
+        public string FadeStyle { get; set; } = string.Empty;
+        public double FadeThicknessCm { get; set; }
+        public double FadeOpacityMin { get; set; }
+        public double FadeCenterPower { get; set; } = 1.0;
+        public bool FadeDoors { get; set; }
+        public bool FadeGlobalRange { get; set; }
+
+        // Soft relief animation inputs: the relief depth scale and the fade feather in cells.
+        public double SoftDepthScale { get; set; } = 1.0;
+        public double SoftFadeCells { get; set; }
+
         public string FadeOrigin
         {
             get { return GetFadeOriginString(); }

@@ -193,10 +193,10 @@ namespace Tortabex
                 if (double.IsFinite(segments) && segments < budget)
                 {
                     int segs = (int)segments;
-                    var points = new List<XYZ>(segs + 1);
+                    var arcPoints = new List<XYZ>(segs + 1);
                     for (int i = 0; i <= segs; i++)
-                        points.Add(curve.Evaluate(i == segs ? t1 : t0 + (t1 - t0) * i / segs, false));
-                    return points;
+                        arcPoints.Add(curve.Evaluate(i == segs ? t1 : t0 + (t1 - t0) * i / segs, false));
+                    return arcPoints;
                 }
                 throw TooDetailed();
             }
@@ -451,5 +451,113 @@ namespace Tortabex
             b.Click += (s, e) => { try { click(); } catch (Exception ex) { ShowPredictionError(ex.Message); } };
             panel.Children.Add(b); return b;
         }
-    }
+    
+        /// <summary>The Revit application of the window's document.</summary>
+        private UIApplication Uiapp => _uidoc?.Application;
+
+        /// <summary>Reads the drawing in Revit's context; a failure is shown on the custom panel.</summary>
+        private void RunLines(UIApplication app, LineAction action, int version)
+        {
+            try { ReadDrawing(app, action, version); }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { LineFailure(ex.Message); }
+        }
+
+        /// <summary>
+        /// Turns the drawing lines into the custom layout off the UI thread: the source curves (frame
+        /// feet) become the definition's shapes in millimetres, the model-line regions are built from
+        /// them, and the result is kept with its stamp. Work superseded by a newer request is dropped.
+        /// </summary>
+        private void AnalyzeDrawing(LabSettings lab, List<List<V2>> sources, List<List<V2>> boundary,
+            string stamp, int version, LineAction action)
+        {
+            _lineWork?.Cancel();
+            var work = new System.Threading.CancellationTokenSource();
+            _lineWork = work;
+            var definition = lab.Custom;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                List<List<V2>> Mm(List<List<V2>> paths) => paths.Select(p => p.Select(v => new V2(v.X * 304.8, v.Y * 304.8)).ToList()).ToList();
+                definition.Shapes = ModelLineTopology.Analyze(Mm(sources), definition.Interpretation, work.Token);
+                if (boundary.Count > 0)
+                    definition.TileBoundary = Mm(boundary)[0].Select(v => new[] { v.X, v.Y }).ToList();
+                return ModelLineRegions.Generate(lab, work.Token);
+            }, work.Token).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (work.IsCancellationRequested || _linesClosed) return;
+                if (t.IsFaulted) { LineFailure(t.Exception?.GetBaseException().Message); return; }
+                if (t.IsCanceled) return;
+                _lineLayout = t.Result;
+                _lineStamp = stamp;
+                _lineFrameWidth = lab.Width; _lineFrameHeight = lab.Height;
+                _fastPreviewVersion++;
+                UpdateCustomSummary(_lineLayout.Warning);
+                if (action == LineAction.Generate && _lineLayout.Solids.Count + (_lineLayout.PanelRegions?.Count ?? 0) > 0)
+                    GeneratePatternCore();
+                else
+                    CustomChanged();
+            })));
+        }
+
+        /// <summary>Removes the drawing source and the model-space preview.</summary>
+        private void ClearDrawingSources()
+        {
+            ForgetLineSources();
+            CustomDef.Shapes.Clear();
+            ClearModelPreview();
+            CustomChanged();
+        }
+
+        /// <summary>A loaded custom pattern shows under the custom pattern type.</summary>
+        private void MirrorPatternTypeControls()
+        {
+            if (_patternTypeCb == null || IsCustomType(CurrentPatternTypeName())) return;
+            foreach (var item in _patternTypeCb.Items.OfType<ComboBoxItem>())
+                if (IsCustomType(item.Content?.ToString())) { _patternTypeCb.SelectedItem = item; break; }
+        }
+
+        /// <summary>
+        /// Saves the current definition under the name: as a new entry, or over the saved pattern of
+        /// the same name (else the one loaded).
+        /// </summary>
+        private void SaveCustomLibrary(string name, bool asNew)
+        {
+            if (!string.IsNullOrWhiteSpace(name)) CustomDef.Name = name.Trim();
+            string id = asNew ? null : (CustomPatternLibrary.FindByName(CustomDef.Name)?.Id ?? _customLibraryId);
+            _customLibraryId = CustomPatternLibrary.Save(CustomDef, id);
+            FillCustomLibrary();
+            UpdateCustomSummary(null);
+        }
+
+        /// <summary>
+        /// The library buttons: 0 prints the pattern preview, 1 prints it to a PDF printer, 2 opens
+        /// the library folder, 3 saves the definition as JSON, 4 saves it as a new library entry.
+        /// </summary>
+        private void CustomLibraryAction(string name, int action)
+        {
+            switch (action)
+            {
+                case 0:
+                case 1:
+                    var print = new PrintDialog();
+                    if (_patternPreview != null && print.ShowDialog() == true)
+                        print.PrintVisual(_patternPreview, string.IsNullOrWhiteSpace(name) ? CustomDef.Name : name);
+                    break;
+                case 2:
+                    System.IO.Directory.CreateDirectory(CustomPatternLibrary.Folder);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CustomPatternLibrary.Folder) { UseShellExecute = true });
+                    break;
+                case 3:
+                    var dialog = new Microsoft.Win32.SaveFileDialog { FileName = (string.IsNullOrWhiteSpace(name) ? CustomDef.Name : name) + ".json", Filter = "JSON|*.json" };
+                    if (dialog.ShowDialog(this) == true) System.IO.File.WriteAllText(dialog.FileName, CustomDef.ToJson());
+                    break;
+                case 4:
+                    SaveCustomLibrary(name, true);
+                    break;
+            }
+        }
+
+        /// <summary>Shows a failed custom-panel action on the panel's warning line.</summary>
+        private void ShowPredictionError(string message) => UpdateCustomSummary(message);
+}
 }

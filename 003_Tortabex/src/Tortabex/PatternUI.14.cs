@@ -28,6 +28,7 @@ namespace Tortabex
         {
             Pick,
             Boundary,
+            SetBoundary = Boundary,
             SetPlane,
             Refresh,
             Generate,

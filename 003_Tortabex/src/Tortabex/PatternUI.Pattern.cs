@@ -9,8 +9,52 @@ namespace Tortabex;
 
 public partial class PatternUI
 {
+    /// <summary>
+    /// Lets Pet read and drive the pattern controls, pick the host faces and start Generate.
+    /// </summary>
+    private void AttachPetSettings()
+    {
+        var c = new cgr { hlo = this, voidsRadio = _fillRadios?.voidsRadio, solidsRadio = _fillRadios?.solidsRadio };
+        c.hmz = CurrentPatternTypeName;
+        c.hna = () => c.hmz() == Voronoi;
+        c.hnb = IsFadeOn;
+        c.hnc = () => _createSolidsCheckbox?.IsChecked == true;
+        c.hne = () => IsLabType(c.hmz());
+        c.hnf = () => c.hmz() == PatternLab.PatternLabCatalog.Motif;
+        c.hng = () => PatternLab.DepthStyles.IsSoft(CurrentDepthStyle);
+        c.hnh = IsOpenAreaOn;
+        Pet.ToolSettings.PixyToolSettings.Attach(this, Pet.ToolSettings.PatternToolSettings.Schema.ToolId, c.hnm);
+    }
+
+    private cgt _fillRadios;
+
+    private sealed class cev
+    {
+        public static readonly cev hcm = new cev();
+        public static Func<bool> hcq;
+        public static Func<string, string> hcu;
+
+        internal bool heh() => true;
+        internal string hel(string key) => key;
+    }
+
     private sealed partial class cgr
     {
+        public PatternUI hlo;
+        public System.Windows.Controls.RadioButton voidsRadio;
+        public System.Windows.Controls.RadioButton solidsRadio;
+        public Func<string> hmz;
+        public Func<bool> hna, hnb, hnc, hne, hnf, hng, hnh;
+        public Func<string> hlp, hmq, hmr, hmu;
+        public Func<string, bool> hlq;
+        public Func<bool> hlr, hls, hlt, hlu, hlv, hlw, hlx, hly, hlz, hma, hmb, hmc, hmd, hme, hmf, hmg, hmh, hmi, hmj, hmk, hml, hmm, hmn, hmt;
+        public Func<IEnumerable<Element>> hmo;
+        public Func<UIApplication, IEnumerable<Element>> hmp;
+        public Action hms, hmy;
+        public Func<PatternUI.FaceSelectionItem, string> hmv;
+        public Func<UIApplication, string> hmw;
+        public Action<string> hmx;
+
         internal bool IsSoftEdgesOn() => hlo._softEdgesToggle?.IsChecked == true;
 
         internal string GetMaterialName()

@@ -73,6 +73,34 @@ public sealed class CustomPatternDefinition
     /// <summary>
     /// The frame is the tile size in Tile mode and the whole area size in every other mode.
     /// </summary>
+    // ── drawing-mode panel settings: choices stored by their index in the custom panel ──
+    public int TileSizeMode { get; set; }
+    public int OpenSide { get; set; }
+    public int SizingMode { get; set; }
+    public int TileSemantics { get; set; }
+    public int CornerShape { get; set; }
+    public int CornersMode { get; set; }
+    public double AngleRangeDeg { get; set; } = 1.0;
+
+    // The panel's names for settings the definition already holds.
+    [JsonIgnore] public double WidthMm { get => TileWidth; set => TileWidth = value; }
+    [JsonIgnore] public double HeightMm { get => TileHeight; set => TileHeight = value; }
+    [JsonIgnore] public double CenterXMm { get => OffsetX; set => OffsetX = value; }
+    [JsonIgnore] public double CenterYMm { get => OffsetY; set => OffsetY = value; }
+    [JsonIgnore] public double AngleStartDeg { get => RotationDeg; set => RotationDeg = value; }
+    [JsonIgnore] public double BoundaryOffsetMm { get => StrokeWidth; set => StrokeWidth = value; }
+
+    /// <summary>A definition that carries only this one's drawing source: native lines and their placement.</summary>
+    public CustomPatternDefinition CloneDrawingSource() => new() { NativeLines = NativeLines, Placement = Placement };
+
+    /// <summary>Gives the target this drawing source; a definition without native lines leaves it as it is.</summary>
+    public void ApplyDrawingSourceTo(CustomPatternDefinition target)
+    {
+        if (!NativeLines) return;
+        target.NativeLines = true;
+        target.Placement = Placement;
+    }
+
     [JsonIgnore] public double FrameWidth => Mode == CustomMode.Tile ? TileWidth : AreaWidth;
     [JsonIgnore] public double FrameHeight => Mode == CustomMode.Tile ? TileHeight : AreaHeight;
 

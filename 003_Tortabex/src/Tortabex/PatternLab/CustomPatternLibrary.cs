@@ -66,6 +66,9 @@ public static class CustomPatternLibrary
     }
 
     /// <summary>First library entry whose name matches (case-insensitive), or null.</summary>
+    /// <summary>The saved entry with the id: Load under the name the library picker calls.</summary>
+    public static Entry Find(string id) => Load(id);
+
     public static Entry FindByName(string name) =>
         List().FirstOrDefault(e => string.Equals(e.Name, name?.Trim(), StringComparison.CurrentCultureIgnoreCase));
 

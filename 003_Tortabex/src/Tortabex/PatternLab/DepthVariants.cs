@@ -8,6 +8,8 @@ public static class DepthStyles
     public const string Flat = "Flat cut";
     public const string Relief = "Soft relief";
     public const string Screen = "Soft screen";
+    /// <summary>The chamfered (wood) style: the only one whose gap box is live; not offered in All.</summary>
+    public const string Chamfer = "Chamfer";
     public static readonly string[] All = { Flat, Relief, Screen };
     /// <summary>
     /// Flat cut is the only style that is not soft; any other string counts as neither soft style.

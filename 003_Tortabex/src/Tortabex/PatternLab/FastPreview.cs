@@ -96,4 +96,137 @@ public static class FastPreview {
     /// points still count as convex.
     /// </summary>
     static bool IsConvex(System.Collections.Generic.List<V2> p) { int n = p.Count; if (n < 3) return false; for (int i = 0; i < n; i++) if ((p[(i + 1) % n] - p[i]).Cross(p[(i + 2) % n] - p[(i + 1) % n]) < -1e-9) return false; return true; }
+
+    // The same lift off the host face as PatternGenerator.LabSurfaceMicroOffset.
+    const double Micro = 0.001;
+
+    /// <summary>Soft relief: the relief mesh of the cells, lifted by the micro offset.</summary>
+    public static float[] Build(FaceMap m, List<V2> outer, List<List<V2>> openings, ReliefSettings rs, List<List<V2>> cells) {
+        var t = new List<float>();
+        Relief(t, m, ReliefEngine.Build(m.W, m.H, outer, openings, cells, rs), Micro);
+        return t.ToArray();
+    }
+
+    /// <summary>
+    /// Classic pattern: holes cut through a slab of the face, or pieces raised from it. With random
+    /// thickness each piece stands thickness * (0.5 + r * strength) high.
+    /// </summary>
+    public static float[] Build(FaceMap m, List<V2> outer, List<List<V2>>? holes, List<List<V2>>? pieces,
+        double thickness, double facet, bool randomThickness, int seed, double strength) {
+        var t = new List<float>();
+        if (holes != null) Slab(t, m, outer, CleanHoles(outer, null, holes), Micro, Micro + thickness, facet);
+        if (pieces != null) {
+            var rng = randomThickness ? new Random(seed) : null;
+            foreach (var p in CleanHoles(outer, null, pieces))
+                Prism(t, m, p, Micro, Micro + (rng != null ? thickness * (0.5 + rng.NextDouble() * strength) : thickness));
+        }
+        return t.ToArray();
+    }
+
+    /// <summary>
+    /// Lab pattern, as the generator builds it: a panel cut by the holes (and the face's openings
+    /// unless the pattern covers them), panel regions at full thickness, and solids raised by
+    /// their layer: layer 1 strips at the louver depth, the others at their relative depth.
+    /// </summary>
+    public static float[] Labyrinth(FaceMap m, List<V2> outer, List<List<V2>> faceOpenings, LabResult? pre, LabSettings s,
+        double thickness, double relief, bool twoLayer, bool alwaysSolid, bool covers, double louverDepth, double gap) {
+        var r = pre ?? PatternLabEngine.Generate(s);
+        var t = new List<float>();
+        if (r.PanelRegions != null) {
+            foreach (var piece in r.PanelRegions) Prism(t, m, piece.Pts, Micro, Micro + thickness);
+        } else if (r.Holes.Count > 0) {
+            // The two-layer pattern's panel sits above its strip and container layers.
+            double offset = twoLayer ? louverDepth + gap : 0;
+            var cut = CleanHoles(outer, null, r.Holes.Select(h => h.Pts));
+            if (!covers) cut.AddRange(faceOpenings);
+            Slab(t, m, outer, cut, Micro + offset, Micro + offset + thickness, 0);
+        }
+        foreach (var piece in r.Solids) {
+            double depth = piece.Layer == 1 ? louverDepth : Math.Max(0.01, piece.Depth * (alwaysSolid ? relief : thickness));
+            Prism(t, m, piece.Pts, Micro, Micro + depth);
+        }
+        return t.ToArray();
+    }
+
+    /// <summary>One animation unit of a built mesh, ordered by the key; fewer than nine floats add nothing.</summary>
+    static void Unit(Tortabex.PatternFaceAnimation r, float[] mesh, double orderKey, Tortabex.Animation.PartKinematics? morph = null) {
+        if (mesh.Length < 9) return;
+        r.Built.Add(mesh);
+        r.Units.Add(new Tortabex.Animation.AnimationUnit {
+            Mesh = new Tortabex.Animation.TriangleMesh(mesh), OrderKey = orderKey, Kinematics = morph,
+            Supports = morph != null ? Tortabex.Animation.AnimationProperties.All
+                : Tortabex.Animation.AnimationProperties.Translation | Tortabex.Animation.AnimationProperties.Rotation
+                  | Tortabex.Animation.AnimationProperties.Scale | Tortabex.Animation.AnimationProperties.Visibility
+        });
+    }
+
+    static double Distance(V2 c, double u, double v) => Math.Sqrt((c.X - u) * (c.X - u) + (c.Y - v) * (c.Y - v));
+
+    /// <summary>
+    /// Soft relief as an animation. The relief is one unit; zScale scales the relief depth. With a
+    /// fade it is ordered by the distance of the face centre from the fade origin over maxDist.
+    /// </summary>
+    internal static Tortabex.PatternFaceAnimation BuildAnimation(FaceMap m, List<V2> outer, List<List<V2>> openings,
+        ReliefSettings rs, List<List<V2>> cells, bool fadeEnabled, string fadeStyle, double thickness,
+        double originU, double originV, double maxDist, double zScale, double feather) {
+        var r = new Tortabex.PatternFaceAnimation();
+        rs.Depth *= zScale;
+        double key = fadeEnabled && maxDist > 0 ? Distance(new V2(m.W / 2, m.H / 2), originU, originV) / maxDist : 0;
+        Unit(r, Build(m, outer, openings, rs, cells), key);
+        return r;
+    }
+
+    /// <summary>Lab pattern as an animation: the panel is one unit, every raised piece its own, ordered bottom row first.</summary>
+    internal static Tortabex.PatternFaceAnimation LabyrinthAnimation(FaceMap m, List<V2> outer, List<List<V2>> faceOpenings,
+        LabResult r, LabSettings s, LabBuildDepths d) {
+        var a = new Tortabex.PatternFaceAnimation();
+        var panelOnly = new LabResult { Holes = r.Holes, PanelRegions = r.PanelRegions };
+        Unit(a, Labyrinth(m, outer, faceOpenings, panelOnly, s, d.Thickness, d.Relief, d.TwoLayer, d.AlwaysSolid,
+            d.Covers, d.LouverDepth, d.Gap), double.MinValue);
+        foreach (var piece in r.Solids) {
+            if (piece.Pts == null || piece.Pts.Count < 3) continue;
+            var t = new List<float>();
+            double depth = piece.Layer == 1 ? d.LouverDepth : Math.Max(0.01, piece.Depth * (d.AlwaysSolid ? d.Relief : d.Thickness));
+            Prism(t, m, piece.Pts, d.Micro, d.Micro + depth);
+            var c = PatternGeneratorRings.Centre(piece.Pts);
+            Unit(a, t.ToArray(), c.Y * 1000 + c.X);
+        }
+        return a;
+    }
+
+    /// <summary>
+    /// Fade as an animation between the full pattern and the faded one. Each full piece morphs from
+    /// its full size to the size of its faded match (paired by index when both sets have the same
+    /// count, else by nearest centre): the factor is the square root of the area ratio, clamped to
+    /// oMin..1. Pieces are ordered by distance from the fade origin (raised to power), a piece
+    /// stands thickness high (T when thickness is not positive).
+    /// </summary>
+    internal static Tortabex.PatternFaceAnimation BuildFade(FaceMap m, List<V2> outer, List<List<V2>> faded, List<List<V2>> full,
+        double T, double oMin, double power, double thickness, string style, double originU, double originV,
+        double facet, bool doors, bool fixedRange) {
+        var a = new Tortabex.PatternFaceAnimation();
+        double z1 = Micro + (thickness > 0 ? thickness : T);
+        var fadedCentres = faded.Select(PatternGeneratorRings.Centre).ToList();
+        foreach (var (piece, i) in full.Select((p, i) => (p, i))) {
+            if (piece == null || piece.Count < 3) continue;
+            var c = PatternGeneratorRings.Centre(piece);
+            List<V2>? match = faded.Count == full.Count ? faded[i] : null;
+            if (match == null && faded.Count > 0) {
+                int best = 0;
+                for (int k = 1; k < fadedCentres.Count; k++)
+                    if (Distance(fadedCentres[k], c.X, c.Y) < Distance(fadedCentres[best], c.X, c.Y)) best = k;
+                match = faded[best];
+            }
+            double af = Math.Abs(PatternGeneratorRings.Area(piece));
+            double am = match == null ? af : Math.Abs(PatternGeneratorRings.Area(match));
+            double k01 = af > 1e-12 ? Math.Max(Math.Max(0.02, oMin), Math.Min(1.0, Math.Sqrt(am / af))) : 1.0;
+            var lo = new List<float>(); var hi = new List<float>();
+            PatternGeneratorRings.Prism(lo, m, piece, c, 1.0, Micro, z1);
+            PatternGeneratorRings.Prism(hi, m, piece, c, k01, Micro, z1);
+            double key = Math.Pow(Distance(c, originU, originV), power > 0 ? power : 1);
+            Unit(a, lo.ToArray(), key, Tortabex.Animation.PartKinematics.Morph(new[] { lo.ToArray(), hi.ToArray() }));
+        }
+        return a;
+    }
 }
+
