@@ -23,4 +23,18 @@ internal sealed class ExplorerCandidate {
     public int Count, Slivers;
     public double Score;
     public List<string> Why = new();
+
+    // The candidate's pieces under the names the layout pass writes them by.
+    public List<List<V2>> Path { get => Shapes; set => Shapes = value; }
+    public List<List<V2>> HexagonLayout { get => Shapes; set => Shapes = value; }
+    public List<List<V2>> CircleLayout { get => Shapes; set => Shapes = value; }
+    public List<string>? Labels;
+    public List<int>? PartNumbers;
+}
+
+/// <summary>One laid-out design: its pieces in face-frame feet, numbered from 1 in layout order.</summary>
+internal sealed class ExplorerLayout {
+    public List<List<V2>> Path = new();
+    public List<string>? Labels;
+    public List<int>? PartNumbers;
 }

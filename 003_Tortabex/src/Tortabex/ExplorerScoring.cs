@@ -43,8 +43,12 @@ namespace Tortabex
             c.Uniformity = Math.Max(0, Math.Min(1, 1 - spread / Math.Max(1e-9, mean)));
         }
 
+        /// <summary>
+        /// maxPieces defaults to the generator's own cap: ComputePatternPolygons keeps at most 1000
+        /// pieces per face.
+        /// </summary>
         public static void Score(ExplorerCandidate c, double target, double minPieceCm,
-                                 bool preferEven, int maxPieces)
+                                 bool preferEven, int maxPieces = 1000)
         {
             c.Why.Clear();
             if (c.Error != null)

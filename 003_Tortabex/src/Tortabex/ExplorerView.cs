@@ -134,10 +134,10 @@ internal sealed class ExplorerView
         var rows = new List<(int idx, double f, double t)>();
         foreach (var a in preset.Axes)
         {
-            var i = _defs.FindIndex(d => d.Key == a.key);
+            var i = _defs.FindIndex(d => d.Key == a.Key);
             // A preset axis is skipped when its key is unknown, already placed, or would exceed
             // the three rows.
-            if (i >= 0 && rows.All(r => r.idx != i) && rows.Count < _vary.Count) rows.Add((i, a.from, a.to));
+            if (i >= 0 && rows.All(r => r.idx != i) && rows.Count < _vary.Count) rows.Add((i, a.From, a.To));
         }
         // With no usable axis the existing row selections are left as they are, but the score
         // fields below are always applied.

@@ -367,6 +367,32 @@ namespace Tortabex
         }
 
         /// <summary>Bounded representative geometry for brief host pattern refreshes.</summary>
+        /// <summary>
+        /// Shows the pattern of every face as Revit's transient preview, each face with its own copy
+        /// of the options. Returns the number of faces shown; failed counts the faces left out.
+        /// </summary>
+        internal int PreviewPattern(IList<(Element Host, Reference Face)> faces, PatternOptions options, out int failed)
+        {
+            var geometry = new List<GeometryObject>();
+            int shown = 0;
+            failed = 0;
+            foreach (var (host, reference) in faces)
+            {
+                try
+                {
+                    if (!(host.GetGeometryObjectFromReference(reference) is Face face)) { failed++; continue; }
+                    var o = options.CloneForFace();
+                    o.Element = host;
+                    o.WallId = host.Id.ToString();
+                    geometry.AddRange(ComputePreviewGeometry(face, o));
+                    shown++;
+                }
+                catch { failed++; }
+            }
+            Tortabex.Preview.ModelPreview.Show(_uidoc.Application, geometry, this);
+            return shown;
+        }
+
         public List<GeometryObject> ComputePreviewGeometry(Face face, PatternOptions options)
         {
             // Null inputs and non-soft styles fall back to the solid preview.

@@ -450,6 +450,37 @@ namespace Tortabex
             }
         }
 
+        /// <summary>The pattern's pieces on the frame's face, in frame coordinates.</summary>
+        static List<List<V2>> ExplorerPieces(SurfaceLabFrame frame, PatternOptions o) =>
+            new PatternGenerator(o.Element?.Document, null).ComputePatternPolygons(frame.Face, o)
+                .Select(p => p.Select(frame.FromUV).ToList()).Where(p => p.Count >= 3).ToList();
+
+        /// <summary>A hexagon layout of the frame: cells of the size, at the spacing.</summary>
+        internal static List<List<V2>> GenerateHexPattern(SurfaceLabFrame frame, double size, double spacing) =>
+            ExplorerPieces(frame, new PatternOptions { PatternType = PatternTypeNames.HEXAGONAL, Scale = size, Spacing = spacing });
+
+        /// <summary>
+        /// A circle layout of the frame: circles the given distance apart (the default scale when
+        /// zero) at the spacing, their positions shaken by the bias. The centre lift has no bearing
+        /// on a flat layout.
+        /// </summary>
+        internal static List<List<V2>> GenerateCircularPattern(SurfaceLabFrame frame, double bias, double spacing, double distance, double lift)
+        {
+            var o = new PatternOptions { PatternType = PatternTypeNames.CIRCULAR, Spacing = spacing };
+            if (distance > 0) o.Scale = distance;
+            o.RandomizePattern = bias > 0;
+            o.RandomizationStrength = bias;
+            return ExplorerPieces(frame, o);
+        }
+
+        /// <summary>The layout of the options on the frame, its pieces numbered from 1.</summary>
+        internal static ExplorerLayout GenerateVoronoiPattern(SurfaceLabFrame frame, PatternOptions options)
+        {
+            var pieces = ExplorerPieces(frame, options);
+            var numbers = Enumerable.Range(1, pieces.Count).ToList();
+            return new ExplorerLayout { Path = pieces, PartNumbers = numbers, Labels = numbers.Select(n => n.ToString()).ToList() };
+        }
+
         /// <summary>The generator's UV polygons as face-frame rings, dropping rings under three points.</summary>
         static List<List<V2>> Finish(List<List<UV>> polygons) =>
             polygons.Select(r => r.Select(v => new V2(v.U, v.V)).ToList()).Where(p => p.Count >= 3).ToList();

@@ -44,7 +44,7 @@ internal static class PatternPageUi
 
     internal static Border Card(double padding = 10)
         => PixyStyles.CreateCard(
-            radius: 10,
+            cornerRadius: 10,
             padding: new Thickness(padding),
             margin: new Thickness(0, 0, 0, 8));
 

@@ -451,6 +451,29 @@ namespace Tortabex
             return (a != null && a.IsChecked == true) || (t != null && t.IsChecked == true);
         }
 
+        /// <summary>Plays the explore pill's sparkle once the window is up, unless it should stay still.</summary>
+        private void RefreshAISparkle()
+        {
+            if (_exploreSparkle != null && !ShouldStopSparkle()) PixyMotion.Sparkle(_exploreSparkle, start: true);
+        }
+
+        /// <summary>The sparkle stays still with reduced motion, or while the local AI is resting.</summary>
+        private bool ShouldStopSparkle() => PixyMotion.Reduced || DateTime.UtcNow < s_aiRestUntil;
+
+        /// <summary>The referenced face of the host as the explorer's layout frame (one per face).</summary>
+        private static List<PatternGenerator.SurfaceLabFrame> GetFaceEdges(Autodesk.Revit.DB.Element host, Autodesk.Revit.DB.Reference faceRef)
+        {
+            var frames = new List<PatternGenerator.SurfaceLabFrame>();
+            if (host?.GetGeometryObjectFromReference(faceRef) is Autodesk.Revit.DB.Face face)
+                frames.Add(PatternGenerator.FastPreviewFrame(face, out _, out _, out _));
+            return frames;
+        }
+
+        // A tab counts as in use while its section's toggle is on.
+        private bool FadeTabInUse() => IsFadeOn();
+        private bool OpenAreaTabInUse() => IsOpenAreaOn();
+        private bool RandomTabInUse() => IsRandomizationOn();
+
         internal static FrameworkElement LabeledField(TextBlock label, FrameworkElement control)
         {
             var panel = new StackPanel { Margin = new Thickness(0, 6, 4, 0) };
@@ -475,6 +498,12 @@ namespace Tortabex
         {
             public Autodesk.Revit.DB.Element HostElement { get; set; }
             public Autodesk.Revit.DB.Reference FaceReference { get; set; }
+
+            // The host's document, id and picked face under the names the suggestions read.
+            public Autodesk.Revit.DB.Document Doc => HostElement?.Document;
+            public Autodesk.Revit.DB.ElementId ElementId => HostElement?.Id;
+            public List<Autodesk.Revit.DB.Reference> SelectedFaceReferences =>
+                FaceReference == null ? new List<Autodesk.Revit.DB.Reference>() : new List<Autodesk.Revit.DB.Reference> { FaceReference };
         }
 
         public sealed class PatternPreviewSettings
@@ -518,6 +547,7 @@ namespace Tortabex
             public string SoftDepth { get; set; }
             public string SoftRound { get; set; }
             public string SoftGap { get; set; }
+            private int hbt;
             public int SoftDetail
             {
                 get { return hbt; }

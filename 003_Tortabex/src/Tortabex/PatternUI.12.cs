@@ -18,6 +18,7 @@ namespace Tortabex
 
         private sealed partial class LabUiState
         {
+            private string hbx, hby, hbz;
             public string SoftJoint { get => hbx; set => hbx = value; }
             public string Custom { get => hby; set => hby = value; }
             public string CustomId { get => hbz; set => hbz = value; }

@@ -56,6 +56,10 @@ namespace Tortabex
             }
         }
 
+        /// <summary>An explorer alternative: its values set on the panel, and generated when rebuild is asked.</summary>
+        internal Task<string> ApplyAlternativeAsync(System.Collections.Generic.Dictionary<string, string> values, bool rebuild)
+            => PixySetPatternSettingsAsync(values, rebuild);
+
         private async Task<string> PixySetPatternSettingsAsync(
             System.Collections.Generic.Dictionary<string, string> values, bool generate)
         {

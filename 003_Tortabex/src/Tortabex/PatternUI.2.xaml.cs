@@ -18,6 +18,34 @@ namespace Tortabex
     /// </remarks>
     public partial class PatternUI : Window
     {
+        // The classic pattern types as the generator names them.
+        private static string Rectangle => PatternTypeNames.RECTANGULAR;
+        private static string Circle => PatternTypeNames.CIRCULAR;
+        private static string Hexagonal => PatternTypeNames.HEXAGONAL;
+        private static string Triangle => PatternTypeNames.TRIANGULARSTRAIGHT;
+        private static string Voronoi => PatternTypeNames.VORONOI;
+        private static string Parallelogram => PatternTypeNames.PARALLELOGRAM;
+        private static string RoundedRhombus => PatternTypeNames.ROUNDEDRHOMBUS;
+        private static string StarBurst => PatternTypeNames.STARBURST;
+        private static string FilletRectangle => PatternTypeNames.RECTANGULARFILLET;
+
+        // The fade origins of the fade combo (opaque tokens, each its own name).
+        private const string General = nameof(General);
+        private const string BottomToTop = nameof(BottomToTop);
+        private const string LeftRight = nameof(LeftRight);
+        private const string BottomCorner = nameof(BottomCorner);
+        private const string LateralSides = nameof(LateralSides);
+        private const string Diagonal = nameof(Diagonal);
+
+        // Card captions of the option rows (opaque tokens, each its own name).
+        private static string OptionScale => nameof(OptionScale);
+        private static string OptionScaleIntSeed => nameof(OptionScaleIntSeed);
+        private static string OptionSpacingInt => nameof(OptionSpacingInt);
+        private static string OptionArcSeed => nameof(OptionArcSeed);
+        private static string OptionDefaultAngle => nameof(OptionDefaultAngle);
+        private static string OptionThickness => nameof(OptionThickness);
+        private static string OptionThicknessRange => nameof(OptionThicknessRange);
+
         /// <summary>
         /// Collects all input card state into a single PatternOptions record for generation.
         /// </summary>
@@ -239,7 +267,7 @@ namespace Tortabex
             var selectedPattern = cb?.Content?.ToString();
             // seedDefaults follows the same rule as the resets above: Lab defaults are applied
             // only when the change came from the user.
-            ApplyLabVisibility(cb?.Content?.ToString(), seedDefaults: sender != null);
+            ApplyLabVisibility(cb?.Content?.ToString(), newSelection: sender != null);
 
             UpdatePatternPreview(selectedPattern);
         }
@@ -280,31 +308,31 @@ namespace Tortabex
 
                 switch (patternType)
                 {
-                    case Rectangle:
+                    case var _ when patternType == Rectangle:
                         DrawRectanglePatternPreview();
                         break;
-                    case Circle:
+                    case var _ when patternType == Circle:
                         DrawCirclePatternPreview();
                         break;
-                    case Hexagonal:
+                    case var _ when patternType == Hexagonal:
                         DrawHexagonalPatternPreview();
                         break;
-                    case Triangle:
+                    case var _ when patternType == Triangle:
                         DrawTrianglePatternPreview();
                         break;
-                    case Voronoi:
+                    case var _ when patternType == Voronoi:
                         DrawVoronoiPatternPreview();
                         break;
-                    case Parallelogram:
+                    case var _ when patternType == Parallelogram:
                         DrawParallelogramPatternPreview();
                         break;
-                    case RoundedRhombus:
+                    case var _ when patternType == RoundedRhombus:
                         DrawRoundedRhombusPatternPreview();
                         break;
-                    case StarBurst:
+                    case var _ when patternType == StarBurst:
                         DrawStarBurstPatternPreview();
                         break;
-                    case FilletRectangle:
+                    case var _ when patternType == FilletRectangle:
                         DrawFilletRectanglePatternPreview();
                         break;
                     default:

@@ -193,7 +193,7 @@ namespace Tortabex {
             btn.MinWidth = btn.Width;
             btn.Padding = new Thickness(0);
             // White material icon at half size.
-            btn.Content = PixyIcons.Icon(PixyIconKind.Material, System.Windows.Media.Brushes.White, size * 0.50);
+            btn.Content = PixyIcons.Icon(PixyIcons.Brush, System.Windows.Media.Brushes.White, size * 0.50);
             PixyMotion.ExpandLabel(btn, Loc.Ui.ChooseMaterialFull);
             btn.Click += OnChooseMaterialClick;
             System.ComponentModel.DependencyPropertyDescriptor
@@ -394,6 +394,41 @@ namespace Tortabex {
             } catch { }
         }
 
+        /// <summary>Opens the material library picker; the chosen material goes on the material button.</summary>
+        private void OnChooseMaterialClick(object sender, RoutedEventArgs e)
+        {
+            if (_doc == null) return;
+            PixyMaterialLibrary.Pick(this, _doc, _selectedMaterialId, (id, name) =>
+            {
+                _selectedMaterialId = id ?? Autodesk.Revit.DB.ElementId.InvalidElementId;
+                if (_materialBtn != null)
+                    _materialBtn.Content = _selectedMaterialId == Autodesk.Revit.DB.ElementId.InvalidElementId ? bva.epy.HT() : bva.epy.ado() + name;
+            });
+        }
+
+        /// <summary>The material button shows the chosen material's name as its tooltip too.</summary>
+        private void RefreshMaterialButton()
+        {
+            if (_materialBtn != null) _materialBtn.ToolTip = _materialBtn.Content?.ToString();
+        }
+
+        /// <summary>
+        /// Writes a panel snapshot back. With safeOnly, only settings whose control is active now
+        /// (shown and enabled) are written, so a restore never reaches a hidden row.
+        /// </summary>
+        private void Restore(List<KeyValuePair<string, string>> snapshot, bool safeOnly)
+        {
+            var panel = Tortabex.Pet.ToolSettings.PixyToolSettings.BinderOf(this);
+            if (panel == null || snapshot == null) return;
+            foreach (var kv in snapshot)
+                if (panel.Map.TryGetValue(kv.Key, out Tortabex.Pet.ToolSettings.SettingBinding b)
+                    && (!safeOnly || Safe(() => b.Active?.Invoke() == true)))
+                    try { b.Set(kv.Value); } catch { }
+        }
+
+        /// <summary>After a page change the 2D preview is drawn again for the current pattern.</summary>
+        private void KeepPreviewScene() => UpdatePatternPreview(CurrentPatternTypeName());
+
         // ---- pages (pattern database + suggestions) ----------------------------
 
         // Reasserts the user's panel settings after an AI run, unless an AI
@@ -436,7 +471,7 @@ namespace Tortabex {
             var page = new AiSuggestionsPage(this);
             _aiPage = page;
             _pages.Push(PixyLocalizer.T(Loc.Ui.AiTitle), page.Body, page.BackToHome, true);
-            page.Start(fastOnly: false);
+            page.Start();
         }
         internal void ShowExplorePage(ExplorerPreset preset, PatternAiDirection direction)
         {

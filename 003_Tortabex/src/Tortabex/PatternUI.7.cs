@@ -99,8 +99,8 @@ namespace Tortabex
                         Autodesk.Revit.DB.Document doc = item.Doc;
                         Autodesk.Revit.DB.Reference faceRef = item.SelectedFaceReferences[0];
                         PatternSurfaceBrief brief = Analyse(doc, doc.GetElement(item.ElementId), doc.GetElement(faceRef)?.GetGeometryObjectFromReference(faceRef) as Autodesk.Revit.DB.Face);
-                        brief.Pattern = pattern;
-                        brief.Mode = string.IsNullOrWhiteSpace(mode) ? "Open" : mode;
+                        brief.CurrentPattern = pattern;
+                        brief.CurrentMode = string.IsNullOrWhiteSpace(mode) ? "Open" : mode;
                         done(brief, "");
                     }
                     catch (Exception ex) { done(null, ex.Message); }

@@ -394,6 +394,47 @@ namespace Tortabex
             _ = Task.Run(() => FinishFastPreview(version, jobs, faces));
         }
 
+        /// <summary>
+        /// Builds the fast-preview meshes off the UI thread and shows them in Revit, unless a newer
+        /// request (a higher version) superseded this one; a stale result keeps the last display.
+        /// A face whose job fails is left out.
+        /// </summary>
+        private void FinishFastPreview(int version, List<Func<float[]>> jobs, int faces)
+        {
+            bool Current() => version == System.Threading.Volatile.Read(ref _fastPreviewVersion);
+            Tortabex.Preview.ModelPreview.PreparedPreview prepared;
+            try
+            {
+                prepared = Tortabex.Preview.ModelPreview.Prepare(jobs.Select(j =>
+                {
+                    if (!Current()) return null;
+                    try { return j(); } catch { return null; }
+                }).Where(t => t != null).ToList());
+            }
+            catch (Exception ex)
+            {
+                SetLivePreviewStatus(bva.epy.Qd() + ex.Message);
+                return;
+            }
+            if (!Current()) return;
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (!Current() || !LivePreviewEnabled) return;
+                ToolManager.RunInRevitContext(app =>
+                {
+                    if (!Current()) return;
+                    try
+                    {
+                        Tortabex.Preview.ModelPreview.ShowPrepared(app, prepared, this);
+                        SetLivePreviewStatus(prepared.Triangles == 0 ? "Live preview: no drawable pattern yet."
+                            : prepared.Truncated ? "Live preview (simplified: too many pieces to show them all)."
+                            : $"● Live preview · {faces} face(s). Changes update here automatically.");
+                    }
+                    catch (Exception ex) { SetLivePreviewStatus(bva.epy.Qd() + ex.Message); }
+                });
+            }));
+        }
+
         private void AnimatePattern()
         {
             // The faces and options are captured here, before the work is queued into Revit's

@@ -66,6 +66,9 @@ public partial class PatternUI : Window
 		}
 	}
 
+	/// <summary>Draws the pattern preview of the type onto another canvas (the cage editor's).</summary>
+	private void RenderPreview(string type, Canvas canvas) => RenderPreviewToExternalCanvas(canvas, type);
+
 	private void OpenCageEditor()
 	{
 		string type = CurrentPatternTypeName();

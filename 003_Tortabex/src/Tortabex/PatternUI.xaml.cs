@@ -246,6 +246,239 @@ namespace Tortabex
         }
 
         /// <summary>
+        /// Builds the window's controls: the face pick row; the pattern card (type, scale, spacing,
+        /// Voronoi density, gap, voids/solids, relief style, soft edges, lab and custom rows, open
+        /// area, material); the fade and randomness cards; the preview card with live preview and
+        /// cage rows, the lab driver and options cards; and Generate. The compact arrangement then
+        /// moves them into their pages.
+        /// </summary>
+        private void InitializeUI()
+        {
+            Title = PixyLocalizer.T(Loc.Tool.PixyName);
+            Width = 820; Height = 780; MinWidth = 640; MinHeight = 560;
+            Background = PixyStyles.BackgroundBrush;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            System.Windows.NameScope.SetNameScope(this, new System.Windows.NameScope());
+            var radios = new cgt { hox = this };
+            _fillRadios = radios;
+
+            var mainGrid = new Grid { Margin = new Thickness(12) };
+            foreach (var h in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
+                mainGrid.RowDefinitions.Add(new RowDefinition { Height = h });
+
+            var title = new TextBlock { Text = Title, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
+            mainGrid.Children.Add(title);
+
+            // ---- faces ----
+            var pickRow = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            pickRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            pickRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            _selectWallBtn = PixyStyles.CreateStyledButton(PixyLocalizer.T("Select faces"), true, 30, 12);
+            _selectWallBtn.Click += SelectWall_Click;
+            pickRow.Children.Add(_selectWallBtn);
+            _wallStatus = new TextBlock { Text = bva.epy.OL(), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+            Grid.SetColumn(_wallStatus, 1);
+            pickRow.Children.Add(_wallStatus);
+            Grid.SetRow(pickRow, 1);
+            mainGrid.Children.Add(pickRow);
+
+            // ---- pattern card ----
+            var columns = new Grid();
+            columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
+            columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) });
+            Grid.SetRow(columns, 2);
+            mainGrid.Children.Add(columns);
+            var left = new StackPanel();
+            columns.Children.Add(left);
+
+            var shape = new StackPanel();
+            _patternSettingsCard = PixyStyles.CreateCard(8, new Thickness(10), new Thickness(0, 0, 0, 8));
+            _patternSettingsCard.Child = shape;
+            left.Children.Add(_patternSettingsCard);
+
+            _patternTypeCb = new ComboBox { Height = 26, FontSize = 12 };
+            ApplyComboBoxStyle(_patternTypeCb);
+            foreach (string name in new[] { Rectangle, Circle, Hexagonal, Triangle, Voronoi, Parallelogram, RoundedRhombus, StarBurst, FilletRectangle })
+                _patternTypeCb.Items.Add(new ComboBoxItem { Content = name });
+            AddLabPatternItems();
+            _patternTypeCb.SelectedIndex = 0;
+            shape.Children.Add(LabField(PixyLocalizer.T("Pattern"), _patternTypeCb));
+
+            _scaleLabel = new Label { Content = OptionScale, FontSize = 12, Padding = new Thickness(0, 4, 0, 2) };
+            _scaleSlider = new Slider { Minimum = 0.1, Maximum = 5, Value = 2.5, VerticalAlignment = VerticalAlignment.Center };
+            PixyStyles.StyleSlider(_scaleSlider);
+            _scaleTextbox = new TextBox { Text = "2.5", Width = 60, Margin = new Thickness(8, 0, 0, 0) };
+            ApplyTextBoxStyle(_scaleTextbox);
+            _scaleGrid = new Grid();
+            _scaleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            _scaleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            _scaleGrid.Children.Add(_scaleSlider);
+            Grid.SetColumn(_scaleTextbox, 1);
+            _scaleGrid.Children.Add(_scaleTextbox);
+            shape.Children.Add(_scaleLabel);
+            shape.Children.Add(_scaleGrid);
+
+            _spacingLabel = new Label { Content = OptionArcSeed, FontSize = 12, Padding = new Thickness(0, 4, 0, 2) };
+            _spacingTextbox = new TextBox { Text = "0.0" };
+            ApplyTextBoxStyle(_spacingTextbox);
+            shape.Children.Add(_spacingLabel);
+            shape.Children.Add(_spacingTextbox);
+
+            // Point density of Voronoi, shown only for it.
+            var seedLabel = new Label { Content = PixyLocalizer.T("Point density"), FontSize = 12, Padding = new Thickness(0, 4, 0, 2), Visibility = Visibility.Collapsed };
+            var seedGroup = new Grid { Visibility = Visibility.Collapsed };
+            seedGroup.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            seedGroup.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            _voronoiSeedCountSlider = new Slider { Minimum = 5, Maximum = 500, Value = 25, VerticalAlignment = VerticalAlignment.Center };
+            PixyStyles.StyleSlider(_voronoiSeedCountSlider);
+            _voronoiSeedCountTextbox = new TextBox { Text = "25", Width = 60, Margin = new Thickness(8, 0, 0, 0) };
+            ApplyTextBoxStyle(_voronoiSeedCountTextbox);
+            seedGroup.Children.Add(_voronoiSeedCountSlider);
+            Grid.SetColumn(_voronoiSeedCountTextbox, 1);
+            seedGroup.Children.Add(_voronoiSeedCountTextbox);
+            RegisterName("VoronoiSeedCountLabel", seedLabel);
+            RegisterName("VoronoiSeedCountGroup", seedGroup);
+            shape.Children.Add(seedLabel);
+            shape.Children.Add(seedGroup);
+
+            _thicknessLabel = new Label { Content = OptionThickness, FontSize = 12, Padding = new Thickness(0), VerticalAlignment = VerticalAlignment.Center };
+            _thicknessTextbox = new TextBox { Text = "20" };
+            ApplyTextBoxStyle(_thicknessTextbox);
+            var gapRow = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+            gapRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RowLabelWidth) });
+            gapRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            gapRow.Children.Add(_thicknessLabel);
+            Grid.SetColumn(_thicknessTextbox, 1);
+            gapRow.Children.Add(_thicknessTextbox);
+            shape.Children.Add(gapRow);
+
+            // Voids or solids: the segments drive the two hidden checkboxes.
+            _createHolesCheckbox = new CheckBox { IsChecked = true };
+            _createSolidsCheckbox = new CheckBox { IsChecked = false };
+            var segments = PixyStyles.CreateSegmentedToggle(PixyLocalizer.T("Voids"), PixyLocalizer.T("Solids"),
+                out radios.voidsRadio, out radios.solidsRadio, "PatternFillMode");
+            radios.voidsRadio.IsChecked = true;
+            radios.voidsRadio.Checked += radios.hpa;
+            radios.solidsRadio.Checked += radios.hpb;
+            var modeGrid = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+            modeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RowLabelWidth) });
+            modeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            modeGrid.Children.Add(new TextBlock { Text = PixyLocalizer.T("Mode"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+            Grid.SetColumn(segments, 1);
+            modeGrid.Children.Add(segments);
+            _modeGridElement = modeGrid;
+            shape.Children.Add(modeGrid);
+
+            shape.Children.Add(BuildDepthStyleRow());
+            shape.Children.Add(BuildSoftEdgesSection());
+            shape.Children.Add(BuildLabPanel());
+            shape.Children.Add(BuildOpenAreaSection());
+
+            _materialBtn = PixyStyles.CreateStyledButton(bva.epy.HT(), false, 28, 12);
+            _materialBtn.Click += OnChooseMaterialClick;
+            shape.Children.Add(LabField(PixyLocalizer.T("Material"), _materialBtn));
+
+            // ---- fade card ----
+            var fade = new StackPanel();
+            _fadeCardBorder = PixyStyles.CreateCard(8, new Thickness(10), new Thickness(0, 0, 0, 8));
+            _fadeCardBorder.Child = fade;
+            fade.Children.Add(SwitchHeader(PixyLocalizer.T("Fade"), PixyLocalizer.T("Pieces shrink away from the chosen origin."), out _fadeToggle));
+            var fadeBody = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+            fade.Children.Add(fadeBody);
+            _fadeOriginCb = new ComboBox { Height = 26, FontSize = 12 };
+            ApplyComboBoxStyle(_fadeOriginCb);
+            foreach (string origin in new[] { General, BottomToTop, LeftRight, BottomCorner, LateralSides, Diagonal })
+                _fadeOriginCb.Items.Add(new ComboBoxItem { Content = origin });
+            _fadeOriginCb.SelectedIndex = 0;
+            fadeBody.Children.Add(LabField(PixyLocalizer.T("Origin"), _fadeOriginCb));
+            _fadeIntensitySlider = LabSlider(0, 100, 50, "How strongly the pieces fade");
+            fadeBody.Children.Add(LabField(PixyLocalizer.T("Intensity"), _fadeIntensitySlider));
+            _fadeAngleTextbox = LabBox(OptionDefaultAngle, "Fade direction in degrees");
+            fadeBody.Children.Add(LabField(PixyLocalizer.T("Angle"), _fadeAngleTextbox));
+            _fadeReverseCheckbox = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
+            fadeBody.Children.Add(LabField(PixyLocalizer.T("Reverse"), _fadeReverseCheckbox));
+            left.Children.Add(_fadeCardBorder);
+
+            // ---- randomness card ----
+            var random = new StackPanel();
+            _randomCardBorder = PixyStyles.CreateCard(8, new Thickness(10), new Thickness(0, 0, 0, 8));
+            _randomCardBorder.Child = random;
+            _randomizeArrangementCheckbox = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
+            _randomizeArrangementSlider = LabSlider(0, 100, 50, "How far the pieces move");
+            _randomizeArrangementSlider.IsEnabled = false;
+            random.Children.Add(LabField(PixyLocalizer.T("Random positions"), _randomizeArrangementCheckbox));
+            random.Children.Add(LabField(PixyLocalizer.T("Amount"), _randomizeArrangementSlider));
+            _randomizeThicknessCheckbox = new CheckBox { VerticalAlignment = VerticalAlignment.Center, IsEnabled = false };
+            _randomizeThicknessSlider = LabSlider(0, 100, 50, "How much the piece thickness varies");
+            _randomizeThicknessSlider.IsEnabled = false;
+            random.Children.Add(LabField(PixyLocalizer.T("Random thickness"), _randomizeThicknessCheckbox));
+            random.Children.Add(LabField(PixyLocalizer.T("Amount"), _randomizeThicknessSlider));
+            left.Children.Add(_randomCardBorder);
+
+            // ---- preview card ----
+            var right = new StackPanel();
+            Grid.SetColumn(right, 2);
+            columns.Children.Add(right);
+            var preview = new StackPanel();
+            _previewCard = PixyStyles.CreateCard(8, new Thickness(10), new Thickness(0, 0, 0, 8));
+            _previewCard.Child = preview;
+            _patternPreview = new Canvas { Width = 260, Height = 260, Background = System.Windows.Media.Brushes.White, ClipToBounds = true };
+            preview.Children.Add(_patternPreview);
+            _livePreviewRowElement = PixyStyles.CreateLivePreviewRow(out _livePreviewToggle, out _livePreviewStatus, PixyLocalizer.T("pattern"));
+            preview.Children.Add(_livePreviewRowElement);
+            preview.Children.Add(BuildCageRow());
+            right.Children.Add(_previewCard);
+            right.Children.Add(BuildLabDriverCard());
+            right.Children.Add(BuildLabOptionsCard());
+
+            // ---- generate ----
+            _generateBtn = PixyStyles.CreateStyledButton(bva.epy.OF(), true, 36, 13);
+            _generateBtn.Margin = new Thickness(0, 8, 0, 0);
+            _generateBtn.Click += GeneratePattern_Click;
+            Grid.SetRow(_generateBtn, 3);
+            mainGrid.Children.Add(_generateBtn);
+
+            // ---- events ----
+            _patternTypeCb.SelectionChanged += UpdateVoronoiUI;
+            _scaleSlider.ValueChanged += UpdateScaleTextbox;
+            _scaleSlider.ValueChanged += ScaleSlider_Changed;
+            _scaleTextbox.TextChanged += UpdateScaleSlider;
+            _scaleTextbox.TextChanged += ScaleTextbox_Changed;
+            _spacingTextbox.TextChanged += radios.hoz;
+            _thicknessTextbox.TextChanged += radios.hoz;
+            _voronoiSeedCountSlider.ValueChanged += UpdateVoronoiSeedCountTextbox;
+            _voronoiSeedCountTextbox.TextChanged += UpdateVoronoiSeedCountSlider;
+            _fadeToggle.Checked += FadeToggle_Changed;
+            _fadeToggle.Unchecked += FadeToggle_Changed;
+            _fadeToggle.Checked += UpdateFadeControls;
+            _fadeToggle.Unchecked += UpdateFadeControls;
+            _fadeOriginCb.SelectionChanged += FadeOriginCb_Changed;
+            _fadeIntensitySlider.ValueChanged += FadeIntensitySlider_Changed;
+            _fadeAngleTextbox.TextChanged += radios.hoz;
+            _fadeReverseCheckbox.Checked += (_, __) => UpdatePatternPreview(CurrentPatternTypeName());
+            _fadeReverseCheckbox.Unchecked += (_, __) => UpdatePatternPreview(CurrentPatternTypeName());
+            _randomizeArrangementCheckbox.Checked += RandomizeArrangementCheckbox_Changed;
+            _randomizeArrangementCheckbox.Unchecked += RandomizeArrangementCheckbox_Changed;
+            _randomizeArrangementSlider.ValueChanged += RandomizeArrangementSlider_Changed;
+            _randomizeThicknessCheckbox.Checked += RandomizeThicknessCheckbox_Changed;
+            _randomizeThicknessCheckbox.Unchecked += RandomizeThicknessCheckbox_Changed;
+            _randomizeThicknessSlider.ValueChanged += RandomizeThicknessSlider_Changed;
+            _livePreviewToggle.Checked += (_, __) => RequestPreviewRefresh();
+            _livePreviewToggle.Unchecked += (_, __) => ClearModelPreview();
+
+            LoadPetMaterials();
+            RestoreSoftEdgeAndArch();
+            UpdateFadeControls(null, null);
+            UpdateFadeCardState();
+            UpdateRandomCardState();
+            UpdateVoronoiUI(null, null);
+
+            ArrangeCompact(mainGrid, title, columns);
+            Content = BuildPages(mainGrid);
+        }
+
+        /// <summary>
         /// Points the window at the active document and reloads its materials.
         /// </summary>
         private void RebindToActiveDocument(UIApplication app)
