@@ -13,6 +13,21 @@ internal sealed class PatternFaceAnimation
     public List<AnimationUnit> Units = [];
     public List<MotionPreset> Presets = [];
     public List<float[]> Built = [];
+
+    /// <summary>A built preview mesh as a still animation: the mesh is its one unit.</summary>
+    public static implicit operator PatternFaceAnimation(float[] built)
+    {
+        var r = new PatternFaceAnimation();
+        if (built == null || built.Length < 9) return r;
+        r.Built.Add(built);
+        r.Units.Add(new AnimationUnit
+        {
+            Mesh = new TriangleMesh(built), OrderKey = 0,
+            Supports = AnimationProperties.Translation | AnimationProperties.Rotation
+                     | AnimationProperties.Scale | AnimationProperties.Visibility
+        });
+        return r;
+    }
 }
 
 /// <summary>Generates an editable animation for the pattern generator.</summary>

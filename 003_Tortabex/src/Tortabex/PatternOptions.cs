@@ -443,6 +443,13 @@ namespace Tortabex
             set { EnableFading = value; }
         }
 
+        /// <summary>The custom drawing as a definition: LabCustomJson read and written as one.</summary>
+        public PatternLab.CustomPatternDefinition CustomPattern
+        {
+            get { return PatternLab.CustomPatternDefinition.Parse(LabCustomJson); }
+            set { LabCustomJson = value?.ToJson(); }
+        }
+
         /// <summary>A copy for one face: CloneForFace under the name the live preview calls.</summary>
         public PatternOptions Clone() => CloneForFace();
 

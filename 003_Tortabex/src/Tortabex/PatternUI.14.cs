@@ -91,6 +91,9 @@ namespace Tortabex
         /// The panel as it was before the first direction is kept so it can
         /// be restored.
         /// </summary>
+        /// <summary>A suggestion card's direction applied to the panel: the explorer preset, or the reason it could not apply.</summary>
+        internal Task<(string? problem, ExplorerPreset? preset)> PrepareDirectionAsync(PatternAiDirection d) => ApplyAiDirectionAsync(d);
+
         private async Task<(string? problem, ExplorerPreset? preset)> ApplyAiDirectionAsync(PatternAiDirection d)
         {
             // The snapshot is taken before proposing, so it holds the panel state before this

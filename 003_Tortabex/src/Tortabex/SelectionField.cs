@@ -20,6 +20,9 @@ internal sealed partial record SelectionField(
     /// </summary>
     internal string Fingerprint => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Key)));
 
+    /// <summary>Starts an encoded value list (the JSON envelope); an opaque token, its own name.</summary>
+    internal const string Json = nameof(Json);
+
     /// <summary>Stands between a field's label and its fingerprint in <see cref="Option"/>.</summary>
     internal const string FingerprintSeparator = "\n";
 
