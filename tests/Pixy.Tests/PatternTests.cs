@@ -1,5 +1,6 @@
 using Tortabex.PatternLab;
 using Xunit;
+using RevitDB = Autodesk.Revit.DB;
 
 namespace Pixy.Tests;
 
@@ -116,5 +117,104 @@ public class PatternTests
 
         Assert.Same(second, Tortabex.SelectionField.Resolve(new[] { first, second }, value));
         Assert.Null(Tortabex.SelectionField.Resolve(new[] { first, second }, "Mark"));   // the name alone is ambiguous
+    }
+
+    // A wall face in the XZ plane, W ft wide and H ft high, with optional openings as (x0, z0, x1, z1).
+    private static RevitDB.PlanarFace WallFace(double w, double h, params (double X0, double Z0, double X1, double Z1)[] openings)
+    {
+        RevitDB.CurveLoop Loop(double x0, double z0, double x1, double z1)
+        {
+            var c = new[] { new RevitDB.XYZ(x0, 0, z0), new RevitDB.XYZ(x1, 0, z0), new RevitDB.XYZ(x1, 0, z1), new RevitDB.XYZ(x0, 0, z1) };
+            return RevitDB.CurveLoop.Create(Enumerable.Range(0, 4)
+                .Select(i => (RevitDB.Curve)RevitDB.Line.CreateBound(c[i], c[(i + 1) % 4])).ToList());
+        }
+        var loops = new List<RevitDB.CurveLoop> { Loop(0, 0, w, h) };
+        loops.AddRange(openings.Select(o => Loop(o.X0, o.Z0, o.X1, o.Z1)));
+        return new RevitDB.PlanarFace(RevitDB.XYZ.Zero, RevitDB.XYZ.BasisX, RevitDB.XYZ.BasisZ, loops);
+    }
+
+    private static List<List<RevitDB.UV>> Pieces(RevitDB.Face face, Tortabex.PatternOptions options) =>
+        new Tortabex.PatternGenerator(null, null).ComputePatternPolygons(face, options);
+
+    private static RevitDB.UV Centre(List<RevitDB.UV> p) => new(p.Average(q => q.U), p.Average(q => q.V));
+
+    private static double Area(List<RevitDB.UV> p)
+    {
+        double s = 0;
+        for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) s += (p[j].U + p[i].U) * (p[j].V - p[i].V);
+        return Math.Abs(s / 2);
+    }
+
+    [Fact]
+    public void GeneratorLaysAHexagonPatternOnAWallFaceAroundItsWindow()
+    {
+        var face = WallFace(10, 5, (4, 1, 6, 3));
+        var options = new Tortabex.PatternOptions { PatternType = Tortabex.PatternTypeNames.HEXAGONAL, Scale = 1.0 };
+
+        var pieces = Pieces(face, options);
+
+        Assert.True(pieces.Count > 10);
+        foreach (var piece in pieces)
+        {
+            Assert.Equal(6, piece.Count);
+            var c = Centre(piece);
+            Assert.InRange(c.U, 0, 10);
+            Assert.InRange(c.V, 0, 5);
+            Assert.False(c.U > 4 && c.U < 6 && c.V > 1 && c.V < 3);   // none in the window
+        }
+    }
+
+    [Fact]
+    public void GeneratorClampsThePatternSizeToTheFaceAndCapsThePieces()
+    {
+        var square = WallFace(10, 10);
+        int Count(double scale) => Pieces(square, new Tortabex.PatternOptions { PatternType = Tortabex.PatternTypeNames.HEXAGONAL, Scale = scale }).Count;
+
+        // Between 5% and half of the shorter side: 0.001 draws as 0.5, 100 as 5.
+        Assert.Equal(Count(0.5), Count(0.001));
+        Assert.Equal(Count(5), Count(100));
+        Assert.True(Count(0.5) > Count(5));
+
+        // A long face caps the output at 1000 pieces.
+        var wall = WallFace(40, 5);
+        Assert.Equal(1000, Pieces(wall, new Tortabex.PatternOptions { PatternType = Tortabex.PatternTypeNames.HEXAGONAL, Scale = 0.001 }).Count);
+    }
+
+    [Fact]
+    public void FadeShrinksPiecesMoreTheFartherTheyAreFromTheOrigin()
+    {
+        var face = WallFace(10, 5);
+        var full = Pieces(face, new Tortabex.PatternOptions { PatternType = Tortabex.PatternTypeNames.HEXAGONAL, Scale = 1.0 });
+        // Origin 0/0 is the top-left corner of the face.
+        var faded = Pieces(face, new Tortabex.PatternOptions
+        {
+            PatternType = Tortabex.PatternTypeNames.HEXAGONAL, Scale = 1.0,
+            EnableFading = true, FadeIntensity = 1, FadeOriginX = 0, FadeOriginY = 0
+        });
+
+        Assert.Equal(full.Count, faded.Count);
+        var ratios = full.Select((p, i) => Area(faded[i]) / Area(p)).ToList();
+        Assert.All(ratios, r => Assert.InRange(r, 0.01 - 1e-9, 1 + 1e-9));   // scaled 0.1..1 in length
+        double Distance(List<RevitDB.UV> p) { var c = Centre(p); return Math.Sqrt(c.U * c.U + (c.V - 5) * (c.V - 5)); }
+        int near = Enumerable.Range(0, full.Count).OrderBy(i => Distance(full[i])).First();
+        int far = Enumerable.Range(0, full.Count).OrderBy(i => Distance(full[i])).Last();
+        Assert.True(ratios[near] > ratios[far]);
+        Assert.Equal(0.01, ratios[far], 6);
+    }
+
+    [Fact]
+    public void FadeOriginNamesAndCoordinatesMapBothWays()
+    {
+        var o = new Tortabex.PatternOptions();
+        foreach (var (x, y) in new[] { (0.0, 0.0), (1.0, 0.0), (0.5, 0.0), (1.0, 0.5), (-1.0, 0.5), (-1.0, -1.0) })
+        {
+            o.FadeOriginX = x; o.FadeOriginY = y;
+            var name = o.FadeOrigin;
+            o.FadeOriginX = 0.3; o.FadeOriginY = 0.3;
+            o.FadeOrigin = name;
+            Assert.Equal((x, y), (o.FadeOriginX, o.FadeOriginY));
+        }
+        o.FadeOrigin = "no such origin";
+        Assert.Equal((0.5, 0.5), (o.FadeOriginX, o.FadeOriginY));
     }
 }
