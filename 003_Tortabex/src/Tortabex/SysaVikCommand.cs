@@ -142,7 +142,7 @@ internal static class SysaVikCommand
                 // rather than applied as a blank.
                 if (key.Length == 0 || value.Length == 0 || !binder.Map.ContainsKey(key)) continue;
                 if (schema.Find(key) is { } hit)
-                    value = Tortabex.Relations.ToolPresets.Coerce(hit, Choices(hit, binder.Map[key]).ToList(), value) ?? value;
+                    value = ToolPresets.Coerce(hit, Choices(hit, binder.Map[key]).ToList(), value) ?? value;
                 // The dictionary ignores case, so when the model repeats a key in any casing, the
                 // last entry wins.
                 changes[key] = value;
@@ -179,7 +179,7 @@ internal static class SysaVikCommand
         var proposal = await PixyToolSettings.ProposeAsync(toolId, changes, cancel);
         // The already-set result is filtered out, so a request that matches the current state
         // reports nothing rather than a refusal.
-        var refused = proposal.Problems.Where(p => p != ToolSettingsService.NothingNew).ToList();     // Pixy never narrates "you're already at that".
+        var refused = proposal.Problems.Where(p => p != PixyToolSettings.NothingNew).ToList();     // Pixy never narrates "you're already at that".
         if (proposal.HasChanges)
         {
             var result = await PixyToolSettings.ApplyAsync(proposal.ProposalId, cancel);
@@ -291,6 +291,14 @@ internal static class SysaVikCommand
         // text, so 5 becomes "5" and true becomes "true".
         try { return n?.GetValue<string>()?.Trim() ?? ""; }
         catch { return n?.ToString()?.Trim() ?? ""; }
+    }
+
+    /// <summary>How Pixy speaks when it maps a request onto a tool's settings, and the name its activity is kept under.</summary>
+    private static class PixyIdentity
+    {
+        internal const string Name = "Pixy";
+        internal const string DialoguePosture = "Speak to the user plainly and briefly, as a colleague beside them at the tool. ";
+        internal const string TutorNote = "When something can't be done here, say what the window can do instead.";
     }
 
     private static string? NullIfEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;

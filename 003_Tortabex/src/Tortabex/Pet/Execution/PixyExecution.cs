@@ -267,7 +267,7 @@ internal static class PixyExecution
                 .ConfigureAwait(true);
             // The SavedOnOwn note is dropped from the problems. Any other problem stops the plan
             // before anything is captured.
-            problems.AddRange(proposal.Problems.Where(p => p != PixyToolSettings.SavedOnOwn));
+            problems.AddRange(proposal.Problems.Where(p => p != PixyToolSettings.NothingNew));
             if (proposal.HasChanges)
             {
                 proposalId = proposal.ProposalId;

@@ -233,7 +233,7 @@ namespace Tortabex.Pet.ToolSettings
         {
             // Labels come in CategoryRuleOptions order. Each category setting stores the chosen
             // label, not an index, so renaming a label changes what stored values mean.
-            var ruleChoices = ThemePresets.CategoryRuleOptions.Select(o => o.Label).ToArray();
+            var ruleChoices = ThemePresets.CategoryRuleOptions.Select(o => o.Name).ToArray();
             // Only used in descriptions, to name the scheme that applies when a category is left
             // alone. It is not passed as a default value.
             string defaultScheme = Global.sr.epy.ByD();

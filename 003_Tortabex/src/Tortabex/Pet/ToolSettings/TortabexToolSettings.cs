@@ -194,6 +194,9 @@ internal static class PixyToolSettings
     }
     internal static string ToolName(string toolId) =>
         ToolSchemas.All.TryGetValue(toolId ?? "", out var schema) ? schema.ToolName : toolId;
+    /// <summary>The note a proposal carries when the tool already shows every value asked for.</summary>
+    internal const string NothingNew = "Nothing to change; the tool already shows those settings.";
+
     public static IReadOnlyList<string> OpenToolIds()
     {
         lock (Gate) return Open.OrderByDescending(o => o.OpenedUtc).Select(o => o.ToolId).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -299,7 +302,7 @@ internal static class PixyToolSettings
             probed = ProbeProposal(schema, null, probeValues, changesMode, prepared);
         if (probed.Apply.Count == 0)
             return new("", schema.ToolId, schema.ToolName, open != null, Array.Empty<string>(),
-                probed.Problems.Count > 0 ? probed.Problems : new List<string> { "Nothing to change; the tool already shows those settings." });
+                probed.Problems.Count > 0 ? probed.Problems : new List<string> { NothingNew });
         string id = NewId();
         lock (Gate)
         {
