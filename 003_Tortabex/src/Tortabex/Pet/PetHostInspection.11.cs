@@ -81,9 +81,9 @@ internal sealed partial class PetHostInspection
         var lead = new[] {
             $"Draw a {lines.Count}-line grid",
             across <= 0 ? ""
-                : $"\n{across} vertical lines, {lines.First().Name} to {lines[across - 1].Name}, {M(deltaX)} apart.",
+                : $"\n{across} vertical lines, {lines.First().Name} to {lines[across - 1].Name}, {FormatMeters(deltaX)} apart.",
             down <= 0 ? ""
-                : $"{(across > 0 ? "\nThen" : "\nJust")} {down} horizontal lines, {lines[across].Name} to {lines[^1].Name}, {M(deltaY)} apart.",
+                : $"{(across > 0 ? "\nThen" : "\nJust")} {down} horizontal lines, {lines[across].Name} to {lines[^1].Name}, {FormatMeters(deltaY)} apart.",
             existing.Count > 0 ? $"\n{existing.Count} existing grids stay as they are; the new ones sit off to the side."
                 : "\nNo existing grids anywhere in this project.",
             type != null ? "\nBubbled in the style of " + type.Name : "",

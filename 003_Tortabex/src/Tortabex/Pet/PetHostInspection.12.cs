@@ -348,7 +348,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         public void Parameter(Element e, Parameter p)
         {
             string uid = e.UniqueId;
-            string key = ParameterKey(p);
+            var key = ParameterKey(p);
             // The old value is stored by storage type. An ElementId is kept as a long, so on
             // restore the long branch turns it back into an id.
             object? old = p.StorageType switch

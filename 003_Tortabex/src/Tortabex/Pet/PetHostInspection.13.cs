@@ -60,6 +60,17 @@ namespace Tortabex.Pet
                     : $"; {kept} couldn't be restored (the data has changed since)";
                 return new PetCompanion.Core.Chat.RevertReport(true, reverted, kept, summary + tail + ".");
             }
+            /// <summary>
+            /// Records the parameter's stored value before a write by name, so the revert puts it
+            /// back; the shown text is what the reply reads.
+            /// </summary>
+            public void TrackBefore(Element e, string name, string shown) { if (e.LookupParameter(name) is { } p) Parameter(e, p); Values[e.UniqueId] = shown; }
+            /// <summary>The value shown after the write, kept beside the element's entry.</summary>
+            public void TrackAfter(Element e, string name, string shown) => Values[e.UniqueId] = shown;
+            /// <summary>An undo step of its own: the action runs when the log is reverted.</summary>
+            public void Record(Action undo) { Changed++; _restore.Add(_ => { undo(); return true; }); }
+            /// <summary>The value each touched element (by UniqueId) was given.</summary>
+            public readonly Dictionary<string, string> Values = new();
             public readonly List<string> Created = new();
             public readonly List<string> Warnings = new();
             private readonly List<Func<Document, bool>> _restore = new();

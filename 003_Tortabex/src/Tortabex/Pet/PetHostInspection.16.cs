@@ -16,6 +16,11 @@ namespace Tortabex.Pet
     {
         private sealed partial class RoomSlabJob
         {
+            public System.Collections.Generic.List<string> uids;
+            public bool ceilings;
+            public Autodesk.Revit.DB.ElementId typeId;
+            public double height;
+
             internal System.String Apply(Autodesk.Revit.DB.Document d, Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 // Finish puts the loops on the rooms' finish faces, so each floor or ceiling

@@ -389,7 +389,7 @@ internal sealed partial class PetHostInspection :
             // The word test is built once and cached, so repeated calls reuse the same delegate.
             Func<string, bool> func = containsWord;
             if (func == null) {
-                func = containsWord = new Func<string, bool>(p => PetHostInspection.svu((text), (p)));
+                func = containsWord = new Func<string, bool>(p => PetHostInspection.MatchesWord((text), (p)));
             }
             return words.All(func);
         }

@@ -41,7 +41,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
         // reflects the ranking request.
         if (Str(q["rank_by"]).Length + Str(q["rank_this_view"]).Length
             + Str(q["rank_other_views"]).Length > 0) q = Ranking(q, null);
-        Selection sel = Select(app.ActiveUIDocument, q, cancel);
+        Targets sel = Select(app.ActiveUIDocument, q, cancel);
         if (sel.Error != null) return sel.Error;
         string measure = Str(q["measure"]).ToLowerInvariant();
         if (measure != "length" && measure != "area" && measure != "volume") measure = "count";
@@ -335,4 +335,18 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
 
     private static string LevelName(Element e, Document doc) =>
         doc.GetElement(LevelOf(e))?.Name ?? CompanionChatModels.ScopeLevelPending;
+
+    /// <summary>
+    /// The element's level: its own level id, else the level parameter it carries (a wall's base
+    /// constraint, a family's level, a schedule level). Invalid when it has none.
+    /// </summary>
+    private static ElementId LevelOf(Element e)
+    {
+        if (e.LevelId != null && e.LevelId != ElementId.InvalidElementId) return e.LevelId;
+        foreach (var bip in new[] { BuiltInParameter.WALL_BASE_CONSTRAINT, BuiltInParameter.FAMILY_LEVEL_PARAM,
+            BuiltInParameter.SCHEDULE_LEVEL_PARAM, BuiltInParameter.LEVEL_PARAM })
+            if (e.get_Parameter(bip) is { StorageType: StorageType.ElementId } p && p.AsElementId() is { } id && id != ElementId.InvalidElementId)
+                return id;
+        return ElementId.InvalidElementId;
+    }
 }

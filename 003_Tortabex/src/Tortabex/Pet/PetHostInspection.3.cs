@@ -222,7 +222,7 @@ namespace Tortabex.Pet
 
         public Task<CapabilityResult> NavigateAsync(JsonObject request, CancellationToken cancel)
         {
-            return InRevitAsync(app =>
+            return ReadAsync(app =>
             {
                 var location = request["location"];
                 double? zoom = null;

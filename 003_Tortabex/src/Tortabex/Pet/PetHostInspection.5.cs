@@ -54,15 +54,7 @@ namespace Tortabex.Pet
         /// and RunEditAsync applies it only when the caller confirms that id.
         /// </summary>
         public Task<CapabilityPreparation> PrepareEditAsync(JsonObject request, CancellationToken cancel) =>
-            InRevitAsync(app =>
-            {
-                var (text, plan) = PlanEdit(app.ActiveUIDocument, request, cancel);
-                var planId = Guid.NewGuid().ToString("N");
-                // EditPlans is shared between threads, so it is only touched while EditGate is
-                // held.
-                lock (EditGate) EditPlans[planId] = plan;
-                return new CapabilityPreparation(planId, text);
-            }, cancel, 60);
+            ReadAsync(new BeginEditWork { request = request, cancel = cancel }.Prepare, cancel, 60);
 
         /// <summary>
         /// Remove rather than a lookup makes each plan usable once. A second run with the same id,
@@ -77,7 +69,7 @@ namespace Tortabex.Pet
             }
             // The plan is removed before Apply runs. If Apply fails, the plan has to be prepared
             // again.
-            return InRevitAsync(_ => plan.Apply(), cancel, MaxCompared);
+            return ReadAsync(new ApplyEditWork { plan = plan }.Apply, cancel, MaxCompared);
         }
 
         /// <summary>
@@ -149,6 +141,24 @@ namespace Tortabex.Pet
                 default: problem = "that is read-only in Revit"; return false;
             }
         }
+
+        /// <summary>Writes text into the parameter by its storage type; false with Revit's refusal otherwise.</summary>
+        private static bool TrySetStored(Parameter p, string value, out string refusal)
+        {
+            var ok = SetFromText(p.Element.Document, p, value, out refusal);
+            refusal ??= ok ? "" : "Revit refused the value";
+            return ok;
+        }
+
+        /// <summary>Null when the value was written, else why not.</summary>
+        private static string WriteValue(Parameter p, Document doc, string value)
+            => SetFromText(doc, p, value, out var problem) ? null : problem ?? "Revit refused the value";
+
+        /// <summary>The planned elements found again by UniqueId, each with its writable parameter.</summary>
+        private static List<(Element e, Parameter p)> Restore(Document doc, IEnumerable<string> uids, string name)
+            => uids.Select(doc.GetElement).Where(e => e != null)
+                .Select(e => (e, p: Writable(e, doc, name, out bool onType)))
+                .Where(x => x.p != null && !x.p.IsReadOnly).ToList();
 
         private static string Shown(Parameter p, Document doc)
         {

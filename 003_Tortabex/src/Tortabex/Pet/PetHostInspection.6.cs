@@ -53,7 +53,7 @@ internal sealed partial class PetHostInspection
                 var rejection = "";
                 // Elements are re-resolved from their UniqueIds at apply time, because the Element
                 // objects captured during planning may no longer be valid when the plan runs.
-                var now = Restore(doc, uids);
+                var now = Restore(doc, uids, name);
                 foreach (var x in now)
                 {
                     var p = x.p;

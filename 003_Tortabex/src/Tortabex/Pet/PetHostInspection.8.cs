@@ -185,6 +185,11 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
             _ => BuiltInCategory.INVALID,
         };
 
+    /// <summary>A level's own plan: a floor or ceiling plan cut at a level, not a template.</summary>
+    private static bool MainPlanOfLevel(ViewPlan v)
+        => !v.IsTemplate && v.GenLevel != null
+           && (v.ViewType == ViewType.FloorPlan || v.ViewType == ViewType.CeilingPlan);
+
     /// <summary>Converts a length string ("2.4 m", "2400 mm", "9 ft") to internal units.
     /// It uses the unit the numeral names, or metres when it names none. The fallback is
     /// returned when there is no number.</summary>
@@ -232,10 +237,10 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         bool plans = Bool(r["plans"]) != false;
         var vft = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
             .FirstOrDefault(v => v.ViewFamily == ViewFamily.FloorPlan);
-        string reply = $"That will add {count} levels above {(all.Count > 0 ? all[^1].Name : "the base")}, {svx(step)} apart" +
+        string reply = $"That will add {count} levels above {(all.Count > 0 ? all[^1].Name : "the base")}, {FormatLength(step)} apart" +
             (plans && vft != null ? " — each gets its floor-plan view" : "") +
             ".  Say \"do it\" to confirm, or \"cancel\".  petctl:needs-target" +
-            Sample(rows.Select(x => $"{x.Name} at {svx(x.Elevation)}"), rows.Count);
+            Sample(rows.Select(x => $"{x.Name} at {FormatLength(x.Elevation)}"), rows.Count);
         return ($"{reply}", new EditPlan
         {
             Title = $"Stack {count} levels",
@@ -252,8 +257,8 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
                         // The first failure stops the loop. Levels made before it stay inside the
                         // same undoable amend, so a single undo removes them all.
                         return made == 0
-                            ? $"Revit declined a level at {svx(elev)} ({e.Message}) — that height is probably too close to another level or to the project's elevation limits."
-                            : $"Created {made} up front; Revit declined the level at {svx(elev)} ({e.Message}). Undo (ctrl+Z) is one step if you want the whole {count} to go.";
+                            ? $"Revit declined a level at {FormatLength(elev)} ({e.Message}) — that height is probably too close to another level or to the project's elevation limits."
+                            : $"Created {made} up front; Revit declined the level at {FormatLength(elev)} ({e.Message}). Undo (ctrl+Z) is one step if you want the whole {count} to go.";
                     }
                     made++; ids.Add($"{name}@uid:{((Element)l).UniqueId}");
                     if (plans && vft != null)

@@ -349,7 +349,7 @@ namespace Tortabex.Pet
 
         public Task<CapabilityResult> CaptureActiveViewAsync(CancellationToken cancel)
         {
-            return InRevitAsync<CapabilityResult>(app =>
+            return ReadAsync<CapabilityResult>(app =>
             {
                 var doc = app.ActiveUIDocument?.Document;
                 var view = doc?.ActiveView;
@@ -410,7 +410,29 @@ namespace Tortabex.Pet
 
         public Task<CapabilityResult> ExportAsync(JsonObject request, CancellationToken cancel)
         {
-            return InRevitAsync<CapabilityResult>(app => Export(app, request), cancel, 120);
+            return ReadAsync<CapabilityResult>(app => Export(app, request), cancel, 120);
+        }
+
+        /// <summary>
+        /// A room's boundary as closed loops, one loop per boundary ring. A ring whose segments do
+        /// not close (or that has none) is dropped and its segments counted as unclosed.
+        /// </summary>
+        private static (List<IList<CurveLoop>> Loops, int UnclosedSegments) BuildLoops(IList<IList<BoundarySegment>> rings, bool ceilings)
+        {
+            var loops = new List<IList<CurveLoop>>();
+            var unclosed = 0;
+            foreach (var ring in rings ?? new List<IList<BoundarySegment>>())
+            {
+                var loop = new CurveLoop();
+                try
+                {
+                    foreach (var segment in ring) loop.Append(segment.GetCurve());
+                }
+                catch { unclosed += ring.Count; continue; }
+                if (ring.Count == 0 || loop.IsOpen()) { unclosed += ring.Count; continue; }
+                loops.Add(new List<CurveLoop> { loop });
+            }
+            return (loops, unclosed);
         }
 
         private static string Safe(string name)
@@ -423,7 +445,7 @@ namespace Tortabex.Pet
 
         public Task<JsonNode> CheckStandardsAsync(JsonObject request, CancellationToken cancel)
         {
-            return ReadAsync<JsonNode>(app => CheckStandards(app, request, cancel), cancel, true);
+            return ReadAsync<JsonNode>(app => Standards(app, request, cancel), cancel, true);
         }
     }
 }

@@ -154,12 +154,17 @@ internal sealed partial class PetHostInspection
           var prm = Writable(target, d, param, out _); if (prm is null) continue;
           // The parameter is recorded in the undo log before the write. A cell counts as done only
           // when WriteValue returns null.
-          tx.Write(prm.Id, param); if (WriteValue(prm, d, value) is null) done++;
+          tx.Parameter(target, prm); if (WriteValue(prm, d, value) is null) done++;
         }
         return "已按 " + Path.GetFileName(path) + " 里「" + leaf1[keyColumn] + "」那一列把 " + done + " 格写进「" + cat.Name + "」;这张 CSV 里没在模型里对上的 " + missing + " 行没动、没建一个新的。";
       },
     });
   }
+
+  // The name a row is matched by: a room's number and name, else the element's own name (its Mark when it has none).
+  private static string BestName(Element e)
+    => e is Autodesk.Revit.DB.Architecture.Room room ? (room.Number + " " + room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString()).Trim()
+      : !string.IsNullOrWhiteSpace(e.Name) ? e.Name : e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "";
 
   // 0 起的列号转成表格列字母:0 → A、25 → Z、26 → AA。
   private static string Letters(int n)
