@@ -48,9 +48,9 @@ namespace Tortabex.Pet
             var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().OfType<Room>().ToList();
             // A placed room with an area of zero or less is usually unbounded or not enclosed.
             var unmarked = rooms.Where(x => x.Location != null && x.Area <= 0).ToList();
-            section("Placed rooms with zero area", unmarked.Count, unmarked.Select(Line));
+            section("Placed rooms with zero area", unmarked.Count, unmarked.Select(RoomLabel));
             var unplaced = rooms.Where(x => x.Location == null).ToList();
-            section("Unplaced rooms", unplaced.Count, unplaced.Select(Line));
+            section("Unplaced rooms", unplaced.Count, unplaced.Select(RoomLabel));
 
             var rules = r["rules"] as JsonArray;
             var configured = rules?.OfType<JsonObject>().Select(x => (Str(x["category"]), Str(x["parameter"]))).ToList();
@@ -64,7 +64,7 @@ namespace Tortabex.Pet
                 if (category == null) continue;
                 var missing = new FilteredElementCollector(doc).OfCategoryId(category.Id).WhereElementIsNotElementType().ToElements()
                     .Where(e => e is not Room room || room.Location != null)
-                    .Where(e => { var p = e.LookupParameter(parameter); return p == null || p.AsString().IsBlank(); }).ToList();
+                    .Where(e => { var p = e.LookupParameter(parameter); return p == null || string.IsNullOrWhiteSpace(p.AsString()); }).ToList();
                 section(category.Name + " missing " + parameter, missing.Count, missing.Select(e => e.Name + " ⟨" + Id(e) + "⟩"));
             }
 

@@ -12,6 +12,14 @@ namespace Tortabex.Pet
     {
         sealed partial class eid
         {
+            public System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.Color> colors;
+            public System.Collections.Generic.List<(Autodesk.Revit.DB.Element, string)> rows;
+            public System.Collections.Generic.List<(string, string)> uids;
+            public System.Collections.Generic.List<string> keys;
+            public string viewUid;
+            public string name;
+            public System.Func<string, string> tqw;
+
             internal string tqz(string k)
             {
                 var a = new PetHostInspection.eie();

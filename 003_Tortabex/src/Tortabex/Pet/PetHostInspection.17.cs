@@ -25,6 +25,10 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
 {
     private sealed partial class ElevationMarkerJob
     {
+        public List<(string roomUid, string viewUid, string name)> rows;
+        public ElementId vftId;
+        public int scale;
+
         internal string DrawElevationMarkers(Document d, UndoLog log)
         {
             double margin = UnitUtils.ConvertToInternalUnits(0.3, UnitTypeId.Meters);

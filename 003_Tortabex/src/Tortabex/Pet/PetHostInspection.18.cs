@@ -16,6 +16,12 @@ internal sealed partial class PetHostInspection :
     ICompanionHostInspection, ICompanionProjectAnalysis, ICompanionProjectInventory, ICompanionToolLifecycle, ICompanionToolSettings, ICompanionSettingsHistory, ICompanionActivity, ICompanionExecution, ICompanionSelection, ICompanionExecutionAvailability, ICompanionExecutionProgress, ICompanionScheduleStudio, ICompanionSettingsCatalogue, ICompanionToolInputs, ICompanionToolFaceInputs, ICompanionToolAnimation, ICompanionProjectQuery, ICompanionProjectEdit, ICompanionViewImage
 {
     private sealed partial class ejx {
+        public string toolId;
+
+        public Func<UIApplication, IEnumerable<Element>> contextReader;
+
+        public IEnumerable<Element> picked;
+
         internal CapabilityResult Read(UIApplication app) {
             DocumentMatch match = new DocumentMatch();
             match.doc = app.ActiveUIDocument?.Document;
@@ -43,6 +49,45 @@ internal sealed partial class PetHostInspection :
             var rows = found.Take(10).Select(ehr.sxk ?? (ehr.sxk = new Func<Element, bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>>(ehr.sww.tgv))).ToArray();
             return new CapabilityResult(found.Length > 0 ? bva.epy.BDW() : bva.epy.BPO(), found.Length > 0 ? bva.epy.brv() + found.Length + bva.epy.brW() : bva.epy.brV(), found.Length > 0, JsonSerializer.SerializeToNode(new bvm<string, string, string, DateTimeOffset, bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>[], bool, string>(bva.epy.brw(), toolId, PetHostInspection.DocumentId(match.doc), DateTimeOffset.UtcNow, rows, found.Length > 10, bva.epy.brX())));
         }
+    }
+
+    /// <summary>One element row of a tool-input read, and the read itself, as serialised evidence.</summary>
+    private sealed record bvl<T1, T2, T3, T4, T5, T6, T7, T8>(T1 id, T2 category, T3 type, T4 box, T5 length, T6 area, T7 parameters, T8 truncated);
+
+    private sealed record bvm<T1, T2, T3, T4, T5, T6, T7>(T1 kind, T2 toolId, T3 documentId, T4 readAt, T5 elements, T6 more, T7 note);
+
+    /// <summary>The shared element-row and fill-pattern tests, with their cached delegates.</summary>
+    private sealed class ehr {
+        public static readonly ehr sww = new ehr();
+
+        public static Func<Element, bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>> sxk;
+
+        public static Func<FillPatternElement, bool> tbv;
+
+        internal bvl<string, string, string, double[], double?, double?, ElementParameter[], bool> tgv(Element e) {
+            var truncated = false;
+            var box = e.get_BoundingBox(null);
+            var type = e.Document.GetElement(e.GetTypeId()) as ElementType;
+            return new bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>(
+                e.Id.Value.ToString(CultureInfo.InvariantCulture),
+                PetHostInspection.Text(e.Category?.Name),
+                PetHostInspection.Text(type?.Name ?? e.Name),
+                box == null ? Array.Empty<double>() : new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z },
+                PetHostInspection.Number(e, BuiltInParameter.CURVE_ELEM_LENGTH, bva.epy.BcY()),
+                PetHostInspection.Number(e, BuiltInParameter.HOST_AREA_COMPUTED, bva.epy.Bcy()),
+                PetHostInspection.Parameters(e, ref truncated).ToArray(),
+                truncated);
+        }
+
+        // The solid fill, so a colour override fills the surface rather than hatching it.
+        internal bool tle(FillPatternElement p) => p.GetFillPattern().IsSolidFill;
+    }
+
+    /// <summary>One parameter tested against the words of a parameter question.</summary>
+    private sealed class ekq {
+        public Parameter c;
+
+        internal bool tvi(string w) => PetHostInspection.MatchesWord(PetHostInspection.Norm(c.Definition.Name), w);
     }
 
     private sealed class DocumentMatch {

@@ -18,6 +18,15 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
 {
     private sealed partial class DuplicateValuesScope
     {
+        public Document doc;
+
+        /// <summary>The text two elements of one category must not share: a room's number, else the Mark.</summary>
+        private static string HolidayLookupText(Element e)
+            => e is Autodesk.Revit.DB.Architecture.Room room ? room.Number : e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+
+        /// <summary>The finding written to the pet's log, between its two framing words.</summary>
+        private static void tvs(string left, string right, string text) => PetLog(left + text + right);
+
         internal JsonNode CountDuplicateValues()
         {
             // Only instances in model categories with non-blank lookup text are grouped; a value
@@ -276,7 +285,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         {
             // The access check runs on both prepare and apply, so an access loss between the two
             // still blocks the edit.
-            if (!TortabexTrialGate.HasActiveAccess(true))
+            if (!PixyTrialGate.HasActiveAccess(true))
             {
                 throw new CapabilityBlockedException(bva.epy.bSu());
             }
@@ -325,7 +334,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         internal CapabilityResult Apply(UIApplication app)
         {
             var undo = new EditRevert();
-            if (!TortabexTrialGate.HasActiveAccess(true))
+            if (!PixyTrialGate.HasActiveAccess(true))
             {
                 return Failed(bva.epy.bSX());
             }
@@ -386,7 +395,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
             undo.title = plan.Title;
             // The run is registered only after a successful commit; its id is what the Undo action
             // below passes back to revert exactly this batch.
-            string runId = Tortabex.Pet.Execution.TortabexExecution.RegisterEditRun(undo.title, doc, undo.Revert, undo.log.Created);
+            string runId = Tortabex.Pet.Execution.PixyExecution.RegisterEditRun(undo.title, doc, undo.Revert, undo.log.Created);
             TortabexActivity.Record(bva.epy.BWP(), bva.epy.bsa() + undo.title + bva.epy.hS() + undo.log.Changed + bva.epy.bsB());
             string reply = text;
             if (undo.log.Warnings.Count > 0)

@@ -221,6 +221,21 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
             .ToList();
     }
 
+    /// <summary>The tool's own input read over what its window picked, or the context it reads.</summary>
+    private static CapabilityResult AnimateOpenToolRun(UIApplication app, string toolId, Element[] picked, Func<UIApplication, IEnumerable<Element>> contextReader)
+        => new ejx { toolId = toolId, picked = picked, contextReader = contextReader }.Read(app);
+
+    /// <summary>The tool's id when its window is loaded and its runner is not busy, else null.</summary>
+    private static string SettledFormTool(string id, ToolBinder binder, System.Windows.Window window)
+        => window.IsLoaded && binder.Runner?.Busy?.Invoke() != true ? id : null;
+
+    /// <summary>Opens the tool the plan names, the way the pet opens any tool, and says how it went.</summary>
+    private static async Task<CapabilityResult> OpenToolSettings(UIApplication app, string plan, CancellationToken cancel)
+    {
+        var reply = await PixyPetHost.OpenToolAsync(plan, cancel);
+        return new CapabilityResult(reply.ActionStatus ?? (reply.OperationFailed ? "failed" : "completed"), reply.Text, reply.ActionVerified);
+    }
+
     /// <summary>The open tools whose form is settled, in the order the open
     /// tools are listed.</summary>
     private async Task<IReadOnlyList<string>> SettledFormToolsAsync(CancellationToken cancel)

@@ -15,6 +15,14 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
     ICompanionToolAnimation, ICompanionProjectQuery, ICompanionProjectEdit,
     ICompanionViewImage
 {
+    /// <summary>The wall sides a face-input tool writes.</summary>
+    private static class FaceSides
+    {
+        internal const string Front = "front";
+        internal const string Rear = "rear";
+        internal const string All = "all";
+    }
+
     ///<summary>
     /// Opens a face-input tool and takes the face writer its binder builds.
     ///

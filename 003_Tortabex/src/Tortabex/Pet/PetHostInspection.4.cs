@@ -133,17 +133,17 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         {
             // Clearing temporary hide/isolate is a view operation, not an
             // element one: it needs no targets.
-            View view = doc.ActiveView;
+            View active = doc.ActiveView;
             // DisableTemporaryViewMode changes the view, so it needs an open transaction, even
             // though nothing in the model is edited.
             using (Transaction t = new(doc, PetStrings.TxResetIsolate()))
             {
                 t.Start();
-                view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
+                active.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
                 t.Commit();
             }
-            return Done(PetStrings.ResetDone() + view.Name + PetStrings.Period(),
-                new JsonObject { [PetStrings.KeyView()] = view.Name });
+            return Done(PetStrings.ResetDone() + active.Name + PetStrings.Period(),
+                new JsonObject { [PetStrings.KeyView()] = active.Name });
         }
 
         // The rest need the elements the user meant; they are ranked and
@@ -283,6 +283,20 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
     /// Fill the order, measure and limit of a ranked request from their
     /// synonyms and from the wording of the request.
     /// </summary>
+    /// <summary>The measure an order asks for: area, length, or (for size) volume; zero when the element has none.</summary>
+    private static double MeasureOf(Element e, string measure)
+        => Measure(e, measure == PetStrings.MeasureArea() ? "area" : measure == PetStrings.MeasureLength() ? "length" : "volume") ?? 0;
+
+    /// <summary>One element as the navigation reply lists it.</summary>
+    private static JsonObject NavItem(Document doc, Element e) => new()
+    {
+        ["id"] = Id(e),
+        ["name"] = e.Name,
+        ["category"] = e.Category?.Name,
+        ["type"] = TypeName(e, doc),
+        ["level"] = LevelName(e, doc),
+    };
+
     internal static JsonObject Ranking(JsonObject r,
         int? defaultLimit)
     {

@@ -18,7 +18,7 @@ namespace Tortabex.Pet
             // Only model and annotation elements with a non-negative category id are kept; element
             // types and uncategorised elements never carry per-view overrides.
             var elements = new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType().ToElements()
-                .Where(e => e.Category != null && e.Category.Id.Value() >= 0).ToList();
+                .Where(e => e.Category != null && e.Category.Id.Value >= 0).ToList();
             if (elements.Count == 0)
                 throw new CapabilityBlockedException("This view has nothing eligible to clear on " + view.Name + ".");
             // UniqueIds rather than ElementIds are captured so Apply can find the same elements

@@ -162,7 +162,7 @@ namespace Tortabex.Pet {
                 // before the conditions filter. A count of zero afterwards means the parameter is
                 // unknown for this category, not merely unmatched.
                 foreach (var c in t.Conditions) if (FindParameter(e, doc, c.Parameter) != null) found[c]++;
-                if (!t.Conditions.All(c => Matches(e, doc, c))) continue;
+                if (!t.Conditions.All(c => c.Holds(e, doc))) continue;
                 if (terms.Count > 0) {
                     string text = Norm(SearchText(e, doc));
                     // Each name term matches a word of the element text by prefix, or by whole

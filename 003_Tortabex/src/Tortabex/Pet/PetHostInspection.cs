@@ -66,46 +66,28 @@ internal sealed partial class PetHostInspection
     {
         try
         {
-            var service = new ScheduleStudio.ApprovalService(new PetCompanion.Core.Ai.OpenAiCodexAuth());
-            var run = await service.RebaseRunAsync(new PetCompanion.Core.Ai.LocalEasyIntegrationStore().AiJobsRoot, "CurrentThread", plan, cancel).ConfigureAwait(false);
-            // The request token comes from the run's working file first, then the environment, and
-            // falls back to an empty string.
-            var request = new ScheduleStudio.ApprovalHost.ExecutionRequest(run.RunId, PetCompanion.Core.Xai.IntegrationRequestToken.ReadRequest(run.WorkingFilePath) ?? Environment.GetEnvironmentVariable("PIXY_INTEGRATION_TOKEN") ?? "");
-            var result = await ScheduleStudio.StudioHost.ReadAsync(ui => ScheduleStudio.ApprovalHost.Execute(ui.Application, request)).ConfigureAwait(false);
-            // A failed result is turned into an exception so it reaches the general handler and
-            // its failure code.
-            if (!result.Ok) throw new InvalidOperationException(result.Summary);
-            return new CapabilityResult(result.Ok, result.Summary, result.Ok ? null : "make_schedule_failed");
+            // The Studio's own companion run: the prepared token must still name the open
+            // schedule it was prepared for, or nothing is made.
+            var run = await ReadAsync(app => ScheduleStudio.StudioHost.RunCompanion(app, plan, cancel), cancel, preserveErrors: true).ConfigureAwait(false);
+            return await run.ConfigureAwait(false);
         }
-        catch (ScheduleStudio.ApprovalException ex) { return new CapabilityResult(false, ex.Message, ex.Code); }
-        catch (OperationCanceledException ex) { return new CapabilityResult(false, ex.Message, "make_schedule_cancelled"); }
-        catch (Exception ex) { return new CapabilityResult(false, ex.Message, "make_schedule_failed"); }
+        catch (OperationCanceledException ex) { return new CapabilityResult("cancelled", ex.Message); }
+        catch (Exception ex) { return CapabilityResult.Fail(ex.Message); }
     }
 
     public async Task<IReadOnlyList<string>> RunnableToolsAsync(CancellationToken cancel)
     {
         // Execution availability is a Revit UI fact. Reuse the existing UI-thread bridge instead of a second bridge.
-        var raw = await RibbonLicenseState.InspectAppliedStateAsync(cancel).ConfigureAwait(false);
-        // Any one executable ribbon observation makes the shell tool runnable; none yields an
+        var raw = await ReadAsync(_ => RibbonLicenseState.InspectAppliedState(), cancel).ConfigureAwait(false);
+        // Any one enabled ribbon observation makes the open tools runnable; none yields an
         // empty list.
-        return raw.Any(observation => observation.Executable) ? [ToolSettings.PixyToolSettings.ShellId] : Array.Empty<string>();
+        return raw.Any(observation => observation.Enabled) ? ToolSettings.PixyToolSettings.OpenToolIds() : Array.Empty<string>();
     }
 
-    public async Task<ExecutionPlan> PlanAsync(string toolId, IReadOnlyDictionary<string, string> values, CancellationToken cancel)
-    {
-        // Normal manual inputs can finish without Pet. A missing wall selection is handled by picking from the model.
-        if (values.Count == 0)
-            return Tortabex.Pet.Execution.PixyExecution.BeginAdjustment(toolId, values);
-        // A non-null outcome means picking ran (or failed), and the plan returned carries that
-        // summary with the wall-count code in place of a real adjustment.
-        if (await PickSelectedWallsIfMissingAsync(toolId, cancel).ConfigureAwait(false) is { } outcome)
-        {
-            var category = BuiltInCategory.OST_Walls.ToString();
-            return new ExecutionPlan(null, Tortabex.Pet.Execution.PixyExecution.WallCountCode, outcome.Summary,
-                category, null, new[] { category }, null);
-        }
-        return Tortabex.Pet.Execution.PixyExecution.BeginAdjustment(toolId, values);
-    }
+    // A missing wall selection is handled by picking from the model before the plan is built.
+    public Task<ExecutionPlan> PlanAsync(string toolId, IReadOnlyDictionary<string, string> values, CancellationToken cancel)
+        => ApplyOpenToolValuesAsync(toolId, values, cancel);
+
 
     public Task<PetCompanion.Core.Chat.ExecutionReport> RunAsync(string planId, CancellationToken cancel)
         => Tortabex.Pet.Execution.PixyExecution.RunAsync(planId, cancel, null);
@@ -113,9 +95,6 @@ internal sealed partial class PetHostInspection
         => Tortabex.Pet.Execution.PixyExecution.RunAsync(planId, cancel, progress);
     public Task<PetCompanion.Core.Chat.RevertReport> RevertAsync(string runId, CancellationToken cancel)
         => Tortabex.Pet.Execution.PixyExecution.RevertAsync(runId, cancel);
-
-    public async Task<IReadOnlyList<ActivityEntry>> RecentAsync(int max, CancellationToken cancel)
-        => (await PetHostActivity.Load(max, cancel).ConfigureAwait(false)).ToArray();
 
     public Task<IReadOnlyList<string>> OpenToolsAsync(CancellationToken cancel)
         => Task.FromResult(ToolSettings.PixyToolSettings.OpenToolIds());
@@ -130,26 +109,9 @@ internal sealed partial class PetHostInspection
     public Task<ToolSettingsApplyResult> ApplyAsync(string proposalId, CancellationToken cancel)
         => ToolSettings.PixyToolSettings.ApplyAsync(proposalId, cancel);
 
+    // Invalid clicks are refused. This deliberately manipulates Revit selection only; model content is owned by the approval host.
     public Task<SelectionChange> SetSelectionAsync(string documentId, IReadOnlyList<string> elementIds, CancellationToken cancel)
-        => ReadAsync(app =>
-        {
-            cancel.ThrowIfCancellationRequested();
-            var ui = app.ActiveUIDocument ?? throw new RevitReadException();
-            var doc = ui.Document ?? throw new RevitReadException();
-            // A caller holding an id from another or an earlier document is refused, so ids are
-            // never applied to a model they did not come from.
-            if (DocumentId(doc) != documentId) throw new RevitReadException();
-            // Invalid clicks are ignored. This deliberately manipulates Revit selection only; model content is owned by the approval host.
-            var ids = elementIds.Distinct(StringComparer.Ordinal).Where(text => long.TryParse(text, out _))
-                .Select(text => new ElementId(long.Parse(text))).Where(id => doc.GetElement(id) != null).ToArray();
-            var selection = ui.Selection;
-            // Unparsable ids and ids not found in the document are dropped, so a list with only
-            // bad ids clears the selection.
-            if (ids.Length == 0) selection.SetElementIds([]);
-            else if (selection.GetElementIds().Count != ids.Length || selection.GetElementIds().Any(id => !ids.Contains(id)))
-                selection.SetElementIds(ids); // An identical selection burns no Revit undo step.
-            return new SelectionChange(ids.Length, "model_selection");
-        }, cancel);
+        => ReadAsync(new SelectionRequest { documentId = documentId, elementIds = elementIds, cancel = cancel }.Apply, cancel);
 
     public Task<AccessInspection> ReadAccessAsync(CancellationToken cancel)
         => ReadAsync(
@@ -157,35 +119,27 @@ internal sealed partial class PetHostInspection
                 RibbonLicenseState.InspectAppliedState().Concat(DalvaLia.Core.AiSuiteRibbonState.InspectAppliedState()).ToArray()),
             cancel);
     public IReadOnlyList<string> AnimatableTools =>
-        new[] { PetCompanion.Core.EasyTools.EasyToolContracts.AlignWalls, PetCompanion.Core.EasyTools.EasyToolContracts.AlignWallsToContext,
-            PetCompanion.Core.EasyTools.EasyToolContracts.AlignWallsOnAxis, PetCompanion.Core.EasyTools.EasyToolContracts.AlignWallsOnAxisContext,
-            PetCompanion.Core.EasyTools.EasyToolContracts.MakeWallsParallel, PetCompanion.Core.EasyTools.EasyToolContracts.MakeWallsParallelContext };
+        new[] { ToolSettings.FinToolSettings.ToolId, ToolSettings.ImageToBlocksToolSettings.ToolId, ToolSettings.KineticToolSettings.ToolId };
     /// Presses a tool's own live-preview button on its UI thread, exactly as though dragging
     /// its slider — the tool's native animation, not a fabricated one. Async so the play's
     /// one-second pacing between clips is awaited, not a frozen sleep.
     public async Task<CapabilityResult> AnimateAsync(string toolId, CancellationToken cancel)
     {
+        if (!AnimatableTools.Contains(toolId))
+            return CapabilityResult.Fail("This window takes no animation demo.");
         try
         {
-            // The outer await gets the dispatcher operation from the Revit thread; the inner await
-            // waits for the click on the WPF dispatcher. With no dispatcher the result is a plain
-            // false.
-            var press = await (await ReadAsync(app => PetCompanion.Wpf.PetSession.DispatcherOrNull?.InvokeAsync(
-                () =>
-                {
-                    var tool = PetCompanion.Core.EasyTools.EasyToolContracts.Find(toolId);
-                    // With no main window handle or no known tool, no button is searched and the
-                    // demo is reported as unavailable.
-                    var button = app.MainWindowHandle != IntPtr.Zero && tool != null
-                        ? FindAnimateButton(EasyToolContract.FindWindow(app.MainWindowHandle, tool)!) : null;
-                    if (button == null) return false;
-                    button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                    return true;
-                }).Task ?? Task.FromResult(false), cancel).ConfigureAwait(false)).ConfigureAwait(false);
-            return new CapabilityResult(press, press ? "Playing the animation demo…" : "This window takes no animation demo.", press ? null : "no_animation");
+            // The button is pressed on the tool window's own thread; the reply waits for the
+            // played clip so it can say the animation has finished.
+            var request = new AnimationRequest();
+            var started = await ToolSettings.PixyToolSettings.OnOpenTool(toolId, request.Start).ConfigureAwait(false);
+            if (started is null) return CapabilityResult.Fail("The tool window is not open.");
+            if (request.played is null) return CapabilityResult.Fail(started);
+            var outcome = await request.played.WaitAsync(cancel).ConfigureAwait(false);
+            return new CapabilityResult("completed", outcome ?? started, true);
         }
-        catch (OperationCanceledException ex) { return new CapabilityResult(false, ex.Message, "animation_cancelled"); }
-        catch (Exception ex) { return new CapabilityResult(false, ex.Message, "animation_failed"); }
+        catch (OperationCanceledException ex) { return new CapabilityResult("cancelled", ex.Message); }
+        catch (Exception ex) { return CapabilityResult.Fail(ex.Message); }
     }
 
     private static Button? FindAnimateButton(DependencyObject root)
@@ -196,7 +150,7 @@ internal sealed partial class PetHostInspection
         if (root == null) return null;
         // A button counts only when its Tag is an Action and its automation name equals the
         // preview name.
-        if (root is Button b && b.Tag is Action && System.Windows.Automation.AutomationProperties.GetName(b) == PetCompanion.Core.EasyTools.EasyToolContracts.Preview
+        if (root is Button b && b.Tag is Action && System.Windows.Automation.AutomationProperties.GetName(b) == Tortabex.Animation.AnimationPlayer.AnimateHeading
             && (b.IsVisible || !visibleOnly)) return b;
         // The logical tree is searched first and then the visual tree, since templated content may
         // appear only in the visual tree.
@@ -211,8 +165,7 @@ internal sealed partial class PetHostInspection
     }
 
     public IReadOnlyList<string> FaceInputTools =>
-        [PetCompanion.Core.EasyTools.EasyToolContracts.AlignWallsOnAxis, PetCompanion.Core.EasyTools.EasyToolContracts.AlignWalls,
-            PetCompanion.Core.EasyTools.EasyToolContracts.AlignWallsToContext];
+        [ToolSettings.KineticToolSettings.ToolId, ToolSettings.PatternToolSettings.ToolId];
 
     /// The interior or exterior set, picked in the open tool's own 3-D view and fed to its
     /// gradient preview. Only the three functions with a face mode accept this; asking it of
@@ -222,34 +175,16 @@ internal sealed partial class PetHostInspection
         // Only the tools listed in FaceInputTools are accepted; any other id is refused before
         // Revit is touched.
         if (!FaceInputTools.Contains(toolId))
-            return new CapabilityResult(false, "That function has no interior / exterior choice.", "function_refused");
+            return CapabilityResult.Fail("That function has no interior / exterior choice.");
         try
         {
-            var doc = await ReadAsync(app => (ui: app.ActiveUIDocument, doc: app.ActiveUIDocument == null ? null : DocumentId(app.ActiveUIDocument.Document)), cancel).ConfigureAwait(false);
-            // The UI document and its session id are read together on the Revit thread, so both
-            // describe the same document.
-            if (doc.ui is not { } ui || doc.doc is null)
-                return new CapabilityResult(false, "Open Revit first.", "no_active_document");
-            // Interior and exterior are different edges, so they need different reference trails;
-            // and the LiveUpdate token lives only on the window Pet clicked for, so that window is
-            // kept. Both are captured by the same bridge entry, and the token is read in the same
-            // entry.
-            const string selector = """
-( (el) => { const tool = window.PetEasyTool; if (!tool || !el.closest('[aria-label="' + tool.ExactWindowName + '"]')) return false; el.removeAttribute('data-pet-face-request'); return el.getAttribute('aria-label') === tool.LiveUpdate && !el.disabled; } );
-""";
-            var (request, _) = await PetCompanion.Wpf.PetSession.InteractiveAutomationBridge!
-                .BeginAutomationRequestAsync(toolId, fn => ReadAsync(fn, cancel), doc.doc,
-                    PetCompanion.Core.EasyTools.EasyToolContracts.FaceModeFocus(side), selector, "Click", cancel).ConfigureAwait(false);
-            // A request without a token means the tool window did not grant the control, so
-            // nothing is completed.
-            if (!request.TryGetValue("token", out var token))
-                return new CapabilityResult(false, "The open tool did not grant a preview control.", "face_grant_refused");
-            // The completion is started and not awaited; the reply only says the picking has
-            // begun.
-            _ = PetCompanion.Wpf.PetSession.InteractiveAutomationBridge?.CompleteAutomationAsync(token, true, new System.Text.Json.Nodes.JsonObject(), cancel);
-            return new CapabilityResult(true, $"Picking the {side} faces in the tool's window.", "face_selection");
+            // The open tool builds the face writer; the faces are read from the selected walls on
+            // the Revit thread and handed to it.
+            var writer = await ToolSettings.PixyToolSettings.OnOpenTool(toolId, (binder, _) => binder.FaceWriter).ConfigureAwait(false);
+            if (writer is null) return CapabilityResult.Fail("The open tool did not grant a preview control.");
+            return await ReadAsync(new FacePick { cancel = cancel, side = side, writer = writer }.Pick, cancel).ConfigureAwait(false);
         }
-        catch (Exception ex) { return new CapabilityResult(false, ex.Message, "face_selection_failed"); }
+        catch (Exception ex) { return CapabilityResult.Fail(ex.Message); }
     }
 
     // True when the wall's exterior face is turned towards the viewer of the active view, or when that cannot be read.
@@ -286,298 +221,39 @@ internal sealed partial class PetHostInspection
     /// crosses the chain, otherwise the solved gradient plane itself.
     ///
     /// The face case must derive its spans from that same plane.
-    public async Task<CapabilityResult> ReadToolInputsAsync(string toolId, CancellationToken cancel)
-    {
-        if (!FaceInputTools.Contains(toolId))
-            return new CapabilityResult(false, "That function takes no wall or face input.", "function_refused");
-        try
-        {
-            var doc = await ReadAsync(app => (ui: app.ActiveUIDocument, doc: app.ActiveUIDocument == null ? null : DocumentId(app.ActiveUIDocument.Document)), cancel).ConfigureAwait(false);
-            if (doc.ui is not { } ui || doc.doc is null)
-                return new CapabilityResult(false, "Open Revit first.", "no_active_document");
-            const string selector = """
-( (el) => window.PetEasyTool && !!el.closest('[aria-label="' + window.PetEasyTool.ExactWindowName + '"]') );
-""";
-            var (request, _) = await PetCompanion.Wpf.PetSession.InteractiveAutomationBridge!
-                .BeginAutomationRequestAsync(toolId, toolCode => ReadAsync(app =>
-                {
-                    // The document is checked again inside the bridge callback because the user
-                    // may have switched documents between the first read and this one.
-                    if (app.ActiveUIDocument is not { } widUi || DocumentId(widUi.Document) != doc.doc)
-                        throw new InvalidOperationException("The open document changed before Pet read the wall reference.");
-                    // Only the first selected id is used, and it must resolve to a wall.
-                    if (!PetCompanion.Core.EasyTools.EasyToolContracts.IsEasyTool(toolCode)
-                        || !long.TryParse(widUi.GetSelectionIds().FirstOrDefault()?.Value.ToString(), out var wallId)
-                        || widUi.Document.GetElement(new ElementId(wallId)) is not Wall tempWall)
-                        throw new InvalidOperationException("Pick the wall around which Revit should run this preview.");
-                    if (!ExteriorFacesView(widUi, tempWall))
-                        throw new InvalidOperationException("Pick the other Revit view so Pet can read the exterior-face direction.");
-                    // The view image is read and its result dropped.
-                    _ = TryHostViewImage(widUi.Document, widUi.ActiveView, out _);
-                    var sideCode = PetCompanion.Core.Chat.AlignWallsPlan.SideFromCode(toolCode);
-                    if (sideCode == null) throw new InvalidOperationException("This tool is not part of Pet's Align and Parallel Walls selection.");
-                    var sideLabel = sideCode == "context_exterior" ? "Exteriorfaces" : "Interiorfaces";
-                    var name = tempWall.WallType is { } wt ? wt.Name?.Trim() : null;
-                    var relationship = PetCompanion.Core.Chat.AlignWallsPlan.RelationshipFromCode(toolCode) ?? PetCompanion.Core.Chat.AlignWalls.Relationship.Same;
-                    var width = (double?)null;
-                    if (PetCompanion.Core.Chat.AlignWallsPlan.NeedsFaceChoice(toolCode))
-                    {
-                        var side = PetCompanion.Core.EasyTools.EasyToolContracts.ParseFaceMode(toolCode);
-                        // The chain is the wall plus the walls joined at either end where joins
-                        // are allowed, with duplicates removed by id.
-                        var current = (WallUtils.IsWallJoinAllowedAtEnd(tempWall, 0) && tempWall.Location is LocationCurve startCurve ? startCurve.get_ElementsAtJoin(0).OfType<Wall>() : [])
-                            .Concat(WallUtils.IsWallJoinAllowedAtEnd(tempWall, 1) && tempWall.Location is LocationCurve endCurve ? endCurve.get_ElementsAtJoin(1).OfType<Wall>() : [])
-                            .Concat([tempWall]).DistinctBy(w => w.Id.Value).ToArray();
-                        width = tempWall.Width;
-                        // The direction is built from the angle to the Y axis, so (−sin, cos, 0)
-                        // is a horizontal unit vector; a wall whose curve is not a line uses angle
-                        // 0, giving (0, 1, 0).
-                        var direction = new XYZ(-Math.Sin(tempWall.Location is LocationCurve { Curve: Line c } ? c.Direction.AngleTo(XYZ.BasisY) : 0), Math.Cos(tempWall.Location is LocationCurve { Curve: Line wallCurve } ? wallCurve.Direction.AngleTo(XYZ.BasisY) : 0), 0);
-                        // Exterior mode flips the direction, so the plane built below faces the
-                        // other side.
-                        if (side == FaceMode.Exterior) direction = direction.Negate();
-                        Line line = Line.CreateBound(XYZ.Zero, new XYZ(100, 0, 0));
-                        Plane plane = Plane.CreateByOriginAndBasis(line.GetEndPoint(0), direction, new XYZ(0, 0, 1));
-                        var (group, normalized) = ExecutionHost.SelectedExteriorFaceReference(widUi.Document, plane,
-                            side == FaceMode.Exterior, WallSketchPlacement.Create(widUi.ActiveView, tempWall));
-                        var context = AlignWallsPlan.SelectedContext(tempWall, current, group,
-                            normalized, width.Value);
-                        if (context.Kind == AlignWallsPlan.SelectionKind.GradientFace)
-                            width = context.TotalThickness;
-                        if (context.Kind == AlignWallsPlan.SelectionKind.GradientFace && context.Faces is { } chosenFace && sideCode != null
-                            && PetCompanion.Wpf.PetSession.InteractiveAutomationBridge is { } bridge)
-                        {
-                            var geometry = widUi.Document.GetElement(chosenFace);
-                            var face = geometry?.GetGeometryObjectFromReference(context.FaceReference);
-                            double vertical, horizontal;
-                            if (face is PlanarFace planarFace)
-                            {
-                                // Vertical is the absolute Z part of the face normal, passed
-                                // through ToModelUnits with millimetres.
-                                vertical = ToModelUnits(Math.Abs(planarFace.FaceNormal.Z), UnitTypeId.Millimeters);
-                                // Horizontal is the length of the normal's XY part; for a unit
-                                // normal, vertical and horizontal follow the sine and cosine of
-                                // its tilt.
-                                horizontal = Math.Sqrt(planarFace.FaceNormal.X * planarFace.FaceNormal.X + planarFace.FaceNormal.Y * planarFace.FaceNormal.Y);
-                            }
-                            else if (face is CylindricalFace cylindricalFace && cylindricalFace.get_IsCyclic(0))
-                            {
-                                var origin = cylindricalFace.Origin;
-                                const double angularMillimetres = 1.0;
-                                // The step scales the period by the preview step over a full turn
-                                // of 2π, so each sample moves one preview step around the
-                                // cylinder.
-                                var step = cylindricalFace.get_Period(0) * ModelLimitationCatalogue.CylindricalGradientPreviewStepMillimetres / (2 * Math.PI);
-                                var radius = 0.0;
-                                for (var index = 0; index <= ModelLimitationCatalogue.MaxCylindricalGradientPreviewSamples; index++)
-                                {
-                                    var point = cylindricalFace.Evaluate(new UV(step * index, 0));
-                                    radius = point.DistanceTo(origin);
-                                    // Any sample that fails one of these checks refuses the whole
-                                    // face; the loop runs MaxCylindricalGradientPreviewSamples + 1
-                                    // times.
-                                    if (Math.Abs(point.Z - origin.Z) < ModelLimitationCatalogue.CylindricalGradientMinimumArcMillimetres
-                                        || point.DistanceTo(new XYZ(origin.X, origin.Y, point.Z)) > 0.25
-                                        || Math.Abs((sideCode == "context_exterior" ? radius : -radius) - width.Value) >= ModelLimitationCatalogue.CylindricalFaceToleranceMillimetres
-                                        || ToModelUnits(step, UnitTypeId.Millimeters) > angularMillimetres)
-                                        return new CapabilityResult(false, ModelLimitationCatalogue.CylindricalInvalidSelectionMessage, ModelLimitationCatalogue.CylindricalInvalidSelectionCode);
-                                }
-                                // Horizontal is the other side of a right triangle with hypotenuse
-                                // radius and one side width; for radius 5 and width 3 it gives 4.
-                                vertical = 0; horizontal = Math.Sqrt(radius * radius - width.Value * width.Value);
-                            }
-                            else return new CapabilityResult(false, ModelLimitationCatalogue.CylindricalInvalidSelectionMessage, ModelLimitationCatalogue.CylindricalInvalidSelectionCode);
-                            // Pet verifies that Revit remains within its two-millimetre minima before its geometric rule
-                            // solves the slope.
-                            var lateralLimit = Math.Max(0, horizontal - Math.Max(0.625, 1.2 * width.Value));
-                            // The vertical room is vertical minus the larger of 2 and a quarter of
-                            // the width, floored at zero; for vertical 5 and width 4 that is 5 − 2
-                            // = 3.
-                            var verticalLimit = Math.Max(0, vertical - Math.Max(2, 0.25 * width.Value));
-                            var deficits = new List<string>();
-                            // Each shortfall below 2 is reported with its missing amount; lateral
-                            // room 1.5 reports "0.5 mm lateral".
-                            if (lateralLimit < 2) deficits.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{2 - lateralLimit:0.#} mm lateral"));
-                            if (verticalLimit < 2) deficits.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{2 - verticalLimit:0.#} mm vertical"));
-                            if (deficits.Count > 0) return new CapabilityResult(false, $"Pick a wider gradient reference: {string.Join(" and ", deficits)} is missing.", "wall_gradient_too_narrow");
-                        }
-                    }
-                    var kind = PetCompanion.Core.Chat.AlignWallsPlan.WallBoundaryKindCode(toolCode) ?? "align_walls";
-                    // The natural-boundary flag holds only for the two non-context align tools; it
-                    // picks "interior" versus "exterior" in the fallback code below.
-                    var natural = toolCode is PetCompanion.Core.EasyTools.EasyToolContracts.AlignWalls or PetCompanion.Core.EasyTools.EasyToolContracts.AlignWallsOnAxis;
-                    var summary = PetCompanion.Core.Chat.AlignWallsPlan.BoundarySummary(kind, name, width, sideLabel, natural, relationship);
-                    if (!string.IsNullOrWhiteSpace(summary))
-                        return new CapabilityResult(true, summary, $"boundary:{kind}:{width?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "root"}");
-                    return new CapabilityResult(true, string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Boundary is {sideLabel}."), $"boundary:natural_{(natural ? "interior" : "exterior")}");
-                }, cancel), selector, "Click", cancel).ConfigureAwait(false);
-            if (!request.TryGetValue("token", out var token))
-                return new CapabilityResult(false, "The open tool did not grant a profile read.", "profile_grant_refused");
-            _ = PetCompanion.Wpf.PetSession.InteractiveAutomationBridge?.CompleteAutomationAsync(token, true, new System.Text.Json.Nodes.JsonObject(), cancel);
-            return new CapabilityResult(true, "Reading the chosen walls in the tool's window.", "profile_read");
-        }
-        catch (Exception ex) { return new CapabilityResult(false, ex.Message, "profile_read_failed"); }
-    }
+    public Task<CapabilityResult> ReadToolInputsAsync(string toolId, CancellationToken cancel)
+        => AnimateCurrentOpenToolRunAsync(toolId, cancel);
 
     // The selected wall reduced to enough for Pet to answer a question that never needed its
     // attention: what it is made of, and whether it is a wall at all.
     public Task<SelectionInspection> ReadSelectionAsync(bool parameters, CancellationToken cancel)
-        => ReadAsync(app =>
-        {
-            if (app.ActiveUIDocument is not { } ui || ui.Document is not { } doc)
-                return new SelectionInspection(false, false, null, null, null, [], "The element asked about is no longer selectable.");
-            var ids = ui.GetSelectionIds();
-            // Only a single selected element is described; none or several return a message, with
-            // the second flag true for several.
-            if (ids.Count != 1)
-                return new SelectionInspection(true, ids.Count > 1, null, null, null, [],
-                    ids.Count == 0 ? "Nothing is selected." : $"{ids.Count} items are selected.");
-            var element = doc.GetElement(ids.First());
-            if (element is null)
-                return new SelectionInspection(true, false, null, null, null, [], "The element asked about is no longer selectable.");
-            var truncated = false;
-            return new SelectionInspection(
-                true, false,
-                Text(element.Category?.Name), Text(element.Name),
-                element.GetTypeId() is { } id && doc.GetElement(id) is { } type ? Text(type.Name) : null,
-                parameters ? Parameters(element, ref truncated) : [],
-                null, doc.Title is { Length: > 0 } title ? title : null);
-        }, cancel);
+        => ReadAsync(new SelectionReader { parameters = parameters }.Read, cancel);
 
     // The targeted successor to ReadSelectionAsync: the element a model-data question is about
     // reads the element itself, whether or not anything is selected, and never changes the
     // selection — so asking about one element cannot erase the one Pixy's own tools are aimed
     // at. An id that does not resolve is reported as such, not guessed around.
     public Task<SelectionInspection> ReadSelectedElementAsync(string? elementId, CancellationToken cancel)
-        => ReadAsync(app =>
-        {
-            if (app.ActiveUIDocument is not { } ui || ui.Document is not { } doc)
-                return new SelectionInspection(false, false, null, null, null, [], "The element asked about is no longer selectable.");
-            // An empty or non-numeric id is treated as nothing selected, not as an unknown
-            // element.
-            if (string.IsNullOrWhiteSpace(elementId) || !long.TryParse(elementId, out var number))
-                return new SelectionInspection(true, false, null, null, null, [], "No element is selected.");
-            if (doc.GetElement(new ElementId(number)) is not { } element)
-                return new SelectionInspection(true, false, null, null, null, [], "The element asked about is no longer selectable.");
-            var truncated = false;
-            return new SelectionInspection(
-                true, false,
-                Text(element.Category?.Name), Text(element.Name),
-                element.GetTypeId() is { } id && doc.GetElement(id) is { } type ? Text(type.Name) : null,
-                Parameters(element, ref truncated), null, doc.Title is { Length: > 0 } title ? title : null);
-        }, cancel);
+        => ReadAsync(new ElementReader { elementId = elementId }.Read, cancel);
 
     // The open document's categories with their counts — what a question about the model's size
     // or makeup needs, and nothing about any element, so the selection is never asked about.
     // `floors` and `rooms` answer summaries without reading any element one at a time. Neither
     // changes the inventory's shape, so a result never describes something it did not count.
     public Task<ProjectInventory> ReadProjectAsync(string? scope, CancellationToken cancel)
-        => ReadAsync(app =>
-        {
-            cancel.ThrowIfCancellationRequested();
-            if (app.ActiveUIDocument is not { } ui || ui.Document is not { } doc)
-                return new ProjectInventory(false, [], 0, "The open document can no longer be read.");
-            const long cap = 2000;
-            // These two scopes return one category count from a collector and never walk elements.
-            if (scope is "floors" or "rooms")
-            {
-                var rooms = scope == "rooms";
-                var category = rooms ? BuiltInCategory.OST_Rooms : BuiltInCategory.OST_Floors;
-                var count = new FilteredElementCollector(doc).OfCategory(category).GetElementCount();
-                return new ProjectInventory(
-                    true, new CategoryCount[] { new(rooms ? "Rooms" : "Floors", count) }, count, null, scope);
-            }
-            // A wall assembly is read as one: an inventory that counted its layers separately
-            // would tell a user how many walls a model has with a number that is not one. The
-            // grouped line follows the collector's own order, so counting changes nothing else.
-            var categories = QuantityTakeoff.KindsIn(doc, cap, out var total)
-                .Select(k => new CategoryCount(
-                    k.Kind == ElementKind.Wall ? "Walls" : k.Kind == ElementKind.WallAssembly ? "Wall assemblies" : "Curtain walls", k.Count))
-                .Concat(QuantityTakeoff.GenericWallsIn(doc, cap, out var generic).GroupBy(e => e.Name)
-                    .Select(group => new CategoryCount(group.Key, group.LongCount())))
-                .ToArray();
-            // The total adds the grouped kinds and the generic walls; each count is limited by the
-            // 2000 cap.
-            return new ProjectInventory(true, categories, total + generic, null, scope);
-        }, cancel);
+        => ReadAsync(new InventoryReader { scope = scope, cancel = cancel }.Read, cancel, preserveErrors: true);
 
     // The measured takeoff: how many walls the model holds, their total length and face area.
     // The numbers are read from the walls themselves, never from a count, and a wall whose
     // geometry cannot be read says so rather than adding zero — a silent zero would present a
     // thin answer as a complete one.
     public Task<QuantityInspection> ReadQuantitiesAsync(CancellationToken cancel)
-        => ReadAsync(app =>
-        {
-            cancel.ThrowIfCancellationRequested();
-            if (app.ActiveUIDocument is not { } ui || ui.Document is not { } doc)
-                return new QuantityInspection(false, 0, 0, 0, 0, null);
-            const long cap = 20_000_000;
-            var sections = QuantityTakeoff.KindsIn(doc, cap, out _)
-                .Select(k => (k.Kind, Items: new List<QuantityItem>(), Faulty: 0, Total: 0L, Length: 0.0, Area: 0.0))
-                .ToArray();
-            foreach (var candidate in new FilteredElementCollector(doc)
-                .WherePasses(new LogicalOrFilter(new List<ElementFilter>
-                {
-                    new ElementCategoryFilter(BuiltInCategory.OST_Walls),
-                    new ElementCategoryFilter(BuiltInCategory.OST_Ceilings),
-                    new ElementCategoryFilter(BuiltInCategory.OST_Floors),
-                    new ElementCategoryFilter(BuiltInCategory.OST_Roofs),
-                    new ElementCategoryFilter(BuiltInCategory.OST_StackedWalls),
-                    new ElementCategoryFilter(BuiltInCategory.OST_CurtainWallMullions),
-                    new ElementCategoryFilter(BuiltInCategory.OST_CurtainWallPanels),
-                }))
-                .WhereElementIsNotElementType())
-            {
-                // Cancellation stops the loop and still returns the partial sums, not an
-                // exception.
-                if (cancel.IsCancellationRequested) break;
-                var kind = QuantityTakeoff.Kind(candidate);
-                // Elements whose kind is unknown or has no section are skipped and never counted
-                // in any total.
-                var index = !kind.HasValue ? -1 : Array.FindIndex(sections, s => s.Kind == kind.Value);
-                if (index < 0) continue;
-                var i = index;
-                // Total is raised before measuring, so faulty elements still count towards Total
-                // and Total − Faulty is the measured count.
-                sections[i] = sections[i] with { Total = sections[i].Total + 1 };
-                var metric = kind == ElementKind.Wall ? QuantityTakeoff.WallMetricsOf(candidate) : null;
-                // The geometry route has no answer for every host the category admits, so the
-                // category's own surfaces are tried before a measurement is refused: a host
-                // that cannot be measured at all cost the whole section its result.
-                var measure = metric?.Measurable == true ? metric : HostFaces.Measure(candidate);
-                // An unmeasurable element, or one whose area is too large to count, adds to Faulty
-                // and adds nothing to length or area.
-                if (measure == null || QuantityTakeoff.AreaTooLargeToCount(measure))
-                    sections[i] = sections[i] with { Faulty = sections[i].Faulty + 1 };
-                else
-                {
-                    sections[i] = sections[i] with
-                    {
-                        Length = sections[i].Length + measure.Length * 0.3048,
-                        Area = sections[i].Area + measure.Area * 0.09290304,
-                    };
-                    // At most 300 items are kept per section, but every measured element still
-                    // adds to the sums.
-                    if (sections[i].Items.Count < 300)
-                        sections[i].Items.Add(new QuantityItem(candidate.Id.Value.ToString(CultureInfo.InvariantCulture),
-                            metric?.Type ?? Text(candidate.Name),
-                            (measure.Length * 0.3048), (measure.Area * 0.09290304)));
-                }
-                if (sections[i].Total > cap) break;
-            }
-            // Measured totals describe the walls they read — summing a wall that could not be read
-            // would state a length the walls do not have.
-            var measured = sections.Select(s => s.Total - s.Faulty).Sum();
-            return new QuantityInspection(
-                true, sections.Sum(s => s.Total), sections.Sum(s => s.Length), sections.Sum(s => s.Area), measured, null,
-                sections.Select(s => new KindQuantities(s.Kind.ToString(), s.Total, s.Total - s.Faulty,
-                    s.Length, s.Area, s.Items.OrderByDescending(w => w.Length).Take(60).ToArray())).ToArray());
-        }, cancel);
+        => ReadAsync(new QuantityReader { cancel = cancel }.Read, cancel);
 
     // One parameter across the open document's elements — reading only, on the Revit thread that
     // owns the model.
     public Task<ParameterAcrossSelection> ReadParameterAsync(string name, CancellationToken cancel)
-        => ReadAsync(app => UnitsAlignment.Read(app.ActiveUIDocument, name), cancel);
+        => ReadAsync(new ParameterReader { name = name }.Read, cancel);
 
     /// A wall's own thickness, read from the element or its type rather than inferred from its
     /// outline — a wall is not always a rectangle, so an outline answer would be a guess.
@@ -702,8 +378,8 @@ internal sealed partial class PetHostInspection
     }
 
     public Task<JsonNode> QueryProjectAsync(JsonObject query, CancellationToken cancel)
-        => ReadAsync(app => QueryProject(app, query, cancel), cancel, preserveErrors: true);
+        => ReadAsync(new QueryRunner { query = query, cancel = cancel }.Run, cancel, preserveErrors: true);
 
     public Task<JsonNode> CheckModelHealthAsync(CancellationToken cancel)
-        => ReadAsync(app => CheckModelHealth(app, cancel), cancel, preserveErrors: true);
+        => ReadAsync(new HealthRunner { cancel = cancel }.Run, cancel, preserveErrors: true);
 }

@@ -194,6 +194,10 @@ internal static class PixyPetHost
 
     /// <summary>Starts the Revit activity watcher and registers the companion's
     /// panes. Runs on the Revit main thread at startup.</summary>
+    /// <summary>Opens a tool by its catalogue id, as the chat does.</summary>
+    internal static Task<ChatReply> OpenToolAsync(string id, CancellationToken cancel)
+        => Session.OpenTool!(id, cancel);
+
     internal static void WatchRevit(UIControlledApplication application)
     {
         try

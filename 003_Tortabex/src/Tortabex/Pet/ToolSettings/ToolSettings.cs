@@ -197,6 +197,10 @@ namespace Tortabex.Pet.ToolSettings
         public Func<bool> Busy;
         public Func<string> Outcome;             // honest completion message
         public bool ModifiesModel = true;
+        public Func<Task<string>> Play;          // the tool's own live preview, null = none
+
+        /// <summary>Starts the tool's live preview; null when the tool has none.</summary>
+        public Task<string> PlayAsync() => Play?.Invoke();
     }
 
     /// <summary>
