@@ -410,7 +410,7 @@ namespace Tortabex.Pet
 
         public Task<CapabilityResult> ExportAsync(JsonObject request, CancellationToken cancel)
         {
-            return ReadAsync<CapabilityResult>(app => Export(app, request), cancel, 120);
+            return ReadAsync<CapabilityResult>(new ScheduleExportJob { request = request }.Run, cancel, 120);
         }
 
         /// <summary>

@@ -98,6 +98,9 @@ namespace Tortabex.Pet.ToolSettings
         public static SettingDef Text(string key, string label, string meaning, int limit = 200, bool exact = false)
             { return new SettingDef(key, label, SettingKind.Text, meaning) { TextLimit = limit, ExactText = exact }; }
 
+        /// <summary>Whether an explorer may vary it: every kind but free text.</summary>
+        public bool Explorable => Kind != SettingKind.Text;
+
         // The one UI kind name the model sees, never the .NET enum.
         public string KindName { get { return Kind.ToString().ToLowerInvariant(); } }
     }
@@ -179,6 +182,8 @@ namespace Tortabex.Pet.ToolSettings
         public Func<string> Get;                 // canonical value, or null when unreadable
         public Func<string, bool> Set;           // false when the control refused the value
         public Func<bool> Active = () => true;   // false = currently hidden/disabled
+        /// <summary>Whether the control is shown: the same reading as <see cref="Active"/>.</summary>
+        public Func<bool> Visible { get => Active; set => Active = value; }
         public Func<IReadOnlyList<string>> LiveChoices;   // null -> schema's fixed set
         public bool CultureText;                 // convert with the invariant culture
     }
