@@ -168,8 +168,8 @@ internal sealed partial class PetHostInspection
         [ToolSettings.KineticToolSettings.ToolId, ToolSettings.PatternToolSettings.ToolId];
 
     /// The interior or exterior set, picked in the open tool's own 3-D view and fed to its
-    /// gradient preview. Only the three functions with a face mode accept this; asking it of
-    /// any other tool is refused rather than guessed.
+    /// preview. Only the tools that take face inputs accept this; asking it of any other tool
+    /// is refused rather than guessed.
     public async Task<CapabilityResult> SelectWallFacesAsync(string toolId, string side, CancellationToken cancel)
     {
         // Only the tools listed in FaceInputTools are accepted; any other id is refused before
@@ -215,12 +215,8 @@ internal sealed partial class PetHostInspection
         catch { return true; }
     }
 
-    /// Picking the wall around which Revit will run the upcoming preview, shaped as Pet's
-    /// own boundary. The wall, its type name, the chain thickness for the two context tools,
-    /// and the measured gradient reference — a face picked in the 3-D view when that plane
-    /// crosses the chain, otherwise the solved gradient plane itself.
-    ///
-    /// The face case must derive its spans from that same plane.
+    /// The elements the open tool works on — what its window picked, or the context it reads
+    /// from the model — as evidence rows read on the Revit thread.
     public Task<CapabilityResult> ReadToolInputsAsync(string toolId, CancellationToken cancel)
         => AnimateCurrentOpenToolRunAsync(toolId, cancel);
 
@@ -236,22 +232,19 @@ internal sealed partial class PetHostInspection
     public Task<SelectionInspection> ReadSelectedElementAsync(string? elementId, CancellationToken cancel)
         => ReadAsync(new ElementReader { elementId = elementId }.Read, cancel);
 
-    // The open document's categories with their counts — what a question about the model's size
-    // or makeup needs, and nothing about any element, so the selection is never asked about.
-    // `floors` and `rooms` answer summaries without reading any element one at a time. Neither
-    // changes the inventory's shape, so a result never describes something it did not count.
+    // The open document's model categories with their counts, over the whole model or the active
+    // view — what a question about the model's size or makeup needs, and nothing about any
+    // element, so the selection is never asked about.
     public Task<ProjectInventory> ReadProjectAsync(string? scope, CancellationToken cancel)
         => ReadAsync(new InventoryReader { scope = scope, cancel = cancel }.Read, cancel, preserveErrors: true);
 
-    // The measured takeoff: how many walls the model holds, their total length and face area.
-    // The numbers are read from the walls themselves, never from a count, and a wall whose
-    // geometry cannot be read says so rather than adding zero — a silent zero would present a
-    // thin answer as a complete one.
+    // The measured takeoff of the selection: each element's length, area, volume and thickness,
+    // read from the element itself, never from a count.
     public Task<QuantityInspection> ReadQuantitiesAsync(CancellationToken cancel)
         => ReadAsync(new QuantityReader { cancel = cancel }.Read, cancel);
 
-    // One parameter across the open document's elements — reading only, on the Revit thread that
-    // owns the model.
+    // One parameter across the selected elements — reading only, on the Revit thread that owns
+    // the model.
     public Task<ParameterAcrossSelection> ReadParameterAsync(string name, CancellationToken cancel)
         => ReadAsync(new ParameterReader { name = name }.Read, cancel);
 
