@@ -113,6 +113,177 @@ public class PetHostTests
         Assert.True(InteractiveToolLifecycle.Read(id)!.BlocksLaunch);
     }
 
+    // ---- The pet changes a tool's settings (the path a chat request takes) ----
+
+    static ToolSchema ArraySchema => ToolSchemas.All[ArrayToolSettings.Schema.ToolId];
+
+    static SettingDef CountSetting => ArraySchema.Settings.First(d => d.Kind == SettingKind.Integer);
+
+    // A tool named in any casing resolves to its own settings schema; a closed tool reads as not
+    // open, with every setting of its schema; an unknown name resolves to nothing.
+    [Fact]
+    public async Task PixyToolSettings_ResolvesANamedToolToItsSchema()
+    {
+        var view = await PixyToolSettings.ReadAsync(ArrayToolSettings.Schema.ToolId.ToUpperInvariant(), CancellationToken.None);
+
+        Assert.Equal(ArraySchema.ToolId, view!.ToolId);
+        Assert.False(view.Open);
+        Assert.Equal(ArraySchema.Settings.Select(d => d.Key), view.Settings.Select(v => v.Key));
+        Assert.Null(await PixyToolSettings.ReadAsync("no-such-tool", CancellationToken.None));
+    }
+
+    // A change asked for in chat is proposed against the schema, then applied once: for a closed
+    // tool it is kept for the tool to take when it opens, and described in the tool's own words.
+    [Fact]
+    public async Task PixyToolSettings_WritesAChatChangeIntoTheToolsSettings()
+    {
+        var def = CountSetting;
+        var proposal = await PixyToolSettings.ProposeAsync(ArraySchema.ToolId,
+            new Dictionary<string, string> { [def.Key] = "5" }, CancellationToken.None);
+
+        Assert.True(proposal.HasChanges);
+        Assert.Equal(new[] { def.Label + ": 5 " + def.Unit }, proposal.Changes);
+
+        var applied = await PixyToolSettings.ApplyAsync(proposal.ProposalId, CancellationToken.None);
+        Assert.True(applied.Applied);
+        Assert.True(applied.Deferred);
+        Assert.Equal(proposal.Changes, applied.Changes);
+
+        var again = await PixyToolSettings.ApplyAsync(proposal.ProposalId, CancellationToken.None);
+        Assert.False(again.Applied);
+    }
+
+    // What a proposal refuses: a value outside the setting's range, a key the tool does not have,
+    // and a value that is not a number; each is named and nothing is proposed.
+    [Fact]
+    public async Task PixyToolSettings_RefusesValuesTheSchemaDoesNotAllow()
+    {
+        var def = CountSetting;
+        foreach (var (key, value, problem) in new[]
+        {
+            (def.Key, "500", "is outside"),
+            ("no_such_setting", "1", "has no setting"),
+            (def.Key, "many", "needs a number"),
+        })
+        {
+            var proposal = await PixyToolSettings.ProposeAsync(ArraySchema.ToolId,
+                new Dictionary<string, string> { [key] = value }, CancellationToken.None);
+
+            Assert.False(proposal.HasChanges);
+            Assert.Contains(proposal.Problems, p => p.Contains(problem));
+        }
+    }
+
+    // A chat answer for a choice is matched to the one choice it names, ignoring case or in part;
+    // a word two choices share, or a setting that is no choice, is not guessed.
+    [Fact]
+    public void ToolPresets_CoercesAnAnswerToOneChoice()
+    {
+        var mode = SettingDef.Choice("mode", "Mode", "", "Linear", "Radial", "Grid");
+        var choices = mode.Choices.ToList();
+
+        Assert.Equal("Radial", ToolPresets.Coerce(mode, choices, "radial"));
+        Assert.Equal("Linear", ToolPresets.Coerce(mode, choices, "lin"));
+        Assert.Null(ToolPresets.Coerce(mode, choices, "a"));
+        Assert.Null(ToolPresets.Coerce(SettingDef.Toggle("edge", "Edge", ""), new List<string>(), "on"));
+    }
+
+    // Saved presets come back as saved; presets taken over from a tool's older store never
+    // replace one already saved under the same name.
+    [Fact]
+    public void ToolPresets_SavesAndImportsPresets()
+    {
+        var folder = ToolPresets.Folder;
+        ToolPresets.Folder = Path.Combine(Path.GetTempPath(), "pixy-presets-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            ToolPresets.Save("array", new List<ToolPreset> { new() { Name = "Wide", Values = new() { ["count_x"] = "8" } } });
+            ToolPresets.ImportLegacy("array", new List<KeyValuePair<string, Dictionary<string, string>>>
+            {
+                new("Wide", new() { ["count_x"] = "2" }),
+                new("Tall", new() { ["count_y"] = "6" }),
+            });
+
+            var loaded = ToolPresets.Load("array");
+            Assert.Equal(new[] { "Wide", "Tall" }, loaded.Select(p => p.Name));
+            Assert.Equal("8", loaded[0].Values["count_x"]);
+            Assert.Empty(ToolPresets.Load("never-saved"));
+        }
+        finally
+        {
+            if (Directory.Exists(ToolPresets.Folder)) Directory.Delete(ToolPresets.Folder, true);
+            ToolPresets.Folder = folder;
+        }
+    }
+
+    // ---- The host inspection answers a question about the model ----
+
+    static System.Text.Json.Nodes.JsonNode Ask(Autodesk.Revit.UI.UIApplication app, string query)
+        => (System.Text.Json.Nodes.JsonNode)typeof(PetHostInspection)
+            .GetMethod("Query", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, new object[] { app, System.Text.Json.Nodes.JsonNode.Parse(query)!.AsObject(), CancellationToken.None })!;
+
+    static (Autodesk.Revit.UI.UIApplication App, List<Autodesk.Revit.DB.Floor> Floors) FloorsOnTwoLevels()
+    {
+        var doc = new Autodesk.Revit.DB.Document { Title = "Pet" };
+        var floors = new List<Autodesk.Revit.DB.Floor>();
+        using (var tx = new Autodesk.Revit.DB.Transaction(doc, "model"))
+        {
+            tx.Start();
+            var ground = Autodesk.Revit.DB.Level.Create(doc, 0);
+            ground.Name = "Level 1";
+            var upper = Autodesk.Revit.DB.Level.Create(doc, 10);
+            upper.Name = "Level 2";
+            var type = new Autodesk.Revit.DB.FloorType(doc, "Slab", 1);
+            Autodesk.Revit.DB.XYZ P(double x, double y) => new(x, y, 0);
+            var outline = Autodesk.Revit.DB.CurveLoop.Create([
+                Autodesk.Revit.DB.Line.CreateBound(P(0, 0), P(10, 0)), Autodesk.Revit.DB.Line.CreateBound(P(10, 0), P(10, 6)),
+                Autodesk.Revit.DB.Line.CreateBound(P(10, 6), P(0, 6)), Autodesk.Revit.DB.Line.CreateBound(P(0, 6), P(0, 0))]);
+            foreach (var level in new[] { ground, ground, upper })
+                floors.Add(Autodesk.Revit.DB.Floor.Create(doc, [outline], type.Id, level.Id));
+            tx.Commit();
+        }
+        Autodesk.Revit.DB.Category.GetCategory(doc, Autodesk.Revit.DB.BuiltInCategory.OST_Floors).Name = "Floors";
+        var app = new Autodesk.Revit.UI.UIApplication(doc.Application);
+        app.ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(doc, app);
+        return (app, floors);
+    }
+
+    // "How many floors are on each level?": the floors made here are counted and grouped by the
+    // level they stand on, largest group first.
+    [Fact]
+    public void PetHostInspection_CountsTheModelsFloorsPerLevel()
+    {
+        var (app, _) = FloorsOnTwoLevels();
+
+        var answer = Ask(app, """{ "category": "floor", "group_by": "level" }""");
+
+        Assert.Equal(3, (int)answer["total_matches"]!);
+        Assert.Equal("Floors", (string)answer["category"]!);
+        Assert.Equal(2, (int)answer["group_count"]!);
+        Assert.Equal("Level 1", (string)answer["groups"]![0]!["name"]!);
+        Assert.Equal(2, (int)answer["groups"]![0]!["count"]!);
+        Assert.Equal(3, answer["elements"]!.AsArray().Count);
+    }
+
+    // The query's targets: explicit ids are the whole target (no category filter), ids that name
+    // nothing are an error, and a category the model does not hold answers with what it does hold.
+    [Fact]
+    public void PetHostInspection_QueryTargets()
+    {
+        var (app, floors) = FloorsOnTwoLevels();
+
+        var byId = Ask(app, "{ \"ids\": \"" + floors[2].Id.Value + "\" }");
+        Assert.Equal(1, (int)byId["total_matches"]!);
+        Assert.Equal("Level 2", (string)byId["elements"]![0]!["level"]!);
+
+        Assert.Equal("elements_not_found", (string)Ask(app, """{ "ids": "999999" }""")["error"]!);
+
+        var missing = Ask(app, """{ "category": "Doors", "name": "front" }""");
+        Assert.Equal("category_not_found", (string)missing["error"]!);
+        Assert.Contains("Floors", missing["available"]!.AsArray().Select(n => (string)n!));
+    }
+
 }
 
 // The cloud link adopts only a token that came through sign-in: one from the environment leaves
