@@ -194,6 +194,12 @@ internal static class PixyToolSettings
     }
     internal static string ToolName(string toolId) =>
         ToolSchemas.All.TryGetValue(toolId ?? "", out var schema) ? schema.ToolName : toolId;
+    /// <summary>The pattern tool's schema id, as ToolSchemas.All keys it.</summary>
+    internal static string Current_Tool => PatternToolSettings.Schema.ToolId;
+
+    /// <summary>The Voronoi pattern type's name; its text is not in the repository, so it is its own name as an opaque token.</summary>
+    internal static string T_Note => nameof(T_Note);
+
     /// <summary>The note a proposal carries when the tool already shows every value asked for.</summary>
     internal const string NothingNew = "Nothing to change; the tool already shows those settings.";
 
