@@ -62,15 +62,16 @@ namespace Tortabex.Pet
             }
             /// <summary>
             /// Records the parameter's stored value before a write by name, so the revert puts it
-            /// back; the shown text is what the reply reads.
+            /// back, and the text it showed.
             /// </summary>
-            public void TrackBefore(Element e, string name, string shown) { if (e.LookupParameter(name) is { } p) Parameter(e, p); Values[e.UniqueId] = shown; }
-            /// <summary>The value shown after the write, kept beside the element's entry.</summary>
-            public void TrackAfter(Element e, string name, string shown) => Values[e.UniqueId] = shown;
+            public void TrackBefore(Element e, string name, string shown) { if (e.LookupParameter(name) is { } p) Parameter(e, p); _shown[(e.UniqueId, name)] = shown; }
+            /// <summary>The text shown after the write, kept with the one before as one edit line.</summary>
+            public void TrackAfter(Element e, string name, string shown) => Edits.Add(e.Name + " · " + name + ": " + (_shown.TryGetValue((e.UniqueId, name), out var before) ? before : "") + " → " + shown);
             /// <summary>An undo step of its own: the action runs when the log is reverted.</summary>
             public void Record(Action undo) { Changed++; _restore.Add(_ => { undo(); return true; }); }
-            /// <summary>The value each touched element (by UniqueId) was given.</summary>
-            public readonly Dictionary<string, string> Values = new();
+            /// <summary>Each tracked write, as "element · parameter: before → after".</summary>
+            public readonly List<string> Edits = new();
+            private readonly Dictionary<(string, string), string> _shown = new();
             public readonly List<string> Created = new();
             public readonly List<string> Warnings = new();
             private readonly List<Func<Document, bool>> _restore = new();

@@ -43,7 +43,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection
 		return(preview,new EditPlan{Title=(onlyMissing?bva.epy.BsF():bva.epy.Bse())+name,Apply=(d,undo)=>{
 			// Only values that were actually written are kept for undo; elements that are gone,
 			// read-only or refused by Set are skipped.
-			foreach(var v in values){var p=d.GetElement(v.id)?.LookupParameter(name);if(p is not null&&!p.IsReadOnly&&p.Set(v.label))undo.Values[v.id]=v.label;}
+			foreach(var v in values){var e=d.GetElement(v.id);var p=e?.LookupParameter(name);if(p is not null&&!p.IsReadOnly){undo.Parameter(e!,p);p.Set(v.label);}}
 			return values[0].label;}});}
 
 	private static Double Elevation (Document doc,Element e) =>doc.GetElement(LevelOf(e))is Level level?level.Elevation:0;
@@ -79,7 +79,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection
 			foreach(var uid in uids){var e=d.GetElement(uid);if(e is null||e.GetTypeId()==typeId)continue;
 				// The old type id is stored as invariant text before the change, so undo can
 				// restore it.
-				u.Values[uid]=e.GetTypeId().Value.ToString(System.Globalization.CultureInfo.InvariantCulture);e.ChangeTypeId(typeId);}
+				u.Type(e);e.ChangeTypeId(typeId);}
 			return elementType.FamilyName+bva.epy.Gn()+elementType.Name;}});
 	}
 
@@ -110,7 +110,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection
 				var e=d.GetElement(u.id);if(e is null)continue;var color=colors[u.key];
 				var ogs=new OverrideGraphicSettings().SetSurfaceForegroundPatternColor(color);
 				if(solid is not null)ogs.SetSurfaceForegroundPatternId(solid.Id);
-				view.SetElementOverrides(e.Id,ogs);undo.Values[u.id]=viewUid;
+				undo.Override(view,e);view.SetElementOverrides(e.Id,ogs);
 			}
 			return name;}});
 	}
