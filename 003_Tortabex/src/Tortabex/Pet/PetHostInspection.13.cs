@@ -60,6 +60,18 @@ namespace Tortabex.Pet
                     : $"; {kept} couldn't be restored (the data has changed since)";
                 return new PetCompanion.Core.Chat.RevertReport(true, reverted, kept, summary + tail + ".");
             }
+            /// <summary>
+            /// Records the parameter's stored value before a write by name, so the revert puts it
+            /// back, and the text it showed.
+            /// </summary>
+            public void TrackBefore(Element e, string name, string shown) { if (e.LookupParameter(name) is { } p) Parameter(e, p); _shown[(e.UniqueId, name)] = shown; }
+            /// <summary>The text shown after the write, kept with the one before as one edit line.</summary>
+            public void TrackAfter(Element e, string name, string shown) => Edits.Add(e.Name + " · " + name + ": " + (_shown.TryGetValue((e.UniqueId, name), out var before) ? before : "") + " → " + shown);
+            /// <summary>An undo step of its own: the action runs when the log is reverted.</summary>
+            public void Record(Action undo) { Changed++; _restore.Add(_ => { undo(); return true; }); }
+            /// <summary>Each tracked write, as "element · parameter: before → after".</summary>
+            public readonly List<string> Edits = new();
+            private readonly Dictionary<(string, string), string> _shown = new();
             public readonly List<string> Created = new();
             public readonly List<string> Warnings = new();
             private readonly List<Func<Document, bool>> _restore = new();
