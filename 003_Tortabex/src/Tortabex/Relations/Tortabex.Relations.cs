@@ -161,7 +161,7 @@ internal sealed class PresetsWindow : Window
     private Button Btn(string text, bool accent, Action click)
     {
         var b = accent
-            ? PixyStyles.CreateStyledButton(text, true, width: 34, fontSize: 12)
+            ? PixyStyles.CreateStyledButton(text, true, height: 34, fontSize: 12)
             : PixyStyles.CreateSecondaryButton(text, false);
         b.MinWidth = 90;
         b.Margin = new Thickness(0, 0, 6, 6);

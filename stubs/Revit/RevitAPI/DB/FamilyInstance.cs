@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.Architecture;
 namespace Autodesk.Revit.DB;
 
 /// <summary>A placed instance of a family type: its location, host and facing.</summary>
-public class FamilyInstance : Element
+public class FamilyInstance : Instance
 {
     internal FamilyInstance(Document document, FamilySymbol symbol, LocationPoint location, ElementId levelId, Element host) : base(document)
     {
@@ -53,7 +53,7 @@ public class FamilyInstance : Element
     public Room FromRoom { get; set; }
     public Room ToRoom { get; set; }
 
-    public Transform GetTotalTransform()
+    public override Transform GetTotalTransform()
     {
         var t = Transform.CreateRotation(XYZ.BasisZ, Location is LocationPoint p ? p.Rotation : 0);
         if (Location is LocationPoint point) t.Origin = point.Point;

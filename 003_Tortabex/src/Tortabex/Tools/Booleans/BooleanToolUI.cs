@@ -107,11 +107,11 @@ public class BooleanToolUI : Window
         // needs the depth dropdown at index 1 (fixed depth), matching when its row is visible.
         Func<bool> byLines = () => CurrentOp == BooleanOp.CutByLines;
         Tortabex.Pet.ToolSettings.PixyToolSettings.Attach(this, Labels.PanelTitle, b => b
-            .Combo(Labels.PetOperation,  _opCombo,     null,                         headless: false)
+            .Combo(Labels.PetOperation,  _opCombo,     null)
             .Check(Labels.PetKeepOriginals, _keepOriginalsSwitch, null)
             .Check(Labels.PetExplodeParts,  _explodeSwitch,       null)
             .Check(Labels.PetTolerant,      _tolerantSwitch,      null)
-            .Combo(Labels.PetDepth,      _depthCombo,  byLines, headless: false)
+            .Combo(Labels.PetDepth,      _depthCombo,  byLines)
             .TextBox(Labels.PetCutDepth, _depthBox,  () => CurrentOp == BooleanOp.CutByLines
                                                       && _depthCombo?.SelectedIndex == 1)
             .TextBox(Labels.PetOffset,   _offsetBox, byLines)
@@ -127,16 +127,16 @@ public class BooleanToolUI : Window
                            Labels.FormatPanelSettingsFoot())
             .Generate(
                 Labels.GenerateCut,
-                getWarning:  () => _targets.Count == 0
+                blocker:  () => _targets.Count == 0
                     ? Labels.PetWarnCutNoTargets
                     : BuildOptions().NeedsToolElements && _tools.Count == 0
                         ? Labels.PetWarnNoTools
                         : BuildOptions().NeedsLines && !HasLines
                             ? Labels.PetWarnCutNoLines
                             : null,
-                onGenerate:  () => _applyBtn?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)),
-                getBusy:     () => _applyBtn is { IsEnabled: false },
-                getFeedback: () => _previewStatus?.Text));
+                run:  () => _applyBtn?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)),
+                busy:     () => _applyBtn is { IsEnabled: false },
+                outcome: () => _previewStatus?.Text));
     }
 
     private void BuildUi()
@@ -169,7 +169,8 @@ public class BooleanToolUI : Window
         opBody.Children.Add(_opCombo);
         opCard.Child = opBody;
         opCard.Margin = new Thickness(0);
-        root.Children.Add(PixyToolHeader.Create(opCard, out _, tooltip: Labels.PanelTitle));
+        opCard.ToolTip = Labels.PanelTitle;
+        root.Children.Add(PixyToolHeader.Create(opCard, out _));
 
         // Select elements (two cards)
         var selectGrid = new Grid { Margin = new Thickness(0, 0, 0, 8) };

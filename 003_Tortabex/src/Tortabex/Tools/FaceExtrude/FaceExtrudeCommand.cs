@@ -342,4 +342,7 @@ public class FaceExtrudeCommand : IExternalCommand
             Resurface(ui);
         }
     }
+
+    // The hidden string table's lookup: its text is not in the repo, so a key stands for itself.
+    private static string pcaC(string key) => key;
 }

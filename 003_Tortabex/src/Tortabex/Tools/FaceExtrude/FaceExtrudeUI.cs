@@ -65,17 +65,17 @@ namespace Tortabex.Tools.FaceExtrude
             root.Children.Remove(rowTwo);
 
             _faceTabs = new PixyIconTabs();
-            _faceTabs.Add(PixyIcons.Outline, Strings.FaceExtrude_Tab_Outline,
+            _faceTabs.Add(Strings.FaceExtrude_Tab_Outline, PixyIcons.Outline,
                 CompactLayout.Page(_outlineCard),
                 () => _outlineSwitch?.IsChecked == true || _insetSwitch?.IsChecked == true
                       || _rotateSwitch?.IsChecked == true, Strings.FaceExtrude_Tab_Outline_Tooltip);
-            _faceTabs.Add(PixyIcons.Extrude, Strings.FaceExtrude_Tab_Extrude,
+            _faceTabs.Add(Strings.FaceExtrude_Tab_Extrude, PixyIcons.Extrude,
                 CompactLayout.Page(_extrudeCard),
                 () => _extrudeSwitch?.IsChecked != false, Strings.FaceExtrude_Tab_Extrude_Tooltip);
-            _faceTabs.Add(PixyIcons.Detail, Strings.FaceExtrude_Tab_Detail,
+            _faceTabs.Add(Strings.FaceExtrude_Tab_Detail, PixyIcons.Detail,
                 CompactLayout.Page(_detailCard),
                 () => _chamferSwitch?.IsChecked == true || _thinSwitch?.IsChecked == true, Strings.FaceExtrude_Tab_Detail_Tooltip);
-            _faceTabs.Add(PixyIcons.Variation, Strings.FaceExtrude_Settings_Variation,
+            _faceTabs.Add(Strings.FaceExtrude_Settings_Variation, PixyIcons.Variation,
                 CompactLayout.Page(_variationCard),
                 () => CurrentVariation != VariationMode.None, Strings.FaceExtrude_Tab_Variation_Tooltip);
             _faceTabs.Host.Margin = new Thickness(0, 0, 0, 2);
@@ -455,7 +455,7 @@ namespace Tortabex.Tools.FaceExtrude
             colorBtn.Click += (_, __) => RequestPickFaces?.Invoke();
             _faceStatus = new TextBlock { Text = Strings.FaceExtrude_Status_NoCap };
             root.Children.Add(PixyToolHeader.Create(PixyToolHeader.Pick(colorBtn, _faceStatus),
-                out Border titleBar, animationToolId: "ToolAnimation.Extrusion"));
+                out Border titleBar));
 
             // The name fourCols describes the grid's contents, Segments and Outline, each using
             // two inner columns. The grid itself has two star columns.
@@ -639,7 +639,7 @@ namespace Tortabex.Tools.FaceExtrude
 
             vb.Children.Add(varCols);
 
-            Border previewRow = PixyStyles.CreateLivePreviewRow(
+            var previewRow = PixyStyles.CreateLivePreviewRow(
                 out _livePreviewSwitch, out _previewStatus,
                 Strings.FaceExtrude_Preview_Tooltip);
             _livePreviewSwitch.Checked += (_, __) => RequestPreviewRefresh();
@@ -686,7 +686,7 @@ namespace Tortabex.Tools.FaceExtrude
             // created.
             FaceExtrudeAnimation.Register();
             Tortabex.Animation.AnimateButton.AddToRow(applyRow,
-                Tortabex.Animation.AnimateButton.Create("ToolAnimation.Extrusion", 36,
+                Tortabex.Animation.AnimateButton.Create(FaceExtrudeAnimation.ToolId, 36,
                     () => RequestAnimate?.Invoke()), 8);
             root.Children.Add(applyRow);
 

@@ -404,7 +404,7 @@ namespace Tortabex.Tools.Filler
             layoutStack.Children.Add(LabelledBox(UiText.Filler_SpacingLabel, AppText.S_Spacing100, out _spacingBox));
             // Slider inline pro modo Scatter (substitui o textbox de spacing).
             _scatterRow = PixyStyles.CreateInlineSlider(UiText.Filler_ScatterCountLabel, out _scatterCountSlider,
-                5, 500, 50, 5, AppText.S_Empty, isPercent: true, labelWidth: 48, centerAligned: false);
+                5, 500, 50, 5, AppText.S_Empty, showInteger: true, labelWidth: 48);
             _scatterCountSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             layoutStack.Children.Add(_scatterRow);
             _layoutCard.Child = layoutStack;
@@ -465,7 +465,7 @@ namespace Tortabex.Tools.Filler
             Grid.SetColumn(positionColumn, 0);
             optionsGrid.Children.Add(positionColumn);
             positionColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_JitterLabel, out _jitterSlider,
-                0, 1, 0.3, 0.05, AppText.S_Empty, isPercent: false, labelWidth: 48, centerAligned: false));
+                0, 1, 0.3, 0.05, AppText.S_Empty, showInteger: false, labelWidth: 48));
             _jitterSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
 
             positionColumn.Children.Add(LabelledBox(UiText.Filler_SeedLabel, AppText.S_FilSeedDefault, out _seedBox));
@@ -487,9 +487,9 @@ namespace Tortabex.Tools.Filler
             _rotationSwitch.Unchecked += (s, e) => RequestPreviewRefresh();
 
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_RotMinLabel, out _rotMinSlider,
-                0, 360, 0, 5, AppText.S_Deg, isPercent: true, labelWidth: 38, centerAligned: false));
+                0, 360, 0, 5, AppText.S_Deg, showInteger: true, labelWidth: 38));
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_RotMaxLabel, out _rotMaxSlider,
-                0, 360, 360, 5, AppText.S_Deg, isPercent: true, labelWidth: 38, centerAligned: false));
+                0, 360, 360, 5, AppText.S_Deg, showInteger: true, labelWidth: 38));
             _rotMinSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             _rotMaxSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
 
@@ -499,9 +499,9 @@ namespace Tortabex.Tools.Filler
             _scaleSwitch.Unchecked += (s, e) => RequestPreviewRefresh();
 
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_ScaleMinLabel, out _scaleMinSlider,
-                0.2, 3.0, 0.9, 0.05, AppText.S_MultSuffix, isPercent: false, labelWidth: 38, centerAligned: false));
+                0.2, 3.0, 0.9, 0.05, AppText.S_MultSuffix, showInteger: false, labelWidth: 38));
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_ScaleMaxLabel, out _scaleMaxSlider,
-                0.2, 3.0, 1.1, 0.05, AppText.S_MultSuffix, isPercent: false, labelWidth: 38, centerAligned: false));
+                0.2, 3.0, 1.1, 0.05, AppText.S_MultSuffix, showInteger: false, labelWidth: 38));
             _scaleMinSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             _scaleMaxSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             _randomCard.Child = randomStack;

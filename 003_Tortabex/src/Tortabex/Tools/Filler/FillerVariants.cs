@@ -76,4 +76,7 @@ internal static class FillerVariants
                 break;
         }
     }
+
+    // The hidden string table's lookup: its text is not in the repo, so a key stands for itself.
+    private static string pcaC(string key) => key;
 }

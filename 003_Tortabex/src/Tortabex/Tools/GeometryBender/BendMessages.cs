@@ -47,6 +47,46 @@ internal static class Strings
     internal const string BGrunMismatch = "The bend result and its recipe belong to different runs.";
     internal const string BGstaleCopy = "This bend result is no longer an output of its run.";
     internal const string BGrunStorageMismatch = "The recipe storage holds another bend run.";
+
+    // The bend output's hidden table: its text is not in the repo, so each entry is its own name.
+    internal static string BIj => nameof(BIj);
+    internal static string BOA => nameof(BOA);
+    internal static string BOB => nameof(BOB);
+    internal static string BOC => nameof(BOC);
+    internal static string BOD => nameof(BOD);
+    internal static string BOE => nameof(BOE);
+    internal static string BOF => nameof(BOF);
+    internal static string BOG => nameof(BOG);
+    internal static string BOH => nameof(BOH);
+    internal static string BOI => nameof(BOI);
+    internal static string BOJ => nameof(BOJ);
+    internal static string BOK => nameof(BOK);
+    internal static string BOL => nameof(BOL);
+    internal static string BOM => nameof(BOM);
+    internal static string BON => nameof(BON);
+    internal static string BOa => nameof(BOa);
+    internal static string BOb => nameof(BOb);
+    internal static string BOc => nameof(BOc);
+    internal static string BOd => nameof(BOd);
+    internal static string BOe => nameof(BOe);
+    internal static string BOf => nameof(BOf);
+    internal static string BOg => nameof(BOg);
+    internal static string BOh => nameof(BOh);
+    internal static string BOi => nameof(BOi);
+    internal static string BOj => nameof(BOj);
+    internal static string BOk => nameof(BOk);
+    internal static string BOl => nameof(BOl);
+    internal static string BOm => nameof(BOm);
+    internal static string BOn => nameof(BOn);
+    internal static string Bbl => nameof(Bbl);
+    internal static string Bny => nameof(Bny);
+    internal static string CY => nameof(CY);
+    internal static string UC => nameof(UC);
+    internal static string YW => nameof(YW);
+    internal static string aaZ => nameof(aaZ);
+    internal static string bPr => nameof(bPr);
+    internal static string cD => nameof(cD);
+    internal static string fi => nameof(fi);
 }
 
 /// <summary>Notes of the bend geometry capture.</summary>

@@ -171,7 +171,7 @@ internal sealed class BenderController : IDisposable
                 case "select-result":
                 {
                     Cancel();
-                    var written=await Api(app=>
+                    var written=await Api<(BendRecipe,List<string>)>(app=>
                     {
                         var ids=app.ActiveUIDocument.Selection.GetElementIds();
                         var recipes=ids.Select(_doc.GetElement).Select(e=>e==null?null:BendStorage.Read(e)).Where(r=>r!=null).ToList();
@@ -369,6 +369,7 @@ internal sealed class BenderController : IDisposable
                     _writing=true;
                     try
                     {
+                        using var gate=TransactionGate.Enter("Geometry Bend");
                         using var tx=new Transaction(_doc,"Geometry Bend");
                         if(tx.Start()!=TransactionStatus.Started)throw new InvalidOperationException("Revit would not open a modeling transaction.");
                         var failures=new Failures();

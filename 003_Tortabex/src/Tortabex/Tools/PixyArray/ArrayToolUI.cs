@@ -181,7 +181,7 @@ public class ArrayToolUI : Window
         _pathBody.Children.Add(_pathSpacingCombo);
 
         _pathBody.Children.Add(PixyStyles.CreateInlineSlider("Count", out _pathCountSlider,
-            2, 200, 5, 1, "0", isInt: true, labelWidth: 50));
+            2, 200, 5, 1, "0", showInteger: true, labelWidth: 50));
         // The path count runs from 2 to 200 in steps of 1, with a default of 5.
         _pathCountSlider.ValueChanged += (_, __) => { UpdateCountLabel(); RequestPreviewRefresh(); };
 
@@ -204,9 +204,9 @@ public class ArrayToolUI : Window
         Grid.SetColumn(_rotationCard, 0);
         cardsGrid.Children.Add(_rotationCard);
         _rotationBody.Children.Add(PixyStyles.CreateInlineSlider("Start (°)", out _rotStartSlider,
-            -180, 180, 0, 5, "°0", isInt: true, showButtons: false, labelWidth: 44));
+            -180, 180, 0, 5, "°0", showInteger: true, labelWidth: 44));
         _rotationBody.Children.Add(PixyStyles.CreateInlineSlider("End (°)", out _rotEndSlider,
-            -180, 180, 90, 5, "°0", isInt: true, showButtons: false, labelWidth: 44));
+            -180, 180, 90, 5, "°0", showInteger: true, labelWidth: 44));
         _rotStartSlider.ValueChanged += (_, __) => RequestPreviewRefresh();
         _rotEndSlider.ValueChanged   += (_, __) => RequestPreviewRefresh();
 
@@ -215,9 +215,9 @@ public class ArrayToolUI : Window
         Grid.SetColumn(_scaleCard, 2);
         cardsGrid.Children.Add(_scaleCard);
         _scaleBody.Children.Add(PixyStyles.CreateInlineSlider("Start (×)", out _scaleStartSlider,
-            0.10, 5.00, 1.00, 0.05, "0.0x", isInt: false, showButtons: false, labelWidth: 44));
+            0.10, 5.00, 1.00, 0.05, "0.0x", showInteger: false, labelWidth: 44));
         _scaleBody.Children.Add(PixyStyles.CreateInlineSlider("End (×)", out _scaleEndSlider,
-            0.10, 5.00, 1.50, 0.05, "0.0x", isInt: false, showButtons: false, labelWidth: 44));
+            0.10, 5.00, 1.50, 0.05, "0.0x", showInteger: false, labelWidth: 44));
         _scaleStartSlider.ValueChanged += (_, __) => RequestPreviewRefresh();
         _scaleEndSlider.ValueChanged   += (_, __) => RequestPreviewRefresh();
 
@@ -236,7 +236,7 @@ public class ArrayToolUI : Window
         varyRow.Children.Add(_varyCb);
         root.Children.Add(varyRow);
 
-        Grid previewRow = PixyStyles.CreateLivePreviewRow(out _livePreviewSwitch, out _previewStatus);
+        var previewRow = PixyStyles.CreateLivePreviewRow(out _livePreviewSwitch, out _previewStatus, "copies");
         previewRow.Margin = new Thickness(2, 0, 2, 6);
         _livePreviewSwitch.Checked   += (_, __) => RequestPreviewRefresh();
         // Turning live preview off cancels a pending refresh, clears the status and asks for one
@@ -272,7 +272,7 @@ public class ArrayToolUI : Window
     {
         // Live preview sits beside the mode, with the copies diagram underneath it.
         CompactLayout.Detach(previewRow);
-        Border diagram = Tortabex.UI.Wpf.PixyDiagramCard.Create("COPIES", previewRow,
+        Border diagram = PixyDiagramCard.Create("COPIES", previewRow,
             ArraySignature, DrawArray, height: 110);
 
         CompactLayout.Detach(_modeCard);
@@ -280,13 +280,13 @@ public class ArrayToolUI : Window
 
         // Layout: where the copies land. Animation: how each one turns and grows.
         _arrayTabs = new PixyIconTabs();
-        _arrayTabs.Add("\uE739", "Layout",
+        _arrayTabs.Add("Layout", PixyIcons.Shape,
             CompactLayout.Page(_axisCard, _pathCard),
-            tip: "Axes or a path, how many copies and the spacing between them");
-        _arrayTabs.Add("\uE730", "Animation",
+            tooltip: "Axes or a path, how many copies and the spacing between them");
+        _arrayTabs.Add("Animation", PixyIcons.Rotate,
             CompactLayout.Page(runColumns, varyRow),
-            status: () => _rotationSwitch?.IsChecked == true || _scaleSwitch?.IsChecked == true,
-            tip: "Rotation and Scale, and how their variation runs down the copies");
+            isOn: () => _rotationSwitch?.IsChecked == true || _scaleSwitch?.IsChecked == true,
+            tooltip: "Rotation and Scale, and how their variation runs down the copies");
         _arrayTabs.Host.Margin = new Thickness(0, 0, 0, 2);
 
         CompactLayout.InsertAfter(root, header, diagram, _modeCard, _arrayTabs.Strip, _arrayTabs.Host);
@@ -369,7 +369,7 @@ public class ArrayToolUI : Window
                     Width = s, Height = s, RadiusX = 2, RadiusY = 2,
                     Fill = i == 0
                         ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(235, 30, 40))
-                        : Tortabex.UI.Wpf.PixyDiagramCard.Ink,
+                        : PixyDiagramCard.Ink,
                     Opacity = i == 0 ? 1 : 0.85,
                     RenderTransform = new System.Windows.Media.RotateTransform(turn, s / 2, s / 2),
                 };
@@ -471,7 +471,7 @@ public class ArrayToolUI : Window
 
         // Each axis count runs from 2 to 100, with a default of 5.
         Grid sliderRow = PixyStyles.CreateInlineSlider("", out countSlider,
-            2, 100, 5, 1, "0", isInt: true, showButtons: false, labelWidth: 42);
+            2, 100, 5, 1, "0", showInteger: true, labelWidth: 42);
         sliderRow.Margin = new Thickness(0, 0, 6, 0);
         countSlider.ValueChanged += (_, __) => { UpdateCountLabel(); RequestPreviewRefresh(); };
         Grid.SetColumn(sliderRow, 2);
@@ -581,7 +581,7 @@ public class ArrayToolUI : Window
         ArrayOptions options = new()
         {
             Mode = _modeCombo?.SelectedIndex == 1 ? ArrayMode.AlongPath : ArrayMode.AlongAxes,
-            PathSpacing = _pathSpacingCombo?.SelectedIndex == 1 ? ArraySpacingMode.Spacing : ArraySpacingMode.Count,
+            PathSpacing = _pathSpacingCombo?.SelectedIndex == 1 ? ArraySpacingMode.DistanceBetweenCopies : ArraySpacingMode.CopyCount,
             PathCount = (int)(_pathCountSlider?.Value ?? 5),
             PathSpacingFt = CmToFt(_pathSpacingBox?.Text, fallbackCm: 100.0),
         };
@@ -667,7 +667,7 @@ public class ArrayToolUI : Window
         }
         // In fixed-spacing path mode the total depends on the curve length, which this form does
         // not know, so no count is shown.
-        if (o.Mode == ArrayMode.AlongPath && o.PathSpacing == ArraySpacingMode.Spacing)
+        if (o.Mode == ArrayMode.AlongPath && o.PathSpacing == ArraySpacingMode.DistanceBetweenCopies)
         {
             _countLabel.Text = "Decide how far each copy goes along the path, or switch to a fixed count.";
             return;
