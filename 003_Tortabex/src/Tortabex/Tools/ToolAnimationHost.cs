@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Tortabex.Animation;
+using Tortabex.Preview;
 
 namespace Tortabex.Tools
 {

@@ -310,21 +310,21 @@ namespace Tortabex.Tools.Filler
                 b.Combo(UiText.Filler_PatternField, _patternCombo);
                 // Spacing is offered only outside scatter, and the scatter count only inside it,
                 // mirroring UpdatePatternVisibility.
-                b.TextBox(UiText.Filler_SpacingField, _spacingBox, when: () => !scatter())
-                    .Slider(UiText.Filler_ScatterField, _scatterCountSlider, when: scatter)
+                b.TextBox(UiText.Filler_SpacingField, _spacingBox, active: () => !scatter())
+                    .Slider(UiText.Filler_ScatterField, _scatterCountSlider, active: scatter)
                     .TextBox(UiText.Filler_MarginField, _marginBox)
                     .Check(UiText.Filler_AllowOverlapField, _overlapSwitch)
-                    .TextBox(UiText.Filler_MinDistanceField, _minDistanceBox, when: () => _overlapSwitch?.IsChecked != true)
+                    .TextBox(UiText.Filler_MinDistanceField, _minDistanceBox, active: () => _overlapSwitch?.IsChecked != true)
                     .Check(UiText.Filler_RandomizeField, _randomSwitch);
-                b.Slider(UiText.Filler_JitterField, _jitterSlider, when: () => random() && !scatter())
-                    .TextBox(UiText.Filler_SeedField, _seedBox, when: random)
-                    .Check(UiText.Filler_RandomRotationField, _rotationSwitch, when: random)
-                    .Slider(UiText.Filler_RotMinDegField, _rotMinSlider, when: () => random() && _rotationSwitch?.IsChecked == true)
-                    .Slider(UiText.Filler_RotMaxDegField, _rotMaxSlider, when: () => random() && _rotationSwitch?.IsChecked == true)
-                    .Check(UiText.Filler_RandomScaleField, _scaleSwitch, when: random)
-                    .Slider(UiText.Filler_ScaleMinField, _scaleMinSlider, when: () => random() && _scaleSwitch?.IsChecked == true)
-                    .Slider(UiText.Filler_ScaleMaxField, _scaleMaxSlider, when: () => random() && _scaleSwitch?.IsChecked == true)
-                    .Combo(UiText.Filler_VaryField, _varyCb, when: () => random() && (_rotationSwitch?.IsChecked == true || _scaleSwitch?.IsChecked == true))
+                b.Slider(UiText.Filler_JitterField, _jitterSlider, active: () => random() && !scatter())
+                    .TextBox(UiText.Filler_SeedField, _seedBox, active: random)
+                    .Check(UiText.Filler_RandomRotationField, _rotationSwitch, active: random)
+                    .Slider(UiText.Filler_RotMinDegField, _rotMinSlider, active: () => random() && _rotationSwitch?.IsChecked == true)
+                    .Slider(UiText.Filler_RotMaxDegField, _rotMaxSlider, active: () => random() && _rotationSwitch?.IsChecked == true)
+                    .Check(UiText.Filler_RandomScaleField, _scaleSwitch, active: random)
+                    .Slider(UiText.Filler_ScaleMinField, _scaleMinSlider, active: () => random() && _scaleSwitch?.IsChecked == true)
+                    .Slider(UiText.Filler_ScaleMaxField, _scaleMaxSlider, active: () => random() && _scaleSwitch?.IsChecked == true)
+                    .Combo(UiText.Filler_VaryField, _varyCb, active: () => random() && (_rotationSwitch?.IsChecked == true || _scaleSwitch?.IsChecked == true))
                     .Check(UiText.Filler_ConvertField, _convertSwitch)
                     .Check(UiText.LivePreview_Field, _livePreviewSwitch);
                 b.Context(() => UiText.S_OpenSeparator + _boundaryStatus?.Text + UiText.S_VisibleSeg + _elementStatus?.Text + UiText.S_CopyOrder + _countLabel?.Text)
@@ -355,7 +355,7 @@ namespace Tortabex.Tools.Filler
             Grid.SetColumn(boundaryColumn, 0);
             twoCols.Children.Add(boundaryColumn);
 
-            var boundaryBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickBoundaryBtn, isDanger: false, height: 34, fontSize: 13);
+            var boundaryBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickBoundaryBtn, isAccent: false, height: 34, fontSize: 13);
             boundaryBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             boundaryBtn.Click += (s, e) => RequestPickBoundary?.Invoke();
             boundaryColumn.Children.Add(boundaryBtn);
@@ -368,7 +368,7 @@ namespace Tortabex.Tools.Filler
             Grid.SetColumn(elementColumn, 2);
             twoCols.Children.Add(elementColumn);
 
-            var elementBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickElementBtn, isDanger: false, height: 34, fontSize: 13);
+            var elementBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickElementBtn, isAccent: false, height: 34, fontSize: 13);
             elementBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             elementBtn.Click += (s, e) => RequestPickElement?.Invoke();
             elementColumn.Children.Add(elementBtn);
@@ -544,7 +544,7 @@ namespace Tortabex.Tools.Filler
             root.Children.Add(_countLabel);
 
             // ----- apply button -----
-            _applyBtn = PixyStyles.CreateStyledButton(UiText.Nivel_ApplyBtn, isDanger: false, height: 38, fontSize: 14);
+            _applyBtn = PixyStyles.CreateStyledButton(UiText.Nivel_ApplyBtn, isAccent: false, height: 38, fontSize: 14);
             _applyBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             _applyBtn.Click += (s, e) => RequestApply?.Invoke();
             FillerAnimation.Register();

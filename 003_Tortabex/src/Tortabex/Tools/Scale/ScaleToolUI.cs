@@ -95,10 +95,10 @@ namespace Tortabex.Tools.Scale
                 .Check("RP.S(\"Common.Preview\")", _livePreviewSwitch)
                 .Context(() => _selectionStatus?.Text + RP.S("ToolSettings.BoundToolContext") + (_lockSwitch?.IsChecked == true ? RP.S("ToolSettings.OneFactorLockedContext") : RP.S("ToolSettings.IndependentFactorsContext")) + RP.S("ToolSettings.TransformPreviewHelpContext"))
                 .Generate(RP.S("Tools.Scale.Generate"),
-                    disabledReason: () => _selected.Count == 0 ? RP.S("Tools.Scale.NoElementsSelected") : BuildOptions().IsIdentity ? RP.S("Tools.Scale.IdentityFactors") : null,
-                    activate: () => _applyBtn?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)),
-                    isBusy: () => _applyBtn != null && !_applyBtn.IsEnabled,
-                    errorDetail: () => _previewStatus?.Text, beforeGenerate: null, afterGenerate: null));
+                    blocker: () => _selected.Count == 0 ? RP.S("Tools.Scale.NoElementsSelected") : BuildOptions().IsIdentity ? RP.S("Tools.Scale.IdentityFactors") : null,
+                    run: () => _applyBtn?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)),
+                    busy: () => _applyBtn != null && !_applyBtn.IsEnabled,
+                    outcome: () => _previewStatus?.Text));
         }
 
         private void BuildUi()
@@ -240,7 +240,7 @@ namespace Tortabex.Tools.Scale
                 Child = root
             };
 
-            PixyWindowChrome.Apply(this, RP.S("Tools.Scale.Title"), showTitle: false);
+            PixyWindowChrome.Apply(this, RP.S("Tools.Scale.Title"));
 
             UpdateCardGlow();
         }
