@@ -129,6 +129,81 @@ public class GeometryTests
         Assert.False(options.IsUniform);
     }
 
+    private static DirectShape Box(Document doc, double x, double y, double z)
+    {
+        XYZ P(double a, double b) => new(a, b, 0);
+        var loop = CurveLoop.Create([Line.CreateBound(P(0, 0), P(x, 0)), Line.CreateBound(P(x, 0), P(x, y)),
+            Line.CreateBound(P(x, y), P(0, y)), Line.CreateBound(P(0, y), P(0, 0))]);
+        var shape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        shape.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, z) });
+        return shape;
+    }
+
+    private static (XYZ Min, XYZ Max) Bounds(IEnumerable<GeometryObject> geometry)
+    {
+        var points = geometry.SelectMany(g => g switch
+        {
+            Solid s => new[] { s.GetBoundingBox().Min, s.GetBoundingBox().Max },
+            Mesh m => m.Vertices.ToArray(),
+            _ => Array.Empty<XYZ>(),
+        }).ToList();
+        return (new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+            new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
+    }
+
+    private static void Near(XYZ expected, XYZ actual) =>
+        Assert.True(expected.IsAlmostEqualTo(actual, 1e-9), $"expected {expected.X},{expected.Y},{expected.Z} got {actual.X},{actual.Y},{actual.Z}");
+
+    [Fact]
+    public void Scale_about_the_base_grows_an_element_where_it_stands()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var options = new Tortabex.Tools.Scale.ScaleOptions { FactorX = 2, FactorY = 2, FactorZ = 2, Origin = Tortabex.Tools.Scale.ScaleOrigin.Base };
+
+        var scaled = Tortabex.Tools.Scale.ScaleEngine.ComputeScaledGeometry(Box(doc, 2, 2, 2), options, out bool approximated, out string? error);
+
+        // A uniform factor takes the exact path: one solid, eight times the volume, grown about the
+        // bottom centre (1, 1, 0) so it still sits on z = 0.
+        Assert.Null(error);
+        Assert.False(approximated);
+        var solid = Assert.IsType<Solid>(Assert.Single(scaled));
+        Assert.Equal(64, solid.Volume, 9);
+        Near(new XYZ(-1, -1, 0), solid.GetBoundingBox().Min);
+        Near(new XYZ(3, 3, 4), solid.GetBoundingBox().Max);
+    }
+
+    [Fact]
+    public void Scale_rules_origins_per_axis_factors_and_elements_without_solids()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var box = Box(doc, 2, 2, 2);
+
+        // Factors per axis rebuild the triangles about the corner, which stays put.
+        var stretched = Tortabex.Tools.Scale.ScaleEngine.ComputeScaledGeometry(box,
+            new Tortabex.Tools.Scale.ScaleOptions { FactorX = 2, FactorY = 1, FactorZ = 0.5, Origin = Tortabex.Tools.Scale.ScaleOrigin.Corner },
+            out bool approximated, out string? error);
+        Assert.Null(error);
+        Assert.True(approximated);
+        var (min, max) = Bounds(stretched);
+        Near(XYZ.Zero, min);
+        Near(new XYZ(4, 2, 1), max);
+
+        // About the centre a shrink keeps the middle (1, 1, 1) fixed.
+        var shrunk = Tortabex.Tools.Scale.ScaleEngine.ComputeScaledGeometry(box,
+            new Tortabex.Tools.Scale.ScaleOptions { FactorX = 0.5, FactorY = 0.5, FactorZ = 0.5 }, out _, out _);
+        (min, max) = Bounds(shrunk);
+        Near(new XYZ(0.5, 0.5, 0.5), min);
+        Near(new XYZ(1.5, 1.5, 1.5), max);
+
+        var empty = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        Assert.Empty(Tortabex.Tools.Scale.ScaleEngine.ComputeScaledGeometry(empty, new Tortabex.Tools.Scale.ScaleOptions { FactorX = 2 }, out _, out error));
+        Assert.Equal("No solid geometry to scale.", error);
+    }
+
     // ---- Selection filter rules ----
 
     private static readonly FilterUnit Metre = new("m", 0, 1 / 0.3048, ["m"]);
@@ -358,5 +433,134 @@ public class GeometryTests
         Assert.Throws<InvalidOperationException>(() => BendBasis.Automatic([new Vec3(1, 1, 0), new Vec3(1, 1, 5)], Vec3.UnitX));
         // Intensity 0 leaves the source where it is.
         Near(new Vec3(3, 0, 0.2), new BendMap(basis, path, new BendSettings { Intensity = 0 }).Apply(new Vec3(3, 0, 0.2)));
+    }
+
+    // ---- Pixy Array ----
+
+    [Fact]
+    public void Array_along_axes_turns_each_copy_by_its_place_in_the_run()
+    {
+        var options = new Tortabex.Tools.PixyArray.ArrayOptions
+        {
+            EnableX = true, CountX = 3, SpacingXFt = 2, EnableY = true, CountY = 2, SpacingYFt = 5,
+            EnableRotation = true, RotationStartDeg = 0, RotationEndDeg = 90,
+        };
+
+        var placements = Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(options, null, out string note);
+
+        Assert.Null(note);
+        Assert.Equal([(0.0, 0.0), (2.0, 0.0), (4.0, 0.0), (0.0, 5.0), (2.0, 5.0), (4.0, 5.0)], placements.Select(p => (p.Offset.X, p.Offset.Y)));
+        // Copy i of 6 turns i/5 of the way from 0 to 90 degrees; only the first stands for the source.
+        Assert.Equal(Enumerable.Range(0, 6).Select(i => Math.Round(i * 18 * Math.PI / 180, 12)), placements.Select(p => Math.Round(p.RotationRad, 12)));
+        Assert.Equal([true, false, false, false, false, false], placements.Select(p => p.IsSource));
+        Assert.All(placements, p => Assert.Equal(1, p.Scale));
+    }
+
+    [Fact]
+    public void Array_path_rules_count_spacing_closed_loops_and_limits()
+    {
+        var line = Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0));
+        var byCount = new Tortabex.Tools.PixyArray.ArrayOptions { Mode = Tortabex.Tools.PixyArray.ArrayMode.AlongPath, PathCount = 5 };
+        Assert.Equal([0, 2.5, 5, 7.5, 10], Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(byCount, line, out _).Select(p => Math.Round(p.Offset.X, 9)));
+
+        // By distance an open path keeps whole steps only: 10 ft at 3 ft gives 0, 3, 6 and 9.
+        var bySpacing = new Tortabex.Tools.PixyArray.ArrayOptions
+        {
+            Mode = Tortabex.Tools.PixyArray.ArrayMode.AlongPath, PathSpacing = Tortabex.Tools.PixyArray.ArraySpacingMode.DistanceBetweenCopies, PathSpacingFt = 3,
+        };
+        Assert.Equal([0, 3, 6, 9], Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(bySpacing, line, out _).Select(p => Math.Round(p.Offset.X, 9)));
+
+        // On a closed loop the station that would land back on the start is dropped.
+        XYZ P(double x, double y) => new(x, y, 0);
+        var square = new List<Curve> { Line.CreateBound(P(0, 0), P(4, 0)), Line.CreateBound(P(4, 0), P(4, 4)), Line.CreateBound(P(4, 4), P(0, 4)), Line.CreateBound(P(0, 4), P(0, 0)) };
+        bySpacing.PathSpacingFt = 4;
+        Assert.Equal([(0.0, 0.0), (4.0, 0.0), (4.0, 4.0), (0.0, 4.0)],
+            Tortabex.Tools.PixyArray.ArrayEngine.ComputePathPlacements(bySpacing, square, out _).Select(p => (Math.Round(p.Offset.X, 9), Math.Round(p.Offset.Y, 9))));
+
+        Assert.Empty(Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(byCount, null, out string note));
+        Assert.Equal("Pick a path.", note);
+        bySpacing.PathSpacingFt = 0;
+        Assert.Throws<ArgumentException>(() => Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(bySpacing, line, out _));
+        var tooMany = new Tortabex.Tools.PixyArray.ArrayOptions { CountX = 50, EnableY = true, CountY = 50 };
+        Assert.Empty(Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(tooMany, null, out note));
+        Assert.Equal("2500 copies is more than 2000. Reduce a count.", note);
+        var scaled = new Tortabex.Tools.PixyArray.ArrayOptions { EnableScale = true, ScaleEnd = 200 };
+        Assert.Throws<ArgumentException>(() => Tortabex.Tools.PixyArray.ArrayEngine.ComputePlacements(scaled, null, out _));
+    }
+
+    // ---- Filler ----
+
+    private static readonly List<XYZ> FillBoundary = [new(0, 0, 0), new(10, 0, 0), new(10, 6, 0), new(0, 6, 0)];
+
+    [Fact]
+    public void Filler_grid_fills_a_boundary_with_whole_footprints()
+    {
+        var options = new Tortabex.Tools.Filler.FillerOptions { Pattern = Tortabex.Tools.Filler.FillPattern.Grid, SpacingFt = 0 };
+
+        var placements = Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, new XYZ(2, 2, 0), options, out string note);
+
+        // 2 ft footprints with no spacing: 5 columns by 3 rows, centred one pitch apart from (1, 1).
+        Assert.Equal(15, placements.Count);
+        Assert.Equal(new[] { 1.0, 3, 5, 7, 9 }, placements.Select(p => p.Position.X).Distinct().Order());
+        Assert.Equal(new[] { 1.0, 3, 5 }, placements.Select(p => p.Position.Y).Distinct().Order());
+        Assert.All(placements, p => { Assert.Equal(0, p.Position.Z); Assert.Equal(0, p.RotationRad); Assert.Equal(1, p.Scale); });
+        Assert.Equal("15 valid (grid; cannot grow beyond its pitch) instances in 1 loop(s), 0 outside, 0 collision-limited", note);
+    }
+
+    [Fact]
+    public void Filler_rules_stagger_margin_variation_scatter_and_bad_values()
+    {
+        var footprint = new XYZ(2, 2, 0);
+        // Odd rows shift half a pitch, so their last copy falls outside.
+        var staggered = Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, footprint,
+            new Tortabex.Tools.Filler.FillerOptions { Pattern = Tortabex.Tools.Filler.FillPattern.Staggered, SpacingFt = 0 }, out string note);
+        Assert.Equal(14, staggered.Count);
+        Assert.Contains(", 1 outside,", note);
+
+        // A margin keeps whole footprints off the edge: only (3|5|7, 3) stay.
+        var margin = Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, footprint,
+            new Tortabex.Tools.Filler.FillerOptions { SpacingFt = 0, EdgeMarginFt = 1 }, out note);
+        Assert.Equal([(3.0, 3.0), (5.0, 3.0), (7.0, 3.0)], margin.Select(p => (p.Position.X, p.Position.Y)).Order());
+        Assert.Contains(", 12 outside,", note);
+
+        // A variation profile sets the scale from the place in the boundary instead of the draw.
+        var varied = Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, footprint,
+            new Tortabex.Tools.Filler.FillerOptions { SpacingFt = 0, RandomScale = true, ScaleMin = 0.5, ScaleMax = 1, VaryProfile = "Left to right" }, out _);
+        Assert.All(varied, p => Assert.Equal(0.5 + 0.5 * p.Position.X / 10, p.Scale, 12));
+
+        // Scatter keeps its clearance and repeats itself for one seed.
+        var scatter = new Tortabex.Tools.Filler.FillerOptions { Pattern = Tortabex.Tools.Filler.FillPattern.Scatter, ScatterCount = 12, MinDistanceFt = 1, Seed = 7 };
+        var first = Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, new XYZ(0.5, 0.5, 0), scatter, out _);
+        var again = Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, new XYZ(0.5, 0.5, 0), scatter, out _);
+        Assert.NotEmpty(first);
+        Assert.Equal(first.Select(p => (p.Position.X, p.Position.Y)), again.Select(p => (p.Position.X, p.Position.Y)));
+        Assert.All(first, p => Assert.All(first.Where(q => q != p), q => Assert.True(p.Position.DistanceTo(q.Position) >= 1)));
+
+        Assert.Throws<ArgumentException>(() => Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, footprint,
+            new Tortabex.Tools.Filler.FillerOptions { SpacingFt = -1 }, out _));
+        Assert.Throws<ArgumentException>(() => Tortabex.Tools.Filler.FillerEngine.ComputePlacements(FillBoundary, 0, footprint,
+            new Tortabex.Tools.Filler.FillerOptions { Pattern = Tortabex.Tools.Filler.FillPattern.Scatter, ScatterCount = 0 }, out _));
+    }
+
+    // ---- Path array ----
+
+    [Fact]
+    public void Path_copies_fall_along_the_curve_by_amount_or_distance_with_unwrapped_turns()
+    {
+        var line = Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0));
+        Tortabex.Tools.PathArray.GeometryHelper.CalculatePointsAndAngles(line, new Tortabex.Tools.PathArray.PathCopySettings { AmountValue = 5 }, out var points, out var angles);
+        Assert.Equal([0, 2.5, 5, 7.5, 10], points.Select(p => Math.Round(p.X, 9)));
+        Assert.Empty(angles);
+
+        // 1 m is 3.28084 ft: whole steps only, the end is not added.
+        Tortabex.Tools.PathArray.GeometryHelper.CalculatePointsAndAngles(line,
+            new Tortabex.Tools.PathArray.PathCopySettings { UseDistanceMode = true, DistanceValue = 1 }, out points, out _);
+        Assert.Equal([0, 3.28084, 6.56168, 9.84252], points.Select(p => Math.Round(p.X, 9)));
+
+        // Round three quarters of a circle the tangent turns on past 180 degrees instead of jumping back.
+        var arc = Arc.Create(XYZ.Zero, 1, 0, 1.5 * Math.PI, XYZ.BasisX, XYZ.BasisY);
+        Tortabex.Tools.PathArray.GeometryHelper.CalculatePointsAndAngles(arc,
+            new Tortabex.Tools.PathArray.PathCopySettings { AmountValue = 4, CopyRotation = true }, out points, out angles);
+        Assert.Equal([90, 180, 270, 360], angles.Select(a => Math.Round(a, 6)));
     }
 }
