@@ -129,9 +129,9 @@ public class GeometryTests
         Assert.False(options.IsUniform);
     }
 
-    private static DirectShape Box(Document doc, double x, double y, double z)
+    private static DirectShape Box(Document doc, double x, double y, double z, XYZ? at = null)
     {
-        XYZ P(double a, double b) => new(a, b, 0);
+        XYZ P(double a, double b) => new XYZ(a, b, 0) + (at ?? XYZ.Zero);
         var loop = CurveLoop.Create([Line.CreateBound(P(0, 0), P(x, 0)), Line.CreateBound(P(x, 0), P(x, y)),
             Line.CreateBound(P(x, y), P(0, y)), Line.CreateBound(P(0, y), P(0, 0))]);
         var shape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
@@ -562,5 +562,57 @@ public class GeometryTests
         Tortabex.Tools.PathArray.GeometryHelper.CalculatePointsAndAngles(arc,
             new Tortabex.Tools.PathArray.PathCopySettings { AmountValue = 4, CopyRotation = true }, out points, out angles);
         Assert.Equal([90, 180, 270, 360], angles.Select(a => Math.Round(a, 6)));
+    }
+
+    // ---- Booleans ----
+
+    [Fact]
+    public void Boolean_difference_cuts_the_tool_out_of_the_target()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var target = Box(doc, 4, 4, 4);
+        var tool = Box(doc, 2, 2, 2, new XYZ(3, 3, 3));
+
+        var outputs = Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target], [tool], null,
+            new Tortabex.Tools.Booleans.BooleanOptions { Operation = Tortabex.Tools.Booleans.BooleanOp.Difference }, out string note);
+
+        // The tool overlaps one unit cube of the 4 ft target: the remainder keeps 63 of its 64.
+        Assert.Null(note);
+        var output = Assert.Single(outputs);
+        Assert.Same(target, output.Source);
+        Assert.Equal(63, Assert.Single(output.Solids).Volume, 6);
+        Assert.Equal(new[] { target.Id, tool.Id }.ToHashSet(), output.Inputs);
+    }
+
+    [Fact]
+    public void Boolean_rules_split_intersect_union_and_refused_picks()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var target = Box(doc, 4, 4, 4);
+        var tool = Box(doc, 2, 2, 2, new XYZ(3, 3, 3));
+        Tortabex.Tools.Booleans.BooleanOptions Op(Tortabex.Tools.Booleans.BooleanOp op) => new() { Operation = op };
+
+        // Split keeps the remainder and then the overlap; Intersect only the overlap.
+        var split = Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target], [tool], null, Op(Tortabex.Tools.Booleans.BooleanOp.Split), out _);
+        Assert.Equal([63.0, 1.0], Assert.Single(split).Solids.Select(s => Math.Round(s.Volume, 6)));
+        var overlap = Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target], [tool], null, Op(Tortabex.Tools.Booleans.BooleanOp.Intersect), out _);
+        Assert.Equal(1, Assert.Single(Assert.Single(overlap).Solids).Volume, 6);
+
+        // Union makes one output from every target, sourced from the first.
+        var beside = Box(doc, 2, 2, 2, new XYZ(6, 0, 0));
+        var union = Assert.Single(Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target, beside], [], null, Op(Tortabex.Tools.Booleans.BooleanOp.Union), out _));
+        Assert.Same(target, union.Source);
+        Assert.Equal(72, Assert.Single(union.Solids).Volume, 6);
+
+        // An element picked twice, or a tool that misses the target, refuses the whole edit.
+        Assert.Empty(Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target], [target], null, Op(Tortabex.Tools.Booleans.BooleanOp.Difference), out string note));
+        Assert.StartsWith("A pick can reference an element only once", note);
+        var apart = Box(doc, 1, 1, 1, new XYZ(10, 10, 10));
+        Assert.Empty(Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target], [apart], null, Op(Tortabex.Tools.Booleans.BooleanOp.Difference), out note));
+        Assert.EndsWith(": the cut failed", note);
     }
 }
