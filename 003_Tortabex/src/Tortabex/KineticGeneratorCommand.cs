@@ -307,7 +307,7 @@ namespace Tortabex
                             HostElementId = element.Id,
                             StableFaceReference = reference.ConvertToStableRepresentation(doc),
                             FaceArea = face.Area,
-                            PreviewBoundary = KineticGeneratorEngine.CaptureFacePreviewBoundary(face, doc, wireOnly: true)
+                            PreviewBoundary = KineticGeneratorEngine.CaptureFacePreviewBoundary(face, doc, captureSun: false)
                         });
                     }
                 }

@@ -211,19 +211,10 @@ namespace Tortabex
                 ? (double?)SunOpenness(FinSun.Direction(boundary.Site, FinSun.DayOfYear(sun.Month, sun.Day), sun.DesignHour),
                     boundary.Normal, sun.ViewPriority)
                 : null;
-            var cells = boundary.CachedCells.Select(c => new PreviewCellData
-            {
-                Id = c.Id,
-                Quad = Enumerable.ToList(c.Quad.Select(p => new UV(p.X, p.Y))),
-                Openness = Openness(options, c, f, sunlight),
-                Kind = c.Kind,
-                Column = c.Column,
-                HingeV = f.FV0 + (f.FV1 - f.FV0) * (c.Row + 0.5) / Math.Max(1, c.Rows),
-                CageRow = c.Row,
-                CageRows = c.Rows,
-                Trim = c.Polygon?.Count > 2 ? c.Polygon.Select(p => new UV(p.X, p.Y)).ToList() : null,
-                Baseline = c.Trace?.Count > 1 ? c.Trace.Select(p => new UV(p.X, p.Y)).ToList() : null
-            }).ToList();
+            // The preview cells are the sampler's: each cell's own vertices, centre, lift and trim
+            // fragments, shaded by its openness.
+            var sampler = new PreviewSampler { options = options, f = f, sunlight = sunlight };
+            var cells = boundary.CachedCells.Select(sampler.ToPreview).ToList();
 
             return new PreviewLayout
             {
@@ -275,6 +266,35 @@ namespace Tortabex
             // With the sun on and fade off, the sun alone sets openness; with fade on, both
             // multiply. Example: base 0.6 times sun 0.5 gives 0.3.
             return (options.FadeEnabled ? baseOpen : 1.0) * sun.Value;
+        }
+
+        /// <summary>The builders' own panel families, by the engine's family labels.</summary>
+        internal enum KineticGeneratorType { RotatingRectangles, HexagonalPlates, Accordion, ClassicBricks }
+
+        /// <summary>The builder's family opens as far as its panel label does.</summary>
+        private static double MaxAngle(KineticGeneratorType type) => MaxAngle(type switch
+        {
+            KineticGeneratorType.RotatingRectangles => FamilyPanelTypeLabels.RotatingRect,
+            KineticGeneratorType.HexagonalPlates => FamilyPanelTypeLabels.DiscFlip,
+            KineticGeneratorType.Accordion => FamilyPanelTypeLabels.HexPanel,
+            _ => FamilyPanelTypeLabels.BrickPixels
+        });
+
+        /// <summary>The brick motions: turning about the hinge (the default), randomized, or sliding out.</summary>
+        internal static class BrickMotion
+        {
+            internal const string Rotate = "Rotate";
+            internal const string Randomized = "Randomized";
+            internal const string Extrude = "Extrude";
+        }
+
+        /// <summary>
+        /// The engine's failure messages, by key. Their text is not had here: each key is returned
+        /// as it is (an opaque token).
+        /// </summary>
+        private static class Messages
+        {
+            internal static string Get(string key) => key;
         }
 
         /// <summary>

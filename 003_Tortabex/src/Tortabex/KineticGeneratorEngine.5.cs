@@ -263,6 +263,25 @@ namespace Tortabex
             }
         }
 
+        // One batch of panels built as one mesh. A batch Revit rejects reports why instead of
+        // throwing, so the caller can retry its panels one by one. The panels' materials are set on
+        // the written output, so the faces carry none.
+        private static bool TryCreate(Document doc, List<(List<XYZ[]> s, List<XYZ[]> m)> batch,
+            out IList<GeometryObject> created, out string error)
+        {
+            created = null;
+            error = null;
+            try
+            {
+                created = BuildMesh(batch.SelectMany(b => b.s).ToList(), batch.SelectMany(b => b.m).ToList(),
+                    ElementId.InvalidElementId, ElementId.InvalidElementId);
+                if (created != null) return true;
+                error = Messages.Get("build.tessellationEmpty");
+            }
+            catch (Exception ex) when (!(ex is RegenerationFailedException)) { error = ex.Message; }
+            return false;
+        }
+
         public static IList<GeometryObject> ComputePreviewGeometry(Document doc, KineticGeneratorOptions options)
         {
             var previewGeos = new List<GeometryObject>();
@@ -339,7 +358,7 @@ namespace Tortabex
             try
             {
                 // Replacing the image at the same path must invalidate the cached field.
-                if (o.Driver == KineticGeneratorOptions.DriverImage && System.IO.File.Exists(image))
+                if (o.Driver == KineticGeneratorOptions.DriverImageName && System.IO.File.Exists(image))
                     image += "|" + System.IO.File.GetLastWriteTimeUtc(image).Ticks;
             }
             catch { }
@@ -347,8 +366,8 @@ namespace Tortabex
             // cannot cause spurious cache misses.
             return string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}",
                 o.Driver, o.DriverX, o.DriverY, o.DriverAngle, o.DriverReach, o.DriverInvert,
-                o.Driver == KineticGeneratorOptions.DriverText ? (o.DriverText ?? "") : "",
-                o.Driver == KineticGeneratorOptions.DriverImage ? image : "",
+                o.Driver == KineticGeneratorOptions.DriverTextName ? (o.DriverText ?? "") : "",
+                o.Driver == KineticGeneratorOptions.DriverImageName ? image : "",
                 o.VariationSeed, o.Scale);
         }
 
@@ -377,8 +396,8 @@ namespace Tortabex
                         KineticGeneratorOptions.DriverLine      => Tortabex.PatternLab.LabDriver.Line,
                         KineticGeneratorOptions.DriverWaveBand  => Tortabex.PatternLab.LabDriver.WaveBand,
                         KineticGeneratorOptions.DriverNoise     => Tortabex.PatternLab.LabDriver.Noise,
-                        KineticGeneratorOptions.DriverImage     => Tortabex.PatternLab.LabDriver.Image,
-                        KineticGeneratorOptions.DriverText      => Tortabex.PatternLab.LabDriver.Text,
+                        KineticGeneratorOptions.DriverImageName     => Tortabex.PatternLab.LabDriver.Image,
+                        KineticGeneratorOptions.DriverTextName      => Tortabex.PatternLab.LabDriver.Text,
                         KineticGeneratorOptions.DriverStudioSequence => Tortabex.PatternLab.LabDriver.OpeningsAndFloors,
                         _ => Tortabex.PatternLab.LabDriver.Point
                     },

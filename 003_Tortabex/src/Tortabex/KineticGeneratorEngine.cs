@@ -144,7 +144,7 @@ namespace Tortabex
                 output.FinishUnscheduled(previous);
                 report.ProtectedOutputs += output.Report.RetainedOutputs;
             }
-            else bim.ReplacePrevious(previous);
+            else bim.ReplacePrevious(previous, null);
         }
 
         /// <summary>
@@ -245,6 +245,19 @@ namespace Tortabex
         private static string PanelNamePrefix(KineticGeneratorFaceSelection faceSel) =>
             "Kinetic-" + faceSel.HostElementId + "-" +
             System.Text.RegularExpressions.Regex.Replace(faceSel.StableFaceReference, @"[^0-9A-Za-z]", "-") + "-";
+        // A grid cell: its corners, and their mean as the centre. Clipping and trim fragments are
+        // added later, by EnumerateFaceCells.
+        private static PanelCell Cell(UV[] verts) => new PanelCell
+        {
+            Verts = verts,
+            Center = new UV(verts.Average(p => p.U), verts.Average(p => p.V))
+        };
+
+        // A grid corner moved by the jitter keyed on its position (quarter-cell lattice), so every
+        // cell sharing the corner moves it alike; at most 22% of a cell, as the animation's grid.
+        private static UV Jittered(CornerJitter jitter, UV p, double spanU, double spanV) =>
+            p + jitter.Offset((long)Math.Round(p.U / spanU * 4), (long)Math.Round(p.V / spanV * 4), spanU * 0.22, spanV * 0.22);
+
         private static IEnumerable<PanelCell> GenerateTriGrid(
             double uMin, double uMax, double vMin, double vMax,
             double sideU, double sideV)
@@ -267,11 +280,10 @@ namespace Tortabex
                 for (double ub = staggeredStart; ub <= uMax; ub += sideU)
                 {
                     double ubr = ub + sideU;
-                    yield return new PanelCell { Fragments = new List<UV[]> {
+                    yield return Cell(
                         row % 2 == 0
                             ? new[] { new UV(ub, vb), new UV(ubr, vb), new UV(ub + sideU * 0.5, vb + heightV) }
-                            : new[] { new UV(ub, vb), new UV(ub + sideU * 0.5, vb + heightV), new UV(ubr, vb) }
-                    } };
+                            : new[] { new UV(ub, vb), new UV(ub + sideU * 0.5, vb + heightV), new UV(ubr, vb) });
                 }
             }
         }
@@ -291,14 +303,9 @@ namespace Tortabex
                 for (double ub = u0 + off; ub <= uMax; ub += cw)
                 {
                     var cell = new[] { new UV(ub, vb), new UV(ub + cw, vb), new UV(ub + cw, vb + ch), new UV(ub, vb + ch) };
-                    yield return new PanelCell
-                    {
-                        Fragments = new List<UV[]>
-                        {
+                    yield return Cell(
                             jitter == null ? cell.ToArray()
-                                : new[] { cell[0], cell[1], cell[2] + jitter(0), cell[3] + jitter(1) }
-                        }
-                    };
+                                : cell.Select(p => Jittered(jitter, p, cw, ch)).ToArray());
                 }
             }
         }
@@ -320,9 +327,9 @@ namespace Tortabex
                     {
                         double a = Math.PI / 180.0 * (60.0 * c - 30.0);
                         var p = new UV(cu + r * Math.Cos(a), cv + r * Math.Sin(a));
-                        poly.Add(jitter == null ? p : p + jitter(c));
+                        poly.Add(jitter == null ? p : Jittered(jitter, p, sizeU, sizeV));
                     }
-                    yield return new PanelCell { Fragments = new List<UV[]> { poly.ToArray() } };
+                    yield return Cell(poly.ToArray());
                 }
             }
         }

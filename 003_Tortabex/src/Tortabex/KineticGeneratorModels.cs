@@ -5,6 +5,42 @@ namespace Tortabex
 {
     public class KineticGeneratorOptions
     {
+        // Panel types by the engine's family labels: the rigid hinged ones, the plates a family can
+        // carry, and the two whose opening angle differs (scissor 55°, folding 180°).
+        internal static readonly string PanelTypeLouver = FamilyPanelTypeLabels.RotatingRect;
+        internal static readonly string PanelTypeVelum = FamilyPanelTypeLabels.DiscFlip;
+        internal static readonly string PanelTypeFin = FamilyPanelTypeLabels.SwingFins;
+        internal static readonly string PanelTypeWall = FamilyPanelTypeLabels.BrickPixels;
+        internal static readonly string PanelTpEp = FamilyPanelTypeLabels.RotatingRect;
+        internal static readonly string PanelTpMypo = FamilyPanelTypeLabels.DiscFlip;
+        internal static readonly string PanelMpMypo = FamilyPanelTypeLabels.HexPanel;
+        internal static readonly string PanelScissor = FamilyPanelTypeLabels.AlBahar;
+        internal static readonly string PanelFolding = FamilyPanelTypeLabels.HexPanel;
+        internal const string BrickMotionAngle = "Randomized";
+
+        // Output roles: one melted DirectShape per face, or one module per panel.
+        internal const string LconSingleMelt = nameof(LconSingleMelt);
+        internal const string LconModular = nameof(LconModular);
+
+        internal const string AlignHost = nameof(AlignHost);
+        internal const string AlignManual = nameof(AlignManual);
+
+        internal const string OriginBottomLeft = nameof(OriginBottomLeft);
+        internal const string OriginBottomRight = nameof(OriginBottomRight);
+        internal const string OriginTopLeft = nameof(OriginTopLeft);
+        internal const string OriginTopRight = nameof(OriginTopRight);
+
+        // The fade drivers, by the hidden tokens of KineticGeneratorEngine.DriverNames (same order as
+        // the Lab's drivers; the fourth, Ripple, is the Kinetic's own).
+        internal const string DriverPoint = nameof(bva.epy.Rf);
+        internal const string DriverLine = nameof(bva.epy.nx);
+        internal const string DriverWaveBand = nameof(bva.epy.aBB);
+        internal const string DriverRipple = nameof(bva.epy.aII);
+        internal const string DriverNoise = nameof(bva.epy.aBb);
+        internal const string DriverImageName = nameof(bva.epy.oZ);
+        internal const string DriverTextName = nameof(bva.epy.ox);
+        internal const string DriverStudioSequence = nameof(bva.epy.aBC);
+
         public List<KineticGeneratorFaceSelection> Faces { get; set; } = new();
         public string PanelType { get; set; } = "Hex Panel";
         public int PanelTypeIdx { get; set; } = 0;

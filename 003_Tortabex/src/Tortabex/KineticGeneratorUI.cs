@@ -239,14 +239,14 @@ namespace Tortabex
                 })
                 .Context(() => _faceStatus?.Text + " · " + _countLabel?.Text)
                 .Generate(Tortabex.Wizards.Pong.GenerateLabel,
-                    blockedWhy: () => _selectedFaces.Count == 0 ? Tortabex.Wizards.Pong.AskPongFace : null,
-                    trigger: () => OnGenerateClick(this, new RoutedEventArgs()),
-                    alreadyBusy: () => _genBtn != null && !_genBtn.IsEnabled,
-                    status: () => _previewStatus?.Text,
+                    blocker: () => _selectedFaces.Count == 0 ? Tortabex.Wizards.Pong.AskPongFace : null,
+                    run: () => OnGenerateClick(this, new RoutedEventArgs()),
+                    busy: () => _genBtn != null && !_genBtn.IsEnabled,
+                    outcome: () => _previewStatus?.Text,
                     // Enough to identify the face on screen (the stable representation alone
                     // does not name the host) plus geometry dates, so a parameter change still
                     // reports the key as changed.
-                    identity: app =>
+                    approvalInputs: app =>
                     {
                         // The key must come from the bound document. Another active model is an
                         // error rather than an empty key that could match by accident.
@@ -774,8 +774,8 @@ namespace Tortabex
             // so the settings scroll rather than run off screen.
             MaxHeight = Math.Max(520, System.Windows.SystemParameters.WorkArea.Height - 30);
             Content = card;
-            PixyWindowChrome.Apply(this, Tortabex.Wizards.Pong.KineticT, borderless: false,
-                translucent: true, supported: true, dark: true, blur: true);
+            PixyWindowChrome.Apply(this, Tortabex.Wizards.Pong.KineticT, false,
+                true, true, true, true);
         }
 
         private void CommitScaleText()
