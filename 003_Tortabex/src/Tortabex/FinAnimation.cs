@@ -131,9 +131,11 @@ namespace Tortabex
                     try { face = FinGeneratorEngine.TryResolveFace(doc, selection); } catch { face = null; }
                     if (face == null) { unreadable++; continue; }
                     var shapes = new List<FinGeneratorEngine.FinPanelInfo>();
+                    int rejectedCount;
+                    string roundingNote;
                     foreach (var solid in FinGeneratorEngine.ComputePanelSolidsForFace(
-                                 face, options, minCurve, tol, out _, out int rejectedCount,
-                                 out string roundingNote, shapes))
+                                 face, options, minCurve, tol, out _, out rejectedCount,
+                                 out roundingNote, shapes))
                     {
                         // Only the panel info collected in shapes is used here, so each solid is
                         // disposed as soon as it is produced.

@@ -133,7 +133,7 @@ namespace Tortabex
             faceButtonsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6) });
             faceButtonsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            _selectFaceButton = PixyStyles.CreateStyledButton("Select Face", isSecondary: false, height: 32, fontSize: 12);
+            _selectFaceButton = PixyStyles.CreateStyledButton("Select Face", isAccent: true, height: 32, fontSize: 12);
             _selectFaceButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             _selectFaceButton.ToolTip = "Select the first planar face — the FloorType/profile previews on it, so even on a curved wall the dims below map to the face's high/low ends";
             _selectFaceButton.Click += SelectPlanarFace_Click;
@@ -143,7 +143,7 @@ namespace Tortabex
             Grid.SetColumnSpan(_selectFaceButton, 3);
             faceButtonsGrid.Children.Add(_selectFaceButton);
 
-            _changeFaceButton = PixyStyles.CreateStyledButton("Change Face", isSecondary: false, height: 32, fontSize: 12);
+            _changeFaceButton = PixyStyles.CreateStyledButton("Change Face", isAccent: true, height: 32, fontSize: 12);
             _changeFaceButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             // Starts hidden; it only sits in the third column beside Select Face once it is made
             // visible.
@@ -303,13 +303,13 @@ namespace Tortabex
             buttonGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // 1  Create (flex)
             buttonGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.45, GridUnitType.Star) }); // 2  Close
 
-            _materialButton = PixyStyles.CreateStyledButton("", isSecondary: false, height: 36, fontSize: 13);
+            _materialButton = PixyStyles.CreateStyledButton("", isAccent: true, height: 36, fontSize: 13);
             // Width and MinWidth are both pinned to 36 so the icon button stays square, matching
             // the 36 height.
             _materialButton.Width = 36;
             _materialButton.MinWidth = 36;
             _materialButton.Padding = new Thickness(0);
-            _materialButton.Content = PixyIcons.Icon(PixyIcons.PaintBrush, Brushes.White, 18);
+            _materialButton.Content = PixyIcons.Icon(PixyIcons.Brush, Brushes.White, 18);
             PixyMotion.ExpandLabel(_materialButton, "Material");
             _materialButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             _materialButton.Margin = new Thickness(0, 0, 6, 0);
@@ -347,7 +347,7 @@ namespace Tortabex
             Grid.SetColumn(_materialButton, 0);
             buttonGrid.Children.Add(_materialButton);
 
-            _createBlocksButton = PixyStyles.CreateStyledButton("Create Blocks", isSecondary: false, height: 36, fontSize: 13);
+            _createBlocksButton = PixyStyles.CreateStyledButton("Create Blocks", isAccent: true, height: 36, fontSize: 13);
             // NaN clears any fixed width from the style helper, so HorizontalAlignment.Stretch can
             // fill the star column.
             _createBlocksButton.Width = double.NaN;
@@ -371,7 +371,7 @@ namespace Tortabex
             Grid.SetColumn(cutDirectlyBlocksGrid, 1);
             buttonGrid.Children.Add(cutDirectlyBlocksGrid);
 
-            var closeButton = PixyStyles.CreateStyledButton("Close", isSecondary: true, height: 36, fontSize: 13);
+            var closeButton = PixyStyles.CreateStyledButton("Close", isAccent: false, height: 36, fontSize: 13);
             closeButton.Width = double.NaN;
             closeButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             closeButton.Click += (s, e) => Close();

@@ -79,7 +79,7 @@ namespace Tortabex
             {
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
-            header = PixyStyles.CreateCardHeader((UIElement)PixyText.Text("area.title", "Area"), 12.0);
+            header = PixyStyles.CreateCardHeader(PixyText.Text("area.title", "Area"), 12.0);
             ((FrameworkElement)header).Margin = new Thickness(0.0);
             ((FrameworkElement)header).VerticalAlignment = VerticalAlignment.Center;
             ((Panel)planGrid).Children.Add((UIElement)header);
@@ -100,7 +100,7 @@ namespace Tortabex
             if ((object)item16 != null)
             {
                 item16.Margin = new Thickness(0.0);
-                ((Panel)stackPanel).Children.Add((UIElement)CardOf((UIElement)item16, default(Thickness?)));
+                ((Panel)stackPanel).Children.Add(CardOf((UIElement)item16, default(Thickness?)));
             }
             // Gives the same 6-unit bottom gap to the sliders and surface controls that share
             // cards, so the spacing matches across tabs.
@@ -127,10 +127,10 @@ namespace Tortabex
             _imageTabs = new PixyIconTabs();
             // The Layout and Color tabs take a predicate that reads their toggle, so the tab can
             // reflect whether that feature is on. Faces and Surface pass null.
-            _imageTabs.Add((UIElement)PixyText.Text("faces.title", "Faces"), Faces(), (UIElement)CardOf((UIElement)Stack((FrameworkElement)item8, (FrameworkElement)item14, (FrameworkElement)item15, (FrameworkElement)item9), new Thickness(0.0)), null, (UIElement)PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
-            _imageTabs.Add((UIElement)PixyText.Text("layout.title", "Layout"), Layout(), (UIElement)CardOf((UIElement)Stack((FrameworkElement)item10, (FrameworkElement)item11), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, (UIElement)PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
-            _imageTabs.Add((UIElement)PixyText.Text("color.title", "Color"), Color(), (UIElement)CardOf((UIElement)Stack((FrameworkElement)item12, (FrameworkElement)item13), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, (UIElement)PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
-            _imageTabs.Add((UIElement)PixyText.Text("surface.title", "Surface"), Surface(), (UIElement)CardOf((UIElement)Stack((FrameworkElement)item4, (FrameworkElement)item5, (FrameworkElement)item6, (FrameworkElement)item7), new Thickness(0.0)), null, (UIElement)PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
+            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf((UIElement)Stack((FrameworkElement)item8, (FrameworkElement)item14, (FrameworkElement)item15, (FrameworkElement)item9), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
+            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf((UIElement)Stack((FrameworkElement)item10, (FrameworkElement)item11), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
+            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf((UIElement)Stack((FrameworkElement)item12, (FrameworkElement)item13), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
+            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf((UIElement)Stack((FrameworkElement)item4, (FrameworkElement)item5, (FrameworkElement)item6, (FrameworkElement)item7), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
             ((Panel)stackPanel).Children.Add((UIElement)_imageTabs.Strip);
             _imageTabs.Host.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
             ((Panel)stackPanel).Children.Add((UIElement)_imageTabs.Host);

@@ -541,7 +541,7 @@ namespace Tortabex
                 activeSet[cx, cy] = true;
             int activeCount = activeCells.Count;
 
-            var grayBrush = new SolidColorBrush(Color.FromArgb(100, PixyStyles.PrimaryBlue.R, PixyStyles.PrimaryBlue.G, PixyStyles.PrimaryBlue.B));
+            var grayBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(100, PixyStyles.PrimaryBlue.R, PixyStyles.PrimaryBlue.G, PixyStyles.PrimaryBlue.B));
             grayBrush.Freeze();
 
             // Circles mode draws every cell as an outlined circle and fills only active ones, so

@@ -258,7 +258,7 @@ namespace Tortabex
             // materials stay tied to _doc, so a different or closed document is rejected rather
             // than mixed in.
             if (!IsLoaded || doc is null || !_doc.IsValidObject || !_doc.Equals(doc))
-                throw new InvalidOperationException(
+                throw new System.InvalidOperationException(
                     "Rebind can only update a loaded modeless window with its same live Revit document.");
 
             // _doc is left unchanged because the check above proved the new document equals it.
@@ -319,7 +319,7 @@ namespace Tortabex
             // null.
             _loadedImagePath = imageSourcePath ?? string.Empty;
             InitializeWindow();
-            Shared.Ui.PixyStyles.ApplyTortabexScrollStyle(this);
+            PixyStyles.ApplyPixyScrollStyle(this);
             RefreshMaterialChoices();
             AttachPetSettings();
         }
@@ -339,7 +339,7 @@ namespace Tortabex
             // loaded".
             _loadedImagePath = state?.LastImageSourcePath ?? string.Empty;
             InitializeWindow();
-            Shared.Ui.PixyStyles.ApplyTortabexScrollStyle(this);
+            PixyStyles.ApplyPixyScrollStyle(this);
             // Remembered state is applied after InitializeWindow, because the controls it sets
             // must exist first, and before AttachPetSettings binds those controls.
             ApplyWindowState(state);
@@ -349,7 +349,7 @@ namespace Tortabex
 
         private void AttachPetSettings()
         {
-            Pet.ToolSettings.TortabexToolSettings.Attach(this, "ITB", b => b
+            Pet.ToolSettings.PixyToolSettings.Attach(this, "ITB", b => b
                 .Combo("Mode", _modeComboBox, null, useLabelsAsValues: false)
                 .Slider("BlockSize", _blockSizeSlider, () => !IsScaleToFitSelected())
                 .Slider("PixelThickness", _pixelThicknessSlider, () => !IsStretchToFaceSelected())

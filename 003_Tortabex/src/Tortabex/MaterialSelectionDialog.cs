@@ -83,7 +83,7 @@ namespace Tortabex
             Grid.SetColumn(btnOk, 0);
             btnPanel.Children.Add(btnOk);
 
-            var btnCancel = PixyStyles.CreateStyledButton("Cancel", isSecondary: true);
+            var btnCancel = PixyStyles.CreateStyledButton("Cancel", isAccent: false);
             // Leaves the selection at its defaults, InvalidElementId and "(None)", and PageResult
             // at false.
             btnCancel.Click += (s, e) => Close();

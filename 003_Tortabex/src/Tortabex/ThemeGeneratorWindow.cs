@@ -432,7 +432,7 @@ public class ThemeGeneratorWindow : Window
         WindowStartupLocation = WindowStartupLocation.Manual;
         ResizeMode = ResizeMode.NoResize;
         Background = TortabexStyles.BackgroundBrush;
-        TortabexStyles.ApplyTortabexScrollStyle(this);
+        TortabexStyles.ApplyPixyScrollStyle(this);
 
         CategoryAssignments = CopyAssignments(ThemePresets.DefaultCategoryAssignments);
 
@@ -528,7 +528,7 @@ public class ThemeGeneratorWindow : Window
 
     void AttachPetSettings()
     {
-        TortabexToolSettings.Attach(this, "theme-generator", b =>
+        Pet.ToolSettings.PixyToolSettings.Attach(this, "theme-generator", b =>
         {
             b.Custom(PetKeys.TgCategory, () => _currentCategory ?? "", PetSelectCategory)
              .Custom(PetKeys.TgPalette, () => SelectedThemeName ?? "", PetSelectPalette)
@@ -706,7 +706,7 @@ public class ThemeGeneratorWindow : Window
         mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        var header = TortabexToolHeader.Create(new TextBlock
+        var header = PixyToolHeader.Create(new TextBlock
         {
             Text = "",
             FontSize = 20,
@@ -855,7 +855,7 @@ public class ThemeGeneratorWindow : Window
         actionBar.Children.Add(_applyBtn);
         
         mainGrid.Children.Add(actionBar);
-        TortabexTrialBadge.AttachToTitleBar(this, ToolFileIo.PetToolKey, "Apply");
+        PixyTrialBadge.AttachToTitleBar(this, ToolFileIo.PetToolKey, "Apply");
 
         MaxHeight = SystemParameters.WorkArea.Height * 0.92;
         Content = new ScrollViewer { Content = mainGrid, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };

@@ -62,6 +62,8 @@ public static class ModelPreview
         // The owner is set before geometry is pushed, so a Clear racing with this call is checked
         // against the new owner.
         _owner = owner;
+        ColorCount = colors == null ? 1
+            : colors.Select(c => (c.GetRed(), c.GetGreen(), c.GetBlue(), c.GetTransparency())).Distinct().Count();
         _server.SetGeometry(app.ActiveUIDocument.Document, geometry, colors, edges);
         try { app.ActiveUIDocument.RefreshActiveView(); } catch { /* best effort */ }
     }
@@ -203,6 +205,13 @@ public static class ModelPreview
         _server.SetPrepared(app.ActiveUIDocument.Document, prepared);
         try { app.ActiveUIDocument.RefreshActiveView(); } catch { /* best effort */ }
     }
+
+    /// <summary>How many distinct colors the last colored preview drew (1 for the one preview color).</summary>
+    public static int ColorCount { get; private set; } = 1;
+
+    /// <summary>The status-line note for a preview drawn in <paramref name="colors"/> colors; a
+    /// one-color preview needs none.</summary>
+    public static string Legend(int colors) => colors > 1 ? $" · {colors} colors" : string.Empty;
 
     public static int TriangleCount => _server?.TriangleCount ?? 0;
     public static bool Truncated => _server?.Truncated ?? false;
