@@ -97,6 +97,13 @@ namespace Tortabex
             Margin = new Thickness(0, 0, 0, 6)
         };
 
+        // What the companion's settings page reads to show or hide a setting.
+        private bool IsFaceSelected() => HasSelectedFace();
+        private bool IsScaleToFitSelected() => _radioScaleToFit?.IsChecked == true;
+        private bool IsStretchToFaceSelected() => _radioStretchToFace?.IsChecked == true;
+        private bool IsMultiColorSelected() => ColorEnabled();
+        private bool IsTiledSelected() => IsMultiColorSelected();
+
         // The compact layout's tab icons.
         private static string Faces() => PixyIcons.Shape;
         private static string Layout() => PixyIcons.Relief;

@@ -350,7 +350,7 @@ namespace Tortabex
         private void AttachPetSettings()
         {
             Pet.ToolSettings.PixyToolSettings.Attach(this, "ITB", b => b
-                .Combo("Mode", _modeComboBox, null, useLabelsAsValues: false)
+                .Combo("Mode", _modeComboBox, null)
                 .Slider("BlockSize", _blockSizeSlider, () => !IsScaleToFitSelected())
                 .Slider("PixelThickness", _pixelThicknessSlider, () => !IsStretchToFaceSelected())
                 .Check("Randomize", _randomizeThicknessCheckBox, () => !IsStretchToFaceSelected() && !IsTiledSelected())
@@ -363,7 +363,7 @@ namespace Tortabex
                     ("Scale to fit", _radioScaleToFit),
                     ("Stretch to face", _radioStretchToFace))
                 .Combo("PlacementMethod", _placementMethodCombo,
-                    () => IsFaceSelected(), deferClipboard: true)
+                    () => IsFaceSelected())
                 .Custom("Material",
                     () => MaterialChoiceName(),
                     SetMaterialByName,
@@ -379,9 +379,7 @@ namespace Tortabex
                 .Generate("Generate Blocks",
                     () => _originalImage is null ? "Load an image first" : null,
                     () => CreateBlocksButton_Click(this, new RoutedEventArgs()),
-                    () => _createBlocksButton != null && !_createBlocksButton.IsEnabled,
-                    updateStatus: null,
-                    clipboard: true)
+                    () => _createBlocksButton != null && !_createBlocksButton.IsEnabled)
                 .OnApplied(() => { UpdateGridOverlay(); ShowPalettePreview(); }));
         }
 

@@ -526,6 +526,21 @@ public class ThemeGeneratorWindow : Window
     static string Hex(byte[] c)
         => c is { Length: >= 3 } ? $"#{c[0]:X2}{c[1]:X2}{c[2]:X2}" : "";
 
+    /// <summary>The companion's setting keys for this tool, as its schema (ThemeToolSettings) names them.</summary>
+    static class PetKeys
+    {
+        internal static readonly string TgCategory = Global.sr.epy.arh();
+        internal static readonly string TgPalette = Global.sr.epy.arZ();
+        internal static readonly string TgWalls = Global.sr.epy.arI();
+        internal static readonly string TgRoofs = Global.sr.epy.ari();
+        internal static readonly string TgFloors = Global.sr.epy.arJ();
+        internal static readonly string TgHighlights = Global.sr.epy.arj();
+        internal static readonly string TgAssignments = Global.sr.epy.arK();
+        internal static readonly string TgDetails = Global.sr.epy.arz();
+        internal static readonly string TgBackground = Global.sr.epy.aSA();
+        internal static readonly string TgProjectLines = Global.sr.epy.aSa();
+    }
+
     void AttachPetSettings()
     {
         Pet.ToolSettings.PixyToolSettings.Attach(this, "theme-generator", b =>

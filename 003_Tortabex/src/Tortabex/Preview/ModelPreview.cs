@@ -213,6 +213,9 @@ public static class ModelPreview
     /// one-color preview needs none.</summary>
     public static string Legend(int colors) => colors > 1 ? $" · {colors} colors" : string.Empty;
 
+    /// <summary>The status-line note for a preview cut short by its triangle budget.</summary>
+    public static string TruncationNotice => " (preview shows the first part only)";
+
     public static int TriangleCount => _server?.TriangleCount ?? 0;
     public static bool Truncated => _server?.Truncated ?? false;
 
