@@ -239,3 +239,153 @@ public class KineticRegionTests
         Assert.Empty(facade.Intersect(Square(3, 3, 4, 4)));
     }
 }
+
+// The Kinetic facade's panel layout, on the preview's stand-in facade (400 by 250 cm, no host face).
+public class KineticLayoutTests
+{
+    private const double Module = 90 * 0.0328084;                      // one 90 cm panel, in feet
+    private const double FacadeArea = (400 * 0.0328084) * (250 * 0.0328084);
+
+    private static KineticGeneratorOptions Options() => new()
+    {
+        PanelType = FamilyPanelTypeLabels.RotatingRect,
+        Driver = KineticGeneratorEngine.DriverNames[0],
+    };
+
+    private static double Area(IEnumerable<UV> ring) =>
+        Math.Abs(Tortabex.PatternLab.Geo.SignedArea(ring.Select(p => new Tortabex.PatternLab.V2(p.U, p.V)).ToList()));
+
+    // What each cell puts on the facade: its trimmed fragments, or the whole panel.
+    private static double Covered(KineticGeneratorEngine.PreviewLayout layout) =>
+        layout.Cells.Sum(c => c.Fragments != null ? c.Fragments.Sum(Area) : Area(c.VertsUV));
+
+    [Fact]
+    public void Kinetic_panels_tile_the_facade_whole_inside_trimmed_at_its_edges_and_turn_with_the_grid()
+    {
+        var layout = KineticGeneratorEngine.GetPreviewLayout(null, Options());
+
+        // 90 cm panels over 400 by 250 cm: five columns by three rows, the last column and row
+        // trimmed to the facade, and together they cover it exactly.
+        Assert.Equal(15, layout.Cells.Count);
+        Assert.Equal(7, layout.Cells.Count(c => c.Fragments != null));
+        Assert.All(layout.Cells.Where(c => c.Fragments == null), c => Assert.Equal(Module * Module, Area(c.VertsUV), 9));
+        Assert.Equal(FacadeArea, Covered(layout), 6);
+        Assert.Equal(0, layout.LayoutAngle);
+        Assert.All(layout.Cells, c => Assert.Equal(0, c.OpenT));       // no fade: every panel closed
+
+        // Turned a quarter by hand: the same eight whole panels now stand along the other side.
+        var turned = Options();
+        turned.Alignment = KineticGeneratorOptions.AlignManual;
+        turned.GridRotation = 90;
+        var quarter = KineticGeneratorEngine.GetPreviewLayout(null, turned);
+
+        Assert.Equal(Math.PI / 2, quarter.LayoutAngle, 9);
+        Assert.Equal(Math.PI / 2, quarter.ScreenRotationRadians, 9);
+        Assert.Equal(8, quarter.Cells.Count(c => c.Fragments == null));
+        Assert.Equal(FacadeArea, Covered(quarter), 6);
+        Assert.All(quarter.Cells.Where(c => c.Fragments == null), c => Assert.All(c.VertsUV, p => Assert.InRange(p.U, -250 * 0.0328084 - 1e-9, 1e-9)));
+    }
+
+    [Fact]
+    public void Kinetic_panels_open_by_the_fade_and_pockets_drop_the_same_cells_for_the_same_seed()
+    {
+        // Fade on at no intensity: every panel rests half open.
+        var fade = Options();
+        fade.FadeEnabled = true;
+        fade.FadeIntensity = 0;
+        Assert.All(KineticGeneratorEngine.GetPreviewLayout(null, fade).Cells, c => Assert.Equal(0.5, c.OpenT));
+
+        var full = KineticGeneratorEngine.GetPreviewLayout(null, Options()).Cells.Select(c => (Math.Round(c.Center.U, 9), Math.Round(c.Center.V, 9))).ToList();
+        var pocketed = Options();
+        pocketed.PocketPercent = 60;
+        var kept = KineticGeneratorEngine.GetPreviewLayout(null, pocketed).Cells.Select(c => (Math.Round(c.Center.U, 9), Math.Round(c.Center.V, 9))).ToList();
+
+        Assert.True(kept.Count < full.Count);
+        Assert.Subset(full.ToHashSet(), kept.ToHashSet());
+        Assert.Equal(kept, KineticGeneratorEngine.GetPreviewLayout(null, pocketed).Cells.Select(c => (Math.Round(c.Center.U, 9), Math.Round(c.Center.V, 9))));
+    }
+
+    [Fact]
+    public void Kinetic_layout_refuses_a_scale_that_is_not_a_positive_number()
+    {
+        foreach (double scale in new[] { 0, -1, double.NaN })
+        {
+            var options = Options();
+            options.Scale = scale;
+            Assert.Throws<InvalidOperationException>(() => KineticGeneratorEngine.GetPreviewLayout(null, options));
+        }
+        // With faces chosen but none captured, there is nothing to lay out.
+        var faces = Options();
+        faces.Faces.Add(new KineticGeneratorFaceSelection { StableFaceReference = "wall" });
+        Assert.Null(KineticGeneratorEngine.GetPreviewLayout(null, faces));
+    }
+}
+
+public class KineticRuleTests
+{
+    private static KineticGeneratorOptions Valid()
+    {
+        var options = new KineticGeneratorOptions { Driver = KineticGeneratorEngine.DriverNames[0] };
+        options.Faces.Add(new KineticGeneratorFaceSelection { StableFaceReference = "wall" });
+        return options;
+    }
+
+    [Fact]
+    public void Kinetic_options_are_refused_at_the_first_problem()
+    {
+        Assert.True(Valid().TryValidate(out string none));
+        Assert.Equal(string.Empty, none);
+
+        var noFace = Valid();
+        noFace.Faces.Clear();
+        noFace.Scale = 0;                                                // faces are checked first
+        Assert.False(noFace.TryValidate(out string message));
+        Assert.Contains("surface", message);
+
+        var cases = new (Action<KineticGeneratorOptions> Break, string Says)[]
+        {
+            (o => o.Scale = 0, "Scale"),
+            (o => o.OffsetX = double.PositiveInfinity, "finite"),
+            (o => o.PanelType = "hex panel", "panel type"),
+            (o => o.Irregularity = 1.5, "Irregularity"),
+            (o => o.BrickMotion = "Slide", "brick motion"),
+            (o => o.DepthCm = 1, "depth"),
+            (o => o.BrickGapPercent = 61, "gap"),
+            (o => o.Driver = "Insolation", "driver"),
+        };
+        foreach (var (breakIt, says) in cases)
+        {
+            var options = Valid();
+            breakIt(options);
+            Assert.False(options.TryValidate(out string why));
+            Assert.Contains(says, why);
+        }
+    }
+
+    [Fact]
+    public void Kinetic_report_counts_what_was_skipped_and_tells_the_first_failure()
+    {
+        var report = new KineticGenerationReport { RequestedModules = 10, CreatedPanels = 12 };
+        Assert.Equal(0, report.SkippedModules);
+        report.CreatedPanels = 7;
+        report.ClippedModules = 2;
+        Assert.Equal("7 panels created, 2 clipped, 3 skipped, 0 solid failures, 0 faces without panels.", report.Summary);
+        report.PanelsCapped = true;
+        report.MaterialFailures = 1;
+        Assert.EndsWith("Creation capped at 5,000 panels. Material assignment failed for some panels.", report.Summary);
+        Assert.Equal(report.Summary, report.BuildFailureMessage());      // panels exist: the counts
+
+        var failed = new KineticGenerationReport();
+        Assert.StartsWith("No manufacturable", failed.BuildFailureMessage());
+        failed.SolidFailures = 1;
+        Assert.StartsWith("Kinetic panels were identified", failed.BuildFailureMessage());
+        failed.ClippedCellFallbacks = 2;
+        Assert.StartsWith("Funny Boundary added 2", failed.BuildFailureMessage());
+        failed.SetError(" ");
+        failed.SetError("first");
+        failed.SetError("second");
+        failed.SetError("first");
+        Assert.Equal("first", failed.BuildFailureMessage());
+        Assert.Equal(new[] { "first", "second" }, failed.Warnings.OrderBy(w => w));
+    }
+}

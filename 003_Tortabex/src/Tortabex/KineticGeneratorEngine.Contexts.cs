@@ -6,15 +6,16 @@ namespace Tortabex
     public static partial class KineticGeneratorEngine
     {
         // The fade drivers, in the order of KineticToolSettings' driver choice; their names are that
-        // schema's hidden tokens (bva.epy), so the companion's choice finds its driver.
-        internal static readonly string UsualSun = bva.epy.Rf();
-        internal static readonly string UsualWind = bva.epy.nx();
-        internal static readonly string UsualRain = bva.epy.aBB();
-        internal static readonly string UsualTemp = bva.epy.aII();
-        internal static readonly string UsualNoise = bva.epy.aBb();
-        internal static readonly string UsualOccupancy = bva.epy.oZ();
-        internal static readonly string UsualUser = bva.epy.ox();
-        internal static readonly string UsualParameter = bva.epy.aBC();
+        // schema's hidden tokens (bva.epy), so the companion's choice finds its driver. Read on use,
+        // so DriverNames (another piece) never sees them before they are set.
+        internal static string UsualSun => bva.epy.Rf();
+        internal static string UsualWind => bva.epy.nx();
+        internal static string UsualRain => bva.epy.aBB();
+        internal static string UsualTemp => bva.epy.aII();
+        internal static string UsualNoise => bva.epy.aBb();
+        internal static string UsualOccupancy => bva.epy.oZ();
+        internal static string UsualUser => bva.epy.ox();
+        internal static string UsualParameter => bva.epy.aBC();
 
         /// <summary>What a mesh batch needs to build its panels: the two materials, the options and the report it counts into.</summary>
         private struct MeshBuildState
