@@ -80,6 +80,25 @@ public static class ModelPreview
         try { app.ActiveUIDocument.RefreshActiveView(); } catch { /* best effort */ }
     }
 
+    // The curves the current line preview's owner has added so far.
+    private static readonly List<Curve> _ownerCurves = new();
+
+    /// <summary>Adds <paramref name="loops"/> to <paramref name="owner"/>'s transient line preview
+    /// (another owner's preview is replaced, the same owner's kept); true when any curve was added
+    /// to the shown preview.</summary>
+    public static bool Add(UIApplication app, object owner, IList<CurveLoop> loops)
+    {
+        if (app?.ActiveUIDocument?.Document == null || loops == null) return false;
+        if (HeldForAnimation(app)) return false;
+        if (owner == null || !ReferenceEquals(owner, _owner)) _ownerCurves.Clear();
+        int before = _ownerCurves.Count;
+        foreach (CurveLoop loop in loops)
+            if (loop != null)
+                _ownerCurves.AddRange(loop);
+        ShowLines(app, _ownerCurves.ToList(), owner);
+        return _ownerCurves.Count > before;
+    }
+
     /// <summary>While an animation is open, every interactive preview shows nothing - the one shared
     /// gate every preview surface rides through.</summary>
     private static bool HeldForAnimation(UIApplication app)
