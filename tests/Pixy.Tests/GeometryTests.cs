@@ -583,7 +583,7 @@ public class GeometryTests
         var output = Assert.Single(outputs);
         Assert.Same(target, output.Source);
         Assert.Equal(63, Assert.Single(output.Solids).Volume, 6);
-        Assert.Equal(new[] { target.Id, tool.Id }.ToHashSet(), output.Inputs);
+        Assert.True(output.Inputs.SetEquals([target.Id, tool.Id]));
     }
 
     [Fact]
