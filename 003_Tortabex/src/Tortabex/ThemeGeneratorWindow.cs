@@ -432,7 +432,7 @@ public class ThemeGeneratorWindow : Window
         WindowStartupLocation = WindowStartupLocation.Manual;
         ResizeMode = ResizeMode.NoResize;
         Background = TortabexStyles.BackgroundBrush;
-        TortabexStyles.ApplyTortabexScrollStyle(this);
+        TortabexStyles.ApplyPixyScrollStyle(this);
 
         CategoryAssignments = CopyAssignments(ThemePresets.DefaultCategoryAssignments);
 
@@ -526,9 +526,24 @@ public class ThemeGeneratorWindow : Window
     static string Hex(byte[] c)
         => c is { Length: >= 3 } ? $"#{c[0]:X2}{c[1]:X2}{c[2]:X2}" : "";
 
+    /// <summary>The companion's setting keys for this tool, as its schema (ThemeToolSettings) names them.</summary>
+    static class PetKeys
+    {
+        internal static readonly string TgCategory = Global.sr.epy.arh();
+        internal static readonly string TgPalette = Global.sr.epy.arZ();
+        internal static readonly string TgWalls = Global.sr.epy.arI();
+        internal static readonly string TgRoofs = Global.sr.epy.ari();
+        internal static readonly string TgFloors = Global.sr.epy.arJ();
+        internal static readonly string TgHighlights = Global.sr.epy.arj();
+        internal static readonly string TgAssignments = Global.sr.epy.arK();
+        internal static readonly string TgDetails = Global.sr.epy.arz();
+        internal static readonly string TgBackground = Global.sr.epy.aSA();
+        internal static readonly string TgProjectLines = Global.sr.epy.aSa();
+    }
+
     void AttachPetSettings()
     {
-        TortabexToolSettings.Attach(this, "theme-generator", b =>
+        Pet.ToolSettings.PixyToolSettings.Attach(this, "theme-generator", b =>
         {
             b.Custom(PetKeys.TgCategory, () => _currentCategory ?? "", PetSelectCategory)
              .Custom(PetKeys.TgPalette, () => SelectedThemeName ?? "", PetSelectPalette)
@@ -706,7 +721,7 @@ public class ThemeGeneratorWindow : Window
         mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        var header = TortabexToolHeader.Create(new TextBlock
+        var header = PixyToolHeader.Create(new TextBlock
         {
             Text = "",
             FontSize = 20,
@@ -855,7 +870,7 @@ public class ThemeGeneratorWindow : Window
         actionBar.Children.Add(_applyBtn);
         
         mainGrid.Children.Add(actionBar);
-        TortabexTrialBadge.AttachToTitleBar(this, ToolFileIo.PetToolKey, "Apply");
+        PixyTrialBadge.AttachToTitleBar(this, ToolFileIo.PetToolKey, "Apply");
 
         MaxHeight = SystemParameters.WorkArea.Height * 0.92;
         Content = new ScrollViewer { Content = mainGrid, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
