@@ -261,7 +261,7 @@ public static class FabricationPack
         // is skipped.
         double kgM3 = material?.DensityKgM3 ?? 0;
 
-        bool trial = TortabexAuth.IsTrial;
+        bool trial = LicenseService.IsTrial();
 
         // ---- Cutting list: one row per piece type ------------------------------
         StringBuilder cut = new(_S.BaT/* Type,Count,Length mm,Width mm,Thickness mm,Single area m2,Open area %,Single volume m3,Single weight kg,Total weight kg */);
