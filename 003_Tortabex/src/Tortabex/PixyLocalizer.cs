@@ -1,3 +1,4 @@
+global using TortabexLocalizer = Tortabex.PixyLocalizer;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -185,6 +186,15 @@ public static class PixyLocalizer
     }
 
     public static void SetLanguage(string code) => _ = ChangeLanguageAsync(code, true);
+
+    /// <summary>A keyed text with values (hidden table): the key's text joined with the values.</summary>
+    public static string T(string key, params object?[] args) => Fmt(key, args);
+
+    public static void SetRequestedLanguage(string? code) => SetLanguage(code ?? "en");
+
+    /// <summary>A keyed text with its values: the key's text joined with the values.</summary>
+    public static string Fmt(string key, params object?[] args) =>
+        string.Join(" ", new[] { T(key) }.Concat(args.Select(a => Convert.ToString(a, System.Globalization.CultureInfo.CurrentCulture))));
 
     private static async Task ChangeLanguageAsync(string code, bool persist)
     {
