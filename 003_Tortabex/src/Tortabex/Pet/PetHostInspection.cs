@@ -78,7 +78,7 @@ internal sealed partial class PetHostInspection
     public async Task<IReadOnlyList<string>> RunnableToolsAsync(CancellationToken cancel)
     {
         // Execution availability is a Revit UI fact. Reuse the existing UI-thread bridge instead of a second bridge.
-        var raw = await ReadAsync(_ => RibbonLicenseState.InspectAppliedState(), cancel).ConfigureAwait(false);
+        var raw = await RibbonLicenseState.InspectAppliedStateAsync(cancel).ConfigureAwait(false);
         // Any one enabled ribbon observation makes the open tools runnable; none yields an
         // empty list.
         return raw.Any(observation => observation.Enabled) ? ToolSettings.PixyToolSettings.OpenToolIds() : Array.Empty<string>();
