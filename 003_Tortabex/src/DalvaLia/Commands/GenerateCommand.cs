@@ -51,7 +51,7 @@ public class GenerateCommand : IExternalCommand
             // Anything that spends credits or hits the cloud is Tortabex-account only.
             settings = PixyCloudAuth.EnsureToken(settings, owner);
             if (settings == null) return Result.Cancelled;
-            TortabexActivity.Track("Revit", "Sidebar generation modal opened", null);
+            PixyActivity.Track("Revit", "Sidebar generation modal opened", null);
 
             var dialog = new OptionsWindow(settings);
             Attach(dialog, owner);

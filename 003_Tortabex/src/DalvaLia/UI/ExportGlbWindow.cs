@@ -51,7 +51,7 @@ public partial class ExportGlbWindow : Window
 		double? typicalTileFeet = null, bool optionsOnly = false)
     {
         InitializeComponent();
-        Tortabex.TortabexWindowChrome.Apply(this, "Export GLB", false, false, false, true, true);
+        TortabexWindowChrome.Apply(this, "Export GLB", false, false, false, true, true);
         // Seeds the "From selection (N)" label; UpdateSelectionCount refreshes it later.
         _selectionCount = selectionCount;
         _optimizerAvailable = optimizerAvailable;

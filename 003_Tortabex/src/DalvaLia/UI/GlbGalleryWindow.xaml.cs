@@ -41,7 +41,7 @@ namespace DalvaLia.UI
         {
             InitializeComponent();
 
-            PixyWindowChrome.Apply(this, "Galería de modelos", showMinimize: true, showMaximize: true);
+            PixyWindowChrome.Apply(this, "Galería de modelos", allowMaximize: true, realMinimise: true);
             // Chip de saldo de píxeles: va en la barra de título, no en el hueco del contenido.
             PixelChipHost.Visibility = Visibility.Collapsed;
             new PixelBalanceChip().AttachToTitleBar(this);

@@ -192,7 +192,7 @@ namespace DalvaLia.UI
 
         private void OnAdvancedOptions(object sender, RoutedEventArgs e)
         {
-            ExportGlbWindow win = new ExportGlbWindow(_settings.GlbExport, 0)
+            ExportGlbWindow win = new ExportGlbWindow(_settings.GlbExport, 0, false, null, true)
             {
                 Owner = this
             };
