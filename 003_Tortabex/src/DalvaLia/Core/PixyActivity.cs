@@ -15,6 +15,11 @@ namespace DalvaLia.Core
     {
         public static string RevitVersion { get; set; }
 
+        // The panorama command's telemetry id and name. Their text is not had here: each is its
+        // own name as an opaque token.
+        public const string CommandId = nameof(CommandId);
+        public const string CommandName = nameof(CommandName);
+
         private sealed class Event
         {
             public string tool { get; set; }
