@@ -3,7 +3,10 @@ using Autodesk.Revit.DB;
 using DalvaLia.Gltf;
 using DalvaLia.Meshing;
 using DalvaLia.Revit;
+using DalvaLia.Services;
 using Xunit;
+using ColorMode = DalvaLia.Core.ColorMode;
+using Settings = DalvaLia.Core.Settings;
 
 namespace Pixy.Tests;
 
@@ -67,6 +70,40 @@ public class GlbRevitTests
         Assert.Equal(1, stats.SkippedDegenerate);
         Assert.Equal(0, stats.Batches);
         Assert.Throws<InvalidOperationException>(() => ShapeBuilder.CreateDirectShape(new Document(), built, null, "none"));
+    }
+
+    [Fact]
+    public void ShapePlacer_PlacesAPreparedGenerationFittedAtItsOriginWithItsColourMaterial()
+    {
+        var (doc, _) = NewDocument();
+        string glb = GltfReaderTests.WriteQuadGlb(Directory.CreateTempSubdirectory("pixy-place").FullName,
+            Matrix4x4.Identity, new Vector4(0.5f, 0.25f, 1f, 1f));
+        var settings = new Settings { ColorMode = ColorMode.Average, FitSize = true, FitSizeMm = 1000 };
+        var job = new GenerationJob { Label = "Quad", ElementName = "Tortabex Quad", Prepared = GroupPreparer.Prepare(GltfReader.Load(glb), settings) };
+        var materials = new MaterialFactory(doc, "Tortabex");
+
+        PlacementResult result;
+        using (var tx = new Transaction(doc, "Generate Here"))
+        {
+            tx.Start();
+            result = ShapePlacer.Place(doc, settings, job, new Point3(10, 0, 0), materials);
+            tx.Commit();
+        }
+
+        Assert.True(result.Succeeded);
+        var shape = Assert.IsType<DirectShape>(doc.GetElement(result.ElementId));
+        Assert.Equal("Tortabex Quad", shape.Name);
+        Assert.Equal(2, result.Triangles);
+        Assert.Equal(1, result.Materials);
+        Assert.Equal(1, materials.CreatedMaterials);
+        // The largest side is fitted to 1000 mm; the flat quad has no depth.
+        Assert.Equal(1000, result.SizeMm.X, 6);
+        Assert.Equal(0, result.SizeMm.Y, 6);
+        Assert.Equal(1000, result.SizeMm.Z, 6);
+        // Centred on its footprint at the origin: half the fitted width either side of x = 10 ft.
+        var mesh = Assert.IsType<Mesh>(Assert.Single(shape.get_Geometry(new Options())));
+        Assert.Equal(10 + 1000 / 304.8 / 2, mesh.Vertices.Max(v => v.X), 6);
+        Assert.Equal(10 - 1000 / 304.8 / 2, mesh.Vertices.Min(v => v.X), 6);
     }
 
     private static (Document Doc, View3D View, string Dir) ModelWithQuadInView()

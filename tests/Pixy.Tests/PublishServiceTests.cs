@@ -109,4 +109,47 @@ public class PublishServiceTests
         Assert.Single(service.Uploads);
         Assert.Equal(1, service.Calls.Count(c => c == "POST api/models"));
     }
+
+    [Fact]
+    public async Task PublishAsync_AboveTheTargetSize_StillUploadsButWarns()
+    {
+        using var service = new PublishingStandIn();
+        string glb = GltfReaderTests.WriteQuadGlb(Directory.CreateTempSubdirectory("pixy-publish").FullName, Matrix4x4.Identity, Vector4.One);
+        var settings = new Settings { PublishEndpoint = service.Endpoint, PublishToken = "token" };
+
+        var outcome = await PublishService.PublishAsync(settings,
+            new PublishRequest { GlbPath = glb, DisplayName = "Quad", TargetBytes = 10 }, null, CancellationToken.None);
+
+        Assert.Equal(File.ReadAllBytes(glb), service.Uploads["m0"]);
+        Assert.Contains("target", outcome.Warning);
+    }
+
+    [Fact]
+    public async Task PublishAsync_WithAnUnavailableOptimizer_UploadsTheOriginal_AndWithNoFile_Fails()
+    {
+        using var service = new PublishingStandIn();
+        string dir = Directory.CreateTempSubdirectory("pixy-publish").FullName;
+        string glb = GltfReaderTests.WriteQuadGlb(dir, Matrix4x4.Identity, Vector4.One);
+        var settings = new Settings { PublishEndpoint = service.Endpoint, PublishToken = "token", OptimizerRoot = Path.Combine(dir, "no-optimizer") };
+        try
+        {
+            IGlbOptimizer optimizer = PublishService.ConfigureOptimizer(settings);
+            Assert.False(optimizer.IsAvailable);
+
+            var outcome = await PublishService.PublishAsync(settings,
+                new PublishRequest { GlbPath = glb, DisplayName = "Quad" }, null, CancellationToken.None);
+
+            Assert.Equal(File.ReadAllBytes(glb), service.Uploads["m0"]);
+            Assert.Equal(service.Endpoint + "/v/m0", outcome.Model.ShortUrl);
+        }
+        finally
+        {
+            PublishService.Optimizer = new PassthroughOptimizer();
+        }
+
+        int calls = service.Calls.Count;
+        await Assert.ThrowsAsync<PublishException>(() => PublishService.PublishAsync(settings,
+            new PublishRequest { GlbPath = Path.Combine(dir, "missing.glb"), DisplayName = "Gone" }, null, CancellationToken.None));
+        Assert.Equal(calls, service.Calls.Count);
+    }
 }
