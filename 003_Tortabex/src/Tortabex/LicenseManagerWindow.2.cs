@@ -367,7 +367,7 @@ namespace Tortabex
             if (sender is Border track &&
                 track.Tag is double fillFraction)
             {
-                _pixyBalanceFill.Width = track.ActualWidth * fillFraction;
+                _tortabexBalanceFill.Width = track.ActualWidth * fillFraction;
             }
         }
 
@@ -486,7 +486,7 @@ namespace Tortabex
                         return;
                     }
                     transferButton.IsEnabled = false;
-                    await StartAdminTransferAsync(device.LicenseKey, owner);
+                    await LicenseAdminTransferAsync(owner, device.LicenseKey);
                     if (ReferenceEquals(_currentRefresh, owner))
                     {
                         transferButton.IsEnabled = true;

@@ -134,7 +134,7 @@ namespace Tortabex
                     }
                     // Report success only when the key was saved and A.A.M also accepts it. Either
                     // failing leads to the warning below.
-                    keySaved = (keySaved && A.A.M(result.LicenseKey!));
+                    keySaved = (keySaved && A.A.IsActiveLicenseKey(result.LicenseKey!));
                     // The dialog closes before any message box, so the result is shown over the
                     // main window. It still closes when the key could not be saved.
                     dialog.Close();
@@ -479,11 +479,11 @@ namespace Tortabex
                 {
                     return;
                 }
-                window._pixyAccountStatusText.Text = bva.epy.WB();
+                window._tortabexAccountStatusText.Text = bva.epy.WB();
                 window.SetHeaderTitle(null);
-                window._pixyPixelHeadline.Text = bva.epy.bhI();
-                window._pixyPixelHeadline.Foreground = LicenseManagerWindow.AiAccent;
-                window._pixyBalanceTrack.Visibility = Visibility.Collapsed;
+                window._tortabexPixelHeadline.Text = bva.epy.bhI();
+                window._tortabexPixelHeadline.Foreground = LicenseManagerWindow.AiAccent;
+                window._tortabexBalanceTrack.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -510,27 +510,27 @@ namespace Tortabex
                 {
                     return;
                 }
-                scope.window._pixySignInButton.Visibility = ((!signedIn) ? Visibility.Visible : Visibility.Collapsed);
-                scope.window._pixySignOutButton.Visibility = (signedIn ? Visibility.Visible : Visibility.Collapsed);
-                scope.window._pixySwitchButton.Visibility = (signedIn ? Visibility.Visible : Visibility.Collapsed);
+                scope.window._tortabexSignInButton.Visibility = ((!signedIn) ? Visibility.Visible : Visibility.Collapsed);
+                scope.window._tortabexSignOutButton.Visibility = (signedIn ? Visibility.Visible : Visibility.Collapsed);
+                scope.window._tortabexSwitchButton.Visibility = (signedIn ? Visibility.Visible : Visibility.Collapsed);
                 if (!signedIn)
                 {
-                    scope.window._pixyAvatarText.Text = bva.epy.hX();
-                    scope.window._pixyAccountStatusText.Text = bva.epy.WA();
+                    scope.window._tortabexAvatarText.Text = bva.epy.hX();
+                    scope.window._tortabexAccountStatusText.Text = bva.epy.WA();
                     scope.window.SetHeaderTitle(null);
-                    scope.window._pixyAccountEmailText.Visibility = Visibility.Collapsed;
-                    scope.window._pixyEditNameButton.Visibility = Visibility.Collapsed;
-                    scope.window._pixyVerifyEmailButton.Visibility = Visibility.Collapsed;
-                    scope.window._pixyVerifyEmailAddress = null;
-                    scope.window._pixyBuyPackButton.Visibility = Visibility.Collapsed;
-                    scope.window._pixyManageSubButton.Visibility = Visibility.Collapsed;
-                    scope.window._pixyStatusPill.Visibility = Visibility.Collapsed;
-                    scope.window._pixyPixelHeadline.Text = bva.epy.bhi();
-                    scope.window._pixyPixelHeadline.Foreground = LicenseManagerWindow.AiNavy;
-                    scope.window._pixyPixelPercent.Text = bva.epy.cD();
-                    scope.window._pixyPixelSubline.Text = bva.epy.bhJ();
-                    scope.window._pixyBalanceTrack.Visibility = Visibility.Collapsed;
-                    scope.window._pixyBalanceFill.Width = 0.0;
+                    scope.window._tortabexAccountEmailText.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexEditNameButton.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexVerifyEmailButton.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexVerifyEmailAddress = null;
+                    scope.window._tortabexBuyPackButton.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexManageSubButton.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexStatusPill.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexPixelHeadline.Text = bva.epy.bhi();
+                    scope.window._tortabexPixelHeadline.Foreground = LicenseManagerWindow.AiNavy;
+                    scope.window._tortabexPixelPercent.Text = bva.epy.cD();
+                    scope.window._tortabexPixelSubline.Text = bva.epy.bhJ();
+                    scope.window._tortabexBalanceTrack.Visibility = Visibility.Collapsed;
+                    scope.window._tortabexBalanceFill.Width = 0.0;
                     scope.window._pixyDeviceList.Children.Clear();
                     scope.window._pixyDeviceList.Children.Add(LicenseManagerWindow.EmptyStateText(bva.epy.bhj()));
                     scope.window._licenseDeviceList.Children.Clear();
@@ -547,25 +547,25 @@ namespace Tortabex
                 string email = settings.CloudEmail ?? bva.epy.cD();
                 // The avatar shows the first letter of the e-mail in upper case. An empty or
                 // missing e-mail falls back to the default avatar text.
-                scope.window._pixyAvatarText.Text = ((email.Length > 0) ? email.Substring(0, 1).ToUpperInvariant() : bva.epy.hX());
-                scope.window._pixyAccountStatusText.Text = email;
+                scope.window._tortabexAvatarText.Text = ((email.Length > 0) ? email.Substring(0, 1).ToUpperInvariant() : bva.epy.hX());
+                scope.window._tortabexAccountStatusText.Text = email;
                 scope.window.SetHeaderTitle(email);
                 // In the signed-in branch the account widgets are first reset to a neutral state.
                 // They stay hidden and empty until later code fills them.
-                scope.window._pixyAccountEmailText.Visibility = Visibility.Collapsed;
-                scope.window._pixyEditNameButton.Visibility = Visibility.Collapsed;
-                scope.window._pixyVerifyEmailButton.Visibility = Visibility.Collapsed;
-                scope.window._pixyVerifyEmailAddress = null;
-                scope.window._pixyBuyPackButton.Visibility = Visibility.Collapsed;
-                scope.window._pixyManageSubButton.Visibility = Visibility.Collapsed;
-                scope.window._pixyStatusPill.Visibility = Visibility.Collapsed;
-                scope.window._pixyAccountEmailText.Text = string.Empty;
-                scope.window._pixyPixelHeadline.Text = bva.epy.bhK();
-                scope.window._pixyPixelHeadline.Foreground = LicenseManagerWindow.AiNavy;
-                scope.window._pixyPixelPercent.Text = bva.epy.cD();
-                scope.window._pixyPixelSubline.Text = bva.epy.cD();
-                scope.window._pixyBalanceTrack.Visibility = Visibility.Collapsed;
-                scope.window._pixyBalanceFill.Width = 0.0;
+                scope.window._tortabexAccountEmailText.Visibility = Visibility.Collapsed;
+                scope.window._tortabexEditNameButton.Visibility = Visibility.Collapsed;
+                scope.window._tortabexVerifyEmailButton.Visibility = Visibility.Collapsed;
+                scope.window._tortabexVerifyEmailAddress = null;
+                scope.window._tortabexBuyPackButton.Visibility = Visibility.Collapsed;
+                scope.window._tortabexManageSubButton.Visibility = Visibility.Collapsed;
+                scope.window._tortabexStatusPill.Visibility = Visibility.Collapsed;
+                scope.window._tortabexAccountEmailText.Text = string.Empty;
+                scope.window._tortabexPixelHeadline.Text = bva.epy.bhK();
+                scope.window._tortabexPixelHeadline.Foreground = LicenseManagerWindow.AiNavy;
+                scope.window._tortabexPixelPercent.Text = bva.epy.cD();
+                scope.window._tortabexPixelSubline.Text = bva.epy.cD();
+                scope.window._tortabexBalanceTrack.Visibility = Visibility.Collapsed;
+                scope.window._tortabexBalanceFill.Width = 0.0;
                 scope.window._pixyDeviceList.Children.Clear();
                 scope.window._pixyDeviceList.Children.Add(LicenseManagerWindow.EmptyStateText(bva.epy.bhk()));
                 scope.window._licenseDeviceList.Children.Clear();

@@ -90,9 +90,9 @@ namespace Tortabex
                     if (v3.Ok && !v3.Value.isAdmin)
                     {
                         // Valid key, holder can't sign in — tell them so and where to get one.
-                        _pixyAccountStatusText.Text = PixyLocalizer.T("pixy_profile_placeholder");
-                        _pixyAccountEmailText.Text = PixyLocalizer.T("notice_license_not_linked");
-                        _pixyAccountEmailText.Visibility = Visibility.Visible;
+                        _tortabexAccountStatusText.Text = PixyLocalizer.T("pixy_profile_placeholder");
+                        _tortabexAccountEmailText.Text = PixyLocalizer.T("notice_license_not_linked");
+                        _tortabexAccountEmailText.Visibility = Visibility.Visible;
                         SetStatusPill(PixyLocalizer.T("sheet_unbound"), AiMuted, BrushFrom(ColSheet));
                         _pixyCurrentPlanSlug = null;
                         _pixyHasActiveSubscription = false;
@@ -136,16 +136,16 @@ namespace Tortabex
             // ---- Header: the account name is the headline; a full-size pill shows what's going on.
             if (profile != null && !string.IsNullOrWhiteSpace(profile.DisplayName))
             {
-                _pixyAccountStatusText.Text = profile.DisplayName;
+                _tortabexAccountStatusText.Text = profile.DisplayName;
                 SetHeaderTitle(profile.DisplayName);
                 // DisplayName is non-blank here, so taking the first character can't throw.
-                _pixyAvatarText.Text = profile.DisplayName.Substring(0, 1).ToUpperInvariant();
+                _tortabexAvatarText.Text = profile.DisplayName.Substring(0, 1).ToUpperInvariant();
                 string emailLine = profile.Email ?? settings.CloudEmail ?? "";
                 bool nameIsEmail = string.Equals(profile.DisplayName, emailLine, StringComparison.OrdinalIgnoreCase);
-                _pixyAccountEmailText.Text = emailLine;
+                _tortabexAccountEmailText.Text = emailLine;
                 // The email line is hidden when it just repeats the name (case-insensitive) or is
                 // empty.
-                _pixyAccountEmailText.Visibility = nameIsEmail || emailLine.Length == 0
+                _tortabexAccountEmailText.Visibility = nameIsEmail || emailLine.Length == 0
                     ? Visibility.Collapsed : Visibility.Visible;
             }
             if (profile != null)
@@ -156,16 +156,16 @@ namespace Tortabex
             {
                 // Nothing to name the account, so the fact line stands alone and carries the
                 // reason: "offline" versus "check your sign-in" wants different advice.
-                _pixyAccountEmailText.Text = request.Profile.Issue;
-                _pixyAccountEmailText.Visibility = Visibility.Visible;
+                _tortabexAccountEmailText.Text = request.Profile.Issue;
+                _tortabexAccountEmailText.Visibility = Visibility.Visible;
                 // The last known name is reused only when the failure says an earlier value is
                 // still meaningful, for example when offline rather than signed out.
                 if (request.Profile.CanUseLastValue && !string.IsNullOrEmpty(request.LastProfile))
-                    _pixyAccountStatusText.Text = request.LastProfile;
+                    _tortabexAccountStatusText.Text = request.LastProfile;
             }
-            _pixyEditNameButton.Visibility = profile != null ? Visibility.Visible : Visibility.Collapsed;
+            _tortabexEditNameButton.Visibility = profile != null ? Visibility.Visible : Visibility.Collapsed;
 
-            _pixyStatusPill.Visibility = Visibility.Visible;
+            _tortabexStatusPill.Visibility = Visibility.Visible;
             // Paid needs a readable balance that has not lapsed and a plan recognised as a real AI
             // suite plan. Toolkit access needs paid as well.
             bool paid = balance != null && !balance.Lapsed && IsRealAiSuitePlan(balance.Plan);
@@ -180,10 +180,10 @@ namespace Tortabex
             if (balance?.ConfirmedNoPlan ?? false)
             {
                 SetStatusPill(PixyLocalizer.T("atlas_pill_no_plan"), AiMuted, BrushFrom(ColMuted));
-                _pixyPixelHeadline.Text = PixyLocalizer.T("atlas_pixelbalance_noplan_head");
-                _pixyPixelPercent.Text = "";
-                _pixyPixelSubline.Text = "";
-                _pixyBalanceTrack.Visibility = Visibility.Collapsed;
+                _tortabexPixelHeadline.Text = PixyLocalizer.T("atlas_pixelbalance_noplan_head");
+                _tortabexPixelPercent.Text = "";
+                _tortabexPixelSubline.Text = "";
+                _tortabexBalanceTrack.Visibility = Visibility.Collapsed;
             }
             else if (balance != null)
             {
@@ -196,13 +196,13 @@ namespace Tortabex
                 // say) gives 0, and a zero allowance gives 0 instead of dividing by zero.
                 double frac = balance.Allowance > 0 ? Math.Max(0, Math.Min(1, (double)used / balance.Allowance)) : 0;
 
-                _pixyPixelHeadline.Text = $"{balance.Balance.ToString("N0")} / {balance.Allowance.ToString("N0")} pixels";
-                _pixyPixelHeadline.Foreground = low ? AiAccent : AiNavy;
+                _tortabexPixelHeadline.Text = $"{balance.Balance.ToString("N0")} / {balance.Allowance.ToString("N0")} pixels";
+                _tortabexPixelHeadline.Foreground = low ? AiAccent : AiNavy;
                 // Any use above zero shows at least 1%, so a small spend never reads as 0%. For
                 // example, 2 used of 1,000 rounds to 0 and is shown as 1%.
                 int usedPct = used > 0 ? Math.Max(1, (int)Math.Round(frac * 100)) : 0;
-                _pixyPixelPercent.Text = usedPct + "%";
-                _pixyPixelPercent.Foreground = low ? AiAccent : AiMuted;
+                _tortabexPixelPercent.Text = usedPct + "%";
+                _tortabexPixelPercent.Foreground = low ? AiAccent : AiMuted;
 
                 // The gauge colour is driven by the fraction remaining, the inverse of the fill
                 // width's used fraction, with the same clamp and zero-allowance rule.
@@ -222,7 +222,7 @@ namespace Tortabex
                                         $"{PixyLocalizer.T("s_1")}{PixyLocalizer.T("sheet_del_delete")}{balance.DataDeleteAt.Value.ToLocalTime():MMM d, h:mm tt}{PixyLocalizer.T("sheet_del_end")}";
                         if (balance.Topup > 0)
                             delSub += PixyLocalizer.Fmt("atlas_sub_topup", balance.Topup);
-                        _pixyPixelSubline.Text = delSub;
+                        _tortabexPixelSubline.Text = delSub;
                     }
                     else
                     {
@@ -232,7 +232,7 @@ namespace Tortabex
                             : $"{PixyLocalizer.Fmt("atlas_sub_monthly", balance.MonthlyAllowance)}{PixyLocalizer.T("atlas_sub_refreshes")}{balance.RenewsAt.Value.ToLocalTime():MMM d}";
                         if (balance.Topup > 0)
                             newSub += PixyLocalizer.Fmt("atlas_sub_topup_car", balance.Topup);
-                        _pixyPixelSubline.Text = newSub;
+                        _tortabexPixelSubline.Text = newSub;
                     }
                 }
                 else
@@ -244,30 +244,30 @@ namespace Tortabex
                     if (mayDescribeKey && balance.DataDeleteAt != null)
                     {
                         SetStatusPill(PixyLocalizer.T("atlas_pill_lapsed"), AiAccent, BrushFrom(ColAccent));
-                        _pixyPixelSubline.Text = $"{PixyLocalizer.T("sheet_lapsed_warn")}" +
+                        _tortabexPixelSubline.Text = $"{PixyLocalizer.T("sheet_lapsed_warn")}" +
                             $"{balance.DataDeleteAt.Value.ToLocalTime():MMM d}{PixyLocalizer.T("s_2")}{PixyLocalizer.T("atlas_pixelbalance_resume")}";
                     }
                     else
                     {
                         SetStatusPill(mayDescribeKey ? PixyLocalizer.T("atlas_pill_lapsed") : PixyLocalizer.T("atlas_pill_noplan"),
                                       BrushFrom(ColBalanceDays), BrushFrom(ColBalanceTrack));
-                        _pixyPixelSubline.Text = balance.Balance > 0 ? PixyLocalizer.T("atlas_lapsed_banner_sub") : PixyLocalizer.T("atlas_sub_no_key");
+                        _tortabexPixelSubline.Text = balance.Balance > 0 ? PixyLocalizer.T("atlas_lapsed_banner_sub") : PixyLocalizer.T("atlas_sub_no_key");
                     }
                 }
 
-                _pixyBalanceTrack.Visibility = Visibility.Visible;
-                _pixyBalanceFill.Background = gauge;
+                _tortabexBalanceTrack.Visibility = Visibility.Visible;
+                _tortabexBalanceFill.Background = gauge;
                 // The gauge is drawn from the track's real width, and that width isn't real when
                 // this code first runs—so the fill is sized, and kept in step by SizeChanged.
-                _pixyBalanceTrack.SizeChanged -= OnBalanceTrackSizeChanged;
+                _tortabexBalanceTrack.SizeChanged -= OnBalanceTrackSizeChanged;
                 // The fraction rides on the track's Tag so the SizeChanged handler can resize the
                 // fill later. The handler is removed before it is added, so repeated refreshes
                 // leave exactly one subscription.
-                _pixyBalanceTrack.Tag = frac;
-                _pixyBalanceTrack.SizeChanged += OnBalanceTrackSizeChanged;
+                _tortabexBalanceTrack.Tag = frac;
+                _tortabexBalanceTrack.SizeChanged += OnBalanceTrackSizeChanged;
                 // ActualWidth can still be 0 before layout, which gives a zero-width fill until
                 // SizeChanged runs the resize.
-                _pixyBalanceFill.Width = _pixyBalanceTrack.ActualWidth * frac;
+                _tortabexBalanceFill.Width = _tortabexBalanceTrack.ActualWidth * frac;
                 // Drives the plan gates.
                 _pixyCurrentPlanSlug = paid ? balance.Plan : null;
                 _pixyHasActiveSubscription = paid;
@@ -278,31 +278,31 @@ namespace Tortabex
                 // The balance itself couldn't be read. Say why, and show the last known number
                 // only where the failure allows it, never as if it were live.
                 SetStatusPill(PixyLocalizer.T("atlas_pill_balance_unavailable"), AiMuted, BrushFrom(ColMuted));
-                _pixyPixelHeadline.Text = PixyLocalizer.T("atlas_pixelbalance_unavailable");
-                _pixyPixelHeadline.Foreground = AiNavy;
-                _pixyPixelPercent.Text = "";
-                _pixyPixelSubline.Text = request.Balance.Issue ?? PixyLocalizer.T("atlas_tab_unavailable");
+                _tortabexPixelHeadline.Text = PixyLocalizer.T("atlas_pixelbalance_unavailable");
+                _tortabexPixelHeadline.Foreground = AiNavy;
+                _tortabexPixelPercent.Text = "";
+                _tortabexPixelSubline.Text = request.Balance.Issue ?? PixyLocalizer.T("atlas_tab_unavailable");
                 // The stored number is shown only when the failure kind allows a previous value,
                 // and it is labelled as last known, not live.
                 if (request.Balance.CanUseLastValue && request.LastBalance != null)
-                    _pixyPixelHeadline.Text = string.Format(PixyLocalizer.T("atlas_pixelbalance_lastknown"), request.LastBalance.Value);
-                _pixyBalanceTrack.Visibility = Visibility.Collapsed;
+                    _tortabexPixelHeadline.Text = string.Format(PixyLocalizer.T("atlas_pixelbalance_lastknown"), request.LastBalance.Value);
+                _tortabexBalanceTrack.Visibility = Visibility.Collapsed;
                 _pixyCurrentPlanSlug = null;
                 _pixyHasActiveSubscription = false;
                 _pixyHasToolkitIncluded = false;
             }
 
             // Manage Subscription appears once there's an active subscription to manage.
-            _pixyManageSubButton.Visibility = paid ? Visibility.Visible : Visibility.Collapsed;
+            _tortabexManageSubButton.Visibility = paid ? Visibility.Visible : Visibility.Collapsed;
             // Buy Pack is the top-up surface. While a subscription is active, this becomes the
             // subscription manager because that is where plan changes, payment methods and renewal
             // are handled. Hide it until the balance is known, so an unreadable account can't
             // charge a new subscription over an active one.
-            _pixyBuyPackButton.Visibility = _balanceKnown ? Visibility.Visible : Visibility.Collapsed;
-            _pixyBuyPackButton.Content = paid
+            _tortabexBuyPackButton.Visibility = _balanceKnown ? Visibility.Visible : Visibility.Collapsed;
+            _tortabexBuyPackButton.Content = paid
                 ? PixyLocalizer.T("atlas_btn_manage_subscription")
                 : PixyLocalizer.T("atlas_btn_buy_pack");
-            _pixyBuyPackButton.ToolTip = paid
+            _tortabexBuyPackButton.ToolTip = paid
                 ? PixyLocalizer.T("atlas_btn_manage_subscription_tip")
                 : PixyLocalizer.T("atlas_btn_buy_pack_tip");
 
@@ -378,7 +378,7 @@ namespace Tortabex
                     string keyForTransfer = thisDevice.LicenseKey;
                     transferLink.MouseLeftButtonDown += async (_, __) =>
                     {
-                        await StartAdminTransferAsync(keyForTransfer, request);
+                        await LicenseAdminTransferAsync(request, keyForTransfer);
                     };
                     _licenseDeviceList.Children.Add(transferLink);
                 }

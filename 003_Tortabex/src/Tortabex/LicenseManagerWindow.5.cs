@@ -118,11 +118,11 @@ namespace Tortabex
                 if (licenses.Count == 1)
                 {
                     TortabexCloudAuth.AccountLicense only = licenses[0];
-                    string onlyTool = string.IsNullOrWhiteSpace(only.Tool) ? Strings.AnyPlugin : only.Tool;
+                    string onlyTool = string.IsNullOrWhiteSpace(only.Tool) ? Tortabex.Localization.Strings.AnyPlugin : only.Tool;
                     // A single license counts as active only when the account reports it active
                     // and its key also passes the local key check; otherwise the "checking"
                     // wording is used.
-                    bool onlyActive = IsAccountLicenseActive(only) && LicenseService.IsValidLicenseKey(only.LicenseKey);
+                    bool onlyActive = IsAccountLicenseActive(only) && LicenseService.IsActiveLicenseKey(only.LicenseKey);
                     string onlyPrefix = Tortabex.Localization.Strings.AccountLicenseTrialPrefix;
                     context.window._accountLicensesHost.Children.Add(EmptyStateText(
                         onlyActive
@@ -168,14 +168,14 @@ namespace Tortabex
                 btn.Content = Tortabex.Localization.Strings.CheckingTortabex;
                 try
                 {
-                    bool ok = await LicenseService.ReinstateLicenseAsync(lic.LicenseKey, owner.Email);
+                    bool ok = await LicenseService.ActivateAsync(lic.LicenseKey, owner.Email);
                     // After the await a newer refresh may already have rebuilt the list; returning
                     // here still runs the finally block, which restores this button's state.
                     if (!window.Current(owner)) return;
                     // A successful server reply is not enough: the key must also pass the local
                     // key check before the list is refreshed, or the user sees the failure
                     // message.
-                    ok = ok && LicenseService.IsValidLicenseKey(lic.LicenseKey);
+                    ok = ok && LicenseService.IsActiveLicenseKey(lic.LicenseKey);
                     if (ok)
                     {
                         await window.RefreshAllAsync();
@@ -218,7 +218,7 @@ namespace Tortabex
                     // Settings are loaded fresh on each click rather than taken from the refresh
                     // that built this row.
                     var rec = Settings.Load();
-                    var (ok, error) = await TortabexCloudAuth.RemoveLicenseFromAccountAsync(rec, lic.LicenseKey);
+                    var (ok, error) = await TortabexCloudAuth.ReleaseLicenseAsync(rec, lic.LicenseKey);
                     // If a newer refresh has taken over, the server error is dropped instead of
                     // shown against a stale list.
                     if (!window.Current(owner)) return;
@@ -412,7 +412,7 @@ namespace Tortabex
             internal void Apply()
             {
                 window._addLicenseButton.IsEnabled = true;
-                window._addLicenseButton.Content = Strings.Add;
+                window._addLicenseButton.Content = Tortabex.Localization.Strings.Add;
                 if (success)
                 {
                     string message = string.IsNullOrWhiteSpace(LicenseService.LastActivationSuccessMessage)
@@ -451,7 +451,7 @@ namespace Tortabex
             internal void Apply()
             {
                 window._addLicenseButton.IsEnabled = true;
-                window._addLicenseButton.Content = Strings.Add;
+                window._addLicenseButton.Content = Tortabex.Localization.Strings.Add;
                 ModernMessageBox.Show(Tortabex.Localization.Strings.UnexpectedError + ex.Message, Tortabex.Localization.Strings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -468,7 +468,7 @@ namespace Tortabex
             internal void Apply()
             {
                 window._removeLicenseButton.IsEnabled = true;
-                window._removeLicenseButton.Content = Strings.Remove;
+                window._removeLicenseButton.Content = Tortabex.Localization.Strings.Remove;
                 ModernMessageBox.Show(Tortabex.Localization.Strings.RemoveError + ex.Message, Tortabex.Localization.Strings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -61,7 +61,7 @@ namespace Tortabex
                             .Count(IsAccountLicenseActive) > 1;
                         if (hasMultiple)
                         {
-                            await ShowAccountLicensePickerPopupAsync(
+                            await SwitchLicenseAsync(
                                 (_accountLicenses ?? new List<DalvaLia.Core.PixyCloudAuth.AccountLicense>())
                                     .Where(IsAccountLicenseActive)
                                     .OrderByDescending(l => !l.IsTrial)

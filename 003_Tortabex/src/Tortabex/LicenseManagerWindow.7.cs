@@ -27,7 +27,7 @@ namespace Tortabex
                 {
                     return;
                 }
-                List<AccountLicense> licenses = await PixyCloudAuth.GetMyLicensesAsync(settings, PixyCloudAuth.Upgrades.ProductCode(), request.Licenses);
+                List<AccountLicense> licenses = await PixyCloudAuth.ListAccountLicensesAsync(settings, request.Licenses);
                 await Dispatcher.InvokeAsync(() => ShowAccountLicenses(request, licenses));
             }
             catch (Exception)
@@ -61,7 +61,7 @@ namespace Tortabex
             _pixyCurrentPlanSlug = null;
             _upgradeOffer = null;
             _upgradeCard.Visibility = Visibility.Collapsed;
-            _pixyRefreshButton.IsEnabled = false;
+            _tortabexRefreshButton.IsEnabled = false;
             UpdatePlansCardVisibility();
             try
             {
@@ -88,7 +88,7 @@ namespace Tortabex
                 if (!_closed && refresh.Generation == _generation)
                 {
                     _refreshing = false;
-                    _pixyRefreshButton.IsEnabled = true;
+                    _tortabexRefreshButton.IsEnabled = true;
                 }
             }
         }
@@ -111,10 +111,10 @@ namespace Tortabex
                 {
                     return;
                 }
-                Task<CloudProfile> profileTask = PixyCloudAuth.GetProfileAsync(settings, request.Profile);
-                Task<PixelBalance> balanceTask = PixyCloudAuth.ReadAccountBalance(settings, request.Balance);
-                Task<DeviceList> devicesTask = PixyCloudAuth.GetDevicesAsync(settings, request.Devices);
-                Task<List<LicenseDevice>> licenseDevicesTask = PixyCloudAuth.GetLicenseDevicesAsync(settings, request.ClassicDevices);
+                Task<CloudProfile> profileTask = PixyCloudAuth.GetAccountProfileAsync(settings, request.Profile);
+                Task<PixelBalance> balanceTask = PixyCloudAuth.GetPixelsAsync(settings, request.Balance.Token, true, request.Balance);
+                Task<DeviceList> devicesTask = PixyCloudAuth.ListMyDevicesAsync(settings, request.Devices);
+                Task<List<LicenseDevice>> licenseDevicesTask = PixyCloudAuth.ListLicenseDevicesAsync(settings, request.ClassicDevices);
                 // All four requests run at once; awaiting WhenAll first means any failure reaches
                 // the catch before partial results are shown.
                 await Task.WhenAll(profileTask, balanceTask, devicesTask, licenseDevicesTask);
@@ -132,7 +132,7 @@ namespace Tortabex
 
         private async Task RefreshUpgradeCardAsync(AccountRefresh request)
         {
-            PixyCloudAuth.Upgrades.UpgradeOffer offer = null;
+            LicenseService.UpgradeOffer offer = null;
             try
             {
                 // No offer is fetched when the refresh is stale, offers are not ready, or the
@@ -146,7 +146,7 @@ namespace Tortabex
                 ISet<string> ownedKeys = PixyCloudAuth.IsSignedIn(request.Settings)
                     ? new HashSet<string>(_accountLicenses.Where(IsAccountLicenseActive).Select(l => l.LicenseKey), StringComparer.OrdinalIgnoreCase)
                     : null;
-                offer = await PixyCloudAuth.Upgrades.GetUpgradeOfferAsync(ownedKeys);
+                offer = await LicenseService.GetDetailedUpgradePathForUiAsync(ownedKeys);
             }
             catch (Exception)
             {

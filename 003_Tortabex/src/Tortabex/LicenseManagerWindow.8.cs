@@ -91,7 +91,7 @@ namespace Tortabex
             Window dialog = null;
             foreach (DalvaLia.Core.PixyCloudAuth.AccountLicense license2 in licenses)
             {
-                bool isCurrent = PixyCloudAuth.SameKey(license2.LicenseKey);
+                bool isCurrent = LicenseService.IsActiveLicenseKey(license2.LicenseKey);
                 // A license at its device limit still counts as having room when it is already
                 // active on this device, since binding it here takes no new seat. For example 3/3
                 // with ActiveOnThisDevice stays bindable, while 3/3 without it shows "At limit".
@@ -118,7 +118,7 @@ namespace Tortabex
                 };
                 stackPanel2.Children.Add(new TextBlock
                 {
-                    Text = string.Concat(LicenseManagerWindow.LicenseTitle(license2), " - ", LicenseManagerWindow.LicenseSubtitle(license2)),
+                    Text = string.Concat(LicenseManagerWindow.LicenseDisplayName(license2), " - ", LicenseManagerWindow.LicenseSummary(license2)),
                     FontSize = 12.5,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = LicenseManagerWindow.AiNavy
@@ -266,20 +266,20 @@ namespace Tortabex
             // The bind uses the email of the captured refresh, not whatever account is current
             // now. continueOnCapturedContext keeps the message box and refresh below on the UI
             // thread.
-            bool flag = await PixyCloudAuth.BindAccountLicenseAsync(chosen.LicenseKey, accountRefresh.Email).ConfigureAwait(continueOnCapturedContext: true);
+            bool flag = await LicenseService.ActivateAsync(chosen.LicenseKey, accountRefresh.Email).ConfigureAwait(continueOnCapturedContext: true);
             if (!Current(accountRefresh))
             {
                 return;
             }
             // Success needs both a true result and the stored key now matching the chosen one;
             // otherwise the last error message is shown, or a generic one if there is none.
-            if (flag && PixyCloudAuth.SameKey(chosen.LicenseKey))
+            if (flag && LicenseService.IsActiveLicenseKey(chosen.LicenseKey))
             {
                 await RefreshAllAsync();
             }
             else
             {
-                ModernMessageBox.Show(string.IsNullOrEmpty(PixyCloudAuth.LastErrorMessage) ? "Couldn't switch to that license. Try again." : PixyCloudAuth.LastErrorMessage, "Pixy License", MessageBoxButton.OK, MessageBoxImage.Error);
+                ModernMessageBox.Show(string.IsNullOrEmpty(LicenseService.LastErrorMessage) ? "Couldn't switch to that license. Try again." : LicenseService.LastErrorMessage, "Pixy License", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         /// <summary>Requests an admin transfer of the license and confirms it with the code sent by email.</summary>
@@ -294,7 +294,7 @@ namespace Tortabex
             // Settings are loaded once and the same instance is passed to both the request and the
             // confirm.
             Settings settings = DalvaLia.Core.Settings.Load();
-            (bool result, string item) = await DalvaLia.Core.PixyCloudAuth.RequestLicenseAdminTransferAsync(settings, licenseKey);
+            (bool result, string item) = await DalvaLia.Core.PixyCloudAuth.TransferLicenseAsync(settings, licenseKey);
             if (!this.Current(owner))
             {
                 return;

@@ -29,7 +29,7 @@ namespace Tortabex
 	
 			// The dialog is shown without awaiting anything, so the method returns an already
 			// completed task to fit callers that expect an async signature.
-			SupportChatDialog.Show(this, email, _tortabexCurrentPlanSlug);
+			SupportChatDialog.Show(this, email, _pixyCurrentPlanSlug);
 			return System.Threading.Tasks.Task.CompletedTask;
 		}
 
@@ -569,9 +569,9 @@ namespace Tortabex
             balanceBlock.Children.Add(_tortabexBalanceTrack);
             balanceBlock.Children.Add(_tortabexPixelSubline);
 
-            _tortabexSignInButton = TortabexStyles.CreateStyledButton(TortabexLocalizer.T("cs.btn.signin"), primary: false, height: 32, fontSize: 12);
+            _tortabexSignInButton = TortabexStyles.CreateStyledButton(TortabexLocalizer.T("cs.btn.signin"), false, height: 32, fontSize: 12);
             _tortabexSignInButton.MinWidth = 100;
-            _tortabexSignInButton.Click += async (_, __) => await PerformCloudSignInAsync();
+            _tortabexSignInButton.Click += async (_, __) => await SignInToCloud(false);
 
             _tortabexSwitchButton = GhostButton(TortabexLocalizer.T("cs.btn.switch"), height: 32, fontSize: 12);
             _tortabexSwitchButton.MinWidth = 128;
@@ -580,12 +580,13 @@ namespace Tortabex
             _tortabexSwitchButton.Click += async (_, __) =>
             {
                 TortabexCloudAuth.SignOut();
-                ApplyAccountState(null);
-                await PerformCloudSignInAsync();
+                ShowPixyAccountLoading(_currentRefresh, false);
+                await SignInToCloud(false);
             };
 
             // Sign out is an action of its own, not a switch alias - a user wanting a
             // clean exit shouldn't land in an account switcher.
+            _tortabexSignOutButton = GhostButton(TortabexLocalizer.T("cs.btn.signout"), height: 32, fontSize: 12);
             _tortabexSignOutButton.Click += async (_, __) =>
             {
                 // Plain confirmation — signing out is one click to reverse by signing back in.
@@ -597,12 +598,12 @@ namespace Tortabex
                 // sign-out and the cleared panel happen regardless.
                 try { await TortabexCloudAuth.TrySignOutServerSideAsync(); } catch { }
                 TortabexCloudAuth.SignOut();
-                ApplyAccountState(null);
+                ShowPixyAccountLoading(_currentRefresh, false);
             };
 
 			_tortabexRefreshButton = GhostButton(TortabexLocalizer.T("cs.btn.refresh"), height: 32, fontSize: 12);
 			_tortabexRefreshButton.MinWidth = 84;
-			_tortabexRefreshButton.Click += async (_, __) => await RefreshCloudStateAsync();
+			_tortabexRefreshButton.Click += async (_, __) => await RefreshAllAsync();
 
 			_tortabexVerifyEmailButton = TortabexStyles.CreateStyledButton(TortabexLocalizer.T("cs.btn.verify-email"), false, 32, 12);
 			_tortabexVerifyEmailButton.MinWidth = 120;
@@ -694,6 +695,8 @@ namespace Tortabex
             actionsRow.Children.Add(_tortabexBuyPackButton);
             actionsRow.Children.Add(Spacer(8));
 			actionsRow.Children.Add(_tortabexSwitchButton);
+            actionsRow.Children.Add(Spacer(8));
+            actionsRow.Children.Add(_tortabexSignOutButton);
             actionsRow.Children.Add(Spacer(8));
             actionsRow.Children.Add(_tortabexRefreshButton);
 

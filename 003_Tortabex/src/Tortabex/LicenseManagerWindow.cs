@@ -168,7 +168,7 @@ public partial class LicenseManagerWindow : Window
         }
 
         WpfButton activate = PixyStyles.CreateStyledButton(T.LicActivateBuy,
-            primary: false, height: 32, fontSize: 12);
+            false, height: 32, fontSize: 12);
         activate.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
         activate.Margin = new Thickness(0, 12, 0, 0);
         activate.Click += async (_, _) =>
@@ -245,7 +245,7 @@ public partial class LicenseManagerWindow : Window
         };
         WpfButton openBtn = secondaryButton
             ? GhostButton(buttonLabel, 32, 12)
-            : PixyStyles.CreateStyledButton(buttonLabel, primary: false, height: 32, fontSize: 12);
+            : PixyStyles.CreateStyledButton(buttonLabel, false, height: 32, fontSize: 12);
         openBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
         openBtn.Click += async (_, _) =>
         {
@@ -259,7 +259,7 @@ public partial class LicenseManagerWindow : Window
                     MessageBoxImage.Information);
                 // A failure to open the login window is ignored, so the click simply ends after
                 // the message box.
-                try { AuthWindowLauncher.ShowLogin(new AuthMenuContext()); } catch { }
+                try { _ = SignInToCloud(false); } catch { }
                 return;
             }
 

@@ -57,6 +57,7 @@ public static partial class PixyCloudAuth
         public bool ActiveOnThisDevice { get; set; }
         public string PlanBilling { get; set; }
         public string ProductId { get; set; }
+        public bool IsTrial { get; set; }
     }
 
     public sealed class CloudProfile

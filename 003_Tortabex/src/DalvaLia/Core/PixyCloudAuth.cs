@@ -169,6 +169,7 @@ public static partial class PixyCloudAuth
                         ActiveOnThisDevice = l.ActiveOnThisDevice,
                         PlanBilling = l.PlanBilling,
                         ProductId = l.ProductId,
+                        IsTrial = l.IsTrial,
                     });
             return list;
         }
