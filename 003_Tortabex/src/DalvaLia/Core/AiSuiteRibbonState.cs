@@ -50,16 +50,27 @@ namespace DalvaLia.Core
                     RibbonLicenseState.ButtonLabel(e.Button, e.Button.Name),
                     Branding.RegisterGenerationId(),
                     e.Button.Enabled,
-                    _applied switch
-                    {
-                        Entitlement.Unlocked => AppliedGate.Open,
-                        Entitlement.Locked => AppliedGate.Closed,
-                        Entitlement.Unknown => AppliedGate.Unknown,
-                        _ => AppliedGate.NoDecision
-                    },
+                    AppliedGateNow(),
                     _appliedAt,
                     _appliedVersion != _refreshVersion))
                 .ToArray();
+
+        /// <summary>
+        /// The gate last applied to the tool's AI Suite button (matched on the button's name);
+        /// NoDecision for a tool this gate holds no button for.
+        /// </summary>
+        internal static AppliedGate GetGateForTool(string toolId)
+            => _buttons.Any(e => e.Button != null && string.Equals(e.Button.Name, toolId, StringComparison.OrdinalIgnoreCase))
+                ? AppliedGateNow()
+                : AppliedGate.NoDecision;
+
+        private static AppliedGate AppliedGateNow() => _applied switch
+        {
+            Entitlement.Unlocked => AppliedGate.Open,
+            Entitlement.Locked => AppliedGate.Closed,
+            Entitlement.Unknown => AppliedGate.Unknown,
+            _ => AppliedGate.NoDecision
+        };
 
         public static void Register(PushButton? button, string? unlockedTooltip = null)
         {
