@@ -161,4 +161,35 @@ public class GlbRevitTests
         Assert.Equal(1.0, back.Max.Y - back.Min.Y, 4);
         Assert.Equal(1.0, back.Max.X - back.Min.X, 4);
     }
+
+    [Fact]
+    public void Export_Rules_BimAxesInMillimetres_NoMaterials_AndAViewWithNothingRefused()
+    {
+        var (doc, view, dir) = ModelWithQuadInView();
+        string output = Path.Combine(dir, "bim.glb");
+        var settings = new GlbExportSettings { FlipYz = false, RelocateToOrigin = false, Unit = GlbUnit.Millimeters, MaterialMode = GlbMaterialMode.None };
+
+        RevitGlbExporter.Export(doc, new RevitGlbExporter.ExportOptions { View = view, Settings = settings }, output);
+
+        GltfModel back = GltfReader.Load(output);
+        // Z stays up and feet become millimetres: the 1 m quad placed at (100, 50, 10) ft stands
+        // 1000 mm tall from 3048 mm.
+        Assert.Equal(10 * 304.8, back.Min.Z, 1);
+        Assert.Equal(10 * 304.8 + 1000, back.Max.Z, 1);
+        Assert.Equal(50 * 304.8, back.Min.Y, 1);
+        // The red material is not carried; the neutral grey stands in for it.
+        Assert.Equal(new Vector4(0.72f, 0.72f, 0.72f, 1f), Assert.Single(back.Primitives).BaseColor);
+
+        var empty = new Document { Title = "Empty" };
+        View3D emptyView;
+        using (var tx = new Transaction(empty, "view"))
+        {
+            tx.Start();
+            emptyView = View3D.CreateIsometric(empty, new ViewFamilyType(empty, "3D", ViewFamily.ThreeDimensional).Id);
+            tx.Commit();
+        }
+        string nothing = Path.Combine(dir, "nothing.glb");
+        Assert.Throws<GlbExportException>(() => RevitGlbExporter.Export(empty, new RevitGlbExporter.ExportOptions { View = emptyView }, nothing));
+        Assert.False(File.Exists(nothing));
+    }
 }
