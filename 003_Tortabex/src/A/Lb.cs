@@ -1,24 +1,15 @@
 // A second hidden string table of the licence client (beside namespace A's bva.epy), built only
 // so that its callers compile. Nothing is decoded and no text stands in its place: each member
-// returns its own name as an opaque token (upper-case letters marked with '^', so no two tokens
-// differ only by case), so endpoint and header comparisons never match and the
+// returns its own name as an opaque token (its UTF-8 bytes written as upper-case hex, so no two
+// tokens differ only by case), so endpoint and header comparisons never match and the
 // calls that need the real values fail closed.
 namespace Tortabex
 {
     internal static class Lb
     {
-        /// <summary>The opaque token of a member: its name with every upper-case letter marked by '^', so that
-        /// no two tokens differ only by case (tables keyed ignoring case keep them apart).</summary>
-        private static string Token(string name)
-        {
-            var marked = new System.Text.StringBuilder(name.Length * 2);
-            foreach (char ch in name)
-            {
-                if (char.IsUpper(ch)) marked.Append('^');
-                marked.Append(ch);
-            }
-            return marked.ToString();
-        }
+        /// <summary>The opaque token of a member: its name's UTF-8 bytes as upper-case hex, so that no two
+        /// tokens differ only by case and code that parses hex still parses it.</summary>
+        private static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
 
         internal static string uA() => Token(nameof(uA));
         internal static string uM() => Token(nameof(uM));

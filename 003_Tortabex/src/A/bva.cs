@@ -1,25 +1,16 @@
 // Namespace A's hidden string table, built only so that its callers compile.
 // The original text of these strings is not had here: nothing is decoded, no text stands in
-// their place and there is no decoder. Each member returns its own name as an opaque token (each upper-case
-// letter marked with '^', so no two tokens differ only by case), so
+// their place and there is no decoder. Each member returns its own name as an opaque token (its UTF-8 bytes
+// written as upper-case hex, so no two tokens differ only by case), so
 // keys, comparisons and lookups against server or stored data never match: a value that can't
 // be had fails closed (licence checks refuse).
 namespace bva
 {
     internal static class epy
     {
-        /// <summary>The opaque token of a member: its name with every upper-case letter marked by '^', so that
-        /// no two tokens differ only by case (tables keyed ignoring case keep them apart).</summary>
-        private static string Token(string name)
-        {
-            var marked = new System.Text.StringBuilder(name.Length * 2);
-            foreach (char ch in name)
-            {
-                if (char.IsUpper(ch)) marked.Append('^');
-                marked.Append(ch);
-            }
-            return marked.ToString();
-        }
+        /// <summary>The opaque token of a member: its name's UTF-8 bytes as upper-case hex, so that no two
+        /// tokens differ only by case and code that parses hex still parses it.</summary>
+        private static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
 
         internal static string @do() => Token(nameof(@do));
         internal static string PI() => Token(nameof(PI));

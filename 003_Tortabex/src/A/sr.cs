@@ -1,7 +1,7 @@
 // The pet's hidden string table (Global.sr.epy), like namespace A's bva.epy, built only so that its callers compile.
 // The original text of these strings is not had here: nothing is decoded, no text stands in
-// their place and there is no decoder. Each member returns its own name as an opaque token (each upper-case
-// letter marked with '^', so no two tokens differ only by case), so
+// their place and there is no decoder. Each member returns its own name as an opaque token (its UTF-8 bytes
+// written as upper-case hex, so no two tokens differ only by case), so
 // keys, comparisons and lookups against server or stored data never match: a value that can't
 // be had fails closed (licence checks refuse).
 namespace Global
@@ -10,18 +10,9 @@ namespace Global
     {
         internal static class epy
         {
-            /// <summary>The opaque token of a member: its name with every upper-case letter marked by '^', so that
-            /// no two tokens differ only by case (tables keyed ignoring case keep them apart).</summary>
-            private static string Token(string name)
-            {
-                var marked = new System.Text.StringBuilder(name.Length * 2);
-                foreach (char ch in name)
-                {
-                    if (char.IsUpper(ch)) marked.Append('^');
-                    marked.Append(ch);
-                }
-                return marked.ToString();
-            }
+            /// <summary>The opaque token of a member: its name's UTF-8 bytes as upper-case hex, so that no two
+            /// tokens differ only by case and code that parses hex still parses it.</summary>
+            private static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
 
             internal static string BHC() => Token(nameof(BHC));
             internal static string BIN() => Token(nameof(BIN));
