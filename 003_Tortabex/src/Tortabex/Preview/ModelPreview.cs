@@ -62,6 +62,8 @@ public static class ModelPreview
         // The owner is set before geometry is pushed, so a Clear racing with this call is checked
         // against the new owner.
         _owner = owner;
+        ColorCount = colors == null ? 1
+            : colors.Select(c => (c.GetRed(), c.GetGreen(), c.GetBlue(), c.GetTransparency())).Distinct().Count();
         _server.SetGeometry(app.ActiveUIDocument.Document, geometry, colors, edges);
         try { app.ActiveUIDocument.RefreshActiveView(); } catch { /* best effort */ }
     }
@@ -76,6 +78,25 @@ public static class ModelPreview
         _owner = owner;
         _server.SetCurves(app.ActiveUIDocument.Document, curves);
         try { app.ActiveUIDocument.RefreshActiveView(); } catch { /* best effort */ }
+    }
+
+    // The curves the current line preview's owner has added so far.
+    private static readonly List<Curve> _ownerCurves = new();
+
+    /// <summary>Adds <paramref name="loops"/> to <paramref name="owner"/>'s transient line preview
+    /// (another owner's preview is replaced, the same owner's kept); true when any curve was added
+    /// to the shown preview.</summary>
+    public static bool Add(UIApplication app, object owner, IList<CurveLoop> loops)
+    {
+        if (app?.ActiveUIDocument?.Document == null || loops == null) return false;
+        if (HeldForAnimation(app)) return false;
+        if (owner == null || !ReferenceEquals(owner, _owner)) _ownerCurves.Clear();
+        int before = _ownerCurves.Count;
+        foreach (CurveLoop loop in loops)
+            if (loop != null)
+                _ownerCurves.AddRange(loop);
+        ShowLines(app, _ownerCurves.ToList(), owner);
+        return _ownerCurves.Count > before;
     }
 
     /// <summary>While an animation is open, every interactive preview shows nothing - the one shared
@@ -203,6 +224,16 @@ public static class ModelPreview
         _server.SetPrepared(app.ActiveUIDocument.Document, prepared);
         try { app.ActiveUIDocument.RefreshActiveView(); } catch { /* best effort */ }
     }
+
+    /// <summary>How many distinct colors the last colored preview drew (1 for the one preview color).</summary>
+    public static int ColorCount { get; private set; } = 1;
+
+    /// <summary>The status-line note for a preview drawn in <paramref name="colors"/> colors; a
+    /// one-color preview needs none.</summary>
+    public static string Legend(int colors) => colors > 1 ? $" · {colors} colors" : string.Empty;
+
+    /// <summary>The status-line note for a preview cut short by its triangle budget.</summary>
+    public static string TruncationNotice => " (preview shows the first part only)";
 
     public static int TriangleCount => _server?.TriangleCount ?? 0;
     public static bool Truncated => _server?.Truncated ?? false;
