@@ -3,7 +3,10 @@ using Autodesk.Revit.DB;
 using DalvaLia.Gltf;
 using DalvaLia.Meshing;
 using DalvaLia.Revit;
+using DalvaLia.Services;
 using Xunit;
+using ColorMode = DalvaLia.Core.ColorMode;
+using Settings = DalvaLia.Core.Settings;
 
 namespace Pixy.Tests;
 
@@ -69,6 +72,40 @@ public class GlbRevitTests
         Assert.Throws<InvalidOperationException>(() => ShapeBuilder.CreateDirectShape(new Document(), built, null, "none"));
     }
 
+    [Fact]
+    public void ShapePlacer_PlacesAPreparedGenerationFittedAtItsOriginWithItsColourMaterial()
+    {
+        var (doc, _) = NewDocument();
+        string glb = GltfReaderTests.WriteQuadGlb(Directory.CreateTempSubdirectory("pixy-place").FullName,
+            Matrix4x4.Identity, new Vector4(0.5f, 0.25f, 1f, 1f));
+        var settings = new Settings { ColorMode = ColorMode.Average, FitSize = true, FitSizeMm = 1000 };
+        var job = new GenerationJob { Label = "Quad", ElementName = "Tortabex Quad", Prepared = GroupPreparer.Prepare(GltfReader.Load(glb), settings) };
+        var materials = new MaterialFactory(doc, "Tortabex");
+
+        PlacementResult result;
+        using (var tx = new Transaction(doc, "Generate Here"))
+        {
+            tx.Start();
+            result = ShapePlacer.Place(doc, settings, job, new Point3(10, 0, 0), materials);
+            tx.Commit();
+        }
+
+        Assert.True(result.Succeeded);
+        var shape = Assert.IsType<DirectShape>(doc.GetElement(result.ElementId));
+        Assert.Equal("Tortabex Quad", shape.Name);
+        Assert.Equal(2, result.Triangles);
+        Assert.Equal(1, result.Materials);
+        Assert.Equal(1, materials.CreatedMaterials);
+        // The largest side is fitted to 1000 mm; the flat quad has no depth.
+        Assert.Equal(1000, result.SizeMm.X, 6);
+        Assert.Equal(0, result.SizeMm.Y, 6);
+        Assert.Equal(1000, result.SizeMm.Z, 6);
+        // Centred on its footprint at the origin: half the fitted width either side of x = 10 ft.
+        var mesh = Assert.IsType<Mesh>(Assert.Single(shape.get_Geometry(new Options())));
+        Assert.Equal(10 + 1000 / 304.8 / 2, mesh.Vertices.Max(v => v.X), 6);
+        Assert.Equal(10 - 1000 / 304.8 / 2, mesh.Vertices.Min(v => v.X), 6);
+    }
+
     private static (Document Doc, View3D View, string Dir) ModelWithQuadInView()
     {
         var (doc, red) = NewDocument();
@@ -123,5 +160,36 @@ public class GlbRevitTests
         // Revit feet back to glTF metres, Y up: the quad spans 1 m wide and 1 m high again.
         Assert.Equal(1.0, back.Max.Y - back.Min.Y, 4);
         Assert.Equal(1.0, back.Max.X - back.Min.X, 4);
+    }
+
+    [Fact]
+    public void Export_Rules_BimAxesInMillimetres_NoMaterials_AndAViewWithNothingRefused()
+    {
+        var (doc, view, dir) = ModelWithQuadInView();
+        string output = Path.Combine(dir, "bim.glb");
+        var settings = new GlbExportSettings { FlipYz = false, RelocateToOrigin = false, Unit = GlbUnit.Millimeters, MaterialMode = GlbMaterialMode.None };
+
+        RevitGlbExporter.Export(doc, new RevitGlbExporter.ExportOptions { View = view, Settings = settings }, output);
+
+        GltfModel back = GltfReader.Load(output);
+        // Z stays up and feet become millimetres: the 1 m quad placed at (100, 50, 10) ft stands
+        // 1000 mm tall from 3048 mm.
+        Assert.Equal(10 * 304.8, back.Min.Z, 1);
+        Assert.Equal(10 * 304.8 + 1000, back.Max.Z, 1);
+        Assert.Equal(50 * 304.8, back.Min.Y, 1);
+        // The red material is not carried; the neutral grey stands in for it.
+        Assert.Equal(new Vector4(0.72f, 0.72f, 0.72f, 1f), Assert.Single(back.Primitives).BaseColor);
+
+        var empty = new Document { Title = "Empty" };
+        View3D emptyView;
+        using (var tx = new Transaction(empty, "view"))
+        {
+            tx.Start();
+            emptyView = View3D.CreateIsometric(empty, new ViewFamilyType(empty, "3D", ViewFamily.ThreeDimensional).Id);
+            tx.Commit();
+        }
+        string nothing = Path.Combine(dir, "nothing.glb");
+        Assert.Throws<GlbExportException>(() => RevitGlbExporter.Export(empty, new RevitGlbExporter.ExportOptions { View = emptyView }, nothing));
+        Assert.False(File.Exists(nothing));
     }
 }

@@ -26,6 +26,7 @@ namespace Tortabex
                 return () => NativeFastPreview.Build(prepared, projection, depth);
             }
             var f = FastPreviewFrame(face, out var map, out bool prebaked, out double facet);
+            (XYZ pos, XYZ outward) Geo(V2 p) => f.Sample(p);
             var outer = f.Outer;
             var faceOpenings = f.Openings;
 
@@ -90,6 +91,7 @@ namespace Tortabex
         internal Func<PatternFaceAnimation> SnapshotAnimation(Face face, PatternOptions o)
         {
             var f = FastPreviewFrame(face, out var map, out bool prebaked, out double facet);
+            (XYZ pos, XYZ outward) Geo(V2 p) => f.Sample(p);
             var outer = f.Outer;
             var faceOpenings = f.Openings;
             // The origin is in face-frame units; the default is the centre, so a 10 by 4 frame
@@ -440,12 +442,57 @@ namespace Tortabex
         {
             switch (o.FadeOrigin)
             {
-                case AvailablePatternFades.CenterLeft: return (0, h);
-                case AvailablePatternFades.CenterRight: return (w, h);
-                case AvailablePatternFades.BottomLeft: return (0, 0);
-                case AvailablePatternFades.BottomRight: return (w, 0);
+                case var _ when o.FadeOrigin == AvailablePatternFades.CenterLeft: return (0, h);
+                case var _ when o.FadeOrigin == AvailablePatternFades.CenterRight: return (w, h);
+                case var _ when o.FadeOrigin == AvailablePatternFades.BottomLeft: return (0, 0);
+                case var _ when o.FadeOrigin == AvailablePatternFades.BottomRight: return (w, 0);
                 default: return (w / 2, h / 2);
             }
+        }
+
+        /// <summary>The pattern's pieces on the frame's face, in frame coordinates.</summary>
+        static List<List<V2>> ExplorerPieces(SurfaceLabFrame frame, PatternOptions o) =>
+            new PatternGenerator(o.Element?.Document, null).ComputePatternPolygons(frame.Face, o)
+                .Select(p => p.Select(frame.FromUV).ToList()).Where(p => p.Count >= 3).ToList();
+
+        /// <summary>A hexagon layout of the frame: cells of the size, at the spacing.</summary>
+        internal static List<List<V2>> GenerateHexPattern(SurfaceLabFrame frame, double size, double spacing) =>
+            ExplorerPieces(frame, new PatternOptions { PatternType = PatternTypeNames.HEXAGONAL, Scale = size, Spacing = spacing });
+
+        /// <summary>
+        /// A circle layout of the frame: circles the given distance apart (the default scale when
+        /// zero) at the spacing, their positions shaken by the bias. The centre lift has no bearing
+        /// on a flat layout.
+        /// </summary>
+        internal static List<List<V2>> GenerateCircularPattern(SurfaceLabFrame frame, double bias, double spacing, double distance, double lift)
+        {
+            var o = new PatternOptions { PatternType = PatternTypeNames.CIRCULAR, Spacing = spacing };
+            if (distance > 0) o.Scale = distance;
+            o.RandomizePattern = bias > 0;
+            o.RandomizationStrength = bias;
+            return ExplorerPieces(frame, o);
+        }
+
+        /// <summary>The layout of the options on the frame, its pieces numbered from 1.</summary>
+        internal static ExplorerLayout GenerateVoronoiPattern(SurfaceLabFrame frame, PatternOptions options)
+        {
+            var pieces = ExplorerPieces(frame, options);
+            var numbers = Enumerable.Range(1, pieces.Count).ToList();
+            return new ExplorerLayout { Path = pieces, PartNumbers = numbers, Labels = numbers.Select(n => n.ToString()).ToList() };
+        }
+
+        /// <summary>The generator's UV polygons as face-frame rings, dropping rings under three points.</summary>
+        static List<List<V2>> Finish(List<List<UV>> polygons) =>
+            polygons.Select(r => r.Select(v => new V2(v.U, v.V)).ToList()).Where(p => p.Count >= 3).ToList();
+
+        static LabResult BuildLabSources(LabSettings s) => PatternLabEngine.Generate(s);
+
+        /// <summary>One fade piece shrunk toward its centre by blend, standing depth high.</summary>
+        static List<float> FadePiece(PatternLab.FaceMap map, List<V2> piece, V2 c, double depth, double blend)
+        {
+            var t = new List<float>();
+            PatternLab.PatternGeneratorRings.Prism(t, map, piece, c, blend, LabSurfaceMicroOffset, LabSurfaceMicroOffset + depth);
+            return t;
         }
     }
 }

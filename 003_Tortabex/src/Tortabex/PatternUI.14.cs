@@ -28,6 +28,7 @@ namespace Tortabex
         {
             Pick,
             Boundary,
+            SetBoundary = Boundary,
             SetPlane,
             Refresh,
             Generate,
@@ -54,6 +55,10 @@ namespace Tortabex
                     yield return inner;
             }
         }
+
+        /// <summary>An explorer alternative: its values set on the panel, and generated when rebuild is asked.</summary>
+        internal Task<string> ApplyAlternativeAsync(System.Collections.Generic.Dictionary<string, string> values, bool rebuild)
+            => PixySetPatternSettingsAsync(values, rebuild);
 
         private async Task<string> PixySetPatternSettingsAsync(
             System.Collections.Generic.Dictionary<string, string> values, bool generate)
@@ -86,6 +91,9 @@ namespace Tortabex
         /// The panel as it was before the first direction is kept so it can
         /// be restored.
         /// </summary>
+        /// <summary>A suggestion card's direction applied to the panel: the explorer preset, or the reason it could not apply.</summary>
+        internal Task<(string? problem, ExplorerPreset? preset)> PrepareDirectionAsync(PatternAiDirection d) => ApplyAiDirectionAsync(d);
+
         private async Task<(string? problem, ExplorerPreset? preset)> ApplyAiDirectionAsync(PatternAiDirection d)
         {
             // The snapshot is taken before proposing, so it holds the panel state before this

@@ -310,21 +310,21 @@ namespace Tortabex.Tools.Filler
                 b.Combo(UiText.Filler_PatternField, _patternCombo);
                 // Spacing is offered only outside scatter, and the scatter count only inside it,
                 // mirroring UpdatePatternVisibility.
-                b.TextBox(UiText.Filler_SpacingField, _spacingBox, when: () => !scatter())
-                    .Slider(UiText.Filler_ScatterField, _scatterCountSlider, when: scatter)
+                b.TextBox(UiText.Filler_SpacingField, _spacingBox, active: () => !scatter())
+                    .Slider(UiText.Filler_ScatterField, _scatterCountSlider, active: scatter)
                     .TextBox(UiText.Filler_MarginField, _marginBox)
                     .Check(UiText.Filler_AllowOverlapField, _overlapSwitch)
-                    .TextBox(UiText.Filler_MinDistanceField, _minDistanceBox, when: () => _overlapSwitch?.IsChecked != true)
+                    .TextBox(UiText.Filler_MinDistanceField, _minDistanceBox, active: () => _overlapSwitch?.IsChecked != true)
                     .Check(UiText.Filler_RandomizeField, _randomSwitch);
-                b.Slider(UiText.Filler_JitterField, _jitterSlider, when: () => random() && !scatter())
-                    .TextBox(UiText.Filler_SeedField, _seedBox, when: random)
-                    .Check(UiText.Filler_RandomRotationField, _rotationSwitch, when: random)
-                    .Slider(UiText.Filler_RotMinDegField, _rotMinSlider, when: () => random() && _rotationSwitch?.IsChecked == true)
-                    .Slider(UiText.Filler_RotMaxDegField, _rotMaxSlider, when: () => random() && _rotationSwitch?.IsChecked == true)
-                    .Check(UiText.Filler_RandomScaleField, _scaleSwitch, when: random)
-                    .Slider(UiText.Filler_ScaleMinField, _scaleMinSlider, when: () => random() && _scaleSwitch?.IsChecked == true)
-                    .Slider(UiText.Filler_ScaleMaxField, _scaleMaxSlider, when: () => random() && _scaleSwitch?.IsChecked == true)
-                    .Combo(UiText.Filler_VaryField, _varyCb, when: () => random() && (_rotationSwitch?.IsChecked == true || _scaleSwitch?.IsChecked == true))
+                b.Slider(UiText.Filler_JitterField, _jitterSlider, active: () => random() && !scatter())
+                    .TextBox(UiText.Filler_SeedField, _seedBox, active: random)
+                    .Check(UiText.Filler_RandomRotationField, _rotationSwitch, active: random)
+                    .Slider(UiText.Filler_RotMinDegField, _rotMinSlider, active: () => random() && _rotationSwitch?.IsChecked == true)
+                    .Slider(UiText.Filler_RotMaxDegField, _rotMaxSlider, active: () => random() && _rotationSwitch?.IsChecked == true)
+                    .Check(UiText.Filler_RandomScaleField, _scaleSwitch, active: random)
+                    .Slider(UiText.Filler_ScaleMinField, _scaleMinSlider, active: () => random() && _scaleSwitch?.IsChecked == true)
+                    .Slider(UiText.Filler_ScaleMaxField, _scaleMaxSlider, active: () => random() && _scaleSwitch?.IsChecked == true)
+                    .Combo(UiText.Filler_VaryField, _varyCb, active: () => random() && (_rotationSwitch?.IsChecked == true || _scaleSwitch?.IsChecked == true))
                     .Check(UiText.Filler_ConvertField, _convertSwitch)
                     .Check(UiText.LivePreview_Field, _livePreviewSwitch);
                 b.Context(() => UiText.S_OpenSeparator + _boundaryStatus?.Text + UiText.S_VisibleSeg + _elementStatus?.Text + UiText.S_CopyOrder + _countLabel?.Text)
@@ -355,7 +355,7 @@ namespace Tortabex.Tools.Filler
             Grid.SetColumn(boundaryColumn, 0);
             twoCols.Children.Add(boundaryColumn);
 
-            var boundaryBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickBoundaryBtn, isDanger: false, height: 34, fontSize: 13);
+            var boundaryBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickBoundaryBtn, isAccent: false, height: 34, fontSize: 13);
             boundaryBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             boundaryBtn.Click += (s, e) => RequestPickBoundary?.Invoke();
             boundaryColumn.Children.Add(boundaryBtn);
@@ -368,7 +368,7 @@ namespace Tortabex.Tools.Filler
             Grid.SetColumn(elementColumn, 2);
             twoCols.Children.Add(elementColumn);
 
-            var elementBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickElementBtn, isDanger: false, height: 34, fontSize: 13);
+            var elementBtn = PixyStyles.CreateStyledButton(UiText.Filler_PickElementBtn, isAccent: false, height: 34, fontSize: 13);
             elementBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             elementBtn.Click += (s, e) => RequestPickElement?.Invoke();
             elementColumn.Children.Add(elementBtn);
@@ -404,7 +404,7 @@ namespace Tortabex.Tools.Filler
             layoutStack.Children.Add(LabelledBox(UiText.Filler_SpacingLabel, AppText.S_Spacing100, out _spacingBox));
             // Slider inline pro modo Scatter (substitui o textbox de spacing).
             _scatterRow = PixyStyles.CreateInlineSlider(UiText.Filler_ScatterCountLabel, out _scatterCountSlider,
-                5, 500, 50, 5, AppText.S_Empty, isPercent: true, labelWidth: 48, centerAligned: false);
+                5, 500, 50, 5, AppText.S_Empty, showInteger: true, labelWidth: 48);
             _scatterCountSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             layoutStack.Children.Add(_scatterRow);
             _layoutCard.Child = layoutStack;
@@ -465,7 +465,7 @@ namespace Tortabex.Tools.Filler
             Grid.SetColumn(positionColumn, 0);
             optionsGrid.Children.Add(positionColumn);
             positionColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_JitterLabel, out _jitterSlider,
-                0, 1, 0.3, 0.05, AppText.S_Empty, isPercent: false, labelWidth: 48, centerAligned: false));
+                0, 1, 0.3, 0.05, AppText.S_Empty, showInteger: false, labelWidth: 48));
             _jitterSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
 
             positionColumn.Children.Add(LabelledBox(UiText.Filler_SeedLabel, AppText.S_FilSeedDefault, out _seedBox));
@@ -487,9 +487,9 @@ namespace Tortabex.Tools.Filler
             _rotationSwitch.Unchecked += (s, e) => RequestPreviewRefresh();
 
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_RotMinLabel, out _rotMinSlider,
-                0, 360, 0, 5, AppText.S_Deg, isPercent: true, labelWidth: 38, centerAligned: false));
+                0, 360, 0, 5, AppText.S_Deg, showInteger: true, labelWidth: 38));
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_RotMaxLabel, out _rotMaxSlider,
-                0, 360, 360, 5, AppText.S_Deg, isPercent: true, labelWidth: 38, centerAligned: false));
+                0, 360, 360, 5, AppText.S_Deg, showInteger: true, labelWidth: 38));
             _rotMinSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             _rotMaxSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
 
@@ -499,9 +499,9 @@ namespace Tortabex.Tools.Filler
             _scaleSwitch.Unchecked += (s, e) => RequestPreviewRefresh();
 
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_ScaleMinLabel, out _scaleMinSlider,
-                0.2, 3.0, 0.9, 0.05, AppText.S_MultSuffix, isPercent: false, labelWidth: 38, centerAligned: false));
+                0.2, 3.0, 0.9, 0.05, AppText.S_MultSuffix, showInteger: false, labelWidth: 38));
             rotationColumn.Children.Add(PixyStyles.CreateInlineSlider(UiText.Filler_ScaleMaxLabel, out _scaleMaxSlider,
-                0.2, 3.0, 1.1, 0.05, AppText.S_MultSuffix, isPercent: false, labelWidth: 38, centerAligned: false));
+                0.2, 3.0, 1.1, 0.05, AppText.S_MultSuffix, showInteger: false, labelWidth: 38));
             _scaleMinSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             _scaleMaxSlider.ValueChanged += (s, e) => RequestPreviewRefresh();
             _randomCard.Child = randomStack;
@@ -544,7 +544,7 @@ namespace Tortabex.Tools.Filler
             root.Children.Add(_countLabel);
 
             // ----- apply button -----
-            _applyBtn = PixyStyles.CreateStyledButton(UiText.Nivel_ApplyBtn, isDanger: false, height: 38, fontSize: 14);
+            _applyBtn = PixyStyles.CreateStyledButton(UiText.Nivel_ApplyBtn, isAccent: false, height: 38, fontSize: 14);
             _applyBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             _applyBtn.Click += (s, e) => RequestApply?.Invoke();
             FillerAnimation.Register();
