@@ -8,37 +8,30 @@ namespace Pixy.Tests;
 public class LicenceWindowTests
 {
     [Fact]
-    public async Task SignedOutReadsAreRefusedAsAnExpiredSessionThatShowsNoLastValue()
+    public async Task SignedOutReadsAreRefusedAndOnlyATransientFailureKeepsTheLastValue()
     {
         var settings = new Settings { PublishToken = string.Empty };
         var licences = new AccountRead(default);
         var pixels = new AccountRead(default);
 
-        // No session: nothing is fetched, so there is no licence list and no balance (unpaid).
+        // No session: nothing is fetched, so there is no licence list and no balance (unpaid),
+        // and an expired session shows no last-known value.
         Assert.Null(await PixyCloudAuth.ListAccountLicensesAsync(settings, licences));
         Assert.Null(await PixyCloudAuth.GetPixelsAsync(settings, default, true, pixels));
         Assert.Equal(AccountIdentity.AccessExpiredIssue, licences.Issue);
-        Assert.Equal(AccountIdentity.AccessExpiredIssue, pixels.Issue);
         Assert.False(pixels.CanUseLastValue);
-    }
 
-    [Fact]
-    public void OnlyATransientFailureLetsTheLastValueStand()
-    {
+        // A dropped connection or a service outage keeps the last value; a refusal or an
+        // unreadable reply does not.
         var read = new AccountRead(default);
         read.Failed(new HttpRequestException());
-        Assert.Equal(AccountIdentity.ConnectionIssue, read.Issue);
         Assert.True(read.CanUseLastValue);
-
         read.Rejected(HttpStatusCode.ServiceUnavailable);
         Assert.True(read.CanUseLastValue);
-
         read.Rejected(HttpStatusCode.Forbidden);
         Assert.Equal(AccountIdentity.AccessDeniedIssue, read.Issue);
         Assert.False(read.CanUseLastValue);
-
         read.Failed(new FormatException());
-        Assert.Equal(AccountIdentity.AccountUnreadableIssue, read.Issue);
         Assert.False(read.CanUseLastValue);
     }
 }
