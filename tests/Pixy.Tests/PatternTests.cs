@@ -217,4 +217,60 @@ public class PatternTests
         o.FadeOrigin = "no such origin";
         Assert.Equal((0.5, 0.5), (o.FadeOriginX, o.FadeOriginY));
     }
+
+    // A design explorer candidate on a 10 × 10 ft face without openings.
+    private static Tortabex.ExplorerCandidate Candidate(params List<V2>[] shapes) => new()
+    {
+        Outer = Geo.Rect(0, 0, 10, 10), Openings = new List<List<V2>>(), Shapes = shapes.ToList(), Holes = true
+    };
+
+    // Sixteen 2 × 2 ft pieces on a 2.5 ft grid: 64% of the face cut away.
+    private static Tortabex.ExplorerCandidate EvenCandidate() =>
+        Candidate(Enumerable.Range(0, 16).Select(i => Geo.Rect(i % 4 * 2.5, i / 4 * 2.5, i % 4 * 2.5 + 2, i / 4 * 2.5 + 2)).ToArray());
+
+    [Fact]
+    public void ExplorerScoresAnEvenCandidateOnTargetFullAndAnUnevenOneLower()
+    {
+        var even = EvenCandidate();
+        var uneven = Candidate(Geo.Rect(0, 0, 2, 2), Geo.Rect(3, 0, 5, 2), Geo.Rect(6, 0, 8, 2), Geo.Rect(0, 3, 2, 5),
+            Geo.Rect(3, 3, 5, 5), Geo.Rect(9, 9, 9.1, 9.1), Geo.Rect(9, 0, 9.1, 0.1));
+        foreach (var c in new[] { even, uneven })
+        {
+            Tortabex.ExplorerScoring.Measure(c);
+            Tortabex.ExplorerScoring.Score(c, 0.64, 5, preferEven: true);
+        }
+
+        Assert.Equal(0.64, even.Ratio, 9);
+        Assert.Equal((16, 0), (even.Count, even.Slivers));
+        Assert.Equal(100, even.Score);
+        Assert.Equal(2, uneven.Slivers);          // the two tiny pieces, under 8% of the median
+        Assert.True(uneven.Score < even.Score);
+    }
+
+    [Fact]
+    public void ExplorerScoringRules()
+    {
+        // A failed candidate scores nothing and gives its error as the reason.
+        var failed = Candidate();
+        failed.Error = "select a surface first";
+        Tortabex.ExplorerScoring.Score(failed, 0.5, 5, true);
+        Assert.Equal(0, failed.Score);
+        Assert.Equal(new[] { "select a surface first" }, failed.Why);
+
+        // A candidate without pieces is measured as an error.
+        var empty = Candidate();
+        Tortabex.ExplorerScoring.Measure(empty);
+        Assert.Equal("no interior divisions", empty.Error);
+
+        // Over the piece cap the size share shrinks in proportion: 16 pieces against 8 keep half of 25.
+        var capped = EvenCandidate();
+        Tortabex.ExplorerScoring.Measure(capped);
+        Tortabex.ExplorerScoring.Score(capped, 0.64, 5, true, maxPieces: 8);
+        Assert.Equal(87.5, capped.Score);
+
+        // The sampled settings cover every stratum of every axis exactly once.
+        var samples = Tortabex.ExplorerScoring.Samples(10, 3, 7);
+        for (int d = 0; d < 3; d++)
+            Assert.Equal(Enumerable.Range(0, 10), samples.Select(s => (int)(s[d] * 10)).OrderBy(k => k));
+    }
 }
