@@ -615,4 +615,72 @@ public class GeometryTests
         Assert.Empty(Tortabex.Tools.Booleans.BooleanEngine.ComputeOutputs([target], [apart], null, Op(Tortabex.Tools.Booleans.BooleanOp.Difference), out note));
         Assert.EndsWith(": the cut failed", note);
     }
+
+    // ---- Face Editor ----
+
+    private static Reference TopFace(DirectShape shape) =>
+        shape.get_Geometry(new Options()).OfType<Solid>().Single().Faces.Cast<Face>().OfType<PlanarFace>().Single(f => f.FaceNormal.Z > 0.5).Reference;
+
+    private static List<(XYZ Min, XYZ Max, double Volume)> Pieces(IEnumerable<Tortabex.Tools.FaceExtrude.FaceExtrudeOutput> outputs) =>
+        outputs.SelectMany(o => o.Solids).Select(s => (s.GetBoundingBox().Min, s.GetBoundingBox().Max, s.Volume)).ToList();
+
+    [Fact]
+    public void Face_editor_extrudes_a_grid_of_segments_off_the_picked_face()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var top = TopFace(Box(doc, 4, 4, 1));
+        var options = new Tortabex.Tools.FaceExtrude.FaceExtrudeOptions { Horizontal = 2, Vertical = 2, DepthFt = 0.5 };
+
+        var outputs = Tortabex.Tools.FaceExtrude.FaceExtrudeEngine.ComputeOutputs(doc, [top], options, out string note);
+
+        // The 4 ft top face splits into four 2 ft squares, each raised 0.5 ft off it.
+        Assert.Null(note);
+        var output = Assert.Single(outputs);
+        Assert.Equal(top.ConvertToStableRepresentation(doc), output.FaceStableRef);
+        Assert.Equal(4, output.SegmentsConsidered);
+        var pieces = Pieces(outputs);
+        Assert.Equal(4, pieces.Count);
+        Assert.All(pieces, p =>
+        {
+            Assert.Equal(2, p.Volume, 9);
+            Assert.Equal(1, p.Min.Z, 9);
+            Assert.Equal(1.5, p.Max.Z, 9);
+        });
+        Assert.Equal([(0.0, 0.0), (0.0, 2.0), (2.0, 0.0), (2.0, 2.0)], pieces.Select(p => (Math.Round(p.Min.X, 9), Math.Round(p.Min.Y, 9))).Order());
+    }
+
+    [Fact]
+    public void Face_editor_rules_gap_direction_curves_thinning_and_depth()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var top = TopFace(Box(doc, 4, 4, 1));
+        List<Tortabex.Tools.FaceExtrude.FaceExtrudeOutput> Run(Tortabex.Tools.FaceExtrude.FaceExtrudeOptions options, out string note) =>
+            Tortabex.Tools.FaceExtrude.FaceExtrudeEngine.ComputeOutputs(doc, [top], options, out note);
+
+        // The gap is shared between neighbours: every 2 ft cell loses a quarter foot on each side.
+        var gapped = Pieces(Run(new() { Horizontal = 2, Vertical = 2, DepthFt = 0.5, GapFt = 0.5 }, out _));
+        Assert.All(gapped, p => Assert.Equal(1.125, p.Volume, 9));
+        Assert.Contains(gapped, p => p.Min.IsAlmostEqualTo(new XYZ(0.25, 0.25, 1), 1e-9) && p.Max.IsAlmostEqualTo(new XYZ(1.75, 1.75, 1.5), 1e-9));
+
+        // Flipped, the segments go into the element instead of out of it; one cell is the whole face.
+        Assert.All(Pieces(Run(new() { Horizontal = 2, Vertical = 2, DepthFt = 0.5, FlipDirection = true }, out _)), p =>
+        {
+            Assert.Equal(0.5, p.Min.Z, 9);
+            Assert.Equal(1, p.Max.Z, 9);
+        });
+        Assert.Equal(8, Assert.Single(Pieces(Run(new() { Horizontal = 1, Vertical = 1, DepthFt = 0.5 }, out _))).Volume, 9);
+
+        // Without extrusion each segment's outline is kept as curves; thinning everything leaves no output.
+        var curves = Assert.Single(Run(new() { Horizontal = 2, Vertical = 2, ExtrudeEnabled = false }, out _));
+        Assert.Empty(curves.Solids);
+        Assert.Equal(16, curves.Curves.Count);
+        Assert.Empty(Run(new() { Horizontal = 2, Vertical = 2, ThinOutEnabled = true, ThinOutFraction = 1 }, out _));
+
+        Assert.Empty(Run(new() { DepthFt = 1e-6 }, out string note));
+        Assert.Equal("Polish size is too small; enter a larger size.", note);
+    }
 }

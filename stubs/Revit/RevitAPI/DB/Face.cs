@@ -84,13 +84,27 @@ public abstract class Face : GeometryObject
         return inside;
     }
 
-    /// <summary>The nearest point of the face to <paramref name="point"/>, or null when it falls outside the face.</summary>
+    /// <summary>The nearest point of the face to <paramref name="point"/>, or null when it falls outside the face (its edges count as on it).</summary>
     public IntersectionResult Project(XYZ point)
     {
         UV uv = ParametersOf(point);
-        if (!IsInside(uv)) return null;
+        if (!IsInside(uv) && !OnEdge(uv)) return null;
         XYZ onFace = Evaluate(uv);
         return new IntersectionResult(onFace, uv, 0, onFace.DistanceTo(point));
+    }
+
+    private bool OnEdge(UV point)
+    {
+        foreach (var polygon in UvPolygons())
+            for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
+            {
+                UV a = polygon[i], b = polygon[j];
+                double du = b.U - a.U, dv = b.V - a.V, length2 = du * du + dv * dv;
+                double t = length2 == 0 ? 0 : Math.Clamp(((point.U - a.U) * du + (point.V - a.V) * dv) / length2, 0, 1);
+                double eu = a.U + t * du - point.U, ev = a.V + t * dv - point.V;
+                if (eu * eu + ev * ev < 1e-18) return true;
+            }
+        return false;
     }
 
     /// <summary>The area of the face: the outer loop's area less the holes', on the surface.</summary>
