@@ -33,8 +33,8 @@ namespace Tortabex.Relations
             get
             {
                 string v; double d;
-                // Defaults to 1.0 when the "area" key is missing or not invariant-culture numeric.
-                return Decode(Settings).TryGetValue("area", out v)
+                // Defaults to 1.0 when the area-scale key is missing or not invariant-culture numeric.
+                return Decode(Settings).TryGetValue(TortabexRelations.AreaScaleKey, out v)
                     && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 1.0;
             }
         }
