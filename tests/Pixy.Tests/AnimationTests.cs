@@ -142,12 +142,12 @@ public class AnimationTests
         var layout = scene.SetDefinition(new AnimationDefinition(new PlaybackSettings()));
         var video = new VideoExportOptions { OutputPath = Path.Combine(Path.GetTempPath(), "pixy-no-encoder.mp4") };
 
-        Assert.Throws<InvalidOperationException>(() => VideoExporter.ExportAsync(scene, layout, null, video, null, CancellationToken.None));
-        Assert.Throws<ArgumentException>(() => VideoExporter.ExportAsync(scene, layout, TopView(), new VideoExportOptions(), null, CancellationToken.None));
+        Assert.Throws<InvalidOperationException>(() => { _ = VideoExporter.ExportAsync(scene, layout, null, video, null, CancellationToken.None); });
+        Assert.Throws<ArgumentException>(() => { _ = VideoExporter.ExportAsync(scene, layout, TopView(), new VideoExportOptions(), null, CancellationToken.None); });
 
         if (OperatingSystem.IsWindows() || VideoEncoderCatalog.FindAvailable(out _) != null) return;
         // No encoder anywhere: the video is refused before a frame is drawn (saving frames only is the way left).
-        var refused = Assert.Throws<InvalidOperationException>(() => VideoExporter.ExportAsync(scene, layout, TopView(), video, null, CancellationToken.None));
+        var refused = Assert.Throws<InvalidOperationException>(() => { _ = VideoExporter.ExportAsync(scene, layout, TopView(), video, null, CancellationToken.None); });
         Assert.Contains("No video encoder found", refused.Message);
         Assert.False(File.Exists(video.OutputPath));
     }
