@@ -321,6 +321,55 @@ public class KineticLayoutTests
     }
 }
 
+// The Kinetic job on a wall in a model: from its options to the panels it writes on the face.
+public class KineticGenerateTests
+{
+    [Fact]
+    public void Kinetic_writes_a_closed_panel_on_each_whole_cell_of_the_face_in_one_shape()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        // A 400 by 250 cm wall face, looking along -Y.
+        XYZ[] c = { new(0, 0, 0), new(400 * 0.0328084, 0, 0), new(400 * 0.0328084, 1, 0), new(0, 1, 0) };
+        var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList());
+        var wall = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        wall.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 250 * 0.0328084) });
+        var face = wall.get_Geometry(new Options()).OfType<Solid>().Single().Faces.Cast<Face>().OfType<PlanarFace>()
+            .Single(f => f.FaceNormal.IsAlmostEqualTo(-XYZ.BasisY));
+        var options = new KineticGeneratorOptions { Driver = KineticGeneratorEngine.DriverNames[0] };   // hex panels
+        options.Faces.Add(new KineticGeneratorFaceSelection
+        {
+            FaceReference = face.Reference, HostElementId = wall.Id,
+            StableFaceReference = face.Reference.ConvertToStableRepresentation(doc), FaceArea = face.Area
+        });
+
+        KineticGeneratorResult result = KineticGeneratorEngine.Generate(doc, options, null);
+
+        // The run lays out the cells the preview shows for the face; each whole one becomes a panel.
+        var layout = KineticGeneratorEngine.GetPreviewLayout(options.Faces[0].PreviewBoundary, options);
+        var whole = layout.Cells.Where(cell => cell.Fragments == null).ToList();
+        Assert.Equal(layout.Cells.Count, result.RequestedModules);
+        Assert.Equal(layout.Cells.Count - whole.Count, result.ClippedModules);
+        Assert.Equal(2, whole.Count);
+        Assert.Equal(whole.Count, result.CreatedPanels);
+
+        // Written as one shape beside the wall, one closed solid per panel, centred on its cell
+        // (the face's U runs along X and V up Z).
+        var written = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().Single(e => e.Id != wall.Id);
+        Assert.StartsWith("Kinetic-" + wall.Id, written.Name);
+        var panels = written.get_Geometry(new Options()).OfType<Solid>().ToList();
+        Assert.Equal(whole.Count, panels.Count);
+        foreach (var (panel, cell) in panels.Zip(whole))
+        {
+            Assert.True(panel.Volume > 0);
+            XYZ centre = panel.ComputeCentroid();
+            Assert.Equal(cell.Center.U, centre.X, 6);
+            Assert.Equal(cell.Center.V, centre.Z, 6);
+        }
+    }
+}
+
 public class KineticRuleTests
 {
     private static KineticGeneratorOptions Valid()

@@ -31,7 +31,7 @@ namespace Tortabex
             measured.basis = GetPlanarBasis(face);
 
             IList<CurveLoop> loops = face.GetEdgesAsCurveLoops();
-            var rings = loops.Select(r => r.Select(c => new V2(c.GetEndPoint(0).X, c.GetEndPoint(0).Y)).ToList()).ToList();
+            var rings = loops.Select(r => r.Select(c => measured.ToLocal(c.GetEndPoint(0))).ToList()).ToList();
 
             Mesh mesh = face.Triangulate(1.0);
             measured.triangles = new List<List<V2>>(mesh.NumTriangles);

@@ -138,8 +138,12 @@ internal static class SolidClipper
         var rest = solid;
         foreach (PlanarFace face in convex.Faces)
         {
-            var outside = Clip(rest, face.Origin, face.FaceNormal.Negate());
-            pieces.AddRange(outside.Faces.Items);
+            // Only a part that reaches past the face is cut off: a solid lying against the face
+            // (on its plane) leaves nothing outside it.
+            XYZ n = face.FaceNormal.Normalize();
+            if (rest.Faces.Items.OfType<PlanarFace>().SelectMany(f => f.Loops).SelectMany(SolidBuilder.Ring)
+                    .Any(p => (p - face.Origin).DotProduct(n) > Tolerance))
+                pieces.AddRange(Clip(rest, face.Origin, face.FaceNormal.Negate()).Faces.Items);
             rest = Clip(rest, face.Origin, face.FaceNormal);
             if (rest.Faces.Size == 0) break;
         }
