@@ -45,6 +45,7 @@ namespace RevitPano
                     PanoConfig.PanoWidthPx / 2, path, PanoConfig.JpegQuality);
 
                 sw.Stop();
+                PanoCapturer.Explorer.LatestPano = path;
                 return path;
             }
             finally

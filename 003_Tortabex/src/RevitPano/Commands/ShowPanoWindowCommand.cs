@@ -54,8 +54,8 @@ public class ShowPanoWindowCommand : IExternalCommand
             var materials = BimContext.MaterialNames(doc);
 
             // One count per window opened.
-            DalvaLia.Core.TortabexActivity.Track(DalvaLia.Core.TortabexActivity.CommandId,
-                                             DalvaLia.Core.TortabexActivity.CommandName);
+            DalvaLia.Core.PixyActivity.Track(DalvaLia.Core.PixyActivity.CommandId,
+                                             DalvaLia.Core.PixyActivity.CommandName);
             // The preview reads the window through a lambda, because _window is only assigned on
             // the next statement.
             _livePreview = new LivePreviewController(commandData.Application, () => _window);

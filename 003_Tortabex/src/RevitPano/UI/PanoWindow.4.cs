@@ -183,7 +183,7 @@ public partial class PanoWindow : Window
             return;
         }
         _currentPath = path;
-        _preview.Source = bmp;
+        _preview.Source = _current = bmp;
         _previewHint.Visibility = Visibility.Collapsed;
         Recompose();
         UpdateModelAvailability();
@@ -536,7 +536,7 @@ public partial class PanoWindow : Window
     /// Decodes an image to a frozen BitmapImage, loaded fully up front
     /// (OnLoad) so the file isn't held open afterwards.
     /// </summary>
-    private static BitmapImage LoadBitmap(string path, int decodeWidth)
+    private static BitmapImage LoadBitmap(string path, int decodeWidth = 2048)
     {
         var bmp = new BitmapImage();
         bmp.BeginInit();

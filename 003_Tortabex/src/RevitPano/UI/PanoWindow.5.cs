@@ -708,7 +708,7 @@ public partial class PanoWindow : Window
         public System.Windows.Controls.WrapPanel Panel
         {
             get;
-        }
+        } = new System.Windows.Controls.WrapPanel();
         public int Selected
         {
             get;
