@@ -221,7 +221,123 @@ namespace Tortabex.Pet
             => CapabilityResult.Fail(message);
 
         public Task<CapabilityResult> NavigateAsync(JsonObject request, CancellationToken cancel)
-            => ReadAsync(app => Navigate(app, request, cancel), cancel, 60);
+        {
+            return ReadAsync(app =>
+            {
+                var location = request["location"];
+                double? zoom = null;
+                var z = Str(request["zoom"]);
+                // A zoom value that is present but cannot be parsed becomes 1.0. Below, 1.0 means
+                // "no zoom" when calling Navigate.
+                if (z.Length > 0) zoom = double.TryParse(z, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 1.0;
+                var pet = request["pet"];
+                var manager = Win32.ControlManager;
+                if (manager is null) return Failed("I could not reach Revit's main Window control manager.");
+                // Revit must have a document open before any window or view work is done.
+                var windows = manager.GetWindows(filterByProcessId: false, filterByVisible: true);
+                if (app.ActiveUIDocument is null)
+                    return Failed("Open a Revit model first.");
+                Win32.ControlWrapper button = null;
+                foreach (var window in windows)
+                {
+                    cancel.ThrowIfCancellationRequested();
+                    // When the request carries a pet id, windows titled "Pixy Pet" are skipped
+                    // during this scan.
+                    if (!string.IsNullOrWhiteSpace(pet?["id"]?.ToString())
+                        && window.Title.StartsWith("Pixy Pet", StringComparison.Ordinal))
+                        continue;
+                    // The first visible WPF window whose finite size is 504–512 wide and 84–292
+                    // tall is taken as the control to restore. NaN and infinite sizes are excluded
+                    // because auto-sized windows report them.
+                    if (window.Content is System.Windows.FrameworkElement
+                        && !double.IsNaN(window.Width) && !double.IsInfinity(window.Width) &&
+                        !double.IsNaN(window.Height) && !double.IsInfinity(window.Height) &&
+                        window.Width >= 504 && window.Width <= 512 && window.Height >= 84 &&
+                        window.Height <= 292)
+                    {
+                        button = window;
+                        break;
+                    }
+                }
+                var saved = location;
+                // In the Family Editor the view changes only if the pet presentation gives a
+                // numeric target_size of at most 120.
+                if (app.ActiveUIDocument.Document.IsFamilyDocument
+                    && (pet is not JsonObject presentation
+                        || presentation["target_size"]?.AsValue().TryGetValue<double>(out var size) != true
+                        || size > 120d))
+                    return Failed("Restore the compact Pixy Pet before changing the Family Editor view.");
+                // The arms are tested in order: a zoom_to action, then any other action (a level
+                // takes precedence over an element id), then a view name, then a level, then a
+                // target. A location that fails every test throws, so no view changes silently.
+                var changed = saved switch
+                {
+                    JsonObject o when Str(o["action"]).Equals("zoom_to", StringComparison.OrdinalIgnoreCase) =>
+                        Navigation.ZoomToElement(app.ActiveUIDocument, o["element_id"] is JsonValue ? (long)o["element_id"] : throw new InvalidOperationException("The remembered view location is incomplete; undo the action and preview it again.")) ? "the element" :
+                            throw new InvalidOperationException("The remembered view location is incomplete; undo the action and preview it again."),
+                    JsonObject o when Str(o["action"]).Length > 0 =>
+                        (o["level"]?.GetValue<string>().Length > 0
+                            ? Navigation.Navigate(app.ActiveUIDocument, o["level"].GetValue<string>(), o["view_type"]?.GetValue<string>(), false)
+                            : Navigation.ZoomToElement(app.ActiveUIDocument, o["element_id"] is JsonValue ? (long)o["element_id"] : throw new InvalidOperationException("The remembered view location is incomplete; undo the action and preview it again.")))
+                            ? "the earlier view"
+                            : throw new InvalidOperationException("The remembered view location is incomplete; undo the action and preview it again."),
+                    JsonObject o when Str(o["name"]).Length > 0 =>
+                        Navigation.Navigate(app.ActiveUIDocument, Str(o["name"]), Str(o["type"]), zoom != 1.0)
+                            ? "the remembered view"
+                            : throw new InvalidOperationException("The remembered view is gone. Undo this navigation and open that Family Editor panel directly."),
+                    JsonObject o when Str(o["level"]).Length > 0 => Navigation.Navigate(app.ActiveUIDocument, Str(o["level"]), Str(o["view_type"]), false) ? "the level" :
+                        throw new InvalidOperationException($"I could not find the remembered level, {o["level"]}. Undo the action and look again."),
+                    JsonObject o when Str(o["target"]).Length > 0 =>
+                        Navigation.ZoomToElement(app.ActiveUIDocument,
+                            o["element_id"] is JsonValue ? (long)o["element_id"] : throw new InvalidOperationException("The remembered view target is incomplete. Undo the action and look again."))
+                            ? o["target"].GetValue<string>()
+                            : throw new InvalidOperationException($"I could not find the remembered view, {o["target"]}. Undo the action and look again."),
+                    _ => throw new InvalidOperationException("The remembered view location is incomplete. Undo the action and preview it again.")
+                };
+                // The pet window is resized and moved only when a pet payload was sent and a
+                // matching window was found. Otherwise only the view changed.
+                if (pet is not null && button is not null)
+                {
+                    var petWindow = (System.Windows.Window)button.WrappedElement;
+                    petWindow.Title = pet["title"]?.GetValue<string>() ?? "Pixy Pet";
+                    if (pet["icon"] is not null)
+                    {
+                        // With OnLoad caching the bitmap is read fully during EndInit, so the
+                        // stream can be disposed, and Freeze lets the image be shared across
+                        // threads.
+                        using var stream = new MemoryStream(Convert.FromBase64String(pet["icon"]!.GetValue<string>()));
+                        var image = new System.Windows.Media.Imaging.BitmapImage();
+                        image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit(); image.Freeze();
+                        ((System.Windows.Controls.Image)((System.Windows.Controls.Button)((System.Windows.Controls.Grid)petWindow.Content).FindName("Character")).Content).Source = image;
+                    }
+                    // target_size becomes both the width and the height, so the restored window is
+                    // square.
+                    var target = (double)pet["target_size"];
+                    petWindow.Width = target; petWindow.Height = target; petWindow.UpdateLayout();
+                    // Anchors the window 28 units from the right edge of the work area, and 28
+                    // units above its bottom. It never goes higher than 28 units below the top.
+                    petWindow.Left = SystemParameters.WorkArea.Right - target - 28;
+                    petWindow.Top = Math.Max(SystemParameters.WorkArea.Top + 28, SystemParameters.WorkArea.Bottom - petWindow.ActualHeight - 28);
+                    button.BringToTop();
+                    return Done($"Changed the Revit view to {changed}, restored Pixy Pet, and kept it above Revit.",
+                        new JsonObject { ["changed_view"] = true, ["kind"] = "live_view",
+                            ["action_stamp"] = pet?["action_stamp"]?.DeepClone(),
+                            ["action_id"] = pet?["id"]?.DeepClone(),
+                            ["pet_restored"] = true,
+                            ["object_id"] = location is JsonObject l ? l["id"]?.DeepClone() ?? l["element_id"]?.DeepClone() : null,
+                            ["target"] = location is JsonObject l2 ? l2["name"] ?? l2["element_id"] ?? l2["id"] : zoom is null ? "Pixy" : "Revit view",
+                            ["undo"] = true });
+                }
+                // Both outcomes report the undo flag together with the same stamp and id fields.
+                return Done($"Changed the Revit view to {changed}.",
+                    new JsonObject { ["changed_view"] = true, ["kind"] = "live_view", ["undo"] = true,
+                        ["action_stamp"] = pet?["action_stamp"]?.DeepClone(),
+                        ["action_id"] = pet?["id"]?.DeepClone(),
+                        ["pet_restored"] = true,
+                        ["object_id"] = location is JsonObject loc ? loc["id"]?.DeepClone() ?? loc["element_id"]?.DeepClone() : null,
+                        ["target"] = location is JsonObject loc2 ? loc2["name"] ?? loc2["element_id"] ?? loc2["id"] : zoom is null ? "Pixy" : "Revit view" });
+            }, cancel, 60);
+        }
         /// <summary>
         /// Logging must never break the caller, so every exception is swallowed.
         /// </summary>

@@ -14,4 +14,7 @@ public class UIView
     public ElementId ViewId { get; }
 
     public void Close() { }
+
+    /// <summary>Zooms the view window to show its whole extent (a host-side display change).</summary>
+    public void ZoomToFit() { }
 }
