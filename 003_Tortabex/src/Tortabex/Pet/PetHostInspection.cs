@@ -371,8 +371,8 @@ internal sealed partial class PetHostInspection
     }
 
     public Task<JsonNode> QueryProjectAsync(JsonObject query, CancellationToken cancel)
-        => ReadAsync(new QueryRunner { query = query, cancel = cancel }.Run, cancel, preserveErrors: true);
+        => ReadAsync(app => Query(app, query, cancel), cancel, preserveErrors: true);
 
     public Task<JsonNode> CheckModelHealthAsync(CancellationToken cancel)
-        => ReadAsync(new HealthRunner { cancel = cancel }.Run, cancel, preserveErrors: true);
+        => ReadAsync(app => Health(app, cancel), cancel, preserveErrors: true);
 }
