@@ -18,29 +18,65 @@ namespace Tortabex
         {
             PixyIdling.CaptureUiThread();
             PixyWpfHost.Ensure();
-            // ToolManager.InitializeExternalEvent(application) goes here once ToolManager compiles.
+            PixyLocalizer.Install();
+            PixyTrialGate.Install();
+            ToolManager.InitializeExternalEvent(application);
 
             application.CreateRibbonTab(Pet.Tab.Name);
             RibbonPanel panel = application.CreateRibbonPanel(Pet.Tab.Name, Pet.Tab.Name);
-            // One PushButtonData per command class, with its availability class, goes here as
-            // each command compiles; PixyPetHost.Register(panel) and WatchRevit(application),
-            // StudioHost.Install(application) likewise.
+            PushButton licenses = AddButton(panel, typeof(Account.AccountCommand), "Licenses", null);
+            AddButton(panel, typeof(PatternGeneratorCommand), "Pattern\nGenerator", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(KineticGeneratorCommand), "Kinetic\nFacade", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(FinGeneratorCommand), "Fin\nGenerator", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(ImageToBlocksApplication), "Image to\nBlocks", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(ThemeGeneratorCommand), "Theme\nGenerator", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(Tools.Booleans.BooleanToolCommand), "Booleans", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(Tools.GeometryBender.GeometryBenderCommand), "Geometry\nBender", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(Tools.FaceExtrude.FaceExtrudeCommand), "Face\nExtrude", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(Tools.Scale.ScaleToolCommand), "Scale", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(FloorFillerCommand), "Floor\nFiller", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(FloorSplitterCommand), "Floor\nSplitter", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(ScheduleStudio.StudioCommand), "Schedule\nStudio", typeof(ScheduleStudio.StudioAvailability));
+            DalvaLia.Core.AiSuiteRibbonState.Register(AddButton(panel, typeof(DalvaLia.Commands.GenerateCommand), "AI 3D", typeof(HardBlockAvailability)));
+            AddButton(panel, typeof(DalvaLia.Commands.ExportGlbCommand), "Export\nGLB", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(RevitPano.Commands.ShowPanoWindowCommand), "360\nPanorama", typeof(HardBlockAvailability));
+            AddButton(panel, typeof(ServicesCommand), "Services", null);
+            Pet.PixyPetHost.Register(panel);
+            Pet.PixyPetHost.WatchRevit(application);
+            ScheduleStudio.StudioHost.Install(application);
             ModelessToolHost.CloseWithProjects(application);
 
-            // The continuation after the icons (RibbonLicenseManagerIcon.Attach /
-            // ScheduleStartupUpdateCheck / StartSupportUnreadPolling, then the licence client's
-            // A.A.StartHeartbeat, RunStartupPromotionalFlowsIfNeeded and
-            // ShouldShowPendingUpdateAtStartup) is passed here once those classes compile.
-            RibbonDeferredStartup.ScheduleIconLoad(application);
+            RibbonDeferredStartup.ScheduleIconLoad(application, () =>
+            {
+                RibbonLicenseManagerIcon.Attach(application, licenses, RibbonDeferredStartup.PlaceholderLarge());
+                RibbonLicenseManagerIcon.ScheduleStartupUpdateCheck(application);
+                RibbonLicenseManagerIcon.StartSupportUnreadPolling();
+                DalvaLia.Core.AiSuiteRibbonState.RequestRefresh();
+                A.A.StartHeartbeat();
+                A.A.RunStartupPromotionalFlowsIfNeeded();
+                if (A.A.ShouldShowPendingUpdateAtStartup()) A.A.ShowPendingUpdateTaskDialog();
+            });
             return Result.Succeeded;
         }
 
         public Result OnShutdown(UIControlledApplication application)
         {
-            // StudioHost.Shutdown(application), Pet.PixyPetHost.Shutdown() and
-            // ToolManager.Dispose() go here, before the flush, once their areas compile.
+            ScheduleStudio.StudioHost.Shutdown(application);
+            Pet.PixyPetHost.Shutdown();
+            ToolManager.Dispose();
             DalvaLia.Core.PixyActivity.Flush();
             return Result.Succeeded;
+        }
+
+        /// <summary>One button per command class; its icon is a blank placeholder (no PNG ships).</summary>
+        private static PushButton AddButton(RibbonPanel panel, System.Type command, string text, System.Type availability)
+        {
+            var data = new PushButtonData(command.Name, text, command.Assembly.Location, command.FullName)
+            {
+                AvailabilityClassName = availability?.FullName,
+                LargeImage = RibbonDeferredStartup.PlaceholderLarge()
+            };
+            return panel.AddItem(data) as PushButton;
         }
     }
 }
