@@ -38,6 +38,9 @@ namespace A
 
         // ---- the add-in's calls ---------------------------------------------------------------
 
+        /// <summary>The licence manager window B opened, while it is open.</summary>
+        internal static Window LicenseWindow => _licenseWindow;
+
         /// <summary>True while output must carry the trial mark: a trial is on, or no paid licence is held.</summary>
         public static bool IsTrial() => PixyTrialUiState.IsTrialActive || !HasActiveStandardLicenses();
 

@@ -7,7 +7,7 @@ namespace Tortabex
     /// <summary>The add-in's entry state the licence client reads: the licence manager window, while it is open.</summary>
     internal static class PixyEntry
     {
-        internal static Window PixyLicenseManagerDialogParent { get; set; }
+        internal static Window PixyLicenseManagerDialogParent => A.A.LicenseWindow;
     }
 
     /// <summary>Runs a module's dialog work while its owner window is disabled, as a modal over it.</summary>
