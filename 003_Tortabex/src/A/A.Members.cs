@@ -48,9 +48,8 @@ namespace A
         public static bool aa() => IsTrial();
 
         /// <summary>
-        /// The trial-run scope around one run of a tool. A run of a trial tool counts one run off the
-        /// local pool at once; when the scope ends the key's journalled runs are settled with the
-        /// server in the background.
+        /// The trial-run scope around one run of a tool (admitted and counted by w). When the scope
+        /// ends, the key's journalled runs are settled with the server in the background.
         /// </summary>
         public static IDisposable aH(string toolName) => new TrialRunScope(GetCanonicalToolName(toolName ?? string.Empty));
 
@@ -59,12 +58,7 @@ namespace A
             private readonly string _tool;
             private int _disposed;
 
-            public TrialRunScope(string tool)
-            {
-                _tool = tool;
-                if (u(tool) && PixyTrialUiState.ShouldShowCounter)
-                    PixyTrialUiState.DecrementLocallyOptimistic();
-            }
+            public TrialRunScope(string tool) => _tool = tool;
 
             public void Dispose()
             {
