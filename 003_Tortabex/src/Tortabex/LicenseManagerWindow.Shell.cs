@@ -102,6 +102,7 @@ namespace Tortabex
             var page = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(24) };
             page.Children.Add(_headerTitle);
             page.Children.Add(BuildAccountCard());
+            _tortabexEditNameButton.Click += async (_, _) => await EditDisplayNameAsync();
             page.Children.Add(BuildUpgradeCard());
             page.Children.Add(BuildGetStartedCard());
             page.Children.Add(BuildPlansCard());
@@ -112,6 +113,11 @@ namespace Tortabex
             FrameworkElement social = BuildSocialLinksBar();
             social.Margin = new Thickness(0, 14, 0, 0);
             page.Children.Add(social);
+            Button support = GhostButton(TortabexLocalizer.T("cs.btn.support"), 32, 12);
+            support.HorizontalAlignment = HorizontalAlignment.Right;
+            support.Margin = new Thickness(0, 10, 0, 0);
+            support.Click += async (_, _) => await ShowSupportWindowAsync();
+            page.Children.Add(support);
 
             var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = page };
             PixyStyles.ApplyPixyScrollStyle(scroller);
@@ -172,7 +178,8 @@ namespace Tortabex
             _addLicenseButton = PixyStyles.CreateStyledButton(Tortabex.Localization.Strings.Add, false, 32, 12);
             _addLicenseButton.MinWidth = 90;
             _addLicenseButton.Click += AddLicenseButton_Click;
-            _removeLicenseButton = GhostButton(Tortabex.Localization.Strings.Remove, 32, 12);
+            // The button runs the outage reset, which labels it "Reset for Outage" when done.
+            _removeLicenseButton = GhostButton("Reset for Outage", 32, 12);
             _removeLicenseButton.MinWidth = 90;
             _removeLicenseButton.Click += ResetLicenseButton_Click;
 
@@ -215,13 +222,58 @@ namespace Tortabex
             }
         }
 
+        /// <summary>Asks for a new display name and saves it on the account, then refreshes.</summary>
+        private async Task EditDisplayNameAsync()
+        {
+            AccountRefresh owner = _currentRefresh;
+            if (!Current(owner) || !PixyCloudAuth.IsSignedIn(owner.Settings)) return;
+            var state = new TextInputDialogState
+            {
+                input = new TextBox { Text = _tortabexAccountStatusText.Text, FontSize = 13, Margin = new Thickness(0, 8, 0, 12) }
+            };
+            PixyStyles.StyleTextBoxRounded(state.input, 32);
+            Button save = PixyStyles.CreateStyledButton("Save", false, 32, 12);
+            Button cancel = GhostButton("Cancel", 32, 12);
+            save.Click += state.OnSaveClick;
+            cancel.Click += state.OnCancelClick;
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(cancel);
+            buttons.Children.Add(Spacer(8));
+            buttons.Children.Add(save);
+            var panel = new StackPanel { Margin = new Thickness(18) };
+            panel.Children.Add(new TextBlock { Text = "Display name", FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = AiNavy });
+            panel.Children.Add(state.input);
+            panel.Children.Add(buttons);
+            state.dialog = new Window
+            {
+                Title = "Display name", Content = panel, Width = 360, SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize,
+                Background = Brushes.White, Owner = this, ShowInTaskbar = false
+            };
+            state.dialog.KeyDown += state.OnDialogKeyDown;
+            state.dialog.Loaded += state.OnDialogLoaded;
+            state.dialog.ShowDialog();
+            string name = (state.input.Text ?? string.Empty).Trim();
+            if (!state.save || name.Length == 0 || !Current(owner)) return;
+            string saved = await PixyCloudAuth.SyncDisplayNameAsync(owner.Settings, name);
+            if (!Current(owner)) return;
+            if (saved == null)
+                ModernMessageBox.Show(AccountIdentity.AccountServiceIssue, "Pixy", MessageBoxButton.OK, MessageBoxImage.Warning);
+            else
+                await RefreshAllAsync();
+        }
+
         // ---- Refresh plumbing.
 
         /// <summary>True while the request is the latest refresh of an open window.</summary>
         private bool Current(AccountRefresh request) => request != null && !_closed && ReferenceEquals(request, _currentRefresh);
 
-        /// <summary>Offers (plans, packs, checkout) only once a balance read has said what the account holds.</summary>
-        private bool OffersReady => _balanceKnown;
+        /// <summary>
+        /// Offers (plans, packs, checkout) for the latest refresh: signed out there is no
+        /// subscription to charge over; signed in, only once a balance read has said what the
+        /// account holds.
+        /// </summary>
+        private bool OffersReady => Current(_currentRefresh) && (!PixyCloudAuth.IsSignedIn(_currentRefresh.Settings) || _balanceKnown);
 
         private Task RefreshAllAsync() => RefreshLicenseInfoAsync();
 

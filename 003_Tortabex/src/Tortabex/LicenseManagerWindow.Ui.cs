@@ -620,13 +620,13 @@ namespace Tortabex
 				}
 
 				var confirm = ModernMessageBox.Ask(
-				        TortabexLocalizer.T("cs.verify-email.body", _currentRefresh?.Email),
+				        TortabexLocalizer.T("cs.verify-email.body", _tortabexVerifyEmailAddress ?? _currentRefresh?.Email),
 				        TortabexLocalizer.T("cs.verify-email.title"));
 				if (!confirm) return;
 
 				// The returned message is shown as is; the ok flag only picks the information or
 				// warning icon.
-				var (ok, message) = await TortabexCloudAuth.TryResendVerificationAsync();
+				var (ok, message) = await TortabexCloudAuth.TryResendVerificationAsync(_tortabexVerifyEmailAddress);
 				ModernMessageBox.Show(
 				        message, TortabexLocalizer.T("cs.accounts.title"),
 				        MessageBoxButton.OK,

@@ -36,7 +36,7 @@ namespace DalvaLia.Core
                 var json = JsonSerializer.Serialize(body);
 
                 using var response = await PostJsonAsync(
-                    "https://center.example/api/support/ticket/",
+                    PixyCloudLinks.Api + "support/ticket/",
                     json,
                     SupportTimeout,
                     settings?.EffectivePublishToken,
@@ -105,7 +105,7 @@ namespace DalvaLia.Core
                 var json = JsonSerializer.Serialize(body);
 
                 using var response = await PostJsonAsync(
-                    "https://center.example/api/support/ticket/",
+                    PixyCloudLinks.Api + "support/ticket/",
                     json,
                     SupportTimeout,
                     settings?.EffectivePublishToken,
@@ -154,7 +154,7 @@ namespace DalvaLia.Core
             // InvalidOperationException.
             if (string.IsNullOrWhiteSpace(token)) throw new InvalidOperationException(@"当前没有可删除的账号凭据");
             var request = JsonSerializer.Serialize(new { passwd = newPassword ?? string.Empty });
-            using var response = await PostJsonAsync("https://center.example/api/team/delete", request, TimeSpan.FromSeconds(30), token, System.Threading.CancellationToken.None).ConfigureAwait(false);
+            using var response = await PostJsonAsync(PixyCloudLinks.Api + "team/delete", request, TimeSpan.FromSeconds(30), token, System.Threading.CancellationToken.None).ConfigureAwait(false);
             string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             AuthResponse? parsed = null;
             // Parse errors are ignored so that a non-JSON reply still reaches the status check
@@ -210,7 +210,7 @@ namespace DalvaLia.Core
                 var json = JsonSerializer.Serialize(body);
 
                 using var response = await PostJsonAsync(
-                    "https://center.example/api/support/imprint/update",
+                    PixyCloudLinks.Api + "support/imprint/update",
                     json,
                     SupportTimeout,
                     settings?.EffectivePublishToken,
@@ -242,7 +242,7 @@ namespace DalvaLia.Core
                 // The device name is the machine name with a suffix, for example host "DESK1"
                 // gives "DESK1 (Pixy)".
                 var request = JsonSerializer.Serialize(new { fingerprint = DeviceFingerprint(), device_name = Environment.MachineName + @" (Pixy)" });
-                using var response = await PostJsonAsync("https://center.example/api/auth/device", request, TimeSpan.FromSeconds(15), token, System.Threading.CancellationToken.None).ConfigureAwait(false);
+                using var response = await PostJsonAsync(PixyCloudLinks.Api + "auth/device", request, TimeSpan.FromSeconds(15), token, System.Threading.CancellationToken.None).ConfigureAwait(false);
                 // Any non-2xx status returns false without reading the body.
                 if (!response.IsSuccessStatusCode) return false;
                 var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -255,7 +255,7 @@ namespace DalvaLia.Core
                 settings.CloudTokenIssuedAt = DateTime.UtcNow;
                 // The endpoint and token are set together so the stored token always pairs with
                 // the host that issued it.
-                settings.PublishEndpoint = "https://center.example/";
+                settings.PublishEndpoint = PixyCloudLinks.PublishEndpoint;
                 settings.PublishToken = parsed.Token;
                 // Save's result is not checked, so true can be returned even when nothing reached
                 // disk.
@@ -286,7 +286,7 @@ namespace DalvaLia.Core
                 if (string.IsNullOrWhiteSpace(token))
                     return null;
                 var req = JsonSerializer.Serialize(new { passwd = displayName ?? string.Empty });
-                using var resp = await PostJsonAsync(@"https://center.example/api/auth/profile/update", req, TimeSpan.FromSeconds(10), token, System.Threading.CancellationToken.None).ConfigureAwait(false);
+                using var resp = await PostJsonAsync(PixyCloudLinks.Api + "auth/profile/update", req, TimeSpan.FromSeconds(10), token, System.Threading.CancellationToken.None).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                     return null;
                 var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);

@@ -64,14 +64,16 @@ public static partial class PixyCloudAuth
         using var response = await PostJsonAsync(PixyCloudLinks.Api + "auth/sign-out", "{}", TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
     }
 
-    /// <summary>Asks the service to send the account's verification e-mail again.</summary>
-    public static async Task<(bool ok, string message)> TryResendVerificationAsync()
+    /// <summary>Asks the service to send the verification e-mail again: to the signed-in account,
+    /// or, signed out, to the account e-mail a licence on this device is linked to.</summary>
+    public static async Task<(bool ok, string message)> TryResendVerificationAsync(string email = null)
     {
         string token = Settings.Load()?.EffectivePublishToken;
-        if (string.IsNullOrWhiteSpace(token)) return (false, AccountIdentity.AccessExpiredIssue);
+        if (string.IsNullOrWhiteSpace(token) && string.IsNullOrWhiteSpace(email)) return (false, AccountIdentity.AccessExpiredIssue);
         try
         {
-            using var response = await PostJsonAsync(PixyCloudLinks.Api + "auth/resend-verification", "{}", TimeSpan.FromSeconds(15), token).ConfigureAwait(false);
+            string json = string.IsNullOrWhiteSpace(token) ? JsonSerializer.Serialize(new { email = email.Trim() }) : "{}";
+            using var response = await PostJsonAsync(PixyCloudLinks.Api + "auth/resend-verification", json, TimeSpan.FromSeconds(15), string.IsNullOrWhiteSpace(token) ? null : token).ConfigureAwait(false);
             string raw = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             SupportGenericResponse payload = null;
             try { payload = JsonSerializer.Deserialize<SupportGenericResponse>(raw, JsonOptions); } catch { }
