@@ -683,4 +683,35 @@ public class GeometryTests
         Assert.Empty(Run(new() { DepthFt = 1e-6 }, out string note));
         Assert.Equal("Polish size is too small; enter a larger size.", note);
     }
+
+    // ---- Relations ----
+
+    [Fact]
+    public void Relation_records_a_pattern_run_and_reads_back_its_settings()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var wall = Box(doc, 4, 4, 1);
+        var made = Box(doc, 1, 1, 1, new XYZ(0, 0, 1));
+        var options = new PatternOptions { PatternType = "Hexagon", HoleBias = 0.25, MaterialId = new ElementId(42L) };
+
+        Tortabex.Relations.TortabexRelations.RecordPattern(doc, wall, TopFace(wall), options, 2.5, [made.Id, made.Id]);
+
+        var record = Assert.Single(Tortabex.Relations.TortabexRelations.All(doc));
+        Assert.Equal(Tortabex.Relations.TortabexRelations.PatternTool, record.Tool);
+        Assert.Equal(wall.UniqueId, record.SourceUniqueId);
+        Assert.Equal([made.UniqueId], record.Generated);
+        Assert.Equal(Tortabex.Bim.TortabexLang.RelationStateOk, record.State);
+        // The settings carry the area scale and the options the regeneration runs with.
+        Assert.Equal(2.5, record.AreaScale);
+        var decoded = Tortabex.Relations.TortabexRelations.DecodeOptions(record.Settings);
+        Assert.Equal("Hexagon", decoded.PatternType);
+        Assert.Equal(0.25, decoded.HoleBias);
+        Assert.Equal(42L, decoded.MaterialId.Value);
+
+        // Recording the same source and face again updates the one record.
+        Tortabex.Relations.TortabexRelations.RecordPattern(doc, wall, TopFace(wall), options, 1, [wall.Id], create: false);
+        Assert.Equal(1.0, Assert.Single(Tortabex.Relations.TortabexRelations.All(doc)).AreaScale);
+    }
 }
