@@ -92,7 +92,7 @@ namespace Tortabex.Tools.Scale
                 .Slider("Tools.Scale.ZFactor", _sliderZ, () => _lockSwitch == null || !_lockSwitch.IsChecked.GetValueOrDefault())
                 .Combo("Tools.Scale.LocationPoint", _originCombo)
                 .Check("Tools.Scale.DirectShape.Switch", _convertSwitch)
-                .Check("RP.S(\"Common.Preview\")", _livePreviewSwitch)
+                .Check("Common.Preview", _livePreviewSwitch)
                 .Context(() => _selectionStatus?.Text + RP.S("ToolSettings.BoundToolContext") + (_lockSwitch?.IsChecked == true ? RP.S("ToolSettings.OneFactorLockedContext") : RP.S("ToolSettings.IndependentFactorsContext")) + RP.S("ToolSettings.TransformPreviewHelpContext"))
                 .Generate(RP.S("Tools.Scale.Generate"),
                     blocker: () => _selected.Count == 0 ? RP.S("Tools.Scale.NoElementsSelected") : BuildOptions().IsIdentity ? RP.S("Tools.Scale.IdentityFactors") : null,
