@@ -17,9 +17,6 @@ namespace Tortabex
 
             void add(string name, string description, string ink, string surface, string accent, string highlight, string? wallRule, string? siteRule, Func<string, string>? lookRule = null)
             {
-                // Colours that are hidden values not had here (opaque tokens, not hex) can't be read:
-                // the preset is left out rather than failing the whole table.
-                if (!new[] { ink, surface, accent, highlight }.All(IsHex)) return;
                 var preset = new ColorPreset(s.aRe(), description, FromHex(ink), FromHex(surface), FromHex(accent), FromHex(highlight));
 
                 // The default map, grouped by colour, is inverted to category to colour; a
@@ -102,8 +99,5 @@ namespace Tortabex
         /// Throws on odd length or non-hex characters; "FF8000" gives three bytes.
         /// </summary>
         internal static byte[] FromHex(string hex) => Convert.FromHexString(hex);
-
-        /// <summary>Whether <paramref name="hex"/> reads as hex bytes (an even count of hex digits).</summary>
-        private static bool IsHex(string hex) => hex != null && hex.Length % 2 == 0 && hex.All(Uri.IsHexDigit);
     }
 }

@@ -2019,20 +2019,10 @@ namespace Tortabex
         };
 
         /// <summary>
-        /// The category table, ignoring case. A name already in it keeps its first entry, so the hidden
-        /// names (opaque tokens that may differ only in case) never stop the table from being built.
-        /// </summary>
-        private sealed class CategoryTable : Dictionary<string, BuiltInCategory>
-        {
-            internal CategoryTable() : base(StringComparer.OrdinalIgnoreCase) { }
-            internal new void Add(string name, BuiltInCategory category) => TryAdd(name, category);
-        }
-
-        /// <summary>
         /// Maps category names to Revit built-in categories. Lookups ignore case, so two keys that
         /// differ only in case would collide when the table is built.
         /// </summary>
-        public static readonly Dictionary<string, BuiltInCategory> CategoryIds = new CategoryTable
+        public static readonly Dictionary<string, BuiltInCategory> CategoryIds = new Dictionary<string, BuiltInCategory>(StringComparer.OrdinalIgnoreCase)
         {
             { bva.epy.aWq(), (BuiltInCategory)(-2008013L) },
             { bva.epy.aWR(), (BuiltInCategory)(-2008126L) },
