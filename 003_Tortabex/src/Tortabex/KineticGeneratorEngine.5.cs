@@ -393,12 +393,12 @@ namespace Tortabex
                     Width = w, Height = h, CellFt = cell, Seed = options.VariationSeed, Invert = false,
                     Driver = options.Driver switch
                     {
-                        KineticGeneratorOptions.DriverLine      => Tortabex.PatternLab.LabDriver.Line,
-                        KineticGeneratorOptions.DriverWaveBand  => Tortabex.PatternLab.LabDriver.WaveBand,
-                        KineticGeneratorOptions.DriverNoise     => Tortabex.PatternLab.LabDriver.Noise,
-                        KineticGeneratorOptions.DriverImageName     => Tortabex.PatternLab.LabDriver.Image,
-                        KineticGeneratorOptions.DriverTextName      => Tortabex.PatternLab.LabDriver.Text,
-                        KineticGeneratorOptions.DriverStudioSequence => Tortabex.PatternLab.LabDriver.OpeningsAndFloors,
+                        var d when d == KineticGeneratorOptions.DriverLine      => Tortabex.PatternLab.LabDriver.Line,
+                        var d when d == KineticGeneratorOptions.DriverWaveBand  => Tortabex.PatternLab.LabDriver.WaveBand,
+                        var d when d == KineticGeneratorOptions.DriverNoise     => Tortabex.PatternLab.LabDriver.Noise,
+                        var d when d == KineticGeneratorOptions.DriverImageName     => Tortabex.PatternLab.LabDriver.Image,
+                        var d when d == KineticGeneratorOptions.DriverTextName      => Tortabex.PatternLab.LabDriver.Text,
+                        var d when d == KineticGeneratorOptions.DriverStudioSequence => Tortabex.PatternLab.LabDriver.OpeningsAndFloors,
                         _ => Tortabex.PatternLab.LabDriver.Point
                     },
                     DriverX = Clamp01(options.DriverX / 100.0), DriverY = Clamp01(options.DriverY / 100.0),

@@ -32,14 +32,14 @@ namespace Tortabex
 
         // The fade drivers, by the hidden tokens of KineticGeneratorEngine.DriverNames (same order as
         // the Lab's drivers; the fourth, Ripple, is the Kinetic's own).
-        internal const string DriverPoint = nameof(bva.epy.Rf);
-        internal const string DriverLine = nameof(bva.epy.nx);
-        internal const string DriverWaveBand = nameof(bva.epy.aBB);
-        internal const string DriverRipple = nameof(bva.epy.aII);
-        internal const string DriverNoise = nameof(bva.epy.aBb);
-        internal const string DriverImageName = nameof(bva.epy.oZ);
-        internal const string DriverTextName = nameof(bva.epy.ox);
-        internal const string DriverStudioSequence = nameof(bva.epy.aBC);
+        internal static string DriverPoint => KineticGeneratorEngine.UsualSun;
+        internal static string DriverLine => KineticGeneratorEngine.UsualWind;
+        internal static string DriverWaveBand => KineticGeneratorEngine.UsualRain;
+        internal static string DriverRipple => KineticGeneratorEngine.UsualTemp;
+        internal static string DriverNoise => KineticGeneratorEngine.UsualNoise;
+        internal static string DriverImageName => KineticGeneratorEngine.UsualOccupancy;
+        internal static string DriverTextName => KineticGeneratorEngine.UsualUser;
+        internal static string DriverStudioSequence => KineticGeneratorEngine.UsualParameter;
 
         public List<KineticGeneratorFaceSelection> Faces { get; set; } = new();
         public string PanelType { get; set; } = "Hex Panel";
