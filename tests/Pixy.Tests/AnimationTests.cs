@@ -151,4 +151,50 @@ public class AnimationTests
         Assert.Contains("No video encoder found", refused.Message);
         Assert.False(File.Exists(video.OutputPath));
     }
+    // A closed box mesh (12 triangles, wound outwards) in feet, as a built piece.
+    private static float[] Box(double x1, double y1, double z1)
+    {
+        var c = new[] { new Vec3(0, 0, 0), new Vec3(x1, 0, 0), new Vec3(x1, y1, 0), new Vec3(0, y1, 0),
+                        new Vec3(0, 0, z1), new Vec3(x1, 0, z1), new Vec3(x1, y1, z1), new Vec3(0, y1, z1) };
+        int[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+        return t.SelectMany(i => new[] { (float)c[i].X, (float)c[i].Y, (float)c[i].Z }).ToArray();
+    }
+
+    [Fact]
+    public void Fabrication_GroupsThePiecesIntoPartNumbers_AndWritesThePack()
+    {
+        // Two 2 x 1 ft plates 0.1 ft thick and one 3 x 1 ft plate.
+        var pieces = new List<float[]> { Box(2, 1, 0.1), Box(3, 1, 0.1), Box(2, 1, 0.1) };
+
+        FabResult result = FabricationPack.Analyse(Scene(Square()), 1.0, pieces);
+
+        Assert.Equal(new[] { 1, 2, 3 }, result.Pieces.Select(p => p.Index));
+        Assert.Equal(2, result.Types.Count);
+        Assert.Equal(2, result.Types[0].Count);                          // the most frequent part first
+        var plate = result.Types[0].Representative;
+        Assert.Equal((609.6, 304.8, 30.48), (Math.Round(plate.LengthMm, 2), Math.Round(plate.WidthMm, 2), Math.Round(plate.ThicknessMm, 2)));
+        Assert.Equal(2 * 0.09290304, plate.AreaM2, 6);                    // one face, not both
+        Assert.Equal(0.2 * 0.0283168466, plate.VolumeM3, 9);
+        Assert.Equal(914.4, result.Types[1].Representative.LengthMm, 2);
+        // A square has no long side: it is measured along its edges, not across.
+        var square = FabricationPack.Analyse(Scene(Square()), 1.0, new List<float[]> { Box(1, 1, 0.1) }).Pieces[0];
+        Assert.Equal((304.8, 304.8), (Math.Round(square.LengthMm, 2), Math.Round(square.WidthMm, 2)));
+        Assert.Equal(7 * 0.09290304, result.TotalAreaM2, 6);
+
+        string folder = Path.Combine(Path.GetTempPath(), "pixy-fab-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var steel = FabMaterial.All.First(m => m.Name == AnimationPlayer.MaterialSteel);
+            var files = FabricationPack.Write(result, folder, steel);
+            // Cutting list, pieces, report, and a cutting template per part number.
+            Assert.Equal(3 + result.Types.Count, files.Count);
+            Assert.All(files, f => Assert.True(File.Exists(f), f));
+            Assert.Equal(1 + result.Types.Count, File.ReadAllLines(files[0]).Length);   // header and a row per part
+            Assert.Equal(1 + result.Pieces.Count, File.ReadAllLines(files[1]).Length);  // header and a row per piece
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
 }
