@@ -29,6 +29,7 @@ internal static class SysaVikCommand
         string? asked, CancellationToken cancel)
     {
         var outcome = new Outcome();
+        toolId = ToolSchemas.IdOf(toolId);
         var route = PatternUI.AiRoute(out var ai, false);
         if (route == ToolAiRoute.None)
         {

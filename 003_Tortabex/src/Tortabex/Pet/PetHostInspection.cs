@@ -119,7 +119,7 @@ internal sealed partial class PetHostInspection
                 RibbonLicenseState.InspectAppliedState().Concat(DalvaLia.Core.AiSuiteRibbonState.InspectAppliedState()).ToArray()),
             cancel);
     public IReadOnlyList<string> AnimatableTools =>
-        new[] { ToolSettings.FinToolSettings.ToolId, ToolSettings.ImageToBlocksToolSettings.ToolId, ToolSettings.KineticToolSettings.ToolId };
+        new[] { ToolSettings.FinToolSettings.Schema.ToolId, ToolSettings.ImageToBlocksToolSettings.Schema.ToolId, ToolSettings.KineticToolSettings.Schema.ToolId };
     /// Presses a tool's own live-preview button on its UI thread, exactly as though dragging
     /// its slider — the tool's native animation, not a fabricated one. Async so the play's
     /// one-second pacing between clips is awaited, not a frozen sleep.
@@ -165,7 +165,7 @@ internal sealed partial class PetHostInspection
     }
 
     public IReadOnlyList<string> FaceInputTools =>
-        [ToolSettings.KineticToolSettings.ToolId, ToolSettings.PatternToolSettings.ToolId];
+        [ToolSettings.KineticToolSettings.Schema.ToolId, ToolSettings.PatternToolSettings.Schema.ToolId];
 
     /// The interior or exterior set, picked in the open tool's own 3-D view and fed to its
     /// preview. Only the tools that take face inputs accept this; asking it of any other tool

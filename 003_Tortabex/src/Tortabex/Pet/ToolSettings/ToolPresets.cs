@@ -20,8 +20,9 @@ internal static class ToolPresets
     internal static string Folder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pixy", "Presets");
 
+    // A tool named by its panel's constant and by its schema id keeps one file.
     private static string FileOf(string toolId)
-        => Path.Combine(Folder, string.Concat(toolId.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + ".json");
+        => Path.Combine(Folder, string.Concat(ToolSchemas.IdOf(toolId).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + ".json");
 
     /// <summary>The tool's saved presets; a missing or unreadable file reads as none.</summary>
     public static List<ToolPreset> Load(string toolId)

@@ -28,6 +28,30 @@ namespace Tortabex.Pet.ToolSettings
             || id == Global.sr.epy.akL() || id == Global.sr.epy.akl());
 
         /// <summary>
+        /// The schema id a panel's own ToolId constant stands for: tool windows and their command
+        /// boxes name themselves by the constant, while All keys each schema on the id it supplies.
+        /// Any other id is returned as it is.
+        /// </summary>
+        internal static string IdOf(string toolId) => toolId switch
+        {
+            FinToolSettings.ToolId => FinToolSettings.Schema.ToolId,
+            PatternToolSettings.ToolId => PatternToolSettings.Schema.ToolId,
+            ThemeToolSettings.ToolId => ThemeToolSettings.Schema.ToolId,
+            ImageToBlocksToolSettings.ToolId => ImageToBlocksToolSettings.Schema.ToolId,
+            SpaceFrameToolSettings.ToolId => SpaceFrameToolSettings.Schema.ToolId,
+            KineticToolSettings.ToolId => KineticToolSettings.Schema.ToolId,
+            SelectionFilterToolSettings.ToolId => SelectionFilterToolSettings.Schema.ToolId,
+            BooleanToolSettings.ToolId => BooleanToolSettings.Schema.ToolId,
+            FillerToolSettings.ToolId => FillerToolSettings.Schema.ToolId,
+            ArrayToolSettings.ToolId => ArrayToolSettings.Schema.ToolId,
+            ScaleToolSettings.ToolId => ScaleToolSettings.Schema.ToolId,
+            FaceEditorToolSettings.ToolId => FaceEditorToolSettings.Schema.ToolId,
+            FloorMergerToolSettings.ToolId => FloorMergerToolSettings.Schema.ToolId,
+            FloorFillerToolSettings.ToolId => FloorFillerToolSettings.Schema.ToolId,
+            _ => toolId,
+        };
+
+        /// <summary>
         /// Schemas without settings are left out.
         /// </summary>
         public static readonly IReadOnlyDictionary<string, ToolSchema> All =

@@ -54,6 +54,7 @@ internal static class PixyToolSettings
 
     public static void Attach(Window window, string toolId, Action<ToolBinder> bind)
     {
+        toolId = ToolSchemas.IdOf(toolId);
         if (window == null || string.IsNullOrWhiteSpace(toolId) || !ToolSchemas.All.ContainsKey(toolId)) return;
         TortabexPageHost.Request(window, toolId);
         try
