@@ -25,13 +25,13 @@ namespace Tortabex
             application.CreateRibbonTab(Pet.Tab.Name);
             RibbonPanel panel = application.CreateRibbonPanel(Pet.Tab.Name, Pet.Tab.Name);
             PushButton licenses = AddButton(panel, typeof(Account.AccountCommand), "Licenses", null);
-            AddButton(panel, typeof(PatternGeneratorCommand), "Pattern\nGenerator", typeof(HardBlockAvailability));
-            AddButton(panel, typeof(KineticGeneratorCommand), "Kinetic\nFacade", typeof(HardBlockAvailability));
-            AddButton(panel, typeof(FinGeneratorCommand), "Fin\nGenerator", typeof(HardBlockAvailability));
+            RibbonLicenseState.Register(AddButton(panel, typeof(PatternGeneratorCommand), "Pattern\nGenerator", typeof(HardBlockAvailability)), A.A.PatternGeneratorToolName);
+            RibbonLicenseState.Register(AddButton(panel, typeof(KineticGeneratorCommand), "Kinetic\nFacade", typeof(HardBlockAvailability)), A.A.KineticGeneratorToolName);
+            RibbonLicenseState.Register(AddButton(panel, typeof(FinGeneratorCommand), "Fin\nGenerator", typeof(HardBlockAvailability)), A.A.FinGeneratorToolName);
             AddButton(panel, typeof(ImageToBlocksApplication), "Image to\nBlocks", typeof(HardBlockAvailability));
             AddButton(panel, typeof(ThemeGeneratorCommand), "Theme\nGenerator", typeof(HardBlockAvailability));
             AddButton(panel, typeof(Tools.Booleans.BooleanToolCommand), "Booleans", typeof(HardBlockAvailability));
-            AddButton(panel, typeof(Tools.GeometryBender.GeometryBenderCommand), "Geometry\nBender", typeof(HardBlockAvailability));
+            RibbonLicenseState.Register(AddButton(panel, typeof(Tools.GeometryBender.GeometryBenderCommand), "Geometry\nBender", typeof(HardBlockAvailability)), A.A.GeometryBenderToolName);
             AddButton(panel, typeof(Tools.FaceExtrude.FaceExtrudeCommand), "Face\nExtrude", typeof(HardBlockAvailability));
             AddButton(panel, typeof(Tools.Scale.ScaleToolCommand), "Scale", typeof(HardBlockAvailability));
             AddButton(panel, typeof(FloorFillerCommand), "Floor\nFiller", typeof(HardBlockAvailability));
@@ -51,6 +51,7 @@ namespace Tortabex
                 RibbonLicenseManagerIcon.Attach(application, licenses, RibbonDeferredStartup.PlaceholderLarge());
                 RibbonLicenseManagerIcon.ScheduleStartupUpdateCheck(application);
                 RibbonLicenseManagerIcon.StartSupportUnreadPolling();
+                RibbonLicenseState.RequestRefresh();
                 DalvaLia.Core.AiSuiteRibbonState.RequestRefresh();
                 A.A.StartHeartbeat();
                 A.A.RunStartupPromotionalFlowsIfNeeded();
