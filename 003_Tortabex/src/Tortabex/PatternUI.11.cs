@@ -253,7 +253,7 @@ namespace Tortabex
         {
             var binder = PixyToolSettings.BinderOf(this);
             ToolSchema schema;
-            if (binder == null || !ToolSchemas.All.TryGetValue("pattern", out schema))
+            if (binder == null || !ToolSchemas.All.TryGetValue(PatternToolSettings.Schema.ToolId, out schema))
                 return new List<SettingDef>();
             return schema.Settings.Where(d => d.Explorable).ToList();
         }

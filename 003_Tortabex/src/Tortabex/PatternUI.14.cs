@@ -63,7 +63,7 @@ namespace Tortabex
         private async Task<string> PixySetPatternSettingsAsync(
             System.Collections.Generic.Dictionary<string, string> values, bool generate)
         {
-            var proposal = await Pet.ToolSettings.PixyToolSettings.ProposeAsync("create_pattern", values, CancellationToken.None);
+            var proposal = await Pet.ToolSettings.PixyToolSettings.ProposeAsync(Pet.ToolSettings.PatternToolSettings.Schema.ToolId, values, CancellationToken.None);
             // The "No changes to make." problem is dropped so that resubmitting the current values
             // still counts as success and is recorded.
             if (proposal.Problems.Any(p => p != "No changes to make."))
@@ -100,7 +100,7 @@ namespace Tortabex
             // direction changes anything.
             var before = SnapshotPanel();
             var values = d.Base.ToDictionary(kv => kv.Key, kv => kv.Value);
-            var proposal = await Pet.ToolSettings.PixyToolSettings.ProposeAsync("create_pattern", values, CancellationToken.None);
+            var proposal = await Pet.ToolSettings.PixyToolSettings.ProposeAsync(Pet.ToolSettings.PatternToolSettings.Schema.ToolId, values, CancellationToken.None);
             var problems = proposal.Problems.Where(p => p != "No changes to make.").ToList();
             if (problems.Count > 0)
                 return (string.Join("=", problems), null);

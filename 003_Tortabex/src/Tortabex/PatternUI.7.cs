@@ -88,7 +88,7 @@ namespace Tortabex
             FaceSelectionItem item = SelectedFaces.FirstOrDefault();
             // The panel text is read here, before the Revit callback, since the callback may run
             // outside the UI thread.
-            string pattern = CurrentText("PatternType"), mode = CurrentText("Mode");
+            string pattern = CurrentText(bva.epy.pf()), mode = CurrentText(bva.epy.pG());
             // done is called exactly once: with the brief, with the error message from the
             // callback, or with the not-ready message when the Revit context can't be entered.
             if (!ToolManager.RunInRevitContext(app => {
@@ -231,7 +231,7 @@ namespace Tortabex
             // the controls that decide which other rows exist before those rows' values are
             // written.
             return values
-                .OrderBy(kv => kv.Key == "PatternType" ? 0 : kv.Key == "Mode" ? 1 : kv.Key == "Style" ? 2 : 3)
+                .OrderBy(kv => kv.Key == bva.epy.pf() ? 0 : kv.Key == bva.epy.pG() ? 1 : kv.Key == bva.epy.BxY() ? 2 : 3)
                 .ToList();
         }
         private void RestorePanel(List<KeyValuePair<string, string>> snapshot)
