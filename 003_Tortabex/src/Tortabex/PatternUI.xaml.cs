@@ -466,6 +466,8 @@ namespace Tortabex
             _randomizeThicknessSlider.ValueChanged += RandomizeThicknessSlider_Changed;
             _livePreviewToggle.Checked += (_, __) => RequestPreviewRefresh();
             _livePreviewToggle.Unchecked += (_, __) => ClearModelPreview();
+            // Closing ends any drawing-line work and stops watching the drawing.
+            Closed += (_, __) => CloseDrawing();
 
             LoadPetMaterials();
             RestoreSoftEdgeAndArch();
