@@ -367,6 +367,10 @@ namespace Tortabex
                                     cand.PartNumbers = layout.PartNumbers;
                                     break;
                             }
+                            // The face the layout was made on frames the candidate's card and score.
+                            cand.W = edge.W; cand.H = edge.H; cand.Outer = edge.Outer; cand.Openings = edge.Openings;
+                            cand.Holes = cand.Options.CreateHoles;
+                            ExplorerScoring.Measure(cand);
                             break;
                         }
                         catch { }
