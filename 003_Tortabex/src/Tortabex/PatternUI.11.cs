@@ -253,7 +253,7 @@ namespace Tortabex
         {
             var binder = PixyToolSettings.BinderOf(this);
             ToolSchema schema;
-            if (binder == null || !ToolSchemas.All.TryGetValue("pattern", out schema))
+            if (binder == null || !ToolSchemas.All.TryGetValue(PatternToolSettings.Schema.ToolId, out schema))
                 return new List<SettingDef>();
             return schema.Settings.Where(d => d.Explorable).ToList();
         }
@@ -367,6 +367,10 @@ namespace Tortabex
                                     cand.PartNumbers = layout.PartNumbers;
                                     break;
                             }
+                            // The face the layout was made on frames the candidate's card and score.
+                            cand.W = edge.W; cand.H = edge.H; cand.Outer = edge.Outer; cand.Openings = edge.Openings;
+                            cand.Holes = cand.Options.CreateHoles;
+                            ExplorerScoring.Measure(cand);
                             break;
                         }
                         catch { }
