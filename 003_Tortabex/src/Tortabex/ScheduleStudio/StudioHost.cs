@@ -65,7 +65,7 @@ internal static class StudioHost
         // The plan records the session, the window and its signature at preparation time, so the
         // run can refuse when any of them has changed since the user saw the summary.
         CompanionPlans[token] = new CompanionPlan(DateTime.UtcNow, session, session.Window, session.Window.CompanionSignature);
-        var plan = new System.Text.Json.Nodes.JsonObject { ["token"] = token };
+        var plan = new System.Text.Json.Nodes.JsonObject { ["plan"] = token };
         return new CapabilityPreparation(plan, "Companion will make schedules after you confirm this current summary: "
             + session.Window.CompanionSummary + ".");
     }
