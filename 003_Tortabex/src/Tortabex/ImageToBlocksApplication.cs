@@ -45,8 +45,6 @@ namespace Tortabex
                 // Only one window is kept; a second run brings the existing one forward instead of
                 // opening another file dialog.
                 if (ModelessToolHost.TryResurface(_window)) return;
-                // The one-time tip comes before the image is chosen.
-                ImageToBlocksTipDialog.ShowIfNeeded();
 
                 OpenFileDialog openFileDialog = new OpenFileDialog
                 {
