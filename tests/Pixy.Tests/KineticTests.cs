@@ -218,49 +218,6 @@ public class FinRuleTests
     }
 }
 
-public class FinFabricationTests
-{
-    [Fact]
-    public void Fin_fabrication_numbers_the_fins_by_type_and_writes_the_pack()
-    {
-        var doc = new Document();
-        using var tx = new Transaction(doc, "test");
-        tx.Start();
-        // The same 10 ft long, 4 ft high wall as FinTests, as an element of a model.
-        XYZ[] c = { new(0, 0, 0), new(10, 0, 0), new(10, 1, 0), new(0, 1, 0) };
-        var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList());
-        var wall = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
-        wall.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 4) });
-        var face = wall.get_Geometry(new Options()).OfType<Solid>().Single().Faces.Cast<Face>().OfType<PlanarFace>()
-            .Single(f => f.FaceNormal.IsAlmostEqualTo(-XYZ.BasisY));
-        var options = new FinGeneratorOptions { PanelWidthCm = 30.48, PanelSpacingCm = 30.48, PanelDepthCm = 3.048, EdgeMarginCm = 0 };
-        options.Faces.Add(new FinGeneratorFaceSelection
-        {
-            FaceReference = face.Reference, HostElementId = wall.Id,
-            StableFaceReference = face.Reference.ConvertToStableRepresentation(doc), FaceArea = face.Area
-        });
-
-        var report = FinFabrication.Analyse(doc, options);
-
-        // Five like fins: one part number standing for all five.
-        Assert.Equal((5, 0), (report.Fins.Count, report.Failed));
-        Assert.Single(report.Types);
-        Assert.Equal(5, report.Types[0].Count);
-
-        string folder = Path.Combine(Path.GetTempPath(), "pixy-fins-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var files = FinFabrication.WritePack(report, folder);
-            Assert.NotEmpty(files);
-            Assert.All(files, f => Assert.True(File.Exists(f), f));
-        }
-        finally
-        {
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-        }
-    }
-}
-
 public class KineticRegionTests
 {
     private static List<Tortabex.PatternLab.V2> Square(double x0, double y0, double x1, double y1) =>

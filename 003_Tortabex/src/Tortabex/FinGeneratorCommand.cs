@@ -66,7 +66,6 @@ namespace Tortabex
             win.RequestGenerate = () => GenerateModeless(win);
             win.RequestPreview = () => RefreshPreviewModeless(win);
             win.RequestAnimate = () => FinAnimation.Open(win, win.BuildOptions);
-            win.RequestFabricate = () => FabricateModeless(win);
             win.Closed += (_, __) =>
             {
                 // Errors are swallowed so _window is always reset, even if saving or clearing the
@@ -87,39 +86,6 @@ namespace Tortabex
             }
             _window = win;
             win.Show();
-        }
-
-        // The fins' fabrication pack (types, placements, sun angles; nothing is added to the model):
-        // the folder is chosen on the window, the fins are measured in Revit and the pack written there.
-        private static void FabricateModeless(FinGeneratorUI ui)
-        {
-            FinGeneratorOptions options;
-            try { options = ui.BuildOptions(); }
-            catch { return; }
-            if (options.Faces == null || options.Faces.Count == 0)
-            {
-                ui.SetPreviewStatus("Pick the painted surfaces first.");
-                return;
-            }
-            var pick = new Microsoft.Win32.OpenFolderDialog { Title = "Fin fabrication pack" };
-            if (pick.ShowDialog(ui) != true) return;
-            string folder = pick.FolderName;
-            if (!ToolManager.RunInRevitContext(app =>
-            {
-                try
-                {
-                    Document doc = app.ActiveUIDocument?.Document;
-                    if (!ui.Accepts(doc))
-                    {
-                        ui.SetPreviewStatus("Fabrication unavailable for the active document.");
-                        return;
-                    }
-                    var files = FinFabrication.WritePack(FinFabrication.Analyse(doc, options), folder);
-                    ui.SetPreviewStatus($"Fabrication pack: {files.Count} files saved.");
-                }
-                catch (Exception ex) { ui.SetPreviewStatus(ex.Message); }
-            }))
-                ui.SetPreviewStatus("Revit is busy; try again.");
         }
 
         // Keeps the 3D preview in step with the CURRENT surfaces (modelless): resolve them on Revit, build

@@ -46,7 +46,6 @@ public sealed class FinGeneratorUI : Window
     public Action RequestGenerate;
     public Action RequestPreview;
     public Action RequestAnimate;
-    public Action RequestFabricate;
 
     /// <summary>Bumped on every change of settings or surfaces; a preview or generate queued before it is stale.</summary>
     public int PreviewRevision { get; private set; }
@@ -314,10 +313,6 @@ public sealed class FinGeneratorUI : Window
         var buttons = TwoColumns(_animateButton, _generateButton);
         stack.Children.Add(buttons);
         Tortabex.Animation.DesignVariants.AddButton(buttons, 32, OpenDesignVariants, 6);
-        var fabricate = new Button { Content = Tortabex.Animation.AnimationPlayer.FabricateHeading + "…", ToolTip = Tortabex.Animation.AnimationPlayer.FabricateTooltip,
-            Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-        fabricate.Click += (_, __) => RequestFabricate?.Invoke();
-        stack.Children.Add(fabricate);
 
         foreach (var combo in new[] { _direction, _profile, _rotationPreset, _reliefShape })
             combo.SelectionChanged += (_, __) => Changed();
