@@ -32,7 +32,6 @@ public sealed class FinGeneratorUI : Window
     private FinReliefSettings _relief;
     private List<FinGeneratorControlHandle> _handles;
     private int _limit;
-    private int _seed;
 
     private ComboBox _direction, _profile, _rotationPreset, _reliefShape, _materialCb;
     private Slider _width, _spacing, _depth, _margin, _rotationAngle, _twistAngle, _scaleMin, _scaleMax,
@@ -64,7 +63,6 @@ public sealed class FinGeneratorUI : Window
         _relief = (initial.Relief ?? new FinReliefSettings()).Clone();
         _handles = FinGeneratorEngine.OrderedHandles(initial.Handles);
         _limit = initial.Limit;
-        _seed = initial.Seed;
 
         Title = "Fin Exchanger";
         Width = 460;
@@ -174,7 +172,6 @@ public sealed class FinGeneratorUI : Window
                 ViewPriority = _sunView.Value,
             },
             SnapCm = _snap.Value,
-            Seed = _seed,
             CageEnabled = _cageOn && !_cage.IsIdentity,
             CageData = _cage.IsIdentity ? null : _cage.Serialize(),
             MaterialId = MaterialPicker.SelectedId(_materialCb, _materials),
@@ -310,9 +307,7 @@ public sealed class FinGeneratorUI : Window
         _generateButton.Click += (_, __) => RequestGenerate?.Invoke();
         _animateButton = new Button { Content = "Build and turn…", Padding = new Thickness(12, 6, 12, 6) };
         _animateButton.Click += (_, __) => RequestAnimate?.Invoke();
-        var buttons = TwoColumns(_animateButton, _generateButton);
-        stack.Children.Add(buttons);
-        Tortabex.Animation.DesignVariants.AddButton(buttons, 32, OpenDesignVariants, 6);
+        stack.Children.Add(TwoColumns(_animateButton, _generateButton));
 
         foreach (var combo in new[] { _direction, _profile, _rotationPreset, _reliefShape })
             combo.SelectionChanged += (_, __) => Changed();
@@ -365,44 +360,6 @@ public sealed class FinGeneratorUI : Window
     }
 
     // ---- Behaviour ----------------------------------------------------------------------------
-
-    /// <summary>Shows the design-variant gallery of the current settings on the picked surfaces.</summary>
-    private void OpenDesignVariants()
-    {
-        var current = BuildOptions();
-        if (current.Faces.Count == 0)
-        {
-            SetPreviewStatus("Pick the painted surfaces first.");
-            return;
-        }
-        Tortabex.Animation.DesignVariants.Open(this, Title, current, FinVariants.Vary, FinAnimation.Source, ApplyVariant, BuildOptions);
-    }
-
-    /// <summary>Puts a variant's settings on the window without generating.</summary>
-    private void ApplyVariant(FinGeneratorOptions o)
-    {
-        _building = true;
-        _direction.SelectedIndex = o.Direction == FinGeneratorOptions.DirVertical ? 1 : 0;
-        _spacing.Value = o.PanelSpacingCm;
-        _depth.Value = o.PanelDepthCm;
-        _rotation.IsChecked = o.EnableRotation;
-        _rotationPreset.SelectedItem = o.RotationPreset;
-        _rotationAngle.Value = o.RotationMaxAngleDeg;
-        _twist.IsChecked = o.EnableTwist;
-        _twistAngle.Value = o.TwistMaxAngleDeg;
-        _clockwise.IsChecked = o.TwistClockwise;
-        _scale.IsChecked = o.EnableScale;
-        _scaleMin.Value = o.ScaleMin;
-        _scaleMax.Value = o.ScaleMax;
-        _scaleWidth.IsChecked = o.ScaleAffectsWidth;
-        _profile.SelectedItem = o.Profile;
-        _relief = (o.Relief ?? new FinReliefSettings()).Clone();
-        _reliefOn.IsChecked = _relief.Enabled;
-        _reliefShape.SelectedItem = _relief.Shape;
-        _seed = o.Seed;
-        _building = false;
-        Changed();
-    }
 
     private void Changed()
     {
