@@ -48,8 +48,7 @@ namespace Tortabex.Animation
         /// <summary>Runs in the Revit context: captures <paramref name="source"/> and opens the player.</summary>
         public static void Open(UIApplication app, IAnimationSource source)
         {
-            // A Fabricate press opens the player on its fabrication side; the request is consumed here.
-            bool fabrication = s_fabricationRequested;
+            // The fabrication pack is not part of this player yet; the request is consumed here.
             s_fabricationRequested = false;
             var autoPlay = s_autoPlay;
             s_autoPlay = null;
@@ -85,7 +84,7 @@ namespace Tortabex.Animation
                 // The export then draws the animated parts alone.
             }
 
-            var player = new AnimationPlayer(source.ToolId, source.DisplayName, session, presets, backdrop, fabrication);
+            var player = new AnimationPlayer(source.ToolId, source.DisplayName, session, presets, backdrop);
             player.Closed += (_, _) =>
             {
                 if (ReferenceEquals(s_current, player)) s_current = null;

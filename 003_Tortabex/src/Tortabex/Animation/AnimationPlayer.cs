@@ -37,20 +37,19 @@ namespace Tortabex.Animation
         private readonly Slider _time;
         private readonly TextBlock _status;
         private readonly Button _export;
-        private readonly ComboBox _material;
         private CancellationTokenSource _exporting;
         private bool _seeking;
 
         public string ToolId { get; }
 
         internal AnimationPlayer(string toolId, string title, AnimationPreviewSession session,
-            IReadOnlyList<MotionPreset> presets, ViewContextSnapshot backdrop, bool fabrication = false)
+            IReadOnlyList<MotionPreset> presets, ViewContextSnapshot backdrop)
         {
             ToolId = toolId;
             _session = session;
             _presets = presets ?? Array.Empty<MotionPreset>();
             _backdrop = backdrop;
-            Title = (fabrication ? FabricateHeading : AnimateHeading) + " – " + title;
+            Title = AnimateHeading + " – " + title;
             Width = 380;
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.CanMinimize;
@@ -80,20 +79,6 @@ namespace Tortabex.Animation
             _export.HorizontalAlignment = HorizontalAlignment.Left;
             _export.Margin = new Thickness(0, 10, 0, 0);
             root.Children.Add(_export);
-
-            // The fabrication side: the pieces' cutting list, part numbers and cut sheets, in a
-            // material; first when the player was opened by Fabricate.
-            var fab = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-            fab.Children.Add(new TextBlock { Text = FabricateHeading, ToolTip = FabricateTooltip, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) });
-            _material = new ComboBox { Margin = new Thickness(0, 0, 0, 6) };
-            foreach (var material in FabMaterial.All) _material.Items.Add(material.Name);
-            _material.SelectedIndex = 0;
-            fab.Children.Add(_material);
-            var save = Action("Save cutting list…", Fabricate);
-            save.HorizontalAlignment = HorizontalAlignment.Left;
-            fab.Children.Add(save);
-            if (fabrication) { fab.Margin = new Thickness(0, 0, 0, 12); root.Children.Insert(0, fab); }
-            else root.Children.Add(fab);
 
             _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
             root.Children.Add(_status);
@@ -136,23 +121,6 @@ namespace Tortabex.Animation
         {
             var chosen = _presets.Where((_, i) => _chosen[i].IsChecked == true);
             _session.SetDefinition(AnimationFramework.Definition(_session.Playback, chosen));
-        }
-
-        /// <summary>Writes the fabrication pack of the pieces (nothing is added to the model).</summary>
-        private void Fabricate()
-        {
-            var pick = new OpenFolderDialog { Title = FabricateHeading };
-            if (pick.ShowDialog(this) != true) return;
-            try
-            {
-                var result = FabricationPack.Analyse(_session.Scene, 1.0, _session.Capture.FabricationPieces);
-                var files = FabricationPack.Write(result, pick.FolderName, FabMaterial.All[Math.Max(0, _material.SelectedIndex)]);
-                _status.Text = $"{result.Pieces.Count} pieces, {result.Types.Count} part numbers: {files.Count} files saved to {pick.FolderName}.";
-            }
-            catch (Exception ex)
-            {
-                _status.Text = ex.Message;
-            }
         }
 
         private async void Export()

@@ -102,26 +102,17 @@ public static class FabricationPack
         Vec3 e1 = ref0.Cross(plane).Normalized(Vec3.UnitX);
         Vec3 e2 = plane.Cross(e1).Normalized(Vec3.UnitY);
         // Rotate about the normal onto the principal axes of the points.
-        // Each corner counts once here: a triangle soup repeats corners unevenly, which would tilt
-        // the axes (a 2 x 1 plate would read 630 x 349 mm).
-        HashSet<(long, long, long)> seen = new();
-        List<Vec3> corners = new();
-        for (int i = 0; i < p.Length; i += 3)
-            if (seen.Add(((long)Math.Round(p[i] * 1e6), (long)Math.Round(p[i + 1] * 1e6), (long)Math.Round(p[i + 2] * 1e6))))
-                corners.Add(new Vec3(p[i], p[i + 1], p[i + 2]));
-        Vec3 mid = corners.Aggregate(Vec3.Zero, (sum, q) => sum + q) * (1.0 / corners.Count);
         double a11 = 0, a12 = 0, a22 = 0;
-        foreach (Vec3 q in corners)
+        for (int i = 0; i < p.Length; i += 3)
         {
-            Vec3 d = q - mid;
+            Vec3 d = new Vec3(p[i], p[i + 1], p[i + 2]) - c;
             double u = d.Dot(e1), v = d.Dot(e2);
             a11 += u * u; a12 += u * v; a22 += v * v;
         }
         // This is the 2D principal-axis angle of the points in the plane. If a12 = 0 and a11 >
         // a22, the angle is 0 and e1 stays as it was. Rotating onto this axis makes a diagonal
         // plate report its true length and not its bounding box.
-        // A spread alike in every direction (a square, a disc) has no principal axis; e1 stays.
-        double angle = Math.Abs(a12) + Math.Abs(a11 - a22) <= 1e-9 * (a11 + a22) ? 0 : 0.5 * Math.Atan2(2 * a12, a11 - a22);
+        double angle = 0.5 * Math.Atan2(2 * a12, a11 - a22);
         e1 = (e1 * Math.Cos(angle) + e2 * Math.Sin(angle)).Normalized(e1);
         e2 = plane.Cross(e1).Normalized(e2);
         double min1 = double.MaxValue, max1 = double.MinValue, min2 = double.MaxValue, max2 = double.MinValue, min3 = double.MaxValue, max3 = double.MinValue;
