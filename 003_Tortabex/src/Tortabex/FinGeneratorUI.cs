@@ -32,7 +32,6 @@ public sealed class FinGeneratorUI : Window
     private FinReliefSettings _relief;
     private List<FinGeneratorControlHandle> _handles;
     private int _limit;
-    private int _seed;
 
     private ComboBox _direction, _profile, _rotationPreset, _reliefShape, _materialCb;
     private Slider _width, _spacing, _depth, _margin, _rotationAngle, _twistAngle, _scaleMin, _scaleMax,
@@ -46,7 +45,6 @@ public sealed class FinGeneratorUI : Window
     public Action RequestGenerate;
     public Action RequestPreview;
     public Action RequestAnimate;
-    public Action RequestFabricate;
 
     /// <summary>Bumped on every change of settings or surfaces; a preview or generate queued before it is stale.</summary>
     public int PreviewRevision { get; private set; }
@@ -65,7 +63,6 @@ public sealed class FinGeneratorUI : Window
         _relief = (initial.Relief ?? new FinReliefSettings()).Clone();
         _handles = FinGeneratorEngine.OrderedHandles(initial.Handles);
         _limit = initial.Limit;
-        _seed = initial.Seed;
 
         Title = "Fin Exchanger";
         Width = 460;
@@ -175,7 +172,6 @@ public sealed class FinGeneratorUI : Window
                 ViewPriority = _sunView.Value,
             },
             SnapCm = _snap.Value,
-            Seed = _seed,
             CageEnabled = _cageOn && !_cage.IsIdentity,
             CageData = _cage.IsIdentity ? null : _cage.Serialize(),
             MaterialId = MaterialPicker.SelectedId(_materialCb, _materials),
@@ -311,13 +307,7 @@ public sealed class FinGeneratorUI : Window
         _generateButton.Click += (_, __) => RequestGenerate?.Invoke();
         _animateButton = new Button { Content = "Build and turn…", Padding = new Thickness(12, 6, 12, 6) };
         _animateButton.Click += (_, __) => RequestAnimate?.Invoke();
-        var buttons = TwoColumns(_animateButton, _generateButton);
-        stack.Children.Add(buttons);
-        Tortabex.Animation.DesignVariants.AddButton(buttons, 32, OpenDesignVariants, 6);
-        var fabricate = new Button { Content = Tortabex.Animation.AnimationPlayer.FabricateHeading + "…", ToolTip = Tortabex.Animation.AnimationPlayer.FabricateTooltip,
-            Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-        fabricate.Click += (_, __) => RequestFabricate?.Invoke();
-        stack.Children.Add(fabricate);
+        stack.Children.Add(TwoColumns(_animateButton, _generateButton));
 
         foreach (var combo in new[] { _direction, _profile, _rotationPreset, _reliefShape })
             combo.SelectionChanged += (_, __) => Changed();
@@ -370,44 +360,6 @@ public sealed class FinGeneratorUI : Window
     }
 
     // ---- Behaviour ----------------------------------------------------------------------------
-
-    /// <summary>Shows the design-variant gallery of the current settings on the picked surfaces.</summary>
-    private void OpenDesignVariants()
-    {
-        var current = BuildOptions();
-        if (current.Faces.Count == 0)
-        {
-            SetPreviewStatus("Pick the painted surfaces first.");
-            return;
-        }
-        Tortabex.Animation.DesignVariants.Open(this, Title, current, FinVariants.Vary, FinAnimation.Source, ApplyVariant, BuildOptions);
-    }
-
-    /// <summary>Puts a variant's settings on the window without generating.</summary>
-    private void ApplyVariant(FinGeneratorOptions o)
-    {
-        _building = true;
-        _direction.SelectedIndex = o.Direction == FinGeneratorOptions.DirVertical ? 1 : 0;
-        _spacing.Value = o.PanelSpacingCm;
-        _depth.Value = o.PanelDepthCm;
-        _rotation.IsChecked = o.EnableRotation;
-        _rotationPreset.SelectedItem = o.RotationPreset;
-        _rotationAngle.Value = o.RotationMaxAngleDeg;
-        _twist.IsChecked = o.EnableTwist;
-        _twistAngle.Value = o.TwistMaxAngleDeg;
-        _clockwise.IsChecked = o.TwistClockwise;
-        _scale.IsChecked = o.EnableScale;
-        _scaleMin.Value = o.ScaleMin;
-        _scaleMax.Value = o.ScaleMax;
-        _scaleWidth.IsChecked = o.ScaleAffectsWidth;
-        _profile.SelectedItem = o.Profile;
-        _relief = (o.Relief ?? new FinReliefSettings()).Clone();
-        _reliefOn.IsChecked = _relief.Enabled;
-        _reliefShape.SelectedItem = _relief.Shape;
-        _seed = o.Seed;
-        _building = false;
-        Changed();
-    }
 
     private void Changed()
     {
