@@ -113,11 +113,6 @@ namespace Tortabex
             FrameworkElement social = BuildSocialLinksBar();
             social.Margin = new Thickness(0, 14, 0, 0);
             page.Children.Add(social);
-            Button support = GhostButton(TortabexLocalizer.T("cs.btn.support"), 32, 12);
-            support.HorizontalAlignment = HorizontalAlignment.Right;
-            support.Margin = new Thickness(0, 10, 0, 0);
-            support.Click += async (_, _) => await ShowSupportWindowAsync();
-            page.Children.Add(support);
 
             var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = page };
             PixyStyles.ApplyPixyScrollStyle(scroller);
