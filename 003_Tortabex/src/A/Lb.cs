@@ -7,9 +7,8 @@ namespace Tortabex
 {
     internal static class Lb
     {
-        /// <summary>The opaque token of a member: its name's UTF-8 bytes as upper-case hex, so that no two
-        /// tokens differ only by case and code that parses hex still parses it.</summary>
-        private static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
+        /// <summary>The opaque token of a member, as bva.epy makes it.</summary>
+        private static string Token(string name) => global::bva.epy.Token(name);
 
         internal static string uA() => Token(nameof(uA));
         internal static string uM() => Token(nameof(uM));

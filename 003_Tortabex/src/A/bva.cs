@@ -10,7 +10,7 @@ namespace bva
     {
         /// <summary>The opaque token of a member: its name's UTF-8 bytes as upper-case hex, so that no two
         /// tokens differ only by case and code that parses hex still parses it.</summary>
-        private static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
+        internal static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
 
         internal static string @do() => Token(nameof(@do));
         internal static string PI() => Token(nameof(PI));

@@ -10,9 +10,8 @@ namespace Global
     {
         internal static class epy
         {
-            /// <summary>The opaque token of a member: its name's UTF-8 bytes as upper-case hex, so that no two
-            /// tokens differ only by case and code that parses hex still parses it.</summary>
-            private static string Token(string name) => System.Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(name));
+            /// <summary>The opaque token of a member, as bva.epy makes it.</summary>
+            private static string Token(string name) => global::bva.epy.Token(name);
 
             internal static string BHC() => Token(nameof(BHC));
             internal static string BIN() => Token(nameof(BIN));
