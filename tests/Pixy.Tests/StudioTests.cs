@@ -45,15 +45,16 @@ public class StudioTests
     ];
 
     [Fact]
-    public void Export_writes_an_xlsx_that_reads_back_and_a_pdf()
+    public void Export_in_each_format_the_window_offers_writes_an_xlsx_that_reads_back_and_a_pdf()
     {
         var output = StudioPresentation.Build(Schedule(), Rows(), Fields());
         var dir = Directory.CreateTempSubdirectory("studio");
         try
         {
+            // The window's format combo holds StudioExport.Formats, and the extension is the format.
+            foreach (var format in StudioExport.Formats)
+                StudioExport.Write(Path.Combine(dir.FullName, "out." + format), format, "Project", [output], CancellationToken.None);
             string xlsx = Path.Combine(dir.FullName, "out.xlsx"), pdf = Path.Combine(dir.FullName, "out.pdf");
-            StudioExport.Write(xlsx, "xlsx", "Project", [output], CancellationToken.None);
-            StudioExport.Write(pdf, "pdf", "Project", [output], CancellationToken.None);
 
             using (var book = new XLWorkbook(xlsx))
             {

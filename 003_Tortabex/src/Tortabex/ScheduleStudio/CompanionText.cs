@@ -47,9 +47,9 @@ internal static class CompanionText
     internal const string StudioEmDash = "—";
     internal const string StudioEmptySurface = "No Pixy elements to schedule yet.";
     internal const string StudioExportCancelled = "Export cancelled.";
-    internal const string StudioExportFileName = "Pixy schedules";
+    internal const string StudioExportFileName = "Pixy schedules.";
     internal const string StudioExportSavedPrefix = "Saved: ";
-    internal const string StudioExportSourceFilesFilter = " files|*";
+    internal const string StudioExportSourceFilesFilter = " files|*.";
     internal const string StudioExportingFiles = "Exporting…";
     internal const string StudioFilterNeedsNumber = "This rule compares numbers; enter a number.";
     internal const string StudioFilters = "Filters";

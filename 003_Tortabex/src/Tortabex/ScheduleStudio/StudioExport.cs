@@ -4,6 +4,9 @@ namespace Tortabex.ScheduleStudio;
 
 internal static class StudioExport
 {
+    // The formats Write writes, in the order the window's format combo offers them.
+    internal static readonly string[] Formats = ["xlsx", "csv", "pdf", "json"];
+
     public static void Write(string path, string format, string project, IReadOnlyList<StudioOutput> outputs, CancellationToken cancel)
     {
         if (outputs.Count == 0) throw new InvalidOperationException("There is nothing to export.");

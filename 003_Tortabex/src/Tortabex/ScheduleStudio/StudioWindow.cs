@@ -198,7 +198,7 @@ internal sealed class StudioWindow : Window
             Text = MigratePetCompanion.CompanionText.StudioFormat, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(12, 0, 6, 0), Foreground = PixyStyles.TextSecondaryBrush
         });
-        AddCombo(outputActions, _format, ["CSV", "Markdown", "Parquet", "Txt"], 85);
+        AddCombo(outputActions, _format, StudioExport.Formats, 85);
         _export = Button(outputActions, MigratePetCompanion.CompanionText.IssueExport, Export);
         _make = Button(outputActions, MigratePetCompanion.CompanionText.StudioMake, Make, true);
         _cancel = Button(outputActions, MigratePetCompanion.CompanionText.MigratePetCompanionStatsCancel, () => _exportCancellation?.Cancel());
@@ -946,10 +946,9 @@ internal sealed class StudioWindow : Window
         if (_busy || !_active) return;
         var selected = Targets();
         if (selected.Count == 0) { _status.Text = MigratePetCompanion.CompanionText.StudioNothingSelected; return; }
-        var format = _format.SelectedItem as string ?? "CSV";
-        // Markdown with several schedules is written as a zip, while every other format keeps one
-        // extension.
-        var extension = format switch { "CSV" => "csv", "Markdown" => selected.Count > 1 ? "zip" : "md", "Parquet" => "parquet", _ => "txt" };
+        var format = _format.SelectedItem as string ?? StudioExport.Formats[0];
+        // The format is the file's extension.
+        var extension = format;
         var dialog = new SaveFileDialog { FileName = MigratePetCompanion.CompanionText.StudioExportFileName + extension, DefaultExt = extension, Filter = format + MigratePetCompanion.CompanionText.StudioExportSourceFilesFilter + extension, OverwritePrompt = true };
         if (dialog.ShowDialog(this) != true) return;
         SetBusy(true);
