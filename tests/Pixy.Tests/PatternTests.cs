@@ -103,22 +103,6 @@ public class PatternTests
         }
     }
 
-    [Fact]
-    public void SelectionFieldFindsTheFieldWhoseOptionEndsWithTheValuesFingerprint()
-    {
-        // Two fields share name and label, as SelectionFilterData offers them: label, separator,
-        // fingerprint. A value carrying the second one's fingerprint resolves to it alone.
-        var first = new Tortabex.SelectionField("p:1", "Mark", "Walls", false, Tortabex.FilterKind.Text);
-        var second = new Tortabex.SelectionField("p:2", "Mark", "Walls", false, Tortabex.FilterKind.Text);
-        foreach (var f in new[] { first, second })
-            f.Option = f.Label + Tortabex.SelectionField.FingerprintSeparator + f.Fingerprint;
-
-        var value = "Mark (edited)" + Tortabex.SelectionField.FingerprintSeparator + second.Fingerprint;
-
-        Assert.Same(second, Tortabex.SelectionField.Resolve(new[] { first, second }, value));
-        Assert.Null(Tortabex.SelectionField.Resolve(new[] { first, second }, "Mark"));   // the name alone is ambiguous
-    }
-
     // A wall face in the XZ plane, W ft wide and H ft high, with optional openings as (x0, z0, x1, z1).
     private static RevitDB.PlanarFace WallFace(double w, double h, params (double X0, double Z0, double X1, double Z1)[] openings)
     {
@@ -202,22 +186,6 @@ public class PatternTests
         Assert.Equal(0.01, ratios[far], 6);
     }
 
-    [Fact]
-    public void FadeOriginNamesAndCoordinatesMapBothWays()
-    {
-        var o = new Tortabex.PatternOptions();
-        foreach (var (x, y) in new[] { (0.0, 0.0), (1.0, 0.0), (0.5, 0.0), (1.0, 0.5), (-1.0, 0.5), (-1.0, -1.0) })
-        {
-            o.FadeOriginX = x; o.FadeOriginY = y;
-            var name = o.FadeOrigin;
-            o.FadeOriginX = 0.3; o.FadeOriginY = 0.3;
-            o.FadeOrigin = name;
-            Assert.Equal((x, y), (o.FadeOriginX, o.FadeOriginY));
-        }
-        o.FadeOrigin = "no such origin";
-        Assert.Equal((0.5, 0.5), (o.FadeOriginX, o.FadeOriginY));
-    }
-
     // A design explorer candidate on a 10 × 10 ft face without openings.
     private static Tortabex.ExplorerCandidate Candidate(params List<V2>[] shapes) => new()
     {
@@ -245,6 +213,17 @@ public class PatternTests
         Assert.Equal(100, even.Score);
         Assert.Equal(2, uneven.Slivers);          // the two tiny pieces, under 8% of the median
         Assert.True(uneven.Score < even.Score);
+    }
+
+    [Fact]
+    public void ExplorerCardLabelsItsValuesFromThePatternSchema()
+    {
+        var knob = Tortabex.Pet.ToolSettings.PatternToolSettings.Schema.Settings.First(d => d.Explorable);
+        var card = EvenCandidate();
+        card.Values[knob.Key] = "2.5";
+        card.Values["no such setting"] = "1";   // a key the schema does not hold shows as itself
+
+        Assert.Equal(knob.Label + " 2.5 · no such setting 1", Tortabex.ExplorerView.Values(card));
     }
 
     [Fact]

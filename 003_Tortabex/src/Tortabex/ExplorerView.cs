@@ -320,8 +320,7 @@ internal sealed class ExplorerView
         };
         stack.Children.Add(new Border { CornerRadius = new CornerRadius(5), ClipToBounds = true, BorderBrush = PixyStyles.CardBorderBrush, BorderThickness = new Thickness(1), Child = thumb });
 
-        var schema = ToolSchemas.All["design-pattern-lab.jsonc"];
-        var vals = string.Join(" · ", c.Values.Select(v => (schema.Find(v.Key)?.Label ?? v.Key) + " " + v.Value));
+        var vals = Values(c);
         var meta = PatternPageUi.Muted(c.Error ?? vals);
         meta.FontSize = 11;
         meta.MaxHeight = 30;
@@ -357,6 +356,13 @@ internal sealed class ExplorerView
 
         card.Child = stack;
         return card;
+    }
+
+    // The card's values, each labelled from the pattern tool's schema.
+    internal static string Values(ExplorerCandidate c)
+    {
+        var schema = ToolSchemas.All[PatternToolSettings.Schema.ToolId];
+        return string.Join(" · ", c.Values.Select(v => (schema.Find(v.Key)?.Label ?? v.Key) + " " + v.Value));
     }
 
     /// <summary>Plan-view thumbnail of a candidate: navy fill = pattern, white = openings. Scales to the given <paramref name="width"/>×<paramref name="height"/> (card slot). Outer is coloured; holes (islands) win back the ground. Shapes capped for card-UI weight; openings get a stroke so wall slots read.</summary>

@@ -348,14 +348,14 @@ namespace Tortabex
                     foreach (var edge in edges)
                         try
                         {
-                            // Any pattern name other than "hexagon" or "circle" takes the Voronoi
+                            // Any pattern other than the hexagonal or circular one takes the Voronoi
                             // path.
                             switch (cand.Options.Pattern)
                             {
-                                case "hexagon":
+                                case var _ when cand.Options.Pattern == PatternTypeNames.HEXAGONAL:
                                     cand.HexagonLayout = PatternGenerator.GenerateHexPattern(edge, cand.Options.HoleSize, cand.Options.Spacing);
                                     break;
-                                case "circle":
+                                case var _ when cand.Options.Pattern == PatternTypeNames.CIRCULAR:
                                     cand.CircleLayout = PatternGenerator.GenerateCircularPattern(edge,
                                         cand.Options.HoleBias, cand.Options.Spacing,
                                         cand.Options.DistanceBetweenCircles, cand.Options.StarburstCenterLift);
