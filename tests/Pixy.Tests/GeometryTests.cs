@@ -204,6 +204,26 @@ public class GeometryTests
         Assert.Equal("No solid geometry to scale.", error);
     }
 
+    [Fact]
+    public void Scale_about_the_shared_selection_centre_moves_two_elements_toward_it()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        Element left = Box(doc, 2, 2, 2), right = Box(doc, 2, 2, 2, new XYZ(4, 0, 0));
+        // The window's third origin item, cast as BuildOptions casts the combo index.
+        var options = new Tortabex.Tools.Scale.ScaleOptions { FactorX = 0.5, FactorY = 0.5, FactorZ = 0.5, Origin = (Tortabex.Tools.Scale.ScaleOrigin)2 };
+
+        var result = Tortabex.Tools.Scale.ScaleEngine.Apply(doc, [left, right], options);
+
+        // Both halve about (3, 1, 1), the centre of the box around the pair.
+        Assert.Equal(2, result.ElementsScaled);
+        Near(new XYZ(1.5, 0.5, 0.5), left.get_BoundingBox(null).Min);
+        Near(new XYZ(2.5, 1.5, 1.5), left.get_BoundingBox(null).Max);
+        Near(new XYZ(3.5, 0.5, 0.5), right.get_BoundingBox(null).Min);
+        Near(new XYZ(4.5, 1.5, 1.5), right.get_BoundingBox(null).Max);
+    }
+
     // ---- Selection filter rules ----
 
     private static readonly FilterUnit Metre = new("m", 0, 1 / 0.3048, ["m"]);

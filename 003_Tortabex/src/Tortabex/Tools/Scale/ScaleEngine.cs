@@ -73,7 +73,8 @@ public static class ScaleEngine
         Element element,
         ScaleOptions options,
         out bool approximated,
-        out string? error)
+        out string? error,
+        XYZ? shared = null)
     {
         approximated = false;
         error = null;
@@ -93,9 +94,10 @@ public static class ScaleEngine
             return scaled;
         }
 
-        // The origin is computed once per element and shared by all its solids, so separate solids
-        // keep their relative placement.
-        var origin = GetOrigin(element, options.Origin);
+        // The origin is computed once per element (or once per run, when the caller passes the
+        // shared selection's) and shared by all its solids, so separate solids keep their
+        // relative placement.
+        var origin = shared ?? GetOrigin(element, options.Origin);
         if (origin is null)
         {
             error = "Could not determine an origin for the element.";
@@ -281,6 +283,22 @@ public static class ScaleEngine
         };
     }
 
+    /// <summary>The centre of the box around all <paramref name="elements"/>, or null when none has a box.</summary>
+    public static XYZ? GetSharedOrigin(IList<Element> elements)
+    {
+        XYZ? min = null, max = null;
+        foreach (var element in elements)
+        {
+            BoundingBoxXYZ? box;
+            try { box = element?.get_BoundingBox(null); }
+            catch { continue; }
+            if (box is null) continue;
+            min = min is null ? box.Min : new XYZ(Math.Min(min.X, box.Min.X), Math.Min(min.Y, box.Min.Y), Math.Min(min.Z, box.Min.Z));
+            max = max is null ? box.Max : new XYZ(Math.Max(max.X, box.Max.X), Math.Max(max.Y, box.Max.Y), Math.Max(max.Z, box.Max.Z));
+        }
+        return min is null ? null : (min + max!) * 0.5;
+    }
+
     /// <summary>Collects solids, descending into nested instances. Returns an empty list (rather than throwing) otherwise.</summary>
     private static List<Solid> GetSolids(Element element)
     {
@@ -331,12 +349,13 @@ public static class ScaleEngine
         approximated = false;
         var all = new List<GeometryObject>();
         if (elements is null) return all;
+        var shared = options?.Origin == ScaleOrigin.SelectionCentre ? GetSharedOrigin(elements) : null;
         foreach (var element in elements)
         {
             // The preview skips unscalable elements and drops per-element errors. A failed element
             // simply adds no geometry.
             if (!CanScale(element)) continue;
-            var geom = ComputeScaledGeometry(element, options, out var approx, out _);
+            var geom = ComputeScaledGeometry(element, options, out var approx, out _, shared);
             if (approx) approximated = true;
             if (geom is not null) all.AddRange(geom);
         }
@@ -366,6 +385,8 @@ public static class ScaleEngine
     {
         var result = new ScaleResult();
         if (doc is null || elements is null || options is null) return result;
+        // The shared selection's centre is taken once, before any element changes.
+        var shared = options.Origin == ScaleOrigin.SelectionCentre ? GetSharedOrigin(elements) : null;
 
         foreach (var element in elements)
         {
@@ -381,7 +402,7 @@ public static class ScaleEngine
                 ? BimCopyRegistrar.CaptureDimensions(element, ScaleOptions.Clamp(options.FactorX))
                 : null;
             // Compute FIRST: a failed scale must never delete the original, and the error explains the skip.
-            var geometry = ComputeScaledGeometry(element, options, out var approximated, out var error);
+            var geometry = ComputeScaledGeometry(element, options, out var approximated, out var error, shared);
             // An empty result counts as a skip and leaves the element untouched. Nothing is
             // deleted before this check.
             if (geometry is null || geometry.Count == 0)
