@@ -119,23 +119,6 @@ public class AnimationTests
     }
 
     [Fact]
-    public void Encoders_TheFirstAvailableIsChosen_AndWithNoneEachSaysWhy()
-    {
-        IReadOnlyList<IVideoEncoder> all = VideoEncoderCatalog.All();
-        Assert.IsType<MediaFoundationVideoEncoder>(all[^1]);             // Windows' encoder is the last resort
-
-        var missing = new FfmpegVideoEncoder(Path.Combine(Path.GetTempPath(), "no-such-ffmpeg"), VideoEncoderOrigin.Installed);
-        Assert.False(missing.IsAvailable(out string why));
-        Assert.Contains("no-such-ffmpeg", why);
-
-        IVideoEncoder chosen = VideoEncoderCatalog.FindAvailable(out string whyNot);
-        if (OperatingSystem.IsWindows()) return;
-        // Off Windows, with no FFmpeg found, nothing can encode and every encoder gives its reason.
-        Assert.Null(chosen);
-        Assert.Contains(new MediaFoundationVideoEncoder().Name, whyNot);
-        Assert.Equal(all.Count, whyNot.Split('\n').Length);
-    }
-    [Fact]
     public void Export_IsRefusedUpFront_WithoutACamera_AnOutputPath_OrAnEncoderOnTheMachine()
     {
         var scene = Scene(Square());

@@ -162,7 +162,8 @@ namespace Tortabex.Animation
                             Marshal.ThrowExceptionForHR(buffer.Lock(out IntPtr data, out _, out _));
                             try
                             {
-                                CopyFrame(job.FramePath(i), data, job.Width, job.Height);
+                                // Each frame under the name the exporter writes it by.
+                                CopyFrame(Path.Combine(job.FramesDirectory, string.Format("p_{0:D5}.png", i)), data, job.Width, job.Height);
                             }
                             finally { buffer.Unlock(); }
                             Marshal.ThrowExceptionForHR(buffer.SetCurrentLength(stride * job.Height));
