@@ -324,48 +324,72 @@ public class KineticLayoutTests
 // The Kinetic job on a wall in a model: from its options to the panels it writes on the face.
 public class KineticGenerateTests
 {
-    [Fact]
-    public void Kinetic_writes_a_closed_panel_on_each_whole_cell_of_the_face_in_one_shape()
+    // A 400 by 250 cm wall face, looking along -Y, chosen in options of the given panel and motion.
+    private static KineticGeneratorOptions OnWall(Document doc, out DirectShape wall, string panel = "Hex Panel", string motion = "Rotate")
     {
-        var doc = new Document();
-        using var tx = new Transaction(doc, "test");
-        tx.Start();
-        // A 400 by 250 cm wall face, looking along -Y.
         XYZ[] c = { new(0, 0, 0), new(400 * 0.0328084, 0, 0), new(400 * 0.0328084, 1, 0), new(0, 1, 0) };
         var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList());
-        var wall = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        wall = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
         wall.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 250 * 0.0328084) });
         var face = wall.get_Geometry(new Options()).OfType<Solid>().Single().Faces.Cast<Face>().OfType<PlanarFace>()
             .Single(f => f.FaceNormal.IsAlmostEqualTo(-XYZ.BasisY));
-        var options = new KineticGeneratorOptions { Driver = KineticGeneratorEngine.DriverNames[0] };   // hex panels
+        var options = new KineticGeneratorOptions { Driver = KineticGeneratorEngine.DriverNames[0], PanelType = panel, BrickMotion = motion };
         options.Faces.Add(new KineticGeneratorFaceSelection
         {
             FaceReference = face.Reference, HostElementId = wall.Id,
             StableFaceReference = face.Reference.ConvertToStableRepresentation(doc), FaceArea = face.Area
         });
+        return options;
+    }
+
+    [Fact]
+    public void Kinetic_writes_a_panel_on_each_cell_of_the_face_in_one_shape()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var options = OnWall(doc, out var wall);                                   // hex panels
 
         KineticGeneratorResult result = KineticGeneratorEngine.Generate(doc, options, null);
 
-        // The run lays out the cells the preview shows for the face; each whole one becomes a panel.
+        // The run lays out the cells the preview shows for the face; each becomes a panel, the
+        // ones the face's edge clips as well.
         var layout = KineticGeneratorEngine.GetPreviewLayout(options.Faces[0].PreviewBoundary, options);
         var whole = layout.Cells.Where(cell => cell.Fragments == null).ToList();
         Assert.Equal(layout.Cells.Count, result.RequestedModules);
         Assert.Equal(layout.Cells.Count - whole.Count, result.ClippedModules);
         Assert.Equal(2, whole.Count);
-        Assert.Equal(whole.Count, result.CreatedPanels);
+        Assert.Equal(layout.Cells.Count, result.CreatedPanels);
 
-        // Written as one shape beside the wall, one closed solid per panel, centred on its cell
-        // (the face's U runs along X and V up Z).
+        // Written as one shape beside the wall, the clipped panels kept within the face (its U
+        // runs along X and V up Z).
         var written = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().Single(e => e.Id != wall.Id);
         Assert.StartsWith("Kinetic-" + wall.Id, written.Name);
-        var panels = written.get_Geometry(new Options()).OfType<Solid>().ToList();
-        Assert.Equal(whole.Count, panels.Count);
-        foreach (var (panel, cell) in panels.Zip(whole))
+        var points = written.get_Geometry(new Options()).OfType<Solid>().SelectMany(p => p.Faces.Cast<Face>())
+            .SelectMany(f => f.Triangulate().Vertices).ToList();
+        Assert.NotEmpty(points);
+        Assert.All(points, p => Assert.True(p.X > -1e-6 && p.X < 400 * 0.0328084 + 1e-6 && p.Z > -1e-6 && p.Z < 250 * 0.0328084 + 1e-6, p.ToString()));
+    }
+
+    [Fact]
+    public void Kinetic_window_panel_choices_pass_validation_and_panel_a_wall()
+    {
+        // The window's Quad in common bond and Brick in running bond, as BuildOptions makes them
+        // (PanelKeys[0] and [5], the bond combo's motion by index). KineticGeneratorUI is a WPF
+        // window that does not load here, so its keys are named by their engine labels.
+        foreach (var (panel, motion) in new[] { (FamilyPanelTypeLabels.RotatingRect, KineticGeneratorEngine.BrickMotion.Rotate),
+                                                (FamilyPanelTypeLabels.BrickPixels, KineticGeneratorEngine.BrickMotion.Randomized) })
         {
-            Assert.True(panel.Volume > 0);
-            XYZ centre = panel.ComputeCentroid();
-            Assert.Equal(cell.Center.U, centre.X, 6);
-            Assert.Equal(cell.Center.V, centre.Z, 6);
+            var doc = new Document();
+            using var tx = new Transaction(doc, "test");
+            tx.Start();
+            var options = OnWall(doc, out _, panel, motion);
+            Assert.True(options.TryValidate(out string why), why);
+
+            var result = KineticGeneratorEngine.Generate(doc, options, null);
+
+            Assert.True(result.ClippedModules > 0);
+            Assert.Equal((result.RequestedModules, 0), (result.CreatedPanels, result.SolidFailures));
         }
     }
 }

@@ -7,8 +7,8 @@ namespace Tortabex
         internal static readonly string RotatingRect = "Rotating Rect";
         internal static readonly string DiscFlip = "Disc Flip";
         internal static readonly string HexPanel = "Hex Panel";
-        internal static readonly string SwingFins = "Swing Fins";
-        internal static readonly string BrickPixels = "Brick Pixels";
+        internal static readonly string SwingFins = "Fin Panel";
+        internal static readonly string BrickPixels = "Brick Panel";
         internal static readonly string FacetedPyramid = "Faceted Pyramid";
         internal static readonly string CrystalAperture = "Crystal Aperture";
     }

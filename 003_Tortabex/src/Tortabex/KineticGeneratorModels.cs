@@ -22,8 +22,10 @@ namespace Tortabex
         internal const string LconSingleMelt = nameof(LconSingleMelt);
         internal const string LconModular = nameof(LconModular);
 
-        internal const string AlignHost = nameof(AlignHost);
-        internal const string AlignManual = nameof(AlignManual);
+        // The window's alignments: U follows the host face's own U (its XVector, the angle the
+        // engine reads for AlignHost); UV turns the grid by the window's rotation; V lays it unturned.
+        internal static readonly string AlignHost = Wizards.Pong.AlignU;
+        internal static readonly string AlignManual = Wizards.Pong.AlignUV;
 
         internal const string OriginBottomLeft = nameof(OriginBottomLeft);
         internal const string OriginBottomRight = nameof(OriginBottomRight);
@@ -106,10 +108,10 @@ namespace Tortabex
 
             // Panel type names are compared exactly and case-sensitively, so any other spelling
             // fails validation.
-            if (PanelType != "Hex Panel" && PanelType != "Diagrid Panel" &&
-                PanelType != "Fin Panel" && PanelType != "Horizontal Fins" &&
-                PanelType != "Vertical Fins" && PanelType != "Diagonal Fins" &&
-                PanelType != "Brick Panel" && PanelType != "Parapet Brickwork")
+            if (PanelType != "Hex Panel" && PanelType != "Al Bahar" &&
+                PanelType != "Fin Panel" && PanelType != "Rotating Rect" &&
+                PanelType != "Disc Flip" && PanelType != "Faceted Pyramid" &&
+                PanelType != "Brick Panel" && PanelType != "Crystal Aperture")
             {
                 message = "Choose a supported panel type.";
                 return false;

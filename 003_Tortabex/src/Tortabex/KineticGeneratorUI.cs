@@ -518,9 +518,9 @@ namespace Tortabex
             PixyStyles.StyleComboBoxModern(_brickMotion, 26);
             _brickMotion.Items.Add(Tortabex.Wizards.Pong.BondCommon);
             _brickMotion.Items.Add(Tortabex.Wizards.Pong.BondRunning);
-            // Anything other than the running-bond label, including null, starts as the common
+            // Anything other than the running bond's motion, including null, starts as the common
             // bond.
-            _brickMotion.SelectedItem = s?.BrickMotion == Tortabex.Wizards.Pong.BondRunning ? Tortabex.Wizards.Pong.BondRunning : Tortabex.Wizards.Pong.BondCommon;
+            _brickMotion.SelectedIndex = s?.BrickMotion == KineticGeneratorEngine.BrickMotion.Randomized ? 1 : 0;
             _brickMotion.SelectionChanged += (_, _) => { SyncModuleStyle(); RedrawPreview(); };
             motionRow.Children.Add(_brickMotion);
             _brickMotionRow = motionRow;
@@ -733,7 +733,7 @@ namespace Tortabex
             genRow.Children.Add(btnGenerate);
             KineticAnimationSource.Register();
             Tortabex.Animation.AnimateButton.AddToRow(genRow,
-                Tortabex.Animation.AnimateButton.Create(Tortabex.Wizards.Pong.KineticT, 38,
+                Tortabex.Animation.AnimateButton.Create(bva.epy.ud(), 38,
                     () => {
                         if (_selectedFaces.Count == 0)
                         {
@@ -825,8 +825,12 @@ namespace Tortabex
 
         internal Document BoundDocument => _doc;
 
-        // Internal key lists kept in sync with the UI lists (indices map 1:1).
-        public static readonly string[] PanelKeys = new[] { "Quad", "Diamond", "Golden", "Origami", "Hexagon", "Brick", "Irregular brick", "Pyramid" };
+        // Internal key lists kept in sync with the UI lists (indices map 1:1): the engine's label for
+        // each module. This window's module rules give Brick the brick rows, Irregular brick the
+        // pyramid plan (Faceted Pyramid) and Pyramid the irregular opening sketch (Crystal Aperture);
+        // no code pairs the rest, so by meaning Quad takes the rotating rectangle, Diamond Al Bahar's
+        // triangles, Golden the flipping disc, Origami the folding fins and Hexagon the hex panel.
+        public static readonly string[] PanelKeys = new[] { FamilyPanelTypeLabels.RotatingRect, FamilyPanelTypeLabels.AlBahar, FamilyPanelTypeLabels.DiscFlip, FamilyPanelTypeLabels.SwingFins, FamilyPanelTypeLabels.HexPanel, FamilyPanelTypeLabels.BrickPixels, FamilyPanelTypeLabels.FacetedPyramid, FamilyPanelTypeLabels.CrystalAperture };
         public static readonly string[] PanelLabels = new[]
         {
             "Quad", "Diamond", "Golden", "Origami", "Hexagon", "Brick", "Irregular brick", "Pyramid"
@@ -1551,7 +1555,7 @@ namespace Tortabex
                 CageEnabled = _cageOn,               // its switch
                 Irregularity = _irregularity?.Value ?? 0.0,
                 VariationSeed = (int)Math.Round(_variationSeed?.Value ?? 1),
-                BrickMotion = _brickMotion?.SelectedItem as string == Tortabex.Wizards.Pong.BondRunning ? Tortabex.Wizards.Pong.BondRunning : Tortabex.Wizards.Pong.BondCommon,
+                BrickMotion = _brickMotion?.SelectedIndex == 1 ? KineticGeneratorEngine.BrickMotion.Randomized : KineticGeneratorEngine.BrickMotion.Rotate,
                 PocketPercent = Math.Round(_pocketPercent?.Value ?? 0),
                 DepthCm = Math.Round(_depth?.Value ?? 40),
                 BrickGapPercent = Math.Round(_brickGap?.Value ?? 25),

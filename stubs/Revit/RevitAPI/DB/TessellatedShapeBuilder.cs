@@ -6,13 +6,14 @@ using System.Linq;
 namespace Autodesk.Revit.DB;
 
 /// <summary>
-/// Builds geometry from planar polygons. Each face is triangulated; a closed face set becomes a
-/// Solid when the target allows it, otherwise (or when the target is Mesh) the triangles become
-/// a Mesh; Abort gives nothing when a solid cannot be made.
+/// Builds geometry from planar polygons. Each face is triangulated; a closed face set, or one
+/// opened as not solid (an open shell), becomes a Solid when the target allows it, otherwise (or
+/// when the target is Mesh) the triangles become a Mesh; Abort gives nothing when a solid cannot be made.
 /// </summary>
 public class TessellatedShapeBuilder : IDisposable
 {
     private readonly List<List<TessellatedFace>> _sets = new List<List<TessellatedFace>>();
+    private readonly HashSet<List<TessellatedFace>> _shells = new HashSet<List<TessellatedFace>>();
     private List<TessellatedFace> _open;
     private TessellatedShapeBuilderResult _result;
 
@@ -25,6 +26,7 @@ public class TessellatedShapeBuilder : IDisposable
     {
         if (_open != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A face set is already open.");
         _open = new List<TessellatedFace>();
+        if (!isSolid) _shells.Add(_open);
     }
 
     public bool DoesFaceHaveEnoughLoopsAndVertices(TessellatedFace face) => face != null && face.Loops.Count > 0 && face.Loops.All(l => l.Count >= 3);
@@ -46,6 +48,7 @@ public class TessellatedShapeBuilder : IDisposable
     public void Clear()
     {
         _sets.Clear();
+        _shells.Clear();
         _open = null;
         _result = null;
     }
@@ -57,7 +60,7 @@ public class TessellatedShapeBuilder : IDisposable
         var outcome = TessellatedShapeBuilderOutcome.Solid;
         foreach (var set in _sets)
         {
-            bool closed = IsClosed(set);
+            bool closed = IsClosed(set) || _shells.Contains(set);
             if (Target != TessellatedShapeBuilderTarget.Mesh && closed)
             {
                 objects.Add(new Solid(set.SelectMany(Faces)) { GraphicsStyleId = GraphicsStyleId });
