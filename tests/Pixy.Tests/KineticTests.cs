@@ -375,10 +375,9 @@ public class KineticGenerateTests
     public void Kinetic_window_panel_choices_pass_validation_and_panel_a_wall()
     {
         // The window's Quad in common bond and Brick in running bond, as BuildOptions makes them
-        // (PanelKeys[0] and [5], the bond combo's motion by index). KineticGeneratorUI is a WPF
-        // window that does not load here, so its keys are named by their engine labels.
-        foreach (var (panel, motion) in new[] { (FamilyPanelTypeLabels.RotatingRect, KineticGeneratorEngine.BrickMotion.Rotate),
-                                                (FamilyPanelTypeLabels.BrickPixels, KineticGeneratorEngine.BrickMotion.Randomized) })
+        // (PanelKeys[0] and [5], the bond combo's motion by index; the window's PanelKeys are these).
+        foreach (var (panel, motion) in new[] { (KineticGeneratorOptions.PanelKeys[0], KineticGeneratorOptions.BrickMotions[0]),
+                                                (KineticGeneratorOptions.PanelKeys[5], KineticGeneratorOptions.BrickMotions[1]) })
         {
             var doc = new Document();
             using var tx = new Transaction(doc, "test");

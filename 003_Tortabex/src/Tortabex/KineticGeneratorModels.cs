@@ -18,6 +18,11 @@ namespace Tortabex
         internal static readonly string PanelFolding = FamilyPanelTypeLabels.HexPanel;
         internal const string BrickMotionAngle = "Randomized";
 
+        // The window's panel and bond combos, index for index: the engine's label for each panel
+        // (KineticGeneratorUI.PanelKeys) and the motion for each bond.
+        public static readonly string[] PanelKeys = new[] { FamilyPanelTypeLabels.RotatingRect, FamilyPanelTypeLabels.AlBahar, FamilyPanelTypeLabels.DiscFlip, FamilyPanelTypeLabels.SwingFins, FamilyPanelTypeLabels.HexPanel, FamilyPanelTypeLabels.BrickPixels, FamilyPanelTypeLabels.FacetedPyramid, FamilyPanelTypeLabels.CrystalAperture };
+        internal static readonly string[] BrickMotions = { KineticGeneratorEngine.BrickMotion.Rotate, KineticGeneratorEngine.BrickMotion.Randomized };
+
         // Output roles: one melted DirectShape per face, or one module per panel.
         internal const string LconSingleMelt = nameof(LconSingleMelt);
         internal const string LconModular = nameof(LconModular);

@@ -830,7 +830,7 @@ namespace Tortabex
         // pyramid plan (Faceted Pyramid) and Pyramid the irregular opening sketch (Crystal Aperture);
         // no code pairs the rest, so by meaning Quad takes the rotating rectangle, Diamond Al Bahar's
         // triangles, Golden the flipping disc, Origami the folding fins and Hexagon the hex panel.
-        public static readonly string[] PanelKeys = new[] { FamilyPanelTypeLabels.RotatingRect, FamilyPanelTypeLabels.AlBahar, FamilyPanelTypeLabels.DiscFlip, FamilyPanelTypeLabels.SwingFins, FamilyPanelTypeLabels.HexPanel, FamilyPanelTypeLabels.BrickPixels, FamilyPanelTypeLabels.FacetedPyramid, FamilyPanelTypeLabels.CrystalAperture };
+        public static readonly string[] PanelKeys = KineticGeneratorOptions.PanelKeys;
         public static readonly string[] PanelLabels = new[]
         {
             "Quad", "Diamond", "Golden", "Origami", "Hexagon", "Brick", "Irregular brick", "Pyramid"
@@ -1555,7 +1555,7 @@ namespace Tortabex
                 CageEnabled = _cageOn,               // its switch
                 Irregularity = _irregularity?.Value ?? 0.0,
                 VariationSeed = (int)Math.Round(_variationSeed?.Value ?? 1),
-                BrickMotion = _brickMotion?.SelectedIndex == 1 ? KineticGeneratorEngine.BrickMotion.Randomized : KineticGeneratorEngine.BrickMotion.Rotate,
+                BrickMotion = KineticGeneratorOptions.BrickMotions[_brickMotion?.SelectedIndex == 1 ? 1 : 0],
                 PocketPercent = Math.Round(_pocketPercent?.Value ?? 0),
                 DepthCm = Math.Round(_depth?.Value ?? 40),
                 BrickGapPercent = Math.Round(_brickGap?.Value ?? 25),
