@@ -18,7 +18,7 @@ public class ChatTests
 
         Assert.Equal(ChatIntent.HowTo, reply.Intent);
         Assert.Equal("Using Pattern Generator", reply.StepsTitle);
-        Assert.Equal("Open it from Pixy › Patterns › Pattern Generator.", reply.Steps[0]);
+        Assert.Equal("Open it from Pixy › Pixy › Pattern Generator.", reply.Steps[0]);
         Assert.Contains(reply.Steps, s => s.StartsWith("Base scale — "));
         Assert.Equal(2, session.Entries.Count);
     }

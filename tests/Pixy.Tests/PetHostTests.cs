@@ -1,3 +1,8 @@
+using System.Reflection;
+using System.Reflection.Emit;
+using PetCompanion.Core.Assets;
+using PetCompanion.Core.Catalog;
+using Tortabex;
 using Tortabex.Pet;
 using Tortabex.Pet.ToolSettings;
 using Xunit;
@@ -284,6 +289,58 @@ public class PetHostTests
         Assert.Contains("Floors", missing["available"]!.AsArray().Select(n => (string)n!));
     }
 
+    // ---- The pet opens a tool by its ribbon id: the catalogue names the buttons App makes ----
+
+    // OnStartup starts WPF, so it cannot run here: its code is read instead. Each AddButton call
+    // gets typeof(command) and then the caption, and AddButton names the button command.Name.
+    static Dictionary<string, string> AppButtons()
+    {
+        var startup = typeof(App).GetMethod(nameof(App.OnStartup))!;
+        int addButton = typeof(App).GetMethod("AddButton", BindingFlags.NonPublic | BindingFlags.Static)!.MetadataToken;
+        var codes = typeof(OpCodes).GetFields().Select(f => (OpCode)f.GetValue(null)!).ToDictionary(o => o.Value);
+        var il = startup.GetMethodBody()!.GetILAsByteArray()!;
+        var buttons = new Dictionary<string, string>();
+        int type = 0, command = 0;
+        string caption = "";
+        for (int i = 0; i < il.Length;)
+        {
+            var op = codes[il[i] == 0xFE ? (short)(0xFE00 | il[++i]) : il[i]];
+            int token = ++i + 4 <= il.Length ? BitConverter.ToInt32(il, i) : 0;
+            if (op == OpCodes.Ldtoken) type = token;
+            else if (op == OpCodes.Ldstr) (caption, command) = (startup.Module.ResolveString(token), type);
+            else if (op == OpCodes.Call && token == addButton)
+                buttons.Add(startup.Module.ResolveType(command).Name, caption);
+            i += op.OperandType switch
+            {
+                OperandType.InlineNone => 0,
+                OperandType.ShortInlineBrTarget or OperandType.ShortInlineI or OperandType.ShortInlineVar => 1,
+                OperandType.InlineVar => 2,
+                OperandType.InlineI8 or OperandType.InlineR => 8,
+                OperandType.InlineSwitch => 4 + 4 * token,
+                _ => 4,
+            };
+        }
+        return buttons;
+    }
+
+    // Every tool in pet-tools.json, read as the pet reads it, names a button App makes: its id,
+    // caption, and the tab and panel App puts it on.
+    [Fact]
+    public void EveryCatalogueToolIsAButtonAppMakes()
+    {
+        var problems = new List<string>();
+        var tools = ToolCatalog.Load(Path.Combine(PetAssets.DefaultDirectory, "pet-tools.json"), problems);
+        var buttons = AppButtons();
+
+        Assert.Empty(problems);
+        Assert.NotEmpty(tools.Tools);
+        foreach (var tool in tools.Tools)
+        {
+            Assert.True(buttons.TryGetValue(tool.RibbonId, out var caption), tool.Id + ": no button " + tool.RibbonId);
+            Assert.Equal(caption!.Replace('\n', ' '), tool.Name);
+            Assert.Equal(Tab.Name + " › " + Tab.Name, tool.RibbonPath);
+        }
+    }
 }
 
 // The cloud link adopts only a token that came through sign-in: one from the environment leaves
