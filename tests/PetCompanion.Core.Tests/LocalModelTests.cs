@@ -2,6 +2,7 @@ using Xunit;
 using System.Net;
 using System.Security.Cryptography;
 using PetCompanion.Core.Ai;
+using PetCompanion.Core.Config;
 
 namespace PetCompanion.Core.Tests;
 
@@ -105,5 +106,34 @@ public class AiStoreTests
             Assert.False(store.VisionInstalled(model));
         }
         finally { Directory.Delete(root, true); }
+    }
+}
+
+public class CloudChoiceTests
+{
+    private sealed class Link : IPetCloudLink
+    {
+        public bool SignedIn => true;
+        public Task<PetCloudResult> SendAsync(System.Text.Json.Nodes.JsonObject request, CancellationToken cancel) => Task.FromResult(new PetCloudResult());
+        public Task<PetCloudAvailability> ProbeAsync(CancellationToken cancel) => Task.FromResult(PetCloudAvailability.Available);
+    }
+
+    // "Cloud only" as setup and settings save it: with no local model, the pet answers through the cloud.
+    [Fact]
+    public async Task A_saved_cloud_only_choice_sends_replies_to_the_cloud()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "pixy-settings-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path, "{ \"Preferences\": { \"BrainMode\": \"CloudOnly\" } }");
+        var preferences = UserSettings.Load(path).Preferences;
+        File.Delete(path);
+        var (tools, features, guidance, troubleshooting) = Shipped.Load();
+        using var pet = new SmartPet(() => preferences, new PetKnowledge(tools, features, guidance, troubleshooting), () => "Pixy",
+            new ListLog(), new AiStore(path + ".store"), new HardwareInfo(0, 0, "")) { Cloud = new Link() };
+
+        pet.RefreshCloud(force: true);
+        for (int i = 0; i < 200 && pet.CloudState != PetCloudAvailability.Available; i++) await Task.Delay(10);
+
+        Assert.True(pet.CloudReplies);
+        Assert.True(pet.IsAvailable);
     }
 }

@@ -25,7 +25,7 @@ namespace PetCompanion.Core.Ai
     public enum PetCloudAvailability { Available, SignedOut, Unavailable, Offline, NeedsLicense, NotOnPlan, Unreachable }
 
     /// <summary>Where questions go.</summary>
-    public enum PetBrainMode { LocalWithCloudOffer, LocalOnly, Cloud, Auto, CloudOnly, Local }
+    public enum PetBrainMode { LocalWithCloudOffer, LocalOnly, Cloud, Auto = LocalWithCloudOffer, CloudOnly = Cloud, Local = LocalWithCloudOffer }
 
     /// <summary>Which local model to use.</summary>
     public enum SmartModelChoice { Auto, Small, Large, Tiny, Automatic, Balanced, LargeQuality, MediumBalanced, SmallFast, Standard }
