@@ -1,6 +1,5 @@
 // Does what Revit does for the add-in, on the stand-in of Revit's API (stubs/Revit), and no more.
 using System.IO;
-using System.Reflection;
 using System.Runtime.Loader;
 using System.Windows;
 using System.Xml.Linq;
@@ -27,14 +26,12 @@ internal static class Program
 
         var ui = new UIControlledApplication();
         Console.WriteLine("OnStartup: " + app.OnStartup(ui));
-        // The stand-in lists neither its tabs nor a panel's items: read what it holds.
-        var tabs = (Dictionary<string, List<RibbonPanel>>)typeof(UIControlledApplication).GetField("_tabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ui);
         var buttons = new List<RibbonButton>();
-        foreach (var (tab, panels) in tabs)
-            foreach (var panel in panels)
+        foreach (var tab in ui.TabNames)
+            foreach (var panel in ui.GetRibbonPanels(tab))
             {
                 Console.WriteLine($"tab {tab}, panel {panel.Name}");
-                foreach (var item in (List<RibbonItem>)typeof(RibbonPanel).GetField("_items", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel))
+                foreach (var item in panel.GetItems())
                 {
                     Console.WriteLine($"  {item.Name}: {item.ItemText.Replace('\n', ' ')} ({(item as RibbonButton)?.ClassName})");
                     if (item is RibbonButton button) buttons.Add(button);

@@ -27,4 +27,6 @@ public class RibbonPanel
         _items.Add(item);
         return item;
     }
+
+    public IList<RibbonItem> GetItems() => new List<RibbonItem>(_items);
 }

@@ -49,6 +49,9 @@ public class UIControlledApplication
         return panel;
     }
 
+    /// <summary>The host's own view of the tabs it holds (the example host prints them).</summary>
+    public IEnumerable<string> TabNames => _tabs.Keys;
+
     public List<RibbonPanel> GetRibbonPanels(string tabName) =>
         _tabs.TryGetValue(tabName, out var panels) ? new List<RibbonPanel>(panels) : new List<RibbonPanel>();
 
