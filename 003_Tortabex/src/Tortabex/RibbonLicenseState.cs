@@ -50,8 +50,14 @@ namespace Tortabex
             }
         }
 
-        /// <summary>Re-reads every registered tool's verdict from the licence client's local cache.</summary>
-        public static void RequestRefresh()
+        /// <summary>
+        /// Re-reads every registered tool's verdict from the licence client's receipt-backed check
+        /// (A.A.CheckLicense), off the UI thread: on Revit's main thread that check would only start
+        /// and answer no.
+        /// </summary>
+        public static void RequestRefresh() => _ = Task.Run(Refresh);
+
+        private static void Refresh()
         {
             GatedButton[] buttons;
             int version;
@@ -64,7 +70,7 @@ namespace Tortabex
             {
                 bool allowed;
                 // Any fault reads as refused.
-                try { allowed = !global::A.A.IsBlocked && global::A.A.HasLicenseForTool(b.ToolName); }
+                try { allowed = !global::A.A.IsBlocked && global::A.A.CheckLicense(b.ToolName); }
                 catch { allowed = false; }
                 lock (_lock)
                 {
