@@ -26,7 +26,8 @@ public sealed class NeedsCodeSignInException : InvalidOperationException
 
 /// <summary>
 /// The HTTP plumbing, session and support credentials the account calls share. Signed in means a
-/// session token is held; nothing here answers for the service.
+/// session token is held; the sign-in gate (EnsureToken) passes only once the service's account
+/// read confirms the account.
 /// </summary>
 public static partial class PixyCloudAuth
 {
@@ -44,7 +45,7 @@ public static partial class PixyCloudAuth
     /// <summary>How long a session token is used before it is slid forward.</summary>
     private static readonly TimeSpan RefreshAfter = TimeSpan.FromDays(1);
 
-    private static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(PixyCloudLinks.Api), Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    private static readonly HttpClient Http = new HttpClient { BaseAddress = string.IsNullOrEmpty(PixyCloudLinks.Api) ? null : new Uri(PixyCloudLinks.Api), Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
@@ -54,12 +55,13 @@ public static partial class PixyCloudAuth
     public static bool IsSignedIn(Settings settings) => !string.IsNullOrWhiteSpace(settings?.EffectivePublishToken);
 
     /// <summary>
-    /// The settings when an account is signed in; otherwise the user is told to sign in from the
-    /// Account window and null comes back, so the caller goes no further.
+    /// The settings once the account read (the profile) confirms the signed-in account; a token
+    /// alone is no account. Otherwise the user is told to sign in from the Account window and null
+    /// comes back, so the caller goes no further.
     /// </summary>
     public static Settings EnsureToken(Settings settings, IntPtr owner)
     {
-        if (IsSignedIn(settings)) return settings;
+        if (IsSignedIn(settings) && Task.Run(() => GetAccountProfileAsync(settings)).GetAwaiter().GetResult() != null) return settings;
         DalvaLia.UI.TortabexDialog.Show(DalvaLia.UI.AppT.PanelTitle, "Sign in to your Pixy account first (User Account on the Pixy tab).");
         return null;
     }

@@ -4,7 +4,7 @@ namespace Tortabex.Core
 {
     /// <summary>
     /// The wire facts of the pet's cloud link (PetCloudLink): the endpoint it posts to hangs off
-    /// the Pixy cloud's setting-driven endpoint (PixyCloudLinks), so tests point it at this machine.
+    /// the Pixy cloud's account address (PixyCloudLinks.Api), not the publish setting.
     /// </summary>
     internal static class PetWire
     {
