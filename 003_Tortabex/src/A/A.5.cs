@@ -43,7 +43,7 @@ namespace A
                 request.ExpiryDate = DateTime.Now.AddYears(1);
                 request.IsActivated = false;
 
-                LicenseValidationResult result = await ValidateLicenseOnlineAsync(request, accountEmailOverride).ConfigureAwait(false);
+                LicenseValidationResult result = await al(request, accountEmailOverride).ConfigureAwait(false);
                 if (!result.IsValid)
                 {
                     LastErrorMessage = result.Message ?? bva.epy.bgG();
@@ -166,7 +166,7 @@ namespace A
                 LicenseValidationResult result;
                 try
                 {
-                    result = await ValidateLicenseOnlineAsync(request, null).ConfigureAwait(false);
+                    result = await al(request, null).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
