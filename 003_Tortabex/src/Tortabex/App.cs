@@ -56,6 +56,8 @@ namespace Tortabex
                 A.A.StartHeartbeat();
                 A.A.RunStartupPromotionalFlowsIfNeeded();
                 if (A.A.ShouldShowPendingUpdateAtStartup()) A.A.ShowPendingUpdateTaskDialog();
+                PixyNotice.ScheduleFetch();
+                PixyIdling.Subscribe(application, (_, _) => PixyNotice.ShowIfPending());
             });
             return Result.Succeeded;
         }
