@@ -109,4 +109,68 @@ public class LicenceTests
         }
         Assert.True(new HardBlockAvailability().IsCommandAvailable(null!, null!));
     }
+
+    [Fact]
+    public void AStoredLicenceThatExpiredOrHasNoReceiptOpensNoGate()
+    {
+        // The ribbon registers the tool and refreshes as App does (a Revit button's images are WPF
+        // types, which don't load here, so the button is made without them); Schedule Studio's
+        // gate and a tool's own gate then read the stored licence.
+        string tool = global::A.A.KineticGeneratorToolName;
+        RibbonLicenseState.Register((Autodesk.Revit.UI.PushButton)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Autodesk.Revit.UI.PushButton)), tool);
+        var expired = new ToolLicense { ToolName = tool, LicenseKey = "KEY-EXPIRED", IsActivated = true, PurchaseDate = DateTime.Now.AddYears(-1), ExpiryDate = DateTime.Now.AddDays(-30), ReceiptBody = "{}", ReceiptSignature = "sig" };
+        var receiptless = new ToolLicense { ToolName = tool, LicenseKey = "KEY-NO-RECEIPT", IsActivated = true, PurchaseDate = DateTime.Now, ExpiryDate = DateTime.Now.AddYears(1) };
+        try
+        {
+            foreach (var stored in new[] { expired, receiptless })
+            {
+                var data = new LicenseStorageData();
+                data.Licenses[tool] = stored;
+                global::A.c.A(data, global::A.c.EncryptedLicenseFilePath);
+                ReloadLicences();
+
+                RibbonLicenseState.RequestRefresh();
+                Assert.False(PixyTrialGate.HasActiveAccess(true));
+                Assert.False(FeatureGate.IsEnabled(tool));
+            }
+        }
+        finally
+        {
+            global::A.c.a();
+            ReloadLicences();
+        }
+    }
+
+    /// <summary>The licence client reads its store once; the next read loads it again.</summary>
+    private static void ReloadLicences()
+    {
+        typeof(global::A.A).GetField("_licensesLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        global::A.A.ClearLicenseCacheState();
+    }
+}
+
+// The sign-in gate of AI 3D, Export GLB and 360 Panorama; it shares the token setting with the
+// other cloud tests.
+[Collection("Cloud endpoint")]
+public class CloudSignInGateTests
+{
+    [Fact]
+    public void ATokenSetInTheEnvironmentIsNoAccount()
+    {
+        string? before = Environment.GetEnvironmentVariable(DalvaLia.Core.Settings.PublishTokenEnvVar);
+        Environment.SetEnvironmentVariable(DalvaLia.Core.Settings.PublishTokenEnvVar, "any-token");
+        try
+        {
+            DalvaLia.Core.Settings settings = DalvaLia.Core.Settings.Load();
+            DalvaLia.Core.Settings? passed = null;
+            // The sign-in request is a WPF message box, which does not run here; the gate's answer
+            // is what counts.
+            Record.Exception(() => passed = DalvaLia.Core.PixyCloudAuth.EnsureToken(settings, IntPtr.Zero));
+            Assert.Null(passed);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(DalvaLia.Core.Settings.PublishTokenEnvVar, before);
+        }
+    }
 }
