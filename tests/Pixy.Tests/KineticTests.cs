@@ -283,7 +283,7 @@ public class KineticLayoutTests
         Assert.Equal(Math.PI / 2, quarter.ScreenRotationRadians, 9);
         Assert.Equal(8, quarter.Cells.Count(c => c.Fragments == null));
         Assert.Equal(FacadeArea, Covered(quarter), 6);
-        Assert.All(quarter.Cells.Where(c => c.Fragments == null), c => Assert.All(c.VertsUV, p => Assert.InRange(p.U, -250 * 0.0328084 - 1e-9, 1e-9)));
+        Assert.All(quarter.Cells.Where(c => c.Fragments == null), c => Assert.All(c.VertsUV, p => Assert.InRange(p.U, -1e-9, 250 * 0.0328084 + 1e-9)));
     }
 
     [Fact]
@@ -365,10 +365,61 @@ public class KineticGenerateTests
         // runs along X and V up Z).
         var written = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().Single(e => e.Id != wall.Id);
         Assert.StartsWith("Kinetic-" + wall.Id, written.Name);
-        var points = written.get_Geometry(new Options()).OfType<Solid>().SelectMany(p => p.Faces.Cast<Face>())
+        AssertOnWall(new[] { written });
+    }
+
+    // Every vertex of the shapes lies within the wall face of OnWall.
+    private static void AssertOnWall(IEnumerable<DirectShape> shapes)
+    {
+        var points = shapes.SelectMany(e => e.get_Geometry(new Options()).OfType<Solid>()).SelectMany(p => p.Faces.Cast<Face>())
             .SelectMany(f => f.Triangulate().Vertices).ToList();
         Assert.NotEmpty(points);
         Assert.All(points, p => Assert.True(p.X > -1e-6 && p.X < 400 * 0.0328084 + 1e-6 && p.Z > -1e-6 && p.Z < 250 * 0.0328084 + 1e-6, p.ToString()));
+    }
+
+    [Fact]
+    public void Kinetic_grid_turned_by_hand_keeps_every_panel_on_the_face()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var options = OnWall(doc, out var wall);
+        options.Alignment = KineticGeneratorOptions.AlignManual;
+        options.GridRotation = 30;
+
+        Assert.True(KineticGeneratorEngine.Generate(doc, options, null).CreatedPanels > 0);
+
+        AssertOnWall(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().Where(e => e.Id != wall.Id));
+    }
+
+    [Fact]
+    public void Kinetic_with_bim_output_on_a_second_generate_replaces_the_first_runs_panels()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var options = OnWall(doc, out _);
+        List<ElementId> Panels() => new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements()
+            .Where(e => e.Name?.StartsWith("Kinetic-") == true).Select(e => e.Id).ToList();
+        // As the window's Generate runs it, with the tool window's BIM output toggle on.
+        Tortabex.Bim.ZalnoNiaState.Set(true);
+        try
+        {
+            var first = Tortabex.Bim.BimRun.Begin(doc, Tortabex.Bim.BimTool.Kinetic);
+            KineticGeneratorEngine.Generate(doc, options, first);
+            first.Commit();
+            var before = Panels();
+            var second = Tortabex.Bim.BimRun.Begin(doc, Tortabex.Bim.BimTool.Kinetic);
+            KineticGeneratorEngine.Generate(doc, options, second);
+            second.Commit();
+
+            var after = Panels();
+
+            Assert.NotEmpty(before);
+            Assert.Equal(before.Count, after.Count);
+            Assert.Empty(after.Intersect(before));
+        }
+        finally { Tortabex.Bim.ZalnoNiaState.Set(false); }
     }
 
     [Fact]

@@ -66,6 +66,7 @@ internal static partial class FinGeneratorEngine
                     spec.Width = info.WidthFt;
                     spec.Height = info.HeightFt;
                     spec.Rotation = info.RotationRad;
+                    spec.With(PixyParameter.Key_, selection.StableFaceReference);
                 }
             }
             result.PanelCount += written;

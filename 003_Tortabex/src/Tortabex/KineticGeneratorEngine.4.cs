@@ -114,9 +114,9 @@ namespace Tortabex
             double angle = options.Alignment == KineticGeneratorOptions.AlignHost ? source.FaceAngle
                 : options.Alignment == KineticGeneratorOptions.AlignManual ? options.GridRotation * Math.PI / 180.0
                 : 0;
-            double cs = Math.Cos(angle), sn = Math.Sin(angle);
-            // The rings are rotated about the UV origin by the layout angle and re-sorted by area,
-            // so the outer ring stays first after rotation.
+            double cs = Math.Cos(angle), sn = -Math.Sin(angle);
+            // The rings are turned about the UV origin into the layout frame (by −angle) and re-sorted
+            // by area, so the outer ring stays first after rotation.
             var loops = source.Rings
                 .Select(r => r.Select(p => new V2(p.X * cs - p.Y * sn, p.X * sn + p.Y * cs)).ToList())
                 .OrderByDescending(r => Math.Abs(Geo.SignedArea(r)))

@@ -210,7 +210,7 @@ namespace Tortabex
             public const string _20 = "{0} {1}, scale {2}, spacing {3}{4}{5}";
             public const string _21 = ", rotation {0}°";
             public const string _22 = ", fade from ";
-            public const string _23 = "Face";
+            public const string _23 = PixyParameter.Key_;
             public const string _24 = "PatternType";
             public const string _25 = "Mode";
             public const string _26 = "Holes";

@@ -42,7 +42,7 @@ internal static class BimRoles
 internal static class PixyParameter
 {
     /// <summary>The face an element was generated on.</summary>
-    public const string Key_ = "FaceKey";
+    public const string Key_ = "FaceReference";
 }
 
 /// <summary>Names the Scale tool records on its output.</summary>
