@@ -401,25 +401,21 @@ public class KineticGenerateTests
         var options = OnWall(doc, out _);
         List<ElementId> Panels() => new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements()
             .Where(e => e.Name?.StartsWith("Kinetic-") == true).Select(e => e.Id).ToList();
-        // As the window's Generate runs it, with the tool window's BIM output toggle on.
-        Tortabex.Bim.ZalnoNiaState.Set(true);
-        try
-        {
-            var first = Tortabex.Bim.BimRun.Begin(doc, Tortabex.Bim.BimTool.Kinetic);
-            KineticGeneratorEngine.Generate(doc, options, first);
-            first.Commit();
-            var before = Panels();
-            var second = Tortabex.Bim.BimRun.Begin(doc, Tortabex.Bim.BimTool.Kinetic);
-            KineticGeneratorEngine.Generate(doc, options, second);
-            second.Commit();
+        // As the window's Generate runs it with BIM output on: the run BimRun.Begin gives when the toggle is on
+        // (BeginManaged, so the test neither saves the toggle nor turns it on for tests running beside it).
+        var first = Tortabex.Bim.BimRun.BeginManaged(doc, Tortabex.Bim.BimTool.Kinetic);
+        KineticGeneratorEngine.Generate(doc, options, first);
+        first.Commit();
+        var before = Panels();
+        var second = Tortabex.Bim.BimRun.BeginManaged(doc, Tortabex.Bim.BimTool.Kinetic);
+        KineticGeneratorEngine.Generate(doc, options, second);
+        second.Commit();
 
-            var after = Panels();
+        var after = Panels();
 
-            Assert.NotEmpty(before);
-            Assert.Equal(before.Count, after.Count);
-            Assert.Empty(after.Intersect(before));
-        }
-        finally { Tortabex.Bim.ZalnoNiaState.Set(false); }
+        Assert.NotEmpty(before);
+        Assert.Equal(before.Count, after.Count);
+        Assert.Empty(after.Intersect(before));
     }
 
     [Fact]
