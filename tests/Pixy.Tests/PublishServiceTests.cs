@@ -69,6 +69,26 @@ public class PublishServiceTests
     private static readonly byte[] PngSignature = { 0x89, 0x50, 0x4E, 0x47 };
 
     [Fact]
+    public async Task SupportMessage_FollowsThePublishSetting_TheProfileReadDoesNot()
+    {
+        using var service = new PublishingStandIn();
+        string? before = Environment.GetEnvironmentVariable(Settings.PublishEndpointEnvVar);
+        Environment.SetEnvironmentVariable(Settings.PublishEndpointEnvVar, service.Endpoint);
+        try
+        {
+            var settings = new Settings { PublishToken = "token" };
+            await PixyCloudAuth.SubmitSupportMessageAsync("Name", "user@example.com", "Hello", "Services", settings);
+            Assert.Null(await PixyCloudAuth.GetAccountProfileAsync(settings));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(Settings.PublishEndpointEnvVar, before);
+        }
+
+        Assert.Equal(["POST api/support/ticket"], service.Calls);
+    }
+
+    [Fact]
     public async Task PublishAsync_UploadsTheModelAndRendersTheQrCodeOfItsLink()
     {
         using var service = new PublishingStandIn();

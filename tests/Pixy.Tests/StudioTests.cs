@@ -74,6 +74,23 @@ public class StudioTests
     }
 
     [Fact]
+    public void Csv_of_two_schedules_is_the_zip_the_window_names_zip()
+    {
+        var outputs = new[] { "Booleans", "Scale" }.Select(name => { var s = Schedule(); s.Name = name; return StudioPresentation.Build(s, Rows(), Fields()); }).ToList();
+        var dir = Directory.CreateTempSubdirectory("studio");
+        try
+        {
+            // The window's save dialog takes its name from StudioExport.Extension.
+            string path = Path.Combine(dir.FullName, "Pixy schedules." + StudioExport.Extension("csv", outputs.Count));
+            StudioExport.Write(path, "csv", "Project", outputs, CancellationToken.None);
+            Assert.EndsWith(".zip", path);
+            using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+            Assert.Equal(["Booleans.csv", "Scale.csv"], zip.Entries.Select(e => e.FullName));
+        }
+        finally { dir.Delete(true); }
+    }
+
+    [Fact]
     public void Build_totals_only_eligible_measures_and_reports_missing_values()
     {
         var rows = Rows();

@@ -71,8 +71,11 @@ namespace Tortabex
 
     internal static class LicenseFeatureExtensions
     {
-        /// <summary>True only when A.A holds the feature's tool as licensed.</summary>
-        public static bool HasFeatureAccess(this string feature) => A.A.CheckLicense(feature);
+        /// <summary>
+        /// True only when A.A holds the feature's tool as licensed, asked off the caller's thread:
+        /// on Revit's main thread that check would only start and answer no.
+        /// </summary>
+        public static bool HasFeatureAccess(this string feature) => Task.Run(() => A.A.CheckLicense(feature)).GetAwaiter().GetResult();
 
         /// <summary>No developer-debug mode exists in this build: false, so the licence check that follows always runs.</summary>
         public static bool IsDevDebug(this string feature) => false;

@@ -12,7 +12,7 @@ namespace Tortabex
     {
         internal static bool IsBlocked(string tool) => A.A.IsBlocked || A.A.IsHardBlocked || A.A.x(tool);
 
-        internal static bool IsEnabled(string tool) => A.A.CheckLicense(tool) && A.A.w(tool);
+        internal static bool IsEnabled(string tool) => tool.HasFeatureAccess() && A.A.w(tool);
 
         internal static IDisposable Enter(string tool) => A.A.aH(tool);
 

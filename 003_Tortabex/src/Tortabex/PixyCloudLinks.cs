@@ -3,10 +3,11 @@ namespace DalvaLia.Core
     /// <summary>
     /// The Pixy cloud's addresses. The publish service's endpoint is read from the setting (the
     /// DALVALIA_PUBLISH_ENDPOINT environment variable, else the saved publish endpoint), with the
-    /// address the code itself names as the default; tests point the setting at loopback. The
-    /// account and entitlement addresses (sign-in, profile, pixels, support) don't come from that
-    /// setting: they hang off the licence server's address, which is not had here (empty), so they
-    /// stay empty and every call to them refuses.
+    /// address the code itself names as the default; tests point the setting at loopback. Support
+    /// (it sends messages and reads its thread, granting nothing) hangs off that endpoint too. The
+    /// account and entitlement addresses (sign-in, profile, pixels) don't come from that setting:
+    /// they hang off the licence server's address, which is not had here (empty), so they stay
+    /// empty and every call to them refuses.
     /// </summary>
     internal static class PixyCloudLinks
     {
@@ -31,7 +32,7 @@ namespace DalvaLia.Core
         public static string AuthSignInUrl => AccountApi("auth/sign-in");
         public static string AuthRefreshUrl => AccountApi("auth/refresh");
         public static string PixelsUrl => AccountApi("pixels");
-        public static string SupportThreadUrl => AccountApi("support/thread");
-        public static string SupportUnreadUrl => AccountApi("support/unread");
+        public static string SupportThreadUrl => PublishEndpoint + "api/support/thread";
+        public static string SupportUnreadUrl => PublishEndpoint + "api/support/unread";
     }
 }

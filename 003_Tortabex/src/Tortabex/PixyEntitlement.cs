@@ -11,7 +11,7 @@ internal static class PixyEntitlement
     internal static bool HasGrant(string toolName)
     {
         if (IsBlocked || string.IsNullOrEmpty(toolName)) return false;
-        try { return A.A.CheckLicense(toolName); }
+        try { return toolName.HasFeatureAccess(); }
         catch { return false; }
     }
 

@@ -36,7 +36,7 @@ namespace DalvaLia.Core
                 var json = JsonSerializer.Serialize(body);
 
                 using var response = await PostJsonAsync(
-                    PixyCloudLinks.Api + "support/ticket/",
+                    PixyCloudLinks.PublishEndpoint + "api/support/ticket/",
                     json,
                     SupportTimeout,
                     settings?.EffectivePublishToken,
@@ -105,7 +105,7 @@ namespace DalvaLia.Core
                 var json = JsonSerializer.Serialize(body);
 
                 using var response = await PostJsonAsync(
-                    PixyCloudLinks.Api + "support/ticket/",
+                    PixyCloudLinks.PublishEndpoint + "api/support/ticket/",
                     json,
                     SupportTimeout,
                     settings?.EffectivePublishToken,
@@ -210,7 +210,7 @@ namespace DalvaLia.Core
                 var json = JsonSerializer.Serialize(body);
 
                 using var response = await PostJsonAsync(
-                    PixyCloudLinks.Api + "support/imprint/update",
+                    PixyCloudLinks.PublishEndpoint + "api/support/imprint/update",
                     json,
                     SupportTimeout,
                     settings?.EffectivePublishToken,

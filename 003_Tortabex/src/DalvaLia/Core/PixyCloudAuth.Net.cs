@@ -37,7 +37,7 @@ public static partial class PixyCloudAuth
     private static string LicenseDevicesUrl => PixyCloudLinks.Api + "licenses/devices";
     private static string ProfileUrl => PixyCloudLinks.Api + "auth/profile";
     private static string EmailFromLicenseUrl => PixyCloudLinks.Api + "licenses/email";
-    private static string AttachmentUrl => PixyCloudLinks.Api + "support/attachment/";
+    private static string AttachmentUrl => PixyCloudLinks.PublishEndpoint + "api/support/attachment/";
     private const string MachineIdHeader = "X-Machine-Id";
 
     private static readonly TimeSpan SupportTimeout = TimeSpan.FromSeconds(20);

@@ -6,6 +6,8 @@ internal static class StudioExport
 {
     // The formats Write writes, in the order the window's format combo offers them.
     internal static readonly string[] Formats = ["xlsx", "csv", "pdf", "json"];
+    // The extension of the file Write writes: Csv zips several outputs, otherwise the format.
+    internal static string Extension(string format, int outputs) => format == "csv" && outputs > 1 ? "zip" : format;
 
     public static void Write(string path, string format, string project, IReadOnlyList<StudioOutput> outputs, CancellationToken cancel)
     {

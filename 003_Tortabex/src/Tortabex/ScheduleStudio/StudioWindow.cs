@@ -947,8 +947,7 @@ internal sealed class StudioWindow : Window
         var selected = Targets();
         if (selected.Count == 0) { _status.Text = MigratePetCompanion.CompanionText.StudioNothingSelected; return; }
         var format = _format.SelectedItem as string ?? StudioExport.Formats[0];
-        // The format is the file's extension.
-        var extension = format;
+        var extension = StudioExport.Extension(format, selected.Count);
         var dialog = new SaveFileDialog { FileName = MigratePetCompanion.CompanionText.StudioExportFileName + extension, DefaultExt = extension, Filter = format + MigratePetCompanion.CompanionText.StudioExportSourceFilesFilter + extension, OverwritePrompt = true };
         if (dialog.ShowDialog(this) != true) return;
         SetBusy(true);
