@@ -1,4 +1,5 @@
 using Xunit;
+using PetCompanion.Core.Ai;
 using PetCompanion.Core.Chat;
 using PetCompanion.Core.Config;
 using PetCompanion.Core.Help;
@@ -60,5 +61,21 @@ public class ChatTests
         Assert.Null(later.Next());
         Assert.True(later.IsCompleted("first-pattern"));
         Assert.Null(later.Resumable(guidance));
+    }
+
+    // The brain as PetSession builds it; its buttons pass only where the chat view's CanOffer names their kind.
+    [Fact]
+    public async Task A_contact_support_reply_carries_the_button_the_chat_view_offers()
+    {
+        var (tools, features, guidance, troubleshooting) = Shipped.Load();
+        var product = ProductKnowledge.Load(Shipped.File("tortabex-product-knowledge.json"));
+        var knowledge = new PetKnowledge(tools, features, guidance, troubleshooting) { Product = product };
+        var store = Path.Combine(Path.GetTempPath(), "pixy-store-" + Guid.NewGuid().ToString("N"));
+        using var pet = new SmartPet(() => new PetPreferences(), knowledge, () => "Pixy", new ListLog(), new AiStore(store), new HardwareInfo(0, 0, ""));
+        var brain = new ProductBrain(pet, product, knowledge) { ActionAvailable = _ => true };
+
+        var reply = await brain.AskAsync("contact support", CancellationToken.None);
+
+        Assert.Equal(CompanionActionKind.ContactSupport, Assert.Single(reply.ActionButtons).Kind);
     }
 }

@@ -40,17 +40,17 @@ public enum CompanionActionKind
     SetScope,       // Selection / active view / named categories — persisted on the device
     SaveRule,       // Propose a new reference-only drawing rule; never commits without Save
     CompleteActionGate,
-    ContactSupport,
-    EnableHoverNarration,
-    OpenAccount,
-    OpenHistory,
-    OpenSettings,
-    OpenToolSettings,
-    OpenUrl,
-    RetryWithCloud,
-    SendSuggestion,
-    ShowRepresentation,
-    ShowTool,
-    TourTool,
-    Undo
+    Undo,
+    ContactSupport = Support,
+    EnableHoverNarration = HoverNarration,
+    OpenAccount = Account,
+    OpenHistory = History,
+    OpenSettings = Settings,
+    OpenToolSettings = ApplyToolSettings,
+    OpenUrl = PurchasePage,
+    RetryWithCloud = CloudRetry,
+    SendSuggestion = FeatureSuggestion,
+    ShowRepresentation = Documentation,
+    ShowTool = ShowRibbon,
+    TourTool = Tour
 }
