@@ -67,15 +67,36 @@ public class ChatTests
     [Fact]
     public async Task A_contact_support_reply_carries_the_button_the_chat_view_offers()
     {
-        var (tools, features, guidance, troubleshooting) = Shipped.Load();
-        var product = ProductKnowledge.Load(Shipped.File("tortabex-product-knowledge.json"));
-        var knowledge = new PetKnowledge(tools, features, guidance, troubleshooting) { Product = product };
-        var store = Path.Combine(Path.GetTempPath(), "pixy-store-" + Guid.NewGuid().ToString("N"));
-        using var pet = new SmartPet(() => new PetPreferences(), knowledge, () => "Pixy", new ListLog(), new AiStore(store), new HardwareInfo(0, 0, ""));
-        var brain = new ProductBrain(pet, product, knowledge) { ActionAvailable = _ => true };
+        var (brain, pet) = Shipped.Brain();
+        using var _ = pet;
+        brain.ActionAvailable = _ => true;
 
         var reply = await brain.AskAsync("contact support", CancellationToken.None);
 
         Assert.Equal(CompanionActionKind.ContactSupport, Assert.Single(reply.ActionButtons).Kind);
+    }
+
+    // The chat view binds its CanOffer (which starts with CompanionActions.IsValid) and its executor; a verified host launch stays verified.
+    [Fact]
+    public async Task An_open_tool_button_reaches_the_bound_ui_and_a_verified_launch_stays_verified()
+    {
+        var (brain, pet) = Shipped.Brain();
+        using var _ = pet;
+        Func<CompanionAction, bool> offer = a => CompanionActions.IsValid(a, brain.Reference);
+        var launched = new List<string>();
+        brain.ActionAvailable = offer;
+        brain.BindCapabilityUi(offer, (a, _) =>
+        {
+            launched.Add(a.Target);
+            return Task.FromResult(new ChatReply { Text = "Opened.", ActionVerified = true, ActionStatus = "completed" });
+        });
+
+        var reply = await brain.AskAsync("open the kinetic facade", CancellationToken.None);
+        var open = Assert.Single(reply.ActionButtons, b => b.Label == "Open Kinetic Facade");
+        var result = await brain.ExecuteCapabilityButtonAsync(open, CancellationToken.None);
+
+        Assert.Equal(new[] { "kinetic-generator" }, launched);
+        Assert.False(result.OperationFailed);
+        Assert.True(result.ActionVerified);
     }
 }

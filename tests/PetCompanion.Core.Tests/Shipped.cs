@@ -3,6 +3,7 @@ using PetCompanion.Core.Ai;
 using PetCompanion.Core.Assets;
 using PetCompanion.Core.Catalog;
 using PetCompanion.Core.Chat;
+using PetCompanion.Core.Config;
 using PetCompanion.Core.Diagnostics;
 using PetCompanion.Core.Guidance;
 
@@ -22,6 +23,17 @@ internal static class Shipped
         var troubleshooting = TroubleshootingCatalog.Load(File("pet-troubleshooting.json"), tools, problems);
         Assert.Empty(problems);
         return (tools, features, guidance, troubleshooting);
+    }
+
+    /// <summary>The brain as PetSession builds it: SmartPet over the shipped catalogues and product knowledge, a fresh model store.</summary>
+    public static (ProductBrain Brain, SmartPet Pet) Brain()
+    {
+        var (tools, features, guidance, troubleshooting) = Load();
+        var product = ProductKnowledge.Load(File("tortabex-product-knowledge.json"));
+        var knowledge = new PetKnowledge(tools, features, guidance, troubleshooting) { Product = product };
+        var store = Path.Combine(Path.GetTempPath(), "pixy-store-" + Guid.NewGuid().ToString("N"));
+        var pet = new SmartPet(() => new PetPreferences(), knowledge, () => "Pixy", new ListLog(), new AiStore(store), new HardwareInfo(0, 0, ""));
+        return (new ProductBrain(pet, product, knowledge), pet);
     }
 }
 

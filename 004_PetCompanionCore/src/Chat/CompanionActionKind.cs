@@ -39,8 +39,8 @@ public enum CompanionActionKind
     CloudRetry,     // Re-ask ONE question with Cloud AI; the button is consent
     SetScope,       // Selection / active view / named categories — persisted on the device
     SaveRule,       // Propose a new reference-only drawing rule; never commits without Save
-    CompleteActionGate,
-    Undo,
+    CompleteActionGate = Capability,
+    Undo = RevertRun,
     ContactSupport = Support,
     EnableHoverNarration = HoverNarration,
     OpenAccount = Account,

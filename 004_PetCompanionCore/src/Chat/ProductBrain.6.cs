@@ -140,7 +140,9 @@ namespace PetCompanion.Core.Chat
                     async (args, ct) => CompanionActions.Resolve(id, args["target"]?.ToString() ?? "", Reference) is { } action && _uiExecutor is { } run
                         ? UiResult(await run(action, ct))
                         : CapabilityResult.Fail("That action isn't available here."),
-                    () => _uiAvailable is { } offer && offer(new CompanionAction(id, id, UiKind(id))));
+                    // An action that takes a target can't be asked without one: a bound UI is enough
+                    // here, and the view checks the real target when it runs the action.
+                    () => _uiAvailable is { } offer && (CompanionActions.Resolve(id, "", Reference) is not { } probe || offer(probe)));
             }
         }
 
@@ -155,31 +157,9 @@ namespace PetCompanion.Core.Chat
 
         private static string UiId(string id) => "ui_" + id.Replace('-', '_');
 
-        /// <summary>The kind of button each host UI action is.</summary>
-        private static CompanionActionKind UiKind(string id) => id switch
-        {
-            "account" => CompanionActionKind.Account,
-            "settings" => CompanionActionKind.Settings,
-            "support" => CompanionActionKind.Support,
-            "history" => CompanionActionKind.History,
-            "instructions" or "documentation" => CompanionActionKind.Documentation,
-            "show-ribbon" => CompanionActionKind.ShowRibbon,
-            "open-tool" => CompanionActionKind.OpenTool,
-            "close-tool" => CompanionActionKind.CloseTool,
-            "tour-tool" => CompanionActionKind.Tour,
-            "explain-hover" => CompanionActionKind.HoverNarration,
-            "suggest-feature" => CompanionActionKind.FeatureSuggestion,
-            "inspect-access" => CompanionActionKind.InspectAccess,
-            "inspect-selection" or "element-parameters" => CompanionActionKind.InspectSelection,
-            "apply-tool-settings" => CompanionActionKind.ApplyToolSettings,
-            "run-plan" => CompanionActionKind.RunPlan,
-            "undo-run" => CompanionActionKind.RevertRun,
-            _ => CompanionActionKind.PurchasePage,
-        };
-
-        /// <summary>What the host's UI did, as a capability result: a failed reply fails, anything else is unverified.</summary>
+        /// <summary>What the host's UI did, as a capability result: the reply's own status and verification where it gives them; else a failed reply fails, anything else is unverified.</summary>
         private static CapabilityResult UiResult(ChatReply reply) =>
-            new(reply.OperationFailed ? "failed" : "unverified", reply.Text, false, null, reply.ActionButtons);
+            new(reply.ActionStatus ?? (reply.OperationFailed ? "failed" : "unverified"), reply.Text, reply.ActionVerified, null, reply.ActionButtons);
 
         public async Task<ChatReply> ExecuteCapabilityButtonAsync(CompanionAction action, CancellationToken cancel)
         {
