@@ -108,7 +108,16 @@ internal sealed class WindowsVoice : IDisposable
             Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 2);
             return samples;
         }
-        finally { if (stream is not null) Release(stream); }
+        finally
+        {
+            if (stream is not null)
+            {
+                // A null output returns the voice to the default audio device.
+                try { PutRef(sapi, "AudioOutputStream", new DispatchWrapper(null)); }
+                catch (Exception ex) when (ex is COMException or TargetInvocationException or MissingMethodException) { }
+                Release(stream);
+            }
+        }
     }
 
     /// <summary>The actual rate an engine produced, read from its own format object rather than trusted from what it was asked for.</summary>
