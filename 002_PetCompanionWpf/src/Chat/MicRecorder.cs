@@ -223,6 +223,8 @@ internal sealed class MicRecorder : IDisposable
                         var chunk = new byte[header.dwBytesRecorded];
                         Marshal.Copy(data, chunk, 0, chunk.Length);
                         _pcm.Write(chunk, 0, chunk.Length);
+                        // The count is cleared once copied, so a buffer left unqueued is not read again.
+                        Marshal.WriteInt32(hdr, (int)Marshal.OffsetOf<WaveHdr>(nameof(WaveHdr.dwBytesRecorded)), 0);
                     }
 
                     // Once the cap passes, filled buffers are not re-queued; the device runs dry
