@@ -1777,11 +1777,12 @@ namespace PetCompanion.Wpf.Companion
             // automation call runs, and without this flag the ticks would stack up one worker
             // after another.
             _guideLooking = true;
+            var dispatcher = Dispatcher();
             // The plan and step index are captured before the lookup starts. The continuation runs
             // on the default scheduler and posts back to the dispatcher, so the automation call
             // never holds the UI thread. The guard inside compares against these captures, not
             // against whatever the fields hold by then.
-            Task.Run(() => (ui.Locate(step.Control, step.Name), ui.TypePropertiesOpen())).ContinueWith(t => _window?.Dispatcher.BeginInvoke(() => Guard("guide target", () =>
+            Task.Run(() => (ui.Locate(step.Control, step.Name), ui.TypePropertiesOpen())).ContinueWith(t => dispatcher.BeginInvoke(() => Guard("guide target", () =>
             {
                 _guideLooking = false;
                 // The walkthrough may have been stopped, or moved on, while the
