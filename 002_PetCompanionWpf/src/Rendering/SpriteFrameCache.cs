@@ -137,7 +137,7 @@ public sealed class SpriteFrameCache
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                               or NotSupportedException or FormatException
                                               or ArgumentException or InvalidOperationException
-                                              or InvalidDataException
+                                              or InvalidDataException or IndexOutOfRangeException
                                               or System.Runtime.InteropServices.COMException)
         {
             _log.Error($"Animation '{clip.Key}' could not be decoded ({Path.GetFileName(clip.SheetPath)}); using the static pose", ex);
