@@ -63,6 +63,10 @@ public sealed class PetSetupViewModel : INotifyPropertyChanged
                             Recommended: m.c == _recommended))
             .Select(o => new BrainOption(o.Choice, o.Name, o.Level, o.Size, o.Memory, o.About, o.Downloaded, o.Recommended))
             .ToArray();
+        // The remembered fixed size starts as the stored one, else the recommended row, else the first row.
+        _fixedChoice = FixedModels.FirstOrDefault(o => o.Choice == _draft.SmartModel)?.Choice
+            ?? FixedModels.FirstOrDefault(o => o.Recommended)?.Choice
+            ?? FixedModels[0].Choice;
         SmartPetDownload = recommendation.SmartPetDownload;
     }
 
