@@ -16,12 +16,12 @@ namespace DalvaLia.Core
         }
 
         /// <summary>
-        /// Local and Cheapest depend on list order: index 0 must stay the local model and index 1
-        /// the cheapest paid one, so inserting ahead of them changes what these return.
+        /// Local depends on list order: index 0 must stay the local model, so inserting ahead of
+        /// it changes what it returns. Cheapest is looked up by the id of the cheapest paid model.
         /// </summary>
         public static FalModel Local => Models[0];
 
-        public static FalModel Cheapest => Models[1];
+        public static FalModel Cheapest => Models.First(m => m.ModelId == FalModelQuery.GrokId);
 
         /// <summary>
         /// First throws if no registered model carries the frontal model id, and since the static
