@@ -182,7 +182,9 @@ public sealed class Settings
             }
         }
         catch (System.Exception) { }
-        return new Settings();
+        var defaults = new Settings();
+        defaults.Normalise();
+        return defaults;
     }
 
     private static bool HasPlaintextSecrets(string json)
