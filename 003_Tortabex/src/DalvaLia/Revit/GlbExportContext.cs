@@ -13,6 +13,11 @@ namespace DalvaLia.Revit
             new System.Collections.Generic.Dictionary<Autodesk.Revit.DB.ElementId, ResolvedTexture>();
         private readonly System.Collections.Generic.Stack<Autodesk.Revit.DB.Transform> _transforms =
             new System.Collections.Generic.Stack<Autodesk.Revit.DB.Transform>();
+        private readonly System.Collections.Generic.Stack<Autodesk.Revit.DB.Document> _documents =
+            new System.Collections.Generic.Stack<Autodesk.Revit.DB.Document>();
+        private readonly System.Collections.Generic.Dictionary<object, Autodesk.Revit.DB.Document> _meshDocuments =
+            new System.Collections.Generic.Dictionary<object, Autodesk.Revit.DB.Document>();
+        private Autodesk.Revit.DB.Document _lookupDoc;
         private readonly SharpGLTF.Geometry.MeshBuilder<
             SharpGLTF.Geometry.VertexTypes.VertexPositionNormal,
             SharpGLTF.Geometry.VertexTypes.VertexTexture1,
@@ -130,6 +135,7 @@ namespace DalvaLia.Revit
                 : null;
             _currentMesh = _merged;
             _transforms.Push(Autodesk.Revit.DB.Transform.Identity);
+            _documents.Push(_doc);
         }
         public bool Start()
         {
@@ -177,6 +183,7 @@ namespace DalvaLia.Revit
                         SharpGLTF.Geometry.VertexTypes.VertexPositionNormal,
                         SharpGLTF.Geometry.VertexTypes.VertexTexture1,
                         SharpGLTF.Geometry.VertexTypes.VertexEmpty>)_currentMesh, elementId));
+                _meshDocuments[_currentMesh] = _documents.Peek();
             }
             if (_elementsExported % 25 == 0)
                 _report(string.Format("…elements {0:N0}", _elementsExported));
@@ -203,6 +210,8 @@ namespace DalvaLia.Revit
             if (!_settings.IncludeLinks)
                 return Autodesk.Revit.DB.RenderNodeAction.Skip;
             Push(node.GetTransform());
+            _documents.Push(node.GetDocument());
+            _textureCache.Clear();
             return Autodesk.Revit.DB.RenderNodeAction.Proceed;
         }
         public void OnLinkEnd(Autodesk.Revit.DB.LinkNode node)
@@ -210,7 +219,12 @@ namespace DalvaLia.Revit
             // This pops only when OnLinkBegin pushed, keeping the stack balanced whichever way
             // IncludeLinks is set.
             if (_settings.IncludeLinks)
+            {
                 Pop();
+                if (_documents.Count > 1)
+                    _documents.Pop();
+                _textureCache.Clear();
+            }
         }
         private void Push(Autodesk.Revit.DB.Transform transform)
         {
@@ -312,7 +326,7 @@ namespace DalvaLia.Revit
                 return cached;
             // Every lookup result is cached per material id, including materials without a bitmap,
             // so the document is queried once per material.
-            var resolved = RevitTextureResolver.Resolve(_doc, materialId);
+            var resolved = RevitTextureResolver.Resolve(_documents.Peek(), materialId);
             _textureCache[materialId] = resolved;
             return resolved;
         }
@@ -584,6 +598,8 @@ namespace DalvaLia.Revit
                     // Elements whose geometry produced no triangles get no node at all.
                     if (pair.Item1.Primitives.Count == 0)
                         continue;
+                    Autodesk.Revit.DB.Document owner;
+                    _lookupDoc = _meshDocuments.TryGetValue(pair.Item1, out owner) ? owner : _doc;
                     var node = new SharpGLTF.Scenes.NodeBuilder(NameFor(pair.Item2)) { LocalMatrix = offset };
                     if (_settings.ExportProperties)
                     {
@@ -602,7 +618,7 @@ namespace DalvaLia.Revit
         {
             try
             {
-                var element = _doc.GetElement(id);
+                var element = (_lookupDoc ?? _doc).GetElement(id);
                 if (element == null)
                     return "element_" + id;
                 // The element name is preferred, then the category, then "Element". The id suffix
@@ -625,7 +641,7 @@ namespace DalvaLia.Revit
         {
             try
             {
-                var element = _doc.GetElement(id);
+                var element = (_lookupDoc ?? _doc).GetElement(id);
                 if (element == null)
                     return null;
                 var node = new System.Text.Json.Nodes.JsonObject
@@ -635,7 +651,7 @@ namespace DalvaLia.Revit
                     ["category"] = element.Category?.Name ?? string.Empty,
                 };
                 // Elements without a level get no "level" key at all, rather than an empty one.
-                var level = _doc.GetElement(element.LevelId);
+                var level = (_lookupDoc ?? _doc).GetElement(element.LevelId);
                 if (level != null)
                     node["level"] = level.Name;
                 if (element is Autodesk.Revit.DB.FamilyInstance instance)

@@ -48,10 +48,12 @@ public class InstanceNode : RenderNode
 public class LinkNode : RenderNode
 {
     private readonly Transform _transform;
+    private readonly Document _document;
 
-    internal LinkNode(Transform transform) { _transform = transform; }
+    internal LinkNode(Transform transform, Document document) { _transform = transform; _document = document; }
 
     public Transform GetTransform() => _transform;
+    public Document GetDocument() => _document;
 }
 
 /// <summary>A face about to be exported.</summary>
