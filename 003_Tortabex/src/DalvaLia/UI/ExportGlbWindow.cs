@@ -194,13 +194,13 @@ OptimizerRootBox.Text = Core.Settings.Load().OptimizerRoot ?? string.Empty;
         }
 
         RefreshSelectionUi();
-        _loading = false;
 
-        // These run after _loading is cleared, so the enabled states match the boxes that were
-        // just filled.
+        // These run while _loading is still set, so the enabled states match the boxes that were
+        // just filled and their values are kept.
         OnUvMoveChanged(null, null);            // start with the move controls dimmed
         OnUvOverrideChanged(null, null);        // and the scale boxes
         OnSplitChanged(null, null);             // start with Object properties dimmed (split off)
+        _loading = false;
     }
     private void OnUvMoveChanged(object? sender, RoutedEventArgs e)
     {
@@ -339,11 +339,13 @@ OptimizerRootBox.Text = Core.Settings.Load().OptimizerRoot ?? string.Empty;
         if (dlg.ShowDialog(this) != true)
             return;
 
-        // The file's folder → its parent, taken as the package root.
+        // The file's folder, or its parent when the folder is bin, taken as the package root.
         var dir  = Path.GetDirectoryName(dlg.FileName);
-        // Example: picking <root>\bin\gltf-pipeline.js gives <root>. A file at a drive root has no
-        // parent, so the box is left empty.
-        OptimizerRootBox.Text = Path.GetDirectoryName(dir) ?? string.Empty;
+        // Example: picking <root>\bin\gltf-pipeline.js gives <root>, and <root>\gltf-pipeline.cmd
+        // gives <root> too.
+        var root = string.Equals(Path.GetFileName(dir), "bin", StringComparison.OrdinalIgnoreCase)
+            ? Path.GetDirectoryName(dir) : dir;
+        OptimizerRootBox.Text = root ?? string.Empty;
     }
 
     private void OnSelectInRevit(object sender, RoutedEventArgs e)
