@@ -111,9 +111,9 @@ namespace DalvaLia.UI
             set
             {
                 string normalized = value;
-                // A path ending in .png is stored as null, so HasThumbnail stays false for it.
+                // An empty path is stored as null, so HasThumbnail stays false for it.
                 // Setting such a path and then null raises no events.
-                if (!string.IsNullOrEmpty(normalized) && normalized.EndsWith(Loc.Lbl('.','p','n','g'), StringComparison.OrdinalIgnoreCase)) normalized = null;
+                if (string.IsNullOrEmpty(normalized)) normalized = null;
                 // The comparison ignores case, so a value that differs only in casing raises no
                 // notification.
                 if (string.Equals(_thumbnailPath, normalized, StringComparison.OrdinalIgnoreCase)) return;
