@@ -129,6 +129,7 @@ namespace DalvaLia.UI
                 foreach (var item in items)
                     _allItems.Add(item);
 
+                _isLoading = false;
                 UpdateFilteredItems();
                 UpdateStatus();
                 // Items that already have a thumbnail are skipped; the rest get one from the
