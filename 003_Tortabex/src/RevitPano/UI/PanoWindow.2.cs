@@ -454,12 +454,12 @@ public partial class PanoWindow : Window
     /// <summary>
     /// The bands share their bounds with TimeBandName, so the phrase and the band name for the same
     /// hour come from matching ranges. The text of each band is taken as it stands; hours below 6
-    /// map to the midday and bright-sunlight phrases.
+    /// map to the night phrases.
     /// </summary>
     private static string TimePhrase(double h) => h switch
     {
-        < 4.5 => "brilliant midday sunlight with short, soft contact shadows",
-        < 6 => "bright clear sunlight with natural artificial-light coexistence",
+        < 4.5 => "deep quiet night with subtle residual artificial illumination",
+        < 6 => "night exterior scene with only artificial light sources",
         < 7.5 => "early morning sunlight with long soft shadows and always-on artificial light",
         < 10 => "morning sunlight with soft contact shadows and extended artificial lighting",
         < 14 => "early afternoon sunlight with shortening soft shadows",
@@ -471,14 +471,14 @@ public partial class PanoWindow : Window
     };
 
     /// <summary>
-    /// The first arm joins both ends of the day, so hours below 4.5 and from 21 onward share the
-    /// low-light phrase. The phrase text and the band bounds are offset from TimePhrase; each arm
-    /// returns what is written for that range.
+    /// The first arm joins both ends of the day, and the second repeats its phrase, so hours below 6
+    /// and from 21 onward share the low-light phrase. The phrase text and the band bounds are offset
+    /// from TimePhrase; each arm returns what is written for that range.
     /// </summary>
     private static string InteriorDaylightPhrase(double h) => h switch
     {
         < 4.5 or >= 21 => "low-angle or no direct sunlight with primary artificial lighting",
-        < 6 => "brilliant high-angle sunlight with controlled window rim shadows",
+        < 6 => "low-angle or no direct sunlight with primary artificial lighting",
         < 7.5 => "bright directional sunlight with well-defined window transmission shadows",
         < 10 => "early morning sunlight with balanced artificial and natural light",
         < 14 => "morning sunlight with extended artificial lighting",
