@@ -688,9 +688,9 @@ public partial class PanoWindow : Window
             for (int i = 0; i < _segments.Count; i++)
             {
                 bool on = (i == Selected);
-                // The selected segment is filled with the text colour and gets white text,
-                // inverting the look of the others.
-                _segments[i].badge.Background = on ? (Brush)Fg : Brushes.Transparent;
+                // The selected segment is filled with the accent colour and gets white text,
+                // setting it apart from the others.
+                _segments[i].badge.Background = on ? (Brush)Accent : Brushes.Transparent;
                 _segments[i].label.Foreground = on ? (Brush)Brushes.White : Fg;
             }
 
