@@ -46,7 +46,7 @@ namespace Tortabex.Animation
             new FabMaterial { Name = AnimationPlayer.MaterialMildSteel, DensityKgM3 = 7850 },
             new FabMaterial { Name = AnimationPlayer.MaterialStainlessSteel, DensityKgM3 = 8000 },
             new FabMaterial { Name = AnimationPlayer.MaterialSteel, DensityKgM3 = 7850 },
-            new FabMaterial { Name = AnimationPlayer.MaterialTimber, DensityKgM3 = 2000 },
+            new FabMaterial { Name = AnimationPlayer.MaterialTimber, DensityKgM3 = 500 },
             new FabMaterial { Name = AnimationPlayer.MaterialConcrete, DensityKgM3 = 2400 },
             new FabMaterial { Name = AnimationPlayer.MaterialFoam, DensityKgM3 = 550 },
             new FabMaterial { Name = AnimationPlayer.MaterialCarbon, DensityKgM3 = 1400 },
