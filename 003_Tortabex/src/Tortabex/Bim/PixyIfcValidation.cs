@@ -324,13 +324,15 @@ namespace Tortabex.Bim
                 {
                     continue;
                 }
+                var typeIndex = type is "IFCDOOR" or "IFCDOORSTANDARDCASE" or "IFCWINDOW" or "IFCWINDOWSTANDARDCASE"
+                    ? 10 : type == "IFCSPACE" ? 9 : 8;
                 entities.Add(new IfcEntity
                 {
                     Entity = Pretty(type),
                     Guid = Unquote(fields[0]),
                     Tag = Unquote(fields[7]),
-                    PredefinedType = fields.Count > 8 && fields[8].StartsWith(".", StringComparison.Ordinal)
-                        ? fields[8].Trim('.') : null,
+                    PredefinedType = fields.Count > typeIndex && fields[typeIndex].StartsWith(".", StringComparison.Ordinal)
+                        ? fields[typeIndex].Trim('.') : null,
                 });
             }
             return entities;
