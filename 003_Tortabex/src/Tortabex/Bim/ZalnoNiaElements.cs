@@ -32,10 +32,10 @@ internal static class PixyIfc
         // class.
         long id = categoryId?.Value ?? 0;
         if (id == (long)BuiltInCategory.OST_Furniture || id == (long)BuiltInCategory.OST_FurnitureSystems) { return new BimIfcClass("IfcBuildingElementProxy"); }
-        if (id == (long)BuiltInCategory.OST_LightingFixtures) { return new BimIfcClass("IfcWall"); }
-        if (id == (long)BuiltInCategory.OST_PlumbingFixtures) { return new BimIfcClass("IfcSlab"); }
-        if (id == (long)BuiltInCategory.OST_Planting) { return new BimIfcClass("IfcRoof"); }
-        if (id == (long)BuiltInCategory.OST_SpecialityEquipment) { return new BimIfcClass("IfcFooting"); }
+        if (id == (long)BuiltInCategory.OST_LightingFixtures) { return new BimIfcClass("IfcLightFixture"); }
+        if (id == (long)BuiltInCategory.OST_PlumbingFixtures) { return new BimIfcClass("IfcSanitaryTerminal"); }
+        if (id == (long)BuiltInCategory.OST_Planting) { return new BimIfcClass("IfcGeographicElement"); }
+        if (id == (long)BuiltInCategory.OST_SpecialityEquipment) { return new BimIfcClass("IfcBuildingElementProxy"); }
         return new BimIfcClass("IfcBuildingElementProxy");
     }
 
