@@ -199,7 +199,7 @@ namespace Tortabex
                 // The face normal becomes the Z axis, so extrusions along BasisZ stand out from
                 // the face.
                 transform = Transform.Identity;
-                transform.Origin = pf.Origin;
+                transform.Origin = pf.Origin + pf.XVector.Multiply(bbox.Min.U) + pf.YVector.Multiply(bbox.Min.V);
                 transform.BasisX = pf.XVector;
                 transform.BasisY = pf.YVector;
                 transform.BasisZ = pf.FaceNormal;
@@ -454,7 +454,7 @@ namespace Tortabex
 
                         try
                         {
-                            Solid tet2 = CreateTetrahedron(p4, p5, p6, pBack);
+                            Solid tet2 = CreateTetrahedron(p4, p6, p5, pBack);
                             if (tet2 != null) solids.Add(tet2);
                         }
                         catch { }
@@ -577,10 +577,10 @@ namespace Tortabex
                 XYZ railNormal = new XYZ(-1, 1, 0).Normalize();
                 double offset = i * scale;
 
-                // Each rail is a 45° strip, length·√2 long, starting below the face. It extends
+                // Each rail is a 45° strip starting below the face and ending above it. It extends
                 // beyond the face and is not clipped.
-                XYZ start = new XYZ(offset, -height, 0);
-                XYZ end = new XYZ(offset + length, -height + length, 0);
+                XYZ start = new XYZ(offset - height, -height, 0);
+                XYZ end = new XYZ(offset + length, length, 0);
                 XYZ halfWidth = railNormal.Multiply(railWidth / 2);
                 XYZ x1 = start - halfWidth;
                 XYZ x2 = start + halfWidth;
@@ -609,8 +609,8 @@ namespace Tortabex
 
                 // The second set goes down to the right from y = 2·height, mirroring the first.
                 // Where the two sets cross, the solids overlap.
-                XYZ start = new XYZ(offset, height * 2, 0);
-                XYZ end = new XYZ(offset + length, height * 2 - length, 0);
+                XYZ start = new XYZ(offset - height, height * 2, 0);
+                XYZ end = new XYZ(offset + length, height - length, 0);
                 XYZ halfWidth = railNormal.Multiply(railWidth / 2);
                 XYZ y1 = start - halfWidth;
                 XYZ y2 = start + halfWidth;
