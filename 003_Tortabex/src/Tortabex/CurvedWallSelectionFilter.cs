@@ -31,9 +31,9 @@ namespace Tortabex
                 }
             }
             
-            // Any family instance passes here whatever its category, so this check admits more
-            // than the two categories above.
-            if (elem is DirectShape || elem is Form || elem is FamilyInstance)
+            // Direct shapes and forms pass here whatever their category; other family instances
+            // pass only through the category check above.
+            if (elem is DirectShape || elem is Form)
             {
                 return true;
             }
