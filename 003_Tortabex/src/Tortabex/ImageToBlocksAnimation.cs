@@ -122,13 +122,13 @@ namespace Tortabex
                                     + Math.Abs(verts[i + 2] - verts[2]));
                 }
                 // Rise is rounded to 2 decimals, with a floor of 0.5 ft so that small or
-                // degenerate blocks still move visibly. The start is negative, so blocks approach
-                // from behind their normal.
+                // degenerate blocks still move visibly. The start is positive, so blocks approach
+                // from in front along their normal.
                 double rise = Math.Round(Math.Max(0.5, span * 4.0), 2);
                 result.Presets = new List<MotionPreset>
                 {
                     new MotionPreset { Id = "assemble", Label = "Assemble from front",
-                        Property = AnimationProperty.Translation, Start = -rise, End = 0,
+                        Property = AnimationProperty.Translation, Start = rise, End = 0,
                         Min = -100, Max = 100, Unit = "ft", Easing = Easing.EaseOut,
                         Stagger = 0.75, Description = "Blocks fly in along their own normals, covering the dialog's order (or its random seed)." },
                 };
