@@ -465,8 +465,9 @@ namespace Tortabex
             grid.Children.Add(valTb);
 
             // Integer mode truncates with a cast and shows no unit. Otherwise the value is shown
-            // with one decimal plus the unit, for example 3.5 becomes 3.5".
-            void UpdateTb() { valTb.Text = intDisplay ? ((int)valueSlider.Value).ToString() : valueSlider.Value.ToString("F1") + unit; }
+            // with one decimal (two when the tick is finer than 0.1) plus the unit, for example
+            // 3.5 becomes 3.5".
+            void UpdateTb() { valTb.Text = intDisplay ? ((int)valueSlider.Value).ToString() : valueSlider.Value.ToString(tick < 0.1 ? "F2" : "F1") + unit; }
             // Fills the readout once at creation, because ValueChanged does not fire for the
             // initial Value.
             UpdateTb();
