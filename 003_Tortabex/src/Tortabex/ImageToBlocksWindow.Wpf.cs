@@ -71,9 +71,9 @@ namespace Tortabex
             Grid.SetColumn(_randomizeThicknessCheckBox, 3);
             grid.Children.Add(_randomizeThicknessCheckBox);
 
-            // Slider value is in metres and the label shows it times 12 with one decimal, so the
-            // default 0.1 reads as 1.2″.
-            void UpdateValueText() => valueText.Text = $"{(slider.Value * 12):F1}″";
+            // Slider value is in metres and the label shows it in inches with one decimal, so the
+            // default 0.1 reads as 3.9″.
+            void UpdateValueText() => valueText.Text = $"{(slider.Value / 0.0254):F1}″";
             UpdateValueText();
             slider.ValueChanged += (s, e) => UpdateValueText();
 
