@@ -272,7 +272,7 @@ namespace Tortabex
             double vStart = Math.Floor(vMin / heightV) * heightV;
             for (double vb = vStart; vb <= vMax; vb += heightV)
             {
-                double stagger = (vStart % (heightV * 2)) == 0 ? 0.0 : 0.5;
+                double stagger = ((long)Math.Round((vb - vStart) / heightV) % 2) == 0 ? 0.0 : 0.5;
                 double staggeredStart = uStart - sideU * stagger;
                 // The row index is rounded from the float position, so accumulated step error
                 // cannot flip its parity.
@@ -315,18 +315,20 @@ namespace Tortabex
             double sizeU, double sizeV, CornerJitter jitter = null)
         {
             if (sizeU <= 0 || sizeV <= 0 || uMax <= uMin || vMax <= vMin) yield break;
-            // Columns are 1.5 r apart and rows √3·sizeV apart. One extra cell on each side covers
-            // hexagons that only partly overlap the bounds.
-            double du = sizeU * 3.0 / 2.0, dv = sizeV * Math.Sqrt(3.0), r = sizeU;
+            // Pointy-top hexagons: columns are √3 r apart and rows 1.5·sizeV apart, odd rows
+            // shifted by half a column. One extra cell on each side covers hexagons that only
+            // partly overlap the bounds.
+            double du = sizeU * Math.Sqrt(3.0), dv = sizeV * 3.0 / 2.0, r = sizeU;
             for (double cu = Math.Floor(uMin / du) * du - du; cu <= uMax + du; cu += du)
             {
                 for (double cv = Math.Floor(vMin / dv) * dv - dv; cv <= vMax + dv; cv += dv)
                 {
+                    double su = cu + (((long)Math.Round(cv / dv) % 2 != 0) ? du / 2.0 : 0.0);
                     var poly = new List<UV>();
                     for (int c = 0; c < 6; c++)
                     {
                         double a = Math.PI / 180.0 * (60.0 * c - 30.0);
-                        var p = new UV(cu + r * Math.Cos(a), cv + r * Math.Sin(a));
+                        var p = new UV(su + r * Math.Cos(a), cv + sizeV * Math.Sin(a));
                         poly.Add(jitter == null ? p : Jittered(jitter, p, sizeU, sizeV));
                     }
                     yield return Cell(poly.ToArray());
