@@ -120,8 +120,14 @@ namespace Tortabex
                 request.Balance = OpResult<PixelBalance>.FromException(reason);
                 request.ClassicDevices = OpResult<List<LicenseDevice>>.FromException(reason);
                 // The exception may have come from Settings.Load itself. If that happens, this
-                // second load can throw out of an async void method.
-                settings ??= Settings.Load();
+                // second load fails as well and settings stays null.
+                try
+                {
+                    settings ??= Settings.Load();
+                }
+                catch (Exception)
+                {
+                }
                 // The device value from a failed result feeds the empty-state branch below, which
                 // then shows request.Devices.Issue.
                 devices = request.Devices.Value;
