@@ -92,6 +92,7 @@ namespace Tortabex
                 // selected, even when the install fails.
                 cb.SelectedIndex = previous;
                 busy = false;
+                var owner = Window.GetWindow(cb);
                 ToolManager.RunInRevitContext(app =>
                 {
                     var doc = app.ActiveUIDocument?.Document;
@@ -109,7 +110,7 @@ namespace Tortabex
                         // The message is copied out before switching threads, so the UI callback
                         // does not hold the exception.
                         var message = ex.Message;
-                        ModelessToolHost.OnUi(Window.GetWindow(cb),
+                        ModelessToolHost.OnUi(owner,
                             () => ModernMessageBox.Show("Material setup failed: " + message,
                                 "Pixy", MessageBoxButton.OK, MessageBoxImage.Warning));
                         return;
@@ -119,7 +120,7 @@ namespace Tortabex
                     // not run on the UI thread.
                     var fresh = Load(doc);
                     // UI plumbing stays on the UI thread.
-                    ModelessToolHost.OnUi(Window.GetWindow(cb), () =>
+                    ModelessToolHost.OnUi(owner, () =>
                     {
                         busy = true;
                         // The shared list is refilled in place so callers holding it keep indexes
