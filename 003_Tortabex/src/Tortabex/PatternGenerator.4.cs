@@ -441,6 +441,7 @@ namespace Tortabex
             double minDimension = Math.Min(uRange, vRange);
             // The margin is capped at a quarter of the smaller side. Example: a 10 by 4 range
             // allows a margin of at most 1.
+            double requestedMargin = margin;
             margin = Math.Max(0, Math.Min(margin, minDimension * 0.25)); // Max 25% of smallest dimension
             
             // Limit numCells to prevent excessive computation
@@ -460,7 +461,7 @@ namespace Tortabex
             }
             
             // Convert margin to feet (Revit internal units)
-            double marginInFeet = margin * 0.0328083989501312;
+            double marginInFeet = Math.Max(0, Math.Min(requestedMargin * 0.0328083989501312, minDimension * 0.25));
             
             // Step 1: Create inset boundary on UV surface if margin > 0
             // CRITICAL: Use 3D geometry offsetting to properly respect concave features
@@ -794,6 +795,16 @@ namespace Tortabex
             
             List<XYZ> offsetPoints = new List<XYZ>();
             
+            // Plane normal of the loop, taken relative to the first point
+            XYZ planeNormal = XYZ.Zero;
+            for (int i = 0; i < count; i++)
+            {
+                XYZ a = xyzPoints[i] - xyzPoints[0];
+                XYZ b = xyzPoints[(i + 1) % count] - xyzPoints[0];
+                planeNormal = planeNormal + a.CrossProduct(b);
+            }
+            planeNormal = planeNormal.Normalize();
+            
             // For each point, compute the average normal of adjacent edges
             for (int i = 0; i < count; i++)
             {
@@ -807,9 +818,9 @@ namespace Tortabex
                 // expected to be free of duplicates.
                 XYZ edgeNext = (next - curr).Normalize();
                 
-                // Perpendicular to each edge in 3D (simplified: use Z as up for walls)
-                XYZ normalPrev = edgePrev.CrossProduct(XYZ.BasisZ).Normalize();
-                XYZ normalNext = edgeNext.CrossProduct(XYZ.BasisZ).Normalize();
+                // Perpendicular to each edge within the plane of the polygon
+                XYZ normalPrev = edgePrev.CrossProduct(planeNormal).Normalize();
+                XYZ normalNext = edgeNext.CrossProduct(planeNormal).Normalize();
                 
                 // Average the two normals
                 XYZ avgNormal = (normalPrev + normalNext).Normalize();
