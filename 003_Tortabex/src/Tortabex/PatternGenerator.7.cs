@@ -157,7 +157,10 @@ namespace Tortabex
                 // count holes that were never built.
                 _lastHoleCount = build.Panel == null ? 0 : build.Result.Holes.Count;
                 foreach (var piece in build.Result.Solids)
-                    build.Pieces.Add((ExtrudeLabRegions(frame, new[] { piece }, thickness), thickness));
+                {
+                    var regionSolid = ExtrudeLabRegions(frame, new[] { piece }, thickness);
+                    if (regionSolid != null) build.Pieces.Add((regionSolid, thickness));
+                }
                 return build;
             }
             if (build.Result.Holes.Count > 0)
