@@ -220,9 +220,13 @@ namespace Tortabex
             if (options.CreateHoles)
             {
                 // Preview the same perforated panel solid that hole creation uses.
-                var hole = BuildFlatWallHoleSolid(face, polygons, options);
-                if (hole != null)
-                    solids.Add(hole);
+                try
+                {
+                    var hole = BuildFlatWallHoleSolid(face, polygons, options);
+                    if (hole != null)
+                        solids.Add(hole);
+                }
+                catch { }
             }
             else
             {
