@@ -119,8 +119,8 @@ internal static class LabAnimation
                     double squareR = (cell - rib) / 2 * 0.92;
                     double size = 0.55 + 0.45 * amount;
                     V2 Pt(double a) => c + V2.FromAngle(a) * (squareR * size * Square(a));
-                    // The ray count follows the hole's point count; it never goes below three.
-                    var rays = Rays(poly.Count);
+                    // A fixed ray count, the engine's 48 for this pore, so the square's corners are sampled.
+                    var rays = Rays(48);
                     double base_ = Fields.Clamp01(Field()(c.X, c.Y));
                     var hull = rays.Select(Pt).ToList();
                     if (!Fits(outer, backOpenings, hull))
