@@ -244,7 +244,7 @@ internal static class MotifEngine
             }
             case "Star":
             {
-                int sym = cell.Sym >= 6 ? 6 : cell.Sym == 3 ? 3 : cell.Sym == 8 ? 8 : 4, n = 2 * sym;
+                int sym = cell.Sym == 8 ? 8 : cell.Sym >= 6 ? 6 : cell.Sym == 3 ? 3 : 4, n = 2 * sym;
                 double inner = s * (0.22 + 0.48 * shape);
                 List<V2> pts = new();
                 for (int k = 0; k < n; k++) pts.Add(c + Dir(rot + k * Math.PI / sym) * (k % 2 == 0 ? s : inner));
