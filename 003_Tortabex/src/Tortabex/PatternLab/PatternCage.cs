@@ -80,6 +80,7 @@ namespace Tortabex.PatternLab
         /// <summary>Move a handle to a target; ripple keeps neighbours from overtaking.</summary>
         public void MoveHandle(int i, int j, double s, double t)
         {
+            if (Mirror && Cols - 1 - i == i) s = Rest(i, j).x;   // centre column keeps its rest x
             Place(i, j, s, t);
             if (Mirror)
             {
