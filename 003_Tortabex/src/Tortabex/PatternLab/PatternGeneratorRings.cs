@@ -10,7 +10,7 @@ static class PatternGeneratorRings {
     /// <summary>
     /// Shoelace sum; counter-clockwise gives a positive area, e.g. the unit square gives 1.
     /// </summary>
-    public static double Area(System.Collections.Generic.List<V2> p) { double s = 0; for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) s += (p[j].X + p[i].X) * (p[j].Y - p[i].Y); return s / 2; }
+    public static double Area(System.Collections.Generic.List<V2> p) { double s = 0; for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) s += (p[j].X + p[i].X) * (p[i].Y - p[j].Y); return s / 2; }
     /// <summary>
     /// k = 0.5 moves each point halfway to c; k = 1 leaves it unchanged.
     /// </summary>
@@ -38,7 +38,7 @@ static class PatternGeneratorRings {
             var A = hole[i]; var B = hole[(i + 1) % n]; var C = inner[i]; var D = inner[(i + 1) % n];
             Tri(dst, m, A, z1, B, z1, D, z1); Tri(dst, m, A, z1, D, z1, C, z1);
             Tri(dst, m, A, z0, D, z0, B, z0); Tri(dst, m, A, z0, C, z0, D, z0);
-            Tri(dst, m, C, z0, D, z0, D, z1); Tri(dst, m, C, z0, D, z1, C, z1);
+            Tri(dst, m, C, z0, D, z1, D, z0); Tri(dst, m, C, z0, C, z1, D, z1);
         }
     }
 }
