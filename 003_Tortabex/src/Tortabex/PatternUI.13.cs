@@ -27,6 +27,8 @@ namespace Tortabex
 {
     public partial class PatternUI : Window
     {
+        private bool _exploreEntryHandlersAttached;
+
         /// <summary>Prepares the live preview of every picked face off the UI
         /// thread and shows it in Revit unless a newer request superseded it.
         /// A stale result keeps whatever was last displayed.</summary>
@@ -188,8 +190,11 @@ namespace Tortabex
             }
             ApplyCompact(compact);
 
-            // These handlers are added on every call, so each rebuild adds another set to the same
-            // border.
+            // These handlers are added only on the first call, so rebuilds reuse the same set on
+            // the border.
+            if (!_exploreEntryHandlersAttached)
+            {
+            _exploreEntryHandlersAttached = true;
             _exploreEntryBorder.MouseLeftButtonUp += (s, e) =>
             {
                 // Marked handled so the click doesn't bubble to parent handlers as well as opening
@@ -201,6 +206,7 @@ namespace Tortabex
             // The refresh is deferred to background priority so it runs after layout has finished.
             _exploreEntryBorder.Loaded += (s, e) =>
                 Dispatcher.BeginInvoke(new Action(UpdateExploreEntry), DispatcherPriority.Background);
+            }
 
             // The tooltip is set only when compact, because the collapsed text no longer labels
             // the entry.
