@@ -118,7 +118,7 @@ namespace Tortabex
             // Outer Border Inset is fixed; it is no longer exposed in the UI.
             double margin = 5.0;
 
-            // Thickness is read in millimetres and stored in feet: 1 mm is 0.0328083989501312 ft,
+            // Thickness is read in millimetres and stored in feet: 1 mm is 0.00328083989501312 ft,
             // so the default 20 gives about 0.0656 ft. Margin, scale and spacing are passed
             // through unconverted.
             var opts = new PatternOptions
@@ -127,7 +127,7 @@ namespace Tortabex
                 Scale          = scale,
                 Spacing        = voronoiSpacing,
                 RotationAngle  = rotation,
-                WallThickness  = thickness * 0.0328083989501312, // Convert UI thickness to feet
+                WallThickness  = thickness * 0.00328083989501312, // Convert UI thickness to feet
                 Margin         = margin,
                 EnableFading   = _fadeToggle.IsChecked ?? false,
                 FadeRadius     = _fadeIntensitySlider.Value,
