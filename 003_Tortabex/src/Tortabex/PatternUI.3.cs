@@ -115,7 +115,7 @@ namespace Tortabex
                 }
                 string fadeOrigin = "Center";
                 if (_fadeOriginCb?.SelectedItem != null)
-                    fadeOrigin = _fadeOriginCb.SelectedItem.ToString();
+                    fadeOrigin = (_fadeOriginCb.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Center";
                 // The canvas Width and Height are read directly, so both must be set explicitly to
                 // get usable bounds.
                 double previewWidth = _patternPreview.Width;
@@ -504,8 +504,8 @@ namespace Tortabex
                     parallelogram.StrokeThickness = isVoidsMode ? 2 : 1;
                     
                     // Position the parallelogram at the correct location (convert from center to top-left)
-                    double polyLeft = x - (Math.Max(fadedWidth, fadedHeight) / 0.8) / 2;
-                    double polyTop = y - (Math.Max(fadedWidth, fadedHeight) / 0.8) / 2;
+                    double polyLeft = Math.Max(0, Math.Min(previewWidth - fadedWidth, x - fadedWidth / 2));
+                    double polyTop = Math.Max(0, Math.Min(previewHeight - fadedHeight, y - fadedHeight / 2));
                     Canvas.SetLeft(parallelogram, polyLeft);
                     Canvas.SetTop(parallelogram, polyTop);
                     
