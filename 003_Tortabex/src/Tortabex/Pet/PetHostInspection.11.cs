@@ -159,6 +159,8 @@ internal sealed partial class PetHostInspection
             Size = rows.Count * 5,
             Apply = (Document d, UndoLog undo) => {
                 var vft = (ViewFamilyType)d.GetElement(vftId);
+                var taken = new FilteredElementCollector(d).OfClass(typeof(View)).Cast<View>()
+                    .Select(v => v.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 int built = 0;
                 foreach (var (roomId, planId, name) in rows)
                 {
@@ -182,7 +184,10 @@ internal sealed partial class PetHostInspection
                         section.LookupParameter("Intent::Folder")?.Set("Elevations/Interiors");
                         section.LookupParameter("Intent::Category")?.Set("Room elevation");
                         section.LookupParameter("Intent::Status")?.Set("Design intent");
-                        section.Name = $"Elevation: {name} — looking {Facing(looking)}";
+                        var baseTitle = $"Elevation: {name} — looking {Facing(looking)}";
+                        var title = baseTitle;
+                        for (int n = 2; !taken.Add(title); n++) title = $"{baseTitle} ({n})";
+                        section.Name = title;
                         built++;
                     }
                 }
