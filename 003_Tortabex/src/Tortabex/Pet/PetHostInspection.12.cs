@@ -120,7 +120,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
                     // default facing without an error.
                     if (flip && placed.CanFlipFacing) placed.flipFacing();
                     // Each placed instance is recorded so that the undo log can find it again.
-                    log.Type(placed);
+                    log.Added(placed);
                 }
                 return what + ", placed at " + points.Count + (hosted ? " hosted point(s)" : " point(s)") + ".";
             }
