@@ -123,10 +123,12 @@ namespace Tortabex.Pet
                     {
                         // "A101 - Title" style entries.
                         var s = Str(node);
-                        // A bare entry is split at its first space, dash or tab, so "A101 - Title"
-                        // gives number "A101" and name "Title"; an entry starting with one of
-                        // those characters keeps the whole text as the number.
-                        var cut = s.IndexOfAny(new[] { ' ', '-', '\t' });
+                        // A bare entry is split at its first space or tab (or its first dash when
+                        // it has neither), so "A101 - Title" gives number "A101" and name "Title";
+                        // an entry starting with one of those characters keeps the whole text as
+                        // the number.
+                        var cut = s.IndexOfAny(new[] { ' ', '\t' });
+                        if (cut < 0) cut = s.IndexOf('-');
                         number = cut > 0 ? s.Substring(0, cut).Trim() : s;
                         name = cut > 0 ? s.Substring(cut).Trim(new[] { ' ', '-', '\t' }) : "Untitled";
                     }
@@ -199,12 +201,11 @@ namespace Tortabex.Pet
         {
             var viewIds = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>()
                 .Select(v => v.ViewId).ToHashSet();
-            // Any "3" in the type, as in "3d", switches to 3D views only, and those are not
-            // filtered by existing placement.
+            // Any "3" in the type, as in "3d", switches to 3D views only.
             bool threeD = Str(r["type"]).Contains("3");
-            // Non-3D views already shown in some viewport are left out, because Revit places a
-            // non-3D view on at most one sheet.
-            var views = MatchViews(doc, r).Where(v => threeD ? (v is View3D) : !viewIds.Contains(v.Id) && !(v is View3D)).ToList();
+            // Views already shown in some viewport are left out, because Revit places these
+            // views on at most one sheet.
+            var views = MatchViews(doc, r).Where(v => threeD ? (v is View3D && !viewIds.Contains(v.Id)) : !viewIds.Contains(v.Id) && !(v is View3D)).ToList();
             if (views.Count == 0)
                 throw new CapabilityBlockedException("No views match what you cited to put on sheets. Name the kind - e.g. \"one sheet per floor plan\".");
             // Over 60 matches is rejected outright rather than truncated, so the user narrows the
