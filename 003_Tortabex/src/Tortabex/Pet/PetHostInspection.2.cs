@@ -157,7 +157,11 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
             // Only the 30 largest groups by count are returned, while group_count still reports
             // every group.
             res["groups"] = new JsonArray(groups.OrderByDescending(g => g.Value.n).Take(30).Select(g =>
-                (JsonNode)new JsonObject { ["name"] = g.Key, ["count"] = g.Value.n }).ToArray());
+            {
+                var go = new JsonObject { ["name"] = g.Key, ["count"] = g.Value.n };
+                if (measure != "count") go[measure + "_" + Unit(measure)] = Round(g.Value.v);
+                return (JsonNode)go;
+            }).ToArray());
         }
         res["elements"] = elements;
         res["conclusion"] = CompanionChatModels.ConclusionComplete
