@@ -196,7 +196,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
         // to animate.
         if (picked == null && contextReader == null)
             return CapabilityResult.Fail("");
-        return await ReadAsync<CapabilityResult>(app => AnimateOpenToolRun(app, toolId, picked, contextReader), cancel);
+        return await ReadAsync<CapabilityResult>(app => AnimateOpenToolRun(app, toolId, picked, contextReader), cancel, preserveErrors: true);
     }
 
     /// <summary>The most recent activity entries, after a short best-effort
