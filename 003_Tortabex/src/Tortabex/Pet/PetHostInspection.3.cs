@@ -325,7 +325,7 @@ namespace Tortabex.Pet
                             ["action_id"] = pet?["id"]?.DeepClone(),
                             ["pet_restored"] = true,
                             ["object_id"] = location is JsonObject l ? l["id"]?.DeepClone() ?? l["element_id"]?.DeepClone() : null,
-                            ["target"] = location is JsonObject l2 ? l2["name"] ?? l2["element_id"] ?? l2["id"] : zoom is null ? "Pixy" : "Revit view",
+                            ["target"] = location is JsonObject l2 ? (l2["name"] ?? l2["element_id"] ?? l2["id"])?.DeepClone() : zoom is null ? "Pixy" : "Revit view",
                             ["undo"] = true });
                 }
                 // Both outcomes report the undo flag together with the same stamp and id fields.
@@ -335,7 +335,7 @@ namespace Tortabex.Pet
                         ["action_id"] = pet?["id"]?.DeepClone(),
                         ["pet_restored"] = true,
                         ["object_id"] = location is JsonObject loc ? loc["id"]?.DeepClone() ?? loc["element_id"]?.DeepClone() : null,
-                        ["target"] = location is JsonObject loc2 ? loc2["name"] ?? loc2["element_id"] ?? loc2["id"] : zoom is null ? "Pixy" : "Revit view" });
+                        ["target"] = location is JsonObject loc2 ? (loc2["name"] ?? loc2["element_id"] ?? loc2["id"])?.DeepClone() : zoom is null ? "Pixy" : "Revit view" });
             }, cancel, 60);
         }
         /// <summary>
