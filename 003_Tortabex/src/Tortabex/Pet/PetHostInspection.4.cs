@@ -344,11 +344,12 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
                 : PetStrings.MeasureSize();
         }
         // The direction is always rewritten from the wording, so a given order is normalised: any
-        // hint of small, shortest, smallest, fewest or minimum gives ascending, and everything
-        // else, including an unknown word, gives descending.
+        // hint of small, shortest, smallest, fewest, minimum, lowest or ascending gives ascending,
+        // and everything else, including an unknown word, gives descending.
         r[PetStrings.KeyOrder()] = haystack.Contains(PetStrings.WordSmall()) || haystack.Contains(PetStrings.WordShortest())
             || haystack.Contains(PetStrings.WordSmallest()) || haystack.Contains(PetStrings.WordFewest())
-            || haystack.Contains(PetStrings.WordMinimum())
+            || haystack.Contains(PetStrings.WordMinimum()) || haystack.Contains(PetStrings.WordLowest())
+            || haystack.Contains(PetStrings.WordAscending()) || haystack.Contains(PetStrings.OrderAscending())
             ? PetStrings.OrderAscending()
             : PetStrings.OrderDescending();
         if (r[PetStrings.KeyLimit()] is null && defaultLimit.HasValue)
