@@ -28,10 +28,10 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         var vft = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
             .FirstOrDefault(t => t.ViewFamily == family)
             ?? throw new CapabilityBlockedException($"This project has no {family} view type to build from.");
-        // Only levels that already carry a main plan of any family count as covered.
+        // Only levels that already carry a main plan of the requested family count as covered.
         // MainPlanOfLevel decides which plans qualify.
         var have = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
-            .Where(v => MainPlanOfLevel(v))
+            .Where(v => MainPlanOfLevel(v) && v.ViewType == (ceiling ? ViewType.CeilingPlan : ViewType.FloorPlan))
             .Select(v => v.GenLevel.Id).ToHashSet();
         var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
             .OrderBy(l => l.Elevation).ToList();
@@ -147,16 +147,19 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
                             : new FilteredElementCollector(adoc, v.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
                                 .Any(t => t.GetTaggedLocalElementIds().Contains(el.Id)))
                         continue;
-                    // Elements placed by curve, such as walls or framing, have no LocationPoint
-                    // and are silently skipped, so done can be lower than the planned count.
-                    if (el.Location is not LocationPoint lp)
-                        continue;
+                    // Elements placed by curve, such as walls or framing, are tagged at the
+                    // curve's midpoint. Elements with neither location kind are skipped, so done
+                    // can be lower than the planned count.
+                    XYZ pt;
+                    if (el.Location is LocationPoint lp) pt = lp.Point;
+                    else if (el.Location is LocationCurve lc) pt = lc.Curve.Evaluate(0.5, true);
+                    else continue;
                     Element? tag;
                     if (rooms)
-                        tag = adoc.Create.NewRoomTag(new LinkElementId(el.Id), new UV(lp.Point.X, lp.Point.Y), v.Id);
+                        tag = adoc.Create.NewRoomTag(new LinkElementId(el.Id), new UV(pt.X, pt.Y), v.Id);
                     else
                         tag = IndependentTag.Create(adoc, v.Id, new Reference(el), false,
-                            TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, lp.Point);
+                            TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, pt);
                     if (tag != null) done++;
                 }
                 return done == 0
