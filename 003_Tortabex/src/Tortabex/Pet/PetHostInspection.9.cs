@@ -114,14 +114,12 @@ namespace Tortabex.Pet
                                     new XYZ(0, 0, level.Elevation - ((Level)doc.GetElement(source.UniqueId)).Elevation)),
                                     new CopyPasteOptions());
                                 var copy = d.GetElement(copyIds.First());
-                                // Walls take the target as base constraint directly and keep the
-                                // original's base offset. Rehost is only used for elements that
-                                // carry a host id.
+                                // Walls go through Rehost, which takes the target as base constraint,
+                                // keeps the original's base offset and releases a top constraint.
+                                // Otherwise Rehost is only used for elements that carry a host id.
                                 if (copy.Category != null && copy.Category.Id.Value == (long)BuiltInCategory.OST_Walls)
                                 {
-                                    copy.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).Set(level.Id);
-                                    copy.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(
-                                        original.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0);
+                                    Rehost(copy, original, level);
                                 }
                                 else if (copy.get_Parameter(BuiltInParameter.HOST_ID_PARAM) != null)
                                 {
@@ -322,7 +320,6 @@ namespace Tortabex.Pet
                                 // Floors have no ceiling-height parameter, so the null-conditional
                                 // call does nothing for them.
                                 made.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.Set(height);
-                                made.Name = rm.Name + (ceilings ? " ceiling" : " floor");
                                 n++;
                             }
                             catch (Exception e)
