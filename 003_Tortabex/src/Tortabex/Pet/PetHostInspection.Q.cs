@@ -53,6 +53,7 @@ namespace Tortabex.Pet {
 
             // A link synonym given as the category is searched as a name instead,
             // unless the query already carries a name.
+            bool categoryFallback = false;
             string catIn = Str(q["category"]);
             string catWant = Norm(catIn);
             if (catWant == "linked instance" || catWant == "revit link" || catWant == "revit links" || catWant == "link") {
@@ -60,16 +61,15 @@ namespace Tortabex.Pet {
                     // The name substituted for the synonym depends on its wording. A name already
                     // in the query is kept, and the category is then resolved normally.
                     q = (JsonObject)q.DeepClone(); q["name"] = catWant.StartsWith("revit link") ? "revit link" : (catWant.StartsWith("linked inst") ? "RVTLinkInst" : "revit links");
-                    catIn = "";
+                    catIn = ""; categoryFallback = true;
                 }
             }
             t.Category = FindCategory(doc, catIn);
-            bool categoryFallback = false;
             // An unknown category with no name is retried as a name search across all model
             // categories. If a name is present, the request is reported as an error instead.
             if (t.Category == null && Norm(catIn).Length > 0 && Str(q["name"]).Length == 0) {
                 q = (JsonObject)q.DeepClone(); q["name"] = catIn; categoryFallback = true;
-            } else if (t.Category == null) {
+            } else if (t.Category == null && !categoryFallback) {
                 t.Error = new JsonObject { ["error"] = "category_not_found", ["requested"] = catIn,
                     ["available"] = new JsonArray(PresentCategories(doc, cancel)
                         .Take(40).Select(n => (JsonNode)n).ToArray()),
