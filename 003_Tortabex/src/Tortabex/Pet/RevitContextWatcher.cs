@@ -27,6 +27,7 @@ namespace Tortabex.Pet {
         static string _revit;
         static bool _started;
         static volatile string _activeDocument;
+        static string _savingAsKey;
 
         internal static void Start(UIControlledApplication application) {
             // Not locked. Start is expected to run once, on the startup thread, so handlers are
@@ -44,7 +45,8 @@ namespace Tortabex.Pet {
             c.DocumentOpened += (_, e) => MarkSaved(e.Document);
             c.DocumentCreated += (_, e) => MarkSaved(e.Document);
             c.DocumentSaved += (_, e) => MarkSaved(e.Document);
-            c.DocumentSavedAs += (_, e) => MarkSaved(e.Document);
+            c.DocumentSavingAs += (_, e) => _savingAsKey = Key(e.Document);
+            c.DocumentSavedAs += (_, e) => MarkSavedAs(e.Document);
             c.DocumentChanged += (_, e) => MarkChanged(e.GetDocument());
             c.DocumentClosing += (_, e) => Forget(e.Document);
             // Each companion part starts in its own try, so if one fails the other still starts
@@ -71,6 +73,16 @@ namespace Tortabex.Pet {
             // Only sets the active document when none is set yet, so a background open or save
             // does not take focus away from the view the user is on.
             if (_activeDocument is null) _activeDocument = k;
+        }
+        static void MarkSavedAs(Document doc) {
+            var old = _savingAsKey;
+            _savingAsKey = null;
+            var k = Key(doc);
+            if (old is not null && old != k) {
+                lock (_saveLock) _saves.Remove(old);
+                if (_activeDocument == old) _activeDocument = k;
+            }
+            MarkSaved(doc);
         }
         static void MarkChanged(Document doc) {
             var k = Key(doc); if (k is null) return;

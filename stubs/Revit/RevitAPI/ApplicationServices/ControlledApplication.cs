@@ -21,6 +21,7 @@ public class ControlledApplication
     public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
     public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
     public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
+    public event EventHandler<DocumentSavingAsEventArgs> DocumentSavingAs;
     public event EventHandler<DocumentSavedAsEventArgs> DocumentSavedAs;
     public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
 
@@ -29,6 +30,7 @@ public class ControlledApplication
     public void OnDocumentCreated(DocumentCreatedEventArgs args) => DocumentCreated?.Invoke(this, args);
     public void OnDocumentOpened(DocumentOpenedEventArgs args) => DocumentOpened?.Invoke(this, args);
     public void OnDocumentSaved(DocumentSavedEventArgs args) => DocumentSaved?.Invoke(this, args);
+    public void OnDocumentSavingAs(DocumentSavingAsEventArgs args) => DocumentSavingAs?.Invoke(this, args);
     public void OnDocumentSavedAs(DocumentSavedAsEventArgs args) => DocumentSavedAs?.Invoke(this, args);
     public void OnFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
 }

@@ -37,6 +37,12 @@ public class DocumentSavedEventArgs : RevitAPIEventArgs
     public Document Document { get; }
 }
 
+public class DocumentSavingAsEventArgs : RevitAPIEventArgs
+{
+    public DocumentSavingAsEventArgs(Document document) { Document = document; }
+    public Document Document { get; }
+}
+
 public class DocumentSavedAsEventArgs : RevitAPIEventArgs
 {
     public DocumentSavedAsEventArgs(Document document) { Document = document; }
