@@ -870,8 +870,8 @@ internal static class PixyToolSettings
                 problem = def.Label + " needs true/false."; return false;
             case SettingKind.Number: case SettingKind.Integer:
                 // A number may carry a trailing unit. "12 mm" is accepted for a metre setting and
-                // "3 in" or "%" for a setting whose unit starts with ft; the number is kept as
-                // written and not converted.
+                // "3 in" or "%" for a setting whose unit starts with ft; millimetres and inches are
+                // converted to the setting's unit.
                 var numberMatch = Regex.Match(text, @"^([-+]?(?:\d+(?:\.\d+)?|\.\d+)(?:[eE][-+]?\d+)?)(.*)$");
                 if (numberMatch.Success)
                 {
@@ -884,7 +884,14 @@ internal static class PixyToolSettings
                         || (remainder == "%" && unit.Contains('%'))
                         || (unit == "m"
                             && (remainder == "mm" || remainder == "millimetres"));
-                    if (unitMatch) text = numberMatch.Groups[1].Value;
+                    if (unitMatch)
+                    {
+                        text = numberMatch.Groups[1].Value;
+                        double scale = unit == "m" && (remainder == "mm" || remainder == "millimetres") ? 0.001
+                            : unit.StartsWith("ft") && (remainder == "in" || remainder == "inch") ? 1.0 / 12 : 1;
+                        if (scale != 1 && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var given))
+                            text = (given * scale).ToString("R", CultureInfo.InvariantCulture);
+                    }
                 }
                 // The text is parsed in invariant culture. Text left with an unknown unit does not
                 // parse and is rejected.
