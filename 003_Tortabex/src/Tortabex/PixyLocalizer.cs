@@ -149,7 +149,7 @@ public static class PixyLocalizer
                 // If the whole content gave no match, it is split after sentence punctuation and
                 // each piece is translated separately.
                 if (replaced == content)
-                    replaced = string.Concat(Regex.Split(content, @"(?<=[.!?:;])\s+").Select(Wrap));
+                    replaced = string.Concat(Regex.Split(content, @"(?<=[.!?:;])(\s+)").Select(Wrap));
                 return prefix.Value + replaced;
             });
         }
@@ -269,7 +269,7 @@ public static class PixyLocalizer
                         // markers match any text, lazily.
                         if (Regex.IsMatch(pair.Key, @"\{[A-Za-z_]\w*\}|\[\d+\](?![^."":{[]*%?[}:\]])"))
                         {
-                            var pattern = "^" + Regex.Replace(Regex.Escape((pair.Key)), @"\\\{(\w+)\\\}|\\\[(\d+)\\\](?![^.\"":{\[]*%?[}:\\\]])", "(.+?)") + "$";
+                            var pattern = "^" + Regex.Replace(Regex.Escape((pair.Key)), @"\\\{(\w+)\}|\\\[(\d+)\](?![^.\"":{\[]*%?[}:\]])", "(.+?)") + "$";
                             patterns.Add((new Regex(pattern, RegexOptions.Singleline | RegexOptions.CultureInvariant), pair.Value));
                         }
                         else
