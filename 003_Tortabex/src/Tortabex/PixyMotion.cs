@@ -1142,7 +1142,7 @@ namespace Tortabex
                     AttachSliderMotion(slider);
                 foreach (ComboBox combo in Descendants<ComboBox>(w))
                     combo.DropDownOpened += RevealDropDown;
-                foreach (CheckBox checkBox in Descendants<CheckBox>(w))
+                foreach (CheckBox checkBox in Descendants<CheckBox>(w).ToList())
                 {
                     string text = checkBox.Content as string;
                     if (text != null && text == StatusCheckBoxLabel)
