@@ -648,9 +648,18 @@ namespace Tortabex
 
             <Rectangle Grid.Row=""1"" Fill=""" + accentColor + @""" Height=""4"" RadiusX=""2"" RadiusY=""2"" 
                        HorizontalAlignment=""Left"" 
-                       Width=""{Binding RelativeSource={RelativeSource TemplatedParent}, Path=Value}""/>
+                       Width=""{Binding ElementName=PART_Track, Path=DecreaseRepeatButton.ActualWidth}""/>
 
             <Track Grid.Row=""1"" x:Name=""PART_Track"" Margin=""0"">
+                <Track.DecreaseRepeatButton>
+                    <RepeatButton Focusable=""False"">
+                        <RepeatButton.Template>
+                            <ControlTemplate TargetType=""RepeatButton"">
+                                <Border Background=""Transparent""/>
+                            </ControlTemplate>
+                        </RepeatButton.Template>
+                    </RepeatButton>
+                </Track.DecreaseRepeatButton>
                 <Track.Thumb>
                     <Thumb Width=""2"" Height=""18"">
                         <Thumb.Template>
@@ -855,6 +864,8 @@ namespace Tortabex
                       BorderBrush=""#E6EAF2""
                       Padding=""8,4,8,4""
                       HorizontalContentAlignment=""Left""
+                      Content=""{TemplateBinding SelectionBoxItem}""
+                      ContentTemplate=""{TemplateBinding SelectionBoxItemTemplate}""
                       IsChecked=""{Binding Path=IsDropDownOpen, Mode=TwoWay, RelativeSource={RelativeSource TemplatedParent}}""
                       ClickMode=""Press"">
             <ToggleButton.Template>
@@ -965,14 +976,9 @@ namespace Tortabex
             BorderThickness=""{TemplateBinding BorderThickness}""
             CornerRadius=""6""
             Effect=""{TemplateBinding Effect}"">
-        <ScrollViewer Margin=""8,4,8,4"" x:Name=""PART_ContentHost"">
-            <ScrollViewer.ScrollBarVisibility>
-                <MultiBinding Converter=""{x:Static BooleanToScrollBarVisibilityConverter.Instance}"">
-                    <Binding RelativeSource=""{RelativeSource TemplatedParent}"" Path=""VerticalScrollBarVisibility""/>
-                    <Binding RelativeSource=""{RelativeSource TemplatedParent}"" Path=""HorizontalScrollBarVisibility""/>
-                </MultiBinding>
-            </ScrollViewer.ScrollBarVisibility>
-        </ScrollViewer>
+        <ScrollViewer Margin=""8,4,8,4"" x:Name=""PART_ContentHost""
+                      VerticalScrollBarVisibility=""{TemplateBinding VerticalScrollBarVisibility}""
+                      HorizontalScrollBarVisibility=""{TemplateBinding HorizontalScrollBarVisibility}""/>
     </Border>
     <ControlTemplate.Triggers>
         <Trigger Property=""IsMouseOver"" Value=""True"">
@@ -1552,6 +1558,32 @@ namespace Tortabex
             </ControlTemplate>
         </Setter.Value>
     </Setter>
+    <Style.Triggers>
+        <Trigger Property=""Orientation"" Value=""Horizontal"">
+            <Setter Property=""Width"" Value=""Auto""/>
+            <Setter Property=""Height"" Value=""14""/>
+            <Setter Property=""Template"">
+                <Setter.Value>
+                    <ControlTemplate TargetType=""ScrollBar"">
+                        <Grid Background=""Transparent"" VerticalAlignment=""Bottom"">
+                            <Track x:Name=""PART_Track"">
+                                <Track.Thumb>
+                                    <Thumb>
+                                        <Thumb.Template>
+                                            <ControlTemplate TargetType=""Thumb"">
+                                                <Border Background=""#BFC6D0"" CornerRadius=""4"" Height=""6""
+                                                        Margin=""2,0,2,4"" VerticalAlignment=""Bottom""/>
+                                            </ControlTemplate>
+                                        </Thumb.Template>
+                                    </Thumb>
+                                </Track.Thumb>
+                            </Track>
+                        </Grid>
+                    </ControlTemplate>
+                </Setter.Value>
+            </Setter>
+        </Trigger>
+    </Style.Triggers>
 </Style>";
             return (Style)XamlReader.Parse(xaml);
         }
