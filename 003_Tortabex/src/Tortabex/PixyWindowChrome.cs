@@ -333,9 +333,9 @@ namespace Tortabex
                 // Scroll styling is optional; a failure there must not undo the chrome.
                 try { PixyStyles.ApplyPixyScrollStyle(window); } catch { }
 
-                // Preview phase sees Escape before inner controls, but keys they already handled
-                // are left alone.
-                window.PreviewKeyDown += (_, e) =>
+                // Bubbling phase lets inner controls see Escape first, and keys they already
+                // handled are left alone.
+                window.KeyDown += (_, e) =>
                 {
                     // Escape closes the window unless an inner page is away from its home page
                     if (e.Key == Key.Escape && !e.Handled && (PixyPageHost.Of(window)?.AtHome ?? true))
