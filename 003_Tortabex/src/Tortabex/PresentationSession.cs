@@ -1015,7 +1015,7 @@ internal sealed class PresentationSession
         return a.Type switch
         {
             ViewDisplayBackgroundType.Sky => true,
-            ViewDisplayBackgroundType.Color => PresentationRevert.SameColor(a.GroundColor, b.GroundColor),
+            ViewDisplayBackgroundType.Color => PresentationRevert.SameColor(a.BackgroundColor, b.BackgroundColor),
             ViewDisplayBackgroundType.Gradient => PresentationRevert.SameColor(a.SkyColor, b.SkyColor)
                 && PresentationRevert.SameColor(a.BackgroundColor, b.BackgroundColor)
                 && PresentationRevert.SameColor(a.GroundColor, b.GroundColor),
