@@ -551,7 +551,7 @@ public static class ModelPreview
                     {
                         Mesh mesh;
                         try { mesh = face.Triangulate(detail); }
-                        catch when (colors == null) { continue; }
+                        catch { continue; }
                         if (!AppendMesh(mesh)) { full = true; break; }
                     }
                     if (full) break;
