@@ -84,8 +84,12 @@ internal sealed class PresetsWindow : Window
         // Only this button is accented. ApplyAsync's returned text becomes the status message.
         buttons.Children.Add(Btn("应用当前工具", true, async () =>
         {
-            var item = Selected();
-            if (item != null) _status.Text = await ToolPresets.ApplyAsync(_tool, _toolId, item);
+            try
+            {
+                var item = Selected();
+                if (item != null) _status.Text = await ToolPresets.ApplyAsync(_tool, _toolId, item);
+            }
+            catch (Exception ex) { _status.Text = ex.Message; }
         }));
         buttons.Children.Add(Btn("删除", false, () =>
         {
