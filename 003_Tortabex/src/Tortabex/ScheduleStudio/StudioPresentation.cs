@@ -23,8 +23,8 @@ internal static class StudioPresentation
         // Revit's internal structure: feet decimal, square feet area, cubic feet
         // volume, and radians for measured angles.
         StudioDimension.Length => l.LengthUnit switch { "mm" => 304.8, "cm" => 30.48, "m" => 0.3048, "in" => 12, _ => 1 },
-        StudioDimension.Area => l.AreaUnit switch { "m2" => 0.09290304, "cm2" => 92903.04, _ => 1 },
-        StudioDimension.Volume => l.VolumeUnit switch { "m3" => 0.028316846592, "cm3" => 28316846.592, _ => 1 },
+        StudioDimension.Area => l.AreaUnit switch { "m2" => 0.09290304, "cm2" => 929.0304, _ => 1 },
+        StudioDimension.Volume => l.VolumeUnit switch { "m3" => 0.028316846592, "cm3" => 28316.846592, _ => 1 },
         StudioDimension.Angle => 180.0 / Math.PI,
         _ => 1
     };
