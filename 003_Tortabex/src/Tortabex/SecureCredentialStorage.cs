@@ -66,6 +66,8 @@ namespace Tortabex
                 var protectedData = ProtectedData.Protect(plainText, GetEntropy(), DataProtectionScope.CurrentUser);
 
                 var filePath = Path.Combine(APP_DATA_PATH, ENCRYPTED_SECRET_FILE);
+                if (File.Exists(filePath))
+                    File.SetAttributes(filePath, FileAttributes.Normal);
                 File.WriteAllBytes(filePath, protectedData);
 
                 // Set file as hidden for obscurity
