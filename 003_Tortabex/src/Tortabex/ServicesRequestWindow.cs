@@ -476,7 +476,7 @@ namespace Tortabex
                     // accepted. A failed or throwing upload is recorded by file name and the loop
                     // continues, so the request still counts as sent. The names are listed on the
                     // confirmation screen.
-                    foreach (var att in attachments)
+                    foreach (var att in attachments.ToArray())
                     {
                         try
                         {
