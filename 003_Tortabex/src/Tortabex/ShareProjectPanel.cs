@@ -278,6 +278,7 @@ internal sealed class ShareProjectPanel : StackPanel
                 // Removal is blocked during upload because indices are tied to the resume point
                 // and part numbers.
                 if (_sending) return;
+                if (at < _sent) { _groupId = Guid.NewGuid().ToString("N"); _sent = 0; }
                 _images.RemoveAt(at); RenderThumbs(); Refresh();
             };
             var cell = new Grid();
@@ -312,8 +313,8 @@ internal sealed class ShareProjectPanel : StackPanel
 
         // Resume rule: start at _sent, the count of images the server already accepted for
         // _groupId, so a retry after a failure skips those and keeps the same group id and part
-        // numbers. Removing or adding images after a partial send is blocked only while _sending
-        // is true, so a list changed between attempts shifts which image sits at index _sent.
+        // numbers. Removing an already-sent image between attempts starts a fresh group from the
+        // first image, so no unsent image is skipped.
         for (int i = _sent; i < _images.Count; i++)
         {
             _status.Foreground = PixyStyles.TextSecondaryBrush;
