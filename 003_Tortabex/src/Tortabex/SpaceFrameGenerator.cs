@@ -1216,9 +1216,10 @@ namespace Tortabex
             }
 
             var yAxis = zRef.CrossProduct(axis).Normalize();
-            // If the reference is parallel to the bar, the cross product vanishes, so Y is used to
-            // rebuild the frame.
+            // If the reference is parallel to the bar, the cross product vanishes, so Y, and then
+            // Z, is used to rebuild the frame.
             if (yAxis.GetLength() < 0.001) yAxis = XYZ.BasisY.CrossProduct(axis).Normalize();
+            if (yAxis.GetLength() < 0.001) yAxis = XYZ.BasisZ.CrossProduct(axis).Normalize();
             var zAxis = axis.CrossProduct(yAxis).Normalize();
 
             var tf = Transform.Identity;
