@@ -1126,8 +1126,10 @@ namespace Tortabex
                 return;
             }
 
-            // Name is the text before the first " - ", as in the other list handlers.
-            string presetName = _presetsListBox.SelectedItem.ToString().Split(new[] { " - " }, StringSplitOptions.None)[0];
+            // Name is the key whose "name - description" entry matches the selected row.
+            string selectedEntry = _presetsListBox.SelectedItem.ToString();
+            string presetName = _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == selectedEntry)
+                ?? selectedEntry.Split(new[] { " - " }, StringSplitOptions.None)[0];
 
             RenamePresetDialog dialog = new RenamePresetDialog(presetName);
             dialog.Owner = this;
