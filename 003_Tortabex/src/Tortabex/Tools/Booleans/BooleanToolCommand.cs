@@ -74,13 +74,12 @@ public Result Execute(
                         else if (curveIds.Count > 1) { problem = curveIds.Count + " cutting lines kept."; }
                     }
                 }
-                catch (Autodesk.Revit.Exceptions.OperationCanceledException) { }
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException) { curveIds = _lineIds; }
                 catch (Exception ex) { problem = "Could not read a cutting line: " + ex.Message; }
                 finally
                 {
-                    // The list is replaced even when the pick is cancelled or fails. A cancel
-                    // reached through Esc stores whatever was collected, which may be an empty
-                    // list.
+                    // The list is replaced even when the pick fails. A cancel reached through
+                    // Esc keeps the last pick.
                     _lineIds = curveIds;
                     bool any = curveIds.Count > 0;
                     // The window is hidden during the pick, so it is always shown again here, even
