@@ -235,7 +235,11 @@ public class FaceExtrudeCommand : IExternalCommand
                 {
                     Document doc = app.ActiveUIDocument?.Document;
                     // Only a request for this session's document and window may apply.
-                    if (doc?.Equals(_owner) != true || !ReferenceEquals(ui, _window)) return;
+                    if (doc?.Equals(_owner) != true || !ReferenceEquals(ui, _window))
+                    {
+                        ModelessToolHost.OnUi(ui, () => ui.SetBusy(false));
+                        return;
+                    }
                     IList<FaceExtrudeOutput> outputs = FaceExtrudeEngine.ComputeOutputs(doc, _faces, options, out string note);
 
                     // No outputs means no transaction is opened.
