@@ -711,11 +711,13 @@ public static class FaceExtrudeEngine
 
             // The bottom faces of the trimmed slab are the trimmed footprints.
             var results = new List<List<CurveLoop>>();
-            var outward = direction.Negate();
+            var planeNormal = baseLoop.GetPlane().Normal;
+            var outward = planeNormal.DotProduct(direction) > 0 ? planeNormal.Negate() : planeNormal;
             foreach (Face f in overlap.Faces)
             {
-                // Only planar faces within about 2.6 degrees of the reverse extrude direction
-                // count as bottoms. The slab's side walls are excluded this way.
+                // Only planar faces within about 2.6 degrees of the footprint plane normal, on the
+                // side away from the extrude direction, count as bottoms. The slab's side walls
+                // are excluded this way.
                 if (f is PlanarFace pf && pf.FaceNormal.DotProduct(outward) >= 0.999)
                 {
                     var loops = f.GetEdgesAsCurveLoops();
