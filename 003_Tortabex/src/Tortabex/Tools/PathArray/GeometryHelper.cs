@@ -110,9 +110,10 @@ namespace Tortabex.Tools.PathArray
         }
 
         /// <summary>
-        /// Greedy chaining from the first curve. Each step takes the first remaining curve whose
-        /// start or end lies within 0.01 ft of the current end. A curve that matches by its end is
-        /// reversed, so the path keeps running forward.
+        /// Greedy chaining outward from both ends of the first curve. Each step takes the first
+        /// remaining curve whose start or end lies within 0.01 ft of the current end, or else of
+        /// the current start. A curve that matches the wrong way round is reversed, so the path
+        /// keeps running forward.
         /// </summary>
         private static List<Curve> OrderCurvesIntoPath(List<Curve> curves)
         {
@@ -149,6 +150,29 @@ namespace Tortabex.Tools.PathArray
                         remaining.RemoveAt(i);
                         found = true;
                         break;
+                    }
+                }
+
+                if (!found)
+                {
+                    XYZ currentStart = result[0].GetEndPoint(0);
+                    for (int i = 0; i < remaining.Count; i++)
+                    {
+                        var curve = remaining[i];
+                        if (currentStart.DistanceTo(curve.GetEndPoint(1)) < epsilon)
+                        {
+                            result.Insert(0, curve);
+                            remaining.RemoveAt(i);
+                            found = true;
+                            break;
+                        }
+                        else if (currentStart.DistanceTo(curve.GetEndPoint(0)) < epsilon)
+                        {
+                            result.Insert(0, curve.CreateReversed());
+                            remaining.RemoveAt(i);
+                            found = true;
+                            break;
+                        }
                     }
                 }
 
@@ -249,19 +273,37 @@ namespace Tortabex.Tools.PathArray
                 return points;
             }
 
+            var polyline = curve.Tessellate();
+            double polylineLength = 0;
+            for (int i = 1; i < polyline.Count; i++)
+                polylineLength += polyline[i - 1].DistanceTo(polyline[i]);
+
             double currentDistance = 0;
             // Points are placed at whole multiples of the step, and the end point is added only
             // when the length divides evenly short of it. Example: a 10 ft curve with a 3 ft step
             // gives points at 0, 3, 6 and 9 ft.
             while (currentDistance < curveLength)
             {
-                double parameter = currentDistance / curveLength;
-                XYZ point = curve.Evaluate(parameter, true);
+                XYZ approx = GetPointAtDistance(polyline, currentDistance * polylineLength / curveLength);
+                var projection = curve.Project(approx);
+                XYZ point = projection != null ? projection.XYZPoint : approx;
                 points.Add(point);
                 currentDistance += distanceFeet;
             }
 
             return points;
+        }
+
+        private static XYZ GetPointAtDistance(IList<XYZ> polyline, double distance)
+        {
+            for (int i = 1; i < polyline.Count; i++)
+            {
+                double segment = polyline[i - 1].DistanceTo(polyline[i]);
+                if (segment > 0 && distance <= segment)
+                    return polyline[i - 1] + (polyline[i] - polyline[i - 1]) * (distance / segment);
+                distance -= segment;
+            }
+            return polyline[polyline.Count - 1];
         }
 
         private static List<XYZ> GetPointsAlongCurveByAmount(Curve curve, int amount)
