@@ -449,6 +449,7 @@ public static class ScaleEngine
                 result.ElementsConverted++;
                 if (approximated) result.AnyApproximated = true;
                 if (created is not null) result.Replacements[element.Id] = created.Id;
+                if (bakeError is not null) result.SetError(bakeError);
                 // The bake is a NEW element, registered as replacing its source.
                 if (created is not null)
                     RegisterBim(bim, created.Id, options, sourceRecord, sourceUniqueId, sourceIfc, sourceDimensions, inPlace: false);
