@@ -179,7 +179,7 @@ namespace Tortabex
 
             // Both an object wrapping an "options" array and a bare top-level array are accepted.
             // Anything else yields an empty list.
-            var arr = (root?["options"]) as JsonArray ?? root as JsonArray;
+            var arr = ((root as JsonObject)?["options"]) as JsonArray ?? root as JsonArray;
             if (arr == null) return list;
 
             var c = System.Globalization.CultureInfo.InvariantCulture;
