@@ -56,7 +56,7 @@ namespace Tortabex
     {
         public PixyPageFit Fit = PixyPageFit.Width;
         private double _scale = 1.0;
-        private const double MinScale = 1.0;
+        private const double MinScale = double.Epsilon;
         protected override System.Windows.Size MeasureOverride(System.Windows.Size available)
         {
             System.Windows.UIElement child = Child;
