@@ -299,7 +299,7 @@ public sealed partial class PetAgent {
     {
         try
         {
-            return JsonNode.Parse(json)?["status"]?.ToString() ?? "";
+            return (json == null ? null : JsonNode.Parse(json) as JsonObject)?["status"]?.ToString() ?? "";
         }
         catch (System.Text.Json.JsonException)
         {
