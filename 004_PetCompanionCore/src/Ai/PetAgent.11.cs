@@ -20,7 +20,7 @@ public sealed partial class PetAgent
     /// and null gives two spaces.
     /// </summary>
     internal static string ProductWords(string value) => " " + Regex.Replace(
-        (value ?? "").ToLowerInvariant().Replace('_', ' '), @"\([^)]*\)|[^\p{L}\p{N}]+", " ").Trim() + " ";
+        (value ?? "").ToLowerInvariant().Replace('_', ' '), @"[^\p{L}\p{N}(]*(?:\([^)]*\)[^\p{L}\p{N}(]*)+|[^\p{L}\p{N}]+", " ").Trim() + " ";
 
     internal static string PreparationNotes(OperationStep step)
     {
