@@ -107,9 +107,9 @@ public sealed partial class PetAgent
             // Tool calls returned on the last pass cannot be served, so whatever text accompanied
             // them is taken as the answer.
             if (perspective == 2) { text = CustomerReply.Text(turn.Content); break; }
-            messages.Add(new("assistant", ToolCalls: turn.ToolCalls));
+            messages.Add(new("assistant", ToolCalls: [.. turn.ToolCalls.Take(2)]));
             // At most two calls per turn are executed; any further calls in the same turn are
-            // recorded in the assistant message but get no result.
+            // left out of the assistant message.
             foreach (AiToolCall call in turn.ToolCalls.Take(2))
             {
                 CapabilityResult result;
