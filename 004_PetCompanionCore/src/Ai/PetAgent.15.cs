@@ -49,9 +49,11 @@ public sealed partial class PetAgent
         var args = new JsonObject { ["tool_id"] = tool };
         var result = await Registry.RequestAsync("tool_settings", args, cancel).ConfigureAwait(false);
         var settings = result.Evidence?["settings"] as JsonArray;
-        // Only the setting group with the longest label is kept; if two settings share that
-        // length, the check below returns null instead of choosing one.
-        var open = settings?.OfType<JsonObject>().Where(f => f["label"] != null)
+        // Only settings whose label appears in the question are considered, and the group with the
+        // longest matching label is kept; if two settings share that length, the check below
+        // returns null instead of choosing one.
+        var open = settings?.OfType<JsonObject>().Where(f => f["label"] != null
+                && question.Contains(f["label"].ToString(), StringComparison.OrdinalIgnoreCase))
             .GroupBy(f => f["label"].ToString().Length).OrderByDescending(g => g.Key).FirstOrDefault()?.ToArray();
         if (open is not { Length: 1 }) return null;
         var field = open[0];
