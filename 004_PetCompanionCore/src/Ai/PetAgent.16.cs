@@ -293,7 +293,7 @@ public sealed partial class PetAgent
         {
             throw;
         }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+        catch (Exception ex)
         {
             ChatDiagnostics.Current?.RecordFailure("chip_language", ex);
         }
