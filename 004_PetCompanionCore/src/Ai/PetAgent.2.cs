@@ -182,7 +182,8 @@ public sealed partial class PetAgent
             if (envelope["text"] is not null
                 && (envelope["text"] is not JsonValue tv || !tv.TryGetValue<string>(out translation)))
                 throw new JsonException();
-            var text2 = translation is null ? "" : CustomerReply.Text(translation);
+            if (translation is null) return text;
+            var text2 = CustomerReply.Text(translation);
             if (AcceptableTranslation(question, text, text2, code))
                 return text2;
             // A rejected translation gets one direct translation toward the detected code. If that
