@@ -183,7 +183,7 @@ public sealed partial class PetAgent
                 string t = line.TrimStart()[prefix.Length..].Trim();
                 // A translation that is empty, or that loses a tool name present in the English
                 // label, is discarded and the English label is kept.
-                return t.Length > 0 && !KeepsNames(label, t) ? t : label;
+                return t.Length > 0 && KeepsNames(label, t) ? t : label;
             }).ToArray();
         }
         catch (Exception e) when (e is not OperationCanceledException)
