@@ -117,7 +117,7 @@ public sealed partial class PetAgent
   {
    var open=await Registry.RequestAsync("open_tool_state",new JsonObject(),cancel).ConfigureAwait(false);
    var tools=open.Evidence?["tools"] as JsonArray;
-   if(tools==null||!tools.OfType<JsonObject>().Any(t=>t["tool_id"]?.ToString()==toolId))
+   if(!run.Recommended.Contains(toolId)&&tools?.OfType<JsonObject>().Any(t=>t["id"]?.ToString()==toolId&&t["recommended"]is JsonObject{Count:>0})!=true)
     return CapabilityResult.Fail("There is no validated recommendation to reuse. Nothing was generated; do not substitute current or default settings.");
   }
   return null;
