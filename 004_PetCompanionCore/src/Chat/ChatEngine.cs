@@ -387,6 +387,7 @@ namespace PetCompanion.Core.Chat
 
             var pointing = Pronouns.Any(p => TextAnalysis.ContainsPhrase(text, p));
             var stems = TopicStems(raw);
+            var winnerIsCurrent = false;
             if (stems.Count > 0)
             {
                 var matches = _index.Search(string.Join(' ', stems), 2);
@@ -398,11 +399,14 @@ namespace PetCompanion.Core.Chat
                     && !string.Equals(matches[0].Tool.Id, Context.ToolId, StringComparison.OrdinalIgnoreCase)
                     && !pointing)
                     return (matches[0].Tool, Array.Empty<ToolEntry>());
+                winnerIsCurrent = matches.Count > 0 && matches[0].Score >= ConfidentScore && ToolIndex.IsClearWinner(matches)
+                    && string.Equals(matches[0].Tool.Id, Context.ToolId, StringComparison.OrdinalIgnoreCase);
             }
 
-            // && binds tighter than ||. This branch runs when the question points back, or when a
-            // tool is required and the question has no topic words at all.
-            if (pointing || needsTool && stems.Count == 0)
+            // && binds tighter than ||. This branch runs when the question points back, when the
+            // words clearly describe the current tool, or when a tool is required and the
+            // question has no topic words at all.
+            if (pointing || winnerIsCurrent || needsTool && stems.Count == 0)
             {
                 var current = _catalog.Find(Context.ToolId);
                 if (current != null)
