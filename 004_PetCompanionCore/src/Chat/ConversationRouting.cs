@@ -200,7 +200,10 @@ internal static class ConversationRouting
         try
         {
             // Unknown tags yield "", which callers treat as "no script constraint".
-            return Script(global::System.Globalization.CultureInfo.GetCultureInfo(code).NativeName, 2);
+            var culture = global::System.Globalization.CultureInfo.GetCultureInfo(code);
+            // The Japanese native name is written in Han alone, but Japanese text reads as
+            // "japanese" through its kana, so that tag maps there directly.
+            return culture.TwoLetterISOLanguageName == "ja" ? "japanese" : Script(culture.NativeName, 2);
         }
         catch (global::System.Globalization.CultureNotFoundException)
         {
