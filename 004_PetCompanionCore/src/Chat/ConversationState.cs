@@ -151,14 +151,14 @@ public sealed class ConversationState
         // A bare licence question is personal only with wording such as "current", "active" or
         // "this computer". "Which licenses exist" without it stays a product question.
         bool personal = Has(q, @"\b(my|mine|i|me|account|balance|remaining)\b|حسابي|رصيدي|اشتراكي|خطتي|ترخيصي")
-            || (Has(q, @"\blicen[cs]es?\b") && Has(q, @"\b(current|currently|activated|active|which|this computer)\b"));
+            || (Has(q, @"\blicen[cs]es?\b") && Has(q, @"\b(current|currently|activated|active|this computer)\b"));
         bool pixels = Has(q, @"\b(pixels?|credits?|top.?up|allowance|balance)\b|بكسل|رصيد");
         bool ai = Has(q, @"\bai\b|artificial intelligence|ذكاء اصطناعي");
         bool purchase = Has(q, @"\b(buy|purchase|subscribe|subscription options|top.?up|add|refill|recharge|fill|get more)\b|شراء|اشترك|شحن|أضيف");
         bool checked_ = Has(q, @"\b(checked|looked|tried|already|opened)\b|تحققت|جربت|فتحت");
         // This matches phrases like "no pixels", "out of credits" or "0 ai credits". It is
         // recorded as a missing-pixels report only when personal or after a claimed check.
-        bool missing = Has(q, @"(no|don't have|do not have|out of|zero|0)\s+(any\s+)?(ai\s+)?(pixels|credits)|ما عندي.*رصيد");
+        bool missing = Has(q, @"\b(no|don't have|do not have|out of|zero|0)\s+(any\s+)?(ai\s+)?(pixels|credits)|ما عندي.*رصيد");
         bool paid = Has(q, @"\b(i paid|i bought|i purchased|already paid|payment succeeded|charged me)\b|دفعت|اشتريت");
         // A feature word such as "walls" or "elements" must not be read as a
         // follow-up on a Pixels or Subscription topic.
