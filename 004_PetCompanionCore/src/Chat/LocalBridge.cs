@@ -83,6 +83,7 @@ public sealed class LocalBridge : IDisposable {
                 if (Encoding.UTF8.GetByteCount(reply) > ResponseLimit) reply = Error((envelope?["request"] as JsonObject)?["id"], -32000, "The result is too large. Ask for one tool or one part.");
                 await stream.WriteAsync(Encoding.UTF8.GetBytes(reply + "\n"), deadline.Token).ConfigureAwait(false);
             } catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or JsonException or InvalidOperationException or ArgumentException or FormatException) { }
+              catch (Exception ex) { _log.Info("Local connection: a request failed (" + ex.GetType().Name + ")"); }
             // The 100 ms pause after each client limits how fast connections are taken, including
             // ones that fail the secret check. Cancelling during the pause ends the loop through
             // the outer catch.
