@@ -48,7 +48,7 @@ public sealed partial class ProductBrain : IPetBrain
                 thickness_mm = e.ThicknessFeet is { } t ? Math.Round(t * 304.8, 1) : (double?)null,
             }),
             next_offset = offset + take < (q.Elements.Count) ? offset + take : (int?)null,
-            groups_observed = q.Elements.GroupBy(e => (e.Category, e.Type)).Count() > 10,
+            groups_observed = q.Elements.GroupBy(e => (e.Category, e.Type)).Count(),
             // Groups are aggregates for "how many/what in total". To measure ONE
             // element, use its own line above and its id: a group line must never
             // be repeated as that element's area.
