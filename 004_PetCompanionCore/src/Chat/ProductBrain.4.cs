@@ -43,7 +43,7 @@ public sealed partial class ProductBrain : IPetBrain
         var settings = SettingsTools();
         // The enum may be empty, for example while busy, which leaves no valid tool_id for these
         // actions.
-        foreach (var (name, allowed) in new[] { ("settings_suggest", settings), ("settings_apply", settings), ("model_run_tool", _openTools) })
+        foreach (var (name, allowed) in new[] { ("settings_suggest", settings), ("settings_apply", settings), ("model_run_tool", _runnableTools) })
         {
             var target = CapabilityRegistry.ObjectSchema(("tool_id", "string"), ("values", "object"));
             target["properties"]!["tool_id"]!["enum"] = new JsonArray(allowed.Select(t => JsonValue.Create(t)).ToArray<JsonNode?>());
