@@ -115,7 +115,8 @@ public sealed partial class ProductBrain : IPetBrain
             // A follow-up plan that itself awaits approval is kept reachable only when it comes
             // with exactly one button and that target is the sole pending plan.
             if (approved.Status == "awaiting_approval"
-                && approved.Buttons?.SingleOrDefault() is { } next
+                && approved.Buttons is { } nextButtons && nextButtons.Count() == 1
+                && nextButtons.First() is { } next
                 && Capabilities.IsSolePending(next.Target))
                 _presentedApproval = next.Target;
             (_local as SmartPet)?.RememberApprovalResult(presentedApproval, approved);
