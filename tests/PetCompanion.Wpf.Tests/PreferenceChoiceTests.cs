@@ -27,6 +27,16 @@ public class PreferenceChoiceTests
     }
 
     [Fact]
+    public void Setup_shows_the_stored_fixed_brain_size()
+    {
+        var stored = new PetPreferences { SmartModel = SmartModelChoice.MediumBalanced };
+        var setup = new PetSetupViewModel(stored, new Recommendation(("", AiCatalog.Small), null, _ => "", ""));
+
+        Assert.True(setup.SmartFixed);
+        Assert.Equal(SmartModelChoice.MediumBalanced, setup.ChosenBrain?.Choice);
+    }
+
+    [Fact]
     public void Restoring_defaults_in_settings_keeps_the_name_progress_and_setup_flag()
     {
         var current = new PetPreferences { CompanionName = "Pip", OnboardingCompleted = true, AudioVolume = 0.2, ExplainedTools = { "array" } };
