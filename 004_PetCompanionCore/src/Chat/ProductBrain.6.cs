@@ -202,7 +202,7 @@ namespace PetCompanion.Core.Chat
                 // it is the sole pending request. Otherwise a later reply could target an
                 // ambiguous approval.
                 if (result.Status == "awaiting_approval" &&
-                    result.Buttons?.SingleOrDefault() is { } next &&
+                    result.Buttons is [{ } next] &&
                     Capabilities.IsSolePending(next.Target)) _presentedApproval = next.Target;
                 return Localize(result.ToReply());
             }
