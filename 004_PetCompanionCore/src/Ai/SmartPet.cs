@@ -822,7 +822,7 @@ namespace PetCompanion.Core.Ai
                     Phase = "host_result",
                     At = DateTimeOffset.UtcNow,
                     Result = result.Message.Length > 2400 ? result.Message.Substring(0, 2400) : result.Message,
-                    ApprovalToken = result.Status == "awaiting_approval" ? result.Buttons?.SingleOrDefault()?.Target : null
+                    ApprovalToken = result.Status == "awaiting_approval" && result.Buttons is [{ } next] ? next.Target : null
                 };
             }
         }
