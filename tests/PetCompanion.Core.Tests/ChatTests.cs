@@ -25,6 +25,19 @@ public class ChatTests
     }
 
     [Fact]
+    public void A_how_to_that_describes_the_tool_under_discussion_is_answered_for_it()
+    {
+        var (tools, features, guidance, troubleshooting) = Shipped.Load();
+        var session = new ChatSession(new ChatEngine(tools, features, guidance, troubleshooting, new PetPreferences()));
+        session.Send("How do I use Fin Generator?");
+
+        var reply = session.Send("How do I change the fin spacing?");
+
+        Assert.Equal(ChatIntent.HowTo, reply.Intent);
+        Assert.Equal("Using Fin Generator", reply.StepsTitle);
+    }
+
+    [Fact]
     public void A_help_session_opens_and_a_chosen_group_starts_its_tour()
     {
         var (tools, _, guidance, _) = Shipped.Load();
