@@ -32,6 +32,24 @@ public class IntentClassificationTests
     }
 }
 
+public class RoutingTests
+{
+    [Fact]
+    public void A_balance_with_a_zero_in_its_number_is_not_a_missing_pixels_report()
+    {
+        var state = new ConversationState();
+        Assert.Equal(CompanionRoute.Balance, state.Begin("I have 10 pixels left").Route);
+        Assert.False(state.UserReportedMissingPixels);
+    }
+
+    [Fact]
+    public void Which_licences_exist_is_a_product_question_and_the_active_licence_a_personal_one()
+    {
+        Assert.False(ProductBrain.IsAccountQuestion("Which licenses exist?"));
+        Assert.True(ProductBrain.IsAccountQuestion("Which licence is active on this computer?"));
+    }
+}
+
 public class ToolSearchTests
 {
     private static ToolIndex Index()
