@@ -246,6 +246,17 @@ public class GeometryTests
     }
 
     [Fact]
+    public void Filter_rule_reads_the_between_prefix_as_a_range()
+    {
+        var (op, remainder) = FilterRule.SplitExpression("≥≤ 2 m <=> 5 m");
+        Assert.Equal((FilterOp.Between, "2 m <=> 5 m"), (op, remainder));
+
+        var rule = FilterRule.Create(FilterKind.Number, op, remainder, false, [Metre, Millimetre], Millimetre);
+        Assert.True(rule.Matches(FilterKind.Number, FilterValue.Number(3 / 0.3048)));
+        Assert.False(rule.Matches(FilterKind.Number, FilterValue.Number(6 / 0.3048)));
+    }
+
+    [Fact]
     public void Filter_rule_rules_by_kind()
     {
         Assert.True(FilterRule.Allows(FilterKind.Integer, FilterOp.Greater));
