@@ -376,6 +376,18 @@ public class GeometryTests
         Assert.Equal(StorageType.Double, ZalnoNiaParameters.Area.Storage);
     }
 
+    [Fact]
+    public void Bim_ifc_class_by_category_names_fixtures_planting_and_equipment()
+    {
+        var doc = new Document();
+        string ByCategory(BuiltInCategory category) => PixyIfc.Map(BimTool.AiModeler, "", doc, new ElementId(category)).Entity!;
+
+        Assert.Equal("IfcLightFixture", ByCategory(BuiltInCategory.OST_LightingFixtures));
+        Assert.Equal("IfcSanitaryTerminal", ByCategory(BuiltInCategory.OST_PlumbingFixtures));
+        Assert.Equal("IfcGeographicElement", ByCategory(BuiltInCategory.OST_Planting));
+        Assert.Equal("IfcBuildingElementProxy", ByCategory(BuiltInCategory.OST_SpecialityEquipment));
+    }
+
     // ---- Geometry Bender ----
 
     private static void Near(Vec3 expected, Vec3 actual, double tolerance = 1e-9) =>
