@@ -106,6 +106,24 @@ public class GlbRevitTests
         Assert.Equal(10 - 1000 / 304.8 / 2, mesh.Vertices.Min(v => v.X), 6);
     }
 
+    [Fact]
+    public void Settings_KeepAnExportChoiceSavedOnAFreshInstall()
+    {
+        try
+        {
+            // No settings file yet: the defaults are loaded, the user turns compression off and saves.
+            Settings fresh = Settings.Load();
+            fresh.GlbExport.Compression = GlbCompression.None;
+            Assert.True(fresh.Save());
+
+            Assert.Equal(GlbCompression.None, Settings.Load().GlbExport.Compression);
+        }
+        finally
+        {
+            File.Delete(Settings.SettingsPath);
+        }
+    }
+
     private static (Document Doc, View3D View, string Dir) ModelWithQuadInView()
     {
         var (doc, red) = NewDocument();
