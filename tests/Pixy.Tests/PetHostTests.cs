@@ -179,6 +179,20 @@ public class PetHostTests
         }
     }
 
+    // A length given in millimetres or inches is converted to the setting's own unit, not taken
+    // as written: 12 mm is 0.012 m and 6 in is 0.5 ft.
+    [Fact]
+    public void PixyToolSettings_ConvertsAGivenUnitToTheSettingsUnit()
+    {
+        var normalise = typeof(PixyToolSettings).GetMethod("Normalise", BindingFlags.NonPublic | BindingFlags.Static)!;
+        foreach (var (unit, given, expected) in new[] { ("m", "12 mm", "0.012"), ("ft", "6 in", "0.5"), ("m", "2.5", "2.5") })
+        {
+            var args = new object?[] { SettingDef.Number("offset", "Offset", unit, 0, 100, ""), given, null, false, null, null };
+            Assert.True((bool)normalise.Invoke(null, args)!);
+            Assert.Equal(expected, args[4]);
+        }
+    }
+
     // A chat answer for a choice is matched to the one choice it names, ignoring case or in part;
     // a word two choices share, or a setting that is no choice, is not guessed.
     [Fact]
@@ -269,6 +283,23 @@ public class PetHostTests
         Assert.Equal("Level 1", (string)answer["groups"]![0]!["name"]!);
         Assert.Equal(2, (int)answer["groups"]![0]!["count"]!);
         Assert.Equal(3, answer["elements"]!.AsArray().Count);
+    }
+
+    // "How much floor area is on each level?": each level's group carries its summed area
+    // besides its count.
+    [Fact]
+    public void PetHostInspection_SumsAMeasurePerGroup()
+    {
+        var (app, floors) = FloorsOnTwoLevels();
+        foreach (var floor in floors)
+            new Autodesk.Revit.DB.Parameter(floor, new Autodesk.Revit.DB.InternalDefinition("Area", Autodesk.Revit.DB.SpecTypeId.Area,
+                Autodesk.Revit.DB.BuiltInParameter.HOST_AREA_COMPUTED), Autodesk.Revit.DB.StorageType.Double).Set(100.0);
+
+        var answer = Ask(app, """{ "category": "floor", "measure": "area", "group_by": "level" }""");
+
+        Assert.Equal("Level 1", (string)answer["groups"]![0]!["name"]!);
+        Assert.Equal(18.58, (double)answer["groups"]![0]!["area_m2"]!);
+        Assert.Equal(9.29, (double)answer["groups"]![1]!["area_m2"]!);
     }
 
     // The query's targets: explicit ids are the whole target (no category filter), ids that name
