@@ -197,7 +197,7 @@ namespace Tortabex.Tools.Scale
                                 : string.Empty;
                             string skipNote = result.ElementsSkipped > 0
                                 ? PixyPipeStrings.Get("DaldaVelSkippedN") + result.ElementsSkipped + PixyPipeStrings.Get("DaldaVelNotScalable") + detail
-                                : string.Empty;
+                                : detail;
                             ui.SetPreviewStatus(PixyPipeStrings.Get("DaldaVelScaledN") + result.ElementsScaled + PixyPipeStrings.Get("DaldaVelElements-20ac-2014Done") + convNote + approxNote + skipNote);
                         }
                         else
