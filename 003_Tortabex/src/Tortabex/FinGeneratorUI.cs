@@ -78,7 +78,7 @@ public sealed class FinGeneratorUI : Window
         Content = BuildUi(initial);
         _building = false;
         Loaded += (_, __) => RedrawSketch();
-        PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
+        KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
     }
 
     /// <summary>True for the document this window was opened on.</summary>
