@@ -607,6 +607,22 @@ public class GeometryTests
         Assert.Equal([90, 180, 270, 360], angles.Select(a => Math.Round(a, 6)));
     }
 
+    [Fact]
+    public void Path_joins_curves_on_both_sides_of_the_first_and_spaces_by_length_on_any_curve()
+    {
+        // The first curve picked is the middle one: the curve before it stays in the path.
+        var joined = Tortabex.Tools.PathArray.GeometryHelper.JoinCurves(
+            [Line.CreateBound(new XYZ(1, 0, 0), new XYZ(2, 0, 0)), Line.CreateBound(XYZ.Zero, new XYZ(1, 0, 0)), Line.CreateBound(new XYZ(2, 0, 0), new XYZ(3, 0, 0))]);
+        Assert.Equal(0, joined!.GetEndPoint(0).X, 9);
+        Assert.Equal(3, joined.GetEndPoint(1).X, 9);
+
+        // A straight 10 ft spline whose parameter runs faster at its end still gets copies 1 m apart.
+        var spline = NurbSpline.CreateCurve(2, [0, 0, 0, 1, 1, 1], [XYZ.Zero, new XYZ(1, 0, 0), new XYZ(10, 0, 0)]);
+        Tortabex.Tools.PathArray.GeometryHelper.CalculatePointsAndAngles(spline,
+            new Tortabex.Tools.PathArray.PathCopySettings { UseDistanceMode = true, DistanceValue = 1 }, out var points, out _);
+        Assert.Equal([0, 3.28084, 6.56168, 9.84252], points.Select(p => Math.Round(p.X, 6)));
+    }
+
     // ---- Booleans ----
 
     [Fact]
