@@ -104,6 +104,14 @@ public class StudioTests
         Assert.Contains("5 elements have no Mark.", output.Validation);
     }
 
+    [Fact]
+    public void Display_shows_square_and_cubic_feet_in_centimetres()
+    {
+        var layout = new StudioLayout { AreaUnit = "cm2", VolumeUnit = "cm3" };
+        Assert.Equal(929.0304, (double)StudioPresentation.Display(1.0, new StudioField { Dimension = StudioDimension.Area }, layout)!, 9);
+        Assert.Equal(28316.846592, (double)StudioPresentation.Display(1.0, new StudioField { Dimension = StudioDimension.Volume }, layout)!, 9);
+    }
+
     [Theory]
     [InlineData(nameof(StudioFilterOperator.GreaterThan), "5", new[] { "Slab", "Beam" })]
     [InlineData(nameof(StudioFilterOperator.LessThan), "5", new[] { "Column" })]
