@@ -252,4 +252,10 @@ public class PatternTests
         for (int d = 0; d < 3; d++)
             Assert.Equal(Enumerable.Range(0, 10), samples.Select(s => (int)(s[d] * 10)).OrderBy(k => k));
     }
+
+    [Fact]
+    public void AiPlannerReadsAPlainValueReplyAsNoDirections()
+    {
+        Assert.Empty(Tortabex.PatternAiPlanner.Parse("5", "Voronoi_Map"));
+    }
 }
