@@ -94,8 +94,8 @@ internal static class SolidBuilder
         {
             var first = oriented[0].Select(r => (IList<XYZ>)r).ToList();
             var last = oriented[oriented.Count - 1].Select(r => (IList<XYZ>)r).ToList();
-            faces.Add(Flat(first, direction.Negate(), materialId));
-            faces.Add(Flat(last, direction, materialId));
+            faces.Add(Flat(first, AreaNormal(first[0]).Negate(), materialId));
+            faces.Add(Flat(last, AreaNormal(last[0]), materialId));
         }
         for (int s = 0; s + 1 < oriented.Count; s++)
             for (int k = 0; k < ringCount; k++)
