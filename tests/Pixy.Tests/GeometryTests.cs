@@ -743,6 +743,27 @@ public class GeometryTests
         Assert.Equal("Polish size is too small; enter a larger size.", note);
     }
 
+    [Fact]
+    public void Face_editor_keeps_trimmed_segments_when_tilted()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        // A right triangle with 4 ft legs: of a 2 x 2 grid one cell lies inside, two straddle the slope.
+        var loop = CurveLoop.Create([Line.CreateBound(XYZ.Zero, new XYZ(4, 0, 0)), Line.CreateBound(new XYZ(4, 0, 0), new XYZ(0, 4, 0)),
+            Line.CreateBound(new XYZ(0, 4, 0), XYZ.Zero)]);
+        var wedge = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        wedge.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, 1) });
+
+        var output = Assert.Single(Tortabex.Tools.FaceExtrude.FaceExtrudeEngine.ComputeOutputs(doc, [TopFace(wedge)],
+            new() { Horizontal = 2, Vertical = 2, DepthFt = 0.5, TiltEnabled = true, TiltDegrees = 20 }, out string note));
+
+        Assert.Null(note);
+        Assert.Equal(3, output.SegmentsConsidered);
+        Assert.Equal(2, output.SegmentsTrimmed);
+        Assert.Equal(3, output.Solids.Count);
+    }
+
     // ---- Relations ----
 
     [Fact]
