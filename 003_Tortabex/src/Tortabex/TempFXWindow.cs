@@ -637,9 +637,10 @@ namespace Tortabex
             string selectedPreset = _presetsListBox.SelectedItem.ToString();
             if (selectedPreset.StartsWith("(No custom presets)")) return;
 
-            // List entries read "name - description". The key is the text before the first " - ",
-            // so a name that itself contains " - " won't be found and the click does nothing.
-            var presetName = selectedPreset.Split(new[] { " - " }, StringSplitOptions.None)[0];
+            // List entries read "name - description"; the key is the one whose entry matches the
+            // selected row, so a name that itself contains " - " is still found.
+            var presetName = _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == selectedPreset)
+                ?? selectedPreset.Split(new[] { " - " }, StringSplitOptions.None)[0];
             if (_userPresets.ContainsKey(presetName))
             {
                 var preset = _userPresets[presetName];
@@ -1161,7 +1162,9 @@ namespace Tortabex
                 return;
             }
 
-            string presetName = _presetsListBox.SelectedItem.ToString().Split(new[] { " - " }, StringSplitOptions.None)[0];
+            string selectedEntry = _presetsListBox.SelectedItem.ToString();
+            string presetName = _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == selectedEntry)
+                ?? selectedEntry.Split(new[] { " - " }, StringSplitOptions.None)[0];
 
             var result = ModernMessageBox.Show($"Delete preset '{presetName}'?", "Confirm Delete",
                                     MessageBoxButton.YesNo, MessageBoxImage.Question);
