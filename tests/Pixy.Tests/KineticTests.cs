@@ -287,6 +287,22 @@ public class KineticLayoutTests
     }
 
     [Fact]
+    public void Kinetic_hex_panels_cover_the_facade_once_and_triangle_rows_alternate()
+    {
+        // Hexagons trimmed at the edges and whole inside cover the facade exactly, with no overlap.
+        var hex = Options();
+        hex.PanelType = FamilyPanelTypeLabels.HexPanel;
+        Assert.Equal(FacadeArea, Covered(KineticGeneratorEngine.GetPreviewLayout(null, hex)), 6);
+
+        // Al Bahar triangles: the second row starts half a panel aside from the first.
+        var tri = Options();
+        tri.PanelType = FamilyPanelTypeLabels.AlBahar;
+        var rows = KineticGeneratorEngine.GetPreviewLayout(null, tri).Cells
+            .GroupBy(c => Math.Round(c.Center.V, 6)).OrderBy(g => g.Key).Select(g => g.Min(c => c.Center.U)).ToList();
+        Assert.Equal(Module / 2, Math.Abs(rows[1] - rows[0]), 9);
+    }
+
+    [Fact]
     public void Kinetic_panels_open_by_the_fade_and_pockets_drop_the_same_cells_for_the_same_seed()
     {
         // Fade on at no intensity: every panel rests half open.
