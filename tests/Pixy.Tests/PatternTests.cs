@@ -55,6 +55,19 @@ public class PatternTests
     }
 
     [Fact]
+    public void CageMirrorDragOfACentreHandleLeavesItsRowSymmetric()
+    {
+        // A 5 x 3 cage: the middle handle dragged sideways past where it would push its
+        // neighbour keeps its x, and both neighbours stay at rest.
+        var cage = new PatternCage(5, 3) { Mirror = true };
+        cage.MoveHandle(2, 1, 0.7, 0.6);
+
+        Assert.Equal((0.5, 0.6), cage.Handle(2, 1));
+        Assert.Equal(cage.Rest(1, 1), cage.Handle(1, 1));
+        Assert.Equal(cage.Rest(3, 1), cage.Handle(3, 1));
+    }
+
+    [Fact]
     public void VoronoiCellsTileTheRegionOneCellPerSeed()
     {
         var region = Geo.Rect(0, 0, 10, 10);
@@ -162,6 +175,22 @@ public class PatternTests
         // A long face caps the output at 1000 pieces.
         var wall = WallFace(40, 5);
         Assert.Equal(1000, Pieces(wall, new Tortabex.PatternOptions { PatternType = Tortabex.PatternTypeNames.HEXAGONAL, Scale = 0.001 }).Count);
+    }
+
+    [Fact]
+    public void VoronoiKeepsItsMarginFromTheEdgesOfAWallFace()
+    {
+        // The fixed 5 cm margin (about 0.16 ft) on a 4 by 4 ft wall; each corner moves that far
+        // along its bisector, so the cells keep over 0.11 ft from every edge.
+        var pieces = Pieces(WallFace(4, 4), new Tortabex.PatternOptions { PatternType = Tortabex.PatternTypeNames.VORONOI, Scale = 42, Spacing = 25 });
+        const double margin = 0.11;
+
+        Assert.NotEmpty(pieces);
+        Assert.All(pieces.SelectMany(p => p), q =>
+        {
+            Assert.InRange(q.U, margin, 4 - margin);
+            Assert.InRange(q.V, margin, 4 - margin);
+        });
     }
 
     [Fact]
