@@ -246,6 +246,17 @@ public class GeometryTests
     }
 
     [Fact]
+    public void Filter_rule_reads_the_between_prefix_as_a_range()
+    {
+        var (op, remainder) = FilterRule.SplitExpression("≥≤ 2 m <=> 5 m");
+        Assert.Equal((FilterOp.Between, "2 m <=> 5 m"), (op, remainder));
+
+        var rule = FilterRule.Create(FilterKind.Number, op, remainder, false, [Metre, Millimetre], Millimetre);
+        Assert.True(rule.Matches(FilterKind.Number, FilterValue.Number(3 / 0.3048)));
+        Assert.False(rule.Matches(FilterKind.Number, FilterValue.Number(6 / 0.3048)));
+    }
+
+    [Fact]
     public void Filter_rule_rules_by_kind()
     {
         Assert.True(FilterRule.Allows(FilterKind.Integer, FilterOp.Greater));
@@ -363,6 +374,18 @@ public class GeometryTests
         Assert.Equal(new BimParamDef("x", "Pixy_Tool", BimParamKind.Text, "g", "m").Guid, ZalnoNiaParameters.Tool.Guid);
         Assert.Equal(StorageType.ElementId, ZalnoNiaParameters.Material.Storage);
         Assert.Equal(StorageType.Double, ZalnoNiaParameters.Area.Storage);
+    }
+
+    [Fact]
+    public void Bim_ifc_class_by_category_names_fixtures_planting_and_equipment()
+    {
+        var doc = new Document();
+        string ByCategory(BuiltInCategory category) => PixyIfc.Map(BimTool.AiModeler, "", doc, new ElementId(category)).Entity!;
+
+        Assert.Equal("IfcLightFixture", ByCategory(BuiltInCategory.OST_LightingFixtures));
+        Assert.Equal("IfcSanitaryTerminal", ByCategory(BuiltInCategory.OST_PlumbingFixtures));
+        Assert.Equal("IfcGeographicElement", ByCategory(BuiltInCategory.OST_Planting));
+        Assert.Equal("IfcBuildingElementProxy", ByCategory(BuiltInCategory.OST_SpecialityEquipment));
     }
 
     // ---- Geometry Bender ----
@@ -584,6 +607,22 @@ public class GeometryTests
         Assert.Equal([90, 180, 270, 360], angles.Select(a => Math.Round(a, 6)));
     }
 
+    [Fact]
+    public void Path_joins_curves_on_both_sides_of_the_first_and_spaces_by_length_on_any_curve()
+    {
+        // The first curve picked is the middle one: the curve before it stays in the path.
+        var joined = Tortabex.Tools.PathArray.GeometryHelper.JoinCurves(
+            [Line.CreateBound(new XYZ(1, 0, 0), new XYZ(2, 0, 0)), Line.CreateBound(XYZ.Zero, new XYZ(1, 0, 0)), Line.CreateBound(new XYZ(2, 0, 0), new XYZ(3, 0, 0))]);
+        Assert.Equal(0, joined!.GetEndPoint(0).X, 9);
+        Assert.Equal(3, joined.GetEndPoint(1).X, 9);
+
+        // A straight 10 ft spline whose parameter runs faster at its end still gets copies 1 m apart.
+        var spline = NurbSpline.CreateCurve(2, [0, 0, 0, 1, 1, 1], [XYZ.Zero, new XYZ(1, 0, 0), new XYZ(10, 0, 0)]);
+        Tortabex.Tools.PathArray.GeometryHelper.CalculatePointsAndAngles(spline,
+            new Tortabex.Tools.PathArray.PathCopySettings { UseDistanceMode = true, DistanceValue = 1 }, out var points, out _);
+        Assert.Equal([0, 3.28084, 6.56168, 9.84252], points.Select(p => Math.Round(p.X, 6)));
+    }
+
     // ---- Booleans ----
 
     [Fact]
@@ -702,6 +741,27 @@ public class GeometryTests
 
         Assert.Empty(Run(new() { DepthFt = 1e-6 }, out string note));
         Assert.Equal("Polish size is too small; enter a larger size.", note);
+    }
+
+    [Fact]
+    public void Face_editor_keeps_trimmed_segments_when_tilted()
+    {
+        var doc = new Document();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        // A right triangle with 4 ft legs: of a 2 x 2 grid one cell lies inside, two straddle the slope.
+        var loop = CurveLoop.Create([Line.CreateBound(XYZ.Zero, new XYZ(4, 0, 0)), Line.CreateBound(new XYZ(4, 0, 0), new XYZ(0, 4, 0)),
+            Line.CreateBound(new XYZ(0, 4, 0), XYZ.Zero)]);
+        var wedge = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        wedge.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, 1) });
+
+        var output = Assert.Single(Tortabex.Tools.FaceExtrude.FaceExtrudeEngine.ComputeOutputs(doc, [TopFace(wedge)],
+            new() { Horizontal = 2, Vertical = 2, DepthFt = 0.5, TiltEnabled = true, TiltDegrees = 20 }, out string note));
+
+        Assert.Null(note);
+        Assert.Equal(3, output.SegmentsConsidered);
+        Assert.Equal(2, output.SegmentsTrimmed);
+        Assert.Equal(3, output.Solids.Count);
     }
 
     // ---- Relations ----
