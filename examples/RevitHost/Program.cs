@@ -14,7 +14,7 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        var addinPath = Path.GetFullPath(args.Length > 0 ? args[0] : "003_Tortabex/bin/Debug/net8.0-windows/Pixy.addin");
+        var addinPath = Path.GetFullPath(args.Length > 0 ? args[0] : "Tortabex/bin/Debug/net8.0-windows/Pixy.addin");
         var addin = XDocument.Load(addinPath).Root.Element("AddIn");
         var dll = Path.Combine(Path.GetDirectoryName(addinPath), addin.Element("Assembly").Value);
         Console.WriteLine($"{addinPath}: {addin.Element("FullClassName").Value} in {dll}");
