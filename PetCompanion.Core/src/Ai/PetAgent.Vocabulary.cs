@@ -295,7 +295,7 @@ public sealed partial class PetAgent {
     /// valid JSON, has no such field, or is the literal null. A string value comes back without its
     /// quotes; a number or object comes back as its JSON text.
     /// </summary>
-    internal static string bug(string json)
+    internal static string StatusOf(string json)
     {
         try
         {

@@ -316,11 +316,11 @@ public sealed partial class PetAgent
         // conversation.
         var rememberedTool = fallback.Length > 0 ? fallback : _lastTool;
         // With no tool named and none open, fall back to the remembered tool.
-        if (toolId?.Length == 0 && bug(result) == "none_open" && rememberedTool is not null)
+        if (toolId?.Length == 0 && StatusOf(result) == "none_open" && rememberedTool is not null)
             result = await Read("tool_settings", new JsonObject { ["tool_id"] = rememberedTool }).ConfigureAwait(false);
         // Nothing is recorded on the run unless the read result is "observed". A failed or empty
         // read leaves SettingsRead false.
-        if (bug(result) != "observed") return;
+        if (StatusOf(result) != "observed") return;
         run.SettingsRead = true;
         // The raw text is preferred whenever it was captured, because the summary and labels are
         // read from the full settings output.
