@@ -60,7 +60,7 @@ public sealed partial class PetAgent
             return values;
         }
         // A setting is wrong when its planned move contradicts the judged direction.
-        var wrong = moved.Where(m => Moves(directions[m.Key], m.Current, m.Should)).ToList();
+        var wrong = moved.Where(m => GoesAgainst(directions[m.Key], m.Current, m.Should)).ToList();
         ChatDiagnostics.Current?.Record("task_direction", new
         {
             tool,
@@ -85,7 +85,7 @@ public sealed partial class PetAgent
             // A redone value survives only if it is a number, moves the way the check said and
             // actually differs from the window value; otherwise the key is dropped rather than
             // kept at the wrong value.
-            if (redo[m.Key] is not JsonNode node || !TryNumber(node, out var value) || Moves(directions[m.Key], m.Current, value) || Math.Abs(value - m.Current) < 0.000000001)
+            if (redo[m.Key] is not JsonNode node || !TryNumber(node, out var value) || GoesAgainst(directions[m.Key], m.Current, value) || Math.Abs(value - m.Current) < 0.000000001)
                 redo.Remove(m.Key);
         }
         // Values that were not wrong carry over from the checked plan unless the replan already
@@ -140,7 +140,7 @@ public sealed partial class PetAgent
 
     /// <summary>True when a planned change from <paramref name="current"/> to <paramref name="planned"/>
     /// goes against the judged direction ("up" or "down"); "not_asked" never does.</summary>
-    private static bool Moves(string direction, double current, double planned) => direction switch
+    private static bool GoesAgainst(string direction, double current, double planned) => direction switch
     {
         "up" => planned <= current,
         "down" => planned >= current,
