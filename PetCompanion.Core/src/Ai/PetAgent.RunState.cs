@@ -98,7 +98,7 @@ public sealed partial class PetAgent
     /// True only for "up" with a target below now, or "down" with a target above it. Equal values
     /// and any other direction string give false.
     /// </summary>
-    internal static bool ActiveDirection(string direction, double now, double to)
+    internal static bool ReversesDirection(string direction, double now, double to)
         => (direction == "up" && to < now) || (direction == "down" && to > now);
 
     /// <summary>
