@@ -268,7 +268,7 @@ namespace PetCompanion.Core.Chat
             return p;
         }
 
-        public bool SpeechReady => _local is SmartPet sp2 && sp2.Store.SpeechInstalled;
+        public bool SpeechReady => _local is SmartPet smart && smart.Store.SpeechInstalled;
 
         /// <summary>
         /// Asks to install speech-to-text through the ordinary approval path.
