@@ -462,9 +462,9 @@ public sealed class ToolIndex
     {
         // The assistant's own name is removed so that addressing Pixy does not score or reduce
         // coverage.
-        var question_ = TextAnalysis.ContentStems(question)
+        var questionStems = TextAnalysis.ContentStems(question)
             .Where(s => s is not ("pixy" or "pixi")).Distinct().ToList();
-        if (question_.Count == 0) return [];
+        if (questionStems.Count == 0) return [];
         var geometry = GeometryMatches(question).ToDictionary(m => m.Tool.Id);
 
         var results = new List<ToolMatch>();
@@ -475,7 +475,7 @@ public sealed class ToolIndex
             var matched = 0;
             (double Score, string Source, string Term) best = (0, "", "");
 
-            foreach (var term in question_)
+            foreach (var term in questionStems)
             {
                 var add = 0d;
                 var source = "";
@@ -529,7 +529,7 @@ public sealed class ToolIndex
                 // Matching more of the question is what makes one tool better than another,
                 // but never enough on its own: half of the words "find the visible face" say
                 // is not half a match.
-                var coverage = (double)matched / question_.Count;
+                var coverage = (double)matched / questionStems.Count;
                 // Coverage scales the score between half and all of it: matching 1 of 4 words
                 // keeps 0.625 of the score, matching all of them keeps the whole score.
                 score *= 0.5 + 0.5 * coverage;
