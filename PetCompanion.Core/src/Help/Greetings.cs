@@ -1,7 +1,7 @@
 namespace PetCompanion.Core.Help;
 
 /// <summary>
-/// Part of issue #4: friendly Pixy greetings, picked by the time of day.
+/// Friendly Pixy greetings, picked by the time of day.
 /// </summary>
 public static class Greetings
 {

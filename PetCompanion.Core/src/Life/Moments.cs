@@ -17,7 +17,7 @@ public sealed record MomentInputs(
     bool SaveReminders = true);
 
 /// <summary>
-/// The "alive" layer over Mood (issue #4): Pixy naps, catches EXACTLY ONE Revit
+/// The "alive" layer over Mood: Pixy naps, catches EXACTLY ONE Revit
 /// failure mode (you work happily but never save), reminds you to stretch, and
 /// reacts to saving. State only — the shell fires the animations and bubbles.
 /// Deterministic with an injected random, like Mood.

@@ -33,7 +33,7 @@ public enum TowerEvent
 }
 
 /// <summary>
-/// Pixy Tower (issue #8, feature #9): bounce up an endless vertical tower in a
+/// Pixy Tower: bounce up an endless vertical tower in a
 /// 300×600 world, with floors that appear continuously as the camera rises.
 ///
 /// Deterministic like <see cref="Moments"/>: every floor's placement comes from
