@@ -216,7 +216,7 @@ public sealed partial class PetAgent
     /// Drops the oldest turns until the summed content length fits the budget, counting characters
     /// of Content only; tool-call arguments and null contents add nothing to the cost.
     /// </summary>
-    internal static void LimitContext(List<AiMessage> messages, int budget = 40000)
+    internal static void LimitContext(List<AiMessage> messages, int budget = ContextBudget)
     {
         int Cost() => messages.Sum(m => m.Content?.Length ?? 0);
         while (Cost() > budget)

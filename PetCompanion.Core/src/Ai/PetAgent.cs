@@ -69,7 +69,7 @@ public sealed partial class PetAgent
     private TurnAct _turnAct;
 
     /// <summary>Characters of conversation state a request may contain.</summary>
-    public int ContextCharacterBudget { get; init; } = 40000;
+    public int ContextCharacterBudget { get; init; } = ContextBudget;
 
     /// <summary>Per-tool-result character budget.</summary>
     public int ToolResultCharacterBudget { get; init; } = 14_000;
