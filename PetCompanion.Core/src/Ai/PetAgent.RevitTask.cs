@@ -182,7 +182,7 @@ public sealed partial class PetAgent {
         }
         var settingNames = SettingsToolArguments()?.Select(n => n?.ToString()).ToHashSet();
         // A null name set is passed on as is when no settings arguments are known.
-        PetCompanion.Core.Chat.ChatSuggestion[] raw = tools.SelectMany(t => (IEnumerable<ChatSuggestion>)SuggestionsForTool(t.Name, answer, settingNames)).ToArray();
+        PetCompanion.Core.Chat.ChatSuggestion[] raw = tools.SelectMany(t => SuggestionsForTool(t.Name, answer, settingNames)).ToArray();
         return await ChipsInReplyLanguageAsync(question, raw, cancel).ConfigureAwait(false);
     }
 

@@ -133,8 +133,8 @@ public sealed class CapabilityRegistry : IProgress<string>
             state = !e.Definition.ExposeToModel ? "button_only" : Available(e) ? "available" : "currently_unavailable",
             available = Available(e), approval = e.Definition.Approval.ToString(), verification = e.Definition.Verification,
             subject_from = e.Definition.ToolArgument,
-            choices = e.Definition.ToolArgument is { } subj && e.Definition.InputSchema["properties"]?[subj]?["enum"] is { } choicesNode ? (System.Text.Json.Nodes.JsonNode)choicesNode : null,
-            preparations = (IReadOnlyList<string>)e.Definition.Preparations
+            choices = e.Definition.ToolArgument is { } subj && e.Definition.InputSchema["properties"]?[subj]?["enum"] is { } choicesNode ? choicesNode : null,
+            preparations = e.Definition.Preparations
         })!).ToArray());
     }
 

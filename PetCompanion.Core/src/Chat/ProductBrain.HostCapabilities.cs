@@ -215,7 +215,7 @@ public sealed partial class ProductBrain : IPetBrain
                 if (alias is not null && alias != tool)
                 {
                     tool = alias;
-                    args["tool_id"] = (JsonNode)alias;
+                    args["tool_id"] = alias;
                 }
                 // If the tool is closed, open it through ui_open_tool and wait for it
                 // before filling anything in.
