@@ -51,6 +51,6 @@ public sealed partial class PetAgent
         // Memory keeps at most SceneCharacters of the answer plus an ellipsis; an empty result
         // after translation reverts to the fallback.
         if(string.IsNullOrWhiteSpace(answer))answer=fallback;_memory.Remember(question,answer.Length<=SceneCharacters?answer:answer[..SceneCharacters]+" …");_memory.LastAnswer=answer;if(state.Shown.Count>0)_lastTool=state.Shown[^1];
-        var reply=new ChatReply { Text=answer, Suggestions=await AnswerChipsAsync(question,answer,cancel).ConfigureAwait(false) }; return reply;
+        return new ChatReply { Text=answer, Suggestions=await AnswerChipsAsync(question,answer,cancel).ConfigureAwait(false) };
     }
 }
