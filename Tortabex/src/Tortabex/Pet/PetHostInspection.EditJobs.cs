@@ -10,7 +10,7 @@ namespace Tortabex.Pet
 {
     internal sealed partial class PetHostInspection : ICompanionHostInspection, ICompanionProjectAnalysis, ICompanionProjectInventory, ICompanionToolLifecycle, ICompanionToolSettings, ICompanionSettingsHistory, ICompanionActivity, ICompanionExecution, ICompanionSelection, ICompanionExecutionAvailability, ICompanionExecutionProgress, ICompanionScheduleStudio, ICompanionSettingsCatalogue, ICompanionToolInputs, ICompanionToolFaceInputs, ICompanionToolAnimation, ICompanionProjectQuery, ICompanionProjectEdit, ICompanionViewImage
     {
-        sealed partial class eid
+        sealed partial class ColorJob
         {
             public System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.Color> colors;
             public System.Collections.Generic.List<(Autodesk.Revit.DB.Element, string)> rows;
@@ -18,23 +18,23 @@ namespace Tortabex.Pet
             public System.Collections.Generic.List<string> keys;
             public string viewUid;
             public string name;
-            public System.Func<string, string> tqw;
+            public System.Func<string, string> keyColor;
 
-            internal string tqz(string k)
+            internal string DescribeKey(string k)
             {
-                var a = new PetHostInspection.eie();
+                var a = new PetHostInspection.RowKeyMatch();
                 a.k = k;
                 // Shows a key's colour as red, green and blue values, followed by how many rows
                 // carry that key.
-                return $"{a.k}={colors[a.k].Red},{colors[a.k].Green},{colors[a.k].Blue}×{rows.Count(a.trc)}";
+                return $"{a.k}={colors[a.k].Red},{colors[a.k].Green},{colors[a.k].Blue}×{rows.Count(a.HasKey)}";
             }
-            internal string tra(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 var view = (Autodesk.Revit.DB.View)d.GetElement(viewUid);
                 // Takes the first fill pattern that matches the cached predicate; without one,
                 // only line colours are set.
                 var pattern = new FilteredElementCollector(d).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>()
-                                .FirstOrDefault(PetHostInspection.ehr.tbv ?? (PetHostInspection.ehr.tbv = PetHostInspection.ehr.sww.tle));
+                                .FirstOrDefault(PetHostInspection.SharedTests.isSolidFill ?? (PetHostInspection.SharedTests.isSolidFill = PetHostInspection.SharedTests.Instance.IsSolidFill));
                 foreach (var u in uids)
                 {
                     var id = u.Item1;
@@ -59,28 +59,28 @@ namespace Tortabex.Pet
                 // At most eight keys are listed, with an ellipsis when more exist.
                 return $"coloured {log.Changed} in {view.Name} ⟪{name}⟫: " +
                        string.Join(" · ", keys.Take(8)
-                           .Select(tqw ?? (tqw = trb))) +
+                           .Select(keyColor ?? (keyColor = KeyColor))) +
                        (keys.Count > 8 ? " · …" : "") + " · undoable";
             }
-            internal string trb(string k) => $"{k}={colors[k].Red},{colors[k].Green},{colors[k].Blue}";
+            internal string KeyColor(string k) => $"{k}={colors[k].Red},{colors[k].Green},{colors[k].Blue}";
         }
-        sealed class eie
+        sealed class RowKeyMatch
         {
             public string k;
-            public eie()
+            public RowKeyMatch()
             {
             }
-            internal bool trc(System.ValueTuple<Autodesk.Revit.DB.Element, string> x) => x.Item2 == this.k;
+            internal bool HasKey(System.ValueTuple<Autodesk.Revit.DB.Element, string> x) => x.Item2 == this.k;
         }
-        sealed class eif
+        sealed class ClearColorsJob
         {
             public Autodesk.Revit.DB.View view;
             public string viewUid;
             public System.Collections.Generic.List<string> uids;
-            public eif()
+            public ClearColorsJob()
             {
             }
-            internal bool trd(Autodesk.Revit.DB.Element e)
+            internal bool IsColored(Autodesk.Revit.DB.Element e)
             {
                 // Any exception while reading overrides counts as having no colour override.
                 try
@@ -92,7 +92,7 @@ namespace Tortabex.Pet
                 }
                 catch { return false; }
             }
-            internal string tre(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 var v = (Autodesk.Revit.DB.View)d.GetElement(this.viewUid);
                 foreach (var u in this.uids)
@@ -106,14 +106,14 @@ namespace Tortabex.Pet
                 return $"cleared {log.Changed} override(s) in {v.Name} · undoable";
             }
         }
-        sealed class eig
+        sealed class ViewKindMatch
         {
             public string type;
             public System.Nullable<Autodesk.Revit.DB.ViewType> kind;
-            public eig()
+            public ViewKindMatch()
             {
             }
-            internal bool trf(Autodesk.Revit.DB.View v)
+            internal bool Matches(Autodesk.Revit.DB.View v)
             {
                 if (this.kind.HasValue)
                 {
@@ -126,48 +126,48 @@ namespace Tortabex.Pet
                     return global::Tortabex.Pet.PetHostInspection.Norm(v.ViewType.ToString()).Contains(this.type);
             }
         }
-        sealed class eih
+        sealed class ViewNamesMatch
         {
             public System.Collections.Generic.List<string> names;
-            public eih()
+            public ViewNamesMatch()
             {
             }
-            internal bool trg(Autodesk.Revit.DB.View v)
+            internal bool Matches(Autodesk.Revit.DB.View v)
             {
-                var a = new PetHostInspection.eii();
+                var a = new PetHostInspection.NamedView();
                 a.v = v;
-                return this.names.Any(a.trh);
+                return this.names.Any(a.NameMatches);
             }
         }
-        sealed class eii
+        sealed class NamedView
         {
             public Autodesk.Revit.DB.View v;
-            public eii()
+            public NamedView()
             {
             }
             /// <summary>
             /// An exact match already implies containment, so the substring test alone decides the
             /// result.
             /// </summary>
-            internal bool trh(string n) => global::Tortabex.Pet.PetHostInspection.Norm(this.v.Name) == n || global::Tortabex.Pet.PetHostInspection.Norm(this.v.Name).Contains(n);
+            internal bool NameMatches(string n) => global::Tortabex.Pet.PetHostInspection.Norm(this.v.Name) == n || global::Tortabex.Pet.PetHostInspection.Norm(this.v.Name).Contains(n);
         }
-        sealed class eij
+        sealed class TemplateJob
         {
             public string asked;
             public Autodesk.Revit.DB.View template;
             public System.Collections.Generic.List<string> uids;
             public Autodesk.Revit.DB.ElementId templateId;
-            public eij()
+            public TemplateJob()
             {
             }
-            internal bool trj(Autodesk.Revit.DB.View v) => global::Tortabex.Pet.PetHostInspection.Norm(v.Name) == global::Tortabex.Pet.PetHostInspection.Norm(this.asked);
-            internal bool trk(Autodesk.Revit.DB.View v) => global::Tortabex.Pet.PetHostInspection.Norm(v.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.asked));
+            internal bool NameEquals(Autodesk.Revit.DB.View v) => global::Tortabex.Pet.PetHostInspection.Norm(v.Name) == global::Tortabex.Pet.PetHostInspection.Norm(this.asked);
+            internal bool NameContains(Autodesk.Revit.DB.View v) => global::Tortabex.Pet.PetHostInspection.Norm(v.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.asked));
             /// <summary>
             /// Only views that accept this template and do not already use it qualify, so views
             /// with it in place are not logged again.
             /// </summary>
-            internal bool trl(Autodesk.Revit.DB.View v) => v.IsValidViewTemplate(this.template.Id) && v.ViewTemplateId != this.template.Id;
-            internal string trm(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal bool Accepts(Autodesk.Revit.DB.View v) => v.IsValidViewTemplate(this.template.Id) && v.ViewTemplateId != this.template.Id;
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 foreach (var u in this.uids)
                 {
@@ -179,24 +179,24 @@ namespace Tortabex.Pet
                 return $"applied {this.template.Name} to {log.Changed} view(s) · undoable";
             }
         }
-        sealed class eik
+        sealed class TitleBlockMatch
         {
             public string asked;
-            public eik()
+            public TitleBlockMatch()
             {
             }
-            internal bool trn(Autodesk.Revit.DB.ElementType b) => global::Tortabex.Pet.PetHostInspection.Norm(b.FamilyName + " " + b.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.asked));
+            internal bool Matches(Autodesk.Revit.DB.ElementType b) => global::Tortabex.Pet.PetHostInspection.Norm(b.FamilyName + " " + b.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.asked));
         }
-        sealed class eil
+        sealed class SheetsJob
         {
             public System.Collections.Generic.HashSet<string> existing;
             public System.Collections.Generic.List<System.ValueTuple<string, string>> sheets;
             public Autodesk.Revit.DB.ElementId block;
-            public eil()
+            public SheetsJob()
             {
             }
-            internal bool tro(System.ValueTuple<string, string> s) => this.existing.Contains(s.Item1);
-            internal string trp(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal bool Exists(System.ValueTuple<string, string> s) => this.existing.Contains(s.Item1);
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 foreach (var ns in this.sheets)
                 {
@@ -214,21 +214,21 @@ namespace Tortabex.Pet
                        (this.sheets.Count > 8 ? " · …" : "") + "; view them in the viewer";
             }
         }
-        sealed class eim
+        sealed class SheetsForViewsJob
         {
             public System.Collections.Generic.HashSet<Autodesk.Revit.DB.ElementId> placed;
             public bool threeD;
             public System.Collections.Generic.List<System.ValueTuple<string, string, string>> rows;
             public Autodesk.Revit.DB.ElementId block;
-            public eim()
+            public SheetsForViewsJob()
             {
             }
             /// <summary>
             /// Views already on a sheet are excluded; 3D views are also excluded unless threeD is
             /// set.
             /// </summary>
-            internal bool trq(Autodesk.Revit.DB.View v) => !this.placed.Contains(v.Id) && (this.threeD || v.ViewType != Autodesk.Revit.DB.ViewType.ThreeD);
-            internal string trr(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal bool IsUnplaced(Autodesk.Revit.DB.View v) => !this.placed.Contains(v.Id) && (this.threeD || v.ViewType != Autodesk.Revit.DB.ViewType.ThreeD);
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 var skipped = 0;
                 foreach (var r in this.rows)
@@ -264,7 +264,7 @@ namespace Tortabex.Pet
                        " · undoable";
             }
         }
-        sealed class ein
+        sealed class FloorPlansJob
         {
             public Autodesk.Revit.DB.ViewFamily family;
             public bool ceiling;
@@ -274,14 +274,14 @@ namespace Tortabex.Pet
             public System.Collections.Generic.List<string> ids;
             public Autodesk.Revit.DB.ElementId vftId;
             public Autodesk.Revit.DB.View templateView;
-            public ein()
+            public FloorPlansJob()
             {
             }
-            internal bool trs(Autodesk.Revit.DB.ViewFamilyType v) => v.ViewFamily == this.family;
-            internal bool trt(Autodesk.Revit.DB.ViewPlan v) => !v.IsTemplate && v.ViewType == (this.ceiling ? Autodesk.Revit.DB.ViewType.CeilingPlan : Autodesk.Revit.DB.ViewType.FloorPlan) && v.GenLevel != null;
-            internal bool tru(Autodesk.Revit.DB.Level l) => this.every || !this.have.Contains(l.Id);
-            internal bool trv(Autodesk.Revit.DB.View v) => v.IsTemplate && global::Tortabex.Pet.PetHostInspection.Norm(v.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.template));
-            internal string trw(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal bool IsFamily(Autodesk.Revit.DB.ViewFamilyType v) => v.ViewFamily == this.family;
+            internal bool IsMainPlan(Autodesk.Revit.DB.ViewPlan v) => !v.IsTemplate && v.ViewType == (this.ceiling ? Autodesk.Revit.DB.ViewType.CeilingPlan : Autodesk.Revit.DB.ViewType.FloorPlan) && v.GenLevel != null;
+            internal bool LacksPlan(Autodesk.Revit.DB.Level l) => this.every || !this.have.Contains(l.Id);
+            internal bool IsTemplateNamed(Autodesk.Revit.DB.View v) => v.IsTemplate && global::Tortabex.Pet.PetHostInspection.Norm(v.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.template));
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 foreach (var u in this.ids)
                 {
@@ -297,24 +297,24 @@ namespace Tortabex.Pet
                        "· undoable; name them with system.settingsscope";
             }
         }
-        sealed class eio
+        sealed class TagsJob
         {
             public System.Collections.Generic.HashSet<Autodesk.Revit.DB.ElementId> tagged;
             public bool rooms;
             public string viewUid;
             public System.Collections.Generic.List<string> uids;
             public Autodesk.Revit.DB.Category category;
-            public eio()
+            public TagsJob()
             {
             }
             /// <summary>
             /// Elements already tagged, with no placement point, or rooms with zero area are left
             /// out; the cast to Room assumes every element is a room when rooms is set.
             /// </summary>
-            internal bool trx(Autodesk.Revit.DB.Element e) => !this.tagged.Contains(e.Id)
+            internal bool IsTaggable(Autodesk.Revit.DB.Element e) => !this.tagged.Contains(e.Id)
                                 && global::Tortabex.Pet.PetHostInspection.Point(e) != null
                                 && (!this.rooms || ((Autodesk.Revit.DB.Architecture.Room)e).Area > 0);
-            internal string trz(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 var view = (Autodesk.Revit.DB.View)d.GetElement(this.viewUid);
                 int skipped = 0;
@@ -340,15 +340,15 @@ namespace Tortabex.Pet
                        (skipped > 0 ? $" ({skipped} left untagged — not in this view)" : "");
             }
         }
-        sealed class eip
+        sealed class LevelsJob
         {
             public System.Collections.Generic.List<System.ValueTuple<string, double>> rows;
             public bool plans;
             public Autodesk.Revit.DB.ViewFamilyType vft;
-            public eip()
+            public LevelsJob()
             {
             }
-            internal string tsa(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 foreach (var nz in this.rows)
                 {
@@ -366,13 +366,13 @@ namespace Tortabex.Pet
                 return $"made {this.rows.Count} level(s) " + string.Join(" · ", this.rows.Select(x => x.Item1)) + " · undoable";
             }
         }
-        sealed class eiq
+        sealed class RoomsJob
         {
             public System.Collections.Generic.List<System.ValueTuple<string, string, int>> rows;
-            public eiq()
+            public RoomsJob()
             {
             }
-            internal string tsb(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 var skipped = 0;
                 foreach (var r in this.rows)
@@ -402,23 +402,23 @@ namespace Tortabex.Pet
                        " — each in its closed area, numbers unassigned · undoable";
             }
         }
-        sealed class eir
+        sealed class CopyToLevelsJob
         {
             public Autodesk.Revit.DB.Level source;
             public Autodesk.Revit.DB.Document doc;
             public System.Collections.Generic.List<string> uids;
             public System.Collections.Generic.List<string> targetIds;
-            public eir()
+            public CopyToLevelsJob()
             {
             }
             /// <summary>
             /// Only levels above the source count, with a tolerance of 1e-6 feet to ignore rounding
             /// noise.
             /// </summary>
-            internal bool tsc(Autodesk.Revit.DB.Level l) => l.Elevation > this.source.Elevation + 1e-6;
-            internal Autodesk.Revit.DB.Level tsd(string n) => global::Tortabex.Pet.PetHostInspection.FindLevel(this.doc, n);
-            internal bool tse(Autodesk.Revit.DB.Level l) => l != null && l.Id != this.source.Id;
-            internal string tsf(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
+            internal bool IsAbove(Autodesk.Revit.DB.Level l) => l.Elevation > this.source.Elevation + 1e-6;
+            internal Autodesk.Revit.DB.Level LevelNamed(string n) => global::Tortabex.Pet.PetHostInspection.FindLevel(this.doc, n);
+            internal bool IsOtherLevel(Autodesk.Revit.DB.Level l) => l != null && l.Id != this.source.Id;
+            internal string Apply(Autodesk.Revit.DB.Document d, global::Tortabex.Pet.PetHostInspection.UndoLog log)
             {
                 var elems = uids.Select(d.GetElement).Where(e => e != null).ToList();
                 // The source level is fetched again from this document by unique id rather than
@@ -462,17 +462,17 @@ namespace Tortabex.Pet
                        (fellBack > 0 ? $"; {fellBack} kept the copied position (not host-moved)" : "");
             }
         }
-        sealed partial class eis
+        sealed partial class SlabTypeMatch
         {
             public string asked;
             public System.Collections.Generic.List<string> uids;
             public bool ceilings;
             public Autodesk.Revit.DB.ElementId typeId;
             public double height;
-            public eis()
+            public SlabTypeMatch()
             {
             }
-            internal bool tsg(Autodesk.Revit.DB.ElementType x) => global::Tortabex.Pet.PetHostInspection.Norm(x.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.asked));
+            internal bool Matches(Autodesk.Revit.DB.ElementType x) => global::Tortabex.Pet.PetHostInspection.Norm(x.Name).Contains(global::Tortabex.Pet.PetHostInspection.Norm(this.asked));
         }
     }
 }

@@ -223,7 +223,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
 
     /// <summary>The tool's own input read over what its window picked, or the context it reads.</summary>
     private static CapabilityResult AnimateOpenToolRun(UIApplication app, string toolId, Element[] picked, Func<UIApplication, IEnumerable<Element>> contextReader)
-        => new ejx { toolId = toolId, picked = picked, contextReader = contextReader }.Read(app);
+        => new ToolInputRead { toolId = toolId, picked = picked, contextReader = contextReader }.Read(app);
 
     /// <summary>The tool's id when its window is loaded and its runner is not busy, else null.</summary>
     private static string SettledFormTool(string id, ToolBinder binder, System.Windows.Window window)

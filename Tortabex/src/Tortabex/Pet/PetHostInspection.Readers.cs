@@ -15,7 +15,7 @@ namespace Tortabex.Pet;
 internal sealed partial class PetHostInspection :
     ICompanionHostInspection, ICompanionProjectAnalysis, ICompanionProjectInventory, ICompanionToolLifecycle, ICompanionToolSettings, ICompanionSettingsHistory, ICompanionActivity, ICompanionExecution, ICompanionSelection, ICompanionExecutionAvailability, ICompanionExecutionProgress, ICompanionScheduleStudio, ICompanionSettingsCatalogue, ICompanionToolInputs, ICompanionToolFaceInputs, ICompanionToolAnimation, ICompanionProjectQuery, ICompanionProjectEdit, ICompanionViewImage
 {
-    private sealed partial class ejx {
+    private sealed partial class ToolInputRead {
         public string toolId;
 
         public Func<UIApplication, IEnumerable<Element>> contextReader;
@@ -46,29 +46,29 @@ internal sealed partial class PetHostInspection :
             } ).ToArray();
             // At most 10 rows are built; the flag after the rows tells the caller when more than
             // 10 matched.
-            var rows = found.Take(10).Select(ehr.sxk ?? (ehr.sxk = new Func<Element, bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>>(ehr.sww.tgv))).ToArray();
-            return new CapabilityResult(found.Length > 0 ? bva.epy.BDW() : bva.epy.BPO(), found.Length > 0 ? bva.epy.brv() + found.Length + bva.epy.brW() : bva.epy.brV(), found.Length > 0, JsonSerializer.SerializeToNode(new bvm<string, string, string, DateTimeOffset, bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>[], bool, string>(bva.epy.brw(), toolId, PetHostInspection.DocumentId(match.doc), DateTimeOffset.UtcNow, rows, found.Length > 10, bva.epy.brX())));
+            var rows = found.Take(10).Select(SharedTests.row ?? (SharedTests.row = new Func<Element, ToolInputRow<string, string, string, double[], double?, double?, ElementParameter[], bool>>(SharedTests.Instance.Row))).ToArray();
+            return new CapabilityResult(found.Length > 0 ? bva.epy.BDW() : bva.epy.BPO(), found.Length > 0 ? bva.epy.brv() + found.Length + bva.epy.brW() : bva.epy.brV(), found.Length > 0, JsonSerializer.SerializeToNode(new ToolInputEvidence<string, string, string, DateTimeOffset, ToolInputRow<string, string, string, double[], double?, double?, ElementParameter[], bool>[], bool, string>(bva.epy.brw(), toolId, PetHostInspection.DocumentId(match.doc), DateTimeOffset.UtcNow, rows, found.Length > 10, bva.epy.brX())));
         }
     }
 
     /// <summary>One element row of a tool-input read, and the read itself, as serialised evidence.</summary>
-    private sealed record bvl<T1, T2, T3, T4, T5, T6, T7, T8>(T1 id, T2 category, T3 type, T4 box, T5 length, T6 area, T7 parameters, T8 truncated);
+    private sealed record ToolInputRow<T1, T2, T3, T4, T5, T6, T7, T8>(T1 id, T2 category, T3 type, T4 box, T5 length, T6 area, T7 parameters, T8 truncated);
 
-    private sealed record bvm<T1, T2, T3, T4, T5, T6, T7>(T1 kind, T2 toolId, T3 documentId, T4 readAt, T5 elements, T6 more, T7 note);
+    private sealed record ToolInputEvidence<T1, T2, T3, T4, T5, T6, T7>(T1 kind, T2 toolId, T3 documentId, T4 readAt, T5 elements, T6 more, T7 note);
 
     /// <summary>The shared element-row and fill-pattern tests, with their cached delegates.</summary>
-    private sealed class ehr {
-        public static readonly ehr sww = new ehr();
+    private sealed class SharedTests {
+        public static readonly SharedTests Instance = new SharedTests();
 
-        public static Func<Element, bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>> sxk;
+        public static Func<Element, ToolInputRow<string, string, string, double[], double?, double?, ElementParameter[], bool>> row;
 
-        public static Func<FillPatternElement, bool> tbv;
+        public static Func<FillPatternElement, bool> isSolidFill;
 
-        internal bvl<string, string, string, double[], double?, double?, ElementParameter[], bool> tgv(Element e) {
+        internal ToolInputRow<string, string, string, double[], double?, double?, ElementParameter[], bool> Row(Element e) {
             var truncated = false;
             var box = e.get_BoundingBox(null);
             var type = e.Document.GetElement(e.GetTypeId()) as ElementType;
-            return new bvl<string, string, string, double[], double?, double?, ElementParameter[], bool>(
+            return new ToolInputRow<string, string, string, double[], double?, double?, ElementParameter[], bool>(
                 e.Id.Value.ToString(CultureInfo.InvariantCulture),
                 PetHostInspection.Text(e.Category?.Name),
                 PetHostInspection.Text(type?.Name ?? e.Name),
@@ -80,14 +80,14 @@ internal sealed partial class PetHostInspection :
         }
 
         // The solid fill, so a colour override fills the surface rather than hatching it.
-        internal bool tle(FillPatternElement p) => p.GetFillPattern().IsSolidFill;
+        internal bool IsSolidFill(FillPatternElement p) => p.GetFillPattern().IsSolidFill;
     }
 
     /// <summary>One parameter tested against the words of a parameter question.</summary>
-    private sealed class ekq {
+    private sealed class ParameterWordMatch {
         public Parameter c;
 
-        internal bool tvi(string w) => PetHostInspection.MatchesWord(PetHostInspection.Norm(c.Definition.Name), w);
+        internal bool HasWord(string w) => PetHostInspection.MatchesWord(PetHostInspection.Norm(c.Definition.Name), w);
     }
 
     private sealed class DocumentMatch {
@@ -500,7 +500,7 @@ internal sealed partial class PetHostInspection :
         }
     }
 
-    private sealed partial class ekp {
+    private sealed partial class ParameterByWords {
         public string[] words;
 
         internal Parameter Matching(Element owner) {
@@ -509,11 +509,11 @@ internal sealed partial class PetHostInspection :
             }
 
             return owner.Parameters.Cast<Parameter>().Where<Parameter>(new Func<Parameter, bool>((Parameter c) => {
-                ekq match = new ekq();
+                ParameterWordMatch match = new ParameterWordMatch();
                         match.c = c;
                         // A parameter qualifies only when it has a definition, holds a value, and
                         // passes the check for every word.
-                        return ((object)match.c.Definition != null) && (match.c.HasValue) && words.All(new Func<string, bool>(match.tvi));
+                        return ((object)match.c.Definition != null) && (match.c.HasValue) && words.All(new Func<string, bool>(match.HasWord));
             })).OrderBy<Parameter, int>(new Func<Parameter, int>((Parameter c) => {
                 return c.Definition.Name.Length;
             })).FirstOrDefault<Parameter>();
