@@ -21,11 +21,11 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
         public Document doc;
 
         /// <summary>The text two elements of one category must not share: a room's number, else the Mark.</summary>
-        private static string HolidayLookupText(Element e)
+        private static string DuplicateKeyText(Element e)
             => e is Autodesk.Revit.DB.Architecture.Room room ? room.Number : e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
 
         /// <summary>The finding written to the pet's log, between its two framing words.</summary>
-        private static void tvs(string left, string right, string text) => PetLog(left + text + right);
+        private static void LogFinding(string left, string right, string text) => PetLog(left + text + right);
 
         internal JsonNode CountDuplicateValues()
         {
@@ -34,7 +34,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
             // and the text.
             List<IGrouping<(string UiCategory, string Value), (Element Element, string Text)>> list = new FilteredElementCollector(doc).WhereElementIsNotElementType()
                 .Where(e => e.Category != null && e.Category.CategoryType == CategoryType.Model)
-                .Select(e => (Element: e, Text: HolidayLookupText(e)))
+                .Select(e => (Element: e, Text: DuplicateKeyText(e)))
                 .Where(x => !string.IsNullOrWhiteSpace(x.Text))
                 .GroupBy(x => (UiCategory: x.Element.Category.Name, Value: x.Text))
                 .Where(g => g.Count() > 1)
@@ -45,7 +45,7 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection, ICom
             {
                 string left = bva.epy.bSR();
                 string right = bva.epy.Mr();
-                tvs(left, right, $"{list.Count}{bva.epy.bSr()}");
+                LogFinding(left, right, $"{list.Count}{bva.epy.bSr()}");
             }
 
             // The total counts every duplicated group, but only the ten largest are listed, for
