@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace Tortabex.Pet
 {
     /// <summary>
-    /// 提供管线 11-M7 M7-pet：pet system Prompt 正文的分发、签名验真、版本 + issuedAt 防重放
+    /// 提供 pet system Prompt 正文的分发、签名验真、版本 + issuedAt 防重放
     /// 与本地离线缓存。仅维护一个「当前正文」，未取得前为 null（调用方应兜底，不应直接送测）。
     /// 客户端重启后从缓存恢复当前 prompt。
     /// </summary>
@@ -20,7 +20,7 @@ namespace Tortabex.Pet
 
         private const string PolicyKind = "pet-system-prompt";
 
-        // --- M7 M7-pet：pet prompt 分发 ---
+        // --- pet prompt 分发 ---
 
         private const string CacheFolder = "Pixy";
 
