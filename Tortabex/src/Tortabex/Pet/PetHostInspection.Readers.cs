@@ -495,7 +495,7 @@ internal sealed partial class PetHostInspection :
             var key = measure == bva.epy.BpK() ? bva.epy.bSA() : bva.epy.Bpw();
             // For the count measure, the value is the percentage of all target elements; with 3 of
             // 12 elements this gives 25. An empty target list gives 0 instead of dividing by zero.
-            row[key] = measure == bva.epy.BpK() ? PetHostInspection.Round(t.Elements.Count == 0 ? 0.0 : 100.0 * p.Value.Item1 / (double)t.Elements.Count) : PetHostInspection.Round(p.Value.Item2);
+            row[key] = measure == bva.epy.BpK() ? PetHostInspection.Round(t.Elements.Count == 0 ? 0.0 : 100.0 * p.Value.Item1 / t.Elements.Count) : PetHostInspection.Round(p.Value.Item2);
             return row;
         }
     }
@@ -513,7 +513,7 @@ internal sealed partial class PetHostInspection :
                         match.c = c;
                         // A parameter qualifies only when it has a definition, holds a value, and
                         // passes the check for every word.
-                        return ((object)match.c.Definition != null) && (match.c.HasValue) && words.All(new Func<string, bool>(match.HasWord));
+                        return (match.c.Definition != null) && (match.c.HasValue) && words.All(new Func<string, bool>(match.HasWord));
             })).OrderBy<Parameter, int>(new Func<Parameter, int>((Parameter c) => {
                 return c.Definition.Name.Length;
             })).FirstOrDefault<Parameter>();

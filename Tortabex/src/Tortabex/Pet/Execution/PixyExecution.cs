@@ -202,7 +202,7 @@ internal static class PixyExecution
                     ? new DocumentState
                     {
                         Doc = ui.Document,
-                        Selection = ((long)ui.ActiveView.Id.Value) + "|" +
+                        Selection = ui.ActiveView.Id.Value + "|" +
                             string.Join(",", ui.Selection.GetElementIds()
                                 .Select(id => id.Value).OrderBy(id => id)),
                         Inputs = inputs?.Invoke(app)
