@@ -259,7 +259,7 @@ namespace Tortabex
             Background = PixyStyles.BackgroundBrush;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             System.Windows.NameScope.SetNameScope(this, new System.Windows.NameScope());
-            var radios = new cgt { hox = this };
+            var radios = new FillRadios { window = this };
             _fillRadios = radios;
 
             var mainGrid = new Grid { Margin = new Thickness(12) };
@@ -359,8 +359,8 @@ namespace Tortabex
             var segments = PixyStyles.CreateSegmentedToggle(PixyLocalizer.T("Voids"), PixyLocalizer.T("Solids"),
                 out radios.voidsRadio, out radios.solidsRadio, "PatternFillMode");
             radios.voidsRadio.IsChecked = true;
-            radios.voidsRadio.Checked += radios.hpa;
-            radios.solidsRadio.Checked += radios.hpb;
+            radios.voidsRadio.Checked += radios.VoidsChecked;
+            radios.solidsRadio.Checked += radios.SolidsChecked;
             var modeGrid = new Grid { Margin = new Thickness(0, 8, 0, 0) };
             modeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RowLabelWidth) });
             modeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -445,8 +445,8 @@ namespace Tortabex
             _scaleSlider.ValueChanged += ScaleSlider_Changed;
             _scaleTextbox.TextChanged += UpdateScaleSlider;
             _scaleTextbox.TextChanged += ScaleTextbox_Changed;
-            _spacingTextbox.TextChanged += radios.hoz;
-            _thicknessTextbox.TextChanged += radios.hoz;
+            _spacingTextbox.TextChanged += radios.PreviewOnTextChanged;
+            _thicknessTextbox.TextChanged += radios.PreviewOnTextChanged;
             _voronoiSeedCountSlider.ValueChanged += UpdateVoronoiSeedCountTextbox;
             _voronoiSeedCountTextbox.TextChanged += UpdateVoronoiSeedCountSlider;
             _fadeToggle.Checked += FadeToggle_Changed;
@@ -455,7 +455,7 @@ namespace Tortabex
             _fadeToggle.Unchecked += UpdateFadeControls;
             _fadeOriginCb.SelectionChanged += FadeOriginCb_Changed;
             _fadeIntensitySlider.ValueChanged += FadeIntensitySlider_Changed;
-            _fadeAngleTextbox.TextChanged += radios.hoz;
+            _fadeAngleTextbox.TextChanged += radios.PreviewOnTextChanged;
             _fadeReverseCheckbox.Checked += (_, __) => UpdatePatternPreview(CurrentPatternTypeName());
             _fadeReverseCheckbox.Unchecked += (_, __) => UpdatePatternPreview(CurrentPatternTypeName());
             _randomizeArrangementCheckbox.Checked += RandomizeArrangementCheckbox_Changed;
