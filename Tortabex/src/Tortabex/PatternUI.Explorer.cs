@@ -551,11 +551,11 @@ namespace Tortabex
             public string SoftDepth { get; set; }
             public string SoftRound { get; set; }
             public string SoftGap { get; set; }
-            private int hbt;
+            private int _softDetail;
             public int SoftDetail
             {
-                get { return hbt; }
-                set { hbt = value; }
+                get { return _softDetail; }
+                set { _softDetail = value; }
             }
             public string SoftFlutes { get; set; }
             public string SoftFluteW { get; set; }

@@ -18,10 +18,10 @@ namespace Tortabex
 
         private sealed partial class LabUiState
         {
-            private string hbx, hby, hbz;
-            public string SoftJoint { get => hbx; set => hbx = value; }
-            public string Custom { get => hby; set => hby = value; }
-            public string CustomId { get => hbz; set => hbz = value; }
+            private string _softJoint, _custom, _customId;
+            public string SoftJoint { get => _softJoint; set => _softJoint = value; }
+            public string Custom { get => _custom; set => _custom = value; }
+            public string CustomId { get => _customId; set => _customId = value; }
 
             private int _version = 1;
         }
