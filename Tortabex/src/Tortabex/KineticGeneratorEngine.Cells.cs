@@ -143,7 +143,7 @@ namespace Tortabex
                         // fragments, and a cell counts once however many openings it touches.
                         if (Enumerable.Any<List<PatternLab.V2>>((IEnumerable<List<PatternLab.V2>>)f.Openings, (Func<List<PatternLab.V2>, bool>)delegate(List<PatternLab.V2> h)
                         {
-                            bool result = KineticGeneratorEngine.d(polygon, h);
+                            bool result = KineticGeneratorEngine.RingsOverlap(polygon, h);
                             return result;
                         }))
                         {

@@ -49,7 +49,7 @@ namespace Tortabex
         }
 
         /// <summary>Whether two rings overlap: a vertex of one inside the other, or their edges crossing.</summary>
-        private static bool d(List<PatternLab.V2> a, List<PatternLab.V2> b) =>
+        private static bool RingsOverlap(List<PatternLab.V2> a, List<PatternLab.V2> b) =>
             a.Exists(v => PatternLab.Geo.PointInPolygon(v, b)) || b.Exists(v => PatternLab.Geo.PointInPolygon(v, a)) ||
             PatternLab.Geo.CrossesContour(a, b);
 
