@@ -68,14 +68,13 @@ namespace Tortabex
                     {
                         // Warping happens before clipping, so the region test and fragments use
                         // the cage-deformed shape.
-                        cell.Verts = Enumerable.ToArray<Autodesk.Revit.DB.UV>(Enumerable.Select<Autodesk.Revit.DB.UV, Autodesk.Revit.DB.UV>(cell.Verts, (Func<Autodesk.Revit.DB.UV, Autodesk.Revit.DB.UV>)delegate(Autodesk.Revit.DB.UV p)
+                        cell.Verts = Enumerable.ToArray<Autodesk.Revit.DB.UV>(Enumerable.Select<Autodesk.Revit.DB.UV, Autodesk.Revit.DB.UV>(cell.Verts, delegate(Autodesk.Revit.DB.UV p)
                         {
-                            Autodesk.Revit.DB.UV result = f.Warp(cage, p);
-                            return result;
+                            return f.Warp(cage, p);
                         }));
                         cell.Center = f.Warp(cage, cell.Center);
                     }
-                    List<PatternLab.V2> polygon = Enumerable.ToList<PatternLab.V2>((IEnumerable<PatternLab.V2>)Enumerable.Select<Autodesk.Revit.DB.UV, PatternLab.V2>(cell.Verts, (Autodesk.Revit.DB.UV p) => new PatternLab.V2(p.U, p.V)));
+                    List<PatternLab.V2> polygon = Enumerable.ToList<PatternLab.V2>(Enumerable.Select<Autodesk.Revit.DB.UV, PatternLab.V2>(cell.Verts, (Autodesk.Revit.DB.UV p) => new PatternLab.V2(p.U, p.V)));
                     List<List<PatternLab.V2>> pieces = f.Region.Intersect(polygon);
                     // An empty list means no overlap and the cell is dropped; null is not treated
                     // as empty and passes on to the checks below.
@@ -89,10 +88,9 @@ namespace Tortabex
                     if (freedAreas.Count > 0)
                     {
                         PatternLab.V2 c = f.ToFace(cell.Center);
-                        if (Enumerable.Any<List<PatternLab.V2>>((IEnumerable<List<PatternLab.V2>>)freedAreas, (Func<List<PatternLab.V2>, bool>)delegate(List<PatternLab.V2> poly)
+                        if (Enumerable.Any<List<PatternLab.V2>>(freedAreas, delegate(List<PatternLab.V2> poly)
                         {
-                            bool result = PatternLab.Geo.PointInPolygon(c, poly);
-                            return result;
+                            return PatternLab.Geo.PointInPolygon(c, poly);
                         }))
                         {
                             continue;
@@ -112,10 +110,9 @@ namespace Tortabex
                     double smallArea = ((options.PanelType != bva.epy.aLl()) ? ((options.PanelType != bva.epy.aLj()) ? 1.0 : Math.Sqrt(1.0625)) : 1.6);
                     if (pieces == null && smallArea > 1.0)
                     {
-                        List<PatternLab.V2> shrunk = Enumerable.ToList<PatternLab.V2>(Enumerable.Select<PatternLab.V2, PatternLab.V2>((IEnumerable<PatternLab.V2>)polygon, (Func<PatternLab.V2, PatternLab.V2>)delegate(PatternLab.V2 v)
+                        List<PatternLab.V2> shrunk = Enumerable.ToList<PatternLab.V2>(Enumerable.Select<PatternLab.V2, PatternLab.V2>(polygon, delegate(PatternLab.V2 v)
                         {
-                            PatternLab.V2 result = v + (new PatternLab.V2(cell.Center.U, cell.Center.V) - v) * ((1.0 - smallArea) / 2.0);
-                            return result;
+                            return v + (new PatternLab.V2(cell.Center.U, cell.Center.V) - v) * ((1.0 - smallArea) / 2.0);
                         }));
                         // When the grown shape meets the region, the whole unclipped polygon
                         // stands in as the single fragment.
@@ -129,22 +126,19 @@ namespace Tortabex
                     // openings.
                     if (pieces != null)
                     {
-                        cell.Fragments = Enumerable.ToList<Autodesk.Revit.DB.UV[]>(Enumerable.Select<List<PatternLab.V2>, Autodesk.Revit.DB.UV[]>((IEnumerable<List<PatternLab.V2>>)pieces, (Func<List<PatternLab.V2>, Autodesk.Revit.DB.UV[]>)delegate(List<PatternLab.V2> p)
+                        cell.Fragments = Enumerable.ToList<Autodesk.Revit.DB.UV[]>(Enumerable.Select<List<PatternLab.V2>, Autodesk.Revit.DB.UV[]>(pieces, delegate(List<PatternLab.V2> p)
                         {
-                            Autodesk.Revit.DB.UV[] result2 = Enumerable.ToArray<Autodesk.Revit.DB.UV>(Enumerable.Select<PatternLab.V2, Autodesk.Revit.DB.UV>((IEnumerable<PatternLab.V2>)p, (Func<PatternLab.V2, Autodesk.Revit.DB.UV>)delegate(PatternLab.V2 q)
+                            return Enumerable.ToArray<Autodesk.Revit.DB.UV>(Enumerable.Select<PatternLab.V2, Autodesk.Revit.DB.UV>(p, delegate(PatternLab.V2 q)
                             {
-                                Autodesk.Revit.DB.UV result = new Autodesk.Revit.DB.UV(q.X, q.Y);
-                                return result;
+                                return new Autodesk.Revit.DB.UV(q.X, q.Y);
                             }));
-                            return result2;
                         }));
                         report.ClippedModules++;
                         // Opening clashes are tested with the full polygon, not the clipped
                         // fragments, and a cell counts once however many openings it touches.
-                        if (Enumerable.Any<List<PatternLab.V2>>((IEnumerable<List<PatternLab.V2>>)f.Openings, (Func<List<PatternLab.V2>, bool>)delegate(List<PatternLab.V2> h)
+                        if (Enumerable.Any<List<PatternLab.V2>>(f.Openings, delegate(List<PatternLab.V2> h)
                         {
-                            bool result = KineticGeneratorEngine.RingsOverlap(polygon, h);
-                            return result;
+                            return KineticGeneratorEngine.RingsOverlap(polygon, h);
                         }))
                         {
                             report.OpeningIntersections++;
