@@ -33,8 +33,8 @@ public partial class PatternUI : Window
 			return;
 		}
 		PatternCage activeCage = ActiveCage;
-		bool flag = DepthStyles.IsSoft(CurrentDepthStyle);
-		if (activeCage == null && !flag)
+		bool soft = DepthStyles.IsSoft(CurrentDepthStyle);
+		if (activeCage == null && !soft)
 		{
 			return;
 		}
@@ -47,12 +47,12 @@ public partial class PatternUI : Window
 				CageWarpCanvas(_patternPreview, activeCage, width, height);
 				// Soft depth styles always show freed areas even when the holes checkbox is off;
 				// an unset checkbox counts as on.
-				if ((_createHolesCheckbox?.IsChecked != false) | flag)
+				if ((_createHolesCheckbox?.IsChecked != false) | soft)
 				{
 					DrawFreedAreas(_patternPreview, activeCage, width, height, 0.0, 0.0, showPlain: false);
 				}
 			}
-			if (flag)
+			if (soft)
 			{
 				ApplySoftSwatch(_patternPreview);
 			}
@@ -124,8 +124,8 @@ public partial class PatternUI : Window
 				continue;
 			}
 			Geometry geometry = null;
-			double num = 0.0;
-			double num2 = 0.0;
+			double width = 0.0;
+			double height = 0.0;
 			switch (shape)
 			{
 				case Polygon polygon:
@@ -139,14 +139,14 @@ public partial class PatternUI : Window
 					geometry = new PathGeometry(new[] { new PathFigure(pl.Points[0], new PathSegment[] { new PolyLineSegment(pl.Points.Skip(1), true) }, false) });
 					break;
 				case Ellipse ellipse:
-					num = (double.IsNaN(ellipse.Width) ? 0.0 : ellipse.Width);
-					num2 = (double.IsNaN(ellipse.Height) ? 0.0 : ellipse.Height);
-					geometry = new EllipseGeometry(new Rect(0.0, 0.0, num, num2));
+					width = (double.IsNaN(ellipse.Width) ? 0.0 : ellipse.Width);
+					height = (double.IsNaN(ellipse.Height) ? 0.0 : ellipse.Height);
+					geometry = new EllipseGeometry(new Rect(0.0, 0.0, width, height));
 					break;
 				case Rectangle rectangle:
-					num = (double.IsNaN(rectangle.Width) ? 0.0 : rectangle.Width);
-					num2 = (double.IsNaN(rectangle.Height) ? 0.0 : rectangle.Height);
-					geometry = new RectangleGeometry(new Rect(0.0, 0.0, num, num2), rectangle.RadiusX, rectangle.RadiusY);
+					width = (double.IsNaN(rectangle.Width) ? 0.0 : rectangle.Width);
+					height = (double.IsNaN(rectangle.Height) ? 0.0 : rectangle.Height);
+					geometry = new RectangleGeometry(new Rect(0.0, 0.0, width, height), rectangle.RadiusX, rectangle.RadiusY);
 					break;
 				case Line line:
 					geometry = new LineGeometry(new Point(line.X1, line.Y1), new Point(line.X2, line.Y2));
@@ -163,16 +163,16 @@ public partial class PatternUI : Window
 			}
 			// Lines, paths and polylines carry no width or height of their own, so the geometry
 			// bounds stand in for the size used by the transform origin above.
-			if (num <= 0.0 || num2 <= 0.0)
+			if (width <= 0.0 || height <= 0.0)
 			{
 				Rect bounds = geometry.Bounds;
 				if (!bounds.IsEmpty)
 				{
-					num = Math.Max(num, bounds.Right);
-					num2 = Math.Max(num2, bounds.Bottom);
+					width = Math.Max(width, bounds.Right);
+					height = Math.Max(height, bounds.Bottom);
 				}
 			}
-			Matrix identity = Matrix.Identity;
+			Matrix transform = Matrix.Identity;
 			if (shape.RenderTransform != null && !shape.RenderTransform.Value.IsIdentity)
 			{
 				Point renderTransformOrigin = shape.RenderTransformOrigin;
@@ -180,13 +180,13 @@ public partial class PatternUI : Window
 				// to the shape's size, so the geometry is shifted by the origin times the size,
 				// transformed, then shifted back; Canvas.Left/Top are added last so they are not
 				// rotated or scaled.
-				identity.Translate((0.0 - renderTransformOrigin.X) * num, (0.0 - renderTransformOrigin.Y) * num2);
-				identity.Append(shape.RenderTransform.Value);
-				identity.Translate(renderTransformOrigin.X * num, renderTransformOrigin.Y * num2);
+				transform.Translate((0.0 - renderTransformOrigin.X) * width, (0.0 - renderTransformOrigin.Y) * height);
+				transform.Append(shape.RenderTransform.Value);
+				transform.Translate(renderTransformOrigin.X * width, renderTransformOrigin.Y * height);
 			}
 			double left = Canvas.GetLeft(shape);
 			double top = Canvas.GetTop(shape);
-			identity.Translate(double.IsNaN(left) ? 0.0 : left, double.IsNaN(top) ? 0.0 : top);
+			transform.Translate(double.IsNaN(left) ? 0.0 : left, double.IsNaN(top) ? 0.0 : top);
 			// Flattening with an absolute 0.2 tolerance turns every curve into straight runs, so
 			// the loop below only ever sees polyline and line segments; the preview is measured in
 			// canvas units, so 0.2 means a fifth of a canvas unit.
@@ -201,25 +201,25 @@ public partial class PatternUI : Window
 			};
 			foreach (PathFigure figure in pathGeometry.Figures)
 			{
-				List<Point> list2 = new List<Point> { identity.Transform(figure.StartPoint) };
+				List<Point> figurePoints = new List<Point> { transform.Transform(figure.StartPoint) };
 				foreach (PathSegment segment in figure.Segments)
 				{
 					if (segment is PolyLineSegment polyLineSegment)
 					{
 						foreach (Point point in polyLineSegment.Points)
 						{
-							list2.Add(identity.Transform(point));
+							figurePoints.Add(transform.Transform(point));
 						}
 						continue;
 					}
 					if (segment is LineSegment lineSegment)
 					{
-						list2.Add(identity.Transform(lineSegment.Point));
+						figurePoints.Add(transform.Transform(lineSegment.Point));
 					}
 				}
-				if (list2.Count >= 2)
+				if (figurePoints.Count >= 2)
 				{
-					item.Figures.Add(list2);
+					item.Figures.Add(figurePoints);
 					// Ellipse and rectangle outlines are always treated as closed so they are
 					// clipped and filled as areas after warping.
 					item.Closed.Add(figure.IsClosed || geometry is EllipseGeometry || geometry is RectangleGeometry);
@@ -245,45 +245,45 @@ public partial class PatternUI : Window
 			};
 			for (int fi = 0; fi < shape.Figures.Count; fi++)
 			{
-				List<Point> list2 = shape.Figures[fi];
-				bool flag = shape.Closed[fi];
-				if (flag)
+				List<Point> points = shape.Figures[fi];
+				bool closed = shape.Closed[fi];
+				if (closed)
 				{
 					// Closed figures are clipped to the canvas rectangle before warping so the
 					// cage mapping only sees points inside its unit square; fewer than three
 					// points left means nothing to fill.
-					List<(double, double)> list3 = PatternCage.ClipToRect(list2.Select((Point q) => (q.X, q.Y)).ToList(), ox, oy, ox + w, oy + h);
-					if (list3.Count < 3)
+					List<(double, double)> clipped = PatternCage.ClipToRect(points.Select((Point q) => (q.X, q.Y)).ToList(), ox, oy, ox + w, oy + h);
+					if (clipped.Count < 3)
 						continue;
-					list2 = list3.Select((((double, double) q) => new Point(q.Item1, q.Item2))).ToList();
+					points = clipped.Select((((double, double) q) => new Point(q.Item1, q.Item2))).ToList();
 				}
-				List<Point> list4 = new List<Point>();
-				int count = list2.Count;
+				List<Point> warped = new List<Point>();
+				int count = points.Count;
 				// Closed figures also walk the edge from the last point back to the first; open
 				// ones stop one short and add their final point after the loop.
-				int num = (flag ? count : (count - 1));
-				for (int i = 0; i < num; i++)
+				int edges = (closed ? count : (count - 1));
+				for (int i = 0; i < edges; i++)
 				{
-					Point point = list2[i];
-					Point point2 = list2[(i + 1) % count];
+					Point point = points[i];
+					Point next = points[(i + 1) % count];
 					// Each edge is split so no piece spans more than 1.2% of the canvas width or
 					// height, letting the bilinear cage bend straight edges into curves. For
 					// example, an edge crossing the full width gives ceil(1/0.012) = 84 pieces; a
 					// zero-length edge still gives one.
-					int num2 = Math.Max(1, (int)Math.Ceiling(Math.Max(Math.Abs(point2.X - point.X) / w, Math.Abs(point2.Y - point.Y) / h) / maxSegment));
-					for (int j = 0; j < num2; j++)
+					int pieces = Math.Max(1, (int)Math.Ceiling(Math.Max(Math.Abs(next.X - point.X) / w, Math.Abs(next.Y - point.Y) / h) / maxSegment));
+					for (int j = 0; j < pieces; j++)
 					{
-						Point pt = new Point(point.X + (point2.X - point.X) * (double)j / (double)num2, point.Y + (point2.Y - point.Y) * (double)j / (double)num2);
-						list4.Add(BilinearCage(pt));
+						Point pt = new Point(point.X + (next.X - point.X) * (double)j / (double)pieces, point.Y + (next.Y - point.Y) * (double)j / (double)pieces);
+						warped.Add(BilinearCage(pt));
 					}
 				}
-				if (!flag)
+				if (!closed)
 				{
-					list4.Add(BilinearCage(list2[count - 1]));
+					warped.Add(BilinearCage(points[count - 1]));
 				}
-				if (list4.Count >= 2)
+				if (warped.Count >= 2)
 				{
-					pathGeometry.Figures.Add(new PathFigure(list4[0], new PathSegment[] { new PolyLineSegment(list4.Skip(1), true) }, flag));
+					pathGeometry.Figures.Add(new PathFigure(warped[0], new PathSegment[] { new PolyLineSegment(warped.Skip(1), true) }, closed));
 				}
 			}
 			List<UIElement> list5 = list;
@@ -405,7 +405,7 @@ public partial class PatternUI : Window
 			};
 			canvas.Children.Add(shape);
 		}
-		double num = (bigHandles ? 7.0 : 2.2);
+		double radius = (bigHandles ? 7.0 : 2.2);
 		for (int r2 = 0; r2 < cage.Rows; r2++)
 		{
 			for (int c = 0; c < cage.Cols; c++)
@@ -414,8 +414,8 @@ public partial class PatternUI : Window
 				bool isHitTestVisible = false;
 				Shape shape = new Ellipse
 				{
-					Width = num * 2.0,
-					Height = num * 2.0,
+					Width = radius * 2.0,
+					Height = radius * 2.0,
 					StrokeThickness = (bigHandles ? 2.2 : 1.0),
 					Stroke = CageRed,
 					Fill = (cage.IsEdge(c, r2) ? FrozenBrush(Color.FromRgb(255, 236, 240)) : Brushes.White),
@@ -423,8 +423,8 @@ public partial class PatternUI : Window
 					Tag = (c, r2),
 					Cursor = ((bigHandles && !isHitTestVisible) ? Cursors.Hand : null)
 				};
-				Canvas.SetLeft(shape, margin + s2 * w - num);
-				Canvas.SetTop(shape, margin + (1.0 - t2) * h - num);
+				Canvas.SetLeft(shape, margin + s2 * w - radius);
+				Canvas.SetTop(shape, margin + (1.0 - t2) * h - radius);
 				canvas.Children.Add(shape);
 				if (bigHandles && !isHitTestVisible)
 				{
