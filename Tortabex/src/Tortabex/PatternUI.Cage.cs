@@ -273,7 +273,7 @@ public partial class PatternUI : Window
 					int pieces = Math.Max(1, (int)Math.Ceiling(Math.Max(Math.Abs(next.X - point.X) / w, Math.Abs(next.Y - point.Y) / h) / maxSegment));
 					for (int j = 0; j < pieces; j++)
 					{
-						Point pt = new Point(point.X + (next.X - point.X) * (double)j / (double)pieces, point.Y + (next.Y - point.Y) * (double)j / (double)pieces);
+						Point pt = new Point(point.X + (next.X - point.X) * j / pieces, point.Y + (next.Y - point.Y) * j / pieces);
 						warped.Add(BilinearCage(pt));
 					}
 				}
@@ -286,7 +286,6 @@ public partial class PatternUI : Window
 					pathGeometry.Figures.Add(new PathFigure(warped[0], new PathSegment[] { new PolyLineSegment(warped.Skip(1), true) }, closed));
 				}
 			}
-			List<UIElement> list5 = list;
 			Path path;
 			path = new Path
 			{
@@ -297,7 +296,7 @@ public partial class PatternUI : Window
 				Opacity = shape.Opacity,
 				StrokeDashArray = shape.Dash
 			};
-			list5.Add(path);
+			list.Add(path);
 		}
 		return list;
 
@@ -322,7 +321,7 @@ public partial class PatternUI : Window
 			Shape shape;
 			if (!cage.CutOpen)
 			{
-				Shape shape2 = new Polygon
+				shape = new Polygon
 				{
 					Points = points,
 					Fill = FreedTint,
@@ -331,11 +330,10 @@ public partial class PatternUI : Window
 					StrokeDashArray = new DoubleCollection { 3.0, 2.0 },
 					IsHitTestVisible = false
 				};
-				shape = shape2;
 			}
 			else
 			{
-				Shape shape3 = new Polygon
+				shape = new Polygon
 				{
 					Points = points,
 					Fill = Brushes.Transparent,
@@ -343,7 +341,6 @@ public partial class PatternUI : Window
 					StrokeThickness = 1.2,
 					IsHitTestVisible = false
 				};
-				shape = shape3;
 			}
 			canvas.Children.Add(shape);
 		}
@@ -375,12 +372,12 @@ public partial class PatternUI : Window
 		{
 			// Rows and columns are spread evenly over 0..1; a cage with a single row or column
 			// divides by zero here and yields NaN positions.
-			double t = (double)r / (double)(cage.Rows - 1);
+			double t = (double)r / (cage.Rows - 1);
 			Shape shape = new Polyline
 			{
 				Points = new PointCollection(Enumerable.Range(0, 41).Select(delegate(int i)
 				{
-					(double x, double y) = cage.Map((double)i / 40.0, t);
+					(double x, double y) = cage.Map(i / 40.0, t);
 					return new Point(margin + x * w, margin + (1.0 - y) * h);
 				})),
 				Stroke = stroke,
@@ -391,12 +388,12 @@ public partial class PatternUI : Window
 		}
 		for (int r = 0; r < cage.Cols; r++)
 		{
-			double s = (double)r / (double)(cage.Cols - 1);
+			double s = (double)r / (cage.Cols - 1);
 			Shape shape = new Polyline
 			{
 				Points = new PointCollection(Enumerable.Range(0, 41).Select(delegate(int i)
 				{
-					(double x, double y) = cage.Map(s, (double)i / 40.0);
+					(double x, double y) = cage.Map(s, i / 40.0);
 					return new Point(margin + x * w, margin + (1.0 - y) * h);
 				})),
 				Stroke = stroke,
