@@ -121,13 +121,13 @@ namespace Tortabex
                         // The panel size is in millimetres: 90 cm × 10 × scale. A scale of 1.5
                         // gives 1350.
                         s.With("FaceReference", referenced)
-                         .With(Bim.BimPropertyNames.BimToolFamily, options.PanelType).With(Bim.BimPropertyNames.BimToolGlobalIndex, (object)m.Slot)
-                         .With(Bim.BimPropertyNames.BimToolPanelSize, (object)Math.Round(BaseModuleCm * 10 * options.Scale, 1))
-                         .With(Bim.BimPropertyNames.Scale, (object)options.Scale).With(Bim.BimPropertyNames.Clipped, (object)m.Clipped)
-                         .With(Bim.BimPropertyNames.OpenFraction, (object)m.OpenFraction)
-                         .With(Bim.BimPropertyNames.ProductFade, (object)options.FadeEnabled)
+                         .With(Bim.BimPropertyNames.BimToolFamily, options.PanelType).With(Bim.BimPropertyNames.BimToolGlobalIndex, m.Slot)
+                         .With(Bim.BimPropertyNames.BimToolPanelSize, Math.Round(BaseModuleCm * 10 * options.Scale, 1))
+                         .With(Bim.BimPropertyNames.Scale, options.Scale).With(Bim.BimPropertyNames.Clipped, m.Clipped)
+                         .With(Bim.BimPropertyNames.OpenFraction, m.OpenFraction)
+                         .With(Bim.BimPropertyNames.ProductFade, options.FadeEnabled)
                          .With(Bim.BimPropertyNames.ProductFadeOrigin, options.FadeOrigin)
-                         .With(Bim.BimPropertyNames.ProductFadeIntensity, (object)options.FadeIntensity);
+                         .With(Bim.BimPropertyNames.ProductFadeIntensity, options.FadeIntensity);
                     }
                 }
                 report.CreatedFamilies += output.Families.CreatedDefinitions;
