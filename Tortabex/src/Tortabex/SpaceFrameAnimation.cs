@@ -11,7 +11,7 @@ using Tortabex.Bim;
 namespace Tortabex
 {
     /// <summary>
-    /// Animation tool #2 — "Space Frame Generator": the parts the generator builds on the picked
+    /// Animation tool — "Space Frame Generator": the parts the generator builds on the picked
     /// host faces, replayed as a build-up film. Faces are re-read from their elements when
     /// capturing, so each assembly rebuilds from its host face live, and the elements a previous
     /// run placed on those faces (found by their face tags) are handed to the scene.
