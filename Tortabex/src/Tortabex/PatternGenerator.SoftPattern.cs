@@ -123,9 +123,9 @@ namespace Tortabex
             }
             // Accepted separators are 'x', '×', '*', space and '/'. For example, "30×60" and "30
             // 60" both give (30, 60).
-            string[] array = ((text ?? "").ToLowerInvariant().Replace('×', 'x')).Split(new[] { 'x', '*', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
-            double width = (array.Length != 0) ? ParseN(array[0]) : 0;
-            double height = (array.Length > 1) ? ParseN(array[1]) : width;
+            string[] parts = ((text ?? "").ToLowerInvariant().Replace('×', 'x')).Split(new[] { 'x', '*', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            double width = (parts.Length != 0) ? ParseN(parts[0]) : 0;
+            double height = (parts.Length > 1) ? ParseN(parts[1]) : width;
             // Tiles smaller than 5 cm on either side are rejected, and (0, 0) is returned to mean
             // no tiling. A single number gives a square tile, so "30" becomes (30, 30).
             if (width >= 5.0 && height >= 5.0)
