@@ -1,4 +1,4 @@
-// The panorama window's text table (RevitPano.UI.Strings, the name PanoWindow.5.cs uses), built only so
+// The panorama window's text table (RevitPano.UI.Strings, the name PanoWindow.Options.cs uses), built only so
 // that it compiles. Its text is not had here: nothing is decoded, no text stands in its place and there
 // is no decoder. Each member returns its own name as an opaque token. A value that can't be had fails closed.
 namespace RevitPano.UI
