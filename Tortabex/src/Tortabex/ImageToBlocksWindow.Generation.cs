@@ -149,7 +149,7 @@ public partial class ImageToBlocksWindow : Window
             if(block.Color>=0)
             {
                _colorCounts[block.Color]++;
-               _quantityRows.Add((block.Slot,placed.UniqueId,block.Color,type==null?null:((ElementType)type).FamilyName+Language.Word("Write attr1569")+((Element)type).Name,type==null?block.Depth:null));
+               _quantityRows.Add((block.Slot,placed.UniqueId,block.Color,type==null?null:type.FamilyName+Language.Word("Write attr1569")+type.Name,type==null?block.Depth:null));
             }
             if(_bim!=null)
             {
