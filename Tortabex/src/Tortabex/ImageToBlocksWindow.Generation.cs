@@ -60,8 +60,7 @@ public partial class ImageToBlocksWindow : Window
       internal string Summary(string status)
       {
          Trace.TraceInformation(status+": created="+Created+" skipped="+Skipped+" failed="+Failed+" clipped="+Clipped+" source="+Source+" planned="+Planned+" regions="+Regions+" holes="+Holes+" invalidContours="+InvalidContours+" analysisMs="+AnalysisMs+" buildMs="+(Clock.ElapsedMilliseconds-AnalysisMs)+" first="+FirstProblem+" same="+OutcomeDetail);
-         List<string> parts=new() {Created+Language.Word("Placement attr1542")+(Created==1 ?Language.Word("BBB attr1543"):Language.Word("Place attr1543"))+Language.Word("Place attr1545")};
-         List<string> notes=parts;
+         List<string> notes=new() {Created+Language.Word("Placement attr1542")+(Created==1 ?Language.Word("BBB attr1543"):Language.Word("Place attr1543"))+Language.Word("Place attr1545")};
          if(Clipped>0)notes.Add(Clipped+Language.Word("Place attr1546"));
          if(Skipped>0)notes.Add(Skipped+Language.Word("Manual attr1547"));if(Failed>0)notes.Add(Failed+Language.Word("Place attr1548"));
          string text=status+Language.Word("Element attr1542")+string.Join(Language.Word("Geometry attr1550"),notes)+Language.Word("Manual attr1551");
