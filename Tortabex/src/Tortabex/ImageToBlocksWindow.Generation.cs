@@ -187,10 +187,10 @@ public partial class ImageToBlocksWindow : Window
             {
                CheckCancel();
                var host=_doc.GetElement(plan.Created);
-               var internalGeometry=new Options{ComputeReferences=true};
-               foreach(var part in host.get_Geometry(internalGeometry).OfType<Solid>())
-                  foreach(Face part2 in part.Faces)
-                     if(!part2.MaterialElementId.Equals(plan.Material))_doc.Paint(plan.Created,part2,plan.Material);
+               var geometryOptions=new Options{ComputeReferences=true};
+               foreach(var solid in host.get_Geometry(geometryOptions).OfType<Solid>())
+                  foreach(Face solidFace in solid.Faces)
+                     if(!solidFace.MaterialElementId.Equals(plan.Material))_doc.Paint(plan.Created,solidFace,plan.Material);
             }
          }
          if(_bim==null)
