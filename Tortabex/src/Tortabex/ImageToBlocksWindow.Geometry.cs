@@ -30,7 +30,7 @@ namespace Tortabex
         private void ArrangeCompact(Grid grid, UIElement titlePanel, Border card, StackPanel content)
         {
             titlePanel.Visibility = Visibility.Collapsed;
-            ((Panel)grid).Children.Remove(card);
+            grid.Children.Remove(card);
             FrameworkElement item = Take(content, Holding(content, _faceSelectionStatusText));
             Take(content, Notice("Tell Pixy which faces to create blocks on."));
             FrameworkElement item2 = Take(content, Holding(content, _gridOverlay));
@@ -51,25 +51,25 @@ namespace Tortabex
             FrameworkElement item17 = Take(content, Holding(content, _livePreviewToggle));
             // The snapshot has to be taken after all the Take calls; items taken earlier are no
             // longer children and must not be added twice.
-            List<UIElement> list = Enumerable.ToList(Enumerable.OfType<UIElement>((IEnumerable)((Panel)content).Children));
+            List<UIElement> list = Enumerable.ToList(Enumerable.OfType<UIElement>(content.Children));
             Grid planGrid;
             TextBlock header;
             foreach (UIElement item18 in list)
             {
-                ((Panel)content).Children.Remove(item18);
+                content.Children.Remove(item18);
             }
             StackPanel stackPanel = new StackPanel();
             // Row 1 of the window grid; the title panel and original card are hidden or removed
             // above, so this stack replaces them.
-            Grid.SetRow((UIElement)stackPanel, 1);
-            ((Panel)grid).Children.Add((UIElement)stackPanel);
-            if ((object)item != null)
+            Grid.SetRow(stackPanel, 1);
+            grid.Children.Add(stackPanel);
+            if (item != null)
             {
                 item.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-                ((Panel)stackPanel).Children.Add((UIElement)item);
+                stackPanel.Children.Add(item);
             }
             Grid val = new Grid();
-            ((FrameworkElement)val).Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
+            val.Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
             planGrid = val;
             planGrid.ColumnDefinitions.Add(new ColumnDefinition
             {
@@ -80,65 +80,65 @@ namespace Tortabex
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
             header = PixyStyles.CreateCardHeader(PixyText.Text("area.title", "Area"), 12.0);
-            ((FrameworkElement)header).Margin = new Thickness(0.0);
-            ((FrameworkElement)header).VerticalAlignment = VerticalAlignment.Center;
-            ((Panel)planGrid).Children.Add((UIElement)header);
-            if ((object)item17 != null)
+            header.Margin = new Thickness(0.0);
+            header.VerticalAlignment = VerticalAlignment.Center;
+            planGrid.Children.Add(header);
+            if (item17 != null)
             {
                 item17.HorizontalAlignment = HorizontalAlignment.Left;
                 item17.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
             }
-            if ((object)item3 != null)
+            if (item3 != null)
             {
                 item3.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
             }
             // The area card groups the header, grid overlay, live preview toggle and stats in that
             // visual order.
-            Border card3 = CardOf((UIElement)Stack((FrameworkElement)planGrid, (FrameworkElement)item2, (FrameworkElement)item17, (FrameworkElement)item3), default(Thickness?));
+            Border card3 = CardOf(Stack(planGrid, item2, item17, item3), default(Thickness?));
             card3.Padding = new Thickness(8.0);
-            ((Panel)stackPanel).Children.Add((UIElement)card3);
-            if ((object)item16 != null)
+            stackPanel.Children.Add(card3);
+            if (item16 != null)
             {
                 item16.Margin = new Thickness(0.0);
-                ((Panel)stackPanel).Children.Add(CardOf((UIElement)item16, default(Thickness?)));
+                stackPanel.Children.Add(CardOf(item16, default(Thickness?)));
             }
             // Gives the same 6-unit bottom gap to the sliders and surface controls that share
             // cards, so the spacing matches across tabs.
             FrameworkElement[] array = new FrameworkElement[6] { item8, item10, item14, item15, item5, item7 };
             foreach (FrameworkElement val2 in array)
             {
-                if ((object)val2 != null)
+                if (val2 != null)
                 {
                     val2.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                 }
             }
-            if ((object)item11 != null)
+            if (item11 != null)
             {
                 item11.Margin = new Thickness(0.0, 2.0, 0.0, 0.0);
             }
-            if ((object)item12 != null)
+            if (item12 != null)
             {
                 item12.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
             }
-            if ((object)item13 != null)
+            if (item13 != null)
             {
                 item13.Margin = new Thickness(0.0);
             }
             _imageTabs = new PixyIconTabs();
             // The Layout and Color tabs take a predicate that reads their toggle, so the tab can
             // reflect whether that feature is on. Faces and Surface pass null.
-            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf((UIElement)Stack((FrameworkElement)item8, (FrameworkElement)item14, (FrameworkElement)item15, (FrameworkElement)item9), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
-            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf((UIElement)Stack((FrameworkElement)item10, (FrameworkElement)item11), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
-            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf((UIElement)Stack((FrameworkElement)item12, (FrameworkElement)item13), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
-            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf((UIElement)Stack((FrameworkElement)item4, (FrameworkElement)item5, (FrameworkElement)item6, (FrameworkElement)item7), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
-            ((Panel)stackPanel).Children.Add((UIElement)_imageTabs.Strip);
+            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf(Stack(item8, item14, item15, item9), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
+            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf(Stack(item10, item11), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
+            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf(Stack(item12, item13), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
+            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf(Stack(item4, item5, item6, item7), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
+            stackPanel.Children.Add(_imageTabs.Strip);
             _imageTabs.Host.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
-            ((Panel)stackPanel).Children.Add((UIElement)_imageTabs.Host);
+            stackPanel.Children.Add(_imageTabs.Host);
             // The controls that were not taken go after the tabs, keeping their original relative
             // order.
             foreach (UIElement item19 in list)
             {
-                ((Panel)stackPanel).Children.Add(item19);
+                stackPanel.Children.Add(item19);
             }
             _controlPanel = stackPanel;
         }
