@@ -31,42 +31,42 @@ namespace Tortabex
         {
             titlePanel.Visibility = Visibility.Collapsed;
             grid.Children.Remove(card);
-            FrameworkElement item = Take(content, Holding(content, _faceSelectionStatusText));
+            FrameworkElement faceStatusItem = Take(content, Holding(content, _faceSelectionStatusText));
             Take(content, Notice("Tell Pixy which faces to create blocks on."));
-            FrameworkElement item2 = Take(content, Holding(content, _gridOverlay));
-            FrameworkElement item3 = Take(content, _statsText);
-            FrameworkElement item4 = Take(content, Notice("Tell Pixy how the image fits on the surface."));
-            FrameworkElement item5 = Take(content, Holding(content, _radioScaleToFit));
-            FrameworkElement item6 = Take(content, Notice(PixyText.Get("area.applyOrder", "This must not move blocks on the surface.")));
-            FrameworkElement item7 = Take(content, _placementMethodCombo);
-            FrameworkElement item8 = Take(content, Holding(content, _blockSizeSlider));
-            FrameworkElement item9 = Take(content, Holding(content, _thresholdSlider));
-            FrameworkElement item10 = Take(content, Holding(content, _pixelThicknessSlider));
-            FrameworkElement item11 = Take(content, _depthFromImageToggle);
-            FrameworkElement item12 = Take(content, _colorToggle);
-            FrameworkElement item13 = Take(content, _colorBody);
-            FrameworkElement item14 = Take(content, Holding(content, _widthSlider));
-            FrameworkElement item15 = Take(content, Holding(content, _heightSlider));
-            FrameworkElement item16 = Take(content, Holding(content, _modeComboBox));
-            FrameworkElement item17 = Take(content, Holding(content, _livePreviewToggle));
+            FrameworkElement gridOverlayItem = Take(content, Holding(content, _gridOverlay));
+            FrameworkElement statsItem = Take(content, _statsText);
+            FrameworkElement fitNoticeItem = Take(content, Notice("Tell Pixy how the image fits on the surface."));
+            FrameworkElement scaleToFitItem = Take(content, Holding(content, _radioScaleToFit));
+            FrameworkElement applyOrderNoticeItem = Take(content, Notice(PixyText.Get("area.applyOrder", "This must not move blocks on the surface.")));
+            FrameworkElement placementItem = Take(content, _placementMethodCombo);
+            FrameworkElement blockSizeItem = Take(content, Holding(content, _blockSizeSlider));
+            FrameworkElement thresholdItem = Take(content, Holding(content, _thresholdSlider));
+            FrameworkElement pixelThicknessItem = Take(content, Holding(content, _pixelThicknessSlider));
+            FrameworkElement depthToggleItem = Take(content, _depthFromImageToggle);
+            FrameworkElement colorToggleItem = Take(content, _colorToggle);
+            FrameworkElement colorBodyItem = Take(content, _colorBody);
+            FrameworkElement widthItem = Take(content, Holding(content, _widthSlider));
+            FrameworkElement heightItem = Take(content, Holding(content, _heightSlider));
+            FrameworkElement modeItem = Take(content, Holding(content, _modeComboBox));
+            FrameworkElement livePreviewItem = Take(content, Holding(content, _livePreviewToggle));
             // The snapshot has to be taken after all the Take calls; items taken earlier are no
             // longer children and must not be added twice.
-            List<UIElement> list = Enumerable.ToList(Enumerable.OfType<UIElement>(content.Children));
+            List<UIElement> leftovers = Enumerable.ToList(Enumerable.OfType<UIElement>(content.Children));
             Grid planGrid;
             TextBlock header;
-            foreach (UIElement item18 in list)
+            foreach (UIElement leftover in leftovers)
             {
-                content.Children.Remove(item18);
+                content.Children.Remove(leftover);
             }
             StackPanel stackPanel = new StackPanel();
             // Row 1 of the window grid; the title panel and original card are hidden or removed
             // above, so this stack replaces them.
             Grid.SetRow(stackPanel, 1);
             grid.Children.Add(stackPanel);
-            if (item != null)
+            if (faceStatusItem != null)
             {
-                item.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-                stackPanel.Children.Add(item);
+                faceStatusItem.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+                stackPanel.Children.Add(faceStatusItem);
             }
             Grid val = new Grid();
             val.Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
@@ -83,62 +83,62 @@ namespace Tortabex
             header.Margin = new Thickness(0.0);
             header.VerticalAlignment = VerticalAlignment.Center;
             planGrid.Children.Add(header);
-            if (item17 != null)
+            if (livePreviewItem != null)
             {
-                item17.HorizontalAlignment = HorizontalAlignment.Left;
-                item17.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
+                livePreviewItem.HorizontalAlignment = HorizontalAlignment.Left;
+                livePreviewItem.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
             }
-            if (item3 != null)
+            if (statsItem != null)
             {
-                item3.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+                statsItem.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
             }
             // The area card groups the header, grid overlay, live preview toggle and stats in that
             // visual order.
-            Border card3 = CardOf(Stack(planGrid, item2, item17, item3), default(Thickness?));
-            card3.Padding = new Thickness(8.0);
-            stackPanel.Children.Add(card3);
-            if (item16 != null)
+            Border areaCard = CardOf(Stack(planGrid, gridOverlayItem, livePreviewItem, statsItem), default(Thickness?));
+            areaCard.Padding = new Thickness(8.0);
+            stackPanel.Children.Add(areaCard);
+            if (modeItem != null)
             {
-                item16.Margin = new Thickness(0.0);
-                stackPanel.Children.Add(CardOf(item16, default(Thickness?)));
+                modeItem.Margin = new Thickness(0.0);
+                stackPanel.Children.Add(CardOf(modeItem, default(Thickness?)));
             }
             // Gives the same 6-unit bottom gap to the sliders and surface controls that share
             // cards, so the spacing matches across tabs.
-            FrameworkElement[] array = new FrameworkElement[6] { item8, item10, item14, item15, item5, item7 };
-            foreach (FrameworkElement val2 in array)
+            FrameworkElement[] spacedItems = new FrameworkElement[6] { blockSizeItem, pixelThicknessItem, widthItem, heightItem, scaleToFitItem, placementItem };
+            foreach (FrameworkElement spacedItem in spacedItems)
             {
-                if (val2 != null)
+                if (spacedItem != null)
                 {
-                    val2.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
+                    spacedItem.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                 }
             }
-            if (item11 != null)
+            if (depthToggleItem != null)
             {
-                item11.Margin = new Thickness(0.0, 2.0, 0.0, 0.0);
+                depthToggleItem.Margin = new Thickness(0.0, 2.0, 0.0, 0.0);
             }
-            if (item12 != null)
+            if (colorToggleItem != null)
             {
-                item12.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
+                colorToggleItem.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
             }
-            if (item13 != null)
+            if (colorBodyItem != null)
             {
-                item13.Margin = new Thickness(0.0);
+                colorBodyItem.Margin = new Thickness(0.0);
             }
             _imageTabs = new PixyIconTabs();
             // The Layout and Color tabs take a predicate that reads their toggle, so the tab can
             // reflect whether that feature is on. Faces and Surface pass null.
-            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf(Stack(item8, item14, item15, item9), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
-            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf(Stack(item10, item11), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
-            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf(Stack(item12, item13), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
-            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf(Stack(item4, item5, item6, item7), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
+            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf(Stack(blockSizeItem, widthItem, heightItem, thresholdItem), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
+            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf(Stack(pixelThicknessItem, depthToggleItem), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
+            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf(Stack(colorToggleItem, colorBodyItem), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
+            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf(Stack(fitNoticeItem, scaleToFitItem, applyOrderNoticeItem, placementItem), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
             stackPanel.Children.Add(_imageTabs.Strip);
             _imageTabs.Host.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
             stackPanel.Children.Add(_imageTabs.Host);
             // The controls that were not taken go after the tabs, keeping their original relative
             // order.
-            foreach (UIElement item19 in list)
+            foreach (UIElement leftover in leftovers)
             {
-                stackPanel.Children.Add(item19);
+                stackPanel.Children.Add(leftover);
             }
             _controlPanel = stackPanel;
         }
