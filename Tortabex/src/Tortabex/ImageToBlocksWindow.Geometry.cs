@@ -68,9 +68,8 @@ namespace Tortabex
                 faceStatusItem.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
                 stackPanel.Children.Add(faceStatusItem);
             }
-            Grid val = new Grid();
-            val.Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
-            planGrid = val;
+            planGrid = new Grid();
+            planGrid.Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
             planGrid.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = GridLength.Auto
