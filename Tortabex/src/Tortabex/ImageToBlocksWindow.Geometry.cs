@@ -142,17 +142,17 @@ namespace Tortabex
             _controlPanel = stackPanel;
         }
 
-        private string kii;
+        private string _previewNotes;
 
         internal string PreviewNotes
         {
             get
             {
-                return kii;
+                return _previewNotes;
             }
             private set
             {
-                kii = value;
+                _previewNotes = value;
             }
         }
 
