@@ -203,7 +203,7 @@ namespace Tortabex
             // The worker thread cannot read an unfrozen WPF bitmap, so an unfrozen source is
             // replaced by a frozen copy. The cache key still stores the original reference, so the
             // next call with that same source hits the cache.
-            BitmapSource source2 = (((Freezable)source).IsFrozen ? source : ((BitmapSource)((Freezable)source).GetAsFrozen()));
+            BitmapSource source2 = (source.IsFrozen ? source : ((BitmapSource)source.GetAsFrozen()));
             _analysisInput = (source, invert, threshold);
             return _analysis = Task.Run(() => ImageToBlocksPixelAnalyzer.Analyze(source2, invert, threshold, 0.75, token), token);
         }
@@ -268,7 +268,7 @@ namespace Tortabex
             CurveLoop curveLoop = new CurveLoop();
             for (int i = 0; i < points.Count; i++)
             {
-                curveLoop.Append((Curve)Line.CreateBound(points[i], points[(i + 1) % points.Count]));
+                curveLoop.Append(Line.CreateBound(points[i], points[(i + 1) % points.Count]));
             }
             return curveLoop;
         }
@@ -284,11 +284,11 @@ namespace Tortabex
                 Curve item;
                 if (segment.Kind != ImageToBlocksVision.SegKind.Arc)
                 {
-                    item = (Curve)Line.CreateBound(p, q);
+                    item = Line.CreateBound(p, q);
                 }
                 else
                 {
-                    Curve curve = (Curve)Arc.Create(p, q, map(segment.Mid));
+                    Curve curve = Arc.Create(p, q, map(segment.Mid));
                     item = curve;
                 }
                 arg.Append(item);
@@ -311,7 +311,7 @@ namespace Tortabex
         {
             // Keeps planar faces whose normal is within about 8 degrees of the given normal (cos ≈
             // 0.99).
-            return Enumerable.Where(Enumerable.OfType<PlanarFace>((IEnumerable)solid.Faces), face => face.FaceNormal.DotProduct(normal) > .99);
+            return Enumerable.Where(Enumerable.OfType<PlanarFace>(solid.Faces), face => face.FaceNormal.DotProduct(normal) > .99);
         }
 
         private Solid RegionSolid(ImageToBlocksVision.Region region, ImageBlockSurface surface, int w, int h, double depth, ElementId material)
@@ -323,10 +323,10 @@ namespace Tortabex
             List<List<ImageToBlocksVision.Pt>> rings = Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.InnerPoints, region.OuterPoints), Corners));
             // The area of one image pixel mapped onto the surface: the cross product of the two
             // one-pixel steps, projected on the normal.
-            double unit = System.Math.Abs((surface.Point(1.0 / (double)w, 0.0) - surface.Point(0.0, 0.0)).CrossProduct(surface.Point(0.0, 1.0 / (double)h) - surface.Point(0.0, 0.0)).DotProduct(surface.Normal));
+            double unit = System.Math.Abs((surface.Point(1.0 / w, 0.0) - surface.Point(0.0, 0.0)).CrossProduct(surface.Point(0.0, 1.0 / h) - surface.Point(0.0, 0.0)).DotProduct(surface.Normal));
             // The straight-edged solid is made slightly deeper than depth; the extra is scaled by
             // pixel count and area, with 1e-10 as the floor.
-            Solid solid = Build(Enumerable.ToList(Enumerable.Select(rings, (List<ImageToBlocksVision.Pt> ring) => Polygon(ring.Select((ImageToBlocksVision.Pt p) => surface.Point(p.X / (double)w, p.Y / (double)h)).ToList()))), System.Math.Max(1e-10, (double)region.PixelCount * unit * 1E-07));
+            Solid solid = Build(Enumerable.ToList(Enumerable.Select(rings, (List<ImageToBlocksVision.Pt> ring) => Polygon(ring.Select((ImageToBlocksVision.Pt p) => surface.Point(p.X / w, p.Y / h)).ToList()))), System.Math.Max(1e-10, region.PixelCount * unit * 1E-07));
             // Arc fitting is tried only when some contour segment is an arc. The fitted solid is
             // kept only if subtracting the straight solid leaves nothing, that is, no faces or a
             // volume of at most 1e-12. Otherwise the straight solid is returned.
@@ -334,7 +334,7 @@ namespace Tortabex
             {
                 try
                 {
-                    Solid solid2 = Build(Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.Holes, region.Outer), (List<ImageToBlocksVision.ContourSegment> loop) => Fitted(loop, (ImageToBlocksVision.Pt p) => surface.Point(p.X / (double)w, p.Y / (double)h)))), System.Math.Min((double)region.PixelCount * 0.015, 1.0) * unit);
+                    Solid solid2 = Build(Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.Holes, region.Outer), (List<ImageToBlocksVision.ContourSegment> loop) => Fitted(loop, (ImageToBlocksVision.Pt p) => surface.Point(p.X / w, p.Y / h)))), System.Math.Min(region.PixelCount * 0.015, 1.0) * unit);
                     using Solid solid3 = BooleanOperationsUtils.ExecuteBooleanOperation(solid2, solid, BooleanOperationsType.Difference);
                     if (solid3.Faces.Size == 0 || System.Math.Abs(solid3.Volume) <= 1E-12)
                     {
@@ -366,8 +366,8 @@ namespace Tortabex
                 XYZ xYZ5 = (xYZ - p).Normalize() * val;
                 XYZ xYZ6 = (xYZ3 - p).Normalize() * val;
                 loop = new CurveLoop();
-                loop.Append((Curve)Arc.Create(xYZ4 + xYZ5, xYZ4 - xYZ5, xYZ4 + xYZ6));
-                loop.Append((Curve)Arc.Create(xYZ4 - xYZ5, xYZ4 + xYZ5, xYZ4 - xYZ6));
+                loop.Append(Arc.Create(xYZ4 + xYZ5, xYZ4 - xYZ5, xYZ4 + xYZ6));
+                loop.Append(Arc.Create(xYZ4 - xYZ5, xYZ4 + xYZ5, xYZ4 - xYZ6));
             }
             else
             {
