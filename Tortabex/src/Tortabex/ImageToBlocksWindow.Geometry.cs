@@ -163,10 +163,7 @@ namespace Tortabex
         private List<(int X, int Y)> ActiveCells(BitmapSource mask, int bx, int by, BlockMode mode)
         {
             (int, int, BlockMode) cellKey = _cellKey;
-            int item = bx;
-            int item2 = by;
-            BlockMode mode2 = mode;
-            if (_cellMask != mask || cellKey.Item1 != item || cellKey.Item2 != item2 || cellKey.Item3 != mode2)
+            if (_cellMask != mask || cellKey.Item1 != bx || cellKey.Item2 != by || cellKey.Item3 != mode)
             {
                 // The stride is width * 4, so the mask is read as 4 bytes per pixel. 128 is the
                 // fixed on/off cut for the mask, separate from the user threshold used when
@@ -188,10 +185,7 @@ namespace Tortabex
             if (_analysis != null)
             {
                 (BitmapSource, bool, int) analysisInput = _analysisInput;
-                BitmapSource item = analysisInput.Item1;
-                bool item2 = analysisInput.Item2;
-                int item3 = analysisInput.Item3;
-                if (item == source && item2 == invert && item3 == threshold)
+                if (analysisInput.Item1 == source && analysisInput.Item2 == invert && analysisInput.Item3 == threshold)
                 {
                     return _analysis;
                 }
@@ -280,7 +274,6 @@ namespace Tortabex
             {
                 XYZ p = map(segment.Start);
                 XYZ q = map(segment.End);
-                CurveLoop arg = curveLoop;
                 Curve item;
                 if (segment.Kind != ImageToBlocksVision.SegKind.Arc)
                 {
@@ -288,10 +281,9 @@ namespace Tortabex
                 }
                 else
                 {
-                    Curve curve = Arc.Create(p, q, map(segment.Mid));
-                    item = curve;
+                    item = Arc.Create(p, q, map(segment.Mid));
                 }
-                arg.Append(item);
+                curveLoop.Append(item);
             }
             // An open loop or a single curve cannot bound an extrusion, so it is reported as an
             // outline error.
