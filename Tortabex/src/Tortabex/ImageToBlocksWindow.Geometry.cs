@@ -197,9 +197,9 @@ namespace Tortabex
             // The worker thread cannot read an unfrozen WPF bitmap, so an unfrozen source is
             // replaced by a frozen copy. The cache key still stores the original reference, so the
             // next call with that same source hits the cache.
-            BitmapSource source2 = (source.IsFrozen ? source : ((BitmapSource)source.GetAsFrozen()));
+            BitmapSource frozenSource = (source.IsFrozen ? source : ((BitmapSource)source.GetAsFrozen()));
             _analysisInput = (source, invert, threshold);
-            return _analysis = Task.Run(() => ImageToBlocksPixelAnalyzer.Analyze(source2, invert, threshold, 0.75, token), token);
+            return _analysis = Task.Run(() => ImageToBlocksPixelAnalyzer.Analyze(frozenSource, invert, threshold, 0.75, token), token);
         }
 
         private void CacheMask(BitmapSource image, bool invert, int threshold, BitmapSource mask)
@@ -235,22 +235,22 @@ namespace Tortabex
         /// </summary>
         private static List<ImageToBlocksVision.Pt> Corners(List<ImageToBlocksVision.Pt> raw)
         {
-            List<ImageToBlocksVision.Pt> list = new List<ImageToBlocksVision.Pt>();
+            List<ImageToBlocksVision.Pt> corners = new List<ImageToBlocksVision.Pt>();
             for (int i = 0; i < raw.Count; i++)
             {
-                ImageToBlocksVision.Pt pt = raw[(i + raw.Count - 1) % raw.Count];
-                ImageToBlocksVision.Pt pt2 = raw[i];
-                ImageToBlocksVision.Pt pt3 = raw[(i + 1) % raw.Count];
-                if ((pt2.X - pt.X) * (pt3.Y - pt2.Y) != (pt2.Y - pt.Y) * (pt3.X - pt2.X))
+                ImageToBlocksVision.Pt previous = raw[(i + raw.Count - 1) % raw.Count];
+                ImageToBlocksVision.Pt current = raw[i];
+                ImageToBlocksVision.Pt next = raw[(i + 1) % raw.Count];
+                if ((current.X - previous.X) * (next.Y - current.Y) != (current.Y - previous.Y) * (next.X - current.X))
                 {
-                    list.Add(pt2);
+                    corners.Add(current);
                 }
             }
-            if (list.Count < 3 || list.Select((ImageToBlocksVision.Pt p) => (p.X, p.Y)).Distinct().Count() != list.Count)
+            if (corners.Count < 3 || corners.Select((ImageToBlocksVision.Pt p) => (p.X, p.Y)).Distinct().Count() != corners.Count)
             {
                 throw new System.InvalidOperationException(PixyText.Get("image.tooDetailed", "The selected surface region is too detailed to create reliable blocks."));
             }
-            return list;
+            return corners;
         }
 
         /// <summary>
@@ -274,16 +274,16 @@ namespace Tortabex
             {
                 XYZ p = map(segment.Start);
                 XYZ q = map(segment.End);
-                Curve item;
+                Curve segmentCurve;
                 if (segment.Kind != ImageToBlocksVision.SegKind.Arc)
                 {
-                    item = Line.CreateBound(p, q);
+                    segmentCurve = Line.CreateBound(p, q);
                 }
                 else
                 {
-                    item = Arc.Create(p, q, map(segment.Mid));
+                    segmentCurve = Arc.Create(p, q, map(segment.Mid));
                 }
-                curveLoop.Append(item);
+                curveLoop.Append(segmentCurve);
             }
             // An open loop or a single curve cannot bound an extrusion, so it is reported as an
             // outline error.
@@ -326,11 +326,11 @@ namespace Tortabex
             {
                 try
                 {
-                    Solid solid2 = Build(Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.Holes, region.Outer), (List<ImageToBlocksVision.ContourSegment> loop) => Fitted(loop, (ImageToBlocksVision.Pt p) => surface.Point(p.X / w, p.Y / h)))), System.Math.Min(region.PixelCount * 0.015, 1.0) * unit);
-                    using Solid solid3 = BooleanOperationsUtils.ExecuteBooleanOperation(solid2, solid, BooleanOperationsType.Difference);
-                    if (solid3.Faces.Size == 0 || System.Math.Abs(solid3.Volume) <= 1E-12)
+                    Solid fittedSolid = Build(Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.Holes, region.Outer), (List<ImageToBlocksVision.ContourSegment> loop) => Fitted(loop, (ImageToBlocksVision.Pt p) => surface.Point(p.X / w, p.Y / h)))), System.Math.Min(region.PixelCount * 0.015, 1.0) * unit);
+                    using Solid difference = BooleanOperationsUtils.ExecuteBooleanOperation(fittedSolid, solid, BooleanOperationsType.Difference);
+                    if (difference.Faces.Size == 0 || System.Math.Abs(difference.Volume) <= 1E-12)
                     {
-                        return solid2;
+                        return fittedSolid;
                     }
                 }
                 catch (Exception ex) when (GeometryError(ex))
@@ -343,27 +343,27 @@ namespace Tortabex
 
         private Solid CellSolid(ImageBlockSurface s, int x, int y, int bx, int by, double depth, ElementId material)
         {
-            XYZ p = s.Point((double)x / (double)bx, (double)y / (double)by);
-            XYZ xYZ = s.Point((double)(x + 1) / (double)bx, (double)y / (double)by);
-            XYZ xYZ2 = s.Point((double)(x + 1) / (double)bx, (double)(y + 1) / (double)by);
-            XYZ xYZ3 = s.Point((double)x / (double)bx, (double)(y + 1) / (double)by);
+            XYZ corner00 = s.Point((double)x / (double)bx, (double)y / (double)by);
+            XYZ corner10 = s.Point((double)(x + 1) / (double)bx, (double)y / (double)by);
+            XYZ corner11 = s.Point((double)(x + 1) / (double)bx, (double)(y + 1) / (double)by);
+            XYZ corner01 = s.Point((double)x / (double)bx, (double)(y + 1) / (double)by);
             CurveLoop loop;
             // Circle mode builds the loop from two half arcs through opposite points. The radius
             // is half the shorter cell side: a 2 by 3 cell gives radius 1, centred on the cell
             // diagonal's midpoint.
             if (GenMode == BlockMode.Circles)
             {
-                XYZ xYZ4 = (p + xYZ2) / 2.0;
-                double val = System.Math.Min(p.DistanceTo(xYZ), p.DistanceTo(xYZ3)) / 2.0;
-                XYZ xYZ5 = (xYZ - p).Normalize() * val;
-                XYZ xYZ6 = (xYZ3 - p).Normalize() * val;
+                XYZ center = (corner00 + corner11) / 2.0;
+                double radius = System.Math.Min(corner00.DistanceTo(corner10), corner00.DistanceTo(corner01)) / 2.0;
+                XYZ halfAlongX = (corner10 - corner00).Normalize() * radius;
+                XYZ halfAlongY = (corner01 - corner00).Normalize() * radius;
                 loop = new CurveLoop();
-                loop.Append(Arc.Create(xYZ4 + xYZ5, xYZ4 - xYZ5, xYZ4 + xYZ6));
-                loop.Append(Arc.Create(xYZ4 - xYZ5, xYZ4 + xYZ5, xYZ4 - xYZ6));
+                loop.Append(Arc.Create(center + halfAlongX, center - halfAlongX, center + halfAlongY));
+                loop.Append(Arc.Create(center - halfAlongX, center + halfAlongX, center - halfAlongY));
             }
             else
             {
-                loop = Polygon(new XYZ[4] { p, xYZ, xYZ2, xYZ3 });
+                loop = Polygon(new XYZ[4] { corner00, corner10, corner11, corner01 });
             }
             return Extrude(new CurveLoop[1] { loop }, s.Normal, depth, material);
         }
