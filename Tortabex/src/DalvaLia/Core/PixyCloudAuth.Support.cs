@@ -233,7 +233,7 @@ namespace DalvaLia.Core
         /// Exchanges the current bearer for one bound to this device and stores it,
         /// together with the account email, in the settings. Returns false on any failure.
         /// </summary>
-        public static async Task<bool> InvalidateAllCloudGrantIsolatesAsync(Settings settings)
+        public static async Task<bool> BindTokenToDeviceAsync(Settings settings)
         {
             try
             {
