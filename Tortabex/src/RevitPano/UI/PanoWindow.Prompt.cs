@@ -25,7 +25,7 @@ public partial class PanoWindow : Window
     {
         var fx = new List<string>();
         // Season index 4 switches street-level rain to a light drizzle.
-        bool growing = _season.Selected == 4;
+        bool growing = _season.Selected == SeasonWinter;
         if (IsInterior)
         {
             if (_fog.IsChecked == true) fx.Add("gentle ground fog around the base");
@@ -324,9 +324,9 @@ public partial class PanoWindow : Window
             .Select(m => m.name + ": " + m.box.Text.Trim()).ToList();
         // Style 5 drops every material instruction, both the named overrides and the
         // override-strength sentence.
-        if (overrides.Count > 0 && _style.Selected != 5)
+        if (overrides.Count > 0 && _style.Selected != StyleClay)
             sb.Append($" Change these materials: {string.Join("; ", overrides)}.");
-        if (_style.Selected != 5)
+        if (_style.Selected != StyleClay)
             AppendPhrase(sb, MaterialOverridePhrase(_materialOv.Value));
 
         var negative = _negative.Text.Trim();

@@ -95,7 +95,7 @@ public partial class PanoWindow : Window
     {
         _artLightPanel.Visibility = IsInterior || IsNightTime ? Visibility.Visible : Visibility.Collapsed;
 
-        bool winter = _season.Selected == 4;
+        bool winter = _season.Selected == SeasonWinter;
         _snow.Visibility = winter ? Visibility.Visible : Visibility.Collapsed;
         // Snow is cleared when leaving winter so a hidden checkbox cannot still feed the prompt.
         // Season index 4 is the only one that shows snow.
