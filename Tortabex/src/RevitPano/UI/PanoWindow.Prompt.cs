@@ -25,7 +25,7 @@ public partial class PanoWindow : Window
     {
         var fx = new List<string>();
         // Season index 4 switches street-level rain to a light drizzle.
-        bool growing = _season.Selected == SeasonWinter;
+        bool winter = _season.Selected == SeasonWinter;
         if (IsInterior)
         {
             if (_fog.IsChecked == true) fx.Add("gentle ground fog around the base");
@@ -41,9 +41,9 @@ public partial class PanoWindow : Window
         else
         {
             if (_fog.IsChecked == true) fx.Add("gentle fog drifting at street level");
-            // Rain text depends first on the growing season, then on night-time, then falls back
+            // Rain text depends first on the winter season, then on night-time, then falls back
             // to wet roads.
-            if (_rain.IsChecked == true) fx.Add(growing ? "a gentle light drizzle"
+            if (_rain.IsChecked == true) fx.Add(winter ? "a gentle light drizzle"
                 : IsNightTime ? "withered rain in the dark and wind"
                 : "light rain and wet road surfaces");
             if (_snow.IsChecked == true) fx.Add("snow dusting on the ground");
