@@ -30,47 +30,46 @@ namespace Tortabex
         private void ArrangeCompact(Grid grid, UIElement titlePanel, Border card, StackPanel content)
         {
             titlePanel.Visibility = Visibility.Collapsed;
-            ((Panel)grid).Children.Remove(card);
-            FrameworkElement item = Take(content, Holding(content, _faceSelectionStatusText));
+            grid.Children.Remove(card);
+            FrameworkElement faceStatusItem = Take(content, Holding(content, _faceSelectionStatusText));
             Take(content, Notice("Tell Pixy which faces to create blocks on."));
-            FrameworkElement item2 = Take(content, Holding(content, _gridOverlay));
-            FrameworkElement item3 = Take(content, _statsText);
-            FrameworkElement item4 = Take(content, Notice("Tell Pixy how the image fits on the surface."));
-            FrameworkElement item5 = Take(content, Holding(content, _radioScaleToFit));
-            FrameworkElement item6 = Take(content, Notice(PixyText.Get("area.applyOrder", "This must not move blocks on the surface.")));
-            FrameworkElement item7 = Take(content, _placementMethodCombo);
-            FrameworkElement item8 = Take(content, Holding(content, _blockSizeSlider));
-            FrameworkElement item9 = Take(content, Holding(content, _thresholdSlider));
-            FrameworkElement item10 = Take(content, Holding(content, _pixelThicknessSlider));
-            FrameworkElement item11 = Take(content, _depthFromImageToggle);
-            FrameworkElement item12 = Take(content, _colorToggle);
-            FrameworkElement item13 = Take(content, _colorBody);
-            FrameworkElement item14 = Take(content, Holding(content, _widthSlider));
-            FrameworkElement item15 = Take(content, Holding(content, _heightSlider));
-            FrameworkElement item16 = Take(content, Holding(content, _modeComboBox));
-            FrameworkElement item17 = Take(content, Holding(content, _livePreviewToggle));
+            FrameworkElement gridOverlayItem = Take(content, Holding(content, _gridOverlay));
+            FrameworkElement statsItem = Take(content, _statsText);
+            FrameworkElement fitNoticeItem = Take(content, Notice("Tell Pixy how the image fits on the surface."));
+            FrameworkElement scaleToFitItem = Take(content, Holding(content, _radioScaleToFit));
+            FrameworkElement applyOrderNoticeItem = Take(content, Notice(PixyText.Get("area.applyOrder", "This must not move blocks on the surface.")));
+            FrameworkElement placementItem = Take(content, _placementMethodCombo);
+            FrameworkElement blockSizeItem = Take(content, Holding(content, _blockSizeSlider));
+            FrameworkElement thresholdItem = Take(content, Holding(content, _thresholdSlider));
+            FrameworkElement pixelThicknessItem = Take(content, Holding(content, _pixelThicknessSlider));
+            FrameworkElement depthToggleItem = Take(content, _depthFromImageToggle);
+            FrameworkElement colorToggleItem = Take(content, _colorToggle);
+            FrameworkElement colorBodyItem = Take(content, _colorBody);
+            FrameworkElement widthItem = Take(content, Holding(content, _widthSlider));
+            FrameworkElement heightItem = Take(content, Holding(content, _heightSlider));
+            FrameworkElement modeItem = Take(content, Holding(content, _modeComboBox));
+            FrameworkElement livePreviewItem = Take(content, Holding(content, _livePreviewToggle));
             // The snapshot has to be taken after all the Take calls; items taken earlier are no
             // longer children and must not be added twice.
-            List<UIElement> list = Enumerable.ToList(Enumerable.OfType<UIElement>((IEnumerable)((Panel)content).Children));
+            List<UIElement> leftovers = Enumerable.ToList(Enumerable.OfType<UIElement>(content.Children));
             Grid planGrid;
             TextBlock header;
-            foreach (UIElement item18 in list)
+            foreach (UIElement leftover in leftovers)
             {
-                ((Panel)content).Children.Remove(item18);
+                content.Children.Remove(leftover);
             }
             StackPanel stackPanel = new StackPanel();
             // Row 1 of the window grid; the title panel and original card are hidden or removed
             // above, so this stack replaces them.
-            Grid.SetRow((UIElement)stackPanel, 1);
-            ((Panel)grid).Children.Add((UIElement)stackPanel);
-            if ((object)item != null)
+            Grid.SetRow(stackPanel, 1);
+            grid.Children.Add(stackPanel);
+            if (faceStatusItem != null)
             {
-                item.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-                ((Panel)stackPanel).Children.Add((UIElement)item);
+                faceStatusItem.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+                stackPanel.Children.Add(faceStatusItem);
             }
-            Grid val = new Grid();
-            ((FrameworkElement)val).Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
-            planGrid = val;
+            planGrid = new Grid();
+            planGrid.Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
             planGrid.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = GridLength.Auto
@@ -80,80 +79,80 @@ namespace Tortabex
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
             header = PixyStyles.CreateCardHeader(PixyText.Text("area.title", "Area"), 12.0);
-            ((FrameworkElement)header).Margin = new Thickness(0.0);
-            ((FrameworkElement)header).VerticalAlignment = VerticalAlignment.Center;
-            ((Panel)planGrid).Children.Add((UIElement)header);
-            if ((object)item17 != null)
+            header.Margin = new Thickness(0.0);
+            header.VerticalAlignment = VerticalAlignment.Center;
+            planGrid.Children.Add(header);
+            if (livePreviewItem != null)
             {
-                item17.HorizontalAlignment = HorizontalAlignment.Left;
-                item17.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
+                livePreviewItem.HorizontalAlignment = HorizontalAlignment.Left;
+                livePreviewItem.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
             }
-            if ((object)item3 != null)
+            if (statsItem != null)
             {
-                item3.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+                statsItem.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
             }
             // The area card groups the header, grid overlay, live preview toggle and stats in that
             // visual order.
-            Border card3 = CardOf((UIElement)Stack((FrameworkElement)planGrid, (FrameworkElement)item2, (FrameworkElement)item17, (FrameworkElement)item3), default(Thickness?));
-            card3.Padding = new Thickness(8.0);
-            ((Panel)stackPanel).Children.Add((UIElement)card3);
-            if ((object)item16 != null)
+            Border areaCard = CardOf(Stack(planGrid, gridOverlayItem, livePreviewItem, statsItem), default(Thickness?));
+            areaCard.Padding = new Thickness(8.0);
+            stackPanel.Children.Add(areaCard);
+            if (modeItem != null)
             {
-                item16.Margin = new Thickness(0.0);
-                ((Panel)stackPanel).Children.Add(CardOf((UIElement)item16, default(Thickness?)));
+                modeItem.Margin = new Thickness(0.0);
+                stackPanel.Children.Add(CardOf(modeItem, default(Thickness?)));
             }
             // Gives the same 6-unit bottom gap to the sliders and surface controls that share
             // cards, so the spacing matches across tabs.
-            FrameworkElement[] array = new FrameworkElement[6] { item8, item10, item14, item15, item5, item7 };
-            foreach (FrameworkElement val2 in array)
+            FrameworkElement[] spacedItems = new FrameworkElement[6] { blockSizeItem, pixelThicknessItem, widthItem, heightItem, scaleToFitItem, placementItem };
+            foreach (FrameworkElement spacedItem in spacedItems)
             {
-                if ((object)val2 != null)
+                if (spacedItem != null)
                 {
-                    val2.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
+                    spacedItem.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                 }
             }
-            if ((object)item11 != null)
+            if (depthToggleItem != null)
             {
-                item11.Margin = new Thickness(0.0, 2.0, 0.0, 0.0);
+                depthToggleItem.Margin = new Thickness(0.0, 2.0, 0.0, 0.0);
             }
-            if ((object)item12 != null)
+            if (colorToggleItem != null)
             {
-                item12.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
+                colorToggleItem.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
             }
-            if ((object)item13 != null)
+            if (colorBodyItem != null)
             {
-                item13.Margin = new Thickness(0.0);
+                colorBodyItem.Margin = new Thickness(0.0);
             }
             _imageTabs = new PixyIconTabs();
             // The Layout and Color tabs take a predicate that reads their toggle, so the tab can
             // reflect whether that feature is on. Faces and Surface pass null.
-            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf((UIElement)Stack((FrameworkElement)item8, (FrameworkElement)item14, (FrameworkElement)item15, (FrameworkElement)item9), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
-            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf((UIElement)Stack((FrameworkElement)item10, (FrameworkElement)item11), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
-            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf((UIElement)Stack((FrameworkElement)item12, (FrameworkElement)item13), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
-            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf((UIElement)Stack((FrameworkElement)item4, (FrameworkElement)item5, (FrameworkElement)item6, (FrameworkElement)item7), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
-            ((Panel)stackPanel).Children.Add((UIElement)_imageTabs.Strip);
+            _imageTabs.Add(PixyText.Text("faces.title", "Faces"), Faces(), CardOf(Stack(blockSizeItem, widthItem, heightItem, thresholdItem), new Thickness(0.0)), null, PixyText.Notice("faces.hint", "Block size and threshold decide how the image is split into blocks."));
+            _imageTabs.Add(PixyText.Text("layout.title", "Layout"), Layout(), CardOf(Stack(pixelThicknessItem, depthToggleItem), new Thickness(0.0)), () => _depthFromImageToggle?.IsChecked == true, PixyText.Notice("layout.forcedBlocks", "Blocks are placed on flat sections first. Force Blocks also allows slightly curved sections."));
+            _imageTabs.Add(PixyText.Text("color.title", "Color"), Color(), CardOf(Stack(colorToggleItem, colorBodyItem), new Thickness(0.0)), () => _colorToggle?.IsChecked == true, PixyText.Notice("color.hint", "Blocks take the closest color from the palette."));
+            _imageTabs.Add(PixyText.Text("surface.title", "Surface"), Surface(), CardOf(Stack(fitNoticeItem, scaleToFitItem, applyOrderNoticeItem, placementItem), new Thickness(0.0)), null, PixyText.Notice("surface.hint", "Choose how the image is placed on the selected surface."));
+            stackPanel.Children.Add(_imageTabs.Strip);
             _imageTabs.Host.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
-            ((Panel)stackPanel).Children.Add((UIElement)_imageTabs.Host);
+            stackPanel.Children.Add(_imageTabs.Host);
             // The controls that were not taken go after the tabs, keeping their original relative
             // order.
-            foreach (UIElement item19 in list)
+            foreach (UIElement leftover in leftovers)
             {
-                ((Panel)stackPanel).Children.Add(item19);
+                stackPanel.Children.Add(leftover);
             }
             _controlPanel = stackPanel;
         }
 
-        private string kii;
+        private string _previewNotes;
 
         internal string PreviewNotes
         {
             get
             {
-                return kii;
+                return _previewNotes;
             }
             private set
             {
-                kii = value;
+                _previewNotes = value;
             }
         }
 
@@ -164,10 +163,7 @@ namespace Tortabex
         private List<(int X, int Y)> ActiveCells(BitmapSource mask, int bx, int by, BlockMode mode)
         {
             (int, int, BlockMode) cellKey = _cellKey;
-            int item = bx;
-            int item2 = by;
-            BlockMode mode2 = mode;
-            if (_cellMask != mask || cellKey.Item1 != item || cellKey.Item2 != item2 || cellKey.Item3 != mode2)
+            if (_cellMask != mask || cellKey.Item1 != bx || cellKey.Item2 != by || cellKey.Item3 != mode)
             {
                 // The stride is width * 4, so the mask is read as 4 bytes per pixel. 128 is the
                 // fixed on/off cut for the mask, separate from the user threshold used when
@@ -189,10 +185,7 @@ namespace Tortabex
             if (_analysis != null)
             {
                 (BitmapSource, bool, int) analysisInput = _analysisInput;
-                BitmapSource item = analysisInput.Item1;
-                bool item2 = analysisInput.Item2;
-                int item3 = analysisInput.Item3;
-                if (item == source && item2 == invert && item3 == threshold)
+                if (analysisInput.Item1 == source && analysisInput.Item2 == invert && analysisInput.Item3 == threshold)
                 {
                     return _analysis;
                 }
@@ -204,9 +197,9 @@ namespace Tortabex
             // The worker thread cannot read an unfrozen WPF bitmap, so an unfrozen source is
             // replaced by a frozen copy. The cache key still stores the original reference, so the
             // next call with that same source hits the cache.
-            BitmapSource source2 = (((Freezable)source).IsFrozen ? source : ((BitmapSource)((Freezable)source).GetAsFrozen()));
+            BitmapSource frozenSource = (source.IsFrozen ? source : ((BitmapSource)source.GetAsFrozen()));
             _analysisInput = (source, invert, threshold);
-            return _analysis = Task.Run(() => ImageToBlocksPixelAnalyzer.Analyze(source2, invert, threshold, 0.75, token), token);
+            return _analysis = Task.Run(() => ImageToBlocksPixelAnalyzer.Analyze(frozenSource, invert, threshold, 0.75, token), token);
         }
 
         private void CacheMask(BitmapSource image, bool invert, int threshold, BitmapSource mask)
@@ -242,22 +235,22 @@ namespace Tortabex
         /// </summary>
         private static List<ImageToBlocksVision.Pt> Corners(List<ImageToBlocksVision.Pt> raw)
         {
-            List<ImageToBlocksVision.Pt> list = new List<ImageToBlocksVision.Pt>();
+            List<ImageToBlocksVision.Pt> corners = new List<ImageToBlocksVision.Pt>();
             for (int i = 0; i < raw.Count; i++)
             {
-                ImageToBlocksVision.Pt pt = raw[(i + raw.Count - 1) % raw.Count];
-                ImageToBlocksVision.Pt pt2 = raw[i];
-                ImageToBlocksVision.Pt pt3 = raw[(i + 1) % raw.Count];
-                if ((pt2.X - pt.X) * (pt3.Y - pt2.Y) != (pt2.Y - pt.Y) * (pt3.X - pt2.X))
+                ImageToBlocksVision.Pt previous = raw[(i + raw.Count - 1) % raw.Count];
+                ImageToBlocksVision.Pt current = raw[i];
+                ImageToBlocksVision.Pt next = raw[(i + 1) % raw.Count];
+                if ((current.X - previous.X) * (next.Y - current.Y) != (current.Y - previous.Y) * (next.X - current.X))
                 {
-                    list.Add(pt2);
+                    corners.Add(current);
                 }
             }
-            if (list.Count < 3 || list.Select((ImageToBlocksVision.Pt p) => (p.X, p.Y)).Distinct().Count() != list.Count)
+            if (corners.Count < 3 || corners.Select((ImageToBlocksVision.Pt p) => (p.X, p.Y)).Distinct().Count() != corners.Count)
             {
                 throw new System.InvalidOperationException(PixyText.Get("image.tooDetailed", "The selected surface region is too detailed to create reliable blocks."));
             }
-            return list;
+            return corners;
         }
 
         /// <summary>
@@ -269,7 +262,7 @@ namespace Tortabex
             CurveLoop curveLoop = new CurveLoop();
             for (int i = 0; i < points.Count; i++)
             {
-                curveLoop.Append((Curve)Line.CreateBound(points[i], points[(i + 1) % points.Count]));
+                curveLoop.Append(Line.CreateBound(points[i], points[(i + 1) % points.Count]));
             }
             return curveLoop;
         }
@@ -281,18 +274,16 @@ namespace Tortabex
             {
                 XYZ p = map(segment.Start);
                 XYZ q = map(segment.End);
-                CurveLoop arg = curveLoop;
-                Curve item;
+                Curve segmentCurve;
                 if (segment.Kind != ImageToBlocksVision.SegKind.Arc)
                 {
-                    item = (Curve)Line.CreateBound(p, q);
+                    segmentCurve = Line.CreateBound(p, q);
                 }
                 else
                 {
-                    Curve curve = (Curve)Arc.Create(p, q, map(segment.Mid));
-                    item = curve;
+                    segmentCurve = Arc.Create(p, q, map(segment.Mid));
                 }
-                arg.Append(item);
+                curveLoop.Append(segmentCurve);
             }
             // An open loop or a single curve cannot bound an extrusion, so it is reported as an
             // outline error.
@@ -312,7 +303,7 @@ namespace Tortabex
         {
             // Keeps planar faces whose normal is within about 8 degrees of the given normal (cos ≈
             // 0.99).
-            return Enumerable.Where(Enumerable.OfType<PlanarFace>((IEnumerable)solid.Faces), face => face.FaceNormal.DotProduct(normal) > .99);
+            return Enumerable.Where(Enumerable.OfType<PlanarFace>(solid.Faces), face => face.FaceNormal.DotProduct(normal) > .99);
         }
 
         private Solid RegionSolid(ImageToBlocksVision.Region region, ImageBlockSurface surface, int w, int h, double depth, ElementId material)
@@ -324,10 +315,10 @@ namespace Tortabex
             List<List<ImageToBlocksVision.Pt>> rings = Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.InnerPoints, region.OuterPoints), Corners));
             // The area of one image pixel mapped onto the surface: the cross product of the two
             // one-pixel steps, projected on the normal.
-            double unit = System.Math.Abs((surface.Point(1.0 / (double)w, 0.0) - surface.Point(0.0, 0.0)).CrossProduct(surface.Point(0.0, 1.0 / (double)h) - surface.Point(0.0, 0.0)).DotProduct(surface.Normal));
+            double unit = System.Math.Abs((surface.Point(1.0 / w, 0.0) - surface.Point(0.0, 0.0)).CrossProduct(surface.Point(0.0, 1.0 / h) - surface.Point(0.0, 0.0)).DotProduct(surface.Normal));
             // The straight-edged solid is made slightly deeper than depth; the extra is scaled by
             // pixel count and area, with 1e-10 as the floor.
-            Solid solid = Build(Enumerable.ToList(Enumerable.Select(rings, (List<ImageToBlocksVision.Pt> ring) => Polygon(ring.Select((ImageToBlocksVision.Pt p) => surface.Point(p.X / (double)w, p.Y / (double)h)).ToList()))), System.Math.Max(1e-10, (double)region.PixelCount * unit * 1E-07));
+            Solid solid = Build(Enumerable.ToList(Enumerable.Select(rings, (List<ImageToBlocksVision.Pt> ring) => Polygon(ring.Select((ImageToBlocksVision.Pt p) => surface.Point(p.X / w, p.Y / h)).ToList()))), System.Math.Max(1e-10, region.PixelCount * unit * 1E-07));
             // Arc fitting is tried only when some contour segment is an arc. The fitted solid is
             // kept only if subtracting the straight solid leaves nothing, that is, no faces or a
             // volume of at most 1e-12. Otherwise the straight solid is returned.
@@ -335,11 +326,11 @@ namespace Tortabex
             {
                 try
                 {
-                    Solid solid2 = Build(Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.Holes, region.Outer), (List<ImageToBlocksVision.ContourSegment> loop) => Fitted(loop, (ImageToBlocksVision.Pt p) => surface.Point(p.X / (double)w, p.Y / (double)h)))), System.Math.Min((double)region.PixelCount * 0.015, 1.0) * unit);
-                    using Solid solid3 = BooleanOperationsUtils.ExecuteBooleanOperation(solid2, solid, BooleanOperationsType.Difference);
-                    if (solid3.Faces.Size == 0 || System.Math.Abs(solid3.Volume) <= 1E-12)
+                    Solid fittedSolid = Build(Enumerable.ToList(Enumerable.Select(Enumerable.Prepend(region.Holes, region.Outer), (List<ImageToBlocksVision.ContourSegment> loop) => Fitted(loop, (ImageToBlocksVision.Pt p) => surface.Point(p.X / w, p.Y / h)))), System.Math.Min(region.PixelCount * 0.015, 1.0) * unit);
+                    using Solid difference = BooleanOperationsUtils.ExecuteBooleanOperation(fittedSolid, solid, BooleanOperationsType.Difference);
+                    if (difference.Faces.Size == 0 || System.Math.Abs(difference.Volume) <= 1E-12)
                     {
-                        return solid2;
+                        return fittedSolid;
                     }
                 }
                 catch (Exception ex) when (GeometryError(ex))
@@ -352,27 +343,27 @@ namespace Tortabex
 
         private Solid CellSolid(ImageBlockSurface s, int x, int y, int bx, int by, double depth, ElementId material)
         {
-            XYZ p = s.Point((double)x / (double)bx, (double)y / (double)by);
-            XYZ xYZ = s.Point((double)(x + 1) / (double)bx, (double)y / (double)by);
-            XYZ xYZ2 = s.Point((double)(x + 1) / (double)bx, (double)(y + 1) / (double)by);
-            XYZ xYZ3 = s.Point((double)x / (double)bx, (double)(y + 1) / (double)by);
+            XYZ corner00 = s.Point((double)x / (double)bx, (double)y / (double)by);
+            XYZ corner10 = s.Point((double)(x + 1) / (double)bx, (double)y / (double)by);
+            XYZ corner11 = s.Point((double)(x + 1) / (double)bx, (double)(y + 1) / (double)by);
+            XYZ corner01 = s.Point((double)x / (double)bx, (double)(y + 1) / (double)by);
             CurveLoop loop;
             // Circle mode builds the loop from two half arcs through opposite points. The radius
             // is half the shorter cell side: a 2 by 3 cell gives radius 1, centred on the cell
             // diagonal's midpoint.
             if (GenMode == BlockMode.Circles)
             {
-                XYZ xYZ4 = (p + xYZ2) / 2.0;
-                double val = System.Math.Min(p.DistanceTo(xYZ), p.DistanceTo(xYZ3)) / 2.0;
-                XYZ xYZ5 = (xYZ - p).Normalize() * val;
-                XYZ xYZ6 = (xYZ3 - p).Normalize() * val;
+                XYZ center = (corner00 + corner11) / 2.0;
+                double radius = System.Math.Min(corner00.DistanceTo(corner10), corner00.DistanceTo(corner01)) / 2.0;
+                XYZ halfAlongX = (corner10 - corner00).Normalize() * radius;
+                XYZ halfAlongY = (corner01 - corner00).Normalize() * radius;
                 loop = new CurveLoop();
-                loop.Append((Curve)Arc.Create(xYZ4 + xYZ5, xYZ4 - xYZ5, xYZ4 + xYZ6));
-                loop.Append((Curve)Arc.Create(xYZ4 - xYZ5, xYZ4 + xYZ5, xYZ4 - xYZ6));
+                loop.Append(Arc.Create(center + halfAlongX, center - halfAlongX, center + halfAlongY));
+                loop.Append(Arc.Create(center - halfAlongX, center + halfAlongX, center - halfAlongY));
             }
             else
             {
-                loop = Polygon(new XYZ[4] { p, xYZ, xYZ2, xYZ3 });
+                loop = Polygon(new XYZ[4] { corner00, corner10, corner11, corner01 });
             }
             return Extrude(new CurveLoop[1] { loop }, s.Normal, depth, material);
         }

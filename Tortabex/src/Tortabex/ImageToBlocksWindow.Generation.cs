@@ -60,8 +60,7 @@ public partial class ImageToBlocksWindow : Window
       internal string Summary(string status)
       {
          Trace.TraceInformation(status+": created="+Created+" skipped="+Skipped+" failed="+Failed+" clipped="+Clipped+" source="+Source+" planned="+Planned+" regions="+Regions+" holes="+Holes+" invalidContours="+InvalidContours+" analysisMs="+AnalysisMs+" buildMs="+(Clock.ElapsedMilliseconds-AnalysisMs)+" first="+FirstProblem+" same="+OutcomeDetail);
-         List<string> parts=new() {Created+Language.Word("Placement attr1542")+(Created==1 ?Language.Word("BBB attr1543"):Language.Word("Place attr1543"))+Language.Word("Place attr1545")};
-         List<string> notes=parts;
+         List<string> notes=new() {Created+Language.Word("Placement attr1542")+(Created==1 ?Language.Word("BBB attr1543"):Language.Word("Place attr1543"))+Language.Word("Place attr1545")};
          if(Clipped>0)notes.Add(Clipped+Language.Word("Place attr1546"));
          if(Skipped>0)notes.Add(Skipped+Language.Word("Manual attr1547"));if(Failed>0)notes.Add(Failed+Language.Word("Place attr1548"));
          string text=status+Language.Word("Element attr1542")+string.Join(Language.Word("Geometry attr1550"),notes)+Language.Word("Manual attr1551");
@@ -149,7 +148,7 @@ public partial class ImageToBlocksWindow : Window
             if(block.Color>=0)
             {
                _colorCounts[block.Color]++;
-               _quantityRows.Add((block.Slot,placed.UniqueId,block.Color,type==null?null:((ElementType)type).FamilyName+Language.Word("Write attr1569")+((Element)type).Name,type==null?block.Depth:null));
+               _quantityRows.Add((block.Slot,placed.UniqueId,block.Color,type==null?null:type.FamilyName+Language.Word("Write attr1569")+type.Name,type==null?block.Depth:null));
             }
             if(_bim!=null)
             {
@@ -188,10 +187,10 @@ public partial class ImageToBlocksWindow : Window
             {
                CheckCancel();
                var host=_doc.GetElement(plan.Created);
-               var internalGeometry=new Options{ComputeReferences=true};
-               foreach(var part in host.get_Geometry(internalGeometry).OfType<Solid>())
-                  foreach(Face part2 in part.Faces)
-                     if(!part2.MaterialElementId.Equals(plan.Material))_doc.Paint(plan.Created,part2,plan.Material);
+               var geometryOptions=new Options{ComputeReferences=true};
+               foreach(var solid in host.get_Geometry(geometryOptions).OfType<Solid>())
+                  foreach(Face solidFace in solid.Faces)
+                     if(!solidFace.MaterialElementId.Equals(plan.Material))_doc.Paint(plan.Created,solidFace,plan.Material);
             }
          }
          if(_bim==null)
