@@ -301,12 +301,12 @@ internal sealed class MicRecorder : IDisposable
             writer.Write(36 + dataSize);
             writer.Write("WAVE"u8.ToArray());
             writer.Write("fmt "u8.ToArray());
-            writer.Write((int)16);
+            writer.Write(16);
             writer.Write((short)1); // PCM
             writer.Write((short)1); // mono
             writer.Write(SampleRate);
             // Byte rate for 16-bit mono: 16000 × 2 = 32000; the block align of 2 follows.
-            writer.Write((int)(SampleRate * 2));
+            writer.Write(SampleRate * 2);
             writer.Write((short)2);
             writer.Write((short)16);
             writer.Write("data"u8.ToArray());

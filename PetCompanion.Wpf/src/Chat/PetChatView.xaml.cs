@@ -295,7 +295,7 @@ namespace PetCompanion.Wpf.Chat
             // The balance line uses the Pixels this panel already read.
             var window = new Setup.AiSuitePlansWindow(new Setup.AiAccountView(
                 supported, "", null,
-                true, signedIn, signedIn ? (bool?)false : null,
+                true, signedIn, signedIn ? false : null,
                 _replyPixels?.Balance, download));
             // After the plans window closes the account may have changed, so the selector is
             // redrawn from the brain.
@@ -358,7 +358,7 @@ namespace PetCompanion.Wpf.Chat
             // Delegate equality compares target and method. The host's hooks are cleared only
             // while they still point at this view's CanOffer; a newer panel that rebound them
             // keeps its own.
-            if (_session.Brain is Core.Chat.ProductBrain cap && cap.ActionAvailable == (Func<CompanionAction, bool>)CanOffer)
+            if (_session.Brain is Core.Chat.ProductBrain cap && cap.ActionAvailable == CanOffer)
             {
                 cap.ActionAvailable = null;
                 cap.UnbindCapabilityUi();

@@ -109,11 +109,11 @@ namespace PetCompanion.Wpf.Settings
             {
                 // BeginInvoke can throw once the window and its dispatcher are shutting down; that
                 // case is swallowed below.
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     _pixels = px;
                     ShowCloudStatus();
-                }));
+                });
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is System.Threading.Tasks.TaskCanceledException)
             {
@@ -128,7 +128,7 @@ namespace PetCompanion.Wpf.Settings
             {
                 // Changed may be raised off the UI thread, so the redraw is queued on the
                 // dispatcher.
-                Dispatcher.BeginInvoke((Action)ShowCloudStatus);
+                Dispatcher.BeginInvoke(ShowCloudStatus);
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is System.Threading.Tasks.TaskCanceledException)
             {
@@ -349,11 +349,11 @@ namespace PetCompanion.Wpf.Settings
         {
             // Changed may arrive off the UI thread. A redraw failure is logged rather than thrown
             // on the dispatcher.
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 try { ShowSmartStatus(); }
                 catch (Exception ex) { _log.Warn("Settings: Smart Pet status: " + ex.Message); }
-            }));
+            });
         }
 
         private void ShowSmartStatus()
