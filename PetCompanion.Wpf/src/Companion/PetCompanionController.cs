@@ -1770,9 +1770,9 @@ namespace PetCompanion.Wpf.Companion
         private void LookForGuideTarget()
         {
             if (_guide is null || _guideLooking || _session.RevitUi is not { } ui) return;
-            var gen = _guide;
-            var gi = _guideStep;
-            var step = gen.Steps[gi];
+            var plan = _guide;
+            var stepIndex = _guideStep;
+            var step = plan.Steps[stepIndex];
             // Only one lookup is in flight at a time. The 600 ms timer keeps ticking while a slow
             // automation call runs, and without this flag the ticks would stack up one worker
             // after another.
@@ -1788,7 +1788,7 @@ namespace PetCompanion.Wpf.Companion
                 // The walkthrough may have been stopped, or moved on, while the
                 // lookup ran. Either way this answer is about a step nobody is
                 // standing beside any more.
-                if (!ReferenceEquals(_guide, gen) || _guideStep != gi || t.Status != TaskStatus.RanToCompletion) return;
+                if (!ReferenceEquals(_guide, plan) || _guideStep != stepIndex || t.Status != TaskStatus.RanToCompletion) return;
                 var (target, dialog) = t.Result;
                 // A dialog opening is not something the user has decided anything
                 // about; it is Revit replying. Only a dialog that was actually up
