@@ -36,7 +36,7 @@ internal static class PetVoice
         for (int i = 0; i < x.Length; i++) x[i] = recording[i] / 32768.0;
         x = TrimSilence(x, sourceRate);
 
-        double girlRise = mood switch
+        double moodShift = mood switch
         {
             PetMood.Excited => 0.8,
             PetMood.Happy => 0.4,
@@ -45,7 +45,7 @@ internal static class PetVoice
         };
         // The name adds one of five steps of 0.35 semitone, from -0.7 to +0.7; a female voice at a
         // Friendly mood lands between 3.3 and 4.7 semitones up.
-        double semitones = (female ? 4.0 : 6.5) + (Hash(name ?? "") % 5 - 2) * 0.35 + girlRise;
+        double semitones = (female ? 4.0 : 6.5) + (Hash(name ?? "") % 5 - 2) * 0.35 + moodShift;
 
         double tempo = mood switch
         {
