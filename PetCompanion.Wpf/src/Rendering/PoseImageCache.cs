@@ -169,10 +169,10 @@ public sealed class PoseImageCache
             ? working
             : new FormatConvertedBitmap(working, PixelFormats.Bgra32, null, 0);
 
-        var width2 = bgra.PixelWidth;
-        var height2 = bgra.PixelHeight;
-        var stride = width2 * 4;
-        var pixels = new byte[stride * height2];
+        var pixelWidth = bgra.PixelWidth;
+        var pixelHeight = bgra.PixelHeight;
+        var stride = pixelWidth * 4;
+        var pixels = new byte[stride * pixelHeight];
         bgra.CopyPixels(pixels, stride, 0);
 
         var cleared = 0;
@@ -195,7 +195,7 @@ public sealed class PoseImageCache
             log.Info($"Pose '{label}': cleared {cleared} near-transparent pixels (alpha < {alphaCutoff})");
         }
 
-        var result = BitmapSource.Create(width2, height2, 96, 96, PixelFormats.Bgra32, null, pixels, stride);
+        var result = BitmapSource.Create(pixelWidth, pixelHeight, 96, 96, PixelFormats.Bgra32, null, pixels, stride);
         result.Freeze();
         return result;
     }
