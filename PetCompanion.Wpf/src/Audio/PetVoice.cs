@@ -167,7 +167,7 @@ internal static class PetVoice
             };
             t += step * arc * contour;
             // time counts output samples at the output rate, which matches Rate.
-            time += 1.0 / 22050;
+            time += 1.0 / Rate;
         }
         return list.ToArray();
     }

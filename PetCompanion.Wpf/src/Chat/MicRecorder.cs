@@ -83,9 +83,9 @@ internal sealed class MicRecorder : IDisposable
     }
 
     private nint _handle;
-    private int _rate = 16000;
+    private int _rate = SampleRate;
     private int _channels = 1;
-    private int _bufferBytes = 16000 * 2 / 5;
+    private int _bufferBytes = SampleRate * 2 / 5;
     private readonly List<(nint Header, nint Data)> _buffers = new();
     private readonly MemoryStream _pcm = new();
     private Timer? _poll;
@@ -285,7 +285,7 @@ internal sealed class MicRecorder : IDisposable
         }
         // Fewer than 4000 samples, a quarter second at 16 kHz, returns null, though LastPeak and
         // LastBytes are still updated.
-        if (samples.Length < 16000 / 4)
+        if (samples.Length < SampleRate / 4)
         {
             return null; // under a quarter second
         }
