@@ -188,7 +188,7 @@ internal sealed class WindowsVoice : IDisposable
 
         // Purging first makes a new sentence cut off the one still playing instead of queueing
         // after it.
-        Call(voice, "Speak", markup, 0x1 | 0x2 | 0x8);   // async | purge pending | XML
+        Call(voice, "Speak", markup, SpeakAsync | PurgeBeforeSpeak | IsXml);
     }
 
     public void Stop()

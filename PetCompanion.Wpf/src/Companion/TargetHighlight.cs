@@ -53,7 +53,7 @@ public sealed class TargetHighlight : IDisposable
         };
         // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT
         _window.SourceInitialized += (_, _) => NativeApi.AddExStyle(new WindowInteropHelper(_window).Handle,
-            0x08000000L | 0x80L | 0x20L);
+            NativeApi.WS_EX_NOACTIVATE | NativeApi.WS_EX_TOOLWINDOW | 0x20L);
         _timer = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = Linger };
         _timer.Tick += (_, _) => FadeOut();
     }
