@@ -541,7 +541,7 @@ namespace PetCompanion.Wpf.Companion
         /// Nothing here crowds the tool bar: the first host to try had no
         /// deep bar at all, the second had a small one, and a game that grows
         /// by itself is a wallpaper element rather than a thing people reach
-        /// for. The pet gets a speech bubble inviting a break (OC-26): a lone
+        /// for. The pet gets a speech bubble inviting a break: a lone
         /// button is too easy to scroll past while working.
         /// </summary>
         /// <summary>Public so a menu or a chat reply can start it without going through an offer.</summary>
@@ -605,7 +605,7 @@ namespace PetCompanion.Wpf.Companion
         /// chat window sitting in another application can never pull the pet
         /// forward: focus lives in whichever app owns it, and the pet then
         /// has certainty it can neither steal it nor drag Revit aloft. The
-        /// pet floats only while Revit is what its owner shows (see OC-18).
+        /// pet floats only while Revit is what its owner shows.
         /// </summary>
         private void KeepInFrontOfTools()
         {
@@ -865,7 +865,7 @@ namespace PetCompanion.Wpf.Companion
             // the change is only where a pick-up that begins travelling may
             // legitimately stop first.
             //
-            // HoldFace also replaces the face claim (OC-12) - before it existed
+            // HoldFace also replaces the face claim - before it existed
             // the times matched because CancelActivity's restore and Walk's
             // claim both ran, and that is what we are here to fix.
             WithViewModel(vm =>
@@ -1057,7 +1057,7 @@ namespace PetCompanion.Wpf.Companion
             // did, 35 times in one ten-second session.
             if (_help?.Tutorials.IsRunning == true) return;
             // Modal help owns the speech; per-control narration behind it is a noise
-            // nobody asked for (OCI-024).
+            // nobody asked for.
             if (_window.ViewModel.Help is not null)
             {
                 // Hover narration closes an open help menu rather than speaking behind it.
@@ -1076,7 +1076,7 @@ namespace PetCompanion.Wpf.Companion
         /// </summary>
         public void Alert(string key, string text)
         {
-            // OC-12: suppression now means "silent", not "silent and still".
+            // Suppression now means "silent", not "silent and still".
             if (_window is null) return;
             var prefs = _session.Preferences;
             if (prefs.DoNotDisturb || prefs.IsSnoozed || prefs.Speech == SpeechMode.Silent) return;
@@ -1303,7 +1303,7 @@ namespace PetCompanion.Wpf.Companion
                 _ => null, AnchorRect, CloseTargetRect());
             if (target is not { } rect) return;
             // Retargeting the ring reveals it through the same animation as a
-            // fresh show (OC-12), so only do it when a ring is wanted
+            // fresh show, so only do it when a ring is wanted
             if (_tour.Phase == TourPhase.InTool) HighlightRect(rect);
             ApproachRect(rect);
         }
