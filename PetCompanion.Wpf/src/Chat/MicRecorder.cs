@@ -83,9 +83,9 @@ internal sealed class MicRecorder : IDisposable
     }
 
     private nint _handle;
-    private int _rate = 16000;
+    private int _rate = SampleRate;
     private int _channels = 1;
-    private int _bufferBytes = 16000 * 2 / 5;
+    private int _bufferBytes = SampleRate * 2 / 5;
     private readonly List<(nint Header, nint Data)> _buffers = new();
     private readonly MemoryStream _pcm = new();
     private Timer? _poll;
@@ -285,7 +285,7 @@ internal sealed class MicRecorder : IDisposable
         }
         // Fewer than 4000 samples, a quarter second at 16 kHz, returns null, though LastPeak and
         // LastBytes are still updated.
-        if (samples.Length < 16000 / 4)
+        if (samples.Length < SampleRate / 4)
         {
             return null; // under a quarter second
         }
@@ -301,12 +301,12 @@ internal sealed class MicRecorder : IDisposable
             writer.Write(36 + dataSize);
             writer.Write("WAVE"u8.ToArray());
             writer.Write("fmt "u8.ToArray());
-            writer.Write((int)16);
+            writer.Write(16);
             writer.Write((short)1); // PCM
             writer.Write((short)1); // mono
             writer.Write(SampleRate);
             // Byte rate for 16-bit mono: 16000 × 2 = 32000; the block align of 2 follows.
-            writer.Write((int)(SampleRate * 2));
+            writer.Write(SampleRate * 2);
             writer.Write((short)2);
             writer.Write((short)16);
             writer.Write("data"u8.ToArray());
