@@ -66,6 +66,16 @@ public sealed class DracoFixOptimizer : IGlbOptimizer
 
     public string Name => "gltf-pipeline (Draco)";
 
+    /// <summary>The package root for a picked launcher or script: the file's folder, or its parent
+    /// when that folder is bin. Example: <c>&lt;root&gt;\bin\gltf-pipeline.js</c> and
+    /// <c>&lt;root&gt;\gltf-pipeline.cmd</c> both give <c>&lt;root&gt;</c>.</summary>
+    public static string RootOf(string pickedFile)
+    {
+        var dir = Path.GetDirectoryName(pickedFile);
+        return string.Equals(Path.GetFileName(dir), "bin", StringComparison.OrdinalIgnoreCase)
+            ? Path.GetDirectoryName(dir) : dir;
+    }
+
     private string Script
     {
         get

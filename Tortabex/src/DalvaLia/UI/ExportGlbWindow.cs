@@ -339,13 +339,7 @@ OptimizerRootBox.Text = Core.Settings.Load().OptimizerRoot ?? string.Empty;
         if (dlg.ShowDialog(this) != true)
             return;
 
-        // The file's folder, or its parent when the folder is bin, taken as the package root.
-        var dir  = Path.GetDirectoryName(dlg.FileName);
-        // Example: picking <root>\bin\gltf-pipeline.js gives <root>, and <root>\gltf-pipeline.cmd
-        // gives <root> too.
-        var root = string.Equals(Path.GetFileName(dir), "bin", StringComparison.OrdinalIgnoreCase)
-            ? Path.GetDirectoryName(dir) : dir;
-        OptimizerRootBox.Text = root ?? string.Empty;
+        OptimizerRootBox.Text = Publishing.DracoFixOptimizer.RootOf(dlg.FileName) ?? string.Empty;
     }
 
     private void OnSelectInRevit(object sender, RoutedEventArgs e)

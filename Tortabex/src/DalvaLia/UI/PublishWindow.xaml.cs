@@ -289,12 +289,7 @@ namespace DalvaLia.UI
             if (!string.IsNullOrWhiteSpace(OptimizerRootBox.Text) && Directory.Exists(OptimizerRootBox.Text))
                 dialog.InitialDirectory = OptimizerRootBox.Text;
             if (dialog.ShowDialog(this) != true) return;
-            // The picked file's folder is the root, or its parent when that folder is bin, so a
-            // launcher in the root and bin\gltf-pipeline.js both give the package root.
-            string folder = Path.GetDirectoryName(dialog.FileName);
-            if (string.Equals(Path.GetFileName(folder), "bin", StringComparison.OrdinalIgnoreCase))
-                folder = Path.GetDirectoryName(folder);
-            OptimizerRootBox.Text = folder ?? string.Empty;
+            OptimizerRootBox.Text = DracoFixOptimizer.RootOf(dialog.FileName) ?? string.Empty;
             RefreshOptimizerNote();
         }
 
