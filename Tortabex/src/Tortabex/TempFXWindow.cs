@@ -608,6 +608,15 @@ namespace Tortabex
         }
 
         /// <summary>
+        /// The user preset a "name - description" row stands for: the key whose entry matches the
+        /// row, so a name that itself contains " - " is still found; else the text before the first
+        /// " - ".
+        /// </summary>
+        private string PresetNameOf(string entry) =>
+            _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == entry)
+                ?? entry.Split(new[] { " - " }, StringSplitOptions.None)[0];
+
+        /// <summary>
         /// A placeholder row is shown when there are no user presets. Every handler that reads this
         /// list checks for that text first.
         /// </summary>
@@ -637,10 +646,7 @@ namespace Tortabex
             string selectedPreset = _presetsListBox.SelectedItem.ToString();
             if (selectedPreset.StartsWith("(No custom presets)")) return;
 
-            // List entries read "name - description"; the key is the one whose entry matches the
-            // selected row, so a name that itself contains " - " is still found.
-            var presetName = _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == selectedPreset)
-                ?? selectedPreset.Split(new[] { " - " }, StringSplitOptions.None)[0];
+            var presetName = PresetNameOf(selectedPreset);
             if (_userPresets.ContainsKey(presetName))
             {
                 var preset = _userPresets[presetName];
@@ -1127,10 +1133,8 @@ namespace Tortabex
                 return;
             }
 
-            // Name is the key whose "name - description" entry matches the selected row.
             string selectedEntry = _presetsListBox.SelectedItem.ToString();
-            string presetName = _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == selectedEntry)
-                ?? selectedEntry.Split(new[] { " - " }, StringSplitOptions.None)[0];
+            string presetName = PresetNameOf(selectedEntry);
 
             RenamePresetDialog dialog = new RenamePresetDialog(presetName);
             dialog.Owner = this;
@@ -1163,8 +1167,7 @@ namespace Tortabex
             }
 
             string selectedEntry = _presetsListBox.SelectedItem.ToString();
-            string presetName = _userPresets.Keys.FirstOrDefault(k => k + " - " + _userPresets[k].Description == selectedEntry)
-                ?? selectedEntry.Split(new[] { " - " }, StringSplitOptions.None)[0];
+            string presetName = PresetNameOf(selectedEntry);
 
             var result = ModernMessageBox.Show($"Delete preset '{presetName}'?", "Confirm Delete",
                                     MessageBoxButton.YesNo, MessageBoxImage.Question);
