@@ -216,7 +216,8 @@ internal class Program
         };
 
         // The plugin is opened read-write in place, so the patch overwrites the input file;
-        // verification afterwards reads a separate copy so this open handle does not block it.
+        // verification afterwards reads a separate copy once this handle is closed, as an open
+        // read-write handle would block the copy.
         using (var assemblyDef = AssemblyDefinition.ReadAssembly(dllPath, readerParams))
         {
             var changed = 0;
@@ -249,19 +250,19 @@ internal class Program
             {
                 Console.WriteLine($"PatchPixyRevitRefs: Revit API references already at {targetVersion} in {dllPath}.");
             }
-
-            // Verification runs even when nothing changed, so a file already at the target still
-            // gets an independent read of its references before exit code 0.
-            if (!VerifyPatched(dllPath, targetVersion, out var mismatches))
-            {
-                Console.Error.WriteLine(
-                    "PatchPixyRevitRefs: verification failed for " + dllPath + ". Still mismatched: " +
-                    string.Join(", ", mismatches));
-                return 4;
-            }
-
-            Console.WriteLine($"PatchPixyRevitRefs: verified Revit API refs at {targetVersion}.");
-            return 0;
         }
+
+        // Verification runs even when nothing changed, so a file already at the target still
+        // gets an independent read of its references before exit code 0.
+        if (!VerifyPatched(dllPath, targetVersion, out var mismatches))
+        {
+            Console.Error.WriteLine(
+                "PatchPixyRevitRefs: verification failed for " + dllPath + ". Still mismatched: " +
+                string.Join(", ", mismatches));
+            return 4;
+        }
+
+        Console.WriteLine($"PatchPixyRevitRefs: verified Revit API refs at {targetVersion}.");
+        return 0;
     }
 }
