@@ -112,4 +112,23 @@ public class ChatTests
         Assert.False(result.OperationFailed);
         Assert.True(result.ActionVerified);
     }
+
+    [Fact]
+    public async Task A_button_whose_action_awaits_a_choice_of_two_approvals_shows_both()
+    {
+        var (brain, pet) = Shipped.Brain();
+        using var _ = pet;
+        Func<CompanionAction, bool> offer = a => CompanionActions.IsValid(a, brain.Reference);
+        brain.ActionAvailable = offer;
+        brain.BindCapabilityUi(offer, (a, _) => Task.FromResult(new ChatReply
+        {
+            Text = "Which one?", ActionStatus = "awaiting_approval",
+            ActionButtons = [new("capability", "First", CompanionActionKind.Capability, "a"), new("capability", "Second", CompanionActionKind.Capability, "b")]
+        }));
+
+        var reply = await brain.AskAsync("open the kinetic facade", CancellationToken.None);
+        var result = await brain.ExecuteCapabilityButtonAsync(Assert.Single(reply.ActionButtons, b => b.Label == "Open Kinetic Facade"), CancellationToken.None);
+
+        Assert.Equal(new[] { "First", "Second" }, result.ActionButtons.Select(b => b.Label));
+    }
 }

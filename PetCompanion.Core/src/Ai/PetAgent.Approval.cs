@@ -86,7 +86,7 @@ public sealed partial class PetAgent
             {
                 Phase = result.Status == "awaiting_approval" ? "awaiting_approval" : result.Failed ? current.Phase : result.Verified ? "completed" : current.Phase,
                 Result = Bounded(result.Message, 2000), Status = result.Status,
-                ApprovalToken = result.Status == "awaiting_approval" ? result.Buttons?.SingleOrDefault()?.Target : null
+                ApprovalToken = result.Status == "awaiting_approval" && result.Buttons is [{ } next] ? next.Target : null
             };
         }
         ChatDiagnostics.Current?.Record("task_finished", new { tool, status = result.Status, verified = result.Verified });

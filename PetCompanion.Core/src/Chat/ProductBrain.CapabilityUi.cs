@@ -221,7 +221,7 @@ namespace PetCompanion.Core.Chat
             // A button press counts as the user's confirmation, so a single pending confirmation
             // is approved straight away rather than shown again.
             if (result2.Status == "awaiting_approval" &&
-                result2.Buttons?.SingleOrDefault() is { } confirmation)
+                result2.Buttons is [{ } confirmation])
                 result2 = await Capabilities.ApproveAsync(confirmation.Target, cancel);
             return Localize(result2.ToReply());
         }
@@ -279,7 +279,7 @@ namespace PetCompanion.Core.Chat
             // The same sole-pending rule applies as for capability buttons, so a speech install is
             // tracked only when it is the single approval on offer.
             if (result.Status == "awaiting_approval" &&
-                result.Buttons?.SingleOrDefault() is { } awaiting && Capabilities.IsSolePending(awaiting.Target))
+                result.Buttons is [{ } awaiting] && Capabilities.IsSolePending(awaiting.Target))
                 _presentedApproval = awaiting.Target;
             return result.ToReply();
         }
