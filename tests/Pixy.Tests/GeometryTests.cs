@@ -234,6 +234,8 @@ public class GeometryTests
     {
         Assert.Equal((FilterOp.AtLeast, "5 m"), FilterRule.SplitExpression(" >= 5 m"));
         Assert.Equal((FilterOp.EqualsValue, "Wall"), FilterRule.SplitExpression("Wall"));
+        Assert.Equal((FilterOp.Less, "3"), FilterRule.SplitExpression("≺ 3"));
+        Assert.Equal((FilterOp.Greater, "3"), FilterRule.SplitExpression("≻ 3"));
 
         var rule = FilterRule.Create(FilterKind.Number, FilterOp.Between, "2 m <=> 500", false, [Metre, Millimetre], Millimetre);
         // The bare 500 takes the other bound's unit (metres), and the bounds are stored in feet.
