@@ -381,7 +381,7 @@ namespace Tortabex
                 Thickness padding = headerButton.Padding;
                 // Created once and reused. The reference check below relies on it to tell the
                 // compact state apart from the full one.
-                var compact = PixyIcons.Icon(PixyIcons.Kinds.Close + "-c", Brushes.White, 16);
+                var compact = PixyIcons.Icon(PixyIcons.Pick, Brushes.White, 16);
                 headerButton.SizeChanged += (s, e) =>
                 {
                     bool tight = e.NewSize.Width < 110;
