@@ -693,6 +693,7 @@ namespace Tortabex
 <ControlTemplate TargetType=""CheckBox""
                  xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""
                  xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"">
+  <StackPanel Orientation=""Horizontal"">
     <Border x:Name=""TrackBorder""
             Width=""42""
             Height=""22""
@@ -747,6 +748,9 @@ namespace Tortabex
             </Border>
         </Grid>
     </Border>
+    <!-- The box's own text, right of the track -->
+    <ContentPresenter Margin=""8,0,0,0"" VerticalAlignment=""Center""/>
+  </StackPanel>
     <ControlTemplate.Triggers>
         <Trigger Property=""IsMouseOver"" Value=""True"">
             <Setter TargetName=""TrackBorder"" Property=""Opacity"" Value=""0.92""/>
