@@ -38,9 +38,11 @@ namespace RevitPano.UI
                 }
                 // The render pipeline calls this lazily, reloading settings each time, so a token
                 // that expires during a long render can be renewed mid-run; an empty string is
-                // passed when renewal fails.
+                // passed when renewal fails. The window handle is read here, on the UI thread, as
+                // the pipeline calls from its background task.
+                var owner = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                 var tokenProvider = new Func<string>(() =>
-                    DalvaLia.Core.PixyCloudAuth.EnsureToken(Settings.Load(), new System.Windows.Interop.WindowInteropHelper(this).Handle)?.TortabexCloudToken ?? "");
+                    DalvaLia.Core.PixyCloudAuth.EnsureToken(Settings.Load(), owner)?.TortabexCloudToken ?? "");
 
                 // A different render input may be chosen than the image on screen; the status line
                 // reports the substituted file name.
