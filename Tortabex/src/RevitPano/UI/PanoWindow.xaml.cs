@@ -55,6 +55,8 @@ namespace RevitPano.UI
                 bool isStill = IsStillFile(inputPath);
                 bool manual = _manualEdit.IsChecked == true;
                 string? manualPrompt = _finalPrompt.Text;
+                string? renameText = _renameBox.Text;
+                int sizeIdx = _size.SelectedIndex;
                 bool needsAgent = !manual && _selectedPresetName == null;
                 string? fallbackScene = FallbackScene();
                 // These values reach the pipeline through process-wide environment variables
@@ -112,10 +114,10 @@ namespace RevitPano.UI
 
                         bool picturePad = _mode.Selected == DalvaLia.UI.PromptClarify.ModeIndex(DalvaLia.UI.PromptClarify.ModeOther);
                         string aspectTag = picturePad
-                            ? SizePicker.AspectTagForWindow(_size.SelectedIndex, _mode.Selected)
+                            ? SizePicker.AspectTagForWindow(sizeIdx, _mode.Selected)
                             : null;
                         var clarify = DalvaLia.UI.PromptClarify.Build(
-                            resolvedMode, userBrief, _renameBox.Text, bimFacts,
+                            resolvedMode, userBrief, renameText, bimFacts,
                             attachedImages: attachedImages,
                             useOnlyWritten: bva.epy.bLD().Equals(Environment.GetEnvironmentVariable(bva.epy.bLE()), StringComparison.OrdinalIgnoreCase),
                             picturePad: picturePad,
