@@ -57,6 +57,8 @@ namespace RevitPano.UI
                 string? manualPrompt = _finalPrompt.Text;
                 string? renameText = _renameBox.Text;
                 int sizeIdx = _size.SelectedIndex;
+                bool promptAvailable = IsControlAvailable(this, _finalPrompt);
+                var selectionWord = FallbackModeWord();
                 bool needsAgent = !manual && _selectedPresetName == null;
                 string? fallbackScene = FallbackScene();
                 // These values reach the pipeline through process-wide environment variables
@@ -130,11 +132,10 @@ namespace RevitPano.UI
                         Environment.SetEnvironmentVariable(bva.epy.bLH(), resolvedMode);
                         Environment.SetEnvironmentVariable(bva.epy.bLI(), clarify.UseOnlyWritten ? bva.epy.bLJ() : bva.epy.bLK());
                     }
-                    else if (true && IsControlAvailable(this, _finalPrompt))
+                    else if (true && promptAvailable)
                     {
-                        var selectionWord = FallbackModeWord();
                         var clarify = DalvaLia.UI.PromptClarify.Build(
-                            Modes[_mode.Selected], manualPrompt, _renameBox.Text, bimFacts, selectionWord,
+                            Modes[_mode.Selected], manualPrompt, renameText, bimFacts, selectionWord,
                             useOnlyWritten: bva.epy.bLL().Equals(Environment.GetEnvironmentVariable(bva.epy.bLM()), StringComparison.OrdinalIgnoreCase));
                         if (clarify.Level == DalvaLia.UI.PromptClarify.DclNone)
                             throw new Exception(bva.epy.bLN() + DalvaLia.UI.PromptClarify.DclMinPhrase + bva.epy.bLO());
