@@ -59,6 +59,7 @@ namespace RevitPano.UI
                 int sizeIdx = _size.SelectedIndex;
                 bool promptAvailable = IsControlAvailable(this, _finalPrompt);
                 var selectionWord = FallbackModeWord();
+                bool useOnlyAvailable = IsControlAvailable(this, _useOnlyCb);
                 bool needsAgent = !manual && _selectedPresetName == null;
                 string? fallbackScene = FallbackScene();
                 // These values reach the pipeline through process-wide environment variables
@@ -162,7 +163,7 @@ namespace RevitPano.UI
                         {
                             promptText = ResolvePrompt(presetPrompt, modelTag);
                         }
-                        var uoo = IsControlAvailable(this, _useOnlyCb)
+                        var uoo = useOnlyAvailable
                             ? bva.epy.bLU().Equals(Environment.GetEnvironmentVariable(bva.epy.bLV()), StringComparison.OrdinalIgnoreCase)
                             : bva.epy.bLY().Equals(Environment.GetEnvironmentVariable(bva.epy.bLZ()), StringComparison.OrdinalIgnoreCase);
                         var optionParts = new List<string>();
