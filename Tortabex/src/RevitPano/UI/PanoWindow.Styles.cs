@@ -472,16 +472,16 @@ public partial class PanoWindow : Window
 
     /// <summary>
     /// The first arm joins both ends of the day, and the second repeats its phrase, so hours below 6
-    /// and from 21 onward share the low-light phrase. The phrase text and the band bounds are offset
-    /// from TimePhrase; each arm returns what is written for that range.
+    /// and from 21 onward share the low-light phrase. The bands share their bounds with TimePhrase,
+    /// so the interior phrase for an hour matches its band.
     /// </summary>
     private static string InteriorDaylightPhrase(double h) => h switch
     {
         < 4.5 or >= 21 => "low-angle or no direct sunlight with primary artificial lighting",
         < 6 => "low-angle or no direct sunlight with primary artificial lighting",
-        < 7.5 => "bright directional sunlight with well-defined window transmission shadows",
-        < 10 => "early morning sunlight with balanced artificial and natural light",
-        < 14 => "morning sunlight with extended artificial lighting",
+        < 7.5 => "early morning sunlight with balanced artificial and natural light",
+        < 10 => "morning sunlight with extended artificial lighting",
+        < 14 => "bright directional sunlight with well-defined window transmission shadows",
         < 16.5 => "early afternoon sunlight with lower angle and natural window shadows",
         < 18.5 => "late afternoon sunlight with increasing lamp contribution",
         < 19.5 => "late afternoon transitional light with stronger artificial contribution",
