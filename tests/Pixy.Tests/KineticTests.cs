@@ -216,6 +216,17 @@ public class FinRuleTests
         options.PanelSpacingCm = -1;
         Assert.False(options.TryValidate(out _));
     }
+
+    [Fact]
+    public void Every_listed_relief_shape_draws_its_own_field()
+    {
+        // Sampled over a 5 by 5 grid, no two listed shapes give the same field.
+        var fields = FinReliefSettings.Shapes.Select(shape => string.Join(",",
+            from u in new[] { 0.1, 0.3, 0.5, 0.7, 0.9 }
+            from v in new[] { 0.1, 0.3, 0.5, 0.7, 0.9 }
+            select FinRelief.Evaluate(new FinReliefSettings { Enabled = true, Shape = shape }, u, v).ToString("F6")));
+        Assert.Equal(FinReliefSettings.Shapes.Length, fields.Distinct().Count());
+    }
 }
 
 public class KineticRegionTests

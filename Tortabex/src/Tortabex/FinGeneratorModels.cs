@@ -59,7 +59,7 @@ public sealed class FinGeneratorControlHandle
 public sealed class FinReliefSettings
 {
     public bool Enabled { get; set; }
-    public string Shape { get; set; } = "FBM";
+    public string Shape { get; set; } = "Ripple";
     public string MixShape { get; set; } = "None";
     public double MixAmount { get; set; } = 0.35;
     public double MinCm { get; set; } = 6;
@@ -75,7 +75,8 @@ public sealed class FinReliefSettings
     /// </summary>
     public FinReliefSettings Clone() => (FinReliefSettings)MemberwiseClone();
     /// <summary>
-    /// Shape and MixShape are plain strings and nothing checks them against this list.
+    /// Shape and MixShape are plain strings and nothing checks them against this list. Ripple is
+    /// the sine that FinRelief falls back to for any name it does not know.
     /// </summary>
-    public static readonly string[] Shapes = ["FBM", "Ripple", "Fractal", "Chirp", "Terrace", "Spiral", "Noise"];
+    public static readonly string[] Shapes = ["Ripple", "Dunes", "Rings", "Waves", "Terraces", "Bulge", "Noise"];
 }
