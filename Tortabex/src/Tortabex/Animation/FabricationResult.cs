@@ -4,18 +4,18 @@ using System.Linq;
 namespace Tortabex.Animation
 {
     /// <summary>One machinable piece: its centre in feet, its sizes in millimetres and its
-    /// outline in the panel's u/v.</summary>
+    /// outline in millimetres in the panel's u/v.</summary>
     public sealed class FabPiece
     {
         /// <summary>
-        /// Index, Type, Centre, sizes and outline describe one piece; Centre and Outline are in
-        /// feet, sizes in millimetres.
+        /// Index, Type, Centre, sizes and outline describe one piece; Centre is in feet,
+        /// sizes and Outline in millimetres.
         /// </summary>
         public int Index;
         public string Type;
         public Vec3 Centre;         // feet
         public double LengthMm, WidthMm, ThicknessMm;
-        public List<List<(double U, double V)>> Outline;   // feet in the panel's u/v
+        public List<List<(double U, double V)>> Outline;   // millimetres in the panel's u/v
         public double AreaM2, VolumeM3, OpenAreaPercent;
     }
 
