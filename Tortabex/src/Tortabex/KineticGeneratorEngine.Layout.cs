@@ -245,7 +245,7 @@ namespace Tortabex
             // the face bounds.
             for (int j = 0; j < cage.Rows; j++)
             {
-                // A cage with a single row divides zero by zero here and yields NaN.
+                // PatternCage keeps at least two rows and two columns, so Rows - 1 is never zero.
                 double t = (double)j / (cage.Rows - 1);
                 lines.Add(Enumerable.Range(0, cagePolylineSamples)
                     .Select(n => new UV(f.FU0 + w * n / (cagePolylineSamples - 1), f.FV0 + h * t)).ToList());

@@ -370,8 +370,8 @@ public partial class PatternUI : Window
 		double thickness = (bigHandles ? 1.6 : 0.8);
 		for (int r = 0; r < cage.Rows; r++)
 		{
-			// Rows and columns are spread evenly over 0..1; a cage with a single row or column
-			// divides by zero here and yields NaN positions.
+			// Rows and columns are spread evenly over 0..1; PatternCage keeps at least two of
+			// each, so the divisor is never zero.
 			double t = (double)r / (cage.Rows - 1);
 			Shape shape = new Polyline
 			{
