@@ -1,4 +1,7 @@
 using Tortabex.Animation;
+using FastPreview = Tortabex.PatternLab.FastPreview;
+using Geo = Tortabex.PatternLab.Geo;
+using V2 = Tortabex.PatternLab.V2;
 using Xunit;
 
 namespace Pixy.Tests;
@@ -133,5 +136,28 @@ public class AnimationTests
         var refused = Assert.Throws<InvalidOperationException>(() => { _ = VideoExporter.ExportAsync(scene, layout, TopView(), video, null, CancellationToken.None); });
         Assert.Contains("No video encoder found", refused.Message);
         Assert.False(File.Exists(video.OutputPath));
+    }
+
+    private static object Call(string name, params object[] args) => typeof(Tortabex.PatternGenerator)
+        .GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
+
+    [Fact]
+    public void FadeHolesStayClosedWhereAPieceIsKept()
+    {
+        // Holes mode: the left piece keeps its size, the right one fades to half; only the right
+        // one is cut from the slab and given a morphing unit.
+        var map = Tortabex.PatternLab.FaceMap.PlanarMap(10, 5, new double[3], new[] { 1.0, 0, 0 }, new[] { 0, 1.0, 0 }, new[] { 0, 0, 1.0 });
+        var outer = Geo.Rect(0, 0, 10, 5);
+        var full = new List<List<V2>> { Geo.Rect(2, 2, 3, 3), Geo.Rect(6, 2, 7, 3) };
+        var faded = new List<List<V2>> { full[0], Geo.Rect(6.25, 2.25, 6.75, 2.75) };
+        var units = new List<AnimationUnit>();
+        Call("BuildFadeUnits", new Tortabex.PatternOptions { CreateHoles = true }, outer, new List<List<V2>>(),
+            map, 0.0, 0.5, faded, full, units);
+        var oneHole = new List<float>();
+        FastPreview.Slab(oneHole, map, outer, new List<List<V2>> { full[1] }, 0.001, 0.501, 0);
+
+        Assert.Equal(2, units.Count);
+        Assert.Equal(oneHole.Count / 9, units[0].Mesh.TriangleCount);
+
     }
 }

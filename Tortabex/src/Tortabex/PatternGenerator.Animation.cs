@@ -402,11 +402,11 @@ namespace Tortabex
                 // Holes mode: the background is a flat uniform-depth slab and every full
                 // piece is a hole whose depth follows its fade amount — faded-away pieces
                 // reveal the back wall, kept pieces stay closed.
-                var all = new System.Collections.Generic.List<System.Collections.Generic.List<V2>>(hs);
+                var all = new System.Collections.Generic.List<System.Collections.Generic.List<V2>>(hs.Where(h => FactorOf(h) < 0.999));
                 all.AddRange(faceOpenings);
                 var bg = new System.Collections.Generic.List<float>();
-                // The background slab is cut by every cleaned piece and by every face opening, so
-                // each hole can morph on its own.
+                // The background slab is cut by every cleaned piece that fades and by every face
+                // opening, so each hole can morph on its own.
                 FastPreview.Slab(bg, map, outer, all, LabSurfaceMicroOffset, LabSurfaceMicroOffset + T, facet);
                 if (bg.Count >= 9) units.Add(new AnimationUnit { Mesh = new TriangleMesh(bg.ToArray()), OrderKey = 0,
                     Supports = AnimationProperties.None });
