@@ -142,7 +142,7 @@ public class AnimationTests
         .GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
 
     [Fact]
-    public void FadeHolesStayClosedWhereAPieceIsKept()
+    public void FadeHolesStayClosedWhereAPieceIsKept_AndHingedDoorsSwingTheSameWhereverTheyStand()
     {
         // Holes mode: the left piece keeps its size, the right one fades to half; only the right
         // one is cut from the slab and given a morphing unit.
@@ -159,5 +159,16 @@ public class AnimationTests
         Assert.Equal(2, units.Count);
         Assert.Equal(oneHole.Count / 9, units[0].Mesh.TriangleCount);
 
+        // A 1 by 2 ft door at the frame's left edge and the same door 4 ft along move alike.
+        var door = Geo.Rect(0, 0, 1, 2);
+        var moved = door.Select(p => new V2(p.X + 4, p.Y)).ToList();
+        var here = (Func<V2, double, V2>)Call("OpeningMotion", "HingedDoor", door, new V2(0.5, 1));
+        var there = (Func<V2, double, V2>)Call("OpeningMotion", "HingedDoor", moved, new V2(4.5, 1));
+        foreach (double t in new[] { 0, 0.5, 1 })
+            for (int i = 0; i < door.Count; i++)
+            {
+                Assert.Equal(here(door[i], t).X + 4, there(moved[i], t).X, 9);
+                Assert.Equal(here(door[i], t).Y, there(moved[i], t).Y, 9);
+            }
     }
 }

@@ -221,7 +221,7 @@ namespace Tortabex
                     return (p, t) =>
                     {
                         const double leaf = 1.0;                       // ft — a residential door leaf
-                        double dy = p.Y - top, dx = p.X, d = Math.Sqrt(dx * dx + dy * dy);
+                        double dy = p.Y - top, dx = p.X - c.X, d = Math.Sqrt(dx * dx + dy * dy);
                         // Points farther than the leaf length from the reference are pulled onto a
                         // circle of that radius around c.
                         if (d < 1e-9) return p; if (d > leaf) return new V2(c.X + dx / d * leaf, c.Y + dy / d * leaf);
