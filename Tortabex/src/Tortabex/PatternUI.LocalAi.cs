@@ -211,7 +211,7 @@ namespace Tortabex
         // An AI direction is not a second set of options: it is written into the panel itself
         // for a moment, read by the same options call the Create button makes, then put back.
         // =========================================================
-        // Snapshot the visible panel values, pattern type and mode first.
+        // Snapshot every panel value, pattern type and mode first.
         private List<KeyValuePair<string, string>> SnapshotPanel()
         {
             var panel = PixyToolSettings.BinderOf(this);
@@ -219,13 +219,10 @@ namespace Tortabex
             if (panel == null) return values;
             foreach (var kv in panel.Map)
             {
-                // Hidden settings are left out, so a restore only touches values the user could
-                // see.
-                if (Safe(() => kv.Value.Visible?.Invoke() == true))
-                {
-                    try { values.Add(new KeyValuePair<string, string>(kv.Key, kv.Value.Get?.Invoke() ?? "")); }
-                    catch { }
-                }
+                // Hidden settings are kept too: a direction may switch the pattern type and write
+                // rows hidden under the user's own, and a restore must put those back as well.
+                try { values.Add(new KeyValuePair<string, string>(kv.Key, kv.Value.Get?.Invoke() ?? "")); }
+                catch { }
             }
             // Pattern type, mode and style are put first so that restoring them in this order sets
             // the controls that decide which other rows exist before those rows' values are
