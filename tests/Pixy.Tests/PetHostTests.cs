@@ -320,6 +320,46 @@ public class PetHostTests
         Assert.Contains("Floors", missing["available"]!.AsArray().Select(n => (string)n!));
     }
 
+    // ---- The host inspection plans an edit of the model ----
+
+    // Filling in only the missing letters of a room: chairs in room 101 where one already carries
+    // 101's letter A; the blank one gets the next free letter, not a second A.
+    [Fact]
+    public void PetHostInspection_LettersOnlyTheMissingPerRoomPastTheTakenOnes()
+    {
+        var doc = new Autodesk.Revit.DB.Document { Title = "Pet" };
+        var chairs = new List<Autodesk.Revit.DB.Element>();
+        using (var tx = new Autodesk.Revit.DB.Transaction(doc, "model"))
+        {
+            tx.Start();
+            var room = doc.Create.NewRoom((Autodesk.Revit.DB.Phase)null!);
+            room.Number = "101";
+            var chair = new Autodesk.Revit.DB.FamilySymbol(doc, null!, "Chair");
+            chair.Activate();
+            foreach (var x in new[] { 0.0, 2.0 })
+            {
+                var e = doc.Create.NewFamilyInstance(new Autodesk.Revit.DB.XYZ(x, 0, 0), chair, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                e.Room = room;
+                new Autodesk.Revit.DB.Parameter(e, new Autodesk.Revit.DB.InternalDefinition("Mark", Autodesk.Revit.DB.SpecTypeId.String.Text,
+                    Autodesk.Revit.DB.BuiltInParameter.ALL_MODEL_MARK), Autodesk.Revit.DB.StorageType.String);
+                chairs.Add(e);
+            }
+            tx.Commit();
+        }
+        var taken = "101" + bva.epy.Bt() + "A";
+        chairs[1].LookupParameter("Mark")!.Set(taken);
+        var targets = Activator.CreateInstance(typeof(PetHostInspection).GetNestedType("Targets", BindingFlags.NonPublic)!)!;
+        targets.GetType().GetField("Elements")!.SetValue(targets, chairs);
+        var request = new System.Text.Json.Nodes.JsonObject { [bva.epy.BDs()] = "Mark", [bva.epy.Bqm()] = bva.epy.Bru() };
+
+        var plan = typeof(PetHostInspection).GetMethod("PlanNumbers", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { doc, targets, request, true })!;
+        var preview = (string)plan.GetType().GetField("Item1")!.GetValue(plan)!;
+
+        Assert.Contains("• 101" + bva.epy.Bt() + "B", preview);
+        Assert.DoesNotContain("• " + taken, preview);
+    }
+
     // ---- The pet opens a tool by its ribbon id: the catalogue names the buttons App makes ----
 
     // OnStartup starts WPF, so it cannot run here: its code is read instead. Each AddButton call

@@ -25,9 +25,9 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection
 			var perRoom=new Dictionary<String,Int32>(StringComparer.OrdinalIgnoreCase);
 			// Elements with no room or an empty room number get no letter and are left out.
 			foreach(var x in ordered.OrderBy(x=>Elevation(doc,x.e)).ThenBy(x=>Point(x.e)?.Y??0).ThenBy(x=>Point(x.e)?.X??0)){var n=RoomOf(doc,x.e)?.Number;if(String.IsNullOrWhiteSpace(n))continue;
-				// A room takes letters from A onward, and from the 27th element on every label
-				// ends in Z, so those labels repeat.
-				var i=perRoom.TryGetValue(n,out var c)?c:0;perRoom[n]=i+1;rows.Add((x.e,prefix+n+bva.epy.Bt()+(char)('A'+Math.Min(i,25))));}
+				// A room takes letters from A onward, passing over labels already taken, and once Z is
+				// reached every further label ends in Z, so those labels repeat.
+				var i=perRoom.TryGetValue(n,out var c)?c:0;String v;do{v=prefix+n+bva.epy.Bt()+(char)('A'+Math.Min(i,25));i++;}while(taken.Contains(v)&&i<26);perRoom[n]=i;taken.Add(v);rows.Add((x.e,v));}
 			if(rows.Count==0)throw new CapabilityBlockedException(bva.epy.BsA()+t.Describe()+bva.epy.Bsa());
 		}else{
 			Int32 n=start;
