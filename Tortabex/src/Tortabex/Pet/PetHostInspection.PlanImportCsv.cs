@@ -96,7 +96,7 @@ internal sealed partial class PetHostInspection
     var parents = leafParentOf!;
 
     // 对应上行、又有可写的同名参数、值又不同的,才是「要写进去的一格」。
-    var plans = new List<(Element E, string Param, string Was, string Value)>();
+    var plans = new List<(Element E, string Param, string Was, string Value, string Lookup)>();
     int missing = 0, gone = 0;                                // 对不上 / 名字在模型里不止一个
     var bad = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // CSV 表头里对不上任何参数的列
     var tried = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // 真要写的参数名
@@ -110,16 +110,16 @@ internal sealed partial class PetHostInspection
       for (var c = 0; c < leaf1.Count && c < rowv.Count; c++)
       {
         if (c == keyColumn || leaf1[c].Length == 0 || rowv[c].Length == 0) continue;
-        Parameter? prm = null; var ambiguous = false;
+        Parameter? prm = null; var ambiguous = false; var lookup = leaf1[c];
         // 优先按「分类.参数」配对,退回单名。
         foreach (var candidateName in parents[c].Length > 0 ? new[] { parents[c] + "." + leaf1[c], leaf1[c] } : new[] { leaf1[c] })
-          if ((prm = Writable(el, doc, candidateName, out ambiguous)) is not null && !ambiguous) break;
+          if ((prm = Writable(el, doc, lookup = candidateName, out ambiguous)) is not null && !ambiguous) break;
         if (prm is null || ambiguous) { bad.Add(leaf1[c]); continue; }
         var now = Display(prm, doc) ?? "";
         // Cells whose value already matches are not planned, so re-importing the same CSV plans
         // nothing.
         if (SameValue(now, rowv[c])) continue;
-        plans.Add((el, prm.Definition.Name, now.Length > 0 ? now : "(没有)", rowv[c]));
+        plans.Add((el, prm.Definition.Name, now.Length > 0 ? now : "(没有)", rowv[c], lookup));
         tried.Add(prm.Definition.Name);
       }
       // The limit is checked after each whole row, so the plan can pass 5000 by up to one row's
@@ -138,9 +138,10 @@ internal sealed partial class PetHostInspection
       + (gone <= 0 ? "" : " " + gone + " 行对应的名字在模型里不止一个图元,也没写。")
       + (bad.Count > 0 ? " CSV 表头里「" + string.Join("」「", bad.Take(8)) + "」跟模型里任何一个可写的参数都对不上,我跳过了这几列。" : "")
       + "我还是没碰任何参数,手册页说「动不了的参数要说不改」。";
-    // Only UniqueId, parameter name and value are captured, so Apply looks elements up again in
-    // whatever document it gets. Elements deleted since planning are skipped.
-    var values = plans.Select(x => (x.E.UniqueId, x.Param, x.Value)).ToList();
+    // Only UniqueId, the name the parameter was found by and value are captured, so Apply looks
+    // elements up again in whatever document it gets, and finds the parameter the same way the
+    // plan did. Elements deleted since planning, and parameters found on the type, are skipped.
+    var values = plans.Select(x => (x.E.UniqueId, x.Lookup, x.Value)).ToList();
     return (reply, new EditPlan
     {
       Title = "导入 " + Path.GetFileName(path) + "(" + plans.Count + " 格)",
@@ -151,7 +152,7 @@ internal sealed partial class PetHostInspection
         foreach (var (id, param, value) in values)
         {
           var target = d.GetElement(id); if (target is null) continue;
-          var prm = Writable(target, d, param, out _); if (prm is null) continue;
+          var prm = Writable(target, d, param, out var onType); if (prm is null || onType) continue;
           // The parameter is recorded in the undo log before the write. A cell counts as done only
           // when WriteValue returns null.
           tx.Parameter(target, prm); if (WriteValue(prm, d, value) is null) done++;
