@@ -71,10 +71,10 @@ internal sealed class RevitUiLocator : IRevitUiLocator
             {
                 var element = control switch
                 {
-                    RevitControl.EditTypeButton => EditTypeButton(),
-                    RevitControl.PaletteControl => Named(Palette(), name),
+                    RevitControl.EditTypeButton or RevitControl.EditType => EditTypeButton(),
+                    RevitControl.PaletteControl or RevitControl.PaletteParameter => Named(Palette(), name),
                     RevitControl.PaletteCollapse => Button(Palette(), RevitStrings.Duplicate),
-                    RevitControl.TypeControl => Named(TypeProperties(), name),
+                    RevitControl.TypeControl or RevitControl.TypeParameter => Named(TypeProperties(), name),
                     RevitControl.TypeRename => Button(TypeProperties(), RevitStrings.Rename),
                     RevitControl.TypeDuplicate => Button(TypeProperties(), RevitStrings.Duplicate),
                     RevitControl.TypeDelete => Button(TypeProperties(), RevitStrings.Delete),
