@@ -49,6 +49,11 @@ internal sealed partial class PetHostInspection : ICompanionHostInspection,
            return CapabilityResult.Fail(PetCompanion.Core.UI.ShapedLabels.ExtractorToolsUnloaded);
         }
 
+        // The front (exterior) or rear (interior) side is picked from the selected walls as
+        // SelectWallFacesAsync picks it.
+        if (side != FaceSides.All)
+            return await ReadAsync(new FacePick { cancel = cancel, side = side == FaceSides.Front ? "exterior" : "interior", writer = writer }.Pick, cancel);
+
         // The selection is read inside the main-thread call, so the writer sees whatever is
         // selected when it runs. With no active document or selection it gets an empty list rather
         // than null.
