@@ -38,9 +38,11 @@ namespace RevitPano.UI
                 }
                 // The render pipeline calls this lazily, reloading settings each time, so a token
                 // that expires during a long render can be renewed mid-run; an empty string is
-                // passed when renewal fails.
+                // passed when renewal fails. The window handle is read here, on the UI thread, as
+                // the pipeline calls from its background task.
+                var owner = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                 var tokenProvider = new Func<string>(() =>
-                    DalvaLia.Core.PixyCloudAuth.EnsureToken(Settings.Load(), new System.Windows.Interop.WindowInteropHelper(this).Handle)?.TortabexCloudToken ?? "");
+                    DalvaLia.Core.PixyCloudAuth.EnsureToken(Settings.Load(), owner)?.TortabexCloudToken ?? "");
 
                 // A different render input may be chosen than the image on screen; the status line
                 // reports the substituted file name.
@@ -53,6 +55,11 @@ namespace RevitPano.UI
                 bool isStill = IsStillFile(inputPath);
                 bool manual = _manualEdit.IsChecked == true;
                 string? manualPrompt = _finalPrompt.Text;
+                string? renameText = _renameBox.Text;
+                int sizeIdx = _size.SelectedIndex;
+                bool promptAvailable = IsControlAvailable(this, _finalPrompt);
+                var selectionWord = FallbackModeWord();
+                bool useOnlyAvailable = IsControlAvailable(this, _useOnlyCb);
                 bool needsAgent = !manual && _selectedPresetName == null;
                 string? fallbackScene = FallbackScene();
                 // These values reach the pipeline through process-wide environment variables
@@ -110,10 +117,10 @@ namespace RevitPano.UI
 
                         bool picturePad = _mode.Selected == DalvaLia.UI.PromptClarify.ModeIndex(DalvaLia.UI.PromptClarify.ModeOther);
                         string aspectTag = picturePad
-                            ? SizePicker.AspectTagForWindow(_size.SelectedIndex, _mode.Selected)
+                            ? SizePicker.AspectTagForWindow(sizeIdx, _mode.Selected)
                             : null;
                         var clarify = DalvaLia.UI.PromptClarify.Build(
-                            resolvedMode, userBrief, _renameBox.Text, bimFacts,
+                            resolvedMode, userBrief, renameText, bimFacts,
                             attachedImages: attachedImages,
                             useOnlyWritten: bva.epy.bLD().Equals(Environment.GetEnvironmentVariable(bva.epy.bLE()), StringComparison.OrdinalIgnoreCase),
                             picturePad: picturePad,
@@ -126,11 +133,10 @@ namespace RevitPano.UI
                         Environment.SetEnvironmentVariable(bva.epy.bLH(), resolvedMode);
                         Environment.SetEnvironmentVariable(bva.epy.bLI(), clarify.UseOnlyWritten ? bva.epy.bLJ() : bva.epy.bLK());
                     }
-                    else if (true && IsControlAvailable(this, _finalPrompt))
+                    else if (true && promptAvailable)
                     {
-                        var selectionWord = FallbackModeWord();
                         var clarify = DalvaLia.UI.PromptClarify.Build(
-                            Modes[_mode.Selected], manualPrompt, _renameBox.Text, bimFacts, selectionWord,
+                            Modes[_mode.Selected], manualPrompt, renameText, bimFacts, selectionWord,
                             useOnlyWritten: bva.epy.bLL().Equals(Environment.GetEnvironmentVariable(bva.epy.bLM()), StringComparison.OrdinalIgnoreCase));
                         if (clarify.Level == DalvaLia.UI.PromptClarify.DclNone)
                             throw new Exception(bva.epy.bLN() + DalvaLia.UI.PromptClarify.DclMinPhrase + bva.epy.bLO());
@@ -157,7 +163,7 @@ namespace RevitPano.UI
                         {
                             promptText = ResolvePrompt(presetPrompt, modelTag);
                         }
-                        var uoo = IsControlAvailable(this, _useOnlyCb)
+                        var uoo = useOnlyAvailable
                             ? bva.epy.bLU().Equals(Environment.GetEnvironmentVariable(bva.epy.bLV()), StringComparison.OrdinalIgnoreCase)
                             : bva.epy.bLY().Equals(Environment.GetEnvironmentVariable(bva.epy.bLZ()), StringComparison.OrdinalIgnoreCase);
                         var optionParts = new List<string>();
