@@ -38,6 +38,18 @@ public class ChatTests
     }
 
     [Fact]
+    public void A_tool_that_is_not_working_gets_its_known_causes_before_the_user_says_what_happened()
+    {
+        var (tools, features, guidance, troubleshooting) = Shipped.Load();
+        var session = new ChatSession(new ChatEngine(tools, features, guidance, troubleshooting, new PetPreferences()));
+
+        var reply = session.Send("Pattern Generator is not working");
+
+        Assert.Equal(ChatIntent.Troubleshoot, reply.Intent);
+        Assert.Contains(reply.Steps, s => s.StartsWith("The button is greyed out"));
+    }
+
+    [Fact]
     public void A_help_session_opens_and_a_chosen_group_starts_its_tour()
     {
         var (tools, _, guidance, _) = Shipped.Load();

@@ -20,9 +20,9 @@ public sealed partial class TroubleshootingTip
 
     public bool AppliesTo(ToolEntry? tool, ProblemKind problem)
     {
-        // ProblemKind.None passes any problem filter, so a general request still sees
+        // ProblemKind.General passes any problem filter, so a general request still sees
         // problem-specific tips.
-        if (Problems.Count > 0 && !Problems.Contains(problem) && problem != ProblemKind.None) return false;
+        if (Problems.Count > 0 && !Problems.Contains(problem) && problem != ProblemKind.General) return false;
         if (ToolId is not null)
             return tool is not null && string.Equals(tool.Id, ToolId, StringComparison.OrdinalIgnoreCase);
         // A fact-scoped tip needs a known tool carrying that fact; a null tool never matches it.
